@@ -1,0 +1,10 @@
+namespace Molds.Desktop.Services;
+
+/// <summary>
+/// Colour themes the UI can use.
+/// </summary>
+public enum MoldsTheme
+{
+    IceCyan,
+    OledPitchBlack
+}

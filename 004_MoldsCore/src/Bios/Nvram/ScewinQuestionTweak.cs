@@ -1,0 +1,98 @@
+namespace Molds.Core.Bios.Nvram;
+using Molds.Core.Contracts; using Molds.Core.Domain; using System.Linq; using System.Text.Json;
+/// <summary>Writes only bound AMI question tokens through a separately admitted SCEWIN proxy.</summary>
+public sealed class ScewinQuestionTweak:ITweak,IMutationTargetSource{public const string Scope="bios.nvram.scewin-question.v1";readonly NvramTweakDefinition _definition;readonly IScewinProcessTransport _port;readonly System.Func<bool> _admitted;readonly System.Func<TweakExecutionContext,System.Threading.CancellationToken,System.Threading.Tasks.Task<ScewinExport>>? _detectRead;readonly bool _reset;Saved? _prepared;Saved? _attempted;ScewinExport? _detected;
+ /// <summary>
+ /// The constructor accepts only the exact instance held by the catalogue. An equal copy built
+ /// elsewhere is refused.
+ /// </summary>
+ public ScewinQuestionTweak(NvramTweakDefinition definition,IScewinProcessTransport port,System.Func<bool> admitted,bool reset=false,System.Func<TweakExecutionContext,System.Threading.CancellationToken,System.Threading.Tasks.Task<ScewinExport>>? detectRead=null){if(!ReferenceEquals(NvramTweakCatalog.Find(definition.Id),definition))throw new System.ArgumentException("Only catalogue recipes are admitted.");_definition=definition;_port=port;_admitted=admitted;_reset=reset;_detectRead=detectRead;Metadata=new TweakMetadata{Id="bios.nvram."+definition.Id,Name=definition.Name,Description=definition.Effect,Decision=ProductDecision.Advanced,Classification=TweakClassification.HardwareSpecific|TweakClassification.Experimental|TweakClassification.VersionSensitive,Reversibility=Reversibility.SnapshotAndRestart,RequiresRestart=true,Evidence=["Experimental AMI HII question-bound configuration. Fresh export, exact question backup and re-export verification; hardware effects require restart and native qualification."]};}
+ public TweakMetadata Metadata{get;} public bool IsReset=>_reset; public bool IsTransportQuiescent=>_port.IsQuiescent; public ScewinExport? LastDetectedExport=>_detected;
+ /// <summary>
+ /// The OFF variant shares the same port and admission check, so the two directions use the same
+ /// process-state view.
+ /// </summary>
+ public ScewinQuestionTweak CreateTurnOff()=>new(_definition,_port,_admitted,true,_detectRead);
+ /// <summary>
+ /// The digest covers every recipe field that affects binding. A receipt made under different
+ /// aliases or scope is rejected in Original.
+ /// </summary>
+ private string RecipeDigest()=>NvramVariableSnapshot.Hash(JsonSerializer.SerializeToUtf8Bytes(new{_definition.Id,_definition.Scope,_definition.SetupQuestionAliases,_definition.TargetOptionAliases,_definition.DefaultOptionAliases}));
+ /// <summary>
+ /// Targets are hashes of the trimmed, upper-cased aliases. Aliases differing only in case or
+ /// surrounding spaces therefore give a single target.
+ /// </summary>
+ public System.Collections.Generic.IReadOnlyCollection<MutationTarget> DescribeMutationTargets(TweakExecutionContext context)=>_definition.SetupQuestionAliases.Select(alias=>MutationTarget.FirmwareQuestion("AMI-CATALOGUE",NvramVariableSnapshot.Hash(System.Text.Encoding.UTF8.GetBytes(alias.Trim().ToUpperInvariant())))).DistinctBy(t=>t.Identity).ToArray();
+ /// <summary>
+ /// The tool hash must be exactly 64 hex characters. Intel-only or AMD-only recipes are refused on
+ /// the other vendor. The fingerprint key is computed only so that it throws on an unusable
+ /// firmware identity.
+ /// </summary>
+ private ScewinBinding Bind(ScewinExport o){if(string.IsNullOrWhiteSpace(o.ContextIdentity)||o.ToolSha256.Length!=64||!o.ToolSha256.All(System.Uri.IsHexDigit)||(_definition.Scope==NvramTweakScope.Intel&&o.ProcessorVendor!=NvramProcessorVendor.Intel)||(_definition.Scope==NvramTweakScope.Amd&&o.ProcessorVendor!=NvramProcessorVendor.Amd))throw new System.IO.InvalidDataException("Firmware/tool identity or processor applicability differs.");BiosFirmwareFingerprint.Key(o.Firmware);return ScewinQuestionPolicy.Bind(o.Parse(),_definition);}
+ /// <summary>
+ /// Only these exception types become a Blocked or Fail result. Any other exception escapes to the
+ /// caller.
+ /// </summary>
+ private static bool Failure(System.Exception e)=>e is System.IO.IOException or System.IO.InvalidDataException or System.UnauthorizedAccessException or System.InvalidOperationException or System.FormatException or JsonException or System.ArgumentException or System.ComponentModel.Win32Exception or System.Security.SecurityException or System.Security.Cryptography.CryptographicException;
+ /// <summary>
+ /// A new export is refused while an earlier OEM process is still unresolved. A null export is
+ /// treated as the tool being unavailable.
+ /// </summary>
+ private async System.Threading.Tasks.Task<ScewinExport> Fresh(System.Threading.CancellationToken token){if(!_port.IsQuiescent)throw new System.InvalidOperationException("An OEM process remains unresolved.");return await _port.ExportScriptAsync(token).ConfigureAwait(false)??throw new System.InvalidOperationException("SCEWIN is unavailable or not integrity-admitted.");}
+ /// <summary>
+ /// When a separate detect reader is supplied, it replaces the direct export only here. Backup,
+ /// apply, verify and restore always read through the port.
+ /// </summary>
+ public async System.Threading.Tasks.ValueTask<TweakDetection> DetectAsync(TweakExecutionContext context,System.Threading.CancellationToken cancellationToken){_detected=null;if(!_admitted()||!context.System.IsElevated||!_port.IsQuiescent)return TweakDetection.Blocked("Experimental AMI HII writes require explicit admission, administrator rights and a resolved OEM process state.");try{var e=_detectRead==null?await Fresh(cancellationToken).ConfigureAwait(false):await _detectRead(context,cancellationToken).ConfigureAwait(false)??throw new System.InvalidOperationException("SCEWIN unavailable.");var b=Bind(e);_detected=e;if(!e.ImportAvailable)return TweakDetection.Blocked("AMI export is readable, but the compatible OEM import transport is not reviewed.");if(_reset&&!b.HasAlternative)return TweakDetection.Blocked("No distinct documented OFF option is available for every question.");var alreadyCompliant=!_reset?b.IsTarget:b.Questions.All(q=>q.Current==q.Alternative);var detail="ScewinScriptBound: fresh question state; exact question backup precedes writing. Restart required; binary collateral effects are not certified.";return(alreadyCompliant?TweakDetection.AlreadyCompliant(detail,ScewinQuestionPolicy.Fingerprint(e,b)):TweakDetection.Applicable(detail,ScewinQuestionPolicy.Fingerprint(e,b)))with{FirmwareBindingMode=BiosBindingMode.ScewinScriptBound,HasDocumentedFirmwareAlternative=b.HasAlternative};}catch(System.Exception ex)when(Failure(ex)){return TweakDetection.Blocked("A fresh, unambiguous AMI export and compatible integrity-admitted SCEWIN are required.");}}
+ /// <summary>
+ /// The backup holds only the header plus each selected question's original text, encoded as the
+ /// script was, rather than the whole export. A newline is inserted when the header lacks one, so
+ /// the first block does not join the header's last line.
+ /// </summary>
+ public async System.Threading.Tasks.ValueTask<BackupArtifact> CaptureBackupAsync(TweakExecutionContext context,TweakDetection detection,System.Threading.CancellationToken cancellationToken){_prepared=null;if(context.TransactionId==System.Guid.Empty||!context.System.IsElevated||!_admitted())throw new System.InvalidOperationException("Fresh experimental authority required.");var e=await Fresh(cancellationToken).ConfigureAwait(false);var b=Bind(e);if(!e.ImportAvailable||ScewinQuestionPolicy.Fingerprint(e,b)!=detection.StateFingerprint||(_reset&&!b.HasAlternative))throw new System.InvalidOperationException("Firmware drift, unavailable import or missing OFF option before backup.");var original=b.Script.Encode(b.Script.Header+(b.Script.Header.EndsWith('\n')?"":b.Script.NewLine)+string.Concat(b.Questions.Select(q=>q.OriginalText)));var s=new Saved(context.TransactionId,Metadata.Id,e.ContextIdentity,e.ToolSha256,e.Firmware,e.ProcessorVendor,System.Convert.ToBase64String(original),b.OtherStateSha256,e.NativeVariables,_reset,RecipeDigest());_prepared=s;return new BackupArtifact{TweakId=Metadata.Id,SchemaVersion=1,CapturedAtUtc=System.DateTimeOffset.UtcNow,PayloadJson=JsonSerializer.Serialize(s),Metadata=new System.Collections.Generic.Dictionary<string,string>(System.StringComparer.Ordinal){["scope"]=Scope,["binding"]="ScewinScriptBound",["experimental"]="true",["restart"]="required",["post-reboot-verification"]="pending",["operation"]=_reset?"bios-script-option-reset":"bios-script-apply"}};}
+ /// <summary>
+ /// The receipt must carry the same id, the same reset direction and the same recipe digest. A
+ /// receipt written for the OFF direction therefore cannot drive an apply, and an edited catalogue
+ /// entry invalidates old receipts. Rebinding the saved document re-runs the identity and vendor
+ /// checks.
+ /// </summary>
+ private ScewinBinding Original(Saved s){if(s.Id!=Metadata.Id||s.Reset!=_reset||s.Origin==System.Guid.Empty||s.OtherStateSha256.Length!=64||s.NativeOriginals==null||s.DefinitionSha256!=RecipeDigest())throw new System.IO.InvalidDataException("Wrong question receipt or changed recipe.");return Bind(new(s.Context,s.Firmware,s.ToolSha256,s.Vendor,s.OriginalDocument,s.NativeOriginals,false));}
+ /// <summary>
+ /// Both the header CRC and each question's key and schema hash, in the same order, must equal the
+ /// originals. Otherwise the stored original text could be applied to a different question layout.
+ /// </summary>
+ private ScewinBinding CheckCurrent(ScewinExport o,Saved s,ScewinBinding original){CheckContext(o,s);var b=Bind(o);if(ScewinQuestionPolicy.HeaderCrc(b.Script)!=ScewinQuestionPolicy.HeaderCrc(original.Script)||!b.Questions.Select(q=>(q.Key,q.SchemaSha256)).SequenceEqual(original.Questions.Select(q=>(q.Key,q.SchemaSha256))))throw new System.IO.InvalidDataException("Question schema or HII identity changed.");return b;}
+ private static void CheckContext(ScewinExport o,Saved s){if(o.ContextIdentity!=s.Context||o.ToolSha256!=s.ToolSha256||BiosFirmwareFingerprint.Normalize(o.Firmware)!=BiosFirmwareFingerprint.Normalize(s.Firmware)||o.ProcessorVendor!=s.Vendor)throw new System.IO.InvalidDataException("Firmware or executable identity changed.");}
+ /// <summary>
+ /// Recovery binds only the one block whose token matches. A schema change in any other selected
+ /// question therefore cannot stop this one from being restored. A token that fails to compute
+ /// counts as no match, and exactly one match is required.
+ /// </summary>
+ private (ScewinQuestion Question,string Other,string State)RecoveryQuestion(ScewinExport o,Saved s,ScewinBinding original,ScewinQuestion question){CheckContext(o,s);var script=o.Parse();if(ScewinQuestionPolicy.HeaderCrc(script)!=ScewinQuestionPolicy.HeaderCrc(original.Script))throw new System.IO.InvalidDataException("HII header changed.");var matches=script.Blocks.Where(b=>{try{return ScewinQuestionPolicy.Token(b)==question.Token;}catch(System.IO.InvalidDataException){return false;}}).ToArray();if(matches.Length!=1||matches[0].QuestionName!=question.Question)throw new System.IO.InvalidDataException("Question identity changed.");var current=ScewinQuestionPolicy.Bind(AmiHiiScriptParser.Parse(ScewinQuestionPolicy.Document(script,matches[0].Text)),_definition).Questions.Single();if(current.SchemaSha256!=question.SchemaSha256)throw new System.IO.InvalidDataException("Question schema changed.");return(current,ScewinQuestionPolicy.OtherFingerprint(script,original.Questions.Select(q=>q.Token).ToArray()),ScewinQuestionPolicy.StateFingerprint(script));}
+ /// <summary>
+ /// In the OFF direction a question without an alternative throws, and the result is a Fail, rather
+ /// than falling back to the target.
+ /// </summary>
+ private string Desired(ScewinQuestion q)=>_reset?q.Alternative??throw new System.IO.InvalidDataException("No OFF option."):q.Target;
+ /// <summary>
+ /// The single-use backup is taken atomically, so a second Apply in the same transaction finds null
+ /// and is blocked. Each question is written alone. Before each write, a fresh export must match
+ /// the running expectation, both for every selected choice and for the hash of all other state.
+ /// After each write, the expectation is advanced and checked against a re-export.
+ /// </summary>
+ public async System.Threading.Tasks.ValueTask<OperationResult> ApplyAsync(TweakExecutionContext context,TweakDetection detection,System.Threading.CancellationToken cancellationToken){var s=System.Threading.Interlocked.Exchange(ref _prepared,null);if(s==null||s.Origin!=context.TransactionId||!context.System.IsElevated||!_admitted())return OperationResult.Blocked("No single-use original belongs to this operation.");try{var original=Original(s);var expected=original.Questions.Select(q=>q.Current).ToArray();for(var i=0;i<original.Questions.Length;i++){cancellationToken.ThrowIfCancellationRequested();var before=await Fresh(cancellationToken).ConfigureAwait(false);if(!before.ImportAvailable)return _attempted==null?OperationResult.Blocked("OEM import capability changed before mutation."):OperationResult.Fail("OEM import capability changed after a partial import; originals retained.");var pre=CheckCurrent(before,s,original);if(pre.OtherStateSha256!=s.OtherStateSha256||!pre.Questions.Select(q=>q.Current).SequenceEqual(expected))return _attempted==null?OperationResult.Blocked("Firmware drift before import; no write."):OperationResult.Fail("Firmware drift after a partial import; original retained.");var q=original.Questions[i];if(q.Current!=Desired(q)){_attempted=s;var result=await _port.ApplyQuestionScriptAsync(ScewinQuestionPolicy.Document(original.Script,_reset?q.AlternativeText:q.TargetText),s.Context,s.ToolSha256,cancellationToken).ConfigureAwait(false);expected[i]=Desired(q);var after=await Fresh(System.Threading.CancellationToken.None).ConfigureAwait(false);var p=CheckCurrent(after,s,original);if(!result.Success||result.OutcomeUncertain||p.OtherStateSha256!=s.OtherStateSha256||!p.Questions.Select(x=>x.Current).SequenceEqual(expected))return OperationResult.Fail("AMI import was not fully verified; retain originals and reconcile the observed state.");}}
+ _attempted=s;return OperationResult.Ok("Question choices re-exported and verified. Restart required; effective hardware behaviour is not verified.");}catch(System.Exception ex)when(Failure(ex)||ex is System.OperationCanceledException){return OperationResult.Fail("AMI import interrupted or unavailable; original and intent remain available for recovery.");}}
+ /// <summary>
+ /// Verify trusts only the saved attempt from this transaction. Every question must be on its
+ /// desired option, and the hash of the remaining state must be unchanged.
+ /// </summary>
+ public async System.Threading.Tasks.ValueTask<OperationResult> VerifyAsync(TweakExecutionContext context,TweakDetection detection,System.Threading.CancellationToken cancellationToken){try{var s=_attempted??throw new System.IO.InvalidDataException("No attempt.");if(s.Origin!=context.TransactionId)throw new System.IO.InvalidDataException("Wrong operation.");var original=Original(s);var after=await Fresh(cancellationToken).ConfigureAwait(false);var check=CheckCurrent(after,s,original);return check.OtherStateSha256==s.OtherStateSha256&&check.Questions.All(q=>q.Current==Desired(q))?OperationResult.Ok("Exported question choices verified; restart and native acceptance pending."):OperationResult.Fail("Selected or collateral question state differs.");}catch(System.Exception ex)when(Failure(ex)){return OperationResult.Fail("Question readback unavailable; no success claimed.");}}
+ /// <summary>
+ /// Restore walks the questions in reverse apply order and re-exports before every step. A question
+ /// already at its original is skipped. One that is neither original nor desired was changed by
+ /// someone else and is left alone. A write is attempted only when two consecutive exports agree on
+ /// the whole state. An unresolved OEM process stops all further writes, while other per-question
+ /// failures are collected and the remaining questions are still checked.
+ /// </summary>
+ public async System.Threading.Tasks.ValueTask<OperationResult> RollbackAsync(TweakExecutionContext context,BackupArtifact backup,System.Threading.CancellationToken cancellationToken){try{if(!_port.IsQuiescent)return OperationResult.Fail("An OEM process is unresolved; no recovery write can safely start. Receipt retained.");if(!context.System.IsElevated||backup.TweakId!=Metadata.Id||backup.SchemaVersion!=1||backup.Metadata.GetValueOrDefault("scope")!=Scope)throw new System.IO.InvalidDataException("Wrong recovery receipt.");var s=JsonSerializer.Deserialize<Saved>(backup.PayloadJson)??throw new System.IO.InvalidDataException("Missing original.");var original=Original(s);var extra=false;var failures=new System.Collections.Generic.List<string>();foreach(var q in System.Linq.Enumerable.Reverse(original.Questions)){try{var current=RecoveryQuestion(await Fresh(System.Threading.CancellationToken.None).ConfigureAwait(false),s,original,q);extra|=current.Other!=s.OtherStateSha256;var question=current.Question;if(question.Current==q.Current)continue;if(question.Current!=Desired(q)){failures.Add("A question changed externally and was preserved.");continue;}if(RecoveryQuestion(await Fresh(System.Threading.CancellationToken.None).ConfigureAwait(false),s,original,q).State!=current.State){failures.Add("Firmware drift during Restore; no retry.");continue;}var result=await _port.ApplyQuestionScriptAsync(ScewinQuestionPolicy.Document(original.Script,q.OriginalText),s.Context,s.ToolSha256,System.Threading.CancellationToken.None).ConfigureAwait(false);var check=RecoveryQuestion(await Fresh(System.Threading.CancellationToken.None).ConfigureAwait(false),s,original,q);if(!result.Success||result.OutcomeUncertain||check.Question.Current!=q.Current)failures.Add("An original question could not be verified.");if(!result.ProcessExited||!_port.IsQuiescent)return OperationResult.Fail("An OEM process remains unresolved; remaining recovery writes are deferred.");}catch(System.Exception ex)when(Failure(ex)||ex is System.OperationCanceledException){failures.Add("A question recovery failed; remaining originals are still checked.");}}var final=await Fresh(System.Threading.CancellationToken.None).ConfigureAwait(false);foreach(var q in original.Questions){try{if(RecoveryQuestion(final,s,original,q).Question.Current!=q.Current)failures.Add("Final independent choice readback differs.");}catch(System.Exception ex)when(Failure(ex)){failures.Add("Final question could not be verified.");}}return failures.Count>0?OperationResult.Fail("Selected recovery is incomplete; original receipt retained. "+string.Join(" ",failures)):extra&&s.Origin==context.TransactionId?OperationResult.Fail("Selected choices restored, but additional question changes require review."):OperationResult.Ok("Selected original choices re-exported exactly; unrelated edits preserved. Not a whole-firmware restore.");}catch(System.Exception ex)when(Failure(ex)||ex is System.OperationCanceledException){return OperationResult.Fail("Question recovery could not be verified; retain the receipt.");}}
+ private sealed record Saved(System.Guid Origin,string Id,string Context,string ToolSha256,BiosFirmwareIdentity Firmware,NvramProcessorVendor Vendor,string OriginalDocument,string OtherStateSha256,NvramVariableSnapshot[] NativeOriginals,bool Reset,string DefinitionSha256);}

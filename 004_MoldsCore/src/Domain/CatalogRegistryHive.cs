@@ -1,0 +1,10 @@
+namespace Molds.Core.Domain;
+
+/// <summary>
+/// LocalMachine (0) is the default hive.
+/// </summary>
+public enum CatalogRegistryHive
+{
+    LocalMachine = 0,
+    CurrentUser = 1,
+}

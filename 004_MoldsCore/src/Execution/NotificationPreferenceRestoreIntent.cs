@@ -1,0 +1,16 @@
+namespace Molds.Core.Execution;
+
+/// <summary>
+/// Durable user-intent provenance for a restorable OS action.
+/// PR1 keeps this additive so startup/update-assist can remain action-specific.
+/// </summary>
+public enum NotificationPreferenceRestoreIntent
+{
+    /// <summary>
+    /// Unknown is kept separate so that a missing provenance is never restored as an explicit
+    /// disable.
+    /// </summary>
+    ExplicitlyDisabled,
+    EnabledOrOsManaged,
+    Unknown
+}

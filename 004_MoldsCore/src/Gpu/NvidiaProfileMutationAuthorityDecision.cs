@@ -1,0 +1,14 @@
+namespace Molds.Core.Gpu;
+
+/// <summary>
+/// Host-facing writer gate decision. Preserve refusal semantics are represented by
+/// BlockForRecovery until v0.49 adds user-visible manual-conflict actions.
+/// </summary>
+public enum NvidiaProfileMutationAuthorityDecision
+{
+    /// <summary>
+    /// Anything other than Proceed blocks profile writes.
+    /// </summary>
+    Proceed,
+    BlockForRecovery
+}

@@ -1,0 +1,9 @@
+namespace Molds.Core.Power;
+
+public interface IPowerSettingAcObservationSelection
+{
+    /// <summary>
+    /// Binds the scheme that later observations read from.
+    /// </summary>
+    void BindObservationScheme(Guid scheme);
+}

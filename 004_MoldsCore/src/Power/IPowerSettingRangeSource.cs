@@ -1,0 +1,6 @@
+namespace Molds.Core.Power;
+
+public interface IPowerSettingRangeSource
+{
+    (uint Min, uint Max)? ReadRange();
+}

@@ -1,0 +1,13 @@
+namespace Molds.Core.Tools;
+
+public enum UsefulProgramOutcome
+{
+    /// <summary>
+    /// Launched is the only success outcome.
+    /// </summary>
+    Launched,
+    Cancelled,
+    VerificationFailed,
+    DownloadFailed,
+    Failed
+}

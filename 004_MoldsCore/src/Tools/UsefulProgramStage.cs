@@ -1,0 +1,13 @@
+namespace Molds.Core.Tools;
+
+public enum UsefulProgramStage
+{
+    /// <summary>
+    /// Stages run in order; Extracting is skipped when the bytes are a plain executable.
+    /// </summary>
+    Resolving,
+    Downloading,
+    Verifying,
+    Extracting,
+    Launching
+}

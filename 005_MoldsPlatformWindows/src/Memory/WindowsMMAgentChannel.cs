@@ -1,0 +1,15 @@
+using System;
+using System.IO.Pipes;
+using System.Security.Principal;
+using System.Text.Json;
+using Molds.Platform.Windows.Recipes;
+
+namespace Molds.Platform.Windows.Memory;
+
+internal enum MMAgentChannelOperation { AsyncStart, ResultStatus, FinalJob }
+
+/// <summary>
+/// Expected is null when the request carries no resource identity to check against.
+/// </summary>
+internal sealed record MMAgentChannelRequest(
+    Guid RequestId, MMAgentChannelOperation Operation, MMAgentResourceIdentity? Expected);

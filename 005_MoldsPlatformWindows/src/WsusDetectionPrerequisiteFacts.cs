@@ -1,0 +1,1 @@
+using Molds.Core.Domain; namespace Molds.Platform.Windows.QualityOfLife; internal sealed record WsusDetectionPrerequisiteFacts(LocalMachineRegistryPreferenceContext Context,bool? IsWindowsClient,bool? PolicySupported,bool? IntranetUpdateServiceEnabled,bool? AutomaticUpdatesEnabled,bool? ManagementConflict);
