@@ -1,5 +1,3 @@
-using Molds.Contracts.Tweaks;
-
 namespace Molds.Contracts.Presentation;
 
 /// <summary>

@@ -1,6 +1,7 @@
 namespace Molds.Contracts.Presentation;
 
 /// <summary>
+/// Settings card category shown in the interface; carried on every card as a required value.
 /// Members are numbered explicitly and only ever added at the end, so existing values stay stable.
 /// </summary>
 public enum UiCategory
@@ -39,21 +40,34 @@ public enum UiCategory
     Profiles = 31,
     Notifications = 32,
     Account = 33,
-    Apps = 34
+    Apps = 34,
+    Performance = 35,
+    VisualQuality = 36,
+    InputAccuracy = 37,
+    BackgroundActivity = 38,
+    Maintenance = 39,
+    StartupBehavior = 40
 }
 
 /// <summary>
-/// Values rise with severity, so comparisons such as at least High rely on this order.
+/// Risk level a card displays; a required value on every card.
+/// Values rise with severity, so comparisons such as at least High rely on this order; the card
+/// levels from Safe onward follow after Critical and rise among themselves.
 /// </summary>
 public enum UiRiskLevel
 {
     Low = 0,
     Moderate = 1,
     High = 2,
-    Critical = 3
+    Critical = 3,
+    Safe = 4,
+    Advanced = 5,
+    HighImpact = 6,
+    System = 7
 }
 
 /// <summary>
+/// Recommendation level of a card; cards default to Optional.
 /// Recommended is zero, and higher values mean less routine advice.
 /// </summary>
 public enum UiRecommendationLevel
@@ -61,11 +75,14 @@ public enum UiRecommendationLevel
     Recommended = 0,
     Optional = 1,
     Advanced = 2,
-    Experimental = 3
+    Experimental = 3,
+    HighImpact = 4,
+    ManagedExternally = 5
 }
 
 /// <summary>
-/// Safe is zero, and tiers rise toward Extreme.
+/// Performance tier of a card; cards default to Performance.
+/// Safe is zero, and tiers rise toward Extreme; Recommended and Advanced follow after it.
 /// </summary>
 public enum UiPerformanceTier
 {
@@ -73,5 +90,7 @@ public enum UiPerformanceTier
     Privacy = 1,
     Performance = 2,
     Experimental = 3,
-    Extreme = 4
+    Extreme = 4,
+    Recommended = 5,
+    Advanced = 6
 }

@@ -1,5 +1,3 @@
-using Molds.Contracts.Bios;
-
 namespace Molds.Application.Bios;
 
 /// <summary>

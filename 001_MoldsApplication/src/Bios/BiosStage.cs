@@ -1,5 +1,3 @@
-using Molds.Contracts.Bios;
-
 namespace Molds.Application.Bios;
 
 /// <summary>
@@ -11,8 +9,8 @@ public sealed record BiosStageRequest(string Attribute, string Value, string Exp
 public sealed record BiosStageAttributeResult(
     string Attribute,
     BiosStageOutcome Outcome,
-    string ProviderCode,
-    string Detail);
+    string? ProviderCode,
+    string? Detail = null);
 
 /// <summary>
 /// Provider-neutral buffered stage run: per-attribute outcomes plus an overall failure.

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Molds.Core.Licensing;
 
 namespace Molds.Application.Licensing;
 

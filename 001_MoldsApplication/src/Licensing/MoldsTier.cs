@@ -1,10 +1,5 @@
 namespace Molds.Application.Licensing;
 
-/// <summary>
-/// Molds subscription tier (wire match, case-insensitive).
-/// </summary>
-public enum MoldsTier { Free, Premium, Elite }
-
 public static class MoldsTiers
 {
     /// <summary>

@@ -20,8 +20,8 @@ namespace Molds.Application.Networking;
 public sealed record DnsCacheRepairReadback(
     Guid AttemptId,
     DnsCacheRepairReadbackStatus Status,
-    DnsCacheRepairOutcome? Outcome,
-    bool ResultJournalAcknowledged)
+    DnsCacheRepairOutcome? Outcome = null,
+    bool ResultJournalAcknowledged = false)
 {
     /// <summary>
     /// Fixed true for every instance: this record only reports state and exposes no operation that

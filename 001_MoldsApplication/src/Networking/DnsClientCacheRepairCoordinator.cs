@@ -62,10 +62,10 @@ public sealed class DnsClientCacheRepairCoordinator
       { token.ThrowIfCancellationRequested(); if (_port.QualificationPendingReason is not null) { state.Failure = DnsCacheRepairFailureCode.Unavailable; return state.Freeze(); }
         lease = await _operationGate.AcquireAsync(token).ConfigureAwait(false); await RunHeldAsync(request, consent, state, token).ConfigureAwait(false); }
       catch (Exception exception) when (Recoverable(exception))
-      { if (state.DispatchAttempted && !state.OutcomeAcquired) state.Outcome = Molds.Core.Network.DnsCacheRepairOutcome.Unknown;
+      { if (state.DispatchAttempted && !state.OutcomeAcquired) state.Outcome = Molds.Core.Network.DnsCacheRepairOutcome.CompletionUnknown;
         // An existing failure code is kept. Otherwise the exception type and DispatchAttempted
         // choose between the cancellation and fault codes for before or after dispatch.
-        state.Failure = state.Failure != DnsCacheRepairFailureCode.None ? state.Failure : exception is OperationCanceledException ? (state.DispatchAttempted ? DnsCacheRepairFailureCode.CancellationAfterDispatchAttempt : DnsCacheRepairFailureCode.Cancellation) : state.DispatchAttempted ? DnsCacheRepairFailureCode.ExecutionFaultAfterDispatchAttempt : DnsCacheRepairFailureCode.ExecutionFault;
+        state.Failure = state.Failure != DnsCacheRepairFailureCode.None ? state.Failure : exception is OperationCanceledException ? (state.DispatchAttempted ? DnsCacheRepairFailureCode.CancelledAfterDispatch : DnsCacheRepairFailureCode.CancelledBeforeDispatch) : state.DispatchAttempted ? DnsCacheRepairFailureCode.ProviderFailure : DnsCacheRepairFailureCode.PreflightFailed;
         // This publishes a result only once an intent is confirmed and FinishAsync has not yet
         // run. Without a confirmed intent, no completion report is written.
         if (state.IntentConfirmed && !state.FinalPublicationAttempted) await FinishAsync(request, consent, state).ConfigureAwait(false); }
@@ -83,19 +83,19 @@ public sealed class DnsClientCacheRepairCoordinator
       // An existing intent or completion report under either id means this attempt already left
       // durable evidence. It stops here so no second intent is written over it.
       if (await LoadIfPresentAsync(request.AttemptId, token).ConfigureAwait(false) is not null || await LoadIfPresentAsync(request.CompletionReportId, token).ConfigureAwait(false) is not null) { state.Failure = DnsCacheRepairFailureCode.ExistingEvidence; return; }
-      var intent = Report(request, consent, ObservedNow(state), DnsCacheRepairPhase.Prepared, null, null, null, false);
+      var intent = Report(request, consent, ObservedNow(state), DnsCacheRepairPhase.Intent, null, null, null, false);
       state.IntentPersistenceAttempted = true;
       // The intent is saved and confirmed before any journal entry or dispatch. If it cannot be
       // confirmed, the attempt stops without writing a result report.
       state.IntentConfirmed = await SaveAndConfirmOnceAsync(intent, token).ConfigureAwait(false);
       if (!state.IntentConfirmed) { state.Failure = DnsCacheRepairFailureCode.IntentPersistenceUnconfirmed; return; }
       try
-      { await _journal.WriteAsync(new StepRecord(request.AttemptId, OperationId, StepStage.Discovery, StepOutcome.Succeeded,
+      { await _journal.WriteAsync(new StepRecord(request.AttemptId, OperationId, StepStage.Detection, StepOutcome.Succeeded,
             "Explicit local DNS cache troubleshooting requested; cache loss and no exact Restore accepted.", ObservedNow(state)), token).ConfigureAwait(false);
-        token.ThrowIfCancellationRequested(); await _journal.WriteAsync(new StepRecord(request.AttemptId, OperationId, StepStage.Execution, StepOutcome.Unknown,
+        token.ThrowIfCancellationRequested(); await _journal.WriteAsync(new StepRecord(request.AttemptId, OperationId, StepStage.Apply, StepOutcome.Pending,
             "One local DNS client cache flush dispatch is pending; no configuration backup or Restore is claimed.", ObservedNow(state)), token).ConfigureAwait(false); token.ThrowIfCancellationRequested(); }
       catch (Exception exception) when (Recoverable(exception))
-      { state.Failure = exception is OperationCanceledException ? DnsCacheRepairFailureCode.Cancellation : DnsCacheRepairFailureCode.FinalEvidenceUnconfirmed; await FinishAsync(request, consent, state).ConfigureAwait(false); return; }
+      { state.Failure = exception is OperationCanceledException ? DnsCacheRepairFailureCode.CancelledBeforeDispatch : DnsCacheRepairFailureCode.FinalEvidenceUnconfirmed; await FinishAsync(request, consent, state).ConfigureAwait(false); return; }
       token.ThrowIfCancellationRequested();
       if (_port.QualificationPendingReason is not null) { state.Failure = DnsCacheRepairFailureCode.Unavailable; await FinishAsync(request, consent, state).ConfigureAwait(false); return; }
       // Expiry, consent and context are checked a third time right before dispatch, because the
@@ -112,25 +112,25 @@ public sealed class DnsClientCacheRepairCoordinator
         // A started process must carry an exit code, and a process that did not start must carry
         // none. Any other shape, or a null observation, is treated as an unknown outcome, never as
         // success.
-        if (observation is null || observation.ProcessStarted != (observation.ExitCode is not null)) { state.Outcome = Molds.Core.Network.DnsCacheRepairOutcome.Unknown; state.Failure = DnsCacheRepairFailureCode.ProviderInvalidResult; }
-        else { state.Observation = observation; state.Outcome = observation.ProcessStarted ? (observation.ExitCode == 0 ? Molds.Core.Network.DnsCacheRepairOutcome.Completed : Molds.Core.Network.DnsCacheRepairOutcome.Failed) : Molds.Core.Network.DnsCacheRepairOutcome.NotDispatched; state.OutcomeAcquired = true; } }
-      catch (Exception exception) when (Recoverable(exception)) { state.Outcome = Molds.Core.Network.DnsCacheRepairOutcome.Unknown; state.Failure = exception is OperationCanceledException ? DnsCacheRepairFailureCode.CancellationAfterDispatchAttempt : DnsCacheRepairFailureCode.ExecutionFaultAfterDispatchAttempt; }
+        if (observation is null || observation.ProcessStarted != (observation.ExitCode is not null)) { state.Outcome = Molds.Core.Network.DnsCacheRepairOutcome.CompletionUnknown; state.Failure = DnsCacheRepairFailureCode.ProviderInvalidResult; }
+        else { state.Observation = observation; state.Outcome = observation.ProcessStarted ? (observation.ExitCode == 0 ? Molds.Core.Network.DnsCacheRepairOutcome.ReportedSucceeded : Molds.Core.Network.DnsCacheRepairOutcome.ReportedFailed) : Molds.Core.Network.DnsCacheRepairOutcome.NotEntered; state.OutcomeAcquired = true; } }
+      catch (Exception exception) when (Recoverable(exception)) { state.Outcome = Molds.Core.Network.DnsCacheRepairOutcome.CompletionUnknown; state.Failure = exception is OperationCanceledException ? DnsCacheRepairFailureCode.CancelledAfterDispatch : DnsCacheRepairFailureCode.ProviderFailure; }
       await FinishAsync(request, consent, state).ConfigureAwait(false); }
     private async ValueTask FinishAsync(DnsCacheRepairRequest request, DnsCacheRepairConsent consent, Attempt state)
     { state.FinalPublicationAttempted = true; DateTimeOffset recorded;
       // The completed report is first built and thrown away to run policy validation before any
       // journal write. If it fails validation, nothing is published and the failure is
       // FinalEvidenceUnconfirmed.
-      try { recorded = ObservedNow(state); Report(request, consent, recorded, DnsCacheRepairPhase.Completed, state.Outcome, Started(state), ExitCode(state), false); }
+      try { recorded = ObservedNow(state); Report(request, consent, recorded, DnsCacheRepairPhase.Result, state.Outcome, Started(state), ExitCode(state), false); }
       catch (Exception exception) when (Recoverable(exception)) { state.Failure = DnsCacheRepairFailureCode.FinalEvidenceUnconfirmed; return; }
       // The result journal write uses CancellationToken.None so a cancelled caller still gets its
       // outcome journaled. A journal failure only clears JournalAcknowledged and never aborts
       // publication.
-      try { var success = state.Outcome == Molds.Core.Network.DnsCacheRepairOutcome.Completed; await _journal.WriteAsync(new StepRecord(request.AttemptId, OperationId, StepStage.Execution, success ? StepOutcome.Succeeded : state.Outcome == Molds.Core.Network.DnsCacheRepairOutcome.NotDispatched ? StepOutcome.Blocked : StepOutcome.Failed, ReasonSummary(state.Outcome, state.Failure), recorded), CancellationToken.None).ConfigureAwait(false); state.JournalAcknowledged = true; } catch (Exception exception) when (Recoverable(exception)) { state.JournalAcknowledged = false; }
+      try { var success = state.Outcome == Molds.Core.Network.DnsCacheRepairOutcome.ReportedSucceeded; await _journal.WriteAsync(new StepRecord(request.AttemptId, OperationId, StepStage.Apply, success ? StepOutcome.Succeeded : state.Outcome == Molds.Core.Network.DnsCacheRepairOutcome.NotEntered ? StepOutcome.Blocked : StepOutcome.Failed, ReasonSummary(state.Outcome, state.Failure), recorded), CancellationToken.None).ConfigureAwait(false); state.JournalAcknowledged = true; } catch (Exception exception) when (Recoverable(exception)) { state.JournalAcknowledged = false; }
       // JournalAcknowledged is captured inside the final report, so the journal write has to
       // finish before this report is built. If either the report or the journal is unconfirmed,
       // the earlier failure code is replaced with FinalEvidenceUnconfirmed.
-      var final = Report(request, consent, recorded, DnsCacheRepairPhase.Completed, state.Outcome, Started(state), ExitCode(state), state.JournalAcknowledged, state.Failure); state.ResultReport = final; state.ResultConfirmed = await SaveAndConfirmOnceAsync(final, CancellationToken.None).ConfigureAwait(false); if (!state.ResultConfirmed || !state.JournalAcknowledged) state.Failure = DnsCacheRepairFailureCode.FinalEvidenceUnconfirmed; }
+      var final = Report(request, consent, recorded, DnsCacheRepairPhase.Result, state.Outcome, Started(state), ExitCode(state), state.JournalAcknowledged, state.Failure); state.ResultReport = final; state.ResultConfirmed = await SaveAndConfirmOnceAsync(final, CancellationToken.None).ConfigureAwait(false); if (!state.ResultConfirmed || !state.JournalAcknowledged) state.Failure = DnsCacheRepairFailureCode.FinalEvidenceUnconfirmed; }
     private async ValueTask<bool> SaveAndConfirmOnceAsync(TransactionReport report, CancellationToken token)
     { // One save only. A not-visible collision is never reimplemented as overwrite/replace; confirmation accepts only an exactly equal already-present file.
       // A save failure is swallowed on purpose, because the reload below alone decides whether the
@@ -144,7 +144,7 @@ public sealed class DnsClientCacheRepairCoordinator
     private async ValueTask<TransactionReport?> LoadIfPresentAsync(Guid id, CancellationToken token)
     { try { return await _reports.LoadAsync(id, token).ConfigureAwait(false); } catch (FileNotFoundException) { return null; } catch (DirectoryNotFoundException) { return null; } }
     private static void ValidateRequest(DnsCacheRepairRequest request, DnsCacheRepairConsent consent, DateTimeOffset now)
-    { if (consent.AttemptId != request.AttemptId || request.ScopeRevision != "local-dns-client-cache-flush-v1" || consent.ScopeRevision != request.ScopeRevision || consent.ConsentRevision != "dns-cache-loss-v1" || now < consent.AcceptedAtUtc || now - request.PreparedAtUtc > ReviewLifetime) throw new InvalidDataException("DNS repair request, consent or preparation interval differs."); Report(request, consent, now, DnsCacheRepairPhase.Prepared, null, null, null, false); }
+    { if (consent.AttemptId != request.AttemptId || request.ScopeRevision != "local-dns-client-cache-flush-v1" || consent.ScopeRevision != request.ScopeRevision || consent.ConsentRevision != "dns-cache-loss-v1" || now < consent.AcceptedAtUtc || now - request.PreparedAtUtc > ReviewLifetime) throw new InvalidDataException("DNS repair request, consent or preparation interval differs."); Report(request, consent, now, DnsCacheRepairPhase.Intent, null, null, null, false); }
     private static void ValidateScope(DnsCacheRepairScopeObservation? value, DateTimeOffset before, DateTimeOffset after)
     { if (value is null || value.ContextFingerprint is not { Length: 64 } || value.ContextFingerprint.Any(c => !Uri.IsHexDigit(c)) || value.StartedAtUtc.Offset != TimeSpan.Zero || value.FinishedAtUtc.Offset != TimeSpan.Zero || value.StartedAtUtc < before || value.FinishedAtUtc < value.StartedAtUtc || value.FinishedAtUtc > after || after < before) throw new InvalidDataException("DNS repair acquired logical context is missing or outside its observation interval."); }
     /// <summary>
@@ -165,10 +165,10 @@ public sealed class DnsClientCacheRepairCoordinator
     private static TransactionReport Report(DnsCacheRepairRequest request, DnsCacheRepairConsent consent, DateTimeOffset recorded,
         DnsCacheRepairPhase phase, Molds.Core.Network.DnsCacheRepairOutcome? outcome, bool? started,
         int? exitCode, bool journal, DnsCacheRepairFailureCode reason = DnsCacheRepairFailureCode.None)
-    { var r = new TransactionReport { TransactionId = phase == DnsCacheRepairPhase.Prepared ? request.AttemptId : request.CompletionReportId,
-        Status = phase == DnsCacheRepairPhase.Prepared ? TransactionStatus.Planned : TransactionStatus.Completed,
+    { var r = new TransactionReport { TransactionId = phase == DnsCacheRepairPhase.Intent ? request.AttemptId : request.CompletionReportId,
+        Status = phase == DnsCacheRepairPhase.Intent ? TransactionStatus.DnsCacheRepairIntentRecorded : TransactionStatus.DnsCacheRepairResultRecorded,
         StartedAtUtc = request.PreparedAtUtc, FinishedAtUtc = recorded, RestartRequired = false,
-        Summary = phase == DnsCacheRepairPhase.Prepared ? "DNS cache repair intent recorded; dispatch and completion are not demonstrated." : ReasonSummary(outcome!.Value, reason),
+        Summary = phase == DnsCacheRepairPhase.Intent ? "DNS cache repair intent recorded; dispatch and completion are not demonstrated." : ReasonSummary(outcome!.Value, reason),
         DnsCacheRepair = new DnsCacheRepairReceipt { SchemaVersion = 1, AttemptId = request.AttemptId,
             CompletionReportId = request.CompletionReportId, ContextFingerprint = request.ContextFingerprint,
             PreparedAtUtc = request.PreparedAtUtc, ConsentAtUtc = consent.AcceptedAtUtc, RecordedAtUtc = recorded,
@@ -178,17 +178,17 @@ public sealed class DnsClientCacheRepairCoordinator
         DnsCacheRepairReportPolicy.Validate(r); return r; }
     private static string ReasonSummary(Molds.Core.Network.DnsCacheRepairOutcome outcome, DnsCacheRepairFailureCode reason) => $"DNS_CACHE_REPAIR_REASON_{reason}: {Summary(outcome)}";
     private static string Summary(Molds.Core.Network.DnsCacheRepairOutcome value) => value switch
-    { Molds.Core.Network.DnsCacheRepairOutcome.NotDispatched => "DNS cache repair was not entered; no cache Restore is claimed.", Molds.Core.Network.DnsCacheRepairOutcome.Completed => "The local DNS cache command reported completion. Cache state, DNS health and performance were not verified; exact Restore is unavailable.", Molds.Core.Network.DnsCacheRepairOutcome.Failed => "The local DNS cache command reported failure. Partial effects remain possible; exact Restore is unavailable.", _ => "DNS cache repair completion is unknown. Do not repeat this attempt automatically; preserve its intent and inspect the result. Exact Restore is unavailable." };
+    { Molds.Core.Network.DnsCacheRepairOutcome.NotEntered => "DNS cache repair was not entered; no cache Restore is claimed.", Molds.Core.Network.DnsCacheRepairOutcome.ReportedSucceeded => "The local DNS cache command reported completion. Cache state, DNS health and performance were not verified; exact Restore is unavailable.", Molds.Core.Network.DnsCacheRepairOutcome.ReportedFailed => "The local DNS cache command reported failure. Partial effects remain possible; exact Restore is unavailable.", _ => "DNS cache repair completion is unknown. Do not repeat this attempt automatically; preserve its intent and inspect the result. Exact Restore is unavailable." };
     /// <summary>
-    /// Unknown yields a null ProcessStarted. Any other outcome without an observation reports
-    /// false.
+    /// CompletionUnknown yields a null ProcessStarted. Any other outcome without an observation
+    /// reports false.
     /// </summary>
-    private static bool? Started(Attempt state) => state.Outcome is Molds.Core.Network.DnsCacheRepairOutcome.Unknown ? null : state.Observation?.ProcessStarted ?? false;
+    private static bool? Started(Attempt state) => state.Outcome is Molds.Core.Network.DnsCacheRepairOutcome.CompletionUnknown ? null : state.Observation?.ProcessStarted ?? false;
     /// <summary>
-    /// An exit code is reported only for Completed or Failed, because those are the outcomes where
-    /// the process ran.
+    /// An exit code is reported only for ReportedSucceeded or ReportedFailed, because those are the
+    /// outcomes where the process ran.
     /// </summary>
-    private static int? ExitCode(Attempt state) => state.Outcome is Molds.Core.Network.DnsCacheRepairOutcome.Completed or Molds.Core.Network.DnsCacheRepairOutcome.Failed ? state.Observation?.ExitCode : null;
+    private static int? ExitCode(Attempt state) => state.Outcome is Molds.Core.Network.DnsCacheRepairOutcome.ReportedSucceeded or Molds.Core.Network.DnsCacheRepairOutcome.ReportedFailed ? state.Observation?.ExitCode : null;
     /// <summary>
     /// Only out-of-memory and access violations pass through. All other exceptions, including
     /// cancellation, are turned into failure codes.
@@ -205,14 +205,14 @@ public sealed class DnsClientCacheRepairCoordinator
         if (intentStatus is { } missingOrInvalid) return new(attemptId, missingOrInvalid);
         // The intent must be in the Prepared phase and carry the requested id. A report loaded
         // under that id but holding other content counts as invalid.
-        if (intentReport?.DnsCacheRepair is not { Phase: DnsCacheRepairPhase.Prepared } intent || intent.AttemptId != attemptId) return new(attemptId, DnsCacheRepairReadbackStatus.InvalidEvidence);
+        if (intentReport?.DnsCacheRepair is not { Phase: DnsCacheRepairPhase.Intent } intent || intent.AttemptId != attemptId) return new(attemptId, DnsCacheRepairReadbackStatus.InvalidEvidence);
         // If the completion report is missing, the intent was recorded but no result was ever
         // published.
         var (resultReport, resultStatus) = await LoadForReadbackAsync(intent.CompletionReportId, DnsCacheRepairReadbackStatus.IncompleteIntent, token).ConfigureAwait(false);
         if (resultStatus is { } unavailable) return new(attemptId, unavailable);
         // The result must repeat every consent and scope field from the intent, and it cannot be
         // recorded earlier than the intent.
-        if (resultReport?.DnsCacheRepair is not { Phase: DnsCacheRepairPhase.Completed } result || !SameReadbackAttempt(intent, result) || result.RecordedAtUtc < intent.RecordedAtUtc) return new(attemptId, DnsCacheRepairReadbackStatus.InvalidEvidence);
+        if (resultReport?.DnsCacheRepair is not { Phase: DnsCacheRepairPhase.Result } result || !SameReadbackAttempt(intent, result) || result.RecordedAtUtc < intent.RecordedAtUtc) return new(attemptId, DnsCacheRepairReadbackStatus.InvalidEvidence);
         token.ThrowIfCancellationRequested();
         return new(attemptId, DnsCacheRepairReadbackStatus.Completed, result.Outcome, result.ResultJournalAcknowledged);
     }

@@ -1,8 +1,6 @@
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Execution;
-using Molds.Core.Networking;
-using Molds.Core.Tweaks;
 
 namespace Molds.Application.Networking;
 

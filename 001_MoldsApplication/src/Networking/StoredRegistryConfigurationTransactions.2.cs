@@ -124,8 +124,8 @@ internal sealed class StoredRegistryConfigurationTransactions
 
             ResourceMutationEvidenceView evidence = await _transactions.LoadResourceEvidenceForReviewAsync(token)
                 .ConfigureAwait(false);
-            // An attempt whose latest resource state is not Reverted, Absent or Superseded blocks
-            // a new apply even when the history looks complete.
+            // An attempt whose latest resource state is not RestoreVerified, OriginalVerified or
+            // OwnershipRetired blocks a new apply even when the history looks complete.
             if (HasPendingStoredConfiguration(evidence))
                 return PendingAttemptRefusal();
             if (history.Records.Any(record => record.Result.TweakId == Id &&
@@ -239,7 +239,7 @@ internal sealed class StoredRegistryConfigurationTransactions
                         ? "The " + Label + " transaction outcome is unknown. No transaction was replayed."
                         : Label + " transaction preparation could not be confirmed. No transaction was started.")
                 { EntryState = barrierEntered
-                    ? StoredRegistryConfigurationEntryState.BarrierEntered
+                    ? StoredRegistryConfigurationEntryState.CompletionUnknown
                     : StoredRegistryConfigurationEntryState.NotEntered };
         }
     }
@@ -324,7 +324,7 @@ internal sealed class StoredRegistryConfigurationTransactions
                         ? "The " + Label + " restore outcome is unknown. No restore was replayed."
                         : Label + " restore preparation could not be confirmed. No restore was started.")
                 { EntryState = barrierEntered
-                    ? StoredRegistryConfigurationEntryState.BarrierEntered
+                    ? StoredRegistryConfigurationEntryState.CompletionUnknown
                     : StoredRegistryConfigurationEntryState.NotEntered };
         }
     }
@@ -443,8 +443,8 @@ internal sealed class StoredRegistryConfigurationTransactions
         {
             if (record.Binding.WriterTweakId == Id) latest[record.Binding] = record.State;
         }
-        return latest.Values.Any(state => state is not ResourceMutationState.Reverted
-            and not ResourceMutationState.Absent and not ResourceMutationState.Superseded);
+        return latest.Values.Any(state => state is not ResourceMutationState.RestoreVerified
+            and not ResourceMutationState.OriginalVerified and not ResourceMutationState.OwnershipRetired);
     }
 
     private static StoredRegistryConfigurationApplyOutcome RefusedApply(string reason) =>

@@ -78,10 +78,10 @@ public sealed record DnsCacheRepairExecution(
     /// outcome otherwise succeeded.
     /// </summary>
     public bool RequiresReview =>
-        Outcome == DnsCacheRepairOutcome.DangerousInterruptedOutcomeUnknown ||
+        Outcome == DnsCacheRepairOutcome.CompletionUnknown ||
         FailureCode is
-            DnsCacheRepairFailureCode.PersistenceUnknownAfterDispatch or
-            DnsCacheRepairFailureCode.DangerousCancellationAfterDispatch ||
+            DnsCacheRepairFailureCode.FinalEvidenceUnconfirmed or
+            DnsCacheRepairFailureCode.CancelledAfterDispatch ||
         (IntentPersistenceAttempted &&
             (!ResultPersistenceConfirmed || !ResultJournalAcknowledged)) ||
         !OperationLeaseReleased;

@@ -16,7 +16,7 @@ public sealed class DnsClientCacheRepairPresentationFactory
         new(
             qualificationPending
                 ? DnsClientCacheRepairPresentationState.Unavailable
-                : DnsClientCacheRepairPresentationState.ReviewReady,
+                : DnsClientCacheRepairPresentationState.Review,
             "Clear the local DNS client cache",
             qualificationPending
                 ? "Execution is awaiting qualification. You can review the limits; no command is available."
@@ -47,7 +47,7 @@ public sealed class DnsClientCacheRepairPresentationFactory
     /// </summary>
     public DnsClientCacheRepairContract CreateUnconfirmed() =>
         new(
-            DnsClientCacheRepairPresentationState.Unknown,
+            DnsClientCacheRepairPresentationState.CompletionUnknown,
             "Completion unknown — review required",
             "The operation did not return a complete result. Do not repeat it automatically. Exact cache Restore is unavailable.",
             "Intent confirmation unknown",
@@ -97,19 +97,19 @@ public sealed class DnsClientCacheRepairPresentationFactory
             var completionView = (readback.Outcome, readback.ResultJournalAcknowledged) switch
             {
                 (DnsCacheRepairOutcome.NotEntered, _) =>
-                    (DnsClientCacheRepairPresentationState.ReviewRequired,
+                    (DnsClientCacheRepairPresentationState.NotEntered,
                         "Saved result: command not entered",
                         "The linked saved report records no command entry for that attempt. This is a past report, not a current cache or DNS health check."),
-                (DnsCacheRepairOutcome.CommandCompleted, _) =>
-                    (DnsClientCacheRepairPresentationState.Completed,
+                (DnsCacheRepairOutcome.ReportedSucceeded, _) =>
+                    (DnsClientCacheRepairPresentationState.ReportedSucceeded,
                         "Saved result: command reported completion",
                         "The past command reported success. Current cache contents, DNS health and performance are not verified. Exact cache Restore is unavailable."),
-                (DnsCacheRepairOutcome.Failed, _) =>
-                    (DnsClientCacheRepairPresentationState.Failed,
+                (DnsCacheRepairOutcome.ReportedFailed, _) =>
+                    (DnsClientCacheRepairPresentationState.ReportedFailed,
                         "Saved result: command reported failure",
                         "The past command reported failure; partial effects remain possible. Current cache state is not verified. Exact cache Restore is unavailable."),
-                (DnsCacheRepairOutcome.Unknown, _) =>
-                    (DnsClientCacheRepairPresentationState.Unknown,
+                (DnsCacheRepairOutcome.CompletionUnknown, _) =>
+                    (DnsClientCacheRepairPresentationState.CompletionUnknown,
                         "Saved result: completion unknown",
                         "The linked saved report does not establish command completion. Do not repeat the attempt automatically. Exact cache Restore is unavailable."),
                 _ =>
@@ -134,7 +134,7 @@ public sealed class DnsClientCacheRepairPresentationFactory
                         ? "Saved result journal acknowledged"
                         : "Saved result journal not acknowledged",
                     "Previous operation release not assessed",
-                    readback.Outcome == DnsCacheRepairOutcome.Unknown
+                    readback.Outcome == DnsCacheRepairOutcome.CompletionUnknown
                         || !readback.ResultJournalAcknowledged)
                 {
                     IsSavedResult = true
@@ -148,7 +148,7 @@ public sealed class DnsClientCacheRepairPresentationFactory
         {
             DnsCacheRepairReadbackStatus.IncompleteIntent =>
                 new DnsClientCacheRepairContract(
-                    DnsClientCacheRepairPresentationState.Unknown,
+                    DnsClientCacheRepairPresentationState.CompletionUnknown,
                     "Saved attempt: completion unknown",
                     "A valid intent was read without a valid linked result. The command may have entered. Do not retry automatically; exact cache Restore is unavailable.",
                     "Saved repair intent valid",
@@ -161,7 +161,7 @@ public sealed class DnsClientCacheRepairPresentationFactory
                 },
             DnsCacheRepairReadbackStatus.MissingIntent =>
                 new DnsClientCacheRepairContract(
-                    DnsClientCacheRepairPresentationState.Unknown,
+                    DnsClientCacheRepairPresentationState.CompletionUnknown,
                     "Saved repair intent not found",
                     "A missing readable intent does not prove that the command never entered. The previous outcome remains unestablished. Do not retry automatically.",
                     "Saved intent unavailable",
@@ -174,7 +174,7 @@ public sealed class DnsClientCacheRepairPresentationFactory
                 },
             DnsCacheRepairReadbackStatus.InvalidEvidence =>
                 new DnsClientCacheRepairContract(
-                    DnsClientCacheRepairPresentationState.Unknown,
+                    DnsClientCacheRepairPresentationState.CompletionUnknown,
                     "Saved evidence does not match",
                     "The saved records could not establish a valid linked result. Previous entry and completion remain unestablished. Do not retry automatically.",
                     "Saved intent not established",
@@ -195,31 +195,31 @@ public sealed class DnsClientCacheRepairPresentationFactory
         ArgumentNullException.ThrowIfNull(execution);
 
         // Each outcome must agree with the command observation before it is shown: NotEntered may
-        // not report a started process or exit code, CommandCompleted needs dispatch, a started
-        // process and exit code 0, Failed needs dispatch, a started process and a non-zero exit
-        // code, and Unknown may carry no observation at all. Any mismatch, or an outcome outside
+        // not report a started process or exit code, ReportedSucceeded needs dispatch, a started
+        // process and exit code 0, ReportedFailed needs dispatch, a started process and a non-zero
+        // exit code, and CompletionUnknown may carry no observation at all. Any mismatch, or an outcome outside
         // these four, falls back to the unconfirmed view.
         if ((execution.Outcome is DnsCacheRepairOutcome.NotEntered
                 && execution.CommandObservation is not null
                 && (execution.CommandObservation.ProcessStarted
                     || execution.CommandObservation.ExitCode is not null))
-            || (execution.Outcome is DnsCacheRepairOutcome.CommandCompleted
+            || (execution.Outcome is DnsCacheRepairOutcome.ReportedSucceeded
                 && (!execution.DispatchAttempted
                     || execution.CommandObservation is null
                     || !execution.CommandObservation.ProcessStarted
                     || execution.CommandObservation.ExitCode is not 0))
-            || (execution.Outcome is DnsCacheRepairOutcome.Failed
+            || (execution.Outcome is DnsCacheRepairOutcome.ReportedFailed
                 && (!execution.DispatchAttempted
                     || execution.CommandObservation is null
                     || !execution.CommandObservation.ProcessStarted
                     || execution.CommandObservation.ExitCode is null
                     || execution.CommandObservation.ExitCode == 0))
-            || (execution.Outcome is DnsCacheRepairOutcome.Unknown
+            || (execution.Outcome is DnsCacheRepairOutcome.CompletionUnknown
                 && execution.CommandObservation is not null)
             || execution.Outcome is not (DnsCacheRepairOutcome.NotEntered
-                or DnsCacheRepairOutcome.CommandCompleted
-                or DnsCacheRepairOutcome.Failed
-                or DnsCacheRepairOutcome.Unknown))
+                or DnsCacheRepairOutcome.ReportedSucceeded
+                or DnsCacheRepairOutcome.ReportedFailed
+                or DnsCacheRepairOutcome.CompletionUnknown))
         {
             return CreateUnconfirmed();
         }
@@ -229,11 +229,11 @@ public sealed class DnsClientCacheRepairPresentationFactory
         // earlier attempt's intent, result and journal are deliberately left unassessed.
         if (execution.Outcome is DnsCacheRepairOutcome.NotEntered
             && execution.FailureCode
-                is DnsCacheRepairFailureCode.ExistingInProgress
-                or DnsCacheRepairFailureCode.RestoreUnavailable)
+                is DnsCacheRepairFailureCode.AlreadyAttempted
+                or DnsCacheRepairFailureCode.ExistingEvidence)
         {
             return new(
-                DnsClientCacheRepairPresentationState.ReviewRequired,
+                DnsClientCacheRepairPresentationState.NotEntered,
                 "New call blocked — review the previous attempt",
                 "This call did not enter the command. An earlier attempt may have entered; this result does not establish its completion. Do not retry automatically. Exact cache Restore is unavailable.",
                 "Previous repair intent not assessed",
@@ -245,24 +245,24 @@ public sealed class DnsClientCacheRepairPresentationFactory
                 true);
         }
 
-        // NotEntered here means no blocking failure code, and the Unknown default is only reached
-        // for Unknown, since the outcome was already checked to be one of the four known values.
+        // NotEntered here means no blocking failure code, and the default is only reached for
+        // CompletionUnknown, since the outcome was already checked to be one of the four known values.
         var (state, title, summary) = execution.Outcome switch
         {
             DnsCacheRepairOutcome.NotEntered =>
-                (DnsClientCacheRepairPresentationState.ReviewRequired,
+                (DnsClientCacheRepairPresentationState.NotEntered,
                     "Repair command not entered",
                     "No command completion was reported. No cache Restore is claimed."),
-            DnsCacheRepairOutcome.CommandCompleted =>
-                (DnsClientCacheRepairPresentationState.Completed,
+            DnsCacheRepairOutcome.ReportedSucceeded =>
+                (DnsClientCacheRepairPresentationState.ReportedSucceeded,
                     "Command reported completion",
                     "The command reported success. Cache contents, DNS health and performance were not verified. Exact cache Restore is unavailable."),
-            DnsCacheRepairOutcome.Failed =>
-                (DnsClientCacheRepairPresentationState.Failed,
+            DnsCacheRepairOutcome.ReportedFailed =>
+                (DnsClientCacheRepairPresentationState.ReportedFailed,
                     "Command reported failure",
                     "Partial effects remain possible. Exact cache Restore is unavailable. Review the result before requesting another repair."),
             _ =>
-                (DnsClientCacheRepairPresentationState.Unknown,
+                (DnsClientCacheRepairPresentationState.CompletionUnknown,
                     "Completion unknown — review required",
                     "Do not repeat this attempt automatically. Cache effects are unknown and exact Restore is unavailable.")
         };

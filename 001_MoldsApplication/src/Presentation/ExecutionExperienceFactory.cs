@@ -128,16 +128,16 @@ public sealed class ExecutionExperienceFactory
     public ExecutionExperienceContract CreateRestoredFailurePreview(string title = "Optimization execution preview")
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(title);
-        // Shows a rollback after a failed apply: the backup is finished, verify is skipped, and
-        // persist never starts.
+        // Shows a rollback after a failed apply: the backup is finished, verify shows the restored
+        // state, and persist never starts.
         var steps = PreviewSteps.Select(step => step.Id switch
         {
             "preflight" or "backup" => step with { State = ExecutionStepState.Completed },
             "apply" => step with { State = ExecutionStepState.Failed },
-            "verify" => step with { State = ExecutionStepState.Skipped },
+            "verify" => step with { State = ExecutionStepState.Restored },
             _ => step with { State = ExecutionStepState.Pending }
         }).ToArray();
-        var contract = Contract(Guid.NewGuid(), title, ExecutionExperienceState.RolledBack, "Original state restored", "Verification did not pass, so the exact previous state was restored successfully.", steps);
+        var contract = Contract(Guid.NewGuid(), title, ExecutionExperienceState.FailedAndRestored, "Original state restored", "Verification did not pass, so the exact previous state was restored successfully.", steps);
         contract.Validate();
         return contract;
     }
@@ -145,11 +145,11 @@ public sealed class ExecutionExperienceFactory
     public ExecutionExperienceContract CreateRecoveryRequiredPreview(string title = "Optimization execution preview")
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(title);
-        // Shows both mutation-side stages as skipped because the restore could not be confirmed.
+        // Shows both mutation-side stages as failed because the restore could not be confirmed.
         var steps = PreviewSteps.Select(step => step.Id switch
         {
             "preflight" or "backup" => step with { State = ExecutionStepState.Completed },
-            "apply" or "verify" => step with { State = ExecutionStepState.Skipped },
+            "apply" or "verify" => step with { State = ExecutionStepState.Failed },
             _ => step with { State = ExecutionStepState.Pending }
         }).ToArray();
         var contract = Contract(Guid.NewGuid(), title, ExecutionExperienceState.RecoveryRequired, "Recovery required", "Automatic restoration could not be verified. The Recovery Center must block further execution.", steps);
@@ -216,13 +216,13 @@ public sealed class ExecutionExperienceFactory
         var state = report.Status switch
         {
             TransactionStatus.Succeeded or TransactionStatus.SucceededWithIssues => ExecutionExperienceState.Succeeded,
-            TransactionStatus.RolledBack or TransactionStatus.PartiallyRolledBack => ExecutionExperienceState.RolledBack,
+            TransactionStatus.RolledBack or TransactionStatus.PartiallyRolledBack => ExecutionExperienceState.FailedAndRestored,
             TransactionStatus.RecoveryRequired => ExecutionExperienceState.RecoveryRequired,
             _ => ExecutionExperienceState.Blocked
         };
         var steps = BuildGeneralSafeActionOutcomeSteps(state);
-        var applied = report.Tweaks.Count(result => result.ApplyOutcome == StepOutcome.Applied);
-        var alreadyOptimized = report.Tweaks.Count(result => result.Applicability == Applicability.AlreadySatisfied);
+        var applied = report.Tweaks.Count(result => result.ApplyOutcome == StepOutcome.Succeeded);
+        var alreadyOptimized = report.Tweaks.Count(result => result.Applicability == Applicability.AlreadyCompliant);
 
         var contract = new ExecutionExperienceContract
         {
@@ -235,7 +235,7 @@ public sealed class ExecutionExperienceFactory
             {
                 ExecutionExperienceState.Succeeded when applied > 0 => "Setting applied and verified",
                 ExecutionExperienceState.Succeeded => "No change required",
-                ExecutionExperienceState.RolledBack => "Apply failed · original state restored",
+                ExecutionExperienceState.FailedAndRestored => "Apply failed · original state restored",
                 ExecutionExperienceState.RecoveryRequired => "Recovery required",
                 _ => "Action blocked before mutation"
             },
@@ -314,7 +314,7 @@ public sealed class ExecutionExperienceFactory
         var state = report.Status switch
         {
             RestoreStatus.Restored => ExecutionExperienceState.Succeeded,
-            RestoreStatus.CurrentStateChangedExternally => ExecutionExperienceState.Blocked,
+            RestoreStatus.Rejected => ExecutionExperienceState.Blocked,
             _ => ExecutionExperienceState.RecoveryRequired
         };
         var steps = state switch
@@ -325,13 +325,13 @@ public sealed class ExecutionExperienceFactory
             ExecutionExperienceState.Blocked => GeneralRestoreSteps
                 .Select((step, index) => step with
                 {
-                    State = index == 0 ? ExecutionStepState.Skipped : ExecutionStepState.Pending
+                    State = index == 0 ? ExecutionStepState.Failed : ExecutionStepState.Pending
                 })
                 .ToArray(),
             _ => GeneralRestoreSteps
                 .Select((step, index) => step with
                 {
-                    State = index < 2 ? ExecutionStepState.Completed : ExecutionStepState.Skipped
+                    State = index < 2 ? ExecutionStepState.Completed : ExecutionStepState.Failed
                 })
                 .ToArray()
         };
@@ -370,12 +370,12 @@ public sealed class ExecutionExperienceFactory
             ExecutionExperienceState.Succeeded => GeneralSafeActionSteps
                 .Select(step => step with { State = ExecutionStepState.Completed })
                 .ToArray(),
-            ExecutionExperienceState.RolledBack => GeneralSafeActionSteps
+            ExecutionExperienceState.FailedAndRestored => GeneralSafeActionSteps
                 .Select(step => step.Id switch
                 {
                     "general-preflight" or "general-backup" => step with { State = ExecutionStepState.Completed },
                     "general-apply" => step with { State = ExecutionStepState.Failed },
-                    "general-verify" => step with { State = ExecutionStepState.Skipped },
+                    "general-verify" => step with { State = ExecutionStepState.Restored },
                     _ => step with { State = ExecutionStepState.Pending }
                 })
                 .ToArray(),
@@ -383,14 +383,14 @@ public sealed class ExecutionExperienceFactory
                 .Select(step => step.Id switch
                 {
                     "general-preflight" or "general-backup" => step with { State = ExecutionStepState.Completed },
-                    "general-apply" or "general-verify" => step with { State = ExecutionStepState.Skipped },
+                    "general-apply" or "general-verify" => step with { State = ExecutionStepState.Failed },
                     _ => step with { State = ExecutionStepState.Pending }
                 })
                 .ToArray(),
             _ => GeneralSafeActionSteps
                 .Select((step, index) => step with
                 {
-                    State = index == 0 ? ExecutionStepState.Skipped : ExecutionStepState.Pending
+                    State = index == 0 ? ExecutionStepState.Failed : ExecutionStepState.Pending
                 })
                 .ToArray()
         };
@@ -455,24 +455,24 @@ public sealed class ExecutionExperienceFactory
                 NetworkEeeBenchmarkRunStatus.Succeeded => ExecutionExperienceState.Succeeded,
                 NetworkEeeBenchmarkRunStatus.RecoveryRequired => ExecutionExperienceState.RecoveryRequired,
                 NetworkEeeBenchmarkRunStatus.Blocked => ExecutionExperienceState.Blocked,
-                _ => ExecutionExperienceState.RolledBack
+                _ => ExecutionExperienceState.FailedAndRestored
             } : result.RequiresRecovery ? ExecutionExperienceState.RecoveryRequired : ExecutionExperienceState.Blocked;
         // When recovery metadata is still pending, restore and verify reflect the adapter facts
         // directly: Completed only when a temporary change was made and the original state came
-        // back, Skipped when a change was made but not restored, Pending when no change was made.
-        // Every other step stays Pending, and the persist step is relabelled and skipped.
+        // back, Failed when a change was made but not restored, Pending when no change was made.
+        // Every other step stays Pending, and the persist step is relabelled and failed.
         var steps = contractValid && result.RecoveryMetadataPending
             ? NetworkEeeSteps.Select(step => step.Id switch
             {
                 "eee-restore" or "eee-verify" => step with
                 {
                     State = result.TemporaryWindowsChangeMade
-                        ? result.OriginalStateRestored ? ExecutionStepState.Completed : ExecutionStepState.Skipped
+                        ? result.OriginalStateRestored ? ExecutionStepState.Completed : ExecutionStepState.Failed
                         : ExecutionStepState.Pending
                 },
                 "eee-persist" => step with
                 {
-                    State = ExecutionStepState.Skipped,
+                    State = ExecutionStepState.Failed,
                     Title = "Close recovery record",
                     Description = "Recovery metadata completion remains unresolved; the separately reported adapter state is preserved."
                 },
@@ -505,15 +505,15 @@ public sealed class ExecutionExperienceFactory
     private static IReadOnlyList<ExecutionStepContract> BuildNetworkOutcomeSteps(NetworkEeeBenchmarkRunStatus status) => status switch
     {
         NetworkEeeBenchmarkRunStatus.Succeeded => NetworkEeeSteps.Select(step => step with { State = ExecutionStepState.Completed }).ToArray(),
-        NetworkEeeBenchmarkRunStatus.Blocked => NetworkEeeSteps.Select(step => step.Id == "eee-preflight" ? step with { State = ExecutionStepState.Skipped } : step with { State = ExecutionStepState.Pending }).ToArray(),
+        NetworkEeeBenchmarkRunStatus.Blocked => NetworkEeeSteps.Select(step => step.Id == "eee-preflight" ? step with { State = ExecutionStepState.Failed } : step with { State = ExecutionStepState.Pending }).ToArray(),
         NetworkEeeBenchmarkRunStatus.RecoveryRequired => NetworkEeeSteps.Select(step => step.Id is "eee-restore" or "eee-verify"
-            ? step with { State = ExecutionStepState.Skipped }
+            ? step with { State = ExecutionStepState.Failed }
             : step with { State = ExecutionStepState.Pending }).ToArray(),
         _ => NetworkEeeSteps.Select(step => step.Id switch
         {
             "eee-preflight" or "eee-baseline" => step with { State = ExecutionStepState.Completed },
             "eee-apply" => step with { State = ExecutionStepState.Failed },
-            "eee-candidate" => step with { State = ExecutionStepState.Skipped },
+            "eee-candidate" => step with { State = ExecutionStepState.Restored },
             "eee-restore" or "eee-verify" => step with { State = ExecutionStepState.Completed },
             _ => step with { State = ExecutionStepState.Pending }
         }).ToArray()

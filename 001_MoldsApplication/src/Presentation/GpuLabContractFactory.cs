@@ -29,7 +29,7 @@ public sealed class GpuLabContractFactory
         ReadinessChecks =
         [
             Readiness("scan", "Hardware inventory", "Waiting for the read-only system scan.", "Run Smart Scan.",
-                GpuLabCheckState.Waiting)
+                GpuLabCheckState.Unknown)
         ],
         Tools = CreateTools(false, "Waiting for scan"),
         Workflow = CreateWorkflow("Waiting for scan"),
@@ -98,7 +98,7 @@ public sealed class GpuLabContractFactory
             ? Readiness("elevation", "Administrator access", "The scan is running elevated.",
                 "Keep elevation only for the confirmed workflow.", GpuLabCheckState.Ready)
             : Readiness("elevation", "Administrator access", "The scan is running as a standard user.",
-                "Restart MOLDS as administrator before launching DDU or NVCleanstall.", GpuLabCheckState.Warning));
+                "Restart MOLDS as administrator before launching DDU or NVCleanstall.", GpuLabCheckState.Review));
         // The power check blocks on battery, on unknown AC state for a portable PC, and on an
         // unconfirmed topology; only a confirmed desktop, or a portable PC with AC present, is
         // Ready.
@@ -130,24 +130,24 @@ public sealed class GpuLabContractFactory
         checks.Add(Readiness("safe-mode-signin", "Safe Mode sign-in",
             safeBoot == true ? "Windows is currently running in Safe Mode." : "Safe Mode can require the account password instead of Windows Hello PIN.",
             safeBoot == true ? "Finish or recover the staged driver workflow before normal boot." : "Verify the password once in normal mode before rebooting.",
-            safeBoot == true ? GpuLabCheckState.Warning : GpuLabCheckState.Waiting));
+            safeBoot == true ? GpuLabCheckState.Review : GpuLabCheckState.Unknown));
         checks.Add(hybrid
             ? Readiness("hybrid", "Hybrid graphics and OEM path",
                 "Multiple GPU vendors share the notebook display path.",
                 "Preserve the Intel/OEM graphics stack unless it is independently diagnosed; clean only the selected NVIDIA device family.",
-                GpuLabCheckState.Warning)
+                GpuLabCheckState.Review)
             : Readiness("hybrid", "Graphics topology", "A single GPU vendor family is currently reported.",
                 "Still verify external displays and audio endpoints after installation.", GpuLabCheckState.Ready));
         checks.Add(networkAvailable == false
             ? Readiness("network", "Driver and tool acquisition", "Windows reports no available network interface.",
-                "Download and verify every required package before disconnecting for DDU.", GpuLabCheckState.Warning)
+                "Download and verify every required package before disconnecting for DDU.", GpuLabCheckState.Review)
             : networkAvailable == true
                 ? Readiness("network", "Driver and tool acquisition",
                     "Windows reports an available network interface; Internet reachability is not assumed.",
                     "Disconnect only after the verified driver and both tools are local.", GpuLabCheckState.Ready)
                 : Readiness("network", "Driver and tool acquisition",
                     "Network-interface availability could not be confirmed.",
-                    "Confirm connectivity during preparation and disconnect only after every package is local.", GpuLabCheckState.Waiting));
+                    "Confirm connectivity during preparation and disconnect only after every package is local.", GpuLabCheckState.Unknown));
 
         // Must run after every check has been added, since the status label, workflow status and
         // CanPrepareReinstall all derive from it.
@@ -427,9 +427,9 @@ public sealed class GpuLabContractFactory
     /// </summary>
     private static GpuLabReadinessCheckContract CreateBitLockerCheck(string? value) => value switch
     {
-        "Protected" => Readiness("bitlocker", "BitLocker recovery", "The operating-system volume reports active protection.", "Verify that the recovery key is accessible before Safe Mode. Do not store the key in MOLDS.", GpuLabCheckState.Warning),
+        "Protected" => Readiness("bitlocker", "BitLocker recovery", "The operating-system volume reports active protection.", "Verify that the recovery key is accessible before Safe Mode. Do not store the key in MOLDS.", GpuLabCheckState.Review),
         "Unprotected" => Readiness("bitlocker", "BitLocker recovery", "The operating-system volume reports no active BitLocker protection.", "Keep a normal backup before driver cleanup.", GpuLabCheckState.Ready),
-        _ => Readiness("bitlocker", "BitLocker recovery", "BitLocker protection could not be confirmed.", "Check Windows Device encryption/BitLocker and make the recovery key available before Safe Mode.", GpuLabCheckState.Waiting)
+        _ => Readiness("bitlocker", "BitLocker recovery", "BitLocker protection could not be confirmed.", "Check Windows Device encryption/BitLocker and make the recovery key available before Safe Mode.", GpuLabCheckState.Unknown)
     };
 
     private static string BuildSummary(IReadOnlyList<GpuAdapterContract> adapters, bool hybrid, bool? portable)

@@ -53,10 +53,10 @@ public sealed class InstalledPowerPlanReviewCoordinator
     {
         ArgumentNullException.ThrowIfNull(snapshot);
         Molds.Core.Power.PowerPlanDeploymentPlan decision = snapshot.DeploymentPlan;
-        // Unknown and the cautious wording are the defaults. They remain whenever the comparison
+        // ReviewRequired and the cautious wording are the defaults. They remain whenever the comparison
         // is inconsistent or the decision matches none of the cases below.
         Molds.Contracts.Presentation.InstalledPowerPlanReviewStatus status =
-            Molds.Contracts.Presentation.InstalledPowerPlanReviewStatus.Unknown;
+            Molds.Contracts.Presentation.InstalledPowerPlanReviewStatus.ReviewRequired;
         string label = "Comparison requires review";
         string guidance = "A complete, consistent comparison could not be established. No plan was changed.";
 
@@ -64,24 +64,24 @@ public sealed class InstalledPowerPlanReviewCoordinator
         {
             switch (decision.Decision)
             {
-                case Molds.Core.Power.PowerPlanDeploymentDecision.NoChangeNeeded:
-                    status = Molds.Contracts.Presentation.InstalledPowerPlanReviewStatus.MatchingActive;
+                case Molds.Core.Power.PowerPlanDeploymentDecision.AlreadyActiveEquivalent:
+                    status = Molds.Contracts.Presentation.InstalledPowerPlanReviewStatus.AlreadyActive;
                     label = "Matching plan is already active";
                     guidance = "The active plan matches the source name and all explicit source values. No activation is needed.";
                     break;
 
-                case Molds.Core.Power.PowerPlanDeploymentDecision.ActivateMatchingPlan:
+                case Molds.Core.Power.PowerPlanDeploymentDecision.ActiveValuesEquivalentDifferentName:
                     status =
                         Molds.Contracts.Presentation.InstalledPowerPlanReviewStatus
-                            .MatchingValuesDifferentName;
+                            .ActiveValuesEquivalent;
                     label = "Active plan has the same explicit values";
                     guidance = "The name differs. Importing a plan is unnecessary for those values.";
                     break;
 
-                case Molds.Core.Power.PowerPlanDeploymentDecision.ActivateMatchingInstalledPlan:
+                case Molds.Core.Power.PowerPlanDeploymentDecision.ActivateInstalledEquivalent:
                     status =
                         Molds.Contracts.Presentation.InstalledPowerPlanReviewStatus
-                            .MatchingInstalledInactive;
+                            .InstalledEquivalent;
                     label = "Matching installed plan is inactive";
                     guidance = "One installed plan matches the source name and explicit values. Activation remains unavailable; this review does not authorize it.";
                     break;
@@ -89,15 +89,15 @@ public sealed class InstalledPowerPlanReviewCoordinator
                 case Molds.Core.Power.PowerPlanDeploymentDecision.ImportRequired:
                     status =
                         Molds.Contracts.Presentation.InstalledPowerPlanReviewStatus
-                            .NoMatchingInstalledPlan;
+                            .ImportRequired;
                     label = "No matching installed plan";
                     guidance = "A separate qualified import would be needed. Existing plans must not be overwritten.";
                     break;
             }
 
-            // The conflict note is added only to a recognised status, so an Unknown result never
+            // The conflict note is added only to a recognised status, so a ReviewRequired result never
             // mentions a same-name conflict.
-            if (status != Molds.Contracts.Presentation.InstalledPowerPlanReviewStatus.Unknown &&
+            if (status != Molds.Contracts.Presentation.InstalledPowerPlanReviewStatus.ReviewRequired &&
                 decision.ExistingSameNameConflict)
             {
                 guidance += " An installed same-name plan differs from the source.";

@@ -41,17 +41,17 @@ public sealed class ObsConfigurationReviewCoordinator
         cancellationToken.ThrowIfCancellationRequested();
         var started = DateTimeOffset.UtcNow;
 
-        if (selection == ObsConfigurationSelection.None)
+        if (selection == ObsConfigurationSelection.Unselected)
         {
             // No selection, and portable or custom locations, return before the observer runs, so
             // no files are read for them.
             return Result(
-                ObsConfigurationReviewStatus.RequiresSelection,
+                ObsConfigurationReviewStatus.SelectionRequired,
                 "Choose an OBS configuration",
                 "Select the configuration to review. No application files have been read.");
         }
 
-        if (selection == ObsConfigurationSelection.PortableDeclared)
+        if (selection == ObsConfigurationSelection.PortableOrCustom)
         {
             return Result(
                 ObsConfigurationReviewStatus.Unavailable,
@@ -87,7 +87,7 @@ public sealed class ObsConfigurationReviewCoordinator
             if (!valid)
             {
                 return Result(
-                    ObsConfigurationReviewStatus.Error,
+                    ObsConfigurationReviewStatus.Unavailable,
                     "Configuration review unavailable",
                     "The selected consumer, configuration or language requirements could not be established completely. No settings were changed.");
             }
@@ -104,7 +104,7 @@ public sealed class ObsConfigurationReviewCoordinator
                 _ => "Configured language requirements were acquired for the selected locale directories.",
             };
             return Result(
-                ObsConfigurationReviewStatus.Available,
+                ObsConfigurationReviewStatus.Observed,
                 "Standard configuration observed",
                 "Sequential read-only observations do not verify launch mode, active modules or effective behavior. Apply remains unavailable.",
                 consumer,
@@ -117,7 +117,7 @@ public sealed class ObsConfigurationReviewCoordinator
         catch (Exception error) when (error is not OutOfMemoryException)
         {
             return Result(
-                ObsConfigurationReviewStatus.Error,
+                ObsConfigurationReviewStatus.Unavailable,
                 "Configuration review unavailable",
                 "The selected consumer, configuration or language requirements could not be established completely. No settings were changed.");
         }

@@ -22,9 +22,9 @@ public sealed class OptimizationPlanFactory
         // A single blocked item clears default selection from every recommended item. This keeps
         // anything from being preselected while an incomplete or failed operation is still
         // outstanding.
-        var hasBlocker = projected.Any(item => item.Bucket == OptimizationPlanBucket.Blocked);
+        var hasBlocker = projected.Any(item => item.Bucket == OptimizationPlanBucket.Blocker);
         var ordered = projected
-            .Select(item => hasBlocker && item.Bucket == OptimizationPlanBucket.Recommended
+            .Select(item => hasBlocker && item.Bucket == OptimizationPlanBucket.Immediate
                 ? item with { SelectedByDefault = false }
                 : item)
             .OrderBy(item => item.Bucket)
@@ -60,7 +60,7 @@ public sealed class OptimizationPlanFactory
         {
             return Item(
                 card,
-                OptimizationPlanBucket.Blocked,
+                OptimizationPlanBucket.Blocker,
                 "Resolve the incomplete or failed operation before preparing another optimization plan.",
                 false);
         }
@@ -71,7 +71,7 @@ public sealed class OptimizationPlanFactory
         {
             return Item(
                 card,
-                OptimizationPlanBucket.NeedsBenchmark,
+                OptimizationPlanBucket.Benchmark,
                 "A controlled automatic comparison is required before either state can be recommended.",
                 false);
         }
@@ -85,7 +85,7 @@ public sealed class OptimizationPlanFactory
         {
             return Item(
                 card,
-                OptimizationPlanBucket.Recommended,
+                OptimizationPlanBucket.Immediate,
                 "Detected as recommended, reversible, and suitable for a restart-free transaction after confirmation.",
                 true);
         }
@@ -94,7 +94,7 @@ public sealed class OptimizationPlanFactory
         {
             return Item(
                 card,
-                OptimizationPlanBucket.Optional,
+                OptimizationPlanBucket.Review,
                 !card.IsReversible
                     ? "This item has no automatic exact-state restore and cannot be selected automatically."
                     : card.RiskLevel is UiRiskLevel.Medium or UiRiskLevel.High
