@@ -67,7 +67,7 @@ public sealed class BiosPlanCoordinator
         {
             var discovery = await provider.DiscoverAsync(cancellationToken).ConfigureAwait(false);
             // Simulated and real are never mixed in one cycle. :106-107
-            if (_mode == BiosExecutionMode.Live && discovery.IsSimulated ||
+            if (_mode == BiosExecutionMode.Production && discovery.IsSimulated ||
                 _mode == BiosExecutionMode.Simulation && !discovery.IsSimulated)
             {
                 throw new InvalidOperationException(
@@ -106,7 +106,7 @@ public sealed class BiosPlanCoordinator
     }
 
     /// <summary>
-    /// A torn write can leave WriteIntent while no write was made (the intent
+    /// A torn write can leave WriteIntentUtc while no write was made (the intent
     /// is saved before the provider is called). Nothing here calls the firmware
     /// interface, so resuming never writes blindly.
     /// </summary>
@@ -116,8 +116,8 @@ public sealed class BiosPlanCoordinator
         // other state is returned unchanged and nothing is saved.
         if (plan.WriteIntentUtc is not null && plan.State == BiosPlanState.Authorized)
         {
-            var interrupted = BiosPlanStateMachine.Transition(plan, BiosPlanState.OutcomeUnknown,
-                BiosPlanActor.Application,
+            var interrupted = BiosPlanStateMachine.Transition(plan, BiosPlanState.UnknownOutcome,
+                BiosPlanActor.System,
                 "The application stopped after a write was requested; the result will be read, not repeated.",
                 _clock()) with
             {
@@ -162,7 +162,7 @@ public sealed class BiosPlanCoordinator
         if (draft.State != BiosPlanState.Draft)
         {
             return (draft, new BiosAdmissionDecision(
-                [new BiosRefusal(BiosRefusalCode.PlanInProgress, "Only a draft plan can be edited.",
+                [new BiosRefusal(BiosRefusalCode.NotPlannable, "Only a draft plan can be edited.",
                     BiosAlternative.None, "Create a new plan.")], []));
         }
         var decision = BiosPlanAdmission.EvaluateAddition(
@@ -182,8 +182,8 @@ public sealed class BiosPlanCoordinator
             OriginalStatus = observation.IsVerifiedOriginal
                 || (_mode == BiosExecutionMode.Simulation && observation.HasValue
                     && observation.Provenance == BiosValueProvenance.Simulated)
-                ? BiosOriginalStatus.Recorded
-                : BiosOriginalStatus.RequiresDeclaration,
+                ? BiosOriginalStatus.Verified
+                : BiosOriginalStatus.ToConfirm,
             Proposed = request.Entry.Values.First(v =>
                 string.Equals(v.Value, request.Proposed, StringComparison.OrdinalIgnoreCase)).Value,
             RiskLevel = risk.Level,
@@ -227,24 +227,24 @@ public sealed class BiosPlanCoordinator
                 return BiosOperationResult.Refused(draft,
                     "Board, firmware or boot mode changed; plan again.");
             }
-            var plan = await AdvanceAsync(draft, BiosPlanState.Resolved, BiosPlanActor.Application,
+            var plan = await AdvanceAsync(draft, BiosPlanState.Resolved, BiosPlanActor.System,
                 "Resolved against the current firmware.", cancellationToken).ConfigureAwait(false);
-            plan = await AdvanceAsync(plan, BiosPlanState.DependenciesChecked, BiosPlanActor.Application,
+            plan = await AdvanceAsync(plan, BiosPlanState.Planned, BiosPlanActor.System,
                 "Dependencies and conflicts checked.", cancellationToken).ConfigureAwait(false);
             var preflight = Preflight(plan, snapshot);
             // A preflight refusal is saved as Abandoned, so the draft cannot be resumed and a new
             // plan is needed.
             if (preflight.Count > 0)
             {
-                var refused = await AdvanceAsync(plan, BiosPlanState.Abandoned, BiosPlanActor.Application,
+                var refused = await AdvanceAsync(plan, BiosPlanState.CancelledBeforeWrite, BiosPlanActor.System,
                     $"Preflight refused: {string.Join(" ", preflight.Select(r => r.Message))}",
                     cancellationToken).ConfigureAwait(false);
                 return BiosOperationResult.Refused(refused, "Preflight refused the plan.", preflight);
             }
-            plan = await AdvanceAsync(plan, BiosPlanState.Ready, BiosPlanActor.Application,
+            plan = await AdvanceAsync(plan, BiosPlanState.PreflightPassed, BiosPlanActor.System,
                 "Preflight passed.", cancellationToken).ConfigureAwait(false);
-            plan = await AdvanceAsync(plan, BiosPlanState.ReadyToApply, BiosPlanActor.Application,
-                plan.Items.All(i => i.OriginalStatus == BiosOriginalStatus.Recorded)
+            plan = await AdvanceAsync(plan, BiosPlanState.OriginalsDurable, BiosPlanActor.System,
+                plan.Items.All(i => i.OriginalStatus == BiosOriginalStatus.Verified)
                     ? "Originals read back and saved."
                     : "Plan saved; originals not readable from Windows are to be recorded in firmware setup.",
                 cancellationToken).ConfigureAwait(false);
@@ -271,7 +271,7 @@ public sealed class BiosPlanCoordinator
         var refusals = new List<BiosRefusal>(BiosPlanAdmission.EvaluateBeforeWrite(
                 plan, snapshot.Context, _catalog.CatalogRevision, snapshot.Plans).Refusals
             .Where(r => _mode != BiosExecutionMode.Simulation
-                || r.Code != BiosRefusalCode.UnqualifiedSystem));
+                || r.Code != BiosRefusalCode.SimulatedContext));
         // OnExternalPower is nullable; only a known false refuses, so an unknown power state on a
         // laptop passes this check.
         if (snapshot.Context.FormFactor == BiosFormFactor.Laptop
@@ -279,7 +279,7 @@ public sealed class BiosPlanCoordinator
         {
             refusals.Add(new BiosRefusal(BiosRefusalCode.OnBattery,
                 "The laptop is on battery.",
-                BiosAlternative.OpenFirmwareSetup, "Connect the charger before changing firmware settings."));
+                BiosAlternative.ExternalRequirement, "Connect the charger before changing firmware settings."));
         }
         return refusals;
     }
@@ -305,7 +305,7 @@ public sealed class BiosPlanCoordinator
             var reasons = BiosPlanAdmission.EvaluateBeforeWrite(
                     plan, snapshot.Context, _catalog.CatalogRevision, snapshot.Plans).Refusals
                 .Where(r => _mode != BiosExecutionMode.Simulation
-                    || r.Code != BiosRefusalCode.UnqualifiedSystem)
+                    || r.Code != BiosRefusalCode.SimulatedContext)
                 .ToArray();
             if (reasons.Length > 0)
             {
@@ -330,7 +330,7 @@ public sealed class BiosPlanCoordinator
         BiosChangePlan plan, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(plan);
-        if (plan.Route != BiosApplicationRoute.Guide)
+        if (plan.Route != BiosApplicationRoute.GuideUefi)
         {
             return (BiosOperationResult.Refused(plan, "This plan does not use the guide route."), null);
         }
@@ -339,7 +339,7 @@ public sealed class BiosPlanCoordinator
         var snapshot = Current ?? await RefreshAsync(force: false, cancellationToken).ConfigureAwait(false);
         try
         {
-            var inProgress = await AdvanceAsync(plan, BiosPlanState.GuideInProgress, BiosPlanActor.User,
+            var inProgress = await AdvanceAsync(plan, BiosPlanState.GuidedPending, BiosPlanActor.User,
                 "Guide opened for firmware setup.", cancellationToken).ConfigureAwait(false);
             return (BiosOperationResult.Ok(inProgress, "Guide ready."),
                 BiosGuideBuilder.Build(inProgress, _catalog, snapshot.Context, _clock()));
@@ -362,25 +362,25 @@ public sealed class BiosPlanCoordinator
     {
         ArgumentNullException.ThrowIfNull(plan);
         ArgumentNullException.ThrowIfNull(declaredOriginals);
-        if (plan.State != BiosPlanState.GuideInProgress)
+        if (plan.State != BiosPlanState.GuidedPending)
         {
             return BiosOperationResult.Refused(plan, "The guide is not in progress.");
         }
         var items = plan.Items.Select(i => i with
         {
-            Outcome = BiosItemOutcome.Pending,
-            Original = i.OriginalStatus == BiosOriginalStatus.RequiresDeclaration
+            Outcome = BiosItemOutcome.UserDeclaredDone,
+            Original = i.OriginalStatus == BiosOriginalStatus.ToConfirm
                 && declaredOriginals.TryGetValue(i.EntryId, out var value)
                 && !string.IsNullOrWhiteSpace(value)
                 ? new BiosObservedValue
                 {
-                    State = BiosValueState.Exact,
+                    State = BiosValueState.Observed,
                     Value = value.Trim(),
                     Provenance = BiosValueProvenance.UserDeclared,
                     ObservedUtc = _clock(),
                 }
                 : i.Original,
-            OriginalStatus = i.OriginalStatus == BiosOriginalStatus.RequiresDeclaration
+            OriginalStatus = i.OriginalStatus == BiosOriginalStatus.ToConfirm
                 && declaredOriginals.ContainsKey(i.EntryId)
                     ? BiosOriginalStatus.Declared : i.OriginalStatus,
         }).ToArray();
@@ -409,7 +409,7 @@ public sealed class BiosPlanCoordinator
         await _mutation.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            if (plan.State != BiosPlanState.Authorized || plan.Route != BiosApplicationRoute.OemInterface)
+            if (plan.State != BiosPlanState.Authorized || plan.Route != BiosApplicationRoute.OemDocumented)
             {
                 return BiosOperationResult.Refused(plan, "Only an authorized OEM plan can be staged.");
             }
@@ -427,7 +427,7 @@ public sealed class BiosPlanCoordinator
             var reasons = BiosPlanAdmission.EvaluateBeforeWrite(
                     plan, snapshot.Context, _catalog.CatalogRevision, snapshot.Plans).Refusals
                 .Where(r => _mode != BiosExecutionMode.Simulation
-                    || r.Code != BiosRefusalCode.UnqualifiedSystem)
+                    || r.Code != BiosRefusalCode.SimulatedContext)
                 .ToArray();
             if (reasons.Length > 0)
             {
@@ -445,9 +445,9 @@ public sealed class BiosPlanCoordinator
                 if (!current.HasValue || !string.Equals(current.Value, item.Original.Value,
                         StringComparison.OrdinalIgnoreCase))
                 {
-                    // One mismatch ends the loop and moves the whole plan to FailedSafely before
+                    // One mismatch ends the loop and moves the whole plan to DriftDetected before
                     // anything is sent.
-                    var elsewhere = await AdvanceAsync(plan, BiosPlanState.FailedSafely, BiosPlanActor.Application,
+                    var elsewhere = await AdvanceAsync(plan, BiosPlanState.DriftDetected, BiosPlanActor.System,
                         $"{item.EntryName} reads {current.DisplayText}, not the saved original "
                         + $"{item.Original.DisplayText}.", cancellationToken).ConfigureAwait(false);
                     return BiosOperationResult.Refused(elsewhere, "Changed outside MOLDS; nothing was written.");
@@ -460,7 +460,7 @@ public sealed class BiosPlanCoordinator
                 MapToProvider(plan.ProviderId!, i.EntryId, i.Original.Value!))).ToArray();
             // The write intent is saved before the provider is called, so a crash during the write
             // leaves an Authorized plan with WriteIntentUtc set, which ResumeAsync turns into
-            // OutcomeUnknown on the next refresh instead of repeating the write.
+            // UnknownOutcome on the next refresh instead of repeating the write.
             var intentPlan = plan with { WriteIntentUtc = _clock() };
             await SaveAsync(intentPlan, cancellationToken).ConfigureAwait(false);
             // The local copy takes the revision the store now holds after SaveAsync; the later
@@ -517,29 +517,29 @@ public sealed class BiosPlanCoordinator
                 {
                     Outcome = attribute?.Outcome switch
                     {
-                        BiosStageOutcome.Accepted => BiosItemOutcome.Accepted,
-                        BiosStageOutcome.Rejected => BiosItemOutcome.Rejected,
-                        _ => BiosItemOutcome.Unknown,
+                        BiosStageOutcome.Accepted => BiosItemOutcome.StagedAccepted,
+                        BiosStageOutcome.Rejected => BiosItemOutcome.StagedRejected,
+                        _ => BiosItemOutcome.OutcomeUnknown,
                     },
                     OutcomeDetail = attribute?.Detail ?? result.Detail,
                 };
             }).ToArray();
             // Any Unknown outranks Rejected, so a mix of Rejected and Unknown goes to
-            // OutcomeUnknown; PartiallyApplied is only Accepted mixed with Rejected.
-            var nextState = items.All(i => i.Outcome == BiosItemOutcome.Accepted) ? BiosPlanState.ReadBack
-                : items.Any(i => i.Outcome == BiosItemOutcome.Unknown) ? BiosPlanState.OutcomeUnknown
-                : items.All(i => i.Outcome == BiosItemOutcome.Rejected) ? BiosPlanState.WriteRejected
-                : BiosPlanState.PartiallyApplied;
+            // UnknownOutcome; Partial is only Accepted mixed with Rejected.
+            var nextState = items.All(i => i.Outcome == BiosItemOutcome.StagedAccepted) ? BiosPlanState.Staged
+                : items.Any(i => i.Outcome == BiosItemOutcome.OutcomeUnknown) ? BiosPlanState.UnknownOutcome
+                : items.All(i => i.Outcome == BiosItemOutcome.StagedRejected) ? BiosPlanState.Failed
+                : BiosPlanState.Partial;
             // WriteIntentUtc is cleared in the same save that records the outcome, so a restart
             // afterwards is not read as an interrupted write.
             var updated = await AdvanceAsync(intentPlan with { Items = items, WriteIntentUtc = null }, nextState,
                     BiosPlanActor.Provider,
-                    nextState == BiosPlanState.ReadBack
+                    nextState == BiosPlanState.Staged
                         ? "Accepted by the firmware interface; pending until reboot."
                         : $"Write result: {nextState}", cancellationToken)
                 .ConfigureAwait(false);
             // Accepted only means "stored". :282
-            if (nextState == BiosPlanState.ReadBack)
+            if (nextState == BiosPlanState.Staged)
             {
                 // The boot id from the pre-write snapshot is kept so VerifyAfterBootAsync can tell
                 // whether Windows has restarted since.
@@ -547,10 +547,10 @@ public sealed class BiosPlanCoordinator
                     {
                         BootIdAtPendingReboot = snapshot.Context.BootId,
                     },
-                    BiosPlanState.PendingReboot, BiosPlanActor.Application, "Reboot required.",
+                    BiosPlanState.PendingReboot, BiosPlanActor.System, "Reboot required.",
                     cancellationToken).ConfigureAwait(false);
             }
-            return new BiosOperationResult(updated, nextState == BiosPlanState.ReadBack,
+            return new BiosOperationResult(updated, nextState == BiosPlanState.Staged,
                 BiosPlanStateMachine.Describe(updated.State), []);
         }
         catch (BiosPlanStoreException ex)
@@ -571,7 +571,7 @@ public sealed class BiosPlanCoordinator
     public async Task<BiosOperationResult> ReconcileAsync(BiosChangePlan plan, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(plan);
-        if (plan.State != BiosPlanState.OutcomeUnknown)
+        if (plan.State != BiosPlanState.UnknownOutcome)
         {
             return BiosOperationResult.Refused(plan, "Nothing to reconcile.");
         }
@@ -602,10 +602,10 @@ public sealed class BiosPlanCoordinator
                 && string.Equals(attribute.PendingValue ?? attribute.CurrentValue, expected,
                     StringComparison.OrdinalIgnoreCase);
         });
-        // A mismatch goes to NeedsUserDecision and is not retried.
-        var next = applied ? BiosPlanState.PendingReboot : BiosPlanState.NeedsUserDecision;
+        // A mismatch goes to RecoveryRequired and is not retried.
+        var next = applied ? BiosPlanState.PendingReboot : BiosPlanState.RecoveryRequired;
         var updated = await AdvanceAsync(plan with { BootIdAtPendingReboot = snapshot.Context.BootId }, next,
-            BiosPlanActor.Application, applied ? "A read shows the values pending."
+            BiosPlanActor.System, applied ? "A read shows the values pending."
                 : "A read does not show the requested values.", cancellationToken).ConfigureAwait(false);
         return BiosOperationResult.Ok(updated, BiosPlanStateMachine.Describe(next));
     }
@@ -618,8 +618,8 @@ public sealed class BiosPlanCoordinator
     public async Task<BiosOperationResult> VerifyAfterBootAsync(BiosChangePlan plan, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(plan);
-        if (plan.State is not (BiosPlanState.PendingReboot or BiosPlanState.OutcomeUnknown
-                or BiosPlanState.RestoreInProgress))
+        if (plan.State is not (BiosPlanState.PendingReboot or BiosPlanState.UnknownOutcome
+                or BiosPlanState.RecoveryGuided))
         {
             return BiosOperationResult.Refused(plan, "This plan is not waiting for verification.");
         }
@@ -629,9 +629,9 @@ public sealed class BiosPlanCoordinator
         {
             return BiosOperationResult.Refused(plan, "Windows has not restarted since the change; reboot first.");
         }
-        var checking = await AdvanceAsync(plan, BiosPlanState.VerifyingAfterBoot, BiosPlanActor.Application,
+        var checking = await AdvanceAsync(plan, BiosPlanState.PostBootVerification, BiosPlanActor.System,
             "Verification after reboot.", cancellationToken).ConfigureAwait(false);
-        var restoring = plan.State == BiosPlanState.RestoreInProgress;
+        var restoring = plan.State == BiosPlanState.RecoveryGuided;
         var items = checking.Items.Select(i =>
         {
             // A value not read back from firmware cannot be judged at all.
@@ -640,7 +640,7 @@ public sealed class BiosPlanCoordinator
             // Only firmware read-back or simulated values can settle an item; any other provenance
             // leaves the outcome untouched and only records what was seen.
             if (!observation.HasValue || observation.Provenance is not
-                    (BiosValueProvenance.FirmwareReadBack or BiosValueProvenance.Simulated))
+                    (BiosValueProvenance.ProviderRead or BiosValueProvenance.Simulated))
             {
                 return i with { LastVerified = observation };
             }
@@ -652,15 +652,15 @@ public sealed class BiosPlanCoordinator
             {
                 LastVerified = observation,
                 Outcome = matches
-                    ? (restoring ? BiosItemOutcome.Restored : BiosItemOutcome.Applied)
-                    : (restoring ? BiosItemOutcome.RestoreUnResolved : BiosItemOutcome.Unresolved),
+                    ? (restoring ? BiosItemOutcome.Restored : BiosItemOutcome.VerifiedEqual)
+                    : (restoring ? BiosItemOutcome.RestoreFailed : BiosItemOutcome.VerifiedDifferent),
             };
         }).ToArray();
-        var verifiable = items.Where(i => i.Outcome is BiosItemOutcome.Applied or BiosItemOutcome.Restored
-            or BiosItemOutcome.RestoreUnResolved or BiosItemOutcome.Unresolved).ToArray();
+        var verifiable = items.Where(i => i.Outcome is BiosItemOutcome.VerifiedEqual or BiosItemOutcome.Restored
+            or BiosItemOutcome.RestoreFailed or BiosItemOutcome.VerifiedDifferent).ToArray();
         BiosPlanState? final = null;
         // A restore concludes only when every item was read; otherwise the plan stays in
-        // VerifyingAfterBoot.
+        // PostBootVerification.
         if (restoring)
         {
             // OS-alone restoration is never stated as firmware completion
@@ -668,25 +668,25 @@ public sealed class BiosPlanCoordinator
             if (verifiable.Length == items.Length)
             {
                 final = verifiable.All(i => i.Outcome == BiosItemOutcome.Restored)
-                    ? BiosPlanState.Restored : BiosPlanState.NeedsUserDecision;
+                    ? BiosPlanState.RestoredVerified : BiosPlanState.RecoveryRequired;
             }
         }
         else if (verifiable.Length == items.Length)
         {
-            final = verifiable.All(i => i.Outcome == BiosItemOutcome.Applied) ? BiosPlanState.Applied
-                : verifiable.Any(i => i.Outcome == BiosItemOutcome.Applied) ? BiosPlanState.PartiallyApplied
-                : BiosPlanState.FailedSafely;
+            final = verifiable.All(i => i.Outcome == BiosItemOutcome.VerifiedEqual) ? BiosPlanState.ConfigurationVerified
+                : verifiable.Any(i => i.Outcome == BiosItemOutcome.VerifiedEqual) ? BiosPlanState.Partial
+                : BiosPlanState.DriftDetected;
         }
-        else if (verifiable.Any(i => i.Outcome == BiosItemOutcome.Unresolved))
+        else if (verifiable.Any(i => i.Outcome == BiosItemOutcome.VerifiedDifferent))
         {
             // Partial: anything still unread keeps the whole plan short of
             // Applied. :552
-            final = BiosPlanState.PartiallyApplied;
+            final = BiosPlanState.Partial;
         }
         var updated = checking with { Items = items };
         if (final is { } terminal)
         {
-            updated = await AdvanceAsync(updated, terminal, BiosPlanActor.Application,
+            updated = await AdvanceAsync(updated, terminal, BiosPlanActor.System,
                 BiosPlanStateMachine.Describe(terminal), cancellationToken).ConfigureAwait(false);
         }
         else
@@ -713,24 +713,24 @@ public sealed class BiosPlanCoordinator
         BiosChangePlan plan, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(plan);
-        // Any state that may move to NeedsUserDecision is also accepted here, and is moved there
+        // Any state that may move to RecoveryRequired is also accepted here, and is moved there
         // first.
-        if (plan.State is not (BiosPlanState.GuideInProgress or BiosPlanState.PartiallyApplied
-                or BiosPlanState.FailedSafely or BiosPlanState.NeedsUserDecision)
-            && !BiosPlanStateMachine.CanTransition(plan.State, BiosPlanState.NeedsUserDecision))
+        if (plan.State is not (BiosPlanState.GuidedPending or BiosPlanState.Partial
+                or BiosPlanState.DriftDetected or BiosPlanState.RecoveryRequired)
+            && !BiosPlanStateMachine.CanTransition(plan.State, BiosPlanState.RecoveryRequired))
         {
             return (BiosOperationResult.Refused(plan, "This plan has nothing to recover."), null);
         }
-        var unknown = plan.Items.Where(i => i.OriginalStatus == BiosOriginalStatus.RequiresDeclaration)
+        var unknown = plan.Items.Where(i => i.OriginalStatus == BiosOriginalStatus.ToConfirm)
             .Select(i => i.EntryName).ToArray();
         var working = plan;
-        if (working.State is not (BiosPlanState.NeedsUserDecision or BiosPlanState.PartiallyApplied
-                or BiosPlanState.FailedSafely or BiosPlanState.GuideInProgress))
+        if (working.State is not (BiosPlanState.RecoveryRequired or BiosPlanState.Partial
+                or BiosPlanState.DriftDetected or BiosPlanState.GuidedPending))
         {
-            working = await AdvanceAsync(working, BiosPlanState.NeedsUserDecision, BiosPlanActor.User,
+            working = await AdvanceAsync(working, BiosPlanState.RecoveryRequired, BiosPlanActor.User,
                 "Recovery requested.", cancellationToken).ConfigureAwait(false);
         }
-        var recovering = await AdvanceAsync(working, BiosPlanState.RestoreInProgress, BiosPlanActor.User,
+        var recovering = await AdvanceAsync(working, BiosPlanState.RecoveryGuided, BiosPlanActor.User,
             unknown.Length == 0
                 ? "Recovery guide to the saved originals."
                 : "Recovery guide; some originals were never recorded: " + string.Join(", ", unknown),
@@ -746,7 +746,7 @@ public sealed class BiosPlanCoordinator
                     : "your recorded original",
                 Original = new BiosObservedValue
                 {
-                    State = BiosValueState.Exact, Value = i.Proposed, Provenance = BiosValueProvenance.Unknown,
+                    State = BiosValueState.Observed, Value = i.Proposed, Provenance = BiosValueProvenance.None,
                 },
             }).ToArray(),
         };
@@ -764,7 +764,7 @@ public sealed class BiosPlanCoordinator
     public async Task<BiosOperationResult> CancelAsync(BiosChangePlan plan, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(plan);
-        if (!BiosPlanStateMachine.CanTransition(plan.State, BiosPlanState.Abandoned))
+        if (!BiosPlanStateMachine.CanTransition(plan.State, BiosPlanState.CancelledBeforeWrite))
         {
             return BiosOperationResult.Refused(plan,
                 "A write may already have happened; cancel is not a rollback. Verify or recover instead.");
@@ -772,9 +772,9 @@ public sealed class BiosPlanCoordinator
         // A draft was never saved, so it is discarded without a store call.
         if (plan.State == BiosPlanState.Draft)
         {
-            return BiosOperationResult.Ok(plan with { State = BiosPlanState.Abandoned }, "Draft discarded.");
+            return BiosOperationResult.Ok(plan with { State = BiosPlanState.CancelledBeforeWrite }, "Draft discarded.");
         }
-        var updated = await AdvanceAsync(plan, BiosPlanState.Abandoned, BiosPlanActor.User,
+        var updated = await AdvanceAsync(plan, BiosPlanState.CancelledBeforeWrite, BiosPlanActor.User,
             "Cancelled before any write.", cancellationToken).ConfigureAwait(false);
         return BiosOperationResult.Ok(updated, "Cancelled before any write.");
     }

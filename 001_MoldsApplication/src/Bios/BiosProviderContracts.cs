@@ -21,5 +21,5 @@ public sealed record BiosAttributeMapping
     public IReadOnlyList<string> ProductScope { get; init; } = [];
     public required string SourceId { get; init; }
 }
-public sealed record BiosProviderSnapshot(BiosProviderDiscovery Discovery, BiosProviderReadResult Read);
+public sealed record BiosProviderSnapshot(BiosProviderDiscovery Discovery, BiosProviderReadResult? Read);
 public sealed record BiosSettingAvailability(Molds.Core.Bios.BiosSettingCapability Capability, bool GuideAvailable, string? MappedAttribute);

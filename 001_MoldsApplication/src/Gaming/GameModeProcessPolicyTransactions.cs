@@ -167,7 +167,7 @@ public sealed class GameModeProcessPolicyTransactions
                 execution => execution.TweakId == participant.Metadata.Id)?.Backup;
             // Without a committed change and its backup there is nothing to undo, so the
             // unpublished report is returned as not persisted.
-            if (finalReport.Status is not TransactionStatus.Committed || backup is null)
+            if (finalReport.Status is not TransactionStatus.Succeeded || backup is null)
                 return new GameModeProcessPolicyApplyOutcome(
                     finalReport, false, null, false);
 

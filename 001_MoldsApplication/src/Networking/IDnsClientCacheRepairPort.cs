@@ -9,7 +9,7 @@ namespace Molds.Application.Networking;
 /// </summary>
 public interface IDnsClientCacheRepairPort
 {
-    string QualificationPendingReason { get; }
+    string? QualificationPendingReason { get; }
     ValueTask<DnsCacheRepairScopeObservation> ObserveLocalContextAsync(CancellationToken token);
     ValueTask<DnsCacheRepairCommandObservation> FlushLocalCacheAsync(CancellationToken token);
 }

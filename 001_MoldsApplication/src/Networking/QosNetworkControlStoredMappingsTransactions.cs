@@ -4,9 +4,9 @@ using Molds.Core.Execution;
 
 namespace Molds.Application.Networking;
 /// <summary>
-/// AppliedAndRecorded requires no block, a persisted transaction with Applied status, and no
+/// AppliedAndRecorded requires no block, a persisted transaction with Succeeded status, and no
 /// immediate restore; an immediate restore means the apply was undone even if its status reads
-/// Applied.
+/// Succeeded.
 /// </summary>
 public sealed record QosNetworkControlStoredMappingsApplyOutcome(
     TransactionReport? Transaction,
@@ -26,7 +26,7 @@ public sealed record QosNetworkControlStoredMappingsApplyOutcome(
     public bool PriorRecoveryReviewRequired { get; init; }
 
     public bool AppliedAndRecorded
-        => BlockReason is null && TransactionPersisted && Transaction?.Status == TransactionStatus.Applied
+        => BlockReason is null && TransactionPersisted && Transaction?.Status == TransactionStatus.Succeeded
             && ImmediateRestore is null;
 }
 
@@ -40,11 +40,11 @@ public sealed record QosNetworkControlStoredMappingsRestoreOutcome(
         : QosNetworkControlStoredMappingsEntryState.OutcomeAcquired;
 
     /// <summary>
-    /// Restored status alone is not enough; the report must also be persisted and nothing blocked.
+    /// Succeeded status alone is not enough; the report must also be persisted and nothing blocked.
     /// </summary>
     public bool RestoredAndRecorded
         => BlockReason is null && ReportPersisted
-            && Restore?.Status == RestoreStatus.Restored;
+            && Restore?.Status == RestoreStatus.Succeeded;
 }
 
 public sealed class QosNetworkControlStoredMappingsTransactions

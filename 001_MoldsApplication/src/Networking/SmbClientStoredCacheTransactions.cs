@@ -22,12 +22,12 @@ public sealed record SmbClientStoredCacheApplyOutcome(
     public bool PriorRecoveryReviewRequired { get; init; }
 
     /// <summary>
-    /// True only when nothing blocked the run, the report was stored, the status is Applied and no
+    /// True only when nothing blocked the run, the report was stored, the status is Succeeded and no
     /// immediate rollback was produced; any immediate restore counts as not applied.
     /// </summary>
     public bool AppliedAndRecorded => BlockReason is null
         && TransactionPersisted
-        && Transaction?.Status == TransactionStatus.Applied
+        && Transaction?.Status == TransactionStatus.Succeeded
         && ImmediateRestore is null;
 }
 
@@ -42,11 +42,11 @@ public sealed record SmbClientStoredCacheRestoreOutcome(
 
     /// <summary>
     /// A restore only counts when it was unblocked, its report was persisted and the status is
-    /// Restored.
+    /// Succeeded.
     /// </summary>
     public bool RestoredAndRecorded => BlockReason is null
         && ReportPersisted
-        && Restore?.Status == RestoreStatus.Restored;
+        && Restore?.Status == RestoreStatus.Succeeded;
 }
 
 /// <summary>

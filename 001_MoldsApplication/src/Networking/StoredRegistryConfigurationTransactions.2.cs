@@ -180,10 +180,10 @@ internal sealed class StoredRegistryConfigurationTransactions
             {
                 // An unsaved receipt means the change could not be found or restored later. It is
                 // therefore undone at once, but only when a backup exists and the transaction
-                // reached Succeeded or VerificationFailed.
+                // reached Succeeded or RollbackIncomplete.
                 BackupReference? original = frozen.Tweaks.SingleOrDefault(result => result.TweakId == Id)?.Backup;
                 if (original is not null && frozen.Status is TransactionStatus.Succeeded or
-                    TransactionStatus.VerificationFailed)
+                    TransactionStatus.RollbackIncomplete)
                 {
                     try
                     {

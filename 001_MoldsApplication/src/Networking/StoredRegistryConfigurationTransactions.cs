@@ -23,11 +23,11 @@ internal sealed record StoredRegistryConfigurationApplyOutcome(
 
     /// <summary>
     /// An immediate restore means the apply was rolled back, so it disqualifies the result even if
-    /// the transaction status is Applied.
+    /// the transaction status is Succeeded.
     /// </summary>
     public bool AppliedAndRecorded => BlockReason is null
         && TransactionPersisted
-        && Transaction?.Status == TransactionStatus.Applied
+        && Transaction?.Status == TransactionStatus.Succeeded
         && ImmediateRestore is null;
 }
 
@@ -41,7 +41,7 @@ internal sealed record StoredRegistryConfigurationRestoreOutcome(
         : StoredRegistryConfigurationEntryState.OutcomeAcquired;
 
     /// <summary>
-    /// Requires no block reason, a persisted report and a Restored status together.
+    /// Requires no block reason, a persisted report and a Succeeded status together.
     /// </summary>
-    public bool RestoredAndRecorded => BlockReason is null && ReportPersisted && Restore?.Status == RestoreStatus.Restored;
+    public bool RestoredAndRecorded => BlockReason is null && ReportPersisted && Restore?.Status == RestoreStatus.Succeeded;
 }

@@ -25,19 +25,19 @@ public sealed class DesktopScanSummaryFactory
         foreach (var card in materialized)
             card.Validate();
 
-        // Unsupported and Unknown are both unavailable; supported is the rest, e.g. 40 cards with
+        // Unsupported and NotSupported are both unavailable; supported is the rest, e.g. 40 cards with
         // 6 unavailable gives 34 supported.
         var unavailableCount = materialized.Count(card =>
-            card.State is TweakCardState.Unsupported or TweakCardState.Unknown);
+            card.State is TweakCardState.Unsupported or TweakCardState.NotSupported);
         var summary = new DesktopScanSummaryContract
         {
             TotalCardCount = materialized.Length,
             SupportedCount = materialized.Length - unavailableCount,
             OptimizedCount = materialized.Count(card =>
-                card.State is TweakCardState.Enabled or TweakCardState.ActivePartial or TweakCardState.MatchesStock),
+                card.State is TweakCardState.AlreadyOptimized or TweakCardState.Applied or TweakCardState.RestartRequired),
             ReviewCount = materialized.Count(card =>
-                card.State is TweakCardState.ActiveAdjusted or TweakCardState.UnknownUseful or TweakCardState.NeedsReview
-                    or TweakCardState.InstallNeeded or TweakCardState.ScreenSpecific),
+                card.State is TweakCardState.Recommended or TweakCardState.Optional or TweakCardState.RecoveryRequired
+                    or TweakCardState.Failed),
             BenchmarkCount = materialized.Count(card => card.RequiresBenchmark),
             ReversibleCount = materialized.Count(card => card.IsReversible),
             UnavailableCount = unavailableCount,

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Molds.Application.Hardware;
 using Molds.Contracts.Presentation;
 using Molds.Core.Domain;
 
@@ -79,7 +78,7 @@ public sealed class DesktopShellCatalog
     public IReadOnlyList<NavigationItemContract> CreateNavigation() =>
     [
         Item("home", UiCategory.Home, "Home", "\uE80F", "System overview, scan status, and primary MOLDS actions.", true, true),
-        Item("game-optimization", UiCategory.GameOptimization, "Game Optimization", "\uE7FC", "Per-game optimization, supervised sessions, measurements, and automatic recovery.", true, true),
+        Item("game-optimization", UiCategory.GameMode, "Game Optimization", "\uE7FC", "Per-game optimization, supervised sessions, measurements, and automatic recovery.", true, true),
         Item("basic", UiCategory.Basic, "Basic", "\uE713", "Gaming, responsiveness, background apps, maintenance, and convenience.", true, true),
         Item("privacy", UiCategory.Privacy, "Privacy", "\uE72E", "Telemetry, personalization, search, app permissions, and privacy controls.", true, true),
         Item("power", UiCategory.Power, "Power", "\uE945", "Windows power behavior, timer policy, USB, and storage power controls.", true, true),
@@ -132,7 +131,7 @@ public sealed class DesktopShellCatalog
         // Hardware (5)
         ProductAreaSectionItem(
             UiCategory.Hardware,
-            ProductAreaSection.Gpu,
+            ProductAreaSection.HardwareGpu,
             "GPU",
             "GPU",
             "Detected adapters, verified driver reinstall, recovery evidence, and measured per-game profile policy.",
@@ -140,7 +139,7 @@ public sealed class DesktopShellCatalog
             0),
         ProductAreaSectionItem(
             UiCategory.Hardware,
-            ProductAreaSection.Cpu,
+            ProductAreaSection.HardwareCpu,
             "CPU",
             "CPU",
             "Processor topology, scheduling policy, core behavior, and measured power trade-offs.",
@@ -148,7 +147,7 @@ public sealed class DesktopShellCatalog
             1),
         ProductAreaSectionItem(
             UiCategory.Hardware,
-            ProductAreaSection.Memory,
+            ProductAreaSection.HardwareMemory,
             "Memory",
             "Memory",
             "Memory inventory, pressure, standby behavior, and latency experiments.",
@@ -156,7 +155,7 @@ public sealed class DesktopShellCatalog
             2),
         ProductAreaSectionItem(
             UiCategory.Hardware,
-            ProductAreaSection.Peripherals,
+            ProductAreaSection.HardwarePeripherals,
             "Peripherals",
             "Peripherals",
             "Mouse, keyboard, controllers, USB devices, and interruption behavior.",
@@ -164,7 +163,7 @@ public sealed class DesktopShellCatalog
             3),
         ProductAreaSectionItem(
             UiCategory.Hardware,
-            ProductAreaSection.Storage,
+            ProductAreaSection.HardwareStorage,
             "Storage",
             "Storage",
             "NVMe, TRIM, write policy, indexing, and storage-device health context.",
@@ -174,7 +173,7 @@ public sealed class DesktopShellCatalog
         // Startup & cleanup (4)
         ProductAreaSectionItem(
             UiCategory.Debloat,
-            ProductAreaSection.Cleaner,
+            ProductAreaSection.DebloatSystemCleaner,
             "System Cleaner",
             "Cleaner",
             "Preview controlled cleanup targets before deleting temporary data.",
@@ -182,7 +181,7 @@ public sealed class DesktopShellCatalog
             0),
         ProductAreaSectionItem(
             UiCategory.Debloat,
-            ProductAreaSection.Services,
+            ProductAreaSection.DebloatServices,
             "Services",
             "Services",
             "Service startup presets with explicit feature and recovery limits.",
@@ -190,7 +189,7 @@ public sealed class DesktopShellCatalog
             1),
         ProductAreaSectionItem(
             UiCategory.Debloat,
-            ProductAreaSection.Autoruns,
+            ProductAreaSection.DebloatAutoruns,
             "Autoruns",
             "Autoruns",
             "Startup applications, scheduled launch points, and reversible recommendations.",
@@ -198,7 +197,7 @@ public sealed class DesktopShellCatalog
             2),
         ProductAreaSectionItem(
             UiCategory.Debloat,
-            ProductAreaSection.Uninstall,
+            ProductAreaSection.DebloatUninstall,
             "Uninstall",
             "Uninstall",
             "Application review with dependency, package, and restore information.",
@@ -216,7 +215,7 @@ public sealed class DesktopShellCatalog
             0),
         ProductAreaSectionItem(
             UiCategory.Network,
-            ProductAreaSection.AdapterTuner,
+            ProductAreaSection.NetworkAdapterTuner,
             "Adapter Tuner",
             "Adapter Tuner",
             "Tune the exact active physical adapter with hardware-aware verification.",
@@ -224,7 +223,7 @@ public sealed class DesktopShellCatalog
             1),
         ProductAreaSectionItem(
             UiCategory.Network,
-            ProductAreaSection.Bufferbloat,
+            ProductAreaSection.NetworkBufferbloat,
             "Bufferbloat",
             "Bufferbloat",
             "Measure loaded latency before recommending queue or router changes.",
@@ -242,7 +241,7 @@ public sealed class DesktopShellCatalog
         // Advanced (6)
         ProductAreaSectionItem(
             UiCategory.Advanced,
-            ProductAreaSection.Devices,
+            ProductAreaSection.AdvancedDevices,
             "Devices",
             "Devices",
             "Advanced device power, interrupt, and driver behavior with compatibility checks.",
@@ -250,7 +249,7 @@ public sealed class DesktopShellCatalog
             0),
         ProductAreaSectionItem(
             UiCategory.Advanced,
-            ProductAreaSection.MsiMode,
+            ProductAreaSection.AdvancedMsiMode,
             "MSI Mode",
             "MSI Mode",
             "Interrupt-mode inventory and device-specific MSI or MSI-X review.",
@@ -258,7 +257,7 @@ public sealed class DesktopShellCatalog
             1),
         ProductAreaSectionItem(
             UiCategory.Advanced,
-            ProductAreaSection.Security,
+            ProductAreaSection.AdvancedSecurity,
             "Security",
             "Security",
             "VBS, Memory Integrity, mitigations, and security-performance trade-offs.",
@@ -266,7 +265,7 @@ public sealed class DesktopShellCatalog
             2),
         ProductAreaSectionItem(
             UiCategory.Advanced,
-            ProductAreaSection.Timers,
+            ProductAreaSection.AdvancedTimersAndBcd,
             "Timers & BCD",
             "Timers & BCD",
             "Timer resolution, Dynamic Tick, platform clock, TSC, and boot-policy experiments.",
@@ -274,7 +273,7 @@ public sealed class DesktopShellCatalog
             3),
         ProductAreaSectionItem(
             UiCategory.Advanced,
-            ProductAreaSection.Scheduler,
+            ProductAreaSection.AdvancedScheduler,
             "Scheduler",
             "Scheduler",
             "MMCSS, priorities, affinities, and hybrid-CPU session policy.",
@@ -282,7 +281,7 @@ public sealed class DesktopShellCatalog
             4),
         ProductAreaSectionItem(
             UiCategory.Advanced,
-            ProductAreaSection.Experimental,
+            ProductAreaSection.AdvancedExperimental,
             "Experimental",
             "Experimental",
             "High-impact or hardware-dependent options requiring explicit informed consent.",
@@ -383,20 +382,20 @@ public sealed class DesktopShellCatalog
             Gpu = gpu,
             Memory = memory,
             Storage = storage,
-            Network = networkValue
+            Network = networkValue,
+            Elevation = profile.IsElevated ? "Administrator" : "Standard user",
+            DetectionItems = CreateDetectionItems(profile, activeAdapter),
+            PeripheralsItem = CreatePeripheralsItem(profile),
+            SpecCards = CreateOverviewSpecCards(profile, activeAdapter),
+            SpecRows = CreateOverviewSpecRows(profile, activeAdapter),
+            GraphicsAdapters = CreateDetectedGraphicsAdapters(profile),
+            CpuPill = CreateCpuPill(profile),
+            MemoryPill = CreateMemoryPill(profile),
+            StoragePill = CreateStoragePill(profile),
+            // Set only on the profile path, together with every derived field, so that Validate
+            // sees a complete overview.
+            IsDetected = true
         };
-        overview.Elevation = profile.IsElevated ? "Administrator" : "Standard user";
-        overview.DetectionItems = CreateDetectionItems(profile, activeAdapter);
-        overview.PeripheralsItem = CreatePeripheralsItem(profile);
-        overview.SpecCards = CreateOverviewSpecCards(profile, activeAdapter);
-        overview.SpecRows = CreateOverviewSpecRows(profile, activeAdapter);
-        overview.GraphicsAdapters = CreateDetectedGraphicsAdapters(profile);
-        overview.CpuPill = CreateCpuPill(profile);
-        overview.MemoryPill = CreateMemoryPill(profile);
-        overview.StoragePill = CreateStoragePill(profile);
-        // Set only on the profile path, after every derived field is filled, so that Validate sees
-        // a complete overview.
-        overview.IsDetected = true;
         overview.Validate();
         return overview;
     }
@@ -892,17 +891,17 @@ public sealed class DesktopShellCatalog
         string? detail = null,
         string? secondary = null)
     {
+        // A blank headline becomes "Not reported", so a card always shows some text. Missing
+        // detail and secondary values become empty strings.
         var card = new OverviewSpecCardContract
         {
             Key = key,
             Title = title,
-            IconGlyph = glyph
+            IconGlyph = glyph,
+            Headline = string.IsNullOrWhiteSpace(headline) ? "Not reported" : headline,
+            Detail = detail ?? string.Empty,
+            Secondary = secondary ?? string.Empty
         };
-        // A blank headline becomes "Not reported", so a card always shows some text. Missing
-        // detail and secondary values become empty strings.
-        card.Headline = string.IsNullOrWhiteSpace(headline) ? "Not reported" : headline;
-        card.Detail = detail ?? string.Empty;
-        card.Secondary = secondary ?? string.Empty;
         card.Validate();
         return card;
     }

@@ -215,9 +215,9 @@ public sealed class ExecutionExperienceFactory
         // Any unlisted status shows as Blocked.
         var state = report.Status switch
         {
-            TransactionStatus.Succeeded or TransactionStatus.SucceededWithIssues => ExecutionExperienceState.Succeeded,
-            TransactionStatus.RolledBack or TransactionStatus.PartiallyRolledBack => ExecutionExperienceState.FailedAndRestored,
-            TransactionStatus.RecoveryRequired => ExecutionExperienceState.RecoveryRequired,
+            TransactionStatus.Succeeded or TransactionStatus.NoChangesRequired => ExecutionExperienceState.Succeeded,
+            TransactionStatus.FailedAndRolledBack or TransactionStatus.CancelledAndRolledBack => ExecutionExperienceState.FailedAndRestored,
+            TransactionStatus.RollbackIncomplete => ExecutionExperienceState.RecoveryRequired,
             _ => ExecutionExperienceState.Blocked
         };
         var steps = BuildGeneralSafeActionOutcomeSteps(state);
@@ -313,7 +313,7 @@ public sealed class ExecutionExperienceFactory
         // non-restored status is treated as needing recovery.
         var state = report.Status switch
         {
-            RestoreStatus.Restored => ExecutionExperienceState.Succeeded,
+            RestoreStatus.Succeeded => ExecutionExperienceState.Succeeded,
             RestoreStatus.Rejected => ExecutionExperienceState.Blocked,
             _ => ExecutionExperienceState.RecoveryRequired
         };
@@ -351,7 +351,7 @@ public sealed class ExecutionExperienceFactory
             State = state,
             Steps = steps,
             IsPreviewOnly = false,
-            WindowsConfigurationChangesMade = report.Status == RestoreStatus.Restored &&
+            WindowsConfigurationChangesMade = report.Status == RestoreStatus.Succeeded &&
                 !report.Message.StartsWith("Restore skipped", StringComparison.Ordinal),
             AppliedCount = 0,
             AlreadyOptimizedCount = 0,

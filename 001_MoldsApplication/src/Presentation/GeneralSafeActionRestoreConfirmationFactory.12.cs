@@ -113,8 +113,8 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
                 : null;
         string variantName = definition?.Variant switch
         {
-            NvidiaV3ProfileVariant.Gsync => "desktop G-SYNC",
-            NvidiaV3ProfileVariant.Competitive => "desktop Competitive",
+            NvidiaV3ProfileVariant.DesktopGsync => "desktop G-SYNC",
+            NvidiaV3ProfileVariant.DesktopCompetitive => "desktop Competitive",
             NvidiaV3ProfileVariant.LaptopGsync => "laptop G-SYNC",
             NvidiaV3ProfileVariant.LaptopCompetitive => "laptop Competitive",
             _ => "unknown"

@@ -3,8 +3,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Win32;
-using Molds.Contracts.Dtos;
-using Molds.Contracts.ErrorHandling;
 using Molds.Core.Domain;
 using Molds.Core.Execution;
 
@@ -112,8 +110,8 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
             RequireProperty(marker, "FileBefore"), context, 0L, started);
         var after = PolicyFileObservation(
             RequireProperty(marker, "FileAfter"), context, ended, long.MaxValue);
-        if (!string.Equals(before.Fingerprint, after.Fingerprint, StringComparison.Ordinal) ||
-            !string.Equals(before.Target, after.Target, StringComparison.Ordinal))
+        if (!string.Equals(before.NewEvidence, after.NewEvidence, StringComparison.Ordinal) ||
+            !string.Equals(before.OriginalEvidence, after.OriginalEvidence, StringComparison.Ordinal))
         {
             throw new InvalidDataException(
                 "The saved Edge policy and file observations changed during acquisition.");

@@ -29,7 +29,7 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
 
         // Only backups taken from the 64-bit Registry view are presented.
         if (LocalMachineRegistryPreferenceContext.ReadOriginal(backup).View
-            != LocalMachineRegistryView.Microsoft64)
+            != LocalMachineRegistryView.Registry64)
         {
             throw new InvalidDataException(
                 "The browser policy original has another Registry view.");
@@ -310,12 +310,12 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
 
     private static GoogleUpdaterStartupDefinition GoogleUpdaterSelection(string id)
     {
-        // Only the exact current-user id selects the CurrentUser scope. Every other id, including
-        // other casings, maps to Machine.
+        // Only the exact update-service id selects the Service scope. Every other id, including
+        // other casings, maps to InternalService.
         return GoogleUpdaterStartupDefinitions.For(
             id == "apps.chrome.disable-current-update-service-startup"
-                ? GoogleUpdaterStartupScope.CurrentUser
-                : GoogleUpdaterStartupScope.Machine);
+                ? GoogleUpdaterStartupScope.Service
+                : GoogleUpdaterStartupScope.InternalService);
     }
 
     private static void ValidateGoogleUpdaterStartupOriginal(

@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
-using Molds.Core.Data;
+using Microsoft.Win32;
 using Molds.Core.Domain;
 using Molds.Core.Execution;
 
@@ -374,11 +374,11 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
             // DWORDs are shown as unsigned, so a stored -1 reads as 4294967295; other types are
             // named but their data is not shown.
             return value.Existed
-                ? value.Kind == RegistryValueKind.DWord
+                ? (RegistryValueKind?)value.Kind == RegistryValueKind.DWord
                     ? target.ValueName + ": saved REG_DWORD " +
                       ((uint)value.DwordValue!.Value).ToString(
                           CultureInfo.InvariantCulture) + "."
-                    : target.ValueName + ": exact saved " + (value.Kind switch
+                    : target.ValueName + ": exact saved " + (((RegistryValueKind?)value.Kind) switch
                     {
                         RegistryValueKind.String => "REG_SZ",
                         RegistryValueKind.ExpandString => "REG_EXPAND_SZ",
@@ -566,11 +566,11 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
                     target.KeyPath,
                     target.ValueName);
                 return value.Existed
-                    ? value.Kind == RegistryValueKind.DWord
+                    ? (RegistryValueKind?)value.Kind == RegistryValueKind.DWord
                         ? target.ValueName + ": saved REG_DWORD " +
                           ((uint)value.DwordValue!.Value)
                               .ToString(CultureInfo.InvariantCulture) + "."
-                        : target.ValueName + ": exact saved " + (value.Kind switch
+                        : target.ValueName + ": exact saved " + (((RegistryValueKind?)value.Kind) switch
                         {
                             RegistryValueKind.String => "REG_SZ",
                             RegistryValueKind.ExpandString => "REG_EXPAND_SZ",

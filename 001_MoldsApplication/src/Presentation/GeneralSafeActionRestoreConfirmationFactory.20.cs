@@ -1,15 +1,11 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using Molds.Application.Services;
 using Molds.Core.Domain;
 using Molds.Core.Gpu;
-using Molds.Core.Hardware;
-using Molds.Core.Media;
 using Molds.Core.Network;
 using Molds.Core.Power;
 using Molds.Core.Privacy;
-using Molds.Core.Windows;
 
 namespace Molds.Application.Presentation;
 

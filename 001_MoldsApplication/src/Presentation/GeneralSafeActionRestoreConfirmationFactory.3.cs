@@ -404,7 +404,7 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
             throw new InvalidDataException(
                 "The device policy original selects a different key.");
         }
-        var values = RequireProperty(root: key, name: "Values");
+        var values = RequireProperty(key, "Values");
         // Some policies were saved together with companion values, so the expected count varies.
         // For example, cross-device expects 3 values, while a default policy expects only its
         // single target value.
@@ -522,7 +522,8 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
     static void ValidateGameModeOnBackupPresentation(BackupArtifact backup) =>
         ValidateSelectedUserPreferenceOriginal(
             backup,
-            (BasicGameModeKey, "AutoGameModeEnabled"));
+            [(BasicGameModeKey, "AutoGameModeEnabled")],
+            historicalHiveField: false);
 
     /// <summary>
     /// Schema 1 is the older two-value Game Mode layout. Every other schema version is validated as
@@ -536,8 +537,7 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
                 backup,
                 BasicGameModeKey,
                 "AutoGameModeEnabled",
-                nameof(AppOperationScope.CurrentUserRegistryPreferences),
-                allowAbsent: true);
+                nameof(AppOperationScope.CurrentUserRegistryPreferences));
             return;
         }
         using var doc = JsonDocument.Parse(backup.PayloadJson);

@@ -30,7 +30,7 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
         var contract = new GeneralSafeActionRestoreConfirmationContract
         {
             TweakId = definition.Id,
-            Title = definition.Intent == BcdBootBooleanIntent.UseDynamicTick
+            Title = definition.Intent == BcdBootBooleanIntent.SetTrue
                 ? "Restore dynamic tick setting"
                 : "Restore platform clock setting",
             Description = "Returns the saved boot element of the boot entry this transaction changed. Takes effect after restart; MOLDS does not restart Windows.",

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Molds.Core.Domain;
-using Molds.Core.Operations;
 using Molds.Core.Power;
 using Molds.Core.Privacy;
 
@@ -26,7 +25,7 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
         // shapes below.
         if (IsTransportResetReceipt(tweakId, backup)) { ReadTransportResetSummary(tweakId, backup); return; }
         if (IsExactRegistryRecipeBackup(backup)) { ValidateExactRegistryRecipeBackup(tweakId, backup); return; }
-        if (IsBcdBootElementBackup(backup)) { ReadBcdBootElementOriginal(tweakId, backup); return; }
+        if (IsBcdBootElementBackup(backup)) { ReadBcdBootElementOriginal(tweakId, backup, sourceTransactionId: null); return; }
         if (IsNetworkAdapterKeywordBackup(backup)) { ReadNetworkAdapterKeywordBackup(tweakId, backup); return; }
         if (IsNetworkAdapterKeywordSetBackup(backup)) { ReadNetworkAdapterKeywordSetBackup(tweakId, backup); return; }
         if (IsNetworkAdapterBindingBackup(backup)) { ReadNetworkAdapterBindingBackup(tweakId, backup); return; }
@@ -58,7 +57,7 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
         // line.
         if (bootBoolean is not null && backup.SchemaVersion == 2)
         {
-            ReadBcdBootBooleanOriginal(bootBoolean, backup);
+            ReadBcdBootBooleanOriginal(bootBoolean, backup, sourceTransactionId: null);
             return;
         }
         // A boot boolean tweak whose backup is not schema 2 and has no historical observation
@@ -111,7 +110,7 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
         // Schema 1 application backups skip this branch and continue into the checks further down.
         if (IsKnownApplicationAction(tweakId) && backup.SchemaVersion is 2 or 3)
         {
-            ValidateApplicationPresentation(tweakId, backup.PayloadJson, allowEmptyBrowserPolicy: true);
+            ValidateApplicationPresentation(tweakId, backup.PayloadJson, requireIdentity: true);
             return;
         }
         // Compatibility telemetry has no return here. Its execution context is read first, and

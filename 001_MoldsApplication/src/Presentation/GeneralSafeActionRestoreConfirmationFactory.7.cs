@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using System.IO;
-using Molds.Application.Actions;
-using Molds.Application.Execution;
 using Molds.Core.Domain;
 
 namespace Molds.Application.Presentation;

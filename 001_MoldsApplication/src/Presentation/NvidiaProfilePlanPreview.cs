@@ -8,10 +8,10 @@ namespace Molds.Application.Presentation;
 /// </summary>
 public sealed record NvidiaProfilePlanPreview(
     NvidiaProfilePlanResolverEvidence ResolverEvidence,
-    NvidiaProfilePlanResolverInput SmartResolverInput,
-    NvidiaProfilePlanResolverInput MaximumResolverInput,
-    NvidiaProfilePlanResolution SmartResolution,
-    NvidiaProfilePlanResolution MaximumResolution,
+    NvidiaProfilePlanResolverInput? SmartResolverInput,
+    NvidiaProfilePlanResolverInput? MaximumResolverInput,
+    NvidiaProfilePlanResolution? SmartResolution,
+    NvidiaProfilePlanResolution? MaximumResolution,
     NvidiaProfileRequestedTier PreferredTier,
     NvidiaProfileRequestedTier? RecommendedTier,
     NvidiaProfilePlanId? RecommendedPlanId,

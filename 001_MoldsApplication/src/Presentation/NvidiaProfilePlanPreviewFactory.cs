@@ -64,7 +64,7 @@ public sealed class NvidiaProfilePlanPreviewFactory
             graphics.HasNvidiaGpu!.Value,
             storage.FreeSystemDiskBytes,
             driver.Version,
-            NvidiaProfileRequestedTier.Minimum);
+            NvidiaProfileRequestedTier.Smart);
         var recommendedInput = new NvidiaProfilePlanResolverInput(
             isPortable,
             hasBattery,
@@ -73,10 +73,10 @@ public sealed class NvidiaProfilePlanPreviewFactory
             graphics.HasNvidiaGpu!.Value,
             storage.FreeSystemDiskBytes,
             driver.Version,
-            NvidiaProfileRequestedTier.Recommended);
+            NvidiaProfileRequestedTier.Maximum);
         var minimum = NvidiaProfilePlanResolver.Resolve(minimumInput);
         var recommended = NvidiaProfilePlanResolver.Resolve(recommendedInput);
-        // The reported fallback tier and plan come from the Minimum result alone. The Recommended
+        // The reported fallback tier and plan come from the Smart result alone. The Maximum
         // result is still returned so callers can show both.
         var minimumAvailable = minimum.IsEligible;
 
@@ -87,15 +87,15 @@ public sealed class NvidiaProfilePlanPreviewFactory
             minimum,
             recommended,
             NvidiaProfilePlanResolver.RecommendedTier,
-            minimumAvailable ? NvidiaProfileRequestedTier.Minimum : null,
+            minimumAvailable ? NvidiaProfileRequestedTier.Smart : null,
             minimumAvailable ? minimum.SelectedPlanId : null,
-            minimumAvailable ? NvidiaProfilePlanRecommendationStatus.Selected : NvidiaProfilePlanRecommendationStatus.NoRecommendation,
+            minimumAvailable ? NvidiaProfilePlanRecommendationStatus.Eligible : NvidiaProfilePlanRecommendationStatus.Ineligible,
             NvidiaProfilePlanPreviewStatus.Resolved,
             NvidiaProfilePlanPreviewAuthority.PreviewOnly);
     }
 
     /// <summary>
-    /// Deferred maps to incomplete and Ambiguous to ambiguous. NotObserved, DetectionError and any
+    /// Incomplete maps to incomplete and Ambiguous to ambiguous. Missing, DetectionError and any
     /// other status map to unavailable, and no resolver input or result is produced.
     /// </summary>
     private static NvidiaProfilePlanPreview CreateUnavailablePreview(
@@ -104,20 +104,20 @@ public sealed class NvidiaProfilePlanPreviewFactory
     {
         var status = graphicsStatus switch
         {
-            GraphicsAdapterEnumerationStatus.Deferred => NvidiaProfilePlanPreviewStatus.EvidenceIncomplete,
+            GraphicsAdapterEnumerationStatus.Incomplete => NvidiaProfilePlanPreviewStatus.EvidenceIncomplete,
             GraphicsAdapterEnumerationStatus.Ambiguous => NvidiaProfilePlanPreviewStatus.EvidenceAmbiguous,
             _ => NvidiaProfilePlanPreviewStatus.EvidenceUnavailable
         };
 
         return new NvidiaProfilePlanPreview(
             evidence,
-            minimumInput: null,
-            recommendedInput: null,
-            minimum: null,
-            recommended: null,
-            requestedRecommendedTier: NvidiaProfilePlanResolver.RecommendedTier,
-            recommendedFallbackTier: null,
-            selectedPlanIdAtRecommendedTier: null,
+            SmartResolverInput: null,
+            MaximumResolverInput: null,
+            SmartResolution: null,
+            MaximumResolution: null,
+            PreferredTier: NvidiaProfilePlanResolver.RecommendedTier,
+            RecommendedTier: null,
+            RecommendedPlanId: null,
             NvidiaProfilePlanRecommendationStatus.EvidenceUnavailable,
             status,
             NvidiaProfilePlanPreviewAuthority.PreviewOnly);
@@ -184,11 +184,11 @@ public sealed class NvidiaProfilePlanPreviewFactory
         return structuredStatus switch
         {
             GraphicsAdapterEnumerationStatus.Complete => EvaluateCompleteGraphicsAdapters(adapters),
-            GraphicsAdapterEnumerationStatus.NotObserved => GraphicsEvaluation.Unavailable(
-                GraphicsAdapterEnumerationStatus.NotObserved,
+            GraphicsAdapterEnumerationStatus.Missing => GraphicsEvaluation.Unavailable(
+                GraphicsAdapterEnumerationStatus.Missing,
                 NvidiaProfilePlanEvidenceDiagnostic.GraphicsAdaptersMissing),
-            GraphicsAdapterEnumerationStatus.Deferred => GraphicsEvaluation.Unavailable(
-                GraphicsAdapterEnumerationStatus.Deferred,
+            GraphicsAdapterEnumerationStatus.Incomplete => GraphicsEvaluation.Unavailable(
+                GraphicsAdapterEnumerationStatus.Incomplete,
                 NvidiaProfilePlanEvidenceDiagnostic.GraphicsEnumerationDeferred),
             GraphicsAdapterEnumerationStatus.Ambiguous => GraphicsEvaluation.Unavailable(
                 GraphicsAdapterEnumerationStatus.Ambiguous,
@@ -215,14 +215,14 @@ public sealed class NvidiaProfilePlanPreviewFactory
             string.IsNullOrWhiteSpace(probeStatus))
         {
             return GraphicsEvaluation.Unavailable(
-                GraphicsAdapterEnumerationStatus.NotObserved,
+                GraphicsAdapterEnumerationStatus.Missing,
                 missingAdapterDiagnostic | NvidiaProfilePlanEvidenceDiagnostic.GraphicsCompletionProofMissing);
         }
 
         if (probeStatus.Equals("Deferred", StringComparison.OrdinalIgnoreCase))
         {
             return GraphicsEvaluation.Unavailable(
-                GraphicsAdapterEnumerationStatus.Deferred,
+                GraphicsAdapterEnumerationStatus.Incomplete,
                 missingAdapterDiagnostic | NvidiaProfilePlanEvidenceDiagnostic.GraphicsEnumerationDeferred);
         }
 
@@ -231,7 +231,7 @@ public sealed class NvidiaProfilePlanPreviewFactory
         if (probeStatus.Equals("Succeeded", StringComparison.OrdinalIgnoreCase))
         {
             return GraphicsEvaluation.Unavailable(
-                GraphicsAdapterEnumerationStatus.NotObserved,
+                GraphicsAdapterEnumerationStatus.Missing,
                 missingAdapterDiagnostic | NvidiaProfilePlanEvidenceDiagnostic.GraphicsCompletionProofMissing);
         }
 
@@ -334,7 +334,7 @@ public sealed class NvidiaProfilePlanPreviewFactory
             families,
             adapters.Count,
             nvidiaAdapterCount,
-            hasOtherAdapter ? NvidiaProfilePlanEvidenceDiagnostic.GraphicsOtherVendorAdapterObserved : NvidiaProfilePlanEvidenceDiagnostic.None);
+            hasOtherAdapter ? NvidiaProfilePlanEvidenceDiagnostic.GraphicsAdapterVendorUnresolved : NvidiaProfilePlanEvidenceDiagnostic.None);
     }
 
     /// <summary>

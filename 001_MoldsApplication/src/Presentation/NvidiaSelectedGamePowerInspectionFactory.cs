@@ -19,7 +19,7 @@ public sealed class NvidiaSelectedGamePowerInspectionFactory
         }
 
         // A missing executable gets its own prompt, because the user can fix that directly.
-        if (observation.Status == NvidiaSelectedGamePowerReadStatus.NoExecutableSelected)
+        if (observation.Status == NvidiaSelectedGamePowerReadStatus.SelectionRequired)
         {
             return Unknown("Select a game", "Select an executable in Game Optimization before inspecting this setting.");
         }
@@ -53,7 +53,7 @@ public sealed class NvidiaSelectedGamePowerInspectionFactory
                 NvidiaDwordValueOrigin.CurrentProfile => setting.HasCurrentProfileUserValue == true ? "Local profile override" : "Current profile predefined value",
                 NvidiaDwordValueOrigin.GlobalProfile => "Inherited from global profile",
                 NvidiaDwordValueOrigin.BaseProfile => "Inherited from base profile",
-                NvidiaDwordValueOrigin.DriverDefault => "Inherited from driver default profile",
+                NvidiaDwordValueOrigin.DefaultProfile => "Inherited from driver default profile",
                 _ => "Unknown origin (0x" + setting.RawLocation.ToString("X8", CultureInfo.InvariantCulture) + ")"
             },
             ProfileScopeLabel = applicationCount == 1

@@ -47,16 +47,16 @@ public sealed class OptimizationPlanFactory
         card.Validate();
 
         // States that are already finished, in progress or unknown produce no plan item.
-        if (card.State is TweakCardState.Unknown or TweakCardState.NotApplicable
+        if (card.State is TweakCardState.Scanning or TweakCardState.NotApplicable
             or TweakCardState.Applied or TweakCardState.Restored
-            or TweakCardState.Benchmarked or TweakCardState.Pending or TweakCardState.Debloat)
+            or TweakCardState.AlreadyOptimized or TweakCardState.Applying or TweakCardState.Verifying)
         {
             return null;
         }
 
-        if (card.State is TweakCardState.Interrupted or TweakCardState.Partial
-            or TweakCardState.RestoreAvailable or TweakCardState.Blocked
-            or TweakCardState.Error)
+        if (card.State is TweakCardState.RecoveryRequired or TweakCardState.Restoring
+            or TweakCardState.Blocked
+            or TweakCardState.Failed)
         {
             return Item(
                 card,
@@ -67,7 +67,7 @@ public sealed class OptimizationPlanFactory
 
         // Needing a benchmark takes priority over recommendation, whatever the risk or
         // reversibility.
-        if (card.RequiresBenchmark || card.State == TweakCardState.Testable)
+        if (card.RequiresBenchmark || card.State == TweakCardState.BenchmarkRequired)
         {
             return Item(
                 card,
@@ -78,7 +78,7 @@ public sealed class OptimizationPlanFactory
 
         // Only detected, reversible, safe- or low-risk items that need no restart are recommended
         // and preselected.
-        if (card.State == TweakCardState.Detected
+        if (card.State == TweakCardState.Recommended
             && card.IsReversible
             && card.RiskLevel is UiRiskLevel.Safe or UiRiskLevel.Low
             && !card.RequiresRestart)
@@ -90,14 +90,14 @@ public sealed class OptimizationPlanFactory
                 true);
         }
 
-        if (card.State is TweakCardState.Available or TweakCardState.Detected or TweakCardState.RestartRequired)
+        if (card.State is TweakCardState.Available or TweakCardState.Recommended or TweakCardState.RestartRequired)
         {
             return Item(
                 card,
                 OptimizationPlanBucket.Review,
                 !card.IsReversible
                     ? "This item has no automatic exact-state restore and cannot be selected automatically."
-                    : card.RiskLevel is UiRiskLevel.Medium or UiRiskLevel.High
+                    : card.RiskLevel is UiRiskLevel.Moderate or UiRiskLevel.High
                         ? "The detected risk level requires explicit manual review."
                         : card.RequiresRestart || card.State == TweakCardState.RestartRequired
                             ? "This item may require a restart and remains outside the default immediate plan."

@@ -33,7 +33,7 @@ public sealed class TweakCardContractFactory
         // instead of a measured comparison.
         var requiresBenchmark =
             metadata.Classification.HasFlag(TweakClassification.Experimental) &&
-            metadata.Reversibility != Reversibility.Irreversible &&
+            metadata.Reversibility != Reversibility.ReadOnly &&
             !isDirectOnOffControl;
 
         // The state is resolved first because both external-control checks below depend on it.
@@ -79,8 +79,8 @@ public sealed class TweakCardContractFactory
                 GeneralSafeActionPolicy.IsQualifiedTcpAutoTuningRepair(metadata) ||
                 GeneralSafeActionPolicy.IsQualifiedNetbiosComposite(metadata) ||
                 metadata.Reversibility is
-                    Reversibility.Fully or
-                    Reversibility.Recoverable,
+                    Reversibility.Simple or
+                    Reversibility.SnapshotAndRestart,
             IsExternallyControlled = isExternallyControlled,
             HasExternalConfiguration = hasExternalConfiguration,
             RequiresBenchmark = requiresBenchmark,
@@ -95,7 +95,7 @@ public sealed class TweakCardContractFactory
                 // The default-state flag is true only when the tweak is already applied and
                 // detection reports the default. A card that is applicable but sitting at its
                 // default stays false.
-                Applicability: Applicability.AlreadyApplied,
+                Applicability: Applicability.AlreadyCompliant,
                 IsDefaultState: true,
             },
             RecommendedState = ResolveRecommendedState(
@@ -124,7 +124,7 @@ public sealed class TweakCardContractFactory
 
     /// <summary>
     /// The two experiment prefixes are checked before the generic split because the split would map
-    /// every "experiment" id to network latency. An id with no dot uses its whole text as the
+    /// every "experiment" id to the network category. An id with no dot uses its whole text as the
     /// prefix.
     /// </summary>
     private static UiCategory ResolveCategory(string id)
@@ -133,14 +133,14 @@ public sealed class TweakCardContractFactory
                 "experiment.game-mode",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return UiCategory.GameOptimization;
+            return UiCategory.GameMode;
         }
 
         if (id.StartsWith(
                 "experiment.network-",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return UiCategory.NetworkLatency;
+            return UiCategory.Network;
         }
 
         // RemoveEmptyEntries means a leading dot is skipped, so ".gpu.x" yields "gpu". An empty or
@@ -152,33 +152,33 @@ public sealed class TweakCardContractFactory
 
         return prefix.ToLowerInvariant() switch
         {
-            "bios" => UiCategory.Firmware,
-            "input" => UiCategory.InputPointer,
-            "apps" => UiCategory.AppsFeatures,
-            "ui" => UiCategory.AppsFeatures,
-            "background" => UiCategory.AppsFeatures,
-            "qol" => UiCategory.AppsFeatures,
-            "gaming" => UiCategory.GameOptimization,
-            "gpu" => UiCategory.Graphics,
-            "cpu" => UiCategory.Processor,
+            "bios" => UiCategory.Bios,
+            "input" => UiCategory.InputAndUsb,
+            "apps" => UiCategory.Apps,
+            "ui" => UiCategory.Apps,
+            "background" => UiCategory.Apps,
+            "qol" => UiCategory.Apps,
+            "gaming" => UiCategory.GameMode,
+            "gpu" => UiCategory.Gpu,
+            "cpu" => UiCategory.Cpu,
             "memory" => UiCategory.Memory,
             "power" => UiCategory.Power,
-            "experiment" => UiCategory.NetworkLatency,
-            "network" => UiCategory.NetworkLatency,
+            "experiment" => UiCategory.Network,
+            "network" => UiCategory.Network,
             "privacy" => UiCategory.Privacy,
             "startup" => UiCategory.Startup,
             "debloat" => UiCategory.Debloat,
             "clean" => UiCategory.Cleanup,
             "security" => UiCategory.Security,
-            "recovery" => UiCategory.Recovery,
-            _ => UiCategory.System,
+            "recovery" => UiCategory.Restore,
+            _ => UiCategory.Windows,
         };
     }
 
     /// <summary>
     /// Order matters because the exact-id matches must win over the broader prefixes. For example,
-    /// "background.disable-automatic-storage-sense" goes to AdvancedExperience before the
-    /// "background." prefix would send it to Interface. An id matched by nothing returns null and
+    /// "background.disable-automatic-storage-sense" goes to QualityOfLife before the
+    /// "background." prefix would send it to Core. An id matched by nothing returns null and
     /// gets no general section.
     /// </summary>
     private static GeneralSection? ResolveGeneralSection(string id)
@@ -194,14 +194,14 @@ public sealed class TweakCardContractFactory
                 "qol.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return GeneralSection.AdvancedExperience;
+            return GeneralSection.QualityOfLife;
         }
 
         if (id.StartsWith(
                 "power.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return GeneralSection.Power;
+            return GeneralSection.PowerPlan;
         }
 
         if (id.StartsWith(
@@ -211,7 +211,7 @@ public sealed class TweakCardContractFactory
                 "debloat.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return GeneralSection.Software;
+            return GeneralSection.Apps;
         }
 
         if (id.Equals(
@@ -224,7 +224,7 @@ public sealed class TweakCardContractFactory
                 "background.disable-automatic-storage-sense",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return GeneralSection.AdvancedExperience;
+            return GeneralSection.QualityOfLife;
         }
 
         if (id.StartsWith(
@@ -240,7 +240,7 @@ public sealed class TweakCardContractFactory
                 "input.windows-mouse-acceleration",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return GeneralSection.Interface;
+            return GeneralSection.Core;
         }
 
         return null;
@@ -264,7 +264,7 @@ public sealed class TweakCardContractFactory
                 StringComparison.OrdinalIgnoreCase) ||
             IntelInventoryIds.Contains(id))
         {
-            return ProductAreaSection.Graphics;
+            return ProductAreaSection.HardwareGpu;
         }
 
         if (id.StartsWith(
@@ -272,7 +272,7 @@ public sealed class TweakCardContractFactory
                 StringComparison.OrdinalIgnoreCase) ||
             CpuInventoryIds.Contains(id))
         {
-            return ProductAreaSection.Processor;
+            return ProductAreaSection.HardwareCpu;
         }
 
         if (id.StartsWith(
@@ -280,7 +280,7 @@ public sealed class TweakCardContractFactory
                 StringComparison.OrdinalIgnoreCase) ||
             MemoryInventoryIds.Contains(id))
         {
-            return ProductAreaSection.Memory;
+            return ProductAreaSection.HardwareMemory;
         }
 
         if (id.StartsWith(
@@ -288,7 +288,7 @@ public sealed class TweakCardContractFactory
                 StringComparison.OrdinalIgnoreCase) ||
             PeripheralInventoryIds.Contains(id))
         {
-            return ProductAreaSection.Peripherals;
+            return ProductAreaSection.HardwarePeripherals;
         }
 
         if (id.StartsWith(
@@ -296,35 +296,35 @@ public sealed class TweakCardContractFactory
                 StringComparison.OrdinalIgnoreCase) ||
             StorageInventoryIds.Contains(id))
         {
-            return ProductAreaSection.Storage;
+            return ProductAreaSection.HardwareStorage;
         }
 
         if (id.StartsWith(
                 "clean.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.Cleanup;
+            return ProductAreaSection.DebloatSystemCleaner;
         }
 
         if (id.StartsWith(
                 "service.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.Services;
+            return ProductAreaSection.DebloatServices;
         }
 
         if (id.StartsWith(
                 "startup.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.Startup;
+            return ProductAreaSection.DebloatAutoruns;
         }
 
         if (id.StartsWith(
                 "debloat.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.Appearance;
+            return ProductAreaSection.DebloatUninstall;
         }
 
         // The adapter definitions are looked up before the generic "network." prefix, so a keyword
@@ -332,28 +332,28 @@ public sealed class TweakCardContractFactory
         if (NetworkAdapterKeywordDefinitions.Find(id) is not null ||
             NetworkAdapterKeywordSetDefinitions.Find(id) is not null)
         {
-            return ProductAreaSection.NetworkAdapter;
+            return ProductAreaSection.NetworkAdapterTuner;
         }
 
         if (id.StartsWith(
             "experiment.network-eee",
             StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.NetworkAdapter;
+            return ProductAreaSection.NetworkAdapterTuner;
         }
 
         if (id.StartsWith(
                 "network.priority",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.AppNetworkPriority;
+            return ProductAreaSection.NetworkPriority;
         }
 
         if (id.StartsWith(
             "network.bufferbloat",
             StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.BufferbloatQos;
+            return ProductAreaSection.NetworkBufferbloat;
         }
 
         if (id.StartsWith(
@@ -363,14 +363,14 @@ public sealed class TweakCardContractFactory
                 "experiment.network-",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.Network;
+            return ProductAreaSection.NetworkTweaks;
         }
 
         if (id.StartsWith(
                 "device.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.Devices;
+            return ProductAreaSection.AdvancedDevices;
         }
 
         // This is a plain substring match, so any remaining id that contains "msi" anywhere lands
@@ -379,14 +379,14 @@ public sealed class TweakCardContractFactory
                 "msi",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.DevicesInterrupts;
+            return ProductAreaSection.AdvancedMsiMode;
         }
 
         if (id.StartsWith(
                 "security.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.Security;
+            return ProductAreaSection.AdvancedSecurity;
         }
 
         if (id.Contains(
@@ -396,7 +396,7 @@ public sealed class TweakCardContractFactory
                 "bcd",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.SystemTime;
+            return ProductAreaSection.AdvancedTimersAndBcd;
         }
 
         if (id.Contains(
@@ -409,7 +409,7 @@ public sealed class TweakCardContractFactory
                 "affinity",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.SchedulerThreads;
+            return ProductAreaSection.AdvancedScheduler;
         }
 
         if (id.StartsWith(
@@ -419,14 +419,14 @@ public sealed class TweakCardContractFactory
                 "experiment.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAreaSection.System;
+            return ProductAreaSection.AdvancedExperimental;
         }
 
         return null;
     }
 
     /// <summary>
-    /// Recovery outranks Experimental, which outranks Privacy. Evergreen requires an approved
+    /// Extreme outranks Experimental, which outranks Privacy. Performance requires a Core-decision
     /// gaming tweak that is neither privacy nor restart-bound. Everything else is Advanced.
     /// </summary>
     private static UiPerformanceTier ResolvePerformanceTier(
@@ -435,10 +435,10 @@ public sealed class TweakCardContractFactory
         if (metadata.Classification.HasFlag(
                 TweakClassification.AdvancedRecovery) ||
             metadata.Reversibility is
-                Reversibility.IrreversibleWithConfirmation or
-                Reversibility.Destructive)
+                Reversibility.ComplexRecovery or
+                Reversibility.NonReversible)
         {
-            return UiPerformanceTier.Recovery;
+            return UiPerformanceTier.Extreme;
         }
 
         if (metadata.Classification.HasFlag(
@@ -460,18 +460,18 @@ public sealed class TweakCardContractFactory
                 TweakClassification.Privacy) &&
             !metadata.Classification.HasFlag(
                 TweakClassification.RestartRequired) &&
-            metadata.Decision == ProductDecision.Approved)
+            metadata.Decision == ProductDecision.Core)
         {
-            return UiPerformanceTier.Evergreen;
+            return UiPerformanceTier.Performance;
         }
 
         return UiPerformanceTier.Advanced;
     }
 
     /// <summary>
-    /// The named privacy ids, the store-background id and startup disables are OptionalLockdown
+    /// The named privacy ids, the store-background id and startup disables are Optional
     /// even when they are experimental, because these checks come first. Among the remaining
-    /// tweaks, approved ones become AppApiOnly and the rest UseAppApi.
+    /// tweaks, Core-decision ones become Recommended and the rest Advanced.
     /// </summary>
     private static UiRecommendationLevel ResolveRecommendationLevel(
         TweakMetadata metadata)
@@ -498,7 +498,7 @@ public sealed class TweakCardContractFactory
                 "molds.privacy.disable-telemetry",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return UiRecommendationLevel.OptionalLockdown;
+            return UiRecommendationLevel.Optional;
         }
 
         if (metadata.Id.Equals(
@@ -508,13 +508,13 @@ public sealed class TweakCardContractFactory
                 "startup.disable.",
                 StringComparison.OrdinalIgnoreCase))
         {
-            return UiRecommendationLevel.OptionalLockdown;
+            return UiRecommendationLevel.Optional;
         }
 
         if (metadata.Classification.HasFlag(
             TweakClassification.Experimental))
         {
-            return UiRecommendationLevel.StrictlyExperimental;
+            return UiRecommendationLevel.Experimental;
         }
 
         var hasNonReversibleAction =
@@ -523,21 +523,21 @@ public sealed class TweakCardContractFactory
             metadata.Classification.HasFlag(
                 TweakClassification.Privacy) ||
             metadata.Reversibility is
-                Reversibility.IrreversibleWithConfirmation or
-                Reversibility.Destructive ||
+                Reversibility.ComplexRecovery or
+                Reversibility.NonReversible ||
             metadata.Decision is
-                ProductDecision.UseToggle or
-                ProductDecision.ReplaceWithSafeTask or
-                ProductDecision.Prohibited;
+                ProductDecision.Diagnostic or
+                ProductDecision.Informational or
+                ProductDecision.Excluded;
 
         if (hasNonReversibleAction)
         {
-            return UiRecommendationLevel.OptionalLockdown;
+            return UiRecommendationLevel.Optional;
         }
 
-        return metadata.Decision != ProductDecision.Approved
-            ? UiRecommendationLevel.UseAppApi
-            : UiRecommendationLevel.AppApiOnly;
+        return metadata.Decision != ProductDecision.Core
+            ? UiRecommendationLevel.Advanced
+            : UiRecommendationLevel.Recommended;
     }
 
     /// <summary>
@@ -567,8 +567,8 @@ public sealed class TweakCardContractFactory
         }
 
         if (metadata.Reversibility is
-            Reversibility.IrreversibleWithConfirmation or
-            Reversibility.Destructive)
+            Reversibility.ComplexRecovery or
+            Reversibility.NonReversible)
         {
             return "Advanced recovery warning";
         }
@@ -673,7 +673,7 @@ public sealed class TweakCardContractFactory
         if (metadata.Classification.HasFlag(
                 TweakClassification.Experimental))
         {
-            return metadata.Reversibility != Reversibility.Irreversible
+            return metadata.Reversibility != Reversibility.ReadOnly
                 ? "Benchmark required"
                 : "Read-only information";
         }
@@ -746,33 +746,33 @@ public sealed class TweakCardContractFactory
             "gaming.disable-game-capture" =>
                 state switch
                 {
-                    TweakCardState.Optimized =>
+                    TweakCardState.AlreadyOptimized =>
                         "Capture preferences are set to off",
-                    TweakCardState.Suboptimal or TweakCardState.Configurable =>
+                    TweakCardState.Recommended or TweakCardState.Optional =>
                         "Capture preferences are not set to off",
-                    TweakCardState.Loading =>
+                    TweakCardState.Scanning =>
                         "Detecting capture preferences",
                     _ => "Compatibility review",
                 },
             "gaming.disable-controller-gamebar-launch" =>
                 state switch
                 {
-                    TweakCardState.Optimized =>
+                    TweakCardState.AlreadyOptimized =>
                         "Controller shortcut is disabled",
-                    TweakCardState.Suboptimal or TweakCardState.Configurable =>
+                    TweakCardState.Recommended or TweakCardState.Optional =>
                         "Controller shortcut may be enabled",
-                    TweakCardState.Loading =>
+                    TweakCardState.Scanning =>
                         "Detecting controller shortcut state",
                     _ => "Compatibility review",
                 },
             "gaming.enable-windowed-game-optimizations" =>
                 state switch
                 {
-                    TweakCardState.Optimized =>
+                    TweakCardState.AlreadyOptimized =>
                         "Windowed-game preference is set to on",
-                    TweakCardState.Suboptimal or TweakCardState.Configurable =>
+                    TweakCardState.Recommended or TweakCardState.Optional =>
                         "May reduce compatible windowed-game latency",
-                    TweakCardState.Loading =>
+                    TweakCardState.Scanning =>
                         "Detecting the DirectX preference token",
                     _ => "Windows 11 compatibility review",
                 },
@@ -784,7 +784,7 @@ public sealed class TweakCardContractFactory
                 .HasFlag(TweakClassification.Privacy) ||
                 metadata.Classification
                 .HasFlag(TweakClassification.RestartRequired) ||
-                metadata.Decision == ProductDecision.Limit =>
+                metadata.Decision == ProductDecision.Advanced =>
                 "Compatibility review",
             _ => "No major functional impact expected",
         };
@@ -817,22 +817,22 @@ public sealed class TweakCardContractFactory
 
     /// <summary>
     /// The order sets the severity. Recovery classification or destructive reversibility gives
-    /// Critical, confirmation-gated reversibility gives Expert, and the named ids come after both.
+    /// Critical, confirmation-gated reversibility gives Advanced, and the named ids come after both.
     /// A destructive audit id would therefore still be Critical.
     /// </summary>
     private static UiRiskLevel ResolveRisk(TweakMetadata metadata)
     {
         if (metadata.Classification.HasFlag(
                 TweakClassification.AdvancedRecovery) ||
-            metadata.Reversibility == Reversibility.Destructive)
+            metadata.Reversibility == Reversibility.NonReversible)
         {
             return UiRiskLevel.Critical;
         }
 
         if (metadata.Reversibility ==
-            Reversibility.IrreversibleWithConfirmation)
+            Reversibility.ComplexRecovery)
         {
-            return UiRiskLevel.Expert;
+            return UiRiskLevel.Advanced;
         }
 
         if (metadata.Id.Equals(
@@ -842,7 +842,7 @@ public sealed class TweakCardContractFactory
             "molds.nvidia.disable-clock-gating",
             StringComparison.OrdinalIgnoreCase))
         {
-            return UiRiskLevel.Expert;
+            return UiRiskLevel.Advanced;
         }
 
         if (metadata.Id.Equals(
@@ -908,16 +908,16 @@ public sealed class TweakCardContractFactory
                 return UiRiskLevel.Safe;
         }
 
-        // Anything left becomes Warning if it is experimental, privacy-related, restart-bound or
-        // Limit, and Safe otherwise.
+        // Anything left becomes Moderate if it is experimental, privacy-related, restart-bound or
+        // an Advanced decision, and Safe otherwise.
         return metadata.Classification.HasFlag(
                 TweakClassification.Experimental) ||
             metadata.Classification.HasFlag(
                 TweakClassification.Privacy) ||
             metadata.Classification.HasFlag(
                 TweakClassification.RestartRequired) ||
-            metadata.Decision == ProductDecision.Limit
-                ? UiRiskLevel.Warning
+            metadata.Decision == ProductDecision.Advanced
+                ? UiRiskLevel.Moderate
                 : UiRiskLevel.Safe;
     }
 
@@ -931,8 +931,8 @@ public sealed class TweakCardContractFactory
     {
         var iterativeOrRecoverable =
             metadata.Reversibility is
-            Reversibility.IrreversibleWithConfirmation or
-            Reversibility.Destructive;
+            Reversibility.ComplexRecovery or
+            Reversibility.NonReversible;
 
         return !iterativeOrRecoverable ||
             GeneralSafeActionPolicy.IsSelectedPowerIndexControl(metadata) ||
@@ -945,8 +945,8 @@ public sealed class TweakCardContractFactory
     }
 
     /// <summary>
-    /// Checks run in a fixed order. Prohibited tweaks and the two stored-network ids are
-    /// Unsupported even before detection finishes. Missing detection means Loading. Toggle,
+    /// Checks run in a fixed order. Excluded tweaks and the two stored-network ids are
+    /// Unsupported even before detection finishes. Missing detection means Scanning. Toggle,
     /// safe-task and irreversible entries are Informational. After that, detection applicability
     /// decides the state.
     /// </summary>
@@ -955,7 +955,7 @@ public sealed class TweakCardContractFactory
         TweakDetection? detection,
         bool requiresBenchmark)
     {
-        if (metadata.Decision == ProductDecision.Prohibited)
+        if (metadata.Decision == ProductDecision.Excluded)
         {
             return TweakCardState.Unsupported;
         }
@@ -971,13 +971,13 @@ public sealed class TweakCardContractFactory
 
         if (detection is null)
         {
-            return TweakCardState.Loading;
+            return TweakCardState.Scanning;
         }
 
         if (metadata.Decision is
-                ProductDecision.UseToggle or
-                ProductDecision.ReplaceWithSafeTask ||
-            metadata.Reversibility == Reversibility.Irreversible)
+                ProductDecision.Diagnostic or
+                ProductDecision.Informational ||
+            metadata.Reversibility == Reversibility.ReadOnly)
         {
             return TweakCardState.Informational;
         }
@@ -991,23 +991,23 @@ public sealed class TweakCardContractFactory
             return TweakCardState.Unsupported;
         }
 
-        // When a tweak is applicable, a required benchmark wins over a Limit decision. Any
-        // applicability value not listed here falls back to Loading.
+        // When a tweak is applicable, a required benchmark wins over an Advanced decision. Any
+        // applicability value not listed here falls back to Scanning.
         return detection.Applicability switch
         {
-            Applicability.AlreadyApplied =>
-                TweakCardState.Optimized,
+            Applicability.AlreadyCompliant =>
+                TweakCardState.AlreadyOptimized,
             Applicability.Applicable =>
                 requiresBenchmark
-                    ? TweakCardState.Retry
-                    : metadata.Decision == ProductDecision.Limit
-                        ? TweakCardState.Configurable
-                        : TweakCardState.Suboptimal,
+                    ? TweakCardState.BenchmarkRequired
+                    : metadata.Decision == ProductDecision.Advanced
+                        ? TweakCardState.Optional
+                        : TweakCardState.Recommended,
             Applicability.NotApplicable =>
                 TweakCardState.NotApplicable,
-            Applicability.NotSupported =>
+            Applicability.Blocked =>
                 TweakCardState.Unsupported,
-            _ => TweakCardState.Loading,
+            _ => TweakCardState.Scanning,
         };
     }
 
@@ -1032,15 +1032,15 @@ public sealed class TweakCardContractFactory
             "unsupported external Registry value is already present. MOLDS " +
             "did not create it, will not modify or remove it on this Windows edition, and has no " +
             "snapshot or restore operation for this state.",
-        (_, _, Reversibility.Irreversible) =>
+        (_, _, Reversibility.ReadOnly) =>
             $"{metadata.Description} {
                 BuildWindowsRestartCopy(metadata)} " +
-            (metadata.Decision == ProductDecision.ReplaceWithSafeTask
+            (metadata.Decision == ProductDecision.Informational
                 ? "This entry is informational and creates no backup or " +
                     "restore operation."
                 : "This diagnostic is read-only and creates no backup or " +
                     "restore operation."),
-        (_, _, Reversibility.Destructive) =>
+        (_, _, Reversibility.NonReversible) =>
             $"{metadata.Description} {BuildWindowsRestartCopy(metadata)} " +
             "Automatic restoration is unavailable.",
         _ =>
@@ -1128,11 +1128,11 @@ public sealed class TweakCardContractFactory
         {
             TweakCardState.Unsupported => "Not supported",
             TweakCardState.NotApplicable => "Not applicable",
-            TweakCardState.Optimized => "Already optimized",
+            TweakCardState.AlreadyOptimized => "Already optimized",
             TweakCardState.Informational => "Informational",
-            TweakCardState.Suboptimal or TweakCardState.Configurable =>
+            TweakCardState.Recommended or TweakCardState.Optional =>
                 "Not optimized",
-            TweakCardState.Retry => "Benchmark required",
+            TweakCardState.BenchmarkRequired => "Benchmark required",
             TweakCardState.RestartRequired => "Restart required",
             TweakCardState.RecoveryRequired => "Recovery required",
             _ => SplitPascalCase(state.ToString()),
@@ -1142,13 +1142,13 @@ public sealed class TweakCardContractFactory
     private static string GetActionLabel(TweakCardState state) =>
         state switch
         {
-            TweakCardState.Loading => "Scanning",
+            TweakCardState.Scanning => "Scanning",
             TweakCardState.Unsupported or
             TweakCardState.NotApplicable or
             TweakCardState.Informational => "View details",
-            TweakCardState.Optimized => "Optimized",
-            TweakCardState.Retry => "Run automatic test",
-            TweakCardState.Suboptimal or TweakCardState.Configurable => "Apply",
+            TweakCardState.AlreadyOptimized => "Optimized",
+            TweakCardState.BenchmarkRequired => "Run automatic test",
+            TweakCardState.Recommended or TweakCardState.Optional => "Apply",
             TweakCardState.Applied or
             TweakCardState.RestartRequired => "Undo",
             TweakCardState.RecoveryRequired => "Recover",
@@ -1204,12 +1204,12 @@ public sealed class TweakCardContractFactory
 
         return state switch
         {
-            TweakCardState.Optimized => "Keep current state",
-            TweakCardState.Retry =>
+            TweakCardState.AlreadyOptimized => "Keep current state",
+            TweakCardState.BenchmarkRequired =>
                 "Measure both states before deciding",
-            TweakCardState.Suboptimal =>
+            TweakCardState.Recommended =>
                 "Apply recommended state",
-            TweakCardState.Configurable => "Review before applying",
+            TweakCardState.Optional => "Review before applying",
             _ => null,
         };
     }
@@ -1248,7 +1248,7 @@ public sealed class TweakCardContractFactory
             StringComparison.OrdinalIgnoreCase) == true;
 
     /// <summary>
-    /// True only when the state is Optimized, the id is the error-reporting tweak and the detection
+    /// True only when the state is AlreadyOptimized, the id is the error-reporting tweak and the detection
     /// message mentions the separate Internet Communication policy. Only the message text separates
     /// an external policy from a change MOLDS made itself.
     /// </summary>
@@ -1256,7 +1256,7 @@ public sealed class TweakCardContractFactory
         TweakMetadata metadata,
         TweakDetection? detection,
         TweakCardState state) =>
-        state == TweakCardState.Optimized &&
+        state == TweakCardState.AlreadyOptimized &&
         metadata.Id.Equals(
             "privacy.disable-windows-error-reporting",
             StringComparison.OrdinalIgnoreCase) &&

@@ -196,7 +196,7 @@ public static class TweakCardSearchIndex
         // changes which queries find cards in that category.
         return category switch
         {
-            UiCategory.Input => "Input & USB",
+            UiCategory.InputAndUsb => "Input & USB",
             UiCategory.Gaming => "Game Mode",
             UiCategory.Gpu => "GPU",
             UiCategory.Cpu => "CPU",

@@ -350,23 +350,17 @@ public static class UnifiedCardPresentationPolicy
             "qol.show-file-transfer-details" => "\uE8A5",
             _ => contract.Category switch
             {
-                UiCategory.Qol => "\uE782",
                 UiCategory.Network => "\uE7FC",
                 UiCategory.Gpu => "\uE7F4",
                 UiCategory.Cpu => "\uE950",
-                UiCategory.Ram => "\uE968",
-                UiCategory.Disk => "\uE945",
-                UiCategory.Network1 => "\uE839",
-                UiCategory.Input => "\uE765",
-                UiCategory.Display => "\uE72E",
-                UiCategory.Audio => "\uE7B8",
-                UiCategory.System or UiCategory.System1 => "\uE74D",
+                UiCategory.Memory => "\uE968",
+                UiCategory.InputAndUsb => "\uE765",
+                UiCategory.VisualQuality => "\uE72E",
+                UiCategory.Windows => "\uE74D",
                 UiCategory.Mitigations or UiCategory.Security => "\uEA18",
-                UiCategory.Background => "\uE713",
-                UiCategory.Nvidia or UiCategory.NvidiaProfiles => "\uE7F4",
-                UiCategory.BiosUefi => "\uE90F",
+                UiCategory.BackgroundActivity => "\uE713",
+                UiCategory.Nvidia => "\uE7F4",
                 UiCategory.Bios => "\uE950",
-                UiCategory.Motherboards1 => "\uE74D",
                 UiCategory.Apps => "\uE8A7",
                 UiCategory.UsefulPrograms => "\uE790",
                 UiCategory.Privacy => "\uE9D2",
@@ -394,7 +388,7 @@ public static class UnifiedCardPresentationPolicy
         ArgumentNullException.ThrowIfNull(contract);
         // A finished state always shows the optimized surface, whether or not a desktop action is
         // connected.
-        if (contract.State is TweakCardState.Optimized or
+        if (contract.State is TweakCardState.Applied or
             TweakCardState.AlreadyOptimized or
             TweakCardState.Restored)
         {
@@ -405,7 +399,7 @@ public static class UnifiedCardPresentationPolicy
         if (HasConnectedDesktopAction(contract) && contract.State is
                 TweakCardState.Available or
                 TweakCardState.Recommended or
-                TweakCardState.ActionNeeded)
+                TweakCardState.Optional)
         {
             return UnifiedCardActionSurface.ConnectedAction;
         }

@@ -10,12 +10,12 @@ namespace Molds.Desktop.ViewModels;
 public static class MoldsTierPolicy
 {
     /// <summary>
-    /// The performance power plan tweak; on the Power page it requires Plus.
+    /// The performance power plan tweak; on the Power page it requires Elite.
     /// </summary>
     public const string PerformancePowerPlanId = "molds.power.performance-plan";
 
     /// <summary>
-    /// Section labels whose rows on the Power and Network quality pages require Plus.
+    /// Section labels whose rows on the Power and Network quality pages require Elite.
     /// </summary>
     public const string PowerTimerSectionLabel = "Advanced";
     /// <summary>
@@ -24,7 +24,7 @@ public static class MoldsTierPolicy
     /// </summary>
     public const string NetworkAdapterSectionLabel = "Network adapter";
 
-    /// <summary>True for the small safe set a free customer may use without Plus.</summary>
+    /// <summary>True for the small safe set a free customer may use without Elite.</summary>
     public static bool IsFreeTweak(string id) => FreeTweaks.Contains(id);
 
     /// <summary>
@@ -36,52 +36,52 @@ public static class MoldsTierPolicy
 
     /// <summary>
     /// The minimum tier one enhancement needs. The free set needs no tier; hardware
-    /// sections, BIOS ids and the listed pages need Plus, as do the performance power
+    /// sections, BIOS ids and the listed pages need Elite, as do the performance power
     /// plan, NVMe and power-timer rows on the Power page and the network-adapter rows
-    /// on the Network quality page; everything else needs Basic.
+    /// on the Network quality page; everything else needs Premium.
     /// </summary>
     public static MoldsTier RequiredTier(string id, UiCategory page, ProductAreaSection? section)
     {
-        // A null id throws instead of falling through to Basic.
+        // A null id throws instead of falling through to Premium.
         ArgumentNullException.ThrowIfNull(id);
         // The free set is checked first, so a free id needs no tier even on a hardware section or
-        // a Plus page.
+        // a Elite page.
         if (FreeTweaks.Contains(id))
         {
-            return MoldsTier.None;
+            return MoldsTier.Free;
         }
 
-        // Hardware sections and "bios." ids need Plus on every page, so this runs before the page
+        // Hardware sections and "bios." ids need Elite on every page, so this runs before the page
         // switch.
         if (IsHardwareSection(section) || id.StartsWith("bios.", StringComparison.OrdinalIgnoreCase))
         {
-            return MoldsTier.Plus;
+            return MoldsTier.Elite;
         }
 
         // A Power or Network quality row that matches none of its conditions falls through to
-        // Basic.
+        // Premium.
         return page switch
         {
             UiCategory.Input or UiCategory.Network
                 or UiCategory.UsefulPrograms or UiCategory.Profiles or UiCategory.DisplayGraphics
                 or UiCategory.DiagnosticPack or UiCategory.HardwareSafety
                 or UiCategory.QualityGuardrails or UiCategory.Deliverables
-                    => MoldsTier.Plus,
+                    => MoldsTier.Elite,
             UiCategory.Power
                 when string.Equals(id, PerformancePowerPlanId, StringComparison.OrdinalIgnoreCase)
                     || id.Contains("nvme", StringComparison.OrdinalIgnoreCase)
                     || MoldsPresentationPolicy.GetSection(id, page).Section == PowerTimerSectionLabel
-                => MoldsTier.Plus,
+                => MoldsTier.Elite,
             UiCategory.NetworkQuality when MoldsPresentationPolicy.GetSection(id, page).Section
                     == NetworkAdapterSectionLabel
-                => MoldsTier.Plus,
-            _ => MoldsTier.Basic
+                => MoldsTier.Elite,
+            _ => MoldsTier.Premium
         };
     }
 
     /// <summary>
     /// True for the CPU, GPU, G-Sync, graphics and hardware sections, which always
-    /// require Plus.
+    /// require Elite.
     /// </summary>
     public static bool IsHardwareSection(ProductAreaSection? section) =>
         section is ProductAreaSection.Cpu or ProductAreaSection.Gpu
@@ -89,7 +89,7 @@ public static class MoldsTierPolicy
         or ProductAreaSection.Hardware;
 
     /// <summary>
-    /// The tweak ids a free customer may use without Plus.
+    /// The tweak ids a free customer may use without Elite.
     /// </summary>
     public static IReadOnlyList<string> FreeTweakIds { get; } =
     [

@@ -32,5 +32,5 @@ public static class MoldsTweakTierRegistry
     /// A null or unregistered id needs no tier.
     /// </summary>
     public static MoldsTier RequiredTier(string id) =>
-        id != null && Tiers.TryGetValue(id, out var tier) ? tier : MoldsTier.None;
+        id != null && Tiers.TryGetValue(id, out var tier) ? tier : MoldsTier.Free;
 }

@@ -288,10 +288,10 @@ public sealed partial class ShellViewModel : ObservableObject
     public CleanupViewModel Cleanup => _cleanup ??= new CleanupViewModel(() => _currentSystemProfile?.IsElevated ?? false)
     {
         IsLocked = IsCleanupLocked,
-        RequestUnlock = feature => OpenUpgrade(MoldsTier.Plus, feature),
+        RequestUnlock = feature => OpenUpgrade(MoldsTier.Elite, feature),
         ConfirmLicence = (targetId, feature) => MoldsTierPolicy.IsFreeCleanup(targetId)
             ? Task.FromResult(true)
-            : ConfirmLicensedTierAsync(MoldsTier.Plus, feature)
+            : ConfirmLicensedTierAsync(MoldsTier.Elite, feature)
     };
     public bool IsCleanupPage => SelectedNavigation?.Category == UiCategory.Cleanup;
     public bool ShowsCategoryCardList => !IsCleanupPage && !IsBiosPage;

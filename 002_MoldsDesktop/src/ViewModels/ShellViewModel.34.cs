@@ -51,7 +51,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private async Task RunGameModeProcessSessionAsync()
     {
-        if (OpenUpgradeIfBelow(MoldsTier.Basic, "Play · Game Mode"))
+        if (OpenUpgradeIfBelow(MoldsTier.Premium, "Play · Game Mode"))
         {
             return;
         }

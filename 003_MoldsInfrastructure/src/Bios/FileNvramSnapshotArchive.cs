@@ -16,7 +16,7 @@ public static class FileNvramSnapshotArchive
         // with no duplicates, and every successful read complete.
         if (archive.SchemaVersion != 1 || string.IsNullOrWhiteSpace(archive.ContextIdentity) || archive.ReadEndedUtc < archive.ReadStartedUtc ||
             archive.Variables.Count != NvramSetupVariables.All.Count || archive.Variables.Select(v => v.Variable).Distinct().Count() != archive.Variables.Count ||
-            archive.Variables.Any(v => !NvramSetupVariables.All.Contains(v.Variable) || ((v.Status == NvramReadStatus.Success) && !v.IsComplete)))
+            archive.Variables.Any(v => !NvramSetupVariables.All.Contains(v.Variable) || ((v.Status == NvramReadStatus.Readable) && !v.IsComplete)))
         {
             throw new InvalidDataException("The archive must retain all six selected observations and every complete original's hash.");
         }

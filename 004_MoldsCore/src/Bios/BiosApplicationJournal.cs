@@ -67,6 +67,13 @@ public sealed record BiosChangePlan
 /// <summary>Constructing a transition the state machine does not allow is a defect, never a runtime choice.</summary>
 public sealed class BiosPlanTransitionException : InvalidOperationException
 {
+    public BiosPlanTransitionException(BiosPlanState from, BiosPlanState to)
+        : base($"A BIOS plan cannot move from {from} to {to}.")
+    {
+        From = from;
+        To = to;
+    }
+
     public BiosPlanState From { get; }
     public BiosPlanState To { get; }
 }
@@ -89,7 +96,7 @@ public static class BiosPlanStateMachine
         [BiosPlanState.Planned] = [BiosPlanState.PreflightPassed, BiosPlanState.Failed, BiosPlanState.CancelledBeforeWrite, BiosPlanState.DriftDetected],
         [BiosPlanState.PreflightPassed] = [BiosPlanState.OriginalsDurable, BiosPlanState.Failed, BiosPlanState.CancelledBeforeWrite, BiosPlanState.DriftDetected],
         [BiosPlanState.OriginalsDurable] = [BiosPlanState.Authorized, BiosPlanState.CancelledBeforeWrite, BiosPlanState.DriftDetected],
-        [BiosPlanState.Authorized] = [BiosPlanState.Staged, BiosPlanState.GuidedPending, BiosPlanState.CancelledBeforeWrite, BiosPlanState.DriftDetected, BiosPlanState.Failed, BiosPlanState.UnknownOutcome],
+        [BiosPlanState.Authorized] = [BiosPlanState.Staged, BiosPlanState.GuidedPending, BiosPlanState.CancelledBeforeWrite, BiosPlanState.DriftDetected, BiosPlanState.Failed, BiosPlanState.Partial, BiosPlanState.UnknownOutcome],
         [BiosPlanState.Staged] = [BiosPlanState.PendingReboot, BiosPlanState.Partial, BiosPlanState.Failed, BiosPlanState.UnknownOutcome],
         [BiosPlanState.GuidedPending] = [BiosPlanState.PendingReboot, BiosPlanState.RecoveryGuided, BiosPlanState.UnknownOutcome],
         [BiosPlanState.PendingReboot] = [BiosPlanState.PostBootVerification],

@@ -31,4 +31,8 @@ public enum BiosFormFactor
     Unknown = 0,
     Desktop = 1,
     Laptop = 2,
+    Tower = 3,
+    SmallFormFactor = 4,
+    Tablet = 5,
+    Kiosk = 6,
 }

@@ -45,7 +45,7 @@ public sealed record BiosSource
 public sealed record BiosPlatform
 {
     public required BiosPlatformVendor Vendor { get; init; }
-    public BiosPlatformScope Scope { get; init; } = BiosPlatformScope.All;
+    public BiosPlatformScope Scope { get; init; } = BiosPlatformScope.Both;
     public string Generations { get; init; } = "unknown";
     public string Notes { get; init; } = "";
 }
@@ -67,9 +67,9 @@ public sealed record BiosConsideredChange
 public sealed record BiosImpact
 {
     /// <summary>
-    /// Defaults to NotDocumented, so an impact never claims an effect unless one is set.
+    /// Defaults to NotDemonstrated, so an impact never claims an effect unless one is set.
     /// </summary>
-    public BiosImpactExpectation Expectation { get; init; } = BiosImpactExpectation.NotDocumented;
+    public BiosImpactExpectation Expectation { get; init; } = BiosImpactExpectation.NotDemonstrated;
     public string Note { get; init; } = "";
     /// <summary>
     /// Ids referring to BiosSource.Id entries in the catalog's Sources list.

@@ -262,7 +262,7 @@ public static partial class BiosCatalogValidator
             }
 
             // Only plannable options must be source-backed. Informational entries may legitimately be thinner.
-            if (entry.Recommendation == BiosRecommendationKind.Plannable)
+            if (entry.Recommendation == BiosRecommendation.ConditionalOption)
             {
                 // Only sources of an official kind count; an id pointing at an unknown source
                 // contributes nothing here and is reported as unknown separately.
@@ -288,8 +288,8 @@ public static partial class BiosCatalogValidator
             // A stated impact must be source-backed or marked not-demonstrated.
             foreach ((string impactName, BiosImpact impact) in Impacts(entry.Impacts))
             {
-                bool stated = impact.Expectation is BiosImpactExpectation.Expected
-                    or BiosImpactExpectation.Situational or BiosImpactExpectation.Regression;
+                bool stated = impact.Expectation is BiosImpactExpectation.Increase
+                    or BiosImpactExpectation.Decrease or BiosImpactExpectation.Mixed;
                 if (stated && impact.SourceIds.Count == 0)
                     Error(path + ".impacts." + impactName, "A stated impact needs a source; use 'not-demonstrated' otherwise.");
             }

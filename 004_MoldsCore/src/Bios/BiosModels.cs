@@ -9,6 +9,8 @@ public enum BiosValueProvenance
     UserDeclared,
     /// <summary>Produced by the simulation provider.</summary>
     Simulated,
+    /// <summary>No value source has been recorded yet.</summary>
+    None,
 }
 
 /// <summary>The condition of an observed value — distinct from its content.</summary>
@@ -100,18 +102,6 @@ public sealed record BiosObservedValue
     /// copying.
     /// </summary>
     public static BiosObservedValue NotRead { get; } = new() { State = BiosValueState.NotRead };
-}
-
-/// <summary>Form factor of the machine.</summary>
-public enum BiosFormFactor
-{
-    Unknown,
-    Desktop,
-    Tower,
-    SmallFormFactor,
-    Laptop,
-    Tablet,
-    Kiosk,
 }
 
 /// <summary>

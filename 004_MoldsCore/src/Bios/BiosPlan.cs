@@ -63,29 +63,6 @@ public enum BiosRefusalCode
     AlreadyAtTarget = 14,
     SimulatedContext = 15,
     OriginalNotDurable = 16,
+    OnBattery = 17,
 }
 
-/// <summary>
-/// None (0) means no value source has been recorded yet.
-/// </summary>
-public enum BiosValueProvenance
-{
-    None = 0,
-    ProviderRead = 1,
-    UserDeclared = 2,
-    Simulated = 3,
-}
-
-/// <summary>
-/// NotRead (0) is the default, which is distinct from Unknown (1) after a read attempt.
-/// </summary>
-public enum BiosValueState
-{
-    NotRead = 0,
-    Unknown = 1,
-    NotSupported = 2,
-    AccessDenied = 3,
-    Absent = 4,
-    Auto = 5,
-    Known = 6,
-}

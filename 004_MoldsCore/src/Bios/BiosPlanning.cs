@@ -48,7 +48,7 @@ public static class BiosPlanAdmission
         var refusals = new List<BiosRefusal>();
         var attention = new List<string>();
 
-        if (entry.Recommendation != BiosRecommendation.Conditioned)
+        if (entry.Recommendation != BiosRecommendation.ConditionalOption)
         {
             refusals.Add(new BiosRefusal(
                 BiosRefusalCode.NotPlannable,
@@ -161,8 +161,8 @@ public static class BiosPlanAdmission
             // The guide route adds no refusal of its own here.
             switch (request.Route)
             {
-                case BiosApplicationRoute.OemSoftware:
-                case BiosApplicationRoute.OemBiosSetup:
+                case BiosApplicationRoute.OemDocumented:
+                case BiosApplicationRoute.OemProfile:
                     // The OEM routes write firmware, so they need a qualified interface
                     // that allows the proposed value.
                     if (request.Capability.State != BiosCapabilityState.OemSupported)
@@ -326,10 +326,10 @@ public static class BiosPlanAdmission
                 BiosAlternative.ExploreCatalog,
                 "Use simulation for preview only."));
         }
-        if (plan.Route is BiosApplicationRoute.OemSoftware or BiosApplicationRoute.OemBiosSetup)
+        if (plan.Route is BiosApplicationRoute.OemDocumented or BiosApplicationRoute.OemProfile)
         {
             // A firmware write needs a durable original for every item (spec §12.2).
-            if (plan.Items.Any(i => i.OriginalStatus != BiosOriginalStatus.VerifiedOnSelectedMachine))
+            if (plan.Items.Any(i => i.OriginalStatus != BiosOriginalStatus.Verified))
             {
                 refusals.Add(new BiosRefusal(
                     BiosRefusalCode.OriginalNotDurable,
@@ -380,7 +380,7 @@ public static class BiosPlanAdmission
         ArgumentNullException.ThrowIfNull(entry);
         // An entry with no platforms never matches, so it is always inapplicable.
         if (!entry.Platforms.Any(p =>
-            p.Vendor == BiosPlatformVendor.Unknown
+            p.Vendor == BiosPlatformVendor.Any
             || (p.Vendor == BiosPlatformVendor.Intel && context.CpuVendor == BiosCpuVendor.Intel)
             || (p.Vendor == BiosPlatformVendor.Amd && context.CpuVendor == BiosCpuVendor.Amd)))
         {
@@ -390,16 +390,16 @@ public static class BiosPlanAdmission
             return false;
         }
         var scopes = entry.Platforms
-            .Where(p => p.Vendor == BiosPlatformVendor.Unknown || p.Vendor.ToString() == context.CpuVendor.ToString())
+            .Where(p => p.Vendor == BiosPlatformVendor.Any || p.Vendor.ToString() == context.CpuVendor.ToString())
             .Select(p => p.Scope)
             .ToArray();
         // The form-factor check is skipped when the form factor is unknown, when no scope matched,
-        // or when any matched scope is Unknown. A Laptop scope fits only a laptop, and any other
+        // or when any matched scope is Both. A Laptop scope fits only a laptop, and any other
         // scope fits only a non-laptop. For example, scopes [Laptop] on a desktop are refused,
         // while [Laptop, Desktop] pass on either.
         if (context.FormFactor != BiosFormFactor.Unknown
             && scopes.Length > 0
-            && scopes.All(s => s != BiosPlatformScope.Unknown)
+            && scopes.All(s => s != BiosPlatformScope.Both)
             && !scopes.Any(s => (s == BiosPlatformScope.Laptop) == (context.FormFactor == BiosFormFactor.Laptop)))
         {
             // The message names only the first matched scope, even when several were matched.

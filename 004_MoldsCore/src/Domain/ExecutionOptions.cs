@@ -13,10 +13,10 @@ public sealed record ExecutionOptions
     /// such property.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public Network.SmbClientStoredCacheRequestConfirmation? SmbClientStoredCacheConfirmation { get; init; }
+    public SmbClientStoredCacheRequestConfirmation? SmbClientStoredCacheConfirmation { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public Network.QosNetworkControlStoredMappingsRequestConfirmation? QosNetworkControlStoredMappingsConfirmation { get; init; }
+    public QosNetworkControlStoredMappingsRequestConfirmation? QosNetworkControlStoredMappingsConfirmation { get; init; }
 
     /// <summary>
     /// Defaults to an empty ordinal (case-sensitive) dictionary, so readers never see null and

@@ -14,5 +14,9 @@ public enum TweakClassification
     Obsolete = 1 << 3,
     Excluded = 1 << 4,
     CommunitySupported = 1 << 5,
-    VersionSensitive = 1 << 6
+    VersionSensitive = 1 << 6,
+    Privacy = 1 << 7,
+    RestartRequired = 1 << 8,
+    AdvancedRecovery = 1 << 9,
+    Gaming = 1 << 10
 }

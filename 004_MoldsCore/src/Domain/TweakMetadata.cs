@@ -35,8 +35,8 @@ public sealed record TweakMetadata
         if (!ValidId.IsMatch(Id)) { throw new ArgumentException("The ID must contain 2-64 characters and use only letters, digits, dots, hyphens, or underscores.", nameof(Id)); }
         if (string.IsNullOrWhiteSpace(Name)) { throw new ArgumentException("The tweak name is required.", nameof(Name)); }
         if (string.IsNullOrWhiteSpace(Description)) { throw new ArgumentException("The tweak description is required.", nameof(Description)); }
-        // Only Unclassified is rejected here; Decision and Reversibility are required but any
+        // Only None is rejected here; Decision and Reversibility are required but any
         // value passes.
-        if (Classification == TweakClassification.Unclassified) { throw new ArgumentException("The tweak classification is required.", nameof(Classification)); }
+        if (Classification == TweakClassification.None) { throw new ArgumentException("The tweak classification is required.", nameof(Classification)); }
     }
 }

@@ -337,7 +337,7 @@ public static class GeneralSafeActionPolicy
     {
         ArgumentNullException.ThrowIfNull(metadata);
         return string.Equals(metadata.Id, TcpAutoTuningRepairId, StringComparison.Ordinal) &&
-            metadata is { Decision: ProductDecision.Standard, Reversibility: Reversibility.ComplexRecovery, RequiresRestart: false } &&
+            metadata is { Decision: ProductDecision.Core, Reversibility: Reversibility.ComplexRecovery, RequiresRestart: false } &&
             metadata.Classification == TweakClassification.SafeAndDocumented;
     }
 

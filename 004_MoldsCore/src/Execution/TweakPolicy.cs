@@ -325,7 +325,7 @@ public static class TweakPolicy
         };
         foreach (var target in targets)
         {
-            if (target.Kind != MutationKind.RegistryValue ||
+            if (target.Kind != MutationTargetKind.RegistryValue ||
                 target.Scope != "HKLM" ||
                 !string.Equals(
                     target.Path,
@@ -420,7 +420,7 @@ public static class TweakPolicy
         };
         foreach (var target in targets)
         {
-            if (target.Kind != MutationKind.RegistryValue ||
+            if (target.Kind != MutationTargetKind.RegistryValue ||
                 target.Scope != "HKLM" ||
                 !string.Equals(
                     target.Name,
@@ -461,19 +461,19 @@ public static class TweakPolicy
             return OperationResult.Fail($"The product decision '{metadata.Decision}' does not allow Apply.");
         }
 
-        // Observation and Gaming decisions may only run in DryRun.
+        // Diagnostic and Informational decisions may only run in DryRun.
         if (options.Mode == ExecutionMode.Apply &&
-            metadata.Decision is ProductDecision.Observation or ProductDecision.Gaming)
+            metadata.Decision is ProductDecision.Diagnostic or ProductDecision.Informational)
         {
             return OperationResult.Fail(
                 $"The product decision '{metadata.Decision}' is allowed only in DryRun mode.");
         }
 
-        // Without the stored-configuration admission only SimpleRestore and PartiallyReversible
+        // Without the stored-configuration admission only Simple and SnapshotAndRestart
         // may Apply; DryRun is not limited by reversibility.
         if (options.Mode == ExecutionMode.Apply &&
-            metadata.Reversibility is not Reversibility.SimpleRestore and
-            not Reversibility.PartiallyReversible &&
+            metadata.Reversibility is not Reversibility.Simple and
+            not Reversibility.SnapshotAndRestart &&
             !storedConfigurationAdmission)
         {
             return OperationResult.Fail(

@@ -31,7 +31,7 @@ public sealed record GameExecutableIdentitySnapshot
 
     public string? ProductVersion { get; init; }
 
-    public GameExecutableSignatureState SignatureState { get; init; } = GameExecutableSignatureState.NotInspected;
+    public GameExecutableSignatureState SignatureState { get; init; } = GameExecutableSignatureState.Unknown;
 
     public string? SignaturePublisher { get; init; }
 
@@ -166,11 +166,11 @@ public sealed record GameExecutableIdentityAssessment
                 "An unchanged executable identity cannot require confirmation or block a session.");
         }
 
-        // The pattern applies to Kind alone, so a missing executable or a security name conflict
+        // The pattern applies to Kind alone, so a missing executable or a security review
         // is rejected only when it also allows confirmation. Either kind may still block session
         // preparation.
         if (Kind is GameExecutableIdentityChangeKind.ExecutableMissing or
-                GameExecutableIdentityChangeKind.SecurityNameConflict && CanConfirmNewIdentity)
+                GameExecutableIdentityChangeKind.SecurityReviewRequired && CanConfirmNewIdentity)
         {
             throw new InvalidDataException("Security-review or missing executables cannot be confirmed in place.");
         }

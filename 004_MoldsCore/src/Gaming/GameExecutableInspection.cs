@@ -78,9 +78,9 @@ public sealed record GameExecutableInspection
             throw new InvalidDataException("A verified executable signature requires publisher and thumbprint evidence.");
         }
 
-        // An app ID is meaningless without a platform to resolve it against, so None must leave it
+        // An app ID is meaningless without a platform to resolve it against, so Unknown must leave it
         // blank.
-        if (PlatformKind == GameExecutablePlatformKind.None && !string.IsNullOrWhiteSpace(PlatformAppId))
+        if (PlatformKind == GameExecutablePlatformKind.Unknown && !string.IsNullOrWhiteSpace(PlatformAppId))
         {
             throw new InvalidDataException("A platform app ID requires a recognized platform kind.");
         }

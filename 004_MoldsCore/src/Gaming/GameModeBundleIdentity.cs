@@ -48,12 +48,12 @@ public static class GameModeBundleIdentity
 			|| session.PowerPolicyEnabled && session.PowerPolicyRestored
 			|| session.NetworkPolicyEnabled && session.NetworkPolicyRestored)
 			throw new InvalidOperationException("A current bound Monitoring session is required for configuration evidence.");
-		// Disabled policies hash as None, empty lists or null, so a disabled policy and one
+		// Disabled policies hash as WindowsManaged, empty lists or null, so a disabled policy and one
 		// applied with empty values can still produce distinct text only through the mode fields.
 		var configuration = new GameModeVerifiedBundleConfiguration {
-			CpuSetPolicyMode = session.CpuSetPolicyEnabled ? session.AppliedCpuSetPolicyMode!.Value : GameModeCpuSetPolicyMode.None,
-			PowerPolicyMode = session.PowerPolicyEnabled ? session.AppliedPowerPolicyMode!.Value : GameModePowerPolicyMode.None,
-			NetworkPolicyMode = session.NetworkPolicyEnabled ? session.AppliedNetworkPolicyMode!.Value : GameModeNetworkPolicyMode.None,
+			CpuSetPolicyMode = session.CpuSetPolicyEnabled ? session.AppliedCpuSetPolicyMode!.Value : GameModeCpuSetPolicyMode.WindowsManaged,
+			PowerPolicyMode = session.PowerPolicyEnabled ? session.AppliedPowerPolicyMode!.Value : GameModePowerPolicyMode.WindowsManaged,
+			NetworkPolicyMode = session.NetworkPolicyEnabled ? session.AppliedNetworkPolicyMode!.Value : GameModeNetworkPolicyMode.WindowsManaged,
 			VerifiedPowerTargets = (session.PowerPolicyEnabled ? session.AppliedPowerSettingTargets.ToArray() : []).AsReadOnly(),
 			ProcessDefaultCpuSetIds = (session.CpuSetPolicyEnabled ? session.AppliedProcessDefaultCpuSetIds.ToArray() : []).AsReadOnly(),
 			ProcessPriority = session.CpuPolicyEnabled ? session.AppliedProcessPriorityClass : null,

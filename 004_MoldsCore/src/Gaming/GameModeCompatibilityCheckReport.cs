@@ -43,9 +43,9 @@ public sealed record GameModeCompatibilityCheckReport
         CollectorStatus.Validate();
         ArgumentException.ThrowIfNullOrWhiteSpace(Title);
         ArgumentException.ThrowIfNullOrWhiteSpace(Summary);
-        // Enum.IsDefined catches out-of-range values cast into the enum; Unknown is defined but is
+        // Enum.IsDefined catches out-of-range values cast into the enum; NotChecked is defined but is
         // not a terminal verdict, so it is refused as well.
-        if (!Enum.IsDefined(typeof(GameModeCompatibilityState), State) || State == GameModeCompatibilityState.Unknown)
+        if (!Enum.IsDefined(typeof(GameModeCompatibilityState), State) || State == GameModeCompatibilityState.NotChecked)
         {
             throw new InvalidDataException("A saved Game Mode compatibility report requires a terminal state.");
         }
@@ -123,7 +123,7 @@ public sealed record GameModeCompatibilityCheckReport
             if (!CanRunBenchmark
                 || !CanRunSupervisedSession
                 || ProcessTopology is not { ExactSelectedProcessProducedFrames: true }
-                || TelemetryCapture is not { SchemaVersion: 2, HasMeasuredFrameMetrics: true, Integrity.Quality: GameModeFrameTelemetryCaptureQuality.Accepted or GameModeFrameTelemetryCaptureQuality.AcceptedWithWarning })
+                || TelemetryCapture is not { SchemaVersion: 2, HasMeasuredFrameMetrics: true, Integrity.Quality: GameModeFrameTelemetryCaptureQuality.AcceptedClean or GameModeFrameTelemetryCaptureQuality.AcceptedWithWarning })
             {
                 throw new InvalidDataException(
                     "A compatible Game Mode report requires schema-2 accepted exact-process frame telemetry with integrity evidence.");

@@ -96,7 +96,7 @@ public sealed class GameModeCompatibilityPlanner
         else if (telemetryCapture is {
                 SchemaVersion: 2,
                 HasMeasuredFrameMetrics: true,
-                Integrity.Quality: GameModeFrameTelemetryCaptureQuality.Accepted or GameModeFrameTelemetryCaptureQuality.AcceptedWithWarning
+                Integrity.Quality: GameModeFrameTelemetryCaptureQuality.AcceptedClean or GameModeFrameTelemetryCaptureQuality.AcceptedWithWarning
             } && topology?.ExactSelectedProcessProducedFrames == true)
         {
             state = GameModeCompatibilityState.Compatible;

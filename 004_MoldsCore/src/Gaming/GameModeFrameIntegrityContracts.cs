@@ -14,7 +14,12 @@ public enum GameModeFrameTelemetryCaptureQuality
     /// <summary>The sample does not contain a true niqps value for every candidate process row.</summary>
     RejectedMissingTrueTiming = 4,
     /// <summary>The capture contains no usable finite minimal frame-dump rows.</summary>
-    RejectedEmpty = 5
+    RejectedEmpty = 5,
+    /// <summary>
+    /// The sample failed one or more integrity checks named in the reasons; only rejected samples
+    /// are thrown away, while AcceptedWithWarning still counts as usable data.
+    /// </summary>
+    Rejected = 6
 }
 
 /// <summary>A sanitized process-foreground timeline observation strictly inside a PresentMon interval.</summary>

@@ -63,20 +63,20 @@ public sealed record GameModeFrameTelemetryCaptureReport
 
     /// <summary>
     /// True for a successful sample with a metric summary that is either a legacy schema-1 report or a
-    /// schema-2 report whose integrity quality is accepted or session-restrained.
+    /// schema-2 report whose integrity quality is accepted, with or without a warning.
     /// </summary>
     public bool HasMeasuredFrameMetrics =>
-        State == GameModeFrameTelemetryCaptureState.Success &&
+        State == GameModeFrameTelemetryCaptureState.Succeeded &&
         Summary is not null &&
         (SchemaVersion == 1 ||
         Integrity?.Quality is
-            GameModeFrameTelemetryCaptureQuality.Accepted or
-            GameModeFrameTelemetryCaptureQuality.SessionRestrained);
+            GameModeFrameTelemetryCaptureQuality.AcceptedClean or
+            GameModeFrameTelemetryCaptureQuality.AcceptedWithWarning);
 
     /// <summary>
     /// True only for a successful report whose integrity quality is rejected.
     /// </summary>
-    public bool RequiresRepeat => State == GameModeFrameTelemetryCaptureState.Success &&
+    public bool RequiresRepeat => State == GameModeFrameTelemetryCaptureState.Succeeded &&
         Integrity?.Quality == GameModeFrameTelemetryCaptureQuality.Rejected;
 
     public void Validate()
@@ -129,7 +129,7 @@ public sealed record GameModeFrameTelemetryCaptureReport
         if (!ExactProcessFilterApplied)
             throw new InvalidDataException("A saved frame telemetry report must prove exact PID filtering.");
 
-        if (State == GameModeFrameTelemetryCaptureState.Success)
+        if (State == GameModeFrameTelemetryCaptureState.Succeeded)
         {
             if (!DroppedFramesExcluded)
             {

@@ -111,11 +111,11 @@ public sealed class GameModeFrameTelemetryIntegrityEvaluator
             ? GameModeFrameTelemetryCaptureQuality.Rejected
             : warnings.Count > 0
                 ? GameModeFrameTelemetryCaptureQuality.AcceptedWithWarning
-                : GameModeFrameTelemetryCaptureQuality.Accepted;
+                : GameModeFrameTelemetryCaptureQuality.AcceptedClean;
 
         var reason = quality switch
         {
-            GameModeFrameTelemetryCaptureQuality.Accepted => "Accepted by the frame-sample integrity gate.",
+            GameModeFrameTelemetryCaptureQuality.AcceptedClean => "Accepted by the frame-sample integrity gate.",
             GameModeFrameTelemetryCaptureQuality.AcceptedWithWarning => "Accepted with warning: " + string.Join(" ", warnings),
             _ => "Rejected — repeat required: " + string.Join(" ", rejections)
         };

@@ -740,7 +740,7 @@ public sealed class GameModePresetBenchmarkPlanner
                 // Sign is normalised so a positive percentage always means better. For a
                 // lower-is-better metric, a baseline of 20 ms and a candidate of 18 ms gives +10%.
                 // For higher-is-better, 100 fps against 95 fps gives -5%.
-                var improvementPercent = definition.Direction == BenchmarkDirection.Lower
+                var improvementPercent = definition.Direction == BenchmarkMetricDirection.LowerIsBetter
                     ? (baselineValue - candidateValue) / Math.Abs(baselineValue) * 100
                     : (candidateValue - baselineValue) / Math.Abs(baselineValue) * 100;
                 // Uses the metric's own meaningful-change percentage for each pair, the same

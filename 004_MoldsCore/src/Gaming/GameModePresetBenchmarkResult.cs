@@ -83,7 +83,7 @@ public sealed record GameModePresetBenchmarkResult
 
         // The preset id is chosen before the Inconclusive check, so an Inconclusive result maps to
         // the baseline id but never reaches the lookup.
-        var presetId = Recommendation == GameModePresetBenchmarkRecommendation.FullPerformance
+        var presetId = Recommendation == GameModePresetBenchmarkRecommendation.UseFullPerformanceCandidate
             ? "full-performance-candidate"
             : "supervised-baseline";
         if (Recommendation == GameModePresetBenchmarkRecommendation.Inconclusive)
@@ -147,7 +147,7 @@ public sealed record GameModePresetBenchmarkResult
             throw new InvalidDataException(
                 "The benchmark result requires the same measured-run count for both presets.");
         }
-        if (Evaluation.Status != BenchmarkEvaluationStatus.Success)
+        if (Evaluation.Status != BenchmarkEvaluationStatus.Succeeded)
         {
             throw new InvalidDataException(
                 "A saved Game Mode preset-benchmark result requires a successful benchmark evaluation.");
@@ -224,7 +224,7 @@ public sealed record GameModePresetBenchmarkResult
             // Full Performance needs a full five runs per preset and at least 75% directional
             // agreement. An early stop or an agreement of 0.7 can only yield another
             // recommendation.
-            if (Recommendation == GameModePresetBenchmarkRecommendation.FullPerformance &&
+            if (Recommendation == GameModePresetBenchmarkRecommendation.UseFullPerformanceCandidate &&
                 (FinalMeasuredRunsPerVariant != 5 ||
                  agreement < 0.75))
             {
@@ -310,7 +310,7 @@ public sealed record GameModePresetBenchmarkResult
 
                 // Every captured configuration for the candidate preset must fully cover its
                 // requested intent before Full Performance can be recommended.
-                if (Recommendation == GameModePresetBenchmarkRecommendation.FullPerformance &&
+                if (Recommendation == GameModePresetBenchmarkRecommendation.UseFullPerformanceCandidate &&
                     EvidenceEnvelope.CaptureConfigurations.Where(item =>
                             item.Binding.RequestedIntent.PresetId ==
                                 "full-performance-candidate")

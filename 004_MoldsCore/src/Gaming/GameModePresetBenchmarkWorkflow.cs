@@ -93,7 +93,7 @@ public sealed record GameModePresetBenchmarkWorkflow
                 throw new InvalidDataException(
                     "A schema-3+ Game Mode preset benchmark requires the conservative repeatability decision rule.");
         }
-        else if (MeasuredOrder != GameModePresetBenchmarkMeasuredOrder.AlternatingBaselineFirst)
+        else if (MeasuredOrder != GameModePresetBenchmarkMeasuredOrder.BaselineFirst)
         {
             throw new InvalidDataException(
                 "Historical Game Mode preset-benchmark schemas use the baseline-first measured order.");
@@ -203,14 +203,14 @@ public sealed record GameModePresetBenchmarkWorkflow
                     $"Frame capture {index + 1} does not match the expected Game Mode preset-benchmark step.");
         }
 
-        // Collecting is invalid once the schedule is full, so a complete set cannot sit
+        // Active is invalid once the schedule is full, so a complete set cannot sit
         // unevaluated.
-        if (State == GameModePresetBenchmarkWorkflowState.Collecting &&
+        if (State == GameModePresetBenchmarkWorkflowState.Active &&
             Captures.Count >= schedule.Count)
             throw new InvalidDataException(
                 "A full Game Mode preset-benchmark capture set must be ready to evaluate.");
         if (State is GameModePresetBenchmarkWorkflowState.ReadyToEvaluate or
-            GameModePresetBenchmarkWorkflowState.Decided)
+            GameModePresetBenchmarkWorkflowState.Completed)
             if (SchemaVersion == 1)
             {
                 if (Captures.Count != schedule.Count)

@@ -23,7 +23,7 @@ public sealed record GameModePowerRecipeRecoveryStep(
 		// A restore transaction equal to its source would mean the report describes the write
 		// itself rather than its reversal.
 		if(expected is null || Original != expected
-			|| Report.Status != Molds.Core.Domain.TweakRestoreStatus.Restored
+			|| Report.Status != Molds.Core.Domain.RestoreStatus.Succeeded
 			|| Report.RestoreTransactionId == Guid.Empty
 			|| Report.RestoreTransactionId == Report.SourceTransactionId
 			|| Report.SourceTransactionId != Original.TransactionId

@@ -30,7 +30,7 @@ public sealed partial record GameModeProcessSession
     public uint? TimerReleaseReturnCode { get; init; }
     /// <summary>
     /// A timer request still counts as live when its release failed with a known code or its
-    /// completion was never observed; VerifiedReleased, EndedWithEarlierProcess and NotRequested do
+    /// completion was never observed; VerifiedReleased, EndedWithEarlierProcess and NotRecorded do
     /// not.
     /// </summary>
     public bool HasUnrestoredTimerRequest => TimerReleaseState is GameModeTimerReleaseState.KnownFailure or GameModeTimerReleaseState.CompletionUnknown;
@@ -311,17 +311,17 @@ public sealed partial record GameModeProcessSession
     }
 
     /// <summary>
-    /// Each release state pins its return code: NotRequested and CompletionUnknown have none,
+    /// Each release state pins its return code: NotRecorded and CompletionUnknown have none,
     /// VerifiedReleased has 0, KnownFailure has a nonzero code, EndedWithEarlierProcess may have
     /// none or nonzero.
     /// </summary>
     private void ValidateTimerRelease()
     {
-        // Any state other than NotRequested is rejected when the timer policy is disabled.
+        // Any state other than NotRecorded is rejected when the timer policy is disabled.
         if (!Enum.IsDefined(TimerReleaseState) ||
-            ((!TimerPolicyEnabled || TimerReleaseState == GameModeTimerReleaseState.NotRequested) &&
-             TimerReleaseState != GameModeTimerReleaseState.NotRequested) ||
-            (TimerReleaseState == GameModeTimerReleaseState.NotRequested &&
+            ((!TimerPolicyEnabled || TimerReleaseState == GameModeTimerReleaseState.NotRecorded) &&
+             TimerReleaseState != GameModeTimerReleaseState.NotRecorded) ||
+            (TimerReleaseState == GameModeTimerReleaseState.NotRecorded &&
              TimerReleaseReturnCode is not null) ||
             (TimerReleaseState == GameModeTimerReleaseState.VerifiedReleased &&
              TimerReleaseReturnCode != 0) ||

@@ -47,7 +47,7 @@ public sealed class GameModeProcessSessionPlanner
         ArgumentNullException.ThrowIfNull(session);
         session.Validate();
         if(!Enum.IsDefined(stage)||session.State!=GameModeProcessSessionState.Monitoring||!session.HasUnrestoredPowerPolicy||session.PowerPolicyEnabled||session.PowerRecipeRecovery is not null||session.PowerCreationBackup is null||(stage==GameModePowerRecipeStage.Edits&&session.PowerEditsBackup is null)||(stage==GameModePowerRecipeStage.Selection&&session.PowerSelectionBackup is null)||
-            (session.PowerRecipeLastEnteredStage is null&&stage!=GameModePowerRecipeStage.None)||session.PowerRecipeLastEnteredStage is { } previousStage&&stage<previousStage) throw new InvalidOperationException("Power recipe entry must follow its actual prepared Core parents in monotonic stage order.");
+            (session.PowerRecipeLastEnteredStage is null&&stage!=GameModePowerRecipeStage.Creation)||session.PowerRecipeLastEnteredStage is { } previousStage&&stage<previousStage) throw new InvalidOperationException("Power recipe entry must follow its actual prepared Core parents in monotonic stage order.");
         var updated=session with { PowerRecipeLastEnteredStage=stage };
         updated.Validate();
         return updated;
@@ -305,7 +305,7 @@ public sealed class GameModeProcessSessionPlanner
     {
         ArgumentNullException.ThrowIfNull(draft);
         draft.Validate();
-        if(draft.State!=GameModeDraftState.Ready) throw new InvalidOperationException("Only a ready Game Mode draft can start process supervision.");
+        if(draft.State!=GameModeSessionDraftState.Ready) throw new InvalidOperationException("Only a ready Game Mode draft can start process supervision.");
         // RestoreRequired is set from the moment the session is created, even before any policy is
         // applied.
         var session=new GameModeProcessSession

@@ -194,7 +194,7 @@ public sealed class GameModeProfilePlanner
         if (!assessment.CanConfirmNewIdentity ||
             assessment.Kind is
                 GameExecutableIdentityChangeKind.SecurityReviewRequired or
-                GameExecutableIdentityChangeKind.ExecutableMissingOrChanged)
+                GameExecutableIdentityChangeKind.ExecutableMissing)
         {
             throw new InvalidOperationException(
                 "The executable identity cannot be confirmed in place because it requires security review or no longer exists.");
@@ -402,8 +402,8 @@ public sealed class GameModeProfilePlanner
     {
         // A missing platform on either side gives no evidence of conflict, so the check is
         // skipped.
-        if (profile.PlatformKind == GameExecutablePlatformKind.None ||
-            current.PlatformKind == GameExecutablePlatformKind.None)
+        if (profile.PlatformKind == GameExecutablePlatformKind.Unknown ||
+            current.PlatformKind == GameExecutablePlatformKind.Unknown)
         {
             return false;
         }
@@ -422,12 +422,12 @@ public sealed class GameModeProfilePlanner
 
     /// <summary>
     /// A blank app id on either side still counts as a match when the platform kinds agree and are
-    /// not None.
+    /// not Unknown.
     /// </summary>
     private static bool HasMatchingPlatformIdentity(
         GameModeProfile profile,
         GameExecutableInspection current) =>
-        profile.PlatformKind != GameExecutablePlatformKind.None &&
+        profile.PlatformKind != GameExecutablePlatformKind.Unknown &&
         profile.PlatformKind == current.PlatformKind &&
         (string.IsNullOrWhiteSpace(profile.PlatformAppId) ||
             string.IsNullOrWhiteSpace(current.PlatformAppId) ||

@@ -64,9 +64,9 @@ public sealed partial record GameModeRecoveryJournal
     /// these must be found and restored.
     /// </summary>
     public bool RequiresRecovery => State is
-        GameModeRecoveryJournalState.Prepared or
-        GameModeRecoveryJournalState.Active or
-        GameModeRecoveryJournalState.Restoring or
+        GameModeRecoveryJournalState.Armed or
+        GameModeRecoveryJournalState.WaitingForProcess or
+        GameModeRecoveryJournalState.Monitoring or
         GameModeRecoveryJournalState.RecoveryRequired;
 
     /// <summary>
@@ -74,10 +74,10 @@ public sealed partial record GameModeRecoveryJournal
     /// time and a final RestoreVerified checkpoint.
     /// </summary>
     public bool IsTerminal => State is
-        GameModeRecoveryJournalState.Restored or
-        GameModeRecoveryJournalState.AbandonedBeforeActivation or
-        GameModeRecoveryJournalState.InactiveOnLaunch or
-        GameModeRecoveryJournalState.Consumed;
+        GameModeRecoveryJournalState.Completed or
+        GameModeRecoveryJournalState.Cancelled or
+        GameModeRecoveryJournalState.Failed or
+        GameModeRecoveryJournalState.Recovered;
 
     public void Validate()
     {

@@ -242,8 +242,8 @@ public sealed record GameModeSessionEvidenceReport
         // Evidence describes a finished session only; any non-terminal state is rejected.
         if (TerminalState is not (
             GameModeProcessSessionState.Completed or
-            GameModeProcessSessionState.Stopped or
-            GameModeProcessSessionState.Faulted))
+            GameModeProcessSessionState.Cancelled or
+            GameModeProcessSessionState.Failed))
             throw new InvalidDataException("Session evidence can be generated only for a terminal Game Mode session.");
         // Equal instants are allowed, so a report may be generated at the very instant the session
         // finished.
@@ -313,10 +313,10 @@ public sealed record GameModeSessionEvidenceReport
             typeof(GameModePerformanceMeasurementState),
             PerformanceMeasurementState))
             throw new InvalidDataException("The performance-measurement state is unsupported.");
-        // Schema 1 reports came before frame telemetry, so they may only carry the NotCollected
+        // Schema 1 reports came before frame telemetry, so they may only carry the NotMeasured
         // state.
         if (SchemaVersion is 1
-            && PerformanceMeasurementState != GameModePerformanceMeasurementState.NotCollected)
+            && PerformanceMeasurementState != GameModePerformanceMeasurementState.NotMeasured)
         {
             throw new InvalidDataException("Schema version 1 evidence cannot contain frame telemetry.");
         }

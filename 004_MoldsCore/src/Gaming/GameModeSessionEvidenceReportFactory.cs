@@ -26,10 +26,10 @@ public sealed class GameModeSessionEvidenceReportFactory
         session.Validate();
         journal.Validate();
 
-        // Restored, Exited and Abandoned are the only states accepted here; a session still
+        // Completed, Cancelled and Failed are the only states accepted here; a session still
         // running or attaching has no finish time or restore outcome to report.
-        if (session.State is not (GameModeProcessSessionState.Restored or GameModeProcessSessionState.Exited
-            or GameModeProcessSessionState.Abandoned))
+        if (session.State is not (GameModeProcessSessionState.Completed or GameModeProcessSessionState.Cancelled
+            or GameModeProcessSessionState.Failed))
         {
             throw new InvalidOperationException("Only a terminal Game Mode process session can produce evidence.");
         }
@@ -124,8 +124,8 @@ public sealed class GameModeSessionEvidenceReportFactory
             TemporaryNetworkQosPolicyDeleted = !session.HasNetworkCheckpoint || session.TemporaryNetworkQosPolicyDeleted,
             WindowsConfigurationChangesMade = journal.WindowsConfigurationChangesMade,
             PerformanceMeasurementState = frameTelemetry is null
-                ? GameModePerformanceMeasurementState.FrameTelemetryUnavailable
-                : GameModePerformanceMeasurementState.FrameTelemetryCaptured,
+                ? GameModePerformanceMeasurementState.NotMeasured
+                : GameModePerformanceMeasurementState.FrameSampleCaptured,
             FrameTelemetryCaptureId = frameTelemetry?.CaptureId,
             FrameTelemetryCollector = frameTelemetry?.CollectorKind.ToString(),
             FrameTelemetryFrameCount = frameTelemetry?.Summary?.FrameCount,

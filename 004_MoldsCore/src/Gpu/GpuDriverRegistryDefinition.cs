@@ -22,10 +22,10 @@ public sealed record GpuDriverRegistryDefinition(
     public IReadOnlyList<string> GpuLabPolicyIds { get; init; } = [];
 
     /// <summary>
-    /// True only for SystemDefault and InfValue, so every other DriverDefault counts as having no
+    /// True only for Absent and InfValue, so every other DriverDefault counts as having no
     /// documented default.
     /// </summary>
-    public bool HasDocumentedDefault => DriverDefault is GpuDriverDefault.SystemDefault or GpuDriverDefault.InfValue;
+    public bool HasDocumentedDefault => DriverDefault is GpuDriverDefault.Absent or GpuDriverDefault.InfValue;
     /// <summary>
     /// Intel is the fallback arm, so an unlisted vendor gets "igfxn" here and "8086" in VendorId.
     /// </summary>

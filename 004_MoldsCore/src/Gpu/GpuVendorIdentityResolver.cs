@@ -2,15 +2,6 @@ using Molds.Core.Domain;
 
 namespace Molds.Core.Gpu;
 
-public enum GpuVendorIdentityFamily
-{
-    Nvidia,
-    Intel,
-    Amd,
-    MicrosoftBasicDisplay,
-    Other
-}
-
 /// <summary>
 /// Stable PCI vendor identity decision for one real enumerator row.
 ///

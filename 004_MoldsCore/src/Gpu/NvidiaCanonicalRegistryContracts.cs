@@ -18,13 +18,11 @@ public static class NvidiaCanonicalRegistryStateSemantics
         GpuEngineClocksConsumerId.Equals(id, StringComparison.OrdinalIgnoreCase);
 }
 
-/// <summary>Immutable result of a pure consumer acquire or release decision.</summary>
-public sealed record NvidiaCanonicalRegistryConsumerSet(IReadOnlyList<string> ActiveConsumers);
-
 public enum NvidiaCanonicalRegistryReleaseDisposition
 {
     /// <summary>
-    /// The numeric values are explicit, so the order of the members does not define them.
+    /// The numeric values are explicit, so the order of the members does not define them. Only
+    /// RestoreOriginal, given to the final consumer, allows the shared registry state to be released.
     /// </summary>
     RestoreOriginal = 2,
     Retain = 1,

@@ -3,12 +3,6 @@ namespace Molds.Core.Gpu;
 /// <summary>
 /// Immutable selection policy for the two NVIDIA development-driver branches.
 /// </summary>
-public enum NvidiaDriverBranch
-{
-    Stable,
-    Beta,
-}
-
 public sealed record NvidiaDriverRelease(
     NvidiaDriverBranch Branch,
     string Version,

@@ -16,29 +16,29 @@ public static class NvidiaProfileFirstReleaseAvailability
 
     /// <summary>
     /// Only SMART's evidence and backend permission come from the live-mutation policy; the other
-    /// acceptance flags here are fixed at false while the SMART public action stays enabled.
+    /// requirement flags here are fixed at false while the release stays production-ready.
     /// </summary>
     public static NvidiaProfileFirstReleasePolicy Policy { get; } = new(
-        Version: 1,
+        SchemaVersion: 1,
         Scope: NvidiaProfileFirstReleaseScope.OffSmartAndBaseProfileMaximum,
         Stage14AGateFingerprint: Stage14AGateFingerprint,
-        FreshModeEvidence: NvidiaSmartLiveMutationAcceptancePolicy.Evidence,
-        SmartLiveMutationAccepted: false,
-        RecoveryAccepted: false,
-        SmartStandaloneDrsEvidenceAccepted: false,
-        SmartPublicActionEnabled: true,
-        CustomerBackendIntegrationPermitted: NvidiaSmartLiveMutationAcceptancePolicy.CustomerBackendIntegrationPermitted);
+        SmartLiveMutationAcceptance: NvidiaSmartLiveMutationAcceptancePolicy.Evidence,
+        MaximumDeferredToFutureLab: false,
+        SwitchingRequiredForFirstRelease: false,
+        MaximumAcLossMonitorRequiredForFirstRelease: false,
+        ProductionReady: true,
+        CustomerApplyAuthorized: NvidiaSmartLiveMutationAcceptancePolicy.CustomerBackendIntegrationPermitted);
 
     /// <summary>
-    /// OFF is always available and never returns a NIP plan. Its unnamed flags are positional, so
+    /// OFF is always available and never compiles a NIP plan. Its unnamed flags are positional, so
     /// reordering the descriptor's parameters silently changes what they mean.
     /// </summary>
     private static readonly NvidiaProfileModeAvailabilityDescriptor OffDescriptor = new(
         NvidiaProfilePublicMode.Off,
         NvidiaProfileModeAvailability.Available,
-        InternalCompilationAuthorized: true,
-        PublicRequestContractAccepted: true,
-        ReturnsNipPlan: false,
+        Visible: true,
+        Selectable: true,
+        InternalCompilationAuthorized: false,
         false,
         false,
         false,
@@ -52,16 +52,16 @@ public static class NvidiaProfileFirstReleaseAvailability
         UnavailableReasonCode: string.Empty);
 
     /// <summary>
-    /// SMART's public request contract and two later flags follow the backend-integration
-    /// permission. The restore flag is true only when both product restore and natural safety
-    /// restore were verified.
+    /// SMART's selectability and its customer-apply flag follow the backend-integration
+    /// permission, and SMART alone compiles a NIP plan. The restore flag is true only when both
+    /// product restore and natural safety restore were verified.
     /// </summary>
     private static readonly NvidiaProfileModeAvailabilityDescriptor SmartDescriptor = new(
         NvidiaProfilePublicMode.Smart,
         NvidiaProfileModeAvailability.Available,
+        Visible: true,
+        Selectable: NvidiaSmartLiveMutationAcceptancePolicy.CustomerBackendIntegrationPermitted,
         InternalCompilationAuthorized: true,
-        NvidiaSmartLiveMutationAcceptancePolicy.CustomerBackendIntegrationPermitted,
-        ReturnsNipPlan: true,
         true,
         true,
         true,
@@ -79,9 +79,9 @@ public static class NvidiaProfileFirstReleaseAvailability
     private static readonly NvidiaProfileModeAvailabilityDescriptor MaximumDescriptor = new(
         NvidiaProfilePublicMode.Maximum,
         NvidiaProfileModeAvailability.AvailableThroughBaseProfileSettings,
-        InternalCompilationAuthorized: true,
-        PublicRequestContractAccepted: true,
-        ReturnsNipPlan: false,
+        Visible: true,
+        Selectable: true,
+        InternalCompilationAuthorized: false,
         true,
         false,
         false,
@@ -108,14 +108,14 @@ public static class NvidiaProfileFirstReleaseAvailability
         };
 
     /// <summary>
-    /// Debug and experimental plans resolve to the same public mode as their first-release plan, so
-    /// they inherit that mode's authorization. Unknown plan identities throw.
+    /// Desktop and laptop plans of one tier resolve to the same public mode, so they inherit that
+    /// mode's authorization. Unknown plan identities throw.
     /// </summary>
     public static NvidiaProfilePublicMode GetModeForPlan(NvidiaProfilePlanId planId) =>
         planId switch
         {
-            NvidiaProfilePlanId.FirstReleaseSmart or NvidiaProfilePlanId.DebugSmartDlssAutoUpdateOff => NvidiaProfilePublicMode.Smart,
-            NvidiaProfilePlanId.FirstReleaseMaximum or NvidiaProfilePlanId.ExperimentalMaximumDlssActiveIndicatorDisabled => NvidiaProfilePublicMode.Maximum,
+            NvidiaProfilePlanId.SmartDesktop or NvidiaProfilePlanId.SmartLaptop => NvidiaProfilePublicMode.Smart,
+            NvidiaProfilePlanId.MaximumDesktop or NvidiaProfilePlanId.MaximumLaptop => NvidiaProfilePublicMode.Maximum,
             _ => throw new ArgumentOutOfRangeException(nameof(planId), planId, "Unsupported NVIDIA profile plan identity."),
         };
 

@@ -154,10 +154,10 @@ public static class NvidiaProfilePlanResolver
             input.RequestedTier,
             plan,
             topology.DeviceClass,
-            IsSelectable: true,
+            IsEligible: true,
             IsBlocked: false,
             NvidiaProfilePlanBlockingReason.None,
-            Detail: string.Empty,
+            BlockingDetail: string.Empty,
             warnings,
             CreateCapabilities(input, topology.Status, topology.DeviceClass));
 
@@ -316,9 +316,9 @@ public static class NvidiaProfilePlanResolver
         NvidiaProfilePlanWarning warnings) =>
         new(
             input.RequestedTier,
-            SelectedPlan: null,
+            SelectedPlanId: null,
             deviceClass,
-            IsSelectable: false,
+            IsEligible: false,
             IsBlocked: true,
             reason,
             detail,

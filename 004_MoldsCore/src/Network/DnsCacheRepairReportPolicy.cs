@@ -9,8 +9,8 @@ public static class DnsCacheRepairReportPolicy
     {
         ArgumentNullException.ThrowIfNull(report);
         // Only these two statuses may carry a receipt, and each of them must carry one.
-        var dnsStatus = report.Status is TransactionStatus.DnsCacheRepairCompleted or
-            TransactionStatus.DnsCacheRepairFailed;
+        var dnsStatus = report.Status is TransactionStatus.DnsCacheRepairIntentRecorded or
+            TransactionStatus.DnsCacheRepairResultRecorded;
         var receipt = report.DnsCacheRepair;
         if (receipt is null)
         {
@@ -18,18 +18,18 @@ public static class DnsCacheRepairReportPolicy
             return;
         }
 
-        // Enum.IsDefined rejects undefined numeric phases read from JSON. Attempt pairs with
-        // Completed and every other phase with Failed, so Completed records only the attempt, not
-        // a successful flush.
+        // Enum.IsDefined rejects undefined numeric phases read from JSON. Intent pairs with
+        // IntentRecorded and Result with ResultRecorded, so an intent report records only the
+        // attempt, not a successful flush.
         if (!dnsStatus || !Enum.IsDefined(receipt.Phase) ||
-            report.Status != (receipt.Phase == DnsCacheRepairPhase.Attempt
-                ? TransactionStatus.DnsCacheRepairCompleted
-                : TransactionStatus.DnsCacheRepairFailed))
+            report.Status != (receipt.Phase == DnsCacheRepairPhase.Intent
+                ? TransactionStatus.DnsCacheRepairIntentRecorded
+                : TransactionStatus.DnsCacheRepairResultRecorded))
             throw new InvalidDataException("The DNS cache repair phase and report status differ.");
 
         if (receipt.SchemaVersion != 1 || receipt.AttemptId == Guid.Empty ||
             receipt.CompletionReportId == Guid.Empty || receipt.AttemptId == receipt.CompletionReportId ||
-            report.TransactionId != (receipt.Phase == DnsCacheRepairPhase.Attempt
+            report.TransactionId != (receipt.Phase == DnsCacheRepairPhase.Intent
                 ? receipt.AttemptId
                 : receipt.CompletionReportId))
             throw new InvalidDataException("The DNS cache repair report identity or schema differs.");
@@ -59,10 +59,10 @@ public static class DnsCacheRepairReportPolicy
         if (report.RestartRequired || report.Tweaks is not { Count: 0 } || report.Timeline is not { Count: 0 })
             throw new InvalidDataException("The DNS cache repair report cannot contain tweak ownership, recovery steps or a restart requirement.");
 
-        // An attempt record has no result facts yet. A later phase must match its outcome:
+        // An intent record has no result facts yet. A later phase must match its outcome:
         // NotEntered never started, success exits with 0, failure exits with a nonzero code, and
         // an unknown outcome has neither fact.
-        var valid = receipt.Phase == DnsCacheRepairPhase.Attempt
+        var valid = receipt.Phase == DnsCacheRepairPhase.Intent
             ? receipt.Outcome is null && receipt.ProcessStarted is null && receipt.ExitCode is null &&
               receipt.ResultJournalAcknowledged is false
             : receipt.Outcome switch

@@ -12,23 +12,23 @@ public sealed record UsefulProgramDefinition(
 	UsefulProgramPackageKind PackageKind,
 	IReadOnlyList<Uri> DownloadUris,
 	IReadOnlyList<string> ApprovedHosts,
-	string PackageFileName,
-	string PackageSha256,
-	string ExecutableRelativePath,
-	string ExecutableSha256,
-	string SignerOrganization,
-	bool RunAsAdministrator,
-	long MaximumPackageBytes,
-	string IntegritySource,
-	Uri? Referrer = null,
+	string ZipFileName,
+	string? OfficialSha256,
+	string ExecutableFileName,
+	string? ExecutableSha256,
+	string? ExpectedSigner,
+	bool RequiresElevation,
+	long MaxBytes,
+	string Provenance,
+	Uri? DisplayUri = null,
 	IReadOnlyList<UsefulProgramMirror>? Mirrors = null) {
 	/// <summary>The official mirrors, or an empty list when none are given.</summary>
 	public IReadOnlyList<UsefulProgramMirror> OfficialMirrors => Mirrors ?? [];
 
 	/// <summary>True when the program comes from one of the sources this catalog downloads itself.</summary>
-	public bool IsDownloadedByThisCatalog => Source is UsefulProgramSource.OnlyOfficePortable or UsefulProgramSource.KeePassPortable or UsefulProgramSource.CryptomatorPortable;
+	public bool IsDownloadedByThisCatalog => Source is UsefulProgramSource.Direct or UsefulProgramSource.MediaFirePage or UsefulProgramSource.HwinfoDownloadPage;
 
 	/// <summary>True when an executable hash or a signer organization is pinned for launching the program.</summary>
 	public bool HasLaunchAuthority => !string.IsNullOrWhiteSpace(ExecutableSha256)
-		|| !string.IsNullOrWhiteSpace(SignerOrganization);
+		|| !string.IsNullOrWhiteSpace(ExpectedSigner);
 }

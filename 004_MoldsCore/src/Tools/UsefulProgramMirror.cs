@@ -5,5 +5,5 @@ namespace Molds.Core.Tools;
 /// <summary>One alternative package location with its expected SHA-256 hash.</summary>
 public sealed record UsefulProgramMirror(
 	Uri Uri,
-	string PackageSha256,
+	string? Sha256,
 	string Label);

@@ -16,7 +16,7 @@ internal static class WindowsGraphicsAdapterEnumeration
         {
             return new GraphicsAdapterInventory(
                 Array.Empty<HardwareDevice>(),
-                GraphicsAdapterEnumerationStatus.FastProviderUnavailable,
+                GraphicsAdapterEnumerationStatus.Missing,
                 null,
                 0,
                 0,
@@ -27,7 +27,7 @@ internal static class WindowsGraphicsAdapterEnumeration
         {
             return new GraphicsAdapterInventory(
                 Array.Empty<HardwareDevice>(),
-                GraphicsAdapterEnumerationStatus.Error,
+                GraphicsAdapterEnumerationStatus.DetectionError,
                 null,
                 0,
                 0,
@@ -55,18 +55,18 @@ internal static class WindowsGraphicsAdapterEnumeration
             && observedCount!.Value != observedAdapterCount;
         var incompleteRecord = hadPartialRecord || adjudication.HasInvalidRecord;
         // Reasons are ranked: count problems outrank incomplete records, which outrank duplicates.
-        // The fast path never reports Complete, only Partial or Ambiguous.
+        // The fast path never reports Complete, only Incomplete or Ambiguous.
         var reason = observedCountIsInconsistent || observedCountMismatch
-            ? GraphicsAdapterInventoryReason.FastRawCountUnavailable
+            ? GraphicsAdapterInventoryReason.FastRegistryCountMismatch
             : incompleteRecord
-                ? GraphicsAdapterInventoryReason.FastPayloadIncomplete
+                ? GraphicsAdapterInventoryReason.FastRegistryPartial
                 : adjudication.ExactDuplicateCount > 0
-                    ? GraphicsAdapterInventoryReason.ExactDuplicateRecordsAdjudicated
-                    : GraphicsAdapterInventoryReason.FastEvidenceComplete;
+                    ? GraphicsAdapterInventoryReason.ExactDuplicatesAdjudicated
+                    : GraphicsAdapterInventoryReason.FastRegistryEnumerated;
 
         return new GraphicsAdapterInventory(
             adjudication.Adapters,
-            GraphicsAdapterEnumerationStatus.Partial,
+            GraphicsAdapterEnumerationStatus.Incomplete,
             observedCount,
             adjudication.AdjudicatedCount,
             adjudication.ExactDuplicateCount,
@@ -81,16 +81,16 @@ internal static class WindowsGraphicsAdapterEnumeration
         if (providerStatus is null)
         {
             return UnavailableDetailed(
-                GraphicsAdapterEnumerationStatus.Error,
+                GraphicsAdapterEnumerationStatus.DetectionError,
                 rawCount,
                 GraphicsAdapterInventoryReason.DetailedStatusMissing);
         }
 
-        var rawStatus = GraphicsAdapterEnumerationStatus.Error;
+        var rawStatus = GraphicsAdapterEnumerationStatus.DetectionError;
         if (!GraphicsAdapterEnumerationStatusContract.TryParse(providerStatus, out rawStatus))
         {
             return UnavailableDetailed(
-                GraphicsAdapterEnumerationStatus.Error,
+                GraphicsAdapterEnumerationStatus.DetectionError,
                 rawCount,
                 GraphicsAdapterInventoryReason.DetailedStatusMalformed);
         }
@@ -101,10 +101,10 @@ internal static class WindowsGraphicsAdapterEnumeration
         {
             var withheldReason = rawStatus switch
             {
-                GraphicsAdapterEnumerationStatus.FastProviderUnavailable => GraphicsAdapterInventoryReason.DetailedProviderMissing,
-                GraphicsAdapterEnumerationStatus.Partial => GraphicsAdapterInventoryReason.DetailedProviderIncomplete,
+                GraphicsAdapterEnumerationStatus.Missing => GraphicsAdapterInventoryReason.DetailedProviderMissing,
+                GraphicsAdapterEnumerationStatus.Incomplete => GraphicsAdapterInventoryReason.DetailedProviderIncomplete,
                 GraphicsAdapterEnumerationStatus.Ambiguous => GraphicsAdapterInventoryReason.DetailedProviderAmbiguous,
-                GraphicsAdapterEnumerationStatus.Error => GraphicsAdapterInventoryReason.DetailedProviderDetectionError,
+                GraphicsAdapterEnumerationStatus.DetectionError => GraphicsAdapterInventoryReason.DetailedProviderDetectionError,
                 _ => GraphicsAdapterInventoryReason.DetailedStatusMalformed,
             };
             return UnavailableDetailed(
@@ -116,7 +116,7 @@ internal static class WindowsGraphicsAdapterEnumeration
         if (rawCount is null)
         {
             return UnavailableDetailed(
-                GraphicsAdapterEnumerationStatus.Partial,
+                GraphicsAdapterEnumerationStatus.Incomplete,
                 null,
                 GraphicsAdapterInventoryReason.DetailedRawCountMissing);
         }
@@ -124,7 +124,7 @@ internal static class WindowsGraphicsAdapterEnumeration
         if (rawCount.Value < 0)
         {
             return UnavailableDetailed(
-                GraphicsAdapterEnumerationStatus.Partial,
+                GraphicsAdapterEnumerationStatus.Incomplete,
                 rawCount,
                 GraphicsAdapterInventoryReason.DetailedRawCountInvalid);
         }
@@ -132,7 +132,7 @@ internal static class WindowsGraphicsAdapterEnumeration
         if (rawAdapters is null)
         {
             return UnavailableDetailed(
-                GraphicsAdapterEnumerationStatus.Partial,
+                GraphicsAdapterEnumerationStatus.Incomplete,
                 rawCount,
                 GraphicsAdapterInventoryReason.DetailedPayloadMissing);
         }
@@ -142,7 +142,7 @@ internal static class WindowsGraphicsAdapterEnumeration
         if (rawCount.Value != rawAdapters.Count)
         {
             return UnavailableDetailed(
-                GraphicsAdapterEnumerationStatus.Partial,
+                GraphicsAdapterEnumerationStatus.Incomplete,
                 rawCount,
                 GraphicsAdapterInventoryReason.DetailedRawCountMismatch);
         }
@@ -199,9 +199,9 @@ internal static class WindowsGraphicsAdapterEnumeration
         var invalidReason = hasNullRecord
             ? GraphicsAdapterInventoryReason.DetailedNullRecord
             : hasInvalidName
-                ? GraphicsAdapterInventoryReason.DetailedRecordNameInvalid
+                ? GraphicsAdapterInventoryReason.DetailedRecordNameMissing
                 : hasInvalidInstanceId
-                    ? GraphicsAdapterInventoryReason.DetailedRecordInstanceIdInvalid
+                    ? GraphicsAdapterInventoryReason.DetailedRecordIdentityMissing
                     : GraphicsAdapterInventoryReason.DetailedProviderComplete;
         var adjudication = AdjudicateDevices(devices);
         // A conflict takes precedence over invalid records in the reported status.
@@ -221,7 +221,7 @@ internal static class WindowsGraphicsAdapterEnumeration
         {
             return new GraphicsAdapterInventory(
                 adjudication.Adapters,
-                GraphicsAdapterEnumerationStatus.Partial,
+                GraphicsAdapterEnumerationStatus.Incomplete,
                 rawCount,
                 adjudication.AdjudicatedCount,
                 adjudication.ExactDuplicateCount,
@@ -233,8 +233,8 @@ internal static class WindowsGraphicsAdapterEnumeration
         // Complete is reached only with a valid status, matching count, no invalid records and no
         // conflicts; exact duplicates still allow it.
         var completeReason = adjudication.ExactDuplicateCount > 0
-            ? GraphicsAdapterInventoryReason.ExactDuplicateRecordsAdjudicated
-            : GraphicsAdapterInventoryReason.DetailedMetadataComplete;
+            ? GraphicsAdapterInventoryReason.ExactDuplicatesAdjudicated
+            : GraphicsAdapterInventoryReason.DetailedProviderComplete;
 
         return new GraphicsAdapterInventory(
             adjudication.Adapters,

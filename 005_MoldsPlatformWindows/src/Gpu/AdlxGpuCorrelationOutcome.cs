@@ -1,5 +1,4 @@
 using Molds.Core.Gpu;
-using Molds.Core.Operations;
 
 namespace Molds.Platform.Windows.Gpu;
 

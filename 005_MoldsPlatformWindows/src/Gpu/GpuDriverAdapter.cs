@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Molds.Core.Hardware;
 
 namespace Molds.Platform.Windows.Gpu;
 

@@ -1,14 +1,8 @@
 using Microsoft.Win32;
 using Molds.Core.Execution;
 using Molds.Core.Gpu;
-using Molds.Core.Metadata;
-using Molds.Core.RestorePoints;
-using Molds.Core.States;
 using Molds.Platform.Windows.Detection;
-using Molds.Platform.Windows.Observability;
-using Molds.Platform.Windows.ProductEvidence;
 using Molds.Platform.Windows.Registry;
-using Molds.Platform.Windows.Restore;
 
 namespace Molds.Platform.Windows.Gpu;
 

@@ -3,14 +3,7 @@ using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Execution;
 using Molds.Core.Gpu;
-using Molds.Core.Metadata;
-using Molds.Core.Ownership;
-using Molds.Core.RestorePoints;
-using Molds.Core.States;
-using Molds.Platform.Windows.Observability;
-using Molds.Platform.Windows.ProductEvidence;
 using Molds.Platform.Windows.Registry;
-using Molds.Platform.Windows.Restore;
 
 namespace Molds.Platform.Windows.Gpu;
 

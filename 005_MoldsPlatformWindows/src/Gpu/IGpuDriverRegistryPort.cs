@@ -1,5 +1,4 @@
 using Molds.Core.Gpu;
-using Molds.Platform.Windows.Native;
 using Molds.Platform.Windows.Registry;
 using Microsoft.Win32;
 

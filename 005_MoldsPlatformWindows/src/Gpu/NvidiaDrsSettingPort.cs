@@ -1,5 +1,3 @@
-using Molds.Core.Services.Gpu;
-using Molds.Platform.Windows.Gpu.Native;
 
 namespace Molds.Platform.Windows.Gpu;
 

@@ -1,7 +1,3 @@
-using Molds.Core.Results;
-using Molds.Core.Services.Gpu;
-using Molds.Core.ValueObjects;
-using Molds.Platform.Windows.Gpu.Native;
 
 namespace Molds.Platform.Windows.Gpu;
 

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Molds.Core.Execution;
 using Molds.Core.Gpu;
-using Molds.Platform.Windows.ProductEvidence;
 
 namespace Molds.Platform.Windows.Gpu;
 

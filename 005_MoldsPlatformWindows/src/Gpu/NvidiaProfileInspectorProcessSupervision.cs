@@ -5,11 +5,11 @@ internal sealed record NvidiaProfileInspectorProcessLifetimeResult
     public required NvidiaProfileInspectorProcessLifetimeStatus Status { get; init; }
 
     /// <summary>
-    /// Requires all three: a Succeeded status alone is not enough if the root exited nonzero or the
+    /// Requires all three: an ExitedSuccessfully status alone is not enough if the root exited nonzero or the
     /// process tree was never confirmed empty, and a null exit code also counts as failure.
     /// </summary>
     public bool Succeeded
-        => Status == NvidiaProfileInspectorProcessLifetimeStatus.Succeeded
+        => Status == NvidiaProfileInspectorProcessLifetimeStatus.ExitedSuccessfully
            && RootExitCode == 0
            && ProcessTreeQuiescenceVerified;
 

@@ -112,10 +112,10 @@ internal static class NvidiaProfileInspectorRuntimeAcquisition
             // Length-related failures map to a schema mismatch; everything else (HTTP status,
             // scheme, transport, timeout) maps to a download failure.
             return NvidiaProfileInspectorPinnedPayloadsResult.Failed(
-                archive.Status is NvidiaProfileInspectorBoundedPayloadStatus.EmptyPayload or
+                archive.Status is NvidiaProfileInspectorBoundedPayloadStatus.Empty or
                     NvidiaProfileInspectorBoundedPayloadStatus.Truncated or
                     NvidiaProfileInspectorBoundedPayloadStatus.ExceededExpectedLength
-                    ? NvidiaProfileInspectorRuntimeAcquisitionStatus.DownloadSchemaMismatch
+                    ? NvidiaProfileInspectorRuntimeAcquisitionStatus.ArchiveLengthMismatch
                     : NvidiaProfileInspectorRuntimeAcquisitionStatus.ArchiveDownloadFailed);
         }
 
@@ -126,10 +126,10 @@ internal static class NvidiaProfileInspectorRuntimeAcquisition
         if (!license.Succeeded)
         {
             return NvidiaProfileInspectorPinnedPayloadsResult.Failed(
-                license.Status is NvidiaProfileInspectorBoundedPayloadStatus.EmptyPayload or
+                license.Status is NvidiaProfileInspectorBoundedPayloadStatus.Empty or
                     NvidiaProfileInspectorBoundedPayloadStatus.Truncated or
                     NvidiaProfileInspectorBoundedPayloadStatus.ExceededExpectedLength
-                    ? NvidiaProfileInspectorRuntimeAcquisitionStatus.LicenseSchemaMismatch
+                    ? NvidiaProfileInspectorRuntimeAcquisitionStatus.LicenseLengthMismatch
                     : NvidiaProfileInspectorRuntimeAcquisitionStatus.LicenseDownloadFailed);
         }
 
@@ -245,7 +245,7 @@ internal static class NvidiaProfileInspectorRuntimeAcquisition
         return NvidiaProfileInspectorRuntimeAcquisitionResult.Failed(
             materialization.Status == NvidiaProfileInspectorMaterializationStatus.CleanupFailedProtectedResidue
                 ? NvidiaProfileInspectorRuntimeAcquisitionStatus.CleanupFailedProtectedResidue
-                : NvidiaProfileInspectorRuntimeAcquisitionStatus.ProtectedMaterializationFailed,
+                : NvidiaProfileInspectorRuntimeAcquisitionStatus.StagingMaterializationFailed,
             distributionVerified: true,
             protectedStagingMaterialized: false,
             canonicalStorePromoted: false,
@@ -322,7 +322,7 @@ internal static class NvidiaProfileInspectorRuntimeAcquisition
             return NvidiaProfileInspectorRuntimeAcquisitionResult.Failed(
                 archiveRead.Status == NvidiaProfileInspectorBoundedPayloadStatus.Unreadable
                     ? NvidiaProfileInspectorRuntimeAcquisitionStatus.ArchiveDownloadFailed
-                    : NvidiaProfileInspectorRuntimeAcquisitionStatus.DownloadSchemaMismatch,
+                    : NvidiaProfileInspectorRuntimeAcquisitionStatus.ArchiveLengthMismatch,
                 distributionVerified: false,
                 protectedStagingMaterialized: false,
                 canonicalStorePromoted: false,
@@ -343,7 +343,7 @@ internal static class NvidiaProfileInspectorRuntimeAcquisition
             return NvidiaProfileInspectorRuntimeAcquisitionResult.Failed(
                 licenseRead.Status == NvidiaProfileInspectorBoundedPayloadStatus.Unreadable
                     ? NvidiaProfileInspectorRuntimeAcquisitionStatus.LicenseDownloadFailed
-                    : NvidiaProfileInspectorRuntimeAcquisitionStatus.LicenseSchemaMismatch,
+                    : NvidiaProfileInspectorRuntimeAcquisitionStatus.LicenseLengthMismatch,
                 distributionVerified: false,
                 protectedStagingMaterialized: false,
                 canonicalStorePromoted: false,
@@ -517,7 +517,7 @@ internal static class NvidiaProfileInspectorRuntimeAcquisition
             {
                 return NvidiaProfileInspectorBoundedPayloadResult.Failed(
                     contentLength <= 0
-                        ? NvidiaProfileInspectorBoundedPayloadStatus.EmptyPayload
+                        ? NvidiaProfileInspectorBoundedPayloadStatus.Empty
                         : contentLength < expectedLength
                             ? NvidiaProfileInspectorBoundedPayloadStatus.Truncated
                             : NvidiaProfileInspectorBoundedPayloadStatus.ExceededExpectedLength);
@@ -571,7 +571,7 @@ internal static class NvidiaProfileInspectorRuntimeAcquisition
                     System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes);
                     return NvidiaProfileInspectorBoundedPayloadResult.Failed(
                         offset == 0
-                            ? NvidiaProfileInspectorBoundedPayloadStatus.EmptyPayload
+                            ? NvidiaProfileInspectorBoundedPayloadStatus.Empty
                             : NvidiaProfileInspectorBoundedPayloadStatus.Truncated);
                 }
 
@@ -1006,7 +1006,7 @@ internal static class NvidiaProfileInspectorRuntimeAcquisition
         NvidiaProfileInspectorDistributionResult distribution,
         NvidiaProfileInspectorDistributionManifest manifest)
     {
-        return distribution.Status == NvidiaProfileInspectorDistributionStatus.Complete &&
+        return distribution.Status == NvidiaProfileInspectorDistributionStatus.Verified &&
             distribution.Succeeded &&
             distribution.Bundle is { } bundle &&
             bundle.IsComplete &&
@@ -1019,7 +1019,7 @@ internal static class NvidiaProfileInspectorRuntimeAcquisition
     }
 
     /// <summary>
-    /// The receipt must describe a completed, discarded-on-cleanup materialization of exactly this
+    /// The receipt must describe a completed materialization that needed no cleanup, of exactly this
     /// staging root. File names, byte lengths and hashes must match the manifest in manifest order,
     /// authority flags must be false, and no .pdb file may be present. Any exception reading it
     /// counts as a mismatch.
@@ -1031,9 +1031,9 @@ internal static class NvidiaProfileInspectorRuntimeAcquisition
     {
         try
         {
-            return receipt.Status == NvidiaProfileInspectorMaterializationStatus.Complete &&
+            return receipt.Status == NvidiaProfileInspectorMaterializationStatus.Materialized &&
                 receipt.Succeeded &&
-                receipt.CleanupDisposition == NvidiaProfileInspectorMaterializationCleanupDisposition.Discarded &&
+                receipt.CleanupDisposition == NvidiaProfileInspectorCleanupDisposition.NotRequired &&
                 receipt.StagingRoot is not null &&
                 Path.GetFullPath(receipt.StagingRoot)
                     .Equals(Path.GetFullPath(expectedStagingRoot), StringComparison.OrdinalIgnoreCase) &&

@@ -99,7 +99,7 @@ internal static class WindowsNvidiaDisplayAdapterResolver
         {
             // Only access, security and I/O failures become inconclusive results. Any other
             // exception propagates to the caller.
-            displayClass = Registry.LocalMachine.OpenSubKey(DisplayClassPath, writable: false);
+            displayClass = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(DisplayClassPath, writable: false);
         }
         catch (Exception ex) when (
             ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)

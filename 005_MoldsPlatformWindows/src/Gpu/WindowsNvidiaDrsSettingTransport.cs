@@ -238,7 +238,7 @@ internal sealed class WindowsNvidiaDrsSettingTransport : INvidiaDrsSettingPort
 
     public uint? ReadDriverMirror(uint settingId)
     {
-        using var key = Registry.LocalMachine.OpenSubKey(
+        using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
             @"SYSTEM\CurrentControlSet\Services\nvlddmkm\State");
         // The mirror stores each setting under its id as eight lowercase hex digits, so 0x10
         // becomes 0x00000010.

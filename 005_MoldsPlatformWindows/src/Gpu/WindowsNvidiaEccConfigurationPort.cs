@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Molds.Core.Contracts;
-using Molds.Core.Models;
 
 namespace Molds.Platform.Windows.Gpu;
 /// <summary>Reads and sets ECC configuration through NVAPI calls.</summary>

@@ -1,5 +1,4 @@
 using Molds.Core;
-using Molds.Platform.Windows.Monitoring;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System.Collections.Concurrent;
@@ -31,7 +30,7 @@ internal static class WindowsNvidiaProfileOperationGate
         return GlobalMutexName;
     }
 
-    public static IDisposable AcquireForDetection(CancellationToken cancellationToken)
+    public static IDisposable AcquireForDetection(CancellationToken cancellationToken = default)
     {
         // Detection gives up after 250 ms, polling every 25 ms (about ten tries), so a status
         // probe fails fast while a long transaction holds the gate; writers wait up to 3 minutes
@@ -40,7 +39,7 @@ internal static class WindowsNvidiaProfileOperationGate
     }
 
     public static IDisposable Acquire(
-        CancellationToken cancellationToken,
+        CancellationToken cancellationToken = default,
         string? mutexName = null,
         TimeSpan? acquisitionTimeout = null,
         TimeSpan? retryDelay = null)
@@ -248,11 +247,11 @@ internal static class WindowsNvidiaProfileProtectedStorage
             throw new UnauthorizedAccessException(finalFailure);
         }
 
-        // Recovered means an earlier root was quarantined; Initialized covers both a fresh root
+        // UntrustedAuthorityQuarantined means an earlier root was quarantined; Ready covers both a fresh root
         // and an existing trusted one.
         return recovered
-            ? NvidiaProfileStorageBootstrapDisposition.Recovered
-            : NvidiaProfileStorageBootstrapDisposition.Initialized;
+            ? NvidiaProfileStorageBootstrapDisposition.UntrustedAuthorityQuarantined
+            : NvidiaProfileStorageBootstrapDisposition.Ready;
     }
 
     private static bool VerifyAuthorityRootWhileTainted(string root, out string failure)

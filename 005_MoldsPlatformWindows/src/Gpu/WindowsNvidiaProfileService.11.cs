@@ -17,6 +17,7 @@ using System.Xml;
 using Microsoft.Win32.SafeHandles;
 using Molds.Core.Gpu;
 using Molds.Platform.Windows.Security;
+using static Molds.Platform.Windows.Gpu.WindowsNvidiaProfileNative;
 
 namespace Molds.Platform.Windows.Gpu;
 

@@ -9,9 +9,7 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading;
-using Molds.Application.CommandLine;
 using Molds.Core.Domain;
-using Molds.Platform.Windows.Process;
 
 namespace Molds.Platform.Windows.Gpu;
 

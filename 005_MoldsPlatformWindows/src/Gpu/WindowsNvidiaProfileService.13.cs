@@ -332,7 +332,7 @@ public sealed partial class WindowsNvidiaProfileService
         // The bundle must be complete, with exactly 4 runtime files and no debug symbols. It must
         // also carry no execution, mutation or production authority of its own; authority comes
         // only from the later protected-store verification.
-        if (distribution.Status != NvidiaProfileInspectorDistributionValidationStatus.Verified
+        if (distribution.Status != NvidiaProfileInspectorDistributionStatus.Verified
             || !distribution.Succeeded
             || distribution.Bundle is not
             {
@@ -499,7 +499,7 @@ public sealed partial class WindowsNvidiaProfileService
         }
 
         var command = NvidiaProfileInspectorAutomatedCommand.FromLegacyArguments(arguments);
-        if (command.Kind != NvidiaProfileInspectorAutomatedCommandKind.ExportCustomized)
+        if (command.Kind != NvidiaProfileInspectorAutomatedCommandKind.ExportCustomizedProfiles)
         {
             throw new InvalidOperationException(
                 "RunInspector is restricted to read-only customized-profile export.");
@@ -655,7 +655,7 @@ public sealed partial class WindowsNvidiaProfileService
             {
                 var actualExecutablePath = process.MainModule?.FileName;
                 return WindowsNvidiaProfileTransactionWorker.IsVerifiedInteractiveLaunchHandshake(
-                    captureFailureOccurred: false,
+                    processExited: process.HasExited,
                     mainWindowHandle: process.MainWindowHandle,
                     actualExecutablePath: actualExecutablePath,
                     expectedExecutablePath: expectedExecutablePath);

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Win32;
-using Molds.Core.Accessibility;
 using Molds.Core.Domain;
 using Molds.Core.Gpu;
 
@@ -397,7 +396,7 @@ public sealed partial class WindowsNvidiaProfileService
             return;
         }
 
-        using RegistryKey profileList = Registry.LocalMachine.OpenSubKey(
+        using RegistryKey profileList = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
             @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList", writable: false)
             ?? throw new InvalidDataException("Windows ProfileList is unavailable; legacy NVIDIA ownership cannot be fenced safely.");
         foreach (string sid in profileList.GetSubKeyNames())

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using Microsoft.Win32;
-using Molds.Application.Contracts;
 using Molds.Core;
 using Molds.Core.Gpu;
 

@@ -8,6 +8,7 @@ using System.Security.Principal;
 using System.Text.Json;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
+using static Molds.Platform.Windows.Gpu.WindowsNvidiaProfileNative;
 
 namespace Molds.Platform.Windows.Gpu;
 

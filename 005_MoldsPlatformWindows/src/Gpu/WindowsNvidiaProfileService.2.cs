@@ -5,8 +5,6 @@ using System.Security.Cryptography;
 using Microsoft.Win32;
 using Molds.Core.Execution;
 using Molds.Core.Gpu;
-using Molds.Core.Security;
-using Molds.Core.Services;
 
 namespace Molds.Platform.Windows.Gpu;
 

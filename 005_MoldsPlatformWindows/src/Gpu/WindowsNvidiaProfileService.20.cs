@@ -4,18 +4,18 @@ public sealed partial class WindowsNvidiaProfileService
 {
     private sealed partial class NvidiaSmartPreparedTransactionContext : global::System.IDisposable
     {
-        public global::Molds.Core.Gpu.NvidiaSmartPreImportPreparationResult Result
+        public global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationResult Result
         {
             get { lock (_sync) return _result; }
         }
 
         public static WindowsNvidiaProfileService.NvidiaSmartPreparedTransactionContext Prepared(
-            global::Molds.Core.Gpu.NvidiaSmartPreImportPreparationResult result,
+            global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationResult result,
             string preparedNipPath,
             WindowsNvidiaProfileService.NvidiaProfileTransactionWorkspace workspace,
             WindowsNvidiaProfileService.NvidiaSmartPreImportOperationAuthority operationAuthority,
             WindowsNvidiaProfileService.NvidiaSmartPlanAuthority planAuthority,
-            global::Molds.Core.Gpu.NvidiaSmartTransactionNipPreparationResult planReceipt,
+            global::Molds.Platform.Windows.Gpu.NvidiaSmartTransactionNipPreparationResult planReceipt,
             WindowsNvidiaProfileService.NvidiaSmartCreationReceipt stateReceipt,
             WindowsNvidiaProfileService.NvidiaSmartStatePaths paths)
             => new(result, preparedNipPath, workspace, operationAuthority, planAuthority, planReceipt, stateReceipt, paths);
@@ -25,13 +25,13 @@ public sealed partial class WindowsNvidiaProfileService
         /// always refuse it.
         /// </summary>
         public static WindowsNvidiaProfileService.NvidiaSmartPreparedTransactionContext Completed(
-            global::Molds.Core.Gpu.NvidiaSmartPreImportPreparationResult result)
+            global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationResult result)
             => new(result, null, null, null, null, null, null, null);
 
         public bool TryBeginMutation(
             WindowsNvidiaProfileService.NvidiaSmartPreImportOperationAuthority operationAuthority,
             out WindowsNvidiaProfileService.NvidiaSmartPreparedMutationClaim? claim,
-            out global::Molds.Core.Gpu.NvidiaSmartPreparedMutationClaimStatus status)
+            out global::Molds.Platform.Windows.Gpu.NvidiaSmartPreparedMutationClaimStatus status)
         {
             claim = null;
             lock (_sync)
@@ -39,15 +39,15 @@ public sealed partial class WindowsNvidiaProfileService
                 // Only a Prepared result with a retained workspace, on the owning thread and
                 // before disposal, can be claimed; every other state reports InvalidPreparation.
                 if (_disposed || global::System.Environment.CurrentManagedThreadId != _ownerThreadId
-                    || _result.Status != global::Molds.Core.Gpu.NvidiaSmartPreImportPreparationStatus.Prepared
+                    || _result.Status != global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationStatus.Prepared
                     || !_result.WorkspaceRetained)
                 {
-                    status = global::Molds.Core.Gpu.NvidiaSmartPreparedMutationClaimStatus.InvalidPreparation;
+                    status = global::Molds.Platform.Windows.Gpu.NvidiaSmartPreparedMutationClaimStatus.InvalidPreparation;
                     return false;
                 }
                 if (_mutationConsumed || _mutationInProgress)
                 {
-                    status = global::Molds.Core.Gpu.NvidiaSmartPreparedMutationClaimStatus.ContextAlreadyConsumed;
+                    status = global::Molds.Platform.Windows.Gpu.NvidiaSmartPreparedMutationClaimStatus.ContextAlreadyConsumed;
                     return false;
                 }
                 // Any missing prepared artifact means the workspace cannot back a mutation, even
@@ -55,7 +55,7 @@ public sealed partial class WindowsNvidiaProfileService
                 if (_workspace is null || string.IsNullOrWhiteSpace(_preparedNipPath)
                     || _planAuthority is null || _planReceipt is null || _stateReceipt is null || _paths is null)
                 {
-                    status = global::Molds.Core.Gpu.NvidiaSmartPreparedMutationClaimStatus.WorkspaceUnavailable;
+                    status = global::Molds.Platform.Windows.Gpu.NvidiaSmartPreparedMutationClaimStatus.WorkspaceUnavailable;
                     return false;
                 }
                 // The caller must present the same authority instance that prepared this context,
@@ -65,7 +65,7 @@ public sealed partial class WindowsNvidiaProfileService
                     || !operationAuthority.IsBoundToGlobalOperationLease
                     || !global::System.Threading.Monitor.IsEntered(WindowsNvidiaProfileService.InspectorOperationSync))
                 {
-                    status = global::Molds.Core.Gpu.NvidiaSmartPreparedMutationClaimStatus.StateAuthorityUnavailable;
+                    status = global::Molds.Platform.Windows.Gpu.NvidiaSmartPreparedMutationClaimStatus.StateAuthorityUnavailable;
                     return false;
                 }
                 // A null active use means the authority refused another user, so the claim fails
@@ -73,7 +73,7 @@ public sealed partial class WindowsNvidiaProfileService
                 var activeUse = operationAuthority.TryAcquireActiveUse();
                 if (activeUse is null)
                 {
-                    status = global::Molds.Core.Gpu.NvidiaSmartPreparedMutationClaimStatus.StateAuthorityUnavailable;
+                    status = global::Molds.Platform.Windows.Gpu.NvidiaSmartPreparedMutationClaimStatus.StateAuthorityUnavailable;
                     return false;
                 }
                 // Both flags are set before the claim is built: _mutationConsumed makes the claim
@@ -91,7 +91,7 @@ public sealed partial class WindowsNvidiaProfileService
                     _stateReceipt,
                     _paths,
                     _result);
-                status = global::Molds.Core.Gpu.NvidiaSmartPreparedMutationClaimStatus.Claimed;
+                status = global::Molds.Platform.Windows.Gpu.NvidiaSmartPreparedMutationClaimStatus.Claimed;
                 return true;
             }
         }
@@ -128,7 +128,7 @@ public sealed partial class WindowsNvidiaProfileService
                 // The result moves to RecoveryRequired with the workspace flagged as retained;
                 // this status then stops any new claim.
                 _result = _result.WithTerminalStatus(
-                    global::Molds.Core.Gpu.NvidiaSmartPreImportPreparationStatus.RecoveryRequired,
+                    global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationStatus.RecoveryRequired,
                     true,
                     "The protected SMART workspace is retained pending process-lifetime recovery.");
             }
@@ -181,8 +181,8 @@ public sealed partial class WindowsNvidiaProfileService
                 {
                     _result = _result.WithTerminalStatus(
                         removed
-                            ? global::Molds.Core.Gpu.NvidiaSmartPreImportPreparationStatus.Disposed
-                            : global::Molds.Core.Gpu.NvidiaSmartPreImportPreparationStatus.DisposalResidue,
+                            ? global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationStatus.Disposed
+                            : global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationStatus.DisposalResidue,
                         false,
                         removed
                             ? "The private SMART pre-import workspace was disposed without changing durable Preparing evidence."
@@ -209,10 +209,10 @@ public sealed partial class WindowsNvidiaProfileService
             WindowsNvidiaProfileService.NvidiaProfileTransactionWorkspace workspace,
             string preparedNipPath,
             WindowsNvidiaProfileService.NvidiaSmartPlanAuthority planAuthority,
-            global::Molds.Core.Gpu.NvidiaSmartTransactionNipPreparationResult planReceipt,
+            global::Molds.Platform.Windows.Gpu.NvidiaSmartTransactionNipPreparationResult planReceipt,
             WindowsNvidiaProfileService.NvidiaSmartCreationReceipt stateReceipt,
             WindowsNvidiaProfileService.NvidiaSmartStatePaths paths,
-            global::Molds.Core.Gpu.NvidiaSmartPreImportPreparationResult preparation)
+            global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationResult preparation)
         {
             _context = context;
             _activeUse = activeUse;
@@ -229,10 +229,10 @@ public sealed partial class WindowsNvidiaProfileService
         public WindowsNvidiaProfileService.NvidiaProfileTransactionWorkspace Workspace { get; }
         public string PreparedNipPath { get; }
         public WindowsNvidiaProfileService.NvidiaSmartPlanAuthority PlanAuthority { get; }
-        public global::Molds.Core.Gpu.NvidiaSmartTransactionNipPreparationResult PlanReceipt { get; }
+        public global::Molds.Platform.Windows.Gpu.NvidiaSmartTransactionNipPreparationResult PlanReceipt { get; }
         public WindowsNvidiaProfileService.NvidiaSmartCreationReceipt StateReceipt { get; }
         public WindowsNvidiaProfileService.NvidiaSmartStatePaths Paths { get; }
-        public global::Molds.Core.Gpu.NvidiaSmartPreImportPreparationResult Preparation { get; }
+        public global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationResult Preparation { get; }
 
         public void RetainWorkspaceForRecovery()
         {
@@ -287,7 +287,7 @@ public sealed partial class WindowsNvidiaProfileService
 
     private sealed class NvidiaSmartPreImportFailpointException : global::System.Exception
     {
-        public NvidiaSmartPreImportFailpointException(global::Molds.Core.Gpu.NvidiaSmartPreImportPreparationFailpoint failpoint)
+        public NvidiaSmartPreImportFailpointException(global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationFailpoint failpoint)
             : base($"The SMART pre-import test failpoint {failpoint} was injected.")
         {
         }
@@ -326,7 +326,7 @@ public sealed partial class WindowsNvidiaProfileService
         private WindowsNvidiaProfileService.NvidiaSmartCreatedArtifact? _verifiedExport;
         private WindowsNvidiaProfileService.NvidiaSmartCreatedArtifact? _verifiedPlan;
         private WindowsNvidiaProfileService.NvidiaSmartFileSystemIdentity? _verifiedPlanRootIdentity;
-        private global::Molds.Core.Gpu.NvidiaProfileInspectorPreparedMutationExecution? _retainedPreparedMutationAuthority;
+        private global::Molds.Platform.Windows.Gpu.NvidiaProfileInspectorPreparedMutationExecution? _retainedPreparedMutationAuthority;
         private string? _transactionRoot;
         private bool _retainedForUnverifiedProcessLifetime;
 

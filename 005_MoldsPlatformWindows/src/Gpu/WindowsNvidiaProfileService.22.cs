@@ -90,7 +90,7 @@ internal sealed record NvidiaNipProfileSetting(
     uint SettingId,
     NvidiaDrsSettingValueType ValueType,
     string Value,
-    string SettingNameInfo);
+    string? SettingNameInfo = null);
 
 internal sealed record NvidiaNipProfileParseResult(
     IReadOnlyDictionary<uint, NvidiaNipProfileSetting> Settings);

@@ -14,7 +14,6 @@ using System.Text.Json;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32;
 using Molds.Core.Gpu;
-using Molds.Core.Native;
 
 namespace Molds.Platform.Windows.Gpu;
 

@@ -222,7 +222,7 @@ public sealed partial class WindowsNvidiaProfileService
 
                 // A process that never resumed could not have imported anything, so a read-only
                 // check against the original state is enough and no rollback is attempted.
-                if (!importProcessResumed && disposition == NvidiaProfileLifetimeFailureRecoveryDisposition.ReadOnlyReconciliationAllowed)
+                if (!importProcessResumed && disposition == NvidiaProfileLifetimeFailureRecoveryDisposition.ReconcileWithoutRollback)
                 {
                     return CompletePreResumeSmartFailureWithoutRollback(claim, preparation, state, failureStatus, importLaunchRequested, failedLifetime);
                 }
@@ -389,7 +389,7 @@ public sealed partial class WindowsNvidiaProfileService
     {
         // The disposition is checked again so this path cannot run for a lifetime that does not
         // allow read-only reconciliation. A null state also sends the work to RecoveryRequired.
-        if (ClassifyLifetimeFailureRecoveryDisposition(lifetime) != NvidiaProfileLifetimeFailureRecoveryDisposition.ReadOnlyReconciliationAllowed || state is null)
+        if (ClassifyLifetimeFailureRecoveryDisposition(lifetime) != NvidiaProfileLifetimeFailureRecoveryDisposition.ReconcileWithoutRollback || state is null)
         {
             return CompleteUnverifiedSmartProcessLifetime(claim, preparation, state, failureStatus, importLaunchRequested, false, false);
         }

@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.IO.Compression;
 using Molds.Core.Gpu;
-using Molds.Core.Observability;
 
 namespace Molds.Platform.Windows.Gpu;
 
@@ -164,7 +163,7 @@ public sealed partial class WindowsNvidiaProfileService
             // Any outcome other than Success, including one needing quarantine, stops the run; the
             // state machine must never write into an authority root it could not establish.
             if (WindowsNvidiaProfileProtectedStorage.EnsureAuthorityRoot(authorityRoot) !=
-                PreparationFilesystemPersistenceOutcome.Success)
+                NvidiaProfileStorageBootstrapDisposition.Ready)
                 throw new InvalidDataException("The isolated SMART apply authority required quarantine.");
             // The authority root and marker file are recorded so cleanup removes them. The marker
             // tags the root as test-owned.
@@ -347,13 +346,13 @@ public sealed partial class WindowsNvidiaProfileService
             // These cover a process-lifetime failure before resume, where no import ran. Only an
             // exact original current state may be archived without calling NPI.
             if (scenario is NvidiaSmartApplyTestScenario.PreResumeVerifiedOriginal
-                or NvidiaSmartApplyTestScenario.PreResumeObservedUnowned)
+                or NvidiaSmartApplyTestScenario.PreResumeVerifiedUnknown)
             {
                 NvidiaProfileInspectorProcessLifetimeResult lifetime = CreateSmartApplyLifetimeTestResult(scenario);
                 // The classifier is checked too, so a change in its rules fails the test instead
                 // of silently running another path.
                 if (ClassifyLifetimeFailureRecoveryDisposition(lifetime) !=
-                    NvidiaProfileLifetimeFailureRecoveryDisposition.ArchiveOriginal)
+                    NvidiaProfileLifetimeFailureRecoveryDisposition.ReconcileWithoutRollback)
                     throw new InvalidDataException("The verified pre-resume fixture did not select read-only reconciliation.");
                 NvidiaProfileStateSnapshot currentState = scenario == NvidiaSmartApplyTestScenario.PreResumeVerifiedOriginal
                     ? original

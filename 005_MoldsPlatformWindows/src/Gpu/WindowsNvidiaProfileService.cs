@@ -5,8 +5,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using Molds.Application.Presentation;
-using Molds.Application.Shaping;
-using Molds.Application.Validation;
 using Molds.Core.Domain;
 using Molds.Core.Gpu;
 using Molds.Platform.Windows.Detection;

@@ -141,7 +141,7 @@ public sealed partial class WindowsNvidiaProfileService
             // Anything other than Created means the authority root already existed or was
             // quarantined. A fresh GUID path should always be created, so any other outcome stops
             // the seam.
-            if (WindowsNvidiaProfileProtectedStorage.EnsureAuthorityRoot(stage11TestRoot) != AuthorityStatus.Created)
+            if (WindowsNvidiaProfileProtectedStorage.EnsureAuthorityRoot(stage11TestRoot) != NvidiaProfileStorageBootstrapDisposition.Ready)
                 throw new NvidiaSmartTestSeamStopException(Failure(
                     NvidiaSmartPreImportPreparationStatus.StateAuthorityUnavailable,
                     authority,

@@ -87,7 +87,7 @@ public static class WindowsNvidiaProfileTransactionWorker
                 : "The elevated Inspector worker did not publish a validated launch handshake within 30 seconds; it was not killed and retains safe coordination if still running.");
     }
 
-    internal static NvidiaProfileOperationResult InvokeElevated(string operation, string? profileId)
+    internal static NvidiaProfileOperationResult InvokeElevated(string operation, string? profileId = null)
     {
         if (!IsAllowlistedOperation(operation, profileId))
         {

@@ -2,7 +2,6 @@ using System.Numerics;
 using System.Threading.Channels;
 using Microsoft.Win32.SafeHandles;
 using Molds.Core.Devices;
-using Molds.Core.Networking;
 
 namespace Molds.Platform.Windows.Networking;
 

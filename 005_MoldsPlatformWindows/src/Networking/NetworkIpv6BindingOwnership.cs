@@ -27,6 +27,7 @@ internal enum Ipv6ComponentBitmapState
     UnexpectedType,
     UnsupportedBits,
     Configured,
+    ObservationContradiction,
 }
 
 internal enum Ipv6TemporaryAddressGeneration : uint
@@ -34,10 +35,12 @@ internal enum Ipv6TemporaryAddressGeneration : uint
     Disabled = 0,
     Enabled = 1,
     Always = 2,
+    UseProtocolDefault = uint.MaxValue,
 }
 
 internal enum Ipv6IdentifierRandomization : byte
 {
     Disabled = 0,
     Enabled = 1,
+    UseProtocolDefault = byte.MaxValue,
 }

@@ -113,10 +113,10 @@ internal sealed class NetworkSnapshotResourceEvidence
         { return false; }
         var (view, own) = await ReadAsync(id).ConfigureAwait(false);
         var write = own.LastOrDefault();
-        if (write?.State != ResourceMutationState.Expected || view.History.Records.LastOrDefault(r =>
+        if (write?.State != ResourceMutationState.WriteVerified || view.History.Records.LastOrDefault(r =>
             r.Binding.ResourceSha256 == spec.ResourceSha256) != write) return false;
         if ((await _scope.AssessRestoreAsync(ResourceMutationEvidencePolicy.Reference(write),
-            write.Binding, _context, _selection, state).ConfigureAwait(false)).Kind != ResourceRestoreEvidenceKind.Available)
+            write.Binding, _context, _selection, state).ConfigureAwait(false)).Kind != ResourceRestoreEvidenceKind.VerifiedWriteEvidence)
         { return false; }
         // History is read again after the restore assessment, so a write or retirement made during
         // the await makes the check fail.
@@ -158,7 +158,7 @@ internal sealed class NetworkSnapshotResourceEvidence
             // writer's Restoring record is the checkpoint head.
             await _ledger.ConfirmHeadAsync().ConfigureAwait(false);
             var (readback, owned) = await ReadAsync(id).ConfigureAwait(false);
-            if (owned.Length == 0 || owned[^1].State != ResourceMutationState.Restoring ||
+            if (owned.Length == 0 || owned[^1].State != ResourceMutationState.RestoreIntent ||
                 readback.Checkpoint.Head != ResourceMutationEvidencePolicy.Reference(owned[^1])) return false;
             _restoreHead = readback.Checkpoint.Head; return true;
         }
@@ -167,7 +167,7 @@ internal sealed class NetworkSnapshotResourceEvidence
         if (!liveAttempt) return false;
         var (view, own) = await ReadAsync(id).ConfigureAwait(false);
         if (own.Length == 0 ||
-            own[^1].State is not (ResourceMutationState.Intended or ResourceMutationState.Uncertain))
+            own[^1].State is not (ResourceMutationState.Intent or ResourceMutationState.Uncertain))
         { return false; }
         var mutation = own[0].Binding.MutationId;
         // Any later record on the resource from another mutation blocks the restore.
@@ -197,7 +197,7 @@ internal sealed class NetworkSnapshotResourceEvidence
         var own = ownerOwnership.Own;
         // Nothing is recorded when this writer has no history or its last record is already
         // Restored.
-        if (own.Length == 0 || own[^1].State == ResourceMutationState.Restored) return;
+        if (own.Length == 0 || own[^1].State == ResourceMutationState.RestoreVerified) return;
         await _scope.RecordObservedOriginalAsync(own[^1].Binding, _context, _selection, state, _scope.UtcNow).ConfigureAwait(false);
     }
     internal async ValueTask ExternalAsync(string id)
@@ -205,7 +205,7 @@ internal sealed class NetworkSnapshotResourceEvidence
         var (view, own) = await ReadAsync(id).ConfigureAwait(false);
         // Only an Expected record that is still newest for the resource is downgraded to uncertain
         // after an external change.
-        if (own.Length > 0 && own[^1].State == ResourceMutationState.Expected &&
+        if (own.Length > 0 && own[^1].State == ResourceMutationState.WriteVerified &&
             view.History.Records.LastOrDefault(r => r.Binding.ResourceSha256 == own[^1].Binding.ResourceSha256)?.Binding == own[^1].Binding)
         {
             await _scope.RecordUncertainAsync(own[^1].Binding, _scope.UtcNow).ConfigureAwait(false);

@@ -1,6 +1,5 @@
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
-using Molds.Core.Networking;
 using Molds.Platform.Windows.Registry;
 
 namespace Molds.Platform.Windows.Networking;

@@ -68,9 +68,9 @@ internal static class WindowsIpv4PreferencePresetFactory
                 "or owned recovery qualification is claimed by substituted software ports."
         ],
     }, store,
-        configuredDetail: "The global bitmap is configured to exactly 0x20; effective IPv4 preference is not verified.",
-        missingDetail: "The global bitmap is not configured to the exact IPv4 preference preset 0x20.",
-        appliedDetail: "The global bitmap was configured to exactly 0x20; a restart is required for the documented effect and is not performed automatically.",
+        compliantMessage: "The global bitmap is configured to exactly 0x20; effective IPv4 preference is not verified.",
+        applicableMessage: "The global bitmap is not configured to the exact IPv4 preference preset 0x20.",
+        appliedMessage: "The global bitmap was configured to exactly 0x20; a restart is required for the documented effect and is not performed automatically.",
         unsupportedReasonProvider: () => ReadSupportReason(unsupportedReasonProvider));
 
     /// <summary>

@@ -26,7 +26,7 @@ internal static class WindowsIpv6ComponentBitmapObservation
         if (!snapshot.Existed)
             return new(
                 snapshot.Kind is null && snapshot.Value is null
-                    ? Ipv6ComponentBitmapState.Absent
+                    ? Ipv6ComponentBitmapState.NotConfigured
                     : Ipv6ComponentBitmapState.ObservationContradiction,
                 null,
                 null);

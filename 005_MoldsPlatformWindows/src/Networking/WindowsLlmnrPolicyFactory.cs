@@ -80,7 +80,7 @@ internal static class WindowsLlmnrPolicyFactory
             "The device LLMNR policy is configured off; effective name resolution is not verified.",
             "The device LLMNR policy is not configured off; runtime name resolution is separate.",
             "The device LLMNR policy was configured off; effective name resolution is not verified.",
-            unavailableReasonProvider: () => ReadSupportReason(unsupportedReasonProvider));
+            unsupportedReasonProvider: () => ReadSupportReason(unsupportedReasonProvider));
 
     /// <summary>
     /// Null means supported and any non-empty text is an unavailability reason; an empty or

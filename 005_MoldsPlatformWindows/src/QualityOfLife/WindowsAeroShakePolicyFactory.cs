@@ -83,10 +83,10 @@ internal static class WindowsAeroShakePolicyFactory
         return new CurrentUserRegistryPreferenceTweak(
             metadata,
             store,
-            targetVerifiedInformation:
+            compliantMessage:
                 "Aero Shake user policy is configured disabled; gesture behavior is not verified.",
-            targetUnverifiedInformation: "Aero Shake user policy is not configured disabled.",
-            applySucceededInformation:
+            applicableMessage: "Aero Shake user policy is not configured disabled.",
+            appliedMessage:
                 "Aero Shake user policy was configured disabled; gesture behavior is not verified.",
             unsupportedReasonProvider: () => ReadSupportReason(unsupportedReasonProvider));
     }

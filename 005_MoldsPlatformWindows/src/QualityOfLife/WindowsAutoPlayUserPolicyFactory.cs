@@ -100,11 +100,11 @@ internal static class WindowsAutoPlayUserPolicyFactory
         return new CurrentUserRegistryPreferenceTweak(
             metadata,
             store,
-            targetVerifiedInformation:
+            compliantMessage:
                 "The selected user policy is configured; effective media behavior is not verified.",
-            targetUnverifiedInformation:
+            applicableMessage:
                 "The selected user policy is not configured to the requested state.",
-            applySucceededInformation:
+            appliedMessage:
                 "The selected user policy was configured; effective media behavior is not verified.",
             unsupportedReasonProvider: () => ReadSupportReason(unsupportedReasonProvider));
     }

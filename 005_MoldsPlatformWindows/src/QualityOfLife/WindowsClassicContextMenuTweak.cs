@@ -78,8 +78,7 @@ internal sealed class WindowsClassicContextMenuTweak : ITweak
         // The backup is taken only if the state still matches what Detect saw; otherwise the
         // backup could hold material the user never reviewed.
         if (!string.Equals(fingerprint, detection.StateFingerprint, StringComparison.Ordinal)) throw new InvalidOperationException("The classic-menu material or context changed before backup.");
-        var backup = new BackupArtifact { TweakId = Metadata.Id, SchemaVersion = 1, CapturedAtUtc = DateTimeOffset.UtcNow, PayloadJson = JsonSerializer.Serialize(state) };
-        backup.Metadata = ResetMetadata(state, new(StringComparer.Ordinal) { ["scope"] = "CurrentUserClassicContextMenu", ["registry-context"] = registryContext });
+        var backup = new BackupArtifact { TweakId = Metadata.Id, SchemaVersion = 1, CapturedAtUtc = DateTimeOffset.UtcNow, PayloadJson = JsonSerializer.Serialize(state), Metadata = ResetMetadata(state, new(StringComparer.Ordinal) { ["scope"] = "CurrentUserClassicContextMenu", ["registry-context"] = registryContext }) };
         cancellationToken.ThrowIfCancellationRequested();
         _prepared = state; _preparedContext = registryContext; _preparedFingerprint = fingerprint; _preparedTransaction = context.TransactionId;
         return ValueTask.FromResult(backup);
@@ -183,7 +182,7 @@ internal sealed class WindowsClassicContextMenuTweak : ITweak
         return OperationResult.Ok("The saved classic override was restored and verified. Explorer may need to be refreshed.");
     }
 
-    private IReadOnlyDictionary<string, string>? ResetMetadata(ClassicContextMenuBackupState state, Dictionary<string, string> metadata)
+    private IReadOnlyDictionary<string, string> ResetMetadata(ClassicContextMenuBackupState state, Dictionary<string, string> metadata)
     {
         if (!_reset) return metadata;
         // For a reset the receipt metadata describes what was removed, so the saved override can

@@ -90,10 +90,10 @@ internal static class WindowsClickToDoPolicyFactory
                 },
             },
             store: store,
-            successReason: "Click to Do entry points are configured unavailable by device policy; effective behavior is not verified.",
-            missingReason: "Click to Do entry points are not configured unavailable by device policy.",
-            restoreReason: "The Click to Do device policy was configured off; effective behavior is not verified.",
-            supportOrManagementReason: supportOrManagementReason,
-            qualificationReason: qualificationReason);
+            compliantMessage: "Click to Do entry points are configured unavailable by device policy; effective behavior is not verified.",
+            applicableMessage: "Click to Do entry points are not configured unavailable by device policy.",
+            appliedMessage: "The Click to Do device policy was configured off; effective behavior is not verified.",
+            unsupportedReasonProvider: supportOrManagementReason,
+            qualificationUnavailableReasonProvider: qualificationReason);
     }
 }

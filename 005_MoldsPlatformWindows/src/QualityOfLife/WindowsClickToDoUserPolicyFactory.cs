@@ -92,10 +92,10 @@ internal static class WindowsClickToDoUserPolicyFactory
                 },
             },
             store: store,
-            successReason: "Click to Do is configured off for this user; effective behavior is not verified.",
-            missingReason: "Click to Do is not configured off for this user.",
-            restoreReason: "Click to Do was configured off for this user; effective behavior is not verified.",
-            supportOrManagementReason: supportOrManagementReason,
-            qualificationReason: qualificationReason);
+            compliantMessage: "Click to Do is configured off for this user; effective behavior is not verified.",
+            applicableMessage: "Click to Do is not configured off for this user.",
+            appliedMessage: "Click to Do was configured off for this user; effective behavior is not verified.",
+            unsupportedReasonProvider: supportOrManagementReason,
+            qualificationUnavailableReasonProvider: qualificationReason);
     }
 }

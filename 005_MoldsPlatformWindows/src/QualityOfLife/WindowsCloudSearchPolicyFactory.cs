@@ -89,9 +89,9 @@ internal static class WindowsCloudSearchPolicyFactory
                 },
             },
             store: store,
-            successReason: "Cloud-search device policy is configured off; effective search behavior is not verified.",
-            missingReason: "Cloud-search device policy is not configured off.",
-            restoreReason: "Cloud-search device policy was configured off; effective search behavior is not verified.",
+            compliantMessage: "Cloud-search device policy is configured off; effective search behavior is not verified.",
+            applicableMessage: "Cloud-search device policy is not configured off.",
+            appliedMessage: "Cloud-search device policy was configured off; effective search behavior is not verified.",
             unsupportedReasonProvider: () => ReadSupportReason(unsupportedReasonProvider));
     }
 

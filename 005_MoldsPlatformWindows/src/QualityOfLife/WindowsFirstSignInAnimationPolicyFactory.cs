@@ -84,10 +84,10 @@ internal static class WindowsFirstSignInAnimationPolicyFactory
                 },
             },
             store: store,
-            successReason: "First-sign-in animation and services prompt are configured off by device policy; effective behavior is not verified.",
-            missingReason: "The first-sign-in device policy is not configured off.",
-            restoreReason: "The first-sign-in device policy was configured off; effective behavior is not verified.",
-            supportOrManagementReason: supportOrManagementReason,
-            qualificationReason: qualificationReason);
+            compliantMessage: "First-sign-in animation and services prompt are configured off by device policy; effective behavior is not verified.",
+            applicableMessage: "The first-sign-in device policy is not configured off.",
+            appliedMessage: "The first-sign-in device policy was configured off; effective behavior is not verified.",
+            unsupportedReasonProvider: supportOrManagementReason,
+            qualificationUnavailableReasonProvider: qualificationReason);
     }
 }

@@ -23,8 +23,8 @@ internal static class WindowsPaintAiPolicyTweaks
     public static IReadOnlyList<ITweak> CreateAll() =>
     [
         Create(PaintAiPolicy.Cocreator),
-        Create(PaintAiPolicy.Image),
-        Create(PaintAiPolicy.InImageErase),
+        Create(PaintAiPolicy.ImageCreator),
+        Create(PaintAiPolicy.GenerativeFill),
     ];
 
     /// <summary>
@@ -77,7 +77,7 @@ internal static class WindowsPaintAiPolicyTweaks
             new(
                 @"Software\Microsoft\Windows\CurrentVersion\Policies\Paint",
                 definition.ValueName,
-                RegistryValueKind.DWord),
+                PaintAiPolicyDefinitions.DesiredDword),
         ];
     }
 
@@ -131,12 +131,10 @@ internal static class WindowsPaintAiPolicyTweaks
                 ],
             },
             store,
-            appliedMessage: "The selected Paint device policy is configured; effective app behavior is not verified.",
-            requestedMessage: "The selected Paint device policy is not configured.",
-            alreadyAppliedMessage: "The selected Paint device policy was configured; effective app behavior is not verified.",
-            isSupported: null,
-            unsupportedReason: () => ReadSupportReason(),
-            installCompatibility: null);
+            compliantMessage: "The selected Paint device policy is configured; effective app behavior is not verified.",
+            applicableMessage: "The selected Paint device policy is not configured.",
+            appliedMessage: "The selected Paint device policy was configured; effective app behavior is not verified.",
+            unsupportedReasonProvider: () => ReadSupportReason());
     }
 
     internal static WindowsPrivacyFeaturePolicyCompatibilityResult ReadAcquiredSupport(
@@ -166,7 +164,7 @@ internal static class WindowsPaintAiPolicyTweaks
             }
 
             return PaintAiPolicyDefinitions.EvaluateSupport(
-                windows: true,
+                isWindows: true,
                 edition,
                 buildNumber,
                 revision);

@@ -81,7 +81,7 @@ internal static class WindowsPreviewBuildExitPolicyFactory
         new(
             @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate",
             "ManagePreviewBuildsPolicyValue",
-            RegistryValueKind.DWord),
+            1),
     ];
 
     /// <summary>
@@ -122,11 +122,9 @@ internal static class WindowsPreviewBuildExitPolicyFactory
                 ],
             },
             store,
-            appliedMessage: "The preview-build exit policy is configured for the next public release; effective update behavior is not verified.",
-            requestedMessage: "The preview-build exit policy is not configured for the selected next-public-release request.",
-            alreadyAppliedMessage: "The preview-build exit policy was configured for the next public release; effective update behavior is not verified.",
-            isSupported: null,
-            supportOrManagementReason,
-            installCompatibility: null,
-            qualificationReason: qualificationReason);
+            compliantMessage: "The preview-build exit policy is configured for the next public release; effective update behavior is not verified.",
+            applicableMessage: "The preview-build exit policy is not configured for the selected next-public-release request.",
+            appliedMessage: "The preview-build exit policy was configured for the next public release; effective update behavior is not verified.",
+            unsupportedReasonProvider: supportOrManagementReason,
+            qualificationUnavailableReasonProvider: qualificationReason);
 }

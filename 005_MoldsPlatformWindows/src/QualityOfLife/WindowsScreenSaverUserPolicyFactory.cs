@@ -62,5 +62,5 @@ internal static class WindowsScreenSaverUserPolicyFactory
         store, "The screen saver user policy is configured to prevent the screen saver; effective session behavior is not verified.",
         "The screen saver user policy is not configured to the selected disabled state.",
         "The screen saver user policy was configured to prevent the screen saver; effective session behavior is not verified.",
-        unsupportedReasonProvider: supportOrManagementReason, repairEligibilityReasonProvider: qualificationReason);
+        unsupportedReasonProvider: supportOrManagementReason, qualificationUnavailableReasonProvider: qualificationReason);
 }

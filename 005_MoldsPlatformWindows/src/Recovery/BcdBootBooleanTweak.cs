@@ -127,7 +127,7 @@ internal sealed class BcdBootBooleanTweak : ITweak
 
         return definition.Intent switch
         {
-            BcdBootBooleanIntent.Disable => new TweakMetadata
+            BcdBootBooleanIntent.SetTrue => new TweakMetadata
             {
                 Id = definition.Id,
                 Name = "Disable Dynamic Tick",
@@ -145,7 +145,7 @@ internal sealed class BcdBootBooleanTweak : ITweak
                     "A stored BCD value does not verify active timer behavior or workload benefit."
                 ]
             },
-            BcdBootBooleanIntent.Enable => new()
+            BcdBootBooleanIntent.RemoveForcedTrue => new()
             {
                 Id = definition.Id,
                 Name = "Remove Forced Platform Clock",
@@ -245,7 +245,7 @@ internal sealed class BcdBootBooleanTweak : ITweak
         }
         return _definition.Intent switch
         {
-            BcdBootBooleanIntent.Disable => observed.EffectiveValue == true
+            BcdBootBooleanIntent.SetTrue => observed.EffectiveValue == true
                 ? TweakDetection.AlreadyCompliant(
                     observed.OwnPresent
                         ? "The running boot entry sets " + element + "=Yes; dynamic tick is disabled after restart."
@@ -256,7 +256,7 @@ internal sealed class BcdBootBooleanTweak : ITweak
                         ? "The running boot entry sets " + element + "=No."
                         : "The running boot entry has no " + element + " element; Windows uses dynamic tick.",
                     state),
-            BcdBootBooleanIntent.Enable => observed.OwnPresent && observed.OwnValue == true
+            BcdBootBooleanIntent.RemoveForcedTrue => observed.OwnPresent && observed.OwnValue == true
                 ? TweakDetection.Applicable($"The running boot entry forces the {subject} ({element}=Yes).", state)
                 : observed.OwnPresent == false && observed.InheritedValue == true
                     ? TweakDetection.Blocked(
@@ -358,9 +358,9 @@ internal sealed class BcdBootBooleanTweak : ITweak
             // This is set before the write, so a write that throws still leaves an entry for
             // VerifyAsync to read back.
             _appliedEntry = saved.EntryId;
-            // Only the Disable intent writes Yes; every other intent removes the element from the
+            // Only the SetTrue intent writes Yes; every other intent removes the element from the
             // entry.
-            if (_definition.Intent == BcdBootBooleanIntent.Disable)
+            if (_definition.Intent == BcdBootBooleanIntent.SetTrue)
             {
                 _port.Write(saved.EntryId, saved.ElementType, true);
             }
@@ -373,7 +373,7 @@ internal sealed class BcdBootBooleanTweak : ITweak
         {
             return ValueTask.FromResult(OperationResult.Fail("The boot element write failed (" + exception.GetType().Name + ")."));
         }
-        return ValueTask.FromResult(OperationResult.Ok(_definition.Intent == BcdBootBooleanIntent.Disable
+        return ValueTask.FromResult(OperationResult.Ok(_definition.Intent == BcdBootBooleanIntent.SetTrue
             ? _definition.ElementName + "=Yes was written to the running boot entry; restart Windows to apply it."
             : _definition.ElementName + " was removed from the running boot entry; restart Windows to apply it."));
     }
@@ -404,7 +404,7 @@ internal sealed class BcdBootBooleanTweak : ITweak
     {
         // For removing intents, the write counts as done once the entry has no own element, even
         // if a value is still inherited from another object.
-        return _definition.Intent == BcdBootBooleanIntent.Disable
+        return _definition.Intent == BcdBootBooleanIntent.SetTrue
             ? observed.OwnPresent && observed.OwnValue == true
             : observed.OwnPresent == false;
     }

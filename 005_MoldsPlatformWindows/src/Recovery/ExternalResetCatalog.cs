@@ -56,9 +56,9 @@ public static class ExternalResetCatalog
         if (Recipes.MoldsExternalResetCatalog.CanReset(id)) return Recipes.MoldsExternalResetCatalog.CreateResetTweak(original);
         if (Core.Privacy.CatalogTaskBundleDefinitions.Find(id) is { } task) return Privacy.CatalogTaskBundleTweak.CreateWindowsDefaultReset(task);
         if (ApplicationUpdaterTaskDefinitions.Find(id) is { } updater) return Privacy.ApplicationUpdaterTaskTweak.Create(updater, true);
-        if (Core.Network.NetworkAdapterKeywordDefinitions.Find(id) is { } keyword) return new Tweaks.NetworkAdapterKeywordTweak(keyword, reverse: true);
-        if (Core.Network.NetworkAdapterKeywordSetDefinitions.Find(id) is { } keywordSet) return new Tweaks.NetworkAdapterKeywordSetTweak(keywordSet, reverse: true);
-        if (Core.Network.NetworkAdapterBindingDefinitions.Find(id) is { } binding) return new Tweaks.NetworkAdapterBindingTweak(binding, operationMetadata: original.Metadata, reverseOnly: true);
+        if (Core.Network.NetworkAdapterKeywordDefinitions.Find(id) is { } keyword) return new Tweaks.NetworkAdapterKeywordTweak(keyword, resetToDriverDefault: true);
+        if (Core.Network.NetworkAdapterKeywordSetDefinitions.Find(id) is { } keywordSet) return new Tweaks.NetworkAdapterKeywordSetTweak(keywordSet, resetToDriverDefault: true);
+        if (Core.Network.NetworkAdapterBindingDefinitions.Find(id) is { } binding) return new Tweaks.NetworkAdapterBindingTweak(binding, catalogMetadata: original.Metadata, resetToWindowsDefault: true);
         if (WindowsDefaultResetDefinitions.Find(id) is { } recipe) return Tweaks.ExactRegistryRecipeTweak.CreateReset(original, recipe);
         if (WindowsDefaultTransportResetDefinitions.Find(id) is { } transport) return WindowsDefaultResetTweak.Create(original, CreateTransportReset(original, transport), transport);
         // An ID that CanReset rejects reaches this throw, so callers should check CanReset first.
@@ -74,25 +74,25 @@ public static class ExternalResetCatalog
         WindowsDefaultResetTransport.MouseAcceleration when original is Tweaks.WindowsMouseAccelerationTweak v => v.CreateWindowsDefaultReset(),
         WindowsDefaultResetTransport.AccessibilityShortcuts when original is Tweaks.SuppressAccessibilityShortcutsTweak => Tweaks.SuppressAccessibilityShortcutsTweak.CreateWindowsDefaultReset(),
         WindowsDefaultResetTransport.WindowsAnimations when original is Tweaks.ReduceWindowsAnimationsTweak => Tweaks.ReduceWindowsAnimationsTweak.CreateWindowsDefaultReset(),
-        WindowsDefaultResetTransport.PowerAcIndex2026 when original is Core.Power.SelectedPowerIndexAcTweak or Core.Power.ProcessorIdleAcTweak =>
+        WindowsDefaultResetTransport.PowerAcIndex when original is Core.Power.SelectedPowerIndexAcTweak or Core.Power.ProcessorIdleAcTweak =>
             Power.WindowsSelectedPowerIndexFactory.CreateWindowsDefaultReset(original.Metadata.Id) ?? throw new NotSupportedException(
                 $"No Windows default AC index is declared for '{original.Metadata.Id}'."),
         WindowsDefaultResetTransport.BcdBootBoolean when original is BcdBootBooleanTweak v => v.CreateWindowsDefaultReset(),
         WindowsDefaultResetTransport.BcdBootElement when original is BcdBootElementTweak v => v.CreateWindowsDefaultReset(),
-        WindowsDefaultResetTransport.NvidiaNvapi when original is Gpu.NvidiaBaseProfileSettingTweak v => v.CreateDriverDefaultReset(),
-        WindowsDefaultResetTransport.NvidiaNvapi when original is Gpu.NvidiaV3BaseProfileTweak v => v.CreateDriverDefaultReset(),
-        WindowsDefaultResetTransport.ComputeOnlyConfiguration when original is Gpu.NvidiaEccConfigurationTweak v => v.CreateFactoryDefaultReset(),
-        WindowsDefaultResetTransport.NetbiosConfiguration when original is Recipes.MoldsCompositeTweak v =>
+        WindowsDefaultResetTransport.NvidiaBaseProfileDriverDefault when original is Gpu.NvidiaBaseProfileSettingTweak v => v.CreateDriverDefaultReset(),
+        WindowsDefaultResetTransport.NvidiaBaseProfileDriverDefault when original is Gpu.NvidiaV3BaseProfileTweak v => v.CreateDriverDefaultReset(),
+        WindowsDefaultResetTransport.NvidiaEccFactoryDefault when original is Gpu.NvidiaEccConfigurationTweak v => v.CreateFactoryDefaultReset(),
+        WindowsDefaultResetTransport.NetbiosOverTcpip when original is Recipes.MoldsCompositeTweak v =>
             Recipes.MoldsParityTweakCatalog.NetbiosWindowsDefaultReset(v),
-        WindowsDefaultResetTransport.AdapterAuthenticationConfiguration when original is Recipes.MoldsHibernationReservationTweak v => v.CreateWindowsDefaultReset(),
-        WindowsDefaultResetTransport.MemoryManagerResident or WindowsDefaultResetTransport.AdapterCapability when original is Recipes.MoldsMMAgentTweak v => v.CreateWindowsDefaultReset(),
-        WindowsDefaultResetTransport.DynamicMachineRegistry when original is Recipes.MoldsDynamicMachineRegistryTweak v =>
+        WindowsDefaultResetTransport.Hibernation when original is Recipes.MoldsHibernationReservationTweak v => v.CreateWindowsDefaultReset(),
+        WindowsDefaultResetTransport.MemoryCompression or WindowsDefaultResetTransport.PageCombining when original is Recipes.MoldsMMAgentTweak v => v.CreateWindowsDefaultReset(),
+        WindowsDefaultResetTransport.ServiceStartup when original is Recipes.MoldsDynamicMachineRegistryTweak v =>
             v.CreateWindowsDefaultReset(WindowsDefaultTransportResetDefinitions.ServiceDefaults(original.Metadata.Id)),
-        WindowsDefaultResetTransport.ModernContextMenu when original is QualityOfLife.WindowsClassicContextMenuTweak v => v.CreateWindowsDefaultReset(),
-        WindowsDefaultResetTransport.OperationalTask when original is Gaming.WindowsWindowedGameOptimizationsTweak v => v.CreateWindowsDefaultReset(),
-        WindowsDefaultResetTransport.PowerPlanIndividualized when original is Recipes.MoldsPowerPlanTweak v =>
+        WindowsDefaultResetTransport.ClassicContextMenu when original is QualityOfLife.WindowsClassicContextMenuTweak v => v.CreateWindowsDefaultReset(),
+        WindowsDefaultResetTransport.WindowedGameOptimizations when original is Gaming.WindowsWindowedGameOptimizationsTweak v => v.CreateWindowsDefaultReset(),
+        WindowsDefaultResetTransport.PowerSchemeSelection when original is Recipes.MoldsPowerPlanTweak v =>
             Power.BalancedPowerSchemeSelectionReset.CreateNative(v.Metadata),
-        WindowsDefaultResetTransport.DriverRegistryDefault =>
+        WindowsDefaultResetTransport.GpuDriverRegistryDefault =>
             Gpu.GpuDriverRegistryValuesTweak.CreateDriverDefaultReset(original.Metadata.Id),
         _ => throw new NotSupportedException($"The Windows default reset transport does not match '{original.Metadata.Id}'."),
     };

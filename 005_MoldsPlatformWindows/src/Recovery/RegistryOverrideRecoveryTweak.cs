@@ -162,6 +162,34 @@ internal sealed partial class RegistryOverrideRecoveryTweak : ITweak
         return state;
     }
     /// <summary>
+    /// An absent value carries neither kind nor data; a present one carries its kind and data in
+    /// exactly the one field that kind uses.
+    /// </summary>
+    private static void ValidateMaterial(RegistryValueSnapshot snapshot)
+    {
+        if (!snapshot.Existed)
+        {
+            if (snapshot.Kind is not null || snapshot.Value is not null)
+                throw new InvalidDataException("An absent Registry recovery value has contradictory material.");
+            return;
+        }
+        var value = snapshot.Value ?? throw new InvalidDataException("A present Registry recovery value has no material.");
+        var populated = (value.StringValue is not null ? 1 : 0) + (value.DWordValue is not null ? 1 : 0) +
+            (value.QWordValue is not null ? 1 : 0) + (value.MultiStringValue is not null ? 1 : 0) + (value.BinaryBase64 is not null ? 1 : 0);
+        var matches = snapshot.Kind switch
+        {
+            Microsoft.Win32.RegistryValueKind.String or Microsoft.Win32.RegistryValueKind.ExpandString => value.StringValue is not null,
+            Microsoft.Win32.RegistryValueKind.DWord => value.DWordValue is not null,
+            Microsoft.Win32.RegistryValueKind.QWord => value.QWordValue is not null,
+            Microsoft.Win32.RegistryValueKind.MultiString => value.MultiStringValue is not null && !value.MultiStringValue.Contains(null),
+            Microsoft.Win32.RegistryValueKind.Binary => value.BinaryBase64 is not null,
+            _ => false,
+        };
+        if (!matches || populated != 1)
+            throw new InvalidDataException("A present Registry recovery value has ambiguous or unsupported material.");
+    }
+
+    /// <summary>
     /// NUL is the separator because both parts are rejected if they contain one, so distinct pairs
     /// cannot collide.
     /// </summary>

@@ -1,4 +1,5 @@
 using System.Runtime.Versioning;
+using Molds.Core.Power;
 
 namespace Molds.Platform.Windows.Recovery;
 
@@ -14,6 +15,21 @@ internal sealed record BcdBooleanElementObservation(
     /// is null.
     /// </summary>
     public bool? EffectiveValue => OwnPresent ? OwnValue : InheritedValue;
+}
+
+/// <summary>
+/// One typed element of a boot entry: the entry's own value when it has one, and otherwise the
+/// value it inherits and the object it inherits it from.
+/// </summary>
+internal sealed record BcdElementObservation(
+    Guid EntryId,
+    bool OwnPresent,
+    BcdElementValue? Own,
+    Guid? InheritedSource,
+    BcdElementValue? Inherited)
+{
+    /// <summary>The entry's own setting takes precedence over the inherited value.</summary>
+    public BcdElementValue? Effective => OwnPresent ? Own : Inherited;
 }
 
 internal sealed class BcdTransportException : InvalidOperationException

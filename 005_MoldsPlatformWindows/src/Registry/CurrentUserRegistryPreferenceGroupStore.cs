@@ -116,6 +116,10 @@ internal sealed partial class CurrentUserRegistryPreferenceGroupStore
         =>_targets.Select(target=>Molds.Core.Domain.MutationTarget.RegistryValue(
             "HKCU",target.KeyPath,target.ValueName)).ToArray();
 
+    /// <summary>An exact snapshot has its data in the one field its kind uses, or none when absent.</summary>
+    private static void ValidateSnapshot(RegistryValueSnapshot snapshot) =>
+        ExactRegistryValueStore.ValidateSnapshot(snapshot);
+
     internal CurrentUserRegistryPreferenceContext ReadContext()
     {
         var context=_readContext(); context.Validate();

@@ -91,6 +91,10 @@ internal sealed partial class CurrentUserRegistryStringPreferenceGroupStore
         _removeEmptyKey = removeEmptyKey;
     }
 
+    /// <summary>An exact snapshot has its data in the one field its kind uses, or none when absent.</summary>
+    private static void ValidateSnapshot(RegistryValueSnapshot snapshot) =>
+        ExactRegistryValueStore.ValidateSnapshot(snapshot);
+
     internal CurrentUserRegistryPreferenceContext ReadContext()
     {
         var context = _readContext();

@@ -160,6 +160,61 @@ internal static partial class ExactRegistryValueStore
     /// </summary>
     private static bool IsRoundTripKind(uint type) => type is 0 or 1 or 2 or 3 or 4 or 7 or 11;
 
+    /// <summary>
+    /// The type and bytes RegistryKey.SetValue writes for a typed snapshot: UTF-16 text with its
+    /// terminator, little-endian DWORD and QWORD, terminated strings plus a final terminator for a
+    /// multi-string, and the raw bytes of binary and none values.
+    /// </summary>
+    internal static byte[] EncodeSetterRepresentation(RegistryValueSnapshot snapshot)
+    {
+        ValidateSnapshot(snapshot);
+        if (!snapshot.Existed)
+            throw new InvalidDataException("An absent value has no setter representation.");
+
+        var value = snapshot.Value!;
+        return snapshot.Kind switch
+        {
+            RegistryValueKind.String or RegistryValueKind.ExpandString
+                => System.Text.Encoding.Unicode.GetBytes(value.StringValue + "\0"),
+            RegistryValueKind.DWord => BitConverter.GetBytes(value.DWordValue!.Value),
+            RegistryValueKind.QWord => BitConverter.GetBytes(value.QWordValue!.Value),
+            RegistryValueKind.MultiString
+                => System.Text.Encoding.Unicode.GetBytes(string.Concat(value.MultiStringValue!.Select(item => item + "\0")) + "\0"),
+            RegistryValueKind.Binary or RegistryValueKind.None => Convert.FromBase64String(value.BinaryBase64!),
+            _ => throw new NotSupportedException($"Registry value kind '{snapshot.Kind}' has no setter representation."),
+        };
+    }
+
+    /// <summary>
+    /// An absent value carries neither kind nor data; a present one carries a supported kind and
+    /// its data in exactly the one field that kind uses.
+    /// </summary>
+    internal static void ValidateSnapshot(RegistryValueSnapshot snapshot)
+    {
+        ArgumentNullException.ThrowIfNull(snapshot);
+        if (!snapshot.Existed)
+        {
+            if (snapshot.Kind is not null || snapshot.Value is not null)
+                throw new InvalidDataException("An absent Registry value has contradictory material.");
+            return;
+        }
+
+        var value = snapshot.Value ?? throw new InvalidDataException("A present Registry value has no material.");
+        var populated = (value.StringValue is not null ? 1 : 0) + (value.DWordValue is not null ? 1 : 0) +
+            (value.QWordValue is not null ? 1 : 0) + (value.MultiStringValue is not null ? 1 : 0) + (value.BinaryBase64 is not null ? 1 : 0);
+        var matches = snapshot.Kind switch
+        {
+            RegistryValueKind.String or RegistryValueKind.ExpandString => value.StringValue is not null,
+            RegistryValueKind.DWord => value.DWordValue is not null,
+            RegistryValueKind.QWord => value.QWordValue is not null,
+            RegistryValueKind.MultiString => value.MultiStringValue is not null && !value.MultiStringValue.Contains(null),
+            RegistryValueKind.Binary or RegistryValueKind.None => value.BinaryBase64 is not null,
+            _ => false,
+        };
+        if (!matches || populated != 1)
+            throw new InvalidDataException("A present Registry value has ambiguous or unsupported material.");
+    }
+
     public static RegistryValueSnapshot CreateExistingSnapshot(RegistryValueKind kind, object value)
     {
         ArgumentNullException.ThrowIfNull(value);

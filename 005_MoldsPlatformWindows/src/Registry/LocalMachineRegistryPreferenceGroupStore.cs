@@ -219,7 +219,7 @@ internal sealed partial class LocalMachineRegistryPreferenceGroupStore
         Func<LocalMachineRegistryPreferenceContext> readContext)
     {
         ArgumentNullException.ThrowIfNull(readContext);
-        return new([OwnedBrowserProbeTargets(plan, desiredDword)], null, null, null, readContext,
+        return new([.. OwnedBrowserProbeTargets(plan, desiredDword)], null, null, null, readContext,
             null, false, plan);
     }
 
@@ -235,7 +235,7 @@ internal sealed partial class LocalMachineRegistryPreferenceGroupStore
         ArgumentNullException.ThrowIfNull(write);
         ArgumentNullException.ThrowIfNull(removeEmptyKey);
         ArgumentNullException.ThrowIfNull(readContext);
-        return new([OwnedBrowserProbeTargets(plan, desiredDword)], capture, write,
+        return new([.. OwnedBrowserProbeTargets(plan, desiredDword)], capture, write,
             removeEmptyKey, readContext, null, false, plan);
     }
 
@@ -565,6 +565,15 @@ internal sealed partial class LocalMachineRegistryPreferenceGroupStore
                 "Native preview-build exit transport is outside its reviewed selection.");
         return store;
     }
+
+    /// <summary>An exact snapshot has its data in the one field its kind uses, or none when absent.</summary>
+    internal static void ValidateSnapshot(RegistryValueSnapshot snapshot) =>
+        ExactRegistryValueStore.ValidateSnapshot(snapshot);
+
+    /// <summary>The shared Native WSUS observation; a store without the WSUS binding has none.</summary>
+    private WsusPolicyReadObservation AcquireNativeWsusObservation() =>
+        (_wsusAcquireNative ?? throw new InvalidOperationException("The store has no Native WSUS binding."))()
+        ?? throw new InvalidDataException("The Native WSUS observation was not acquired.");
 
     internal bool HasContext => _readContext is not null;
     internal bool IsOwnedBrowserProbeBound(OwnedBrowserContainerProbePlan plan) =>

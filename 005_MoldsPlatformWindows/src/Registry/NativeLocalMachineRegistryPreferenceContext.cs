@@ -151,6 +151,10 @@ internal static class NativeLocalMachineRegistryPreferenceContext
         return AcquirePolicies(names => BrowserPolicySelectionHash(leaf, names.Reported, names.Native));
     }
 
+    /// <summary>The Native context of the retained WSUS AU leaf read, selected under the Policies root.</summary>
+    internal static LocalMachineRegistryPreferenceContext AcquireWsusPolicyRead()
+        => AcquirePolicies(names => WsusPolicyReadSelectionHash(names.Reported, names.Native));
+
     internal static LocalMachineRegistryPreferenceContext AcquireEdgePolicyOriginal(bool includeUpdater)
         => AcquirePolicies(names => EdgePolicyOriginalSelectionHash(includeUpdater, names.Reported, names.Native));
 

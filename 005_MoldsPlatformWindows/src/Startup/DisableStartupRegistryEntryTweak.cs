@@ -108,10 +108,13 @@ public sealed partial class DisableStartupRegistryEntryTweak : ITweak
             CapturedAtUtc = DateTimeOffset.UtcNow,
             PayloadJson = JsonSerializer.Serialize(new StartupRegistryEntryBackup(_definition, captured))
         };
-        backup.Metadata = new Dictionary<string, string>(StringComparer.Ordinal)
+        backup = backup with
         {
-            ["scope"] = "CurrentUserStartupRegistry",
-            ["source"] = _definition.Source
+            Metadata = new Dictionary<string, string>(StringComparer.Ordinal)
+            {
+                ["scope"] = "CurrentUserStartupRegistry",
+                ["source"] = _definition.Source
+            }
         };
         // The prepared original is read back from the serialized payload rather than taken from
         // the captured object, so a backup that cannot be read again fails here, before anything
@@ -346,6 +349,10 @@ public sealed partial class DisableStartupRegistryEntryTweak : ITweak
         ValidateSnapshot(backup.Snapshot);
         return backup;
     }
+
+    /// <summary>An exact snapshot has its data in the one field its kind uses, or none when absent.</summary>
+    private static void ValidateSnapshot(RegistryValueSnapshot snapshot) =>
+        ExactRegistryValueStore.ValidateSnapshot(snapshot);
 
     private static JsonElement RequireProperty(JsonElement root, string name)
     {

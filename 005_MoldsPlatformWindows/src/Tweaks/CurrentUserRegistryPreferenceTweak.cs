@@ -1,6 +1,7 @@
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Execution;
+using Molds.Platform.Windows.Recovery;
 using Molds.Platform.Windows.Registry;
 namespace Molds.Platform.Windows.Tweaks;
 [System.Runtime.Versioning.SupportedOSPlatform("windows10.0.19041")]
@@ -22,6 +23,49 @@ internal sealed class CurrentUserRegistryPreferenceTweak : ITweak, IMutationTarg
  /// </summary>
  private string? QualificationUnavailableReason()=>_qualificationUnavailableReasonProvider?.Invoke() is var reason&&reason!=null&&string.IsNullOrWhiteSpace(reason)?"Current-user preference qualification is incomplete. No value will be changed.":reason;
  public IReadOnlyCollection<MutationTarget> DescribeMutationTargets(TweakExecutionContext context)=>_store.DescribeTargets();
+ /// <summary>
+ /// The fingerprint joins the captured values with the context hash. When external control already
+ /// holds the wanted state, a force-deny suffix is added, which no backup fingerprint carries, so
+ /// such a detection can never be backed up or applied.
+ /// </summary>
+ public ValueTask<TweakDetection> DetectAsync(TweakExecutionContext context,CancellationToken cancellationToken)
+ {
+     cancellationToken.ThrowIfCancellationRequested();
+     if(GetUnsupportedReason(context) is { } unsupported&&!string.IsNullOrWhiteSpace(unsupported))return ValueTask.FromResult(TweakDetection.NotApplicable(unsupported));
+     var registryContext=_store.ReadContext();
+     var state=_store.Capture(registryContext);
+     var externalControlDesired=_isDesiredByExternalControl?.Invoke()==true;
+     var fingerprint=externalControlDesired?Fingerprint(state,registryContext)+";external-policy=force-deny":Fingerprint(state,registryContext);
+     return ValueTask.FromResult(_store.IsDesired(state)||externalControlDesired
+         ?TweakDetection.AlreadyCompliant(_compliantMessage,fingerprint)
+         :TweakDetection.Applicable(_applicableMessage,fingerprint));
+ }
+ /// <summary>
+ /// A receipt bound to its saved account/session/view restores its payload under that context.
+ /// A schema-1 receipt of an earlier bundle form is validated and, when a legacy mapping exists,
+ /// restored as a historical receipt; an unbound schema-1 receipt of this form is restored for the
+ /// signed-in account of this session.
+ /// </summary>
+ public ValueTask<OperationResult> RollbackAsync(TweakExecutionContext context,BackupArtifact backup,CancellationToken cancellationToken)
+ {
+     ArgumentNullException.ThrowIfNull(backup);
+     cancellationToken.ThrowIfCancellationRequested();
+     if(!string.Equals(backup.TweakId,Metadata.Id,StringComparison.Ordinal)||backup.SchemaVersion is not(1 or 2))throw new InvalidDataException("The current-user preference backup identity or schema is unsupported.");
+     if(QualificationUnavailableReason() is { } unavailable)return ValueTask.FromResult(OperationResult.Blocked(unavailable));
+     var ownScope=backup.Metadata is {Count:1} single&&single.TryGetValue("scope",out var scope)&&scope=="CurrentUserRegistryPreferences";
+     if(backup.SchemaVersion==1&&!ownScope&&(_validateLegacyBackup is not null||_legacyOriginal is not null))
+     {
+         _validateLegacyBackup?.Invoke(backup);
+         if(_legacyOriginal is null)return ValueTask.FromResult(OperationResult.Blocked("The historical preference original was validated and preserved, but its account context is unavailable. No restore write was authorized."));
+         var (targets,legacyState)=_legacyOriginal(backup);
+         var legacyStore=_store.WithTargets(targets);
+         return ValueTask.FromResult(Restore(context,backup,legacyStore,legacyStore.Validate(legacyState),legacyStore.ReadContext(),true));
+     }
+     if(HistoricalReceiptBridge.IsUnbound(backup))
+         return HistoricalReceiptBridge.RestoreWithAcquiredContext(backup,()=>_store.ReadContext().Serialize(),bound=>ValueTask.FromResult(Restore(context,bound,_store,_store.Parse(bound.PayloadJson),CurrentUserRegistryPreferenceContext.Parse(bound.Metadata["registry-context"]),true)));
+     if(!backup.Metadata.TryGetValue("registry-context",out var savedContext))throw new InvalidDataException("The current-user preference backup has no saved account context.");
+     return ValueTask.FromResult(Restore(context,backup,_store,_store.Parse(backup.PayloadJson),CurrentUserRegistryPreferenceContext.Parse(savedContext),false));
+ }
  /// <summary>
  /// Any earlier preparation is cleared before any check can throw. A failed or cancelled backup
  /// therefore never leaves stale state for Apply. The fingerprint must equal the one from

@@ -261,6 +261,84 @@ internal sealed class CurrentUserRegistryStringPreferenceTweak : ITweak, IMutati
     }
 
     /// <summary>
+    /// Restores the saved strings under the account/session/view saved with them. Values changed
+    /// outside MOLDS since the backup are retired and left as they are; nothing is written when the
+    /// saved state is already present.
+    /// </summary>
+    public ValueTask<OperationResult> RollbackAsync(
+        TweakExecutionContext context, BackupArtifact backup, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(backup);
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!string.Equals(backup.TweakId, Metadata.Id, StringComparison.Ordinal) ||
+            backup.SchemaVersion != 2 ||
+            !backup.Metadata.TryGetValue("scope", out var scope) ||
+            scope != "CurrentUserRegistryStringPreferences" ||
+            !backup.Metadata.TryGetValue("registry-context", out var savedContext))
+        {
+            throw new InvalidDataException("The current-user string preference backup schema is unsupported.");
+        }
+        if (QualificationUnavailableReason() is { } unavailable)
+        {
+            return ValueTask.FromResult(OperationResult.Blocked(unavailable));
+        }
+        var registryContext = CurrentUserRegistryPreferenceContext.Parse(savedContext);
+        var previous = _store.Parse(backup.PayloadJson);
+        try
+        {
+            _store.EnsureContext(registryContext);
+        }
+        catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException)
+        {
+            return ValueTask.FromResult(OperationResult.Blocked(
+                "The saved string preference account/session/view does not match the current transport. No restore write was authorized."));
+        }
+        var reason = WindowsCurrentUserRegistryExecutionSafety.GetUnsupportedReason(context);
+        if (!string.IsNullOrWhiteSpace(reason))
+        {
+            return ValueTask.FromResult(OperationResult.Blocked(WindowsCurrentUserRegistryExecutionSafety.BuildRestoreBlockedMessage(reason)));
+        }
+        var retired = RetiredRestoreTargets(backup);
+        var current = _store.Capture(registryContext);
+        _store.RetireRestoreConflicts(previous, current, retired);
+        if (string.Equals(_store.Fingerprint(current), _store.Fingerprint(previous), StringComparison.Ordinal))
+        {
+            return ValueTask.FromResult(OperationResult.Ok(
+                "The exact previous current-user string preference state is already present; no rollback write was required."));
+        }
+        var restoreIncomplete = false;
+        try
+        {
+            _store.Restore(previous, registryContext, retired);
+        }
+        catch (AggregateException)
+        {
+            restoreIncomplete = true;
+        }
+        CurrentUserRegistryStringPreferenceState final;
+        try
+        {
+            final = _store.Capture(registryContext);
+        }
+        catch (Exception ex)
+        {
+            return ValueTask.FromResult(OperationResult.Fail(
+                "String preference restoration could not acquire an independent final snapshot (" + ex.GetType().Name + "); exact restoration remains unverified."));
+        }
+        _store.RetireRestoreConflicts(previous, final, retired);
+        if (restoreIncomplete)
+        {
+            return ValueTask.FromResult(OperationResult.Fail(
+                "Exact string preference restoration remains incomplete; failed or externally changed targets were preserved and an independent final snapshot was acquired."));
+        }
+        return ValueTask.FromResult(string.Equals(_store.Fingerprint(final), _store.Fingerprint(previous), StringComparison.Ordinal)
+            ? OperationResult.Ok("The exact previous current-user string preference state was restored and verified.")
+            : _store.TargetValuesMatch(final, previous)
+                ? OperationResult.Ok("The exact saved string values were restored and verified. A Registry key container was retained because its original absence could not be safely restored.")
+                : OperationResult.Fail("The exact previous current-user string preference state could not be restored."));
+    }
+
+    /// <summary>
     /// Backups count as identical only when the id, schema, exact timestamp with offset, payload
     /// and every metadata pair match. Each distinct backup gets its own target set.
     /// </summary>

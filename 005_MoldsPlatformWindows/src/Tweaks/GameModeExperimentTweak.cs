@@ -55,7 +55,7 @@ public sealed class GameModeExperimentTweak : ITweak, IMutationTargetSource
             $"The Registry-backed Game Mode benchmark variant is already configured as {state}.",
             $"The Registry-backed Game Mode benchmark variant can be configured as {state}. Verify the visible Settings toggle and measure the same workload after applying it.",
             $"The Registry-backed Game Mode variant was configured as {state}.",
-            restriction: restriction);
+            unsupportedReasonProvider: restriction);
     }
 
     public TweakMetadata Metadata

@@ -147,6 +147,131 @@ internal sealed class LocalMachineRegistryPreferenceTweak
             .DistinctBy(target => target.Identity, StringComparer.OrdinalIgnoreCase)
             .ToArray();
 
+    /// <summary>
+    /// The fingerprint joins the captured values with the context hash. External control that
+    /// already holds the wanted state adds a force-deny suffix, which no backup fingerprint carries;
+    /// a write-protected value that still needs the change is blocked before any backup.
+    /// </summary>
+    public ValueTask<TweakDetection> DetectAsync(
+        TweakExecutionContext context,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        string? blocked = QualificationUnavailableReason();
+        if (blocked is not null)
+        {
+            return ValueTask.FromResult(TweakDetection.Blocked(blocked));
+        }
+        string? reason = _unsupportedReasonProvider?.Invoke();
+        if (!string.IsNullOrWhiteSpace(reason))
+        {
+            return ValueTask.FromResult(TweakDetection.NotApplicable(reason));
+        }
+
+        var registryContext = _store.ReadContext();
+        var state = _store.Capture(registryContext);
+        string? ipv4CandidateBlock = Ipv4CandidateUnavailableReason(state);
+        if (ipv4CandidateBlock is not null)
+        {
+            return ValueTask.FromResult(TweakDetection.Blocked(ipv4CandidateBlock));
+        }
+        bool externalControlDesired = _isDesiredByExternalControl?.Invoke() ?? false;
+        bool desired = _store.IsDesired(state) || externalControlDesired;
+        if (!desired && (WriteProtection?.Invoke() ?? false))
+        {
+            return ValueTask.FromResult(TweakDetection.Blocked(
+                WriteProtectedMessage ?? "Windows protects this policy value, so MOLDS cannot set it."));
+        }
+        string fingerprint = externalControlDesired
+            ? Fingerprint(state, registryContext) + ";external-policy=force-deny"
+            : Fingerprint(state, registryContext);
+        string message = _detectionMessageProvider?.Invoke(state, desired)
+            ?? (desired ? _compliantMessage : _applicableMessage);
+        return ValueTask.FromResult(desired
+            ? TweakDetection.AlreadyCompliant(message, fingerprint)
+            : TweakDetection.Applicable(message, fingerprint));
+    }
+
+    public ValueTask<OperationResult> ApplyAsync(
+        TweakExecutionContext context,
+        TweakDetection detection,
+        CancellationToken cancellationToken)
+        => _wsusResourceEvidence
+            ? ApplyWsusAsync(context, detection, cancellationToken)
+            : ApplySoftwareAsync(context, detection, cancellationToken);
+
+    /// <summary>
+    /// The preparation is consumed before any check, so it serves one Apply at most. The values
+    /// written come from the payload serialized into the backup, under the context acquired at
+    /// backup, and only while a fresh capture still has the detected fingerprint.
+    /// </summary>
+    private ValueTask<OperationResult> ApplySoftwareAsync(
+        TweakExecutionContext context, TweakDetection detection,
+        CancellationToken cancellationToken)
+    {
+        string? preparedPayload = _preparedPayload;
+        string? preparedFingerprint = _preparedFingerprint;
+        Guid preparedTransactionId = _preparedTransactionId;
+        LocalMachineRegistryPreferenceContext? preparedRegistryContext = _preparedRegistryContext;
+        _preparedPayload = null;
+        _preparedFingerprint = null;
+        _preparedTransactionId = Guid.Empty;
+        _preparedRegistryContext = null;
+        cancellationToken.ThrowIfCancellationRequested();
+        if (detection.Applicability is not (Applicability.AlreadyCompliant or Applicability.Applicable))
+        {
+            return ValueTask.FromResult(OperationResult.Blocked(
+                "Apply requires an admissible detection; preparation was consumed without reading or writing the preference."));
+        }
+        string? blocked = QualificationUnavailableReason();
+        if (blocked is not null)
+        {
+            return ValueTask.FromResult(OperationResult.Blocked(blocked));
+        }
+        string? reason = _unsupportedReasonProvider?.Invoke();
+        if (!string.IsNullOrWhiteSpace(reason))
+        {
+            return ValueTask.FromResult(OperationResult.Blocked("Apply blocked before mutation. " + reason));
+        }
+        if (WriteProtection?.Invoke() ?? false)
+        {
+            return ValueTask.FromResult(OperationResult.Blocked(
+                WriteProtectedMessage ?? "Windows protects this policy value, so MOLDS cannot set it."));
+        }
+        if (preparedPayload is null || context.TransactionId == Guid.Empty
+            || preparedTransactionId != context.TransactionId)
+        {
+            return ValueTask.FromResult(OperationResult.Blocked(
+                "No unused local-machine preference backup is bound to this transaction."));
+        }
+
+        _store.EnsureContext(preparedRegistryContext);
+        var current = _store.Capture(preparedRegistryContext);
+        string? ipv4CandidateBlock = Ipv4CandidateUnavailableReason(current);
+        if (ipv4CandidateBlock is not null)
+        {
+            return ValueTask.FromResult(OperationResult.Blocked(ipv4CandidateBlock));
+        }
+        if (!string.Equals(preparedFingerprint, detection.StateFingerprint, StringComparison.Ordinal)
+            || !string.Equals(detection.StateFingerprint, Fingerprint(current, preparedRegistryContext), StringComparison.Ordinal)
+            || (_isDesiredByExternalControl?.Invoke() ?? false))
+        {
+            return ValueTask.FromResult(OperationResult.Blocked(
+                "The local-machine preference snapshot, backup, transaction or external control changed before Apply."));
+        }
+        cancellationToken.ThrowIfCancellationRequested();
+        try
+        {
+            _store.Apply(_store.Parse(preparedPayload), cancellationToken, preparedRegistryContext);
+        }
+        catch (Exception ex) when (WriteRefusedMessage is not null
+            && ex is UnauthorizedAccessException or System.Security.SecurityException)
+        {
+            return ValueTask.FromResult(OperationResult.Fail(WriteRefusedMessage));
+        }
+        return ValueTask.FromResult(OperationResult.Ok(_appliedMessage));
+    }
+
     public ValueTask<BackupArtifact> CaptureBackupAsync(
         TweakExecutionContext context,
         TweakDetection detection,
@@ -168,7 +293,7 @@ internal sealed class LocalMachineRegistryPreferenceTweak
         cancellationToken.ThrowIfCancellationRequested();
         // Only a detection that classified the state as compliant or needing change may be backed
         // up. Any other applicability is refused before the Registry is read.
-        if (detection.Applicability is not (Applicability.Compliant or Applicability.NeedsChange))
+        if (detection.Applicability is not (Applicability.AlreadyCompliant or Applicability.Applicable))
         {
             throw new InvalidOperationException("An admissible detection is required before preference backup.");
         }
@@ -736,7 +861,7 @@ internal sealed class LocalMachineRegistryPreferenceTweak
         token.ThrowIfCancellationRequested();
         CheckWsusEligibility();
         if (context.TransactionId == Guid.Empty ||
-            detection.Applicability is not (Applicability.Compliant or Applicability.NeedsChange))
+            detection.Applicability is not (Applicability.AlreadyCompliant or Applicability.Applicable))
         {
             throw new InvalidDataException("A complete admissible WSUS detection and nonempty transaction are required.");
         }
@@ -813,7 +938,7 @@ internal sealed class LocalMachineRegistryPreferenceTweak
         saved = preparedSaved;
         artifact = preparedArtifact;
         scope = resourceScope;
-        if (detection.Applicability is not (Applicability.Compliant or Applicability.NeedsChange)
+        if (detection.Applicability is not (Applicability.AlreadyCompliant or Applicability.Applicable)
             || detection.StateFingerprint != Fingerprint(saved.Original, saved.Context))
         {
             return OperationResult.Blocked("The WSUS detection is not its exact prepared original.");

@@ -74,9 +74,9 @@ internal static class WindowsUserPresenceQosPolicyFactory
 			],
 		},
 		store,
-		verifiedCompliantMessage: "Foreground inactivity QoS reduction is configured off; effective QoS and performance are not verified.",
-		verifiedAbsentMessage: "Foreground inactivity QoS reduction is not configured off for the selected unattended battery-test request.",
-		changedMessage: "The foreground inactivity QoS configuration was set to off; effective QoS and performance are not verified.",
-		supportOrManagementReason: supportOrManagementReason,
-		qualificationReason: qualificationReason);
+		compliantMessage: "Foreground inactivity QoS reduction is configured off; effective QoS and performance are not verified.",
+		applicableMessage: "Foreground inactivity QoS reduction is not configured off for the selected unattended battery-test request.",
+		appliedMessage: "The foreground inactivity QoS configuration was set to off; effective QoS and performance are not verified.",
+		unsupportedReasonProvider: supportOrManagementReason,
+		qualificationUnavailableReasonProvider: qualificationReason);
 }

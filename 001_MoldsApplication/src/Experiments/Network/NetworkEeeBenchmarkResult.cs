@@ -326,7 +326,7 @@ public static class NetworkEeeBenchmarkPresentationPolicy
                 when result.RecommendedVariantId.Equals("eee-enabled", StringComparison.Ordinal)
                 => source with
                 {
-                    State = TweakCardState.CurrentSettingIsBetter,
+                    State = TweakCardState.AlreadyOptimized,
                     StateLabel = "Measured baseline retained",
                     ActionLabel = "View measured result",
                     CurrentState = "EEE enabled and exact original state restored",
@@ -361,7 +361,7 @@ public static class NetworkEeeBenchmarkPresentationPolicy
 
             _ => source with
             {
-                State = TweakCardState.CanRunSafeTest,
+                State = TweakCardState.BenchmarkRequired,
                 StateLabel = result.Status == NetworkEeeBenchmarkRunStatus.Blocked
                     ? "Benchmark blocked"
                     : "Benchmark not completed",

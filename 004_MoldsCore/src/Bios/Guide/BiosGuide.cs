@@ -70,9 +70,9 @@ public static class BiosGuideBuilder
             {
                 warnings.Add(entry.Tradeoff);
             }
-            // The rule's rationale is added only at Elevated or higher, so a matching rule on a
+            // The rule's rationale is added only at R2 or higher, so a matching rule on a
             // lower-risk item adds no warning.
-            if (risk is not null && item.RiskLevel >= BiosRiskLevel.Elevated)
+            if (risk is not null && item.RiskLevel >= BiosRiskLevel.R2)
             {
                 warnings.Add(risk.Rationale);
             }
@@ -94,7 +94,7 @@ public static class BiosGuideBuilder
                 MenuPath = entry.MenuPath,
                 SearchNames = new[] { entry.Name }.Concat(entry.Aliases).ToArray(),
                 Original = item.Original.HasValue ? item.Original.DisplayText : "Record it before changing",
-                OriginalToConfirm = item.OriginalStatus != BiosOriginalStatus.Confirmed,
+                OriginalToConfirm = item.OriginalStatus != BiosOriginalStatus.Verified,
                 Proposed = item.Proposed,
                 Warnings = warnings,
                 Dependencies = entry.Dependencies,

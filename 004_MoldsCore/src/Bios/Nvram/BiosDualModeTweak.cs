@@ -28,7 +28,7 @@ public sealed class BiosDualModeTweak:ITweak,IMutationTargetSource{
  /// with the script's targets by identity.
  /// </summary>
  public IReadOnlyCollection<MutationTarget> DescribeMutationTargets(TweakExecutionContext context){var scriptTargets=_script.DescribeMutationTargets(context);var recipe=NvramRecipeDefinitions.Find(Metadata.Id);var nativeTargets=recipe?.Fields.SelectMany(f=>Enumerable.Range(f.Offset,f.Width).Select(i=>MutationTarget.FirmwareByte(f.VariableName,f.VendorGuid,i)))??[];return scriptTargets.Concat(nativeTargets).DistinctBy(t=>t.Identity).ToArray();}
- static bool Eligible(TweakDetection d)=>d?.Applicability is Applicability.Applicable or Applicability.AlreadyApplied;
+ static bool Eligible(TweakDetection d)=>d?.Applicability is Applicability.Applicable or Applicability.AlreadyCompliant;
  public static bool IsPortable(TweakExecutionContext context)
     => context.System.ComputerIdentity?.IsPortable == true || context.System.PowerSource?.HasBattery == true;
  public static string LaptopLockMessage(TweakExecutionContext context)=>

@@ -29,7 +29,7 @@ public static partial class NvramMicroPatchGenerator
         {
             var evaluation = NvramTweakEvaluator.Evaluate(script, definition);
             if (evaluation.State == NvramTweakState.UnsupportedGreyedOut) continue;
-            var options = direction == NvramPatchDirection.UserOptimal
+            var options = direction == NvramPatchDirection.LowLatency
                 ? definition.TargetOptionAliases
                 : definition.DefaultOptionAliases;
             var changed = false;

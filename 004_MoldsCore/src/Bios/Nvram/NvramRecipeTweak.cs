@@ -28,7 +28,7 @@ public sealed class NvramRecipeTweak : ITweak, IMutationTargetSource
     /// candidate.
     /// </summary>
     public static bool HasRecoveryBlocker(string candidateId, IEnumerable<GeneralSafeActionHistoryRecord> records) =>
-        candidateId.StartsWith("bios.nvram.", StringComparison.Ordinal) && records.Any(r => r.Result.TweakId.StartsWith("bios.nvram.", StringComparison.Ordinal) && r.State is GeneralSafeActionHistoryState.NotVerified or GeneralSafeActionHistoryState.VerifyFailed);
+        candidateId.StartsWith("bios.nvram.", StringComparison.Ordinal) && records.Any(r => r.Result.TweakId.StartsWith("bios.nvram.", StringComparison.Ordinal) && r.State is GeneralSafeActionHistoryState.RecoveryRequired);
 
     public bool CanAttemptScriptFallback { get; private set; }
 
@@ -148,6 +148,24 @@ public sealed class NvramRecipeTweak : ITweak, IMutationTargetSource
         // Verification requires every variable to read back as complete, with its original
         // attributes and exactly the target bytes.
         cancellationToken.ThrowIfCancellationRequested(); try { var saved=_attempted; return ValueTask.FromResult(saved is not null && saved.Origin==context.TransactionId&&ContextMatches()&&saved.Variables.All(v=>{var after=_port.Read(v.Original.Variable);return after.IsComplete&&after.Attributes==v.Original.Attributes&&after.Base64==v.TargetBase64;})?OperationResult.Ok("Stored bytes verified; restart required."):OperationResult.Fail("NVRAM readback is incomplete.")); } catch(Exception ex)when(Failure(ex)){return ValueTask.FromResult(OperationResult.Fail("Firmware readback failed."));}
+    }
+    /// <summary>
+    /// Restores a receipt of this exact recipe and direction: each variable, in reverse order, gets
+    /// back only the bytes of its selected fields. Every variable is attempted, and the first
+    /// refusal or failure is reported. Cancellation does not interrupt a restore.
+    /// </summary>
+    public ValueTask<OperationResult> RollbackAsync(TweakExecutionContext context, BackupArtifact backup, CancellationToken cancellationToken)
+    {
+        try
+        {
+            if (!context.System.IsElevated || !ContextMatches()) return ValueTask.FromResult(OperationResult.Blocked("Restore needs the admitted firmware context and administrator rights; the receipt is retained."));
+            if (backup.TweakId != Metadata.Id || backup.SchemaVersion != (_documentedOff ? 3 : 2) || backup.Metadata.GetValueOrDefault("scope") != Scope) throw new InvalidDataException("Wrong NVRAM recipe receipt.");
+            var saved = JsonSerializer.Deserialize<Saved>(backup.PayloadJson) ?? throw new InvalidDataException("Missing original.");
+            ValidateSaved(saved);
+            var results = Enumerable.Reverse(saved.Variables).Select(item => RestoreVariable(context, saved, item)).ToArray();
+            return ValueTask.FromResult(results.FirstOrDefault(r => !r.Success) ?? OperationResult.Ok("Selected NVRAM fields restored and read back. Restart required."));
+        }
+        catch (Exception ex) when (Failure(ex) || ex is JsonException) { return ValueTask.FromResult(OperationResult.Fail("NVRAM recovery receipt could not be verified; retain it.")); }
     }
     private OperationResult RestoreVariable(TweakExecutionContext context, Saved saved, SavedVariable item)
     {

@@ -15,16 +15,6 @@ public enum NvramTweakState
 }
 
 /// <summary>
-/// Universal (0) is the default, so an unset scope applies to every vendor.
-/// </summary>
-public enum NvramTweakScope
-{
-    Universal = 0,
-    Intel = 1,
-    Amd = 2,
-}
-
-/// <summary>
 /// LowLatency is 0, so an unset direction selects the low-latency patch rather than the firmware
 /// default.
 /// </summary>

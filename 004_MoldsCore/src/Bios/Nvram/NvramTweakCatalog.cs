@@ -1,16 +1,19 @@
 namespace Molds.Core.Bios.Nvram;
 
-/// <summary>Scope in which a setup-menu tweak applies.</summary>
+/// <summary>
+/// Scope in which a setup-menu tweak applies. Universal (0) is the default, so an unset scope
+/// applies to every vendor.
+/// </summary>
 public enum NvramTweakScope
 {
     /// <summary>Applies to every mainboard (chipset, PCIe, USB and general power tweaks).</summary>
-    Universal,
+    Universal = 0,
 
     /// <summary>Intel processors only (C-state, EET and platform power-management tweaks).</summary>
-    Intel,
+    Intel = 1,
 
     /// <summary>AMD processors only (C-state, SoC/Uncore OC-mode and fabric tweaks).</summary>
-    Amd,
+    Amd = 2,
 }
 
 /// <summary>

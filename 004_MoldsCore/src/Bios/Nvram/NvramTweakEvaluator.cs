@@ -102,7 +102,7 @@ public static class NvramTweakEvaluator
             ? "1 setup question found."
             : $"{targets.Length} setup questions found (for example one per PCIe port).";
 
-        return new NvramTweakEvaluation(definition, active ? NvramTweakState.Active : NvramTweakState.Inactive,
+        return new NvramTweakEvaluation(definition, active ? NvramTweakState.Enabled : NvramTweakState.Disabled,
             targets, currents.Length == 0 ? null : currents, detail);
     }
 }

@@ -180,6 +180,36 @@ public sealed class NvramVariableTweak : ITweak
         }
     }
 
+    /// <summary>
+    /// Writes the saved full original back only while the variable still holds exactly the bytes
+    /// this recipe wrote; a variable already at its original needs no write, and any other content
+    /// was changed by someone else and is preserved. The readback must equal the original.
+    /// </summary>
+    public ValueTask<OperationResult> RollbackAsync(
+        TweakExecutionContext context, BackupArtifact backup, CancellationToken cancellationToken)
+    {
+        try
+        {
+            if (!context.System.IsElevated || _port.ReadContextIdentity() != _binding.ContextIdentity)
+                return ValueTask.FromResult(OperationResult.Blocked("Restore needs administrator rights and the reviewed firmware context; the original is retained."));
+            var saved = ReadSaved(backup);
+            var current = _port.Read(_binding.Variable);
+            if (saved.Original.SameValue(current))
+                return ValueTask.FromResult(OperationResult.Ok("The stored variable already equals the saved original."));
+            if (!IsApplied(current, saved))
+                return ValueTask.FromResult(OperationResult.Blocked("The variable changed outside this receipt; it was preserved and no blind restore was attempted."));
+            var write = _port.Write(_binding.Variable, saved.Original.Bytes, saved.Original.Attributes);
+            var final = _port.Read(_binding.Variable);
+            return ValueTask.FromResult(write.Accepted && saved.Original.SameValue(final)
+                ? OperationResult.Ok("Full original variable restored and read back; restart required.")
+                : OperationResult.Fail($"Firmware restore not verified (Win32 {write.NativeError}); the original is retained for recovery review."));
+        }
+        catch (Exception error) when (IsTransportError(error) || error is JsonException)
+        {
+            return ValueTask.FromResult(OperationResult.Fail("NVRAM restore could not be verified; retain the original."));
+        }
+    }
+
     private Saved ReadSaved(BackupArtifact backup)
     {
         if (backup.TweakId != Metadata.Id || backup.SchemaVersion != 1) throw new InvalidDataException("Wrong NVRAM backup schema.");
