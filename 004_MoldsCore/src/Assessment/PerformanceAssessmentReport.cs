@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Molds.Core.Diagnostics;
 using Molds.Core.Domain;
-using Molds.Core.Sources;
-using Molds.Core.Sources.Parsers;
 
 namespace Molds.Core.Assessment;
 

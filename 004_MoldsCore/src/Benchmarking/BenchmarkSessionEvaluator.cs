@@ -1,4 +1,3 @@
-using Molds.Core.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -11,4 +11,8 @@ public enum InterruptModerationConfigurationReadStatus
     UnsupportedObservation = 3,
     Unavailable = 4,
     InvalidObservationInterval = 5,
+    /// <summary>The native selected-adapter read awaits qualification, so nothing was read.</summary>
+    NativeTruthQualificationPending = 6,
+    /// <summary>Some of the selected settings were read and others failed.</summary>
+    PartialFailure = 7,
 }

@@ -1,13 +1,5 @@
 namespace Molds.Core.Devices;
 
-public enum InterruptModerationConfigurationReadStatus
-{
-    NativeTruthQualificationPending,
-    Unavailable,
-    Success,
-    PartialFailure
-}
-
 /// <summary>
 /// Observation is null when no setting was read; error fields carry the failure type and codes when
 /// present.

@@ -6,11 +6,6 @@ public readonly record struct SystemPulseCpuCounters(
     ulong KernelTicks,
     ulong UserTicks);
 
-public sealed record SystemPulseCpuSample(
-    SystemPulseMetricStatus Status,
-    double? UtilizationPercent,
-    SystemPulseDiagnostic Diagnostic);
-
 /// <summary>Pure rules for display-only system telemetry.</summary>
 public static class SystemPulseCalculator
 {

@@ -32,5 +32,6 @@ public static class AeroShakePolicyDefinition
             build,
             MinimumBuild,
             "Aero Shake user policy",
-            evidenceConfirmsUnsupported: true);
+            null,
+            productBuildFloor: false);
 }

@@ -3,24 +3,6 @@ using Molds.Core.Privacy;
 namespace Molds.Core.Domain;
 
 /// <summary>
-/// Closed set of selectable AutoPlay behaviours. Every member maps one-to-one to a
-/// documented AutoPlay policy.
-/// </summary>
-public enum AutoPlayUserPolicy
-{
-    /// <summary>Current-user restriction of AutoPlay for portable devices (MTP cameras/phones).</summary>
-    NonVolumeDevices = 1,
-
-    /// <summary>
-    /// Current-user policy that prevents commands from removable drives' autorun.inf.
-    /// </summary>
-    AutorunCommands = 2,
-
-    /// <summary>Current-user policy disables AutoPlay for all drive types. MTP devices are separate.</summary>
-    AllDriveTypes = 3,
-}
-
-/// <summary>
 /// The three selectable user-policy rows. Values follow Microsoft's AutoPlay policy CSP:
 /// https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-autoplay.
 /// </summary>

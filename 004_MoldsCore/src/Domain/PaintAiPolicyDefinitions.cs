@@ -148,11 +148,11 @@ public static class QualityUpdateDriverPolicyDefinition
     public static WindowsPrivacyFeaturePolicyCompatibilityResult EvaluateSupport(string? edition,
         int build, bool? groupPolicyAuthorityConfirmed)
     {
-        // The consumer-enforced document check runs before the caller's authority flag is
+        // The documented (Microsoft-floor) check runs before the caller's authority flag is
         // considered.
         var compatibility = WindowsPrivacyFeaturePolicyCompatibility.Evaluate(
             edition, build, MinimumBuild, "quality-update driver exclusion",
-            consumerEnforcesDocument: true);
+            null, productBuildFloor: false);
         if (!compatibility.IsSupported) return compatibility;
         // Only an explicit true confirms authority; null counts as unconfirmed.
         return groupPolicyAuthorityConfirmed == true

@@ -20,5 +20,5 @@ public static class RecentlyAddedAppsPolicyDefinition
     /// flag is involved.
     /// </summary>
     public static WindowsPrivacyFeaturePolicyCompatibilityResult EvaluateSupport(string? edition, int build)
-        => WindowsPrivacyFeaturePolicyCompatibility.Evaluate(edition, build, MinimumBuild, "Recently added apps device policy", consumerEnforcesDocument: true);
+        => WindowsPrivacyFeaturePolicyCompatibility.Evaluate(edition, build, MinimumBuild, "Recently added apps device policy", null, productBuildFloor: false);
 }

@@ -19,5 +19,5 @@ public static class RemoteJumpListPolicyDefinition
     /// The 10240 floor is the lowest build any of these definitions accepts.
     /// </summary>
     public static WindowsPrivacyFeaturePolicyCompatibilityResult EvaluateSupport(string? edition, int build)
-        => WindowsPrivacyFeaturePolicyCompatibility.Evaluate(edition, build, MinimumBuild, "remote Jump List user policy", consumerEnforcesDocument: true);
+        => WindowsPrivacyFeaturePolicyCompatibility.Evaluate(edition, build, MinimumBuild, "remote Jump List user policy", null, productBuildFloor: false);
 }

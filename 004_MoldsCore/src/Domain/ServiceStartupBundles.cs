@@ -280,10 +280,10 @@ public static class SettingsSyncPolicyDefinition
 
     public static Molds.Core.Privacy.WindowsPrivacyFeaturePolicyCompatibilityResult EvaluateSupport(string edition, int build)
     {
-        // The minimum build 22000 is passed with marketingWindows11 set, so builds below it are
+        // The minimum build 22000 is passed as the product floor, so builds below it are
         // outside scope whatever the edition.
         var product = Molds.Core.Privacy.WindowsPrivacyFeaturePolicyCompatibility.Evaluate(
-            edition, build, ProductMinimumBuild, "settings-sync machine", null, marketingWindows11: true);
+            edition, build, ProductMinimumBuild, "settings-sync machine", null, productBuildFloor: true);
         // Only the reason text depends on support; IsSupported is passed through from the product
         // evaluation unchanged.
         return new Molds.Core.Privacy.WindowsPrivacyFeaturePolicyCompatibilityResult(

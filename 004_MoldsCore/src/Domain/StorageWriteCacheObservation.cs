@@ -4,7 +4,7 @@ namespace Molds.Core.Domain
 {
   /// <summary>
   /// Scalars stays null when no descriptor was read, so every decoded answer is absent.
-  /// IdentityMatched also accepts a read whose device numbers differed before and after.
+  /// IdentityMatched also accepts a read whose descriptor left some fields unknown.
   /// </summary>
   public sealed record StorageWriteCacheObservation(
       DateTimeOffset StartedAtUtc,
@@ -21,7 +21,7 @@ namespace Molds.Core.Domain
   {
     public string Backend => "StoragePropertyQuery";
     public bool DescriptorAcquired => Scalars is not null;
-    public bool IdentityMatched => Status is StorageWriteCacheReadStatus.ReadComplete
-        or StorageWriteCacheReadStatus.ReadCompleteWithAdvisoryDeviceNumberMismatch;
+    public bool IdentityMatched => Status is StorageWriteCacheReadStatus.Acquired
+        or StorageWriteCacheReadStatus.AcquiredWithUnknownFields;
   }
 }

@@ -21,9 +21,9 @@ public static class StoreOpenWithPolicyDefinition
     /// </summary>
     public static WindowsPrivacyFeaturePolicyCompatibilityResult EvaluateSupport(string edition, int build)
     {
-        // Unlike the Start policy, this opts into the expanded workstation set via
-        // allowExpandedWorkstationCore.
-        var result = WindowsPrivacyFeaturePolicyCompatibility.Evaluate(edition, build, ProductMinimumBuild, "Open With Store user", allowExpandedWorkstationCore: true);
+        // The floor is the MOLDS product scope, so the build message names the product floor
+        // rather than a Microsoft enforcement floor.
+        var result = WindowsPrivacyFeaturePolicyCompatibility.Evaluate(edition, build, ProductMinimumBuild, "Open With Store user", null, productBuildFloor: true);
         return new WindowsPrivacyFeaturePolicyCompatibilityResult(result.IsSupported, result.IsSupported ? "This edition and build are within the reviewed MOLDS product scope; native qualification and management checks remain required." : "This edition or build is outside the reviewed MOLDS Open With Store scope. This does not establish whether the raw policy is enforced on that system. No value will be changed.");
     }
 }

@@ -20,7 +20,7 @@ public sealed record SystemPowerEvidenceSnapshot(SystemPowerEvidenceStatus Statu
     /// Needs both readings known, and rejects the one combination of no battery and no mains power,
     /// since the two readings cannot both be true.
     /// </summary>
-    public bool CanPopulateLegacyPowerSourceProfile => Status == SystemPowerEvidenceStatus.Available
+    public bool CanPopulateLegacyPowerSourceProfile => Status == SystemPowerEvidenceStatus.Complete
         && HasBattery.HasValue
         && IsOnExternalPower.HasValue
         && (BatteryPresence != BatteryPresenceEvidence.Absent || ExternalPower != ExternalPowerEvidence.Disconnected);
@@ -31,7 +31,7 @@ public sealed record SystemPowerEvidenceProjection(SystemPowerEvidenceSnapshot S
     public bool HasLegacyConflict => Diagnostics.HasFlag(SystemPowerEvidenceDiagnostic.LegacyPowerConflict);
 
     /// <summary>
-    /// A legacy conflict overrides the snapshot status, so even an Available snapshot is reported
+    /// A legacy conflict overrides the snapshot status, so even a Complete snapshot is reported
     /// as Ambiguous.
     /// </summary>
     public SystemPowerEvidenceStatus EffectiveStatus => HasLegacyConflict

@@ -104,7 +104,7 @@ public static class TechnicalDetailDefinitions
                         value.DisplayValue,
                         gpu.DriverDefault switch
                         {
-                            GpuDriverDefault.RemovedValue => "not set (the driver default; the INF does not add it)",
+                            GpuDriverDefault.Absent => "not set (the driver default; the INF does not add it)",
                             GpuDriverDefault.InfValue when value.InfDefault is null =>
                                 "not set (the driver default; the INF does not add it)",
                             _ when value.InfDefault is { } inf =>
@@ -224,7 +224,7 @@ public static class TechnicalDetailDefinitions
             ];
         }
 
-        // Both intents report the element as absent by default, so an Enable row contrasts "Yes"
+        // Both intents report the element as absent by default, so a SetTrue row contrasts "Yes"
         // with absence.
         if (BcdBootBooleanDefinitions.Find(id) is { } bcd)
         {
@@ -232,7 +232,7 @@ public static class TechnicalDetailDefinitions
             [
                 new TechnicalResource(
                     $"BCD {{current}} Windows Boot Loader · element {bcd.ElementName} (0x{bcd.ElementType:X8})",
-                    bcd.Intent == BcdBootBooleanIntent.Enable ? "Yes" : "element removed",
+                    bcd.Intent == BcdBootBooleanIntent.SetTrue ? "Yes" : "element removed",
                     "element not present (Windows default)",
                     null),
             ];
@@ -286,12 +286,12 @@ public static class TechnicalDetailDefinitions
             // Laptop and desktop values side by side; a setting only laptops carry says so.
             var gsync = id == "nvidia.v3-base-profile-gsync";
             var laptopProfile = maximum
-                ? NvidiaBaseProfileSettingDefinitions.MaximumRecipe(laptopVariant: true)
+                ? NvidiaBaseProfileSettingDefinitions.MaximumRecipe(laptop: true)
                 : gsync
                     ? NvidiaV3ProfileDefinitions.LaptopGsync
                     : NvidiaV3ProfileDefinitions.LaptopCompetitive;
             var desktopProfile = maximum
-                ? NvidiaBaseProfileSettingDefinitions.MaximumRecipe(laptopVariant: false)
+                ? NvidiaBaseProfileSettingDefinitions.MaximumRecipe(laptop: false)
                 : gsync
                     ? NvidiaV3ProfileDefinitions.DesktopGsync
                     : NvidiaV3ProfileDefinitions.DesktopCompetitive;
@@ -339,7 +339,7 @@ public static class TechnicalDetailDefinitions
             // A service whose Windows default the reset does not name has none to promise.
             var defaults = WindowsDefaultTransportResetDefinitions.ServiceDefaults(id);
             // SingleOrDefault throws if the reset names a service twice; a service it does not
-            // name yields a default whose Service is null and reads "not declared".
+            // name yields a default whose ServiceName is null and reads "not declared".
             return
             [
                 .. bundle.ServiceNames.Select(name =>
@@ -347,18 +347,18 @@ public static class TechnicalDetailDefinitions
                         $"Service {name} · Start (HKLM\\SYSTEM\\CurrentControlSet\\Services\\{name}\\Start)",
                         StartLabel(bundle.DesiredStart),
                         defaults.SingleOrDefault(member =>
-                            member.Service == name).Service is null
+                            member.ServiceName == name).ServiceName is null
                             ? NotDeclared
-                            : StartLabel(defaults.Single(member => member.Service == name).Start),
+                            : StartLabel(defaults.Single(member => member.ServiceName == name).StartValue),
                         new RecipeRegistryValue(
                             RecipeRegistryHive.LocalMachine,
                             "SYSTEM\\CurrentControlSet\\Services\\" + name,
                             "Start",
                             bundle.DesiredStart,
-                            null)
-                        {
-                            ServiceName = name,
-                        })),
+                            null))
+                    {
+                        ServiceName = name,
+                    }),
             ];
         }
 

@@ -185,7 +185,7 @@ public static class WindowsDefaultTransportResetDefinitions
             ("nvidia.v3-base-profile-gsync", "v3 G-SYNC"),
             ("nvidia.v3-base-profile-competitive", "v3 Competitive"),
         }.Select(pair => new WindowsDefaultTransportReset(pair.Item1, WindowsDefaultResetTransport.NvidiaBaseProfileDriverDefault, "no Base Profile override for the " + pair.Item2 + " recipe settings this NVIDIA driver can write back (the NVIDIA driver default applies)", NvidiaDriverDefaultEvidence)),
-        .. Molds.Core.Gpu.GpuDriverRegistryDefinitions.Resettable.Select(definition => new WindowsDefaultTransportReset(definition.Id, WindowsDefaultResetTransport.GpuDriverRegistryDefault, (definition.Values.All(value => value.InfDefault == "Not Configured") ? string.Join(", ", definition.Values.Select(value => $"{value.Name} {value.InfDefault}").Distinct(StringComparer.Ordinal)) : "no " + string.Join(", ", definition.Values.Select(value => value.Name).Distinct(StringComparer.Ordinal)) + " value") + (IsWindowsInboxDriverRow(definition) ? " (the Windows default)" : " (the " + definition.VendorName + " driver default)"), string.Join(" ", definition.Evidence))),
+        .. Molds.Core.Gpu.GpuDriverRegistryDefinitions.Resettable.Select(definition => new WindowsDefaultTransportReset(definition.Id, WindowsDefaultResetTransport.GpuDriverRegistryDefault, (definition.Values.All(value => value.InfDefault is not null) ? string.Join(", ", definition.Values.Select(value => $"{value.Name} {value.InfDefault}").Distinct(StringComparer.Ordinal)) : "no " + string.Join(", ", definition.Values.Select(value => value.Name).Distinct(StringComparer.Ordinal)) + " value") + (IsWindowsInboxDriverRow(definition) ? " (the Windows default)" : " (the " + definition.VendorName + " driver default)"), string.Join(" ", definition.Evidence))),
         new("molds.power.performance-plan", WindowsDefaultResetTransport.PowerSchemeSelection, "the Balanced power plan selected (recreated from the Windows default when it is missing)", "Microsoft powercfg: Balanced (381b4222-f694-41f0-9685-ff5bb260df2e) is the Windows default power plan; /duplicatescheme recreates a default scheme from its Windows definition and /setactive selects it."),
         .. Molds.Core.Power.BcdBootElementDefinitions.All.Select(definition => new WindowsDefaultTransportReset(definition.Id, WindowsDefaultResetTransport.BcdBootElement, definition.WindowsDefault == null ? "no " + definition.ElementName + " element on the running boot entry (the Windows default)" : definition.ElementName + " " + definition.DefaultLabel + " on the running boot entry (the Windows default)", string.Join(" ", definition.Evidence.Where(line => !line.StartsWith("https://", StringComparison.Ordinal))))),
         new("molds.nvidia.disable-ecc", WindowsDefaultResetTransport.NvidiaEccFactoryDefault, "the factory-default ECC configuration of each NVIDIA GPU (NVAPI isEnabledByDefault)", "NVIDIA NVAPI NV_GPU_ECC_CONFIGURATION_INFO.isEnabledByDefault is the static factory default ECC configuration; NvAPI_GPU_SetECCConfiguration stores it without the immediate flag, so it is active after a restart."),
@@ -229,9 +229,9 @@ public static class WindowsDefaultTransportResetDefinitions
         // NVIDIA Base Profile and ECC ids are not GPU registry rows, so this lookup returns null
         // for them. They are then counted as driver defaults.
         Molds.Core.Gpu.GpuDriverRegistryDefinition? driver = Molds.Core.Gpu.GpuDriverRegistryDefinitions.Find(id);
-        // A GPU registry row from the Microsoft or generic-device vendor restores the Windows
-        // inbox default, not a driver default. This matches the "(the Windows default)" label that
-        // All gives such rows.
+        // A registry row of a non-GPU device class (the Windows inbox USB, audio and storage
+        // drivers) restores the Windows inbox default, not a driver default. This matches the
+        // "(the Windows default)" label that All gives such rows.
         return driver is null || !IsWindowsInboxDriverRow(driver);
     }
 
@@ -240,7 +240,7 @@ public static class WindowsDefaultTransportResetDefinitions
     /// rows, or the summary label and the transport check would disagree.
     /// </summary>
     private static bool IsWindowsInboxDriverRow(Molds.Core.Gpu.GpuDriverRegistryDefinition definition) =>
-        definition.Vendor is Molds.Core.Gpu.GpuDriverVendor.Microsoft or Molds.Core.Gpu.GpuDriverVendor.GenericDevice;
+        !definition.IsGpu;
 
     /// <summary>The Windows default AC index of a power definition; null for other ids.</summary>
     public static uint? PowerAcDefault(string id) => id is not null && PowerAc.TryGetValue(id, out uint value) ? value : null;

@@ -12,5 +12,7 @@ public enum NotificationPreferenceRestoreIntent
     /// </summary>
     ExplicitlyDisabled,
     EnabledOrOsManaged,
-    Unknown
+    Unknown,
+    /// <summary>The restore writes no notification preference, so no policy can block it.</summary>
+    None
 }

@@ -160,7 +160,7 @@ public sealed class ResourceMutationEvidenceCoordinator(IBackupStore backups,
             observed, token, currentObject).ConfigureAwait(false);
         // Object recovery accepts either a trusted completed writer or an observed incomplete
         // write. The observed hash is stored only in the incomplete case.
-        if (assessment.Kind is not (ResourceRestoreEvidenceKind.TrustedCompleteWriterEvidence
+        if (assessment.Kind is not (ResourceRestoreEvidenceKind.VerifiedWriteEvidence
             or ResourceRestoreEvidenceKind.ObservedIncompleteWriteEvidence))
             throw new InvalidDataException("No current acquired object owner matches this recovery.");
         return await RecordAsync(new(binding, ResourceMutationState.RestoreIntent, utc)

@@ -103,12 +103,12 @@ public sealed class TweakRestoreEngine
             // Blocked before mutation maps to Skipped/Rejected, because nothing was changed; any
             // other failure is Failed.
             var outcome = result.Success
-                ? StepOutcome.Compensated
+                ? StepOutcome.Succeeded
                 : result.BlockedBeforeMutation
                     ? StepOutcome.Skipped
                     : StepOutcome.Failed;
             var status = result.Success
-                ? RestoreStatus.Restored
+                ? RestoreStatus.Succeeded
                 : result.BlockedBeforeMutation
                     ? RestoreStatus.Rejected
                     : RestoreStatus.Failed;

@@ -65,6 +65,267 @@ public sealed class TweakTransactionEngine
         return view;
     }
 
+    /// <summary>
+    /// Runs the selected tweaks as one transaction. Every tweak first passes the policy gate and,
+    /// when an authorizer was given, its authorization; a refusal of any tweak rejects the whole
+    /// transaction before anything is detected or changed. Each tweak is then detected; an
+    /// applicable one has its backup captured, saved and re-verified before it is applied and
+    /// verified. A failure, exception or cancellation after the first mutation restores every
+    /// mutated tweak in reverse order from its verified backup. DryRun detects only.
+    /// </summary>
+    public async ValueTask<TransactionReport> ExecuteAsync(
+        IReadOnlyCollection<ITweak> tweaks,
+        SystemProfile system,
+        ExecutionOptions options,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(tweaks);
+        ArgumentNullException.ThrowIfNull(system);
+        ArgumentNullException.ThrowIfNull(options);
+
+        var transactionId = Guid.NewGuid();
+        var startedAt = _clock.UtcNow;
+        // The properties are copied so a caller changing its dictionary later cannot alter what
+        // the tweaks of this transaction read.
+        var context = new TweakExecutionContext(
+            transactionId,
+            startedAt,
+            system,
+            new Dictionary<string, string>(options.Properties, StringComparer.Ordinal));
+        var states = tweaks.Select(tweak => new RuntimeState(tweak)).ToList();
+        var timeline = new List<StepRecord>();
+        var rollbackStack = new List<RuntimeState>();
+
+        try
+        {
+            if (states.Count == 0)
+            {
+                await RecordAsync(transactionId, TransactionEntryId, StepStage.Policy, StepOutcome.Blocked,
+                    "No tweak was selected.", timeline, cancellationToken);
+                return BuildReport(transactionId, startedAt, TransactionStatus.Rejected,
+                    "No tweak was selected. No changes were applied.", states, timeline);
+            }
+
+            // Policy and authorization are settled for every tweak before any of them is touched.
+            var rejected = false;
+            foreach (var state in states)
+            {
+                var refusal = Admit(state.Tweak, context, options);
+                if (refusal is not null)
+                {
+                    rejected = true;
+                    state.Block(refusal);
+                    await RecordAsync(transactionId, state.Tweak.Metadata.Id, StepStage.Policy, StepOutcome.Blocked,
+                        refusal, timeline, cancellationToken);
+                    continue;
+                }
+                await RecordAsync(transactionId, state.Tweak.Metadata.Id, StepStage.Policy, StepOutcome.Succeeded,
+                    "Policy approved.", timeline, cancellationToken);
+            }
+            if (rejected)
+            {
+                return BuildReport(transactionId, startedAt, TransactionStatus.Rejected,
+                    "The transaction was refused before any change: " +
+                    string.Join(" ", states.Where(state => state.ApplyOutcome == StepOutcome.Blocked)
+                        .Select(state => state.Message)) + " No changes were applied.",
+                    states, timeline);
+            }
+
+            var applied = 0;
+            foreach (var state in states)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var tweak = state.Tweak;
+                var id = tweak.Metadata.Id;
+
+                var detection = await tweak.DetectAsync(context, cancellationToken)
+                    ?? TweakDetection.Blocked("Detection returned no result.");
+                state.SetDetection(detection);
+                if (detection.Applicability == Applicability.Blocked)
+                {
+                    await RecordAsync(transactionId, id, StepStage.Detection, StepOutcome.Blocked,
+                        detection.Message, timeline, cancellationToken);
+                    return await RollBackAndReportAsync(transactionId, startedAt, context, states, rollbackStack,
+                        timeline, false, $"{tweak.Metadata.Name} is blocked: {detection.Message}");
+                }
+                await RecordAsync(transactionId, id, StepStage.Detection,
+                    detection.Applicability == Applicability.Applicable ? StepOutcome.Succeeded : StepOutcome.Skipped,
+                    detection.Message, timeline, cancellationToken);
+                if (detection.Applicability != Applicability.Applicable)
+                {
+                    continue;
+                }
+
+                if (options.Mode != ExecutionMode.Apply)
+                {
+                    state.SkipMutation("Dry run: " + detection.Message);
+                    await RecordAsync(transactionId, id, StepStage.Apply, StepOutcome.Skipped,
+                        "Dry run; no change was made.", timeline, cancellationToken);
+                    continue;
+                }
+
+                // The backup is captured from the detection, saved, and read back through
+                // verification; only the verified copy is kept as the original to restore.
+                BackupReference reference;
+                BackupArtifact original;
+                try
+                {
+                    var captured = await tweak.CaptureBackupAsync(context, detection, cancellationToken)
+                        ?? throw new InvalidDataException("The backup is missing.");
+                    if (!string.Equals(captured.TweakId, id, StringComparison.Ordinal))
+                    {
+                        throw new InvalidDataException("The backup belongs to another tweak.");
+                    }
+                    var snapshot = ResourceMutationExecutionScope.Snapshot(captured);
+                    reference = await _backupStore.SaveAsync(transactionId, snapshot, cancellationToken);
+                    original = ResourceMutationExecutionScope.Snapshot(
+                        await _backupStore.LoadAndVerifyAsync(reference, cancellationToken));
+                    if (!ResourceMutationExecutionScope.SameArtifact(snapshot, original))
+                    {
+                        throw new InvalidDataException("The saved backup differs from the captured state.");
+                    }
+                }
+                catch (Exception exception) when (exception is not OperationCanceledException)
+                {
+                    var message = SafeFailure("The backup could not be saved and verified", exception);
+                    state.FailBeforeApply(message);
+                    await TryRecordDuringRecoveryAsync(transactionId, id, StepStage.Backup, StepOutcome.Failed,
+                        message, timeline);
+                    return await RollBackAndReportAsync(transactionId, startedAt, context, states, rollbackStack,
+                        timeline, false, $"{tweak.Metadata.Name}: {message}");
+                }
+                state.SetBackup(reference, original);
+                await RecordAsync(transactionId, id, StepStage.Backup, StepOutcome.Succeeded,
+                    "Backup saved and verified.", timeline, cancellationToken);
+
+                var tweakContext = context;
+                if (_resourceEvidence is not null &&
+                    tweak is IResourceMutationEvidenceParticipant { SupportsResourceMutationEvidence: true })
+                {
+                    tweakContext = context with
+                    {
+                        ResourceMutations = new ResourceMutationExecutionScope(
+                            _resourceEvidence, tweak, reference, original, _clock)
+                    };
+                }
+                state.ExecutionContext = tweakContext;
+
+                cancellationToken.ThrowIfCancellationRequested();
+                // From here the tweak may have changed state, so it is on the rollback stack even
+                // when apply fails part way.
+                state.MarkApplyStarted();
+                rollbackStack.Add(state);
+                OperationResult apply;
+                try
+                {
+                    apply = await tweak.ApplyAsync(tweakContext, detection, cancellationToken);
+                    if (apply is null || (apply.Success && apply.BlockedBeforeMutation))
+                    {
+                        apply = OperationResult.Fail("Apply returned an invalid outcome.");
+                    }
+                }
+                catch (Exception exception) when (exception is not OperationCanceledException)
+                {
+                    apply = OperationResult.Fail(SafeFailure("Apply threw an exception", exception));
+                }
+
+                // A refusal before mutation is trusted only while no resource evidence was
+                // dispatched for this tweak; otherwise it is restored like any failed apply.
+                if (apply.BlockedBeforeMutation &&
+                    (tweakContext.ResourceMutations as ResourceMutationExecutionScope)?.HasDispatchedOrUncertainEvidence != true)
+                {
+                    rollbackStack.Remove(state);
+                    state.SetBlockedBeforeMutation(apply.Message);
+                    await TryRecordDuringRecoveryAsync(transactionId, id, StepStage.Apply, StepOutcome.Blocked,
+                        apply.Message, timeline);
+                    return await RollBackAndReportAsync(transactionId, startedAt, context, states, rollbackStack,
+                        timeline, false, $"{tweak.Metadata.Name} was blocked before any change: {apply.Message}");
+                }
+
+                state.SetApply(apply);
+                if (!apply.Success)
+                {
+                    await TryRecordDuringRecoveryAsync(transactionId, id, StepStage.Apply, StepOutcome.Failed,
+                        apply.Message, timeline);
+                    return await RollBackAndReportAsync(transactionId, startedAt, context, states, rollbackStack,
+                        timeline, false, $"{tweak.Metadata.Name} could not be applied: {apply.Message}");
+                }
+                await RecordAsync(transactionId, id, StepStage.Apply, StepOutcome.Succeeded,
+                    apply.Message, timeline, cancellationToken);
+
+                OperationResult verification;
+                try
+                {
+                    verification = await tweak.VerifyAsync(tweakContext, detection, cancellationToken)
+                        ?? OperationResult.Fail("Verification returned no result.");
+                }
+                catch (Exception exception) when (exception is not OperationCanceledException)
+                {
+                    verification = OperationResult.Fail(SafeFailure("Verification threw an exception", exception));
+                }
+                state.SetVerification(verification);
+                if (!verification.Success)
+                {
+                    await TryRecordDuringRecoveryAsync(transactionId, id, StepStage.Verification, StepOutcome.Failed,
+                        verification.Message, timeline);
+                    return await RollBackAndReportAsync(transactionId, startedAt, context, states, rollbackStack,
+                        timeline, false, $"{tweak.Metadata.Name} could not be verified: {verification.Message}");
+                }
+                await RecordAsync(transactionId, id, StepStage.Verification, StepOutcome.Succeeded,
+                    verification.Message, timeline, cancellationToken);
+                applied++;
+            }
+
+            var (status, summary) = options.Mode != ExecutionMode.Apply
+                ? (TransactionStatus.DryRunSucceeded, "Dry run finished; no changes were made.")
+                : applied == 0
+                    ? (TransactionStatus.NoChangesRequired, "Every selected tweak was already in place or not applicable.")
+                    : (TransactionStatus.Succeeded, $"{applied} tweak(s) applied and verified.");
+            await RecordAsync(transactionId, TransactionEntryId, StepStage.Commit, StepOutcome.Succeeded,
+                summary, timeline, cancellationToken);
+            return BuildReport(transactionId, startedAt, status, summary, states, timeline);
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            return await RollBackAndReportAsync(transactionId, startedAt, context, states, rollbackStack,
+                timeline, true, "The transaction was cancelled.");
+        }
+        catch (Exception exception)
+        {
+            // Detection, journal or any other unexpected failure: whatever was mutated is restored.
+            return await RollBackAndReportAsync(transactionId, startedAt, context, states, rollbackStack,
+                timeline, false, SafeFailure("The transaction stopped", exception));
+        }
+    }
+
+    /// <summary>
+    /// Returns the reason a tweak may not run, or null when the policy gate and the authorizer
+    /// (when one was given) both allow it. An authorizer that fails counts as a denial.
+    /// </summary>
+    private string? Admit(ITweak tweak, TweakExecutionContext context, ExecutionOptions options)
+    {
+        var policy = TweakPolicy.Evaluate(tweak, context, options, _resourceEvidence is not null);
+        if (!policy.Success)
+        {
+            return policy.Message;
+        }
+        if (_authorizer is null)
+        {
+            return null;
+        }
+        try
+        {
+            var authorization = _authorizer.Authorize(tweak.Metadata);
+            return authorization is { IsAllowed: true }
+                ? null
+                : authorization?.Reason ?? "This control is not authorized on this PC.";
+        }
+        catch (Exception exception)
+        {
+            return SafeFailure("Authorization could not be verified", exception);
+        }
+    }
+
     private async ValueTask<TransactionReport> RollBackAndReportAsync(
         Guid transactionId,
         DateTimeOffset startedAt,
@@ -149,7 +410,7 @@ public sealed class TweakTransactionEngine
             }
 
             state.SetRollback(rollback);
-            // One failed rollback is enough to turn the whole transaction into RequiresReview.
+            // One failed rollback is enough to turn the whole transaction into RollbackIncomplete.
             rollbackComplete &= rollback.Success;
 
             await TryRecordDuringRecoveryAsync(
@@ -162,12 +423,12 @@ public sealed class TweakTransactionEngine
         }
 
         // Cancellation only changes the label of a complete rollback; an incomplete rollback is
-        // RequiresReview whether or not it was cancelled.
+        // RollbackIncomplete whether or not it was cancelled.
         var status = rollbackComplete
             ? wasCancelled
-                ? TransactionStatus.CancelledRolledBack
-                : TransactionStatus.RolledBack
-            : TransactionStatus.RequiresReview;
+                ? TransactionStatus.CancelledAndRolledBack
+                : TransactionStatus.FailedAndRolledBack
+            : TransactionStatus.RollbackIncomplete;
 
         var summary = rollbackComplete
             ? reason + " The previous state was restored and verified."

@@ -20,7 +20,8 @@ public sealed record GameModeProfilePolicySettings
         ArgumentException.ThrowIfNullOrWhiteSpace(PresetId);
         if (!Enum.IsDefined(CpuSetPolicyMode) || !Enum.IsDefined(PowerPolicyMode) || !Enum.IsDefined(NetworkPolicyMode))
             throw new InvalidDataException("The Game Mode policy settings contain an unsupported policy mode.");
-        var preset = GameModePresetCatalog.GetRequired(PresetId);
+        var preset = GameModePresetCatalog.CreateDefinitions().SingleOrDefault(definition => definition.Id == PresetId)
+            ?? throw new InvalidDataException("The Game Mode policy settings name an unknown preset.");
         if (!preset.IsCustom &&
             GameModePresetCatalog.DetectPresetId(CpuSetPolicyMode, PowerPolicyMode, NetworkPolicyMode) != preset.Id)
             throw new InvalidDataException("The Game Mode policy settings do not match their named preset.");

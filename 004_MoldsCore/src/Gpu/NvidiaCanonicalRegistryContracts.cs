@@ -18,17 +18,6 @@ public static class NvidiaCanonicalRegistryStateSemantics
         GpuEngineClocksConsumerId.Equals(id, StringComparison.OrdinalIgnoreCase);
 }
 
-public enum NvidiaCanonicalRegistryReleaseDisposition
-{
-    /// <summary>
-    /// The numeric values are explicit, so the order of the members does not define them. Only
-    /// RestoreOriginal, given to the final consumer, allows the shared registry state to be released.
-    /// </summary>
-    RestoreOriginal = 2,
-    Retain = 1,
-    ConsumerNotActive = 3,
-}
-
 public sealed record NvidiaCanonicalRegistryReleasePlan(
     NvidiaCanonicalRegistryReleaseDisposition Disposition,
     IReadOnlyList<string> RemainingConsumers);

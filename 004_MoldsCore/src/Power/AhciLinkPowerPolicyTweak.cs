@@ -113,7 +113,7 @@ public sealed class AhciLinkPowerPolicyTweak : ITweak, IResourceMutationEvidence
         // Capture needs the same preconditions as detection, an equal fingerprint and a second
         // identical read. A plan that changes between reads is never saved as the original.
         if (original.ActiveSchemeGuid != original.SchemeGuid ||
-            original.AcValue == 0 || detection.Applicability != TweakApplicability.Applicable ||
+            original.AcValue == 0 || detection.Applicability != Applicability.Applicable ||
             detection.StateFingerprint != Fingerprint(original) || Read() != original)
             throw new InvalidDataException("The original does not match a fresh complete AHCI detection.");
         token.ThrowIfCancellationRequested();
@@ -147,7 +147,7 @@ public sealed class AhciLinkPowerPolicyTweak : ITweak, IResourceMutationEvidence
         var scope = context.ResourceMutations;
         var evidence = Evidence(scope, artifact, saved);
         RequireCurrent(saved.Original);
-        if (detection.Applicability != TweakApplicability.Applicable ||
+        if (detection.Applicability != Applicability.Applicable ||
             detection.StateFingerprint != Fingerprint(saved.Original))
             return OperationResult.Blocked("The requested detection is not the prepared original.");
         _evidence = evidence; _parent = scope.OriginalBackup;
@@ -207,7 +207,7 @@ public sealed class AhciLinkPowerPolicyTweak : ITweak, IResourceMutationEvidence
                 try {
                     var known = await ReadKnownAsync(scope, artifact, saved).ConfigureAwait(false);
                     if (!(acquiredOutput && known.Current?.State == ResourceMutationState.WriteVerified) &&
-                        known.Current?.State == ResourceMutationState.WriteIntent)
+                        known.Current?.State == ResourceMutationState.Intent)
                         await evidence.MarkUncertainAsync([Resource]).ConfigureAwait(false); }
                 catch (Exception uncertain) { throw new AggregateException(
                     "AHCI operation and evidence resolution failed.", operation, uncertain); }
@@ -282,7 +282,7 @@ public sealed class AhciLinkPowerPolicyTweak : ITweak, IResourceMutationEvidence
             // This check applies only with an activation-capable controller, since an interrupted
             // earlier recovery may have restored the index without completing its refresh.
             bool uncertainHistory = _controller is IContextBoundAhciAcActivationController &&
-                known.Current?.State is ResourceMutationState.WriteIntent or ResourceMutationState.Uncertain;
+                known.Current?.State is ResourceMutationState.Intent or ResourceMutationState.Uncertain;
             if (uncertainHistory && (!ownsLocal || _evidence == null))
                 return OperationResult.Blocked("An uncertain AHCI history does not prove completion of a prior recovery refresh.");
             RequireCurrent(current);
@@ -323,7 +323,7 @@ public sealed class AhciLinkPowerPolicyTweak : ITweak, IResourceMutationEvidence
                     return OperationResult.Blocked("No current completed owner or acknowledged live attempt exists;uncertain state was preserved.");
                 known = await ReadKnownAsync(scope, artifact, saved).ConfigureAwait(false);
                 if (known.Current?.State is not (
-                    ResourceMutationState.WriteIntent or ResourceMutationState.Uncertain))
+                    ResourceMutationState.Intent or ResourceMutationState.Uncertain))
                     throw new InvalidDataException(
                         "The retained live AHCI ledger is not the current entered setter.");
                 evidence = liveEvidence;

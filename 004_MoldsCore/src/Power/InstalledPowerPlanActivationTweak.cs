@@ -300,6 +300,23 @@ public sealed partial class InstalledPowerPlanActivationTweak : ITweak, IResourc
         => snapshot.DeploymentPlan.TargetSchemeGuid
             ?? throw new InvalidOperationException("The installed power-plan target is unavailable.");
 
+    /// <summary>
+    /// Reads the payload written by CaptureBackupAsync; a malformed or empty payload is refused
+    /// rather than read as an empty original.
+    /// </summary>
+    private static InstalledPowerPlanActivationBackup ParseBackup(string payloadJson)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<InstalledPowerPlanActivationBackup>(payloadJson)
+                ?? throw new InvalidDataException("The power-plan activation backup is missing.");
+        }
+        catch (JsonException exception)
+        {
+            throw new InvalidDataException("The power-plan activation backup is malformed.", exception);
+        }
+    }
+
     private static void ValidateBackup(InstalledPowerPlanActivationBackup backup)
     {
         // The source hash must be 64 hexadecimal characters, the length of a hex SHA-256 digest.

@@ -100,7 +100,7 @@ public sealed class ProcessorIdleAcTweak : ITweak, IResourceMutationEvidencePart
         // Applicable detection. A second Read() must also equal the first, so a value that moves
         // between two reads is refused.
         if (original.ActiveSchemeGuid != original.SchemeGuid || original.AcValue == 1 ||
-            detection.Applicability != ConfigurationApplicability.Applicable ||
+            detection.Applicability != Applicability.Applicable ||
             detection.StateFingerprint != Fingerprint(original) || Read() != original)
             throw new InvalidDataException("The processor idle original is not a fresh, stable active-plan detection.");
         token.ThrowIfCancellationRequested();
@@ -133,7 +133,7 @@ public sealed class ProcessorIdleAcTweak : ITweak, IResourceMutationEvidencePart
             return OperationResult.Blocked("Unused processor idle preparation and its exact verified durable parent are required.");
         }
         var evidence = Evidence(scope, artifact, saved);
-        if (detection.Applicability != ConfigurationApplicability.Applicable ||
+        if (detection.Applicability != Applicability.Applicable ||
             detection.StateFingerprint != Fingerprint(saved.Original))
             return OperationResult.Blocked("The detection does not match the prepared processor idle original.");
         // This is a fresh native read against the saved original before any journal entry is
@@ -216,7 +216,7 @@ public sealed class ProcessorIdleAcTweak : ITweak, IResourceMutationEvidencePart
                     // acquired attempt; never infer another process's ownership from a changed native value.
                     if (before.Current?.State != ResourceMutationState.WriteVerified || acquiredOutput is null)
                     {
-                        if (before.Current?.State == ResourceMutationState.IntentRecorded)
+                        if (before.Current?.State == ResourceMutationState.Intent)
                             await evidence.MarkUncertainAsync([Resource]).ConfigureAwait(false);
                     }
                 }
@@ -279,7 +279,7 @@ public sealed class ProcessorIdleAcTweak : ITweak, IResourceMutationEvidencePart
         var evidence = Evidence(scope, artifact, saved);
         // Only the parented, controller-observed original may authorize native recovery. This does not
         // prove that the detached context naturally reads back as processor resource index1.
-        if (_controller is IProcessorIdleAcObservationSelection selection)
+        if (_controller is IPowerSettingAcObservationSelection selection)
             selection.BindObservationScheme(saved.Original.SchemeGuid);
         // A rollback for the parent this instance applied cancels that activation, so a later
         // VerifyAsync blocks.

@@ -144,7 +144,7 @@ public sealed class SelectedPowerIndexAcTweak : ITweak, IResourceMutationEvidenc
         // that changed while it was being read from becoming the saved original.
         if (current.ActiveSchemeGuid != current.SchemeGuid ||
             current.AcValue == _definition.AcValue ||
-            detection.Applicability != TweakApplicability.Applicable ||
+            detection.Applicability != Applicability.Applicable ||
             detection.StateFingerprint != Fingerprint(current) ||
             Read() != current)
         {
@@ -199,7 +199,7 @@ public sealed class SelectedPowerIndexAcTweak : ITweak, IResourceMutationEvidenc
         // The evidence binding is built before the detection checks. Presumably building it
         // validates the scope against the artifact even when the call is later blocked.
         var evidence = Evidence(scope, artifact, saved);
-        if (detection.Applicability != TweakApplicability.Applicable ||
+        if (detection.Applicability != Applicability.Applicable ||
             detection.StateFingerprint != Fingerprint(saved.Original))
         {
             return OperationResult.Blocked("The detection does not match the prepared selected AC index original.");
@@ -288,10 +288,10 @@ public sealed class SelectedPowerIndexAcTweak : ITweak, IResourceMutationEvidenc
                 {
                     var known = await ReadKnownAsync(scope, artifact, saved).ConfigureAwait(false);
                     // The first condition never blocks here, because a current row of
-                    // WriteVerified cannot also match WriteIntent. Only the WriteIntent state
+                    // WriteVerified cannot also match Intent. Only the Intent state
                     // leads to marking the resource uncertain.
                     if (!(known.Current is { State: ResourceMutationState.WriteVerified } && acquiredOutput is not null) &&
-                        known.Current is { State: ResourceMutationState.WriteIntent })
+                        known.Current is { State: ResourceMutationState.Intent })
                     {
                         await evidence.MarkUncertainAsync([Resource]).ConfigureAwait(false);
                     }

@@ -14,6 +14,9 @@ namespace Molds.Core.Privacy;
 /// LogProvider, which is not a service/trace session.
 ///
 /// AdvancedReview is the only action-ineligible class; future executable inventory authority only.
+///
+/// Each surface carries exactly one disposition; Count(disposition) tallies against these members,
+/// so adding or renaming one changes what that count reports.
 /// </summary>
 public enum AdvancedDiagnosticsSurfaceDisposition
 {

@@ -1,19 +1,6 @@
 namespace Molds.Core.Privacy;
 
 /// <summary>
-/// Each surface carries exactly one disposition; Count(disposition) tallies against these members,
-/// so adding or renaming one changes what that count reports.
-/// </summary>
-public enum AdvancedDiagnosticsSurfaceDisposition
-{
-    DeveloperToolDependency,
-    ProtectedTroubleshooting,
-    StorageHealthProtection,
-    MaintenanceDiagnostic,
-    AdvancedReview
-}
-
-/// <summary>
 /// Read-only catalog of diagnostic services, scheduled tasks and AutoLogger entries that are
 /// reviewed rather than changed by default.
 /// </summary>

@@ -13,5 +13,7 @@ public enum AppPrivacyExternalPolicyDisposition
     UserControlled,
     ForceAllow,
     ForceDeny,
-    Unsupported
+    Unsupported,
+    /// <summary>No source policy is configured for the value.</summary>
+    Unconfigured
 }

@@ -1,14 +1,5 @@
 namespace Molds.Core.Privacy;
 
-public enum AppPrivacyExternalPolicyDisposition
-{
-    Unconfigured,
-    UserControlled,
-    ForceAllow,
-    ForceDeny,
-    Unsupported
-}
-
 /// <summary>
 /// Returns the verdict for one app privacy policy together with a message naming that policy.
 /// </summary>

@@ -15,58 +15,58 @@ public static class CatalogTaskBundleDefinitions
 
     /// <summary>Suspends Windows Feedback (SIUF) prompts by disabling its two scheduled tasks.</summary>
     public static readonly CatalogTaskBundle FeedbackTasks = new(
-        id: "molds.privacy.disable-feedback-tasks",
-        title: "Disable Feedback Tasks",
-        description: "Disables the two Windows Feedback (SIUF) scheduled tasks that download and run feedback surveys.",
-        domain: "Feedback prompts",
-        expectedResult: "Windows stops scheduling feedback survey downloads; Feedback Hub still works when opened. Restore re-enables only the tasks MOLDS disabled.",
-        scope: "This device · Feedback\\Siuf scheduled tasks only",
-        tasks:
+        Id: "molds.privacy.disable-feedback-tasks",
+        Name: "Disable Feedback Tasks",
+        Description: "Disables the two Windows Feedback (SIUF) scheduled tasks that download and run feedback surveys.",
+        WarningTitle: "Feedback prompts",
+        Warning: "Windows stops scheduling feedback survey downloads; Feedback Hub still works when opened. Restore re-enables only the tasks MOLDS disabled.",
+        ScopeLabel: "This device · Feedback\\Siuf scheduled tasks only",
+        Tasks:
         [
             new CatalogTask(
-                id: "task.catalog-dmclient",
-                displayName: "Feedback DmClient",
-                canonicalTaskName: @"\Microsoft\Windows\Feedback\Siuf\DmClient"),
+                SelectionId: "task.catalog-dmclient",
+                DisplayName: "Feedback DmClient",
+                TaskPath: @"\Microsoft\Windows\Feedback\Siuf\DmClient"),
             new CatalogTask(
-                id: "task.catalog-dmclient-scenario",
-                displayName: "Feedback DmClientOnScenarioDownload",
-                canonicalTaskName: @"\Microsoft\Windows\Feedback\Siuf\DmClientOnScenarioDownload"),
+                SelectionId: "task.catalog-dmclient-scenario",
+                DisplayName: "Feedback DmClientOnScenarioDownload",
+                TaskPath: @"\Microsoft\Windows\Feedback\Siuf\DmClientOnScenarioDownload"),
         ],
-        evidenceReferences: ["MOLDS v3 catalog, scheduled tasks: DmClient and DmClientOnScenarioDownload (level S)."]);
+        Evidence: ["MOLDS v3 catalog, scheduled tasks: DmClient and DmClientOnScenarioDownload (level S)."]);
 
     /// <summary>Stops queued Windows Error Reporting uploads.</summary>
     public static readonly CatalogTaskBundle ErrorReportQueueTask = new(
-        id: "molds.privacy.disable-error-report-queue-task",
-        title: "Disable Error Report Queue Task",
-        description: "Disables the Windows Error Reporting QueueReporting scheduled task that uploads queued reports later.",
-        domain: "Queued error reports",
-        expectedResult: "Queued crash and hang reports are no longer sent on a schedule. The Windows Error Reporting policy and service are separate rows. Restore re-enables the task only if MOLDS disabled it.",
-        scope: "This device · Windows Error Reporting\\QueueReporting task only",
-        tasks:
+        Id: "molds.privacy.disable-error-report-queue-task",
+        Name: "Disable Error Report Queue Task",
+        Description: "Disables the Windows Error Reporting QueueReporting scheduled task that uploads queued reports later.",
+        WarningTitle: "Queued error reports",
+        Warning: "Queued crash and hang reports are no longer sent on a schedule. The Windows Error Reporting policy and service are separate rows. Restore re-enables the task only if MOLDS disabled it.",
+        ScopeLabel: "This device · Windows Error Reporting\\QueueReporting task only",
+        Tasks:
         [
             new CatalogTask(
-                id: "task.catalog-queue-reporting",
-                displayName: "Windows Error Reporting QueueReporting",
-                canonicalTaskName: @"\Microsoft\Windows\Windows Error Reporting\QueueReporting"),
+                SelectionId: "task.catalog-queue-reporting",
+                DisplayName: "Windows Error Reporting QueueReporting",
+                TaskPath: @"\Microsoft\Windows\Windows Error Reporting\QueueReporting"),
         ],
-        evidenceReferences: ["MOLDS v3 catalog, scheduled tasks: QueueReporting (level S)."]);
+        Evidence: ["MOLDS v3 catalog, scheduled tasks: QueueReporting (level S)."]);
 
     /// <summary>Stops background offline-map updates.</summary>
     public static readonly CatalogTaskBundle MapsUpdateTask = new(
-        id: "molds.privacy.disable-maps-update-task",
-        title: "Disable Maps Update Task",
-        description: "Disables the scheduled task that updates offline maps in the background.",
-        domain: "Offline maps",
-        expectedResult: "Downloaded offline maps are no longer updated automatically; update them from Settings when needed. Restore re-enables the task only if MOLDS disabled it.",
-        scope: @"This device · Maps\MapsUpdateTask only",
-        tasks:
+        Id: "molds.privacy.disable-maps-update-task",
+        Name: "Disable Maps Update Task",
+        Description: "Disables the scheduled task that updates offline maps in the background.",
+        WarningTitle: "Offline maps",
+        Warning: "Downloaded offline maps are no longer updated automatically; update them from Settings when needed. Restore re-enables the task only if MOLDS disabled it.",
+        ScopeLabel: @"This device · Maps\MapsUpdateTask only",
+        Tasks:
         [
             new CatalogTask(
-                id: "task.catalog-maps-update",
-                displayName: "Maps MapsUpdateTask",
-                canonicalTaskName: @"\Microsoft\Windows\Maps\MapsUpdateTask"),
+                SelectionId: "task.catalog-maps-update",
+                DisplayName: "Maps MapsUpdateTask",
+                TaskPath: @"\Microsoft\Windows\Maps\MapsUpdateTask"),
         ],
-        evidenceReferences: ["MOLDS v3 catalog, scheduled tasks: MapsUpdateTask (level S)."]);
+        Evidence: ["MOLDS v3 catalog, scheduled tasks: MapsUpdateTask (level S)."]);
 
     /// <summary>All catalog bundles, in stable display order.</summary>
     public static IReadOnlyList<CatalogTaskBundle> All { get; } =

@@ -17,6 +17,8 @@ namespace Molds.Core.Privacy;
 /// LockdownCandidate is schema-187 quarantine only: it is not activatable, is not schema
 /// necessity, and cannot authorize future schedtasks, registry-lock, mutation, pack-removal
 /// or broad source deletion.
+/// The audit presentation counts surfaces per disposition, so adding a value changes
+/// SeparateReviewCount.
 /// </summary>
 public enum CompatibilityTelemetrySurfaceDisposition
 {

@@ -20,5 +20,8 @@ public enum CompatibilityTelemetrySurfaceKind
     ScheduledTask,
     MachineEnvironmentVariable,
     ProcessBinary,
-    Autologger
+    Autologger,
+    PolicyValue,
+    AppCompatGuardClsid,
+    InterruptDiagnostic
 }

@@ -14,5 +14,9 @@ public enum BaselineControlState
     ExplicitDefault,
     Customized,
     Weakened,
-    Unknown
+    Unknown,
+    Healthy,
+    Degraded,
+    /// <summary>An explicit override remains although it does not request a weakened state.</summary>
+    OverrideRemains
 }

@@ -1,25 +1,5 @@
 namespace Molds.Core.Recovery;
 
-public enum BaselineControlState
-{
-    Healthy,
-    Degraded,
-    Unknown
-}
-
-public enum BaselineRecoveryPriority
-{
-    None,
-    Recommended,
-    Critical
-}
-
-public enum BaselineRecoveryDisposition
-{
-    Retain,
-    RestoreBaseline
-}
-
 public sealed record BaselineIntegrityInput
 {
     public required bool RawAuditComplete { get; init; }

@@ -17,5 +17,7 @@ public enum BaselineRecoveryDisposition
     RemoveOverride,
     RestoreOsManagedState,
     BenchmarkAgainstOsManaged,
-    ManualDependencyReview
+    ManualDependencyReview,
+    Retain,
+    RestoreBaseline
 }

@@ -12,5 +12,6 @@ public enum BaselineRecoveryPriority
     None,
     Observe,
     Recommended,
-    Urgent
+    Urgent,
+    Critical
 }

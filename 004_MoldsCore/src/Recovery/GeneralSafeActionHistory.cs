@@ -157,7 +157,7 @@ public sealed class GeneralSafeActionHistoryPlanner
                     ? GeneralSafeActionHistoryState.RestoreRejected
                     : GeneralSafeActionHistoryState.Restored,
                 RestoreEligibility = rejected
-                    ? GeneralSafeActionRestoreEligibility.RestoreRejected
+                    ? GeneralSafeActionRestoreEligibility.ExternalChangePreserved
                     : GeneralSafeActionRestoreEligibility.AlreadyRestored
             };
         }
@@ -177,8 +177,8 @@ public sealed class GeneralSafeActionHistoryPlanner
                     ? GeneralSafeActionHistoryState.RecoveryRequired
                     : GetNonRestorableState(transaction.Status),
                 RestoreEligibility = recoveryRequired
-                    ? GeneralSafeActionRestoreEligibility.RecoveryRequired
-                    : GeneralSafeActionRestoreEligibility.NotAppliedByTransaction
+                    ? GeneralSafeActionRestoreEligibility.NoVerifiedBackup
+                    : GeneralSafeActionRestoreEligibility.TransactionDidNotApply
             };
         }
         // A reapply keeps no original of its own because the earlier transaction holds it; only a

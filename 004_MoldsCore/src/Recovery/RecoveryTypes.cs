@@ -1,6 +1,4 @@
 using Molds.Core.Domain;
-using Molds.Core.Hands;
-using Molds.Core.Safety;
 
 namespace Molds.Core.Recovery;
 

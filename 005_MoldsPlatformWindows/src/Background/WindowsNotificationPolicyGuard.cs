@@ -93,7 +93,7 @@ internal sealed class WindowsNotificationPolicyGuard
         // DWORD.
         if (value is null || !value.Snapshot.Existed)
         {
-            return NotificationPreferenceRestoreIntent.RestoreEnabledDword;
+            return NotificationPreferenceRestoreIntent.EnabledOrOsManaged;
         }
 
         // A DWORD 0 restores as disabled and any other DWORD as enabled; a non-DWORD or unreadable
@@ -101,9 +101,9 @@ internal sealed class WindowsNotificationPolicyGuard
         return value.Snapshot.Kind == RegistryValueKind.DWord &&
             value.Snapshot.Value?.DWordValue is { } dword
                 ? dword == 0
-                    ? NotificationPreferenceRestoreIntent.RestoreDisabledDword
-                    : NotificationPreferenceRestoreIntent.RestoreEnabledDword
-                : NotificationPreferenceRestoreIntent.DeleteExactValue;
+                    ? NotificationPreferenceRestoreIntent.ExplicitlyDisabled
+                    : NotificationPreferenceRestoreIntent.EnabledOrOsManaged
+                : NotificationPreferenceRestoreIntent.Unknown;
     }
 
     internal NotificationPolicySnapshot Capture()

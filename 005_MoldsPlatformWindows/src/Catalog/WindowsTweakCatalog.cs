@@ -66,8 +66,8 @@ public sealed class WindowsTweakCatalog
         tweaks.Add(ScopedWin32ServiceStartupFactory.Create(Win32ServiceStartupScope.GoogleLegacyUpdateService));
         tweaks.Add(ScopedWin32ServiceStartupFactory.Create(Win32ServiceStartupScope.GoogleLegacyUpdateMachineService));
         tweaks.Add(ScopedWin32ServiceStartupFactory.Create(Win32ServiceStartupScope.MozillaMaintenanceService));
-        tweaks.Add(WindowsGoogleUpdaterStartupFactory.Create(Molds.Core.Domain.GoogleUpdaterStartupScope.CurrentUser));
-        tweaks.Add(WindowsGoogleUpdaterStartupFactory.Create(Molds.Core.Domain.GoogleUpdaterStartupScope.AllUsers));
+        tweaks.Add(WindowsGoogleUpdaterStartupFactory.Create(Molds.Core.Domain.GoogleUpdaterStartupScope.Service));
+        tweaks.Add(WindowsGoogleUpdaterStartupFactory.Create(Molds.Core.Domain.GoogleUpdaterStartupScope.InternalService));
         tweaks.AddRange(WindowsApplicationPreferenceTweaks.CreateAll());
         tweaks.AddRange(WindowsBackgroundPreferenceTweaks.CreateAll());
         tweaks.AddRange(WindowsPrivacyPreferenceTweaks.CreateAll());

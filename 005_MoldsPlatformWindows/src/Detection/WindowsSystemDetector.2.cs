@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using Molds.Core.Analysis;
-using Molds.Core.Application.ExternalAccess;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using System.Buffers.Binary;

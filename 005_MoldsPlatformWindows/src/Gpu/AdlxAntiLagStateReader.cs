@@ -150,7 +150,7 @@ internal static class AdlxAntiLagStateReader
 
         // An empty session id means no usable context, so no feature reads are attempted and
         // IdentityAfter stays null, which keeps ContextConsistent false.
-        if (identityBefore is { Acquired: true, RawOutput.SessionId: not Guid.Empty })
+        if (identityBefore is { Acquired: true, RawOutput: { } rawIdentity } && rawIdentity.SessionId != Guid.Empty)
         {
             var antiLagSupported = Observe(session.ReadAntiLagSupported, cancellationToken);
             report = report with { AntiLagSupported = antiLagSupported };

@@ -98,11 +98,10 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
             Id = definition.Id,
             Name = definition.Name,
             Description = definition.Description,
-            Classification = TweakClassification.Restricted
-                | TweakClassification.Reversible
+            Classification = TweakClassification.HardwareSpecific
                 | (definition.Experimental ? TweakClassification.Experimental : TweakClassification.None),
-            Decision = ProductDecision.MeasureVariant,
-            Reversibility = Reversibility.Full,
+            Decision = ProductDecision.Advanced,
+            Reversibility = Reversibility.SnapshotAndRestart,
             RequiresRestart = true,
             Evidence = [.. definition.Evidence, definition.SelectionEvidence,
                 "Each value's exact original (absence, type and bytes) is saved before the first write; Restore returns only values that still hold what MOLDS wrote."],
@@ -132,12 +131,12 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
 
     private static Func<bool> NativeCanonicalOwnership(GpuDriverCanonicalOwner owner) => owner switch
     {
-        GpuDriverCanonicalOwner.RmElcgPolicy => () => WindowsNvidiaCanonicalRegistryStateOwner.HasPersistedOwnership("nvidia.engine-clocks.rmelcg"),
-        GpuDriverCanonicalOwner.AtsPolicy => () => WindowsNvidiaOptimizationService.HasOwnedRegistryBackup("force-p0-state"),
+        GpuDriverCanonicalOwner.NvidiaRmElcg => () => WindowsNvidiaCanonicalRegistryStateOwner.HasPersistedOwnership("nvidia.engine-clocks.rmelcg"),
+        GpuDriverCanonicalOwner.NvidiaDynamicPstatePolicy => () => WindowsNvidiaOptimizationService.HasOwnedRegistryBackup("force-p0-state"),
         _ => throw new ArgumentOutOfRangeException(nameof(owner)),
     };
 
-    private string OwnerName => _definition.CanonicalOwner == GpuDriverCanonicalOwner.RmElcgPolicy
+    private string OwnerName => _definition.CanonicalOwner == GpuDriverCanonicalOwner.NvidiaRmElcg
         ? "the canonical RMElcg owner"
         : "the GPU Lab performance-state policy";
 
@@ -250,7 +249,7 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
         {
             switch (value.Location)
             {
-                case GpuDriverRegistryLocation.ServiceTree:
+                case GpuDriverRegistryLocation.ServiceKey:
                     var servicePath = value.SubKey.Length == 0 ? serviceRoot : serviceRoot + "\\" + value.SubKey;
                     // Service values are only selected when their key already exists. This tweak
                     // never creates a service key.
@@ -259,7 +258,7 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
                         items.Add(new Item(servicePath, value, null, true, _port.Read(servicePath, value.Name)));
                     }
                     break;
-                case GpuDriverRegistryLocation.Class0000:
+                case GpuDriverRegistryLocation.DisplayClass:
                     foreach (var adapter in adapters)
                     {
                         var path = _definition.ClassRoot + "\\" + adapter.ClassIndex + (value.SubKey.Length == 0 ? "" : "\\" + value.SubKey);
@@ -269,9 +268,9 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
                         }
                     }
                     break;
-                case GpuDriverRegistryLocation.PciDeviceInterruptManagement:
-                case GpuDriverRegistryLocation.PciDeviceAffinityPolicy:
-                    var routingChildKey = value.Location == GpuDriverRegistryLocation.PciDeviceInterruptManagement
+                case GpuDriverRegistryLocation.MessageSignaledInterrupts:
+                case GpuDriverRegistryLocation.InterruptAffinityPolicy:
+                    var routingChildKey = value.Location == GpuDriverRegistryLocation.MessageSignaledInterrupts
                         ? "Device Parameters\\Interrupt Management\\MessageSignaledInterruptProperties"
                         : "Device Parameters\\Interrupt Management\\Affinity Policy";
                     foreach (var adapter in adapters)
@@ -290,7 +289,7 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
                         items.Add(new Item(routingPath, value, adapter.ClassIndex, routingKeyExists, routingKeyExists ? _port.Read(routingPath, value.Name) : Absent));
                     }
                     break;
-                case GpuDriverRegistryLocation.PciDeviceParameters:
+                case GpuDriverRegistryLocation.DeviceParameters:
                     foreach (var adapter in adapters)
                     {
                         var pciRoot = "SYSTEM\\CurrentControlSet\\Enum\\" + adapter.InstanceId + "\\Device Parameters";
@@ -371,10 +370,10 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
             {
                 return ValueTask.FromResult(TweakDetection.NotApplicable(_definition.Vendor switch
                 {
-                    GpuDriverVendor.Qualcomm => "Administrator rights are required to change USB host controller settings.",
-                    GpuDriverVendor.RealtekAudio => "Administrator rights are required to change audio device power settings.",
-                    GpuDriverVendor.Genesys => "Administrator rights are required to change USB device power settings.",
-                    GpuDriverVendor.RealtekStorage => "Administrator rights are required to change storage power settings.",
+                    GpuDriverVendor.UsbHostController => "Administrator rights are required to change USB host controller settings.",
+                    GpuDriverVendor.AudioDevice => "Administrator rights are required to change audio device power settings.",
+                    GpuDriverVendor.UsbDevice => "Administrator rights are required to change USB device power settings.",
+                    GpuDriverVendor.StorageDevice => "Administrator rights are required to change storage power settings.",
                     _ => "Administrator rights are required to change GPU driver settings.",
                 }));
             }
@@ -437,7 +436,7 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
         var (adapters, items) = Select();
         // The whole selection is re-read and re-checked here because the state may have changed
         // after detection. Nothing is saved unless it still matches.
-        if (detection.Applicability != Applicability.Required
+        if (detection.Applicability != Applicability.Applicable
             || detection.StateFingerprint != Fingerprint(items)
             || items.Count == 0
             || (_reset && !items.All(IsOn)))
@@ -473,7 +472,7 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
         if (_reset)
         {
             foreach (var (key, value) in WindowsDefaultTransportResetDefinitions.ReceiptMetadata(
-                WindowsDefaultResetTransport.GpuDriverValuePreset,
+                WindowsDefaultResetTransport.GpuDriverRegistryDefault,
                 _definition.VendorName + " driver values set outside MOLDS on " + Names(adapters) + ": "
                     + string.Join(", ", _definition.Values.Select(value => value.Name + " " + value.DisplayValue).Distinct(StringComparer.Ordinal))))
             {
@@ -530,9 +529,8 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
             foreach (var value in saved.Values.Where(value => !ExactRegistryRecipeTweak.Matches(value.Original, value.Target)))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // When the key did not exist before, writing an Absent target also removes the key
-                // if it is left empty.
-                _port.Write(value.KeyPath, value.ValueName, value.Target, DeleteWhenEmpty: !value.KeyExisted);
+                // When the key did not exist before, the write creates it.
+                _port.Write(value.KeyPath, value.ValueName, value.Target, createKey: !value.KeyExisted);
                 changed++;
             }
             _applied = saved;
@@ -629,9 +627,9 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
                     drifted++;
                     continue;
                 }
-                // DeleteWhenEmpty is false here. An emptied key is removed separately below, and
+                // The key is not created here. An emptied key is removed separately below, and
                 // only when this tweak created it.
-                _port.Write(value.KeyPath, value.ValueName, value.Original, DeleteWhenEmpty: false);
+                _port.Write(value.KeyPath, value.ValueName, value.Original, createKey: false);
                 if (!value.KeyExisted)
                 {
                     _port.DeleteKeyIfEmpty(value.KeyPath);
@@ -672,7 +670,7 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
             || scope != BackupScope
             || !backup.Metadata.TryGetValue("values", out var values)
             || values != ValueList
-            || WindowsDefaultTransportResetDefinitions.IsReceipt(backup, WindowsDefaultResetTransport.GpuDriverValuePreset) != _reset)
+            || WindowsDefaultTransportResetDefinitions.IsReceipt(backup, WindowsDefaultResetTransport.GpuDriverRegistryDefault) != _reset)
         {
             throw new InvalidDataException(Words("The saved GPU driver original has another identity, schema or value set; nothing was restored."));
         }
@@ -719,10 +717,10 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
         || (keyPath.StartsWith("SYSTEM\\CurrentControlSet\\Enum\\PCI\\", StringComparison.OrdinalIgnoreCase)
             && (keyPath.EndsWith("Device Parameters\\Interrupt Management\\MessageSignaledInterruptProperties", StringComparison.OrdinalIgnoreCase)
                 || keyPath.EndsWith("Device Parameters\\Interrupt Management\\Affinity Policy", StringComparison.OrdinalIgnoreCase)))
-        || (_definition.Vendor == GpuDriverVendor.Genesys
+        || (_definition.Vendor == GpuDriverVendor.UsbDevice
             && keyPath.StartsWith("SYSTEM\\CurrentControlSet\\Enum\\USB\\", StringComparison.OrdinalIgnoreCase)
             && keyPath.EndsWith("\\Device Parameters", StringComparison.OrdinalIgnoreCase))
-        || (_definition.Vendor == GpuDriverVendor.RealtekStorage
+        || (_definition.Vendor == GpuDriverVendor.StorageDevice
             && keyPath.StartsWith("SYSTEM\\CurrentControlSet\\Enum\\SCSI\\", StringComparison.OrdinalIgnoreCase)
             && keyPath.EndsWith("\\Device Parameters\\StorPort", StringComparison.OrdinalIgnoreCase));
 

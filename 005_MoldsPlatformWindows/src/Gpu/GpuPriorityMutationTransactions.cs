@@ -9,7 +9,7 @@ internal sealed record GpuCapabilityObservation(
     DateTimeOffset StartedUtc,
     DateTimeOffset EndedUtc)
 {
-    internal bool Acquired => First.HResult == 0 && First.Descriptor.HasValue && Second is { HResult: 0, Descriptor.HasValue: true };
+    internal bool Acquired => First.HResult == 0 && First.Descriptor.HasValue && Second is { HResult: 0, Descriptor: not null };
     /// <summary>
     /// Stable means both reads succeeded and returned equal descriptors; a change between the two
     /// reads makes identity and domain checks false.

@@ -69,5 +69,6 @@ internal enum AdlxSessionCleanupState
     RetainedObjectUncertainty,
     RetainedTerminationFailure,
     RetainedCallbackFailure,
-    ModuleReleaseUncertain
+    ModuleReleaseUncertain,
+    TerminationUncertain
 }

@@ -18,18 +18,18 @@ internal sealed class NativeGpuDriverRegistryPort : IGpuDriverRegistryPort
     public IReadOnlyList<GpuDriverAdapter> ReadAdapters(GpuDriverVendor vendor)
     {
         using RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        if (vendor == GpuDriverVendor.UsbDevices)
+        if (vendor == GpuDriverVendor.UsbDevice)
         {
             return UsbDevices(root);
         }
 
-        if (vendor == GpuDriverVendor.StorageDevices)
+        if (vendor == GpuDriverVendor.StorageDevice)
         {
             return StorageDevices(root);
         }
 
-        bool cameras = vendor == GpuDriverVendor.Camera;
-        bool audio = vendor == GpuDriverVendor.Audio;
+        bool cameras = vendor == GpuDriverVendor.UsbHostController;
+        bool audio = vendor == GpuDriverVendor.AudioDevice;
         string classGuid = cameras
             ? "{36fc9e60-c465-11cf-8056-444553540000}"
             : audio ? "{4d36e96c-e325-11ce-bfc1-08002be10318}" : "{4d36e968-e325-11ce-bfc1-08002be10318}";
@@ -79,8 +79,8 @@ internal sealed class NativeGpuDriverRegistryPort : IGpuDriverRegistryPort
         {
             GpuDriverVendor.Nvidia => "VEN_10DE",
             GpuDriverVendor.Amd => "VEN_1002",
-            GpuDriverVendor.Camera => "PCI\\CC_0C0330",
-            GpuDriverVendor.Audio => string.Empty,
+            GpuDriverVendor.UsbHostController => "PCI\\CC_0C0330",
+            GpuDriverVendor.AudioDevice => string.Empty,
             _ => "VEN_8086"
         };
         List<GpuDriverAdapter> adapters = [];
@@ -91,8 +91,8 @@ internal sealed class NativeGpuDriverRegistryPort : IGpuDriverRegistryPort
             string hardwareId = entry.MatchingDeviceId ?? string.Empty;
             // Entries that don't match the vendor are skipped before the bound check, so unrelated
             // class entries never count against MaximumAdapters.
-            if (vendor != GpuDriverVendor.Audio
-                && (vendor == GpuDriverVendor.Camera
+            if (vendor != GpuDriverVendor.AudioDevice
+                && (vendor == GpuDriverVendor.UsbHostController
                     ? !hardwareId.Equals(pattern, StringComparison.OrdinalIgnoreCase)
                     : !hardwareId.Contains(pattern, StringComparison.OrdinalIgnoreCase)))
             {
@@ -107,7 +107,7 @@ internal sealed class NativeGpuDriverRegistryPort : IGpuDriverRegistryPort
             adapters.Add(new GpuDriverAdapter(
                 entry.ClassIndex,
                 instance,
-                entry.Description ?? (vendor == GpuDriverVendor.Audio
+                entry.Description ?? (vendor == GpuDriverVendor.AudioDevice
                     ? $"Audio device {entry.ClassIndex}"
                     : $"Display adapter {entry.ClassIndex}"),
                 hardwareId,

@@ -83,11 +83,10 @@ internal sealed class NvidiaBaseProfileSettingTweak : ITweak, IMutationTargetSou
         Name = _definition.Name,
         Description = _definition.Description,
         Classification =
-            (_definition.Experimental ? TweakClassification.Experimental : TweakClassification.Advanced)
-            | TweakClassification.Reversible
-            | TweakClassification.Tested,
-        Decision = ProductDecision.Controlled,
-        Reversibility = Reversibility.Exact,
+            (_definition.Experimental ? TweakClassification.Experimental : TweakClassification.SafeAndDocumented)
+            | TweakClassification.HardwareSpecific,
+        Decision = ProductDecision.Advanced,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = false,
         Evidence =
         [
@@ -252,7 +251,7 @@ internal sealed class NvidiaBaseProfileSettingTweak : ITweak, IMutationTargetSou
         if (_reset)
         {
             foreach ((string key, string value) in WindowsDefaultTransportResetDefinitions.ReceiptMetadata(
-                WindowsDefaultResetTransport.NvidiaBaseProfileDwordReset,
+                WindowsDefaultResetTransport.NvidiaBaseProfileDriverDefault,
                 ResetSummary(states)))
             {
                 metadata[key] = value;
@@ -432,7 +431,7 @@ internal sealed class NvidiaBaseProfileSettingTweak : ITweak, IMutationTargetSou
         // backup cannot be rolled back by the plain control and the reverse is also refused.
         if (backup is null || backup.TweakId != _definition.Id || backup.SchemaVersion != 1 || backup.Metadata is null
             || !backup.Metadata.TryGetValue("scope", out string? saved) || saved != Scope
-            || WindowsDefaultTransportResetDefinitions.IsReceipt(backup, WindowsDefaultResetTransport.NvidiaBaseProfileDwordReset) != _reset)
+            || WindowsDefaultTransportResetDefinitions.IsReceipt(backup, WindowsDefaultResetTransport.NvidiaBaseProfileDriverDefault) != _reset)
         {
             throw new InvalidDataException("The Base Profile backup identity, schema or scope is unsupported.");
         }

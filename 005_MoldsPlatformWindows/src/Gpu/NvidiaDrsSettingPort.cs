@@ -50,3 +50,9 @@ internal interface INvidiaDrsSettingPort
 /// A setting's value as captured from the driver mirror.
 /// </summary>
 internal sealed record NvidiaDrsDriverMirror(uint SettingId, uint Value);
+
+/// <summary>
+/// A recipe setting the driver refused to write, with the NVAPI status of that refusal; it is left
+/// as it is and saved with the backup.
+/// </summary>
+internal sealed record NvidiaDrsSkippedSetting(uint SettingId, int Status);

@@ -43,9 +43,9 @@ internal sealed class NvidiaEccConfigurationTweak : ITweak
                 + "switch it, such as GeForce RTX 4090 and 5090 desktop cards (stored ECC configuration "
                 + "off through NVAPI). Video memory errors are then no longer corrected or reported. "
                 + "Takes effect after restart.",
-            Classification = TweakClassification.RequiresAdminAndRestart,
-            Decision = ProductDecision.Apply,
-            Reversibility = Reversibility.Reversible,
+            Classification = TweakClassification.HardwareSpecific | TweakClassification.RestartRequired,
+            Decision = ProductDecision.Advanced,
+            Reversibility = Reversibility.SnapshotAndRestart,
             RequiresRestart = true,
             Evidence =
             [
@@ -220,7 +220,7 @@ internal sealed class NvidiaEccConfigurationTweak : ITweak
         // The state is re-read and must still match the detection exactly. In reset mode every GPU
         // must also still be stored off, which keeps the rule "a reset never has a true original"
         // that ReadSaved enforces.
-        if (detection.Applicability != Applicability.Available
+        if (detection.Applicability != Applicability.Applicable
             || current.Count == 0
             || detection.StateFingerprint != Fingerprint(current)
             || (_reset && current.Any(device => device.Stored)))
@@ -254,7 +254,7 @@ internal sealed class NvidiaEccConfigurationTweak : ITweak
         if (_reset)
         {
             foreach (var (key, value) in WindowsDefaultTransportResetDefinitions.ReceiptMetadata(
-                WindowsDefaultResetTransport.NvidiaEccConfiguration,
+                WindowsDefaultResetTransport.NvidiaEccFactoryDefault,
                 $"NVIDIA ECC stored off outside MOLDS on {Names(current)}"))
             {
                 metadata[key] = value;
@@ -501,7 +501,7 @@ internal sealed class NvidiaEccConfigurationTweak : ITweak
             || !backup.Metadata.TryGetValue("scope", out var scope)
             || scope != BackupScope
             || WindowsDefaultTransportResetDefinitions.IsReceipt(
-                    backup, WindowsDefaultResetTransport.NvidiaEccConfiguration)
+                    backup, WindowsDefaultResetTransport.NvidiaEccFactoryDefault)
                 != _reset)
         {
             throw new InvalidDataException("The saved NVIDIA ECC original has another identity or schema; nothing was restored.");

@@ -81,10 +81,10 @@ public sealed record NvidiaFirstReleaseProfileSurfaceResult(
                 detectionBackend: NvidiaFirstReleaseProfileDetectionBackend.None,
                 sanitizedDetailCode: "NvidiaNotDetected"),
             new NvidiaProfileDetectionResult(
-                OriginalIsRestorable: false,
-                CanUseNonSmartFastDefaults: false,
-                StateCode: "Unavailable",
-                PublicReason: "No compatible NVIDIA display adapter was detected."),
+                IsActive: false,
+                CanRestore: false,
+                StatusLabel: "Unavailable",
+                Message: "No compatible NVIDIA display adapter was detected."),
             DetectionCompleted: true);
     }
 }
@@ -126,7 +126,7 @@ public sealed record NvidiaFirstReleaseProfileDetectionResult
         // ArgumentOutOfRangeException, before the shape check could report it as a contradiction.
         // The shape check still decides whether null or a SMART id fits the given status.
         if (activeSmartPlanId is not null &&
-            activeSmartPlanId is not (NvidiaProfilePlanId.SmartBalanced or NvidiaProfilePlanId.SmartUltimate))
+            activeSmartPlanId is not (NvidiaProfilePlanId.SmartDesktop or NvidiaProfilePlanId.SmartLaptop))
         {
             throw new ArgumentOutOfRangeException(
                 nameof(activeSmartPlanId),
@@ -238,7 +238,7 @@ public sealed record NvidiaFirstReleaseProfileDetectionResult
 
             NvidiaFirstReleaseProfileDetectionStatus.SmartActiveRestorable =>
                 smartValuesMatch && isMoldsOwned && isSmartOwnedActive && activeSmartPlanId is
-                    NvidiaProfilePlanId.SmartBalanced or NvidiaProfilePlanId.SmartUltimate &&
+                    NvidiaProfilePlanId.SmartDesktop or NvidiaProfilePlanId.SmartLaptop &&
                 !canApplySmart && canRestoreOriginal && !requiresRestoreBeforeSmart && !recoveryRequired,
 
             NvidiaFirstReleaseProfileDetectionStatus.LegacyActiveRestorable =>

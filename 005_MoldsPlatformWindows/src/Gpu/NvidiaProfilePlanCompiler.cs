@@ -108,14 +108,14 @@ internal static class NvidiaProfilePlanCompiler
     /// Any warning flag outside this mask makes the resolution invalid rather than being ignored.
     /// </summary>
     private const NvidiaProfilePlanWarning KnownWarningMask =
-        NvidiaProfilePlanWarning.NvidiaTierAppliesOnlyToLaptop |
-        NvidiaProfilePlanWarning.BatteryConstraintNotCompiled |
-        NvidiaProfilePlanWarning.ExternalPowerConstraintNotCompiled |
-        NvidiaProfilePlanWarning.UnknownPowerState |
-        NvidiaProfilePlanWarning.BatteryPowerNotOptimized |
-        NvidiaProfilePlanWarning.HybridGraphicsNotCompiled |
-        NvidiaProfilePlanWarning.WindowsCandidatesPendingVendorVerification |
-        NvidiaProfilePlanWarning.LatencyWithoutEvidenceIsPlaceholder;
+        NvidiaProfilePlanWarning.MultipleGpuVendorFamiliesDetected |
+        NvidiaProfilePlanWarning.SmartLaptopOnBattery |
+        NvidiaProfilePlanWarning.SmartLaptopPowerStateUnknown |
+        NvidiaProfilePlanWarning.MaximumLaptopPowerThermalBatteryImpact |
+        NvidiaProfilePlanWarning.PortableBatteryNotDetected |
+        NvidiaProfilePlanWarning.PortableBatteryStateUnknown |
+        NvidiaProfilePlanWarning.SystemDiskFreeSpaceUnknown |
+        NvidiaProfilePlanWarning.NvidiaDriverVersionUnknown;
     /// <summary>
     /// A catalog entry must carry both Laptop and Desktop, since one shared content definition
     /// serves both device classes.
@@ -238,7 +238,7 @@ internal static class NvidiaProfilePlanCompiler
         // Pins the exact approved definition: ID, schema version, mode, three recorded
         // fingerprints and exactly one setting.
         if (!definition.DefinitionId.Equals("molds-nvidia-shared-global-base-v1", StringComparison.Ordinal) ||
-            definition.SchemaVersion != 1 || definition.CompilationMode != NvidiaProfilePlanCompilationMode.TypedLiveDrs ||
+            definition.SchemaVersion != 1 || definition.CompilationMode != NvidiaProfilePlanCompilationMode.SharedBaseOnly ||
             !definition.Stage5ClosureFingerprint.Equals("0B36BD56B5CF0936A63DB24E3657BF1B27C947706D1A0021902FB5435560B637", StringComparison.Ordinal) ||
             !definition.PlanMembershipFingerprint.Equals("C641EC34BD5D27ADE36629616A3415A8F1B7847A6031683E005B707D21C66655", StringComparison.Ordinal) ||
             !definition.GlobalExclusionFingerprint.Equals("64F56BB180383697A9053C75AD314B44B05E943E2734568D468563A26BE6092A", StringComparison.Ordinal) ||
@@ -258,8 +258,8 @@ internal static class NvidiaProfilePlanCompiler
                 !setting.KnownName.Equals(catalogEntry.KnownName, StringComparison.Ordinal) ||
                 setting.ValueType != NvidiaDrsSettingValueType.Dword ||
                 catalogEntry.ValueType != NvidiaDrsSettingValueType.Dword ||
-                catalogEntry.Scope != NvidiaDrsSettingScope.Global ||
-                catalogEntry.Classification != NvidiaDrsSettingClassification.Native ||
+                catalogEntry.Scope != NvidiaDrsSettingScope.GlobalCandidate ||
+                catalogEntry.Classification != NvidiaDrsSettingClassification.Recommended ||
                 (catalogEntry.Compatibility & RequiredCompatibility) != RequiredCompatibility ||
                 (catalogEntry.Compatibility & ForbiddenCompatibility) != 0)
                 return false;
@@ -290,18 +290,18 @@ internal static class NvidiaProfilePlanCompiler
         if (capabilities.IsPortableClass != expectedPortableClass ||
             capabilities.RequiresExternalPower != expectedExternalPower)
             return false;
-        // A desktop must report Desktop topology and both IsPortable and HasBattery as exactly
+        // A desktop must report Exact topology and both IsPortable and HasBattery as exactly
         // false; null fails.
         if (!expectedPortableClass)
-            return capabilities.TopologyStatus == NvidiaProfileTopologyStatus.Desktop &&
+            return capabilities.TopologyStatus == NvidiaProfileTopologyStatus.Exact &&
                    capabilities.IsPortable == false && capabilities.HasBattery == false;
 
-        // A laptop may report Desktop topology only when IsPortable is true, or Laptop topology
+        // A laptop may report Exact topology only when IsPortable is true, or InferredPortable topology
         // only with IsPortable unknown and a battery present.
         var portableTopology = capabilities.TopologyStatus switch
         {
-            NvidiaProfileTopologyStatus.Desktop => capabilities.IsPortable == true,
-            NvidiaProfileTopologyStatus.Laptop => capabilities.IsPortable is null && capabilities.HasBattery == true,
+            NvidiaProfileTopologyStatus.Exact => capabilities.IsPortable == true,
+            NvidiaProfileTopologyStatus.InferredPortable => capabilities.IsPortable is null && capabilities.HasBattery == true,
             _ => false
         };
         if (!portableTopology)
@@ -315,15 +315,15 @@ internal static class NvidiaProfilePlanCompiler
 
     private static NvidiaProfileRequestedTier GetTier(NvidiaProfilePlanId planId) => planId switch
     {
-        NvidiaProfilePlanId.DesktopMaximum or NvidiaProfilePlanId.LaptopMaximum => NvidiaProfileRequestedTier.Maximum,
-        NvidiaProfilePlanId.DesktopSmart or NvidiaProfilePlanId.LaptopSmart => NvidiaProfileRequestedTier.Smart,
+        NvidiaProfilePlanId.MaximumDesktop or NvidiaProfilePlanId.MaximumLaptop => NvidiaProfileRequestedTier.Maximum,
+        NvidiaProfilePlanId.SmartDesktop or NvidiaProfilePlanId.SmartLaptop => NvidiaProfileRequestedTier.Smart,
         _ => throw new ArgumentOutOfRangeException(nameof(planId), planId, null)
     };
 
     private static NvidiaProfileDeviceClass GetDeviceClass(NvidiaProfilePlanId planId) => planId switch
     {
-        NvidiaProfilePlanId.DesktopMaximum or NvidiaProfilePlanId.DesktopSmart => NvidiaProfileDeviceClass.Desktop,
-        NvidiaProfilePlanId.LaptopMaximum or NvidiaProfilePlanId.LaptopSmart => NvidiaProfileDeviceClass.Laptop,
+        NvidiaProfilePlanId.MaximumDesktop or NvidiaProfilePlanId.SmartDesktop => NvidiaProfileDeviceClass.Desktop,
+        NvidiaProfilePlanId.MaximumLaptop or NvidiaProfilePlanId.SmartLaptop => NvidiaProfileDeviceClass.Laptop,
         _ => throw new ArgumentOutOfRangeException(nameof(planId), planId, null)
     };
 

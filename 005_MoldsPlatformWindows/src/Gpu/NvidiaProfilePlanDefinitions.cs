@@ -148,11 +148,11 @@ internal static class NvidiaProfilePlanDefinitions
     {
         switch (planId)
         {
-            case NvidiaProfilePlanId.SharedGlobalBase:
-            // The candidate maximum tier has no definition of its own and resolves to the shared
-            // base, matching the policy's SharedBaseOnly mode and DistinctSmartMaximumSupported
-            // being false.
-            case NvidiaProfilePlanId.CandidateCustomTierMaximum:
+            case NvidiaProfilePlanId.SmartDesktop:
+            // The laptop SMART plan has no definition of its own and resolves to the shared base,
+            // matching the policy's SharedBaseOnly mode and DistinctDesktopLaptopSupported being
+            // false.
+            case NvidiaProfilePlanId.SmartLaptop:
                 definition = SharedGlobalBaseDefinition;
                 return true;
             // Any other plan id, including values outside the enum, yields false with a null

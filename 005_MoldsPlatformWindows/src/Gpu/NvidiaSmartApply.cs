@@ -39,7 +39,20 @@ internal enum NvidiaSmartApplyTestScenario
     PreResumeVerifiedOriginal,
     PreResumeVerifiedUnknown,
     PreResumeCleanupUnverified,
-    ContradictoryProcessLifetime
+    ContradictoryProcessLifetime,
+    AppliedHashPersistenceFailure,
+    ContradictoryQuiescence,
+    ImportChangesDifferentTupleOnly,
+    ImportConflictsWithOwnedOrExternalValue,
+    ImportExitsNonZero,
+    ImportProducesUnknownState,
+    ImportReturnsExpectedAfterSnapshotWriteFailure,
+    ImportReturnsOriginalWithoutCrash,
+    ImportReturnsUnknown,
+    ImportVerificationIsRetryableOrIndeterminate,
+    ReconcileActiveOriginal,
+    ResumedQuiescenceUnverified,
+    StatusOnlyOutcomeIsUnknown
 }
 
 /// <summary>
@@ -65,5 +78,8 @@ internal enum NvidiaSmartApplyTransactionStatus
     RollbackFailedRecoveryRequired,
     ProcessQuiescenceUnverifiedRecoveryRequired,
     InterruptedStateReconciled,
-    CleanupFailedProtectedResidue
+    CleanupFailedProtectedResidue,
+    FailedBeforeImport,
+    PreResumeRecoveryRequired,
+    RecoveryEvidenceUnconfirmed
 }

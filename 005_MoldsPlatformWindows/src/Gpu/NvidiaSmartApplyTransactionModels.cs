@@ -334,11 +334,11 @@ internal sealed class NvidiaSmartPreImportPreparationResult
     /// </summary>
     public bool Succeeded => Status == NvidiaSmartPreImportPreparationStatus.PreparedFresh;
     public bool NoMutationNeeded => Status is
-        NvidiaSmartPreImportPreparationStatus.AlreadyAppliedNoMutation
-        or NvidiaSmartPreImportPreparationStatus.WinnerNoMutation;
+        NvidiaSmartPreImportPreparationStatus.AlreadyOwnedCurrentDefinition
+        or NvidiaSmartPreImportPreparationStatus.MatchedExternallyNoOwnership;
     public bool RequiresOwnedRestore => Status is
-        NvidiaSmartPreImportPreparationStatus.ExactReplacementRestoreRequired
-        or NvidiaSmartPreImportPreparationStatus.OwnedDeltaRestoreRequired;
+        NvidiaSmartPreImportPreparationStatus.RequiresRestoreBeforeSwitch
+        or NvidiaSmartPreImportPreparationStatus.RequiresRestoreBeforeDefinitionUpdate;
     /// <summary>
     /// Any status that is neither prepared fresh nor no-mutation counts as blocked, including both
     /// restore-required statuses.

@@ -104,9 +104,9 @@ internal sealed class NvidiaV3BaseProfileTweak(
         Id = "nvidia.drs.maximum-profile",
         Name = NvidiaBaseProfileSettingDefinitions.Maximum.Name,
         Description = NvidiaBaseProfileSettingDefinitions.Maximum.Description,
-        Classification = TweakClassification.PersonalPreference,
-        Decision = ProductDecision.Include,
-        Reversibility = Reversibility.Full,
+        Classification = TweakClassification.HardwareSpecific | TweakClassification.Gaming,
+        Decision = ProductDecision.Core,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = false,
         Evidence =
         [
@@ -133,9 +133,9 @@ internal sealed class NvidiaV3BaseProfileTweak(
               + "power mode, Low Latency Ultra, V-Sync and G-SYNC off for the lowest latency (tearing "
               + "visible), shader cache, highest refresh, filtering and smoothing extras off. The desktop "
               + "or laptop variant is chosen from your chassis.",
-        Classification = TweakClassification.PersonalPreference,
-        Decision = ProductDecision.Include,
-        Reversibility = Reversibility.Full,
+        Classification = TweakClassification.HardwareSpecific | TweakClassification.Gaming,
+        Decision = ProductDecision.Core,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = false,
         Evidence =
         [
@@ -389,7 +389,7 @@ internal sealed class NvidiaV3BaseProfileTweak(
         if (reset)
         {
             foreach (var (key, value) in WindowsDefaultTransportResetDefinitions.ReceiptMetadata(
-                WindowsDefaultResetTransport.NvidiaDrsNative,
+                WindowsDefaultResetTransport.NvidiaBaseProfileDriverDefault,
                 $"Base Profile {Label(plan.Definition)}: {originals.Length} settings set outside MOLDS"
                 + (plan.Skipped.Count == 0 ? string.Empty
                     : $"; {plan.Skipped.Count} skipped because this driver refuses them")))
@@ -597,7 +597,7 @@ internal sealed class NvidiaV3BaseProfileTweak(
         bool legacy = !reset && kind != NvidiaCompositeProfileKind.Maximum
             && backup.SchemaVersion == 1 && scope == Scope;
         if (!legacy && (backup.SchemaVersion != AdaptiveSchemaVersion || scope != CurrentScope)
-            || WindowsDefaultTransportResetDefinitions.IsReceipt(backup, WindowsDefaultResetTransport.NvidiaDrsNative) != reset)
+            || WindowsDefaultTransportResetDefinitions.IsReceipt(backup, WindowsDefaultResetTransport.NvidiaBaseProfileDriverDefault) != reset)
         {
             throw new InvalidDataException("The Base Profile backup identity, schema or scope is unsupported.");
         }

@@ -16,6 +16,86 @@ internal static partial class WindowsGpuPreemptionCapabilitiesReader
             16);
 
     /// <summary>
+    /// Walks the factory's adapters one after another, reading each descriptor twice, until the
+    /// not-found result, an error or the adapter limit. The factory must be current before and
+    /// after the walk; every step is timed so the report can prove the reads did not overlap.
+    /// </summary>
+    internal static GpuPreemptionCapabilityReport Capture(
+        Func<GpuFactoryCreation> createFactory,
+        CancellationToken cancellationToken,
+        int adapterLimit)
+    {
+        ArgumentNullException.ThrowIfNull(createFactory);
+        ArgumentOutOfRangeException.ThrowIfLessThan(adapterLimit, 1);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(adapterLimit, 64);
+        var started = DateTimeOffset.UtcNow;
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        var report = new GpuPreemptionCapabilityReport { StartedUtc = started, AdapterLimit = adapterLimit };
+        var adapters = new List<GpuCapabilityObservation>();
+        try
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var creation = createFactory();
+            report = report with { FactoryHResult = creation.HResult };
+            if (creation.UnexpectedNativeOutput)
+            {
+                report = report with { ErrorKind = "UnexpectedNativeOutput" };
+            }
+
+            if (creation.HResult == 0 && creation.Factory is { } factory && !creation.UnexpectedNativeOutput)
+            {
+                using (factory)
+                {
+                    report = report with { FactoryCurrentBefore = factory.IsCurrent() };
+                    var limitReached = true;
+                    for (var index = 0u; index < (uint)adapterLimit; index++)
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        var adapterStarted = DateTimeOffset.UtcNow;
+                        var enumeration = factory.Enumerate(index);
+                        if (enumeration.HResult != 0 || enumeration.Adapter is null || enumeration.UnexpectedNativeOutput)
+                        {
+                            enumeration.Adapter?.Dispose();
+                            report = report with
+                            {
+                                EnumerationHResult = enumeration.HResult,
+                                ErrorKind = enumeration.UnexpectedNativeOutput ? "UnexpectedNativeOutput" : report.ErrorKind,
+                            };
+                            limitReached = false;
+                            break;
+                        }
+
+                        using (enumeration.Adapter)
+                        {
+                            var first = Read(enumeration.Adapter);
+                            var second = Read(enumeration.Adapter);
+                            adapters.Add(new GpuCapabilityObservation(index, first, second, adapterStarted, DateTimeOffset.UtcNow));
+                        }
+                    }
+
+                    report = report with
+                    {
+                        LimitReached = limitReached,
+                        FactoryCurrentAfter = factory.IsCurrent(),
+                    };
+                }
+            }
+        }
+        catch (Exception exception) when (exception is COMException or PlatformNotSupportedException
+            or InvalidOperationException or DllNotFoundException or EntryPointNotFoundException or OperationCanceledException)
+        {
+            report = report with { ErrorKind = exception.GetType().Name, ManagedExceptionHResult = exception.HResult };
+        }
+
+        return report with
+        {
+            Adapters = adapters.ToArray(),
+            EndedUtc = DateTimeOffset.UtcNow,
+            ElapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds,
+        };
+    }
+
+    /// <summary>
     /// A failing HRESULT or a COMException becomes a read with no descriptor, so one bad adapter
     /// does not end the capture.
     /// </summary>

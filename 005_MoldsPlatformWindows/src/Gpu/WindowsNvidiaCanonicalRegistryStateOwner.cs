@@ -366,7 +366,7 @@ internal sealed class WindowsNvidiaCanonicalRegistryStateOwner
         NvidiaCanonicalRegistryReleasePlan plan = NvidiaCanonicalRegistryConsumerPolicy.Release(
             new NvidiaCanonicalRegistryConsumerSet(active.ActiveConsumers),
             consumerId);
-        if (plan.Disposition == NvidiaCanonicalRegistryReleaseDisposition.NotPresent)
+        if (plan.Disposition == NvidiaCanonicalRegistryReleaseDisposition.ConsumerNotActive)
         {
             return new NvidiaCanonicalRegistryOperationResult(
                 true,
@@ -376,7 +376,7 @@ internal sealed class WindowsNvidiaCanonicalRegistryStateOwner
         }
 
         // Earlier consumers keep the value applied. Only the consumer list is shrunk and saved.
-        if (plan.Disposition == NvidiaCanonicalRegistryReleaseDisposition.StillActive)
+        if (plan.Disposition == NvidiaCanonicalRegistryReleaseDisposition.Retain)
         {
             SaveDocumentDurably(
                 statePath,
@@ -739,11 +739,11 @@ internal sealed class WindowsNvidiaCanonicalRegistryStateOwner
                         compareBeforeRestore);
                 switch (decision.Disposition)
                 {
-                    case NvidiaDynamicRegistryRestoreTargetDisposition.AlreadyAtBaseline:
+                    case NvidiaDynamicRegistryRestoreTargetDisposition.AlreadyBaseline:
                         report.AddAlreadyBaseline();
                         break;
 
-                    case NvidiaDynamicRegistryRestoreTargetDisposition.PreservedExternal:
+                    case NvidiaDynamicRegistryRestoreTargetDisposition.PreserveExternal:
                         report.AddPreservedExternal();
                         break;
 
@@ -753,7 +753,7 @@ internal sealed class WindowsNvidiaCanonicalRegistryStateOwner
                             ": NVIDIA adapter ownership became stale before restore");
                         break;
 
-                    case NvidiaDynamicRegistryRestoreTargetDisposition.RestoreRequired:
+                    case NvidiaDynamicRegistryRestoreTargetDisposition.Restore:
                         // Restore is verified by reading the value back after flushing. A write
                         // that does not stick counts as a restore failure, not as restored.
                         ExactRegistryValueStore.Restore(key, backup.ValueName, backup.Snapshot);

@@ -237,7 +237,7 @@ internal static class WindowsNvidiaDisplayAdapterResolver
         }
         var vendorResolution = NvidiaDynamicPstatePolicySemantics.ResolveVendorIdentity(
             providerName, driverDescription, matchingDevice, adapterString);
-        if (vendorResolution.Kind == NvidiaDynamicPstateVendorResolutionKind.Authoritative)
+        if (vendorResolution.Kind == NvidiaDynamicPstateVendorResolutionKind.Nvidia)
         {
             // The display name falls back from description to adapter string to provider, then to
             // a label built from the key name.
@@ -254,7 +254,7 @@ internal static class WindowsNvidiaDisplayAdapterResolver
                 vendorResolution.Status);
             return true;
         }
-        if (vendorResolution.Kind == NvidiaDynamicPstateVendorResolutionKind.Ambiguous)
+        if (vendorResolution.Kind == NvidiaDynamicPstateVendorResolutionKind.Inconclusive)
         {
             failure = $"NVIDIA display-class adapter {name} has ambiguous vendor identity: {vendorResolution.Status}.";
             return false;

@@ -1644,9 +1644,9 @@ internal static class WindowsNvidiaDrsFastProbe
             ids = [.. request];
             var readOnly = Array.AsReadOnly(request);
             file = new WindowsGameExecutableInspector().InspectWithFileIdentityCore(
-                path, fileInformation, provenanceReader: null,
+                path, fileInformation,
                 cancellationToken: token,
-                afterBaselineAndMaterial: (baseline, material) =>
+                duringInspection: (baseline, material) =>
                 {
                     // Inside the inspection callback, failures are recorded rather than thrown, so
                     // the inspector can finish its own stability check.

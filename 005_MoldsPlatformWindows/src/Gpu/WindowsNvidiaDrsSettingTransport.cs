@@ -220,7 +220,7 @@ internal sealed class WindowsNvidiaDrsSettingTransport : INvidiaDrsSettingPort
             return settingIds.Select(id => Read(api, session, profile, id)).ToArray();
         });
 
-    public void WriteBase(IReadOnlyList<(uint SettingId, uint Value)> values) =>
+    public void WriteBase(IReadOnlyList<(uint Id, uint Value)> values) =>
         InSession(true, (api, session) =>
         {
             var profile = GlobalProfile(api, session);
@@ -254,7 +254,7 @@ internal sealed class WindowsNvidiaDrsSettingTransport : INvidiaDrsSettingPort
     /// Runs unsaved: each value is offered to SetSetting only to collect refusals, and the session
     /// is discarded, so nothing persists.
     /// </summary>
-    public IReadOnlyList<(uint Id, int Status)> RefusedWrites(IReadOnlyList<(uint SettingId, uint Value)> values)
+    public IReadOnlyList<(uint Id, int Status)> RefusedWrites(IReadOnlyList<(uint Id, uint Value)> values)
         => InSession(false, (api, session) =>
         {
             var profile = GlobalProfile(api, session);

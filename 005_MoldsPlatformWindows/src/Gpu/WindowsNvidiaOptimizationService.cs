@@ -599,7 +599,7 @@ public sealed class WindowsNvidiaOptimizationService
             IsAvailable: true,
             IsApplied: false,
             IsOwnedByMolds: false,
-            StateDescription: NvidiaRuntimeDiagnosticPresentation.StateLabel(snapshot),
+            Message: NvidiaRuntimeDiagnosticPresentation.StateLabel(snapshot),
             DynamicPstatePolicy: null,
             RuntimeDiagnostics: snapshot);
     }
@@ -637,7 +637,7 @@ public sealed class WindowsNvidiaOptimizationService
                     IsAvailable: true,
                     IsApplied: false,
                     IsOwnedByMolds: false,
-                    StateDescription: definition.Id.Equals("nvidia-runtime-diagnostics", StringComparison.OrdinalIgnoreCase)
+                    Message: definition.Id.Equals("nvidia-runtime-diagnostics", StringComparison.OrdinalIgnoreCase)
                         ? "Not inspected"
                         : definition.IsCriticalWarning
                             ? "Review required"
@@ -657,7 +657,7 @@ public sealed class WindowsNvidiaOptimizationService
                     IsAvailable: false,
                     IsApplied: false,
                     IsOwnedByMolds: false,
-                    StateDescription: adapterResolution.FailureReason,
+                    Message: adapterResolution.FailureReason,
                     DynamicPstatePolicy: null);
                 continue;
             }
@@ -671,7 +671,7 @@ public sealed class WindowsNvidiaOptimizationService
                     IsAvailable: false,
                     IsApplied: false,
                     IsOwnedByMolds: false,
-                    StateDescription: "No active NVIDIA display adapter was found.",
+                    Message: "No active NVIDIA display adapter was found.",
                     DynamicPstatePolicy: null);
                 continue;
             }
@@ -714,7 +714,7 @@ public sealed class WindowsNvidiaOptimizationService
                 IsAvailable: true,
                 IsApplied: applied,
                 IsOwnedByMolds: owned,
-                StateDescription: stateDescription,
+                Message: stateDescription,
                 DynamicPstatePolicy: dynamicPstatePolicy);
         }
 
@@ -1135,9 +1135,9 @@ public sealed class WindowsNvidiaOptimizationService
         // restore does not keep the RMElcg ownership held.
         if (canonicalConsumer.ConsumerActive)
         {
-            // restoreSnapshotIfLast asks the owner to put back its original value when this card
-            // is its last consumer.
-            var release = _rmElcgOwner.Release(consumerId, restoreSnapshotIfLast: true);
+            // compareBeforeRestore asks the owner to put back its original value when this card
+            // is its last consumer, preserving values changed outside MOLDS.
+            var release = _rmElcgOwner.Release(consumerId, compareBeforeRestore: true);
             if (!release.Success)
                 issues.Add(release.Message);
         }
@@ -1167,9 +1167,9 @@ public sealed class WindowsNvidiaOptimizationService
             () => RestoreFromBackup(backupPath, requireAppliedState: false),
             () =>
             {
-                // The apply rollback releases without restoring the RMElcg snapshot, unlike the
+                // The apply rollback releases without comparing for external changes, unlike the
                 // user-requested restore.
-                var release = _rmElcgOwner.Release(consumerId, restoreSnapshotIfLast: false);
+                var release = _rmElcgOwner.Release(consumerId, compareBeforeRestore: false);
                 if (!release.Success)
                     throw new InvalidOperationException(release.Message);
             });

@@ -43,7 +43,7 @@ public sealed partial class WindowsNvidiaProfileService
             receipt.RecordCreated(path, bytes);
             // Identity is taken from the open handle rather than the path, so a later same-name
             // replacement with identical bytes still fails the identity check.
-            identity = CaptureSmartHandleIdentity(stream.SafeFileHandle, directory: false, reparsePoint: false);
+            identity = CaptureSmartHandleIdentity(stream.SafeFileHandle, expectedDirectory: false, expectedReparsePoint: false);
             receipt.BindIdentity(path, identity);
             stream.Write(bytes);
             stream.Flush(flushToDisk: true);
@@ -83,7 +83,7 @@ public sealed partial class WindowsNvidiaProfileService
                         || GetSmartPathPresence(artifact.Path) != SmartPathPresence.Present
                         || !IsDirectChild(artifact.Path, paths.StateRoot)
                         || !TryDeleteReceiptBoundFile(artifact.Path, identity, artifact.ExpectedBytes,
-                            deleteReadOnlyExpected: !receipt.StateWritten)) return false;
+                            allowExpectedPrefix: !receipt.StateWritten)) return false;
                 }
                 if (receipt.StateRootCreated)
                 {
@@ -162,7 +162,7 @@ public sealed partial class WindowsNvidiaProfileService
         var stateRootProtected = false;
         var protectedContentComplete = false;
 
-        if (execution.Result.Status == NvidiaSmartPreImportPreparationStatus.Created)
+        if (execution.Result.Status == NvidiaSmartPreImportPreparationStatus.PreparedFresh)
         {
             state = LoadState(paths);
             original = ReadSnapshot(paths.OriginalPath);
@@ -187,8 +187,8 @@ public sealed partial class WindowsNvidiaProfileService
             execution.Receipt.Artifacts.LastOrDefault()?.Path.Equals(paths.StatePath,
                 StringComparison.OrdinalIgnoreCase) == true,
             stateRootProtected, protectedContentComplete, stage10PlanVerified, liveExportParsed,
-            restoreEvidenceRead: true, recoveryEvidenceRead: true,
-            testRootsCleaned: testRootsCleaned);
+            AdversarialEvidencePreserved: true, ReparseTargetPreserved: true,
+            TestRootsCleaned: testRootsCleaned);
     }
 
     /// <summary>

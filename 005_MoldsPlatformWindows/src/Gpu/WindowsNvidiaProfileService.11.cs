@@ -371,18 +371,18 @@ public sealed partial class WindowsNvidiaProfileService
             authority.PlanId,
             transactionId,
             "C0D4BDA2B95793E4D2A06995FFCDE7EB137BA206E1CD49A3DF9EB303571A7CAD",
-            previousBasePath: null,
-            desiredPlanPath: null,
-            expectedPostStatePath: null,
-            desiredStateFingerprint: authority.Desired.Fingerprint,
-            lifecycle: null,
-            entered: false,
-            verified: false,
-            recovery: false,
-            cleanup: false,
-            staleCandidate: false,
-            ownerError: false,
-            safeDetail: detail);
+            originalProfileSha256: null,
+            desiredProfileSha256: null,
+            expectedProfileSha256: null,
+            planFingerprint: authority.Desired.Fingerprint,
+            stateLifecycle: null,
+            baselinePersisted: false,
+            desiredPersisted: false,
+            expectedPersisted: false,
+            statePersisted: false,
+            exactProtectedStateVerified: false,
+            workspaceRetained: false,
+            detail: detail);
     }
 
     private static NvidiaSmartPreImportPreparationResult InvalidResolution(string detail)
@@ -392,19 +392,19 @@ public sealed partial class WindowsNvidiaProfileService
             profileId: null,
             planId: null,
             transactionId: null,
-            manifestFingerprint: null,
-            previousBasePath: null,
-            desiredPlanPath: null,
-            expectedPostStatePath: null,
-            desiredStateFingerprint: null,
-            lifecycle: null,
-            entered: false,
-            verified: false,
-            recovery: false,
-            cleanup: false,
-            staleCandidate: false,
-            ownerError: false,
-            safeDetail: detail);
+            profileSha256: null,
+            originalProfileSha256: null,
+            desiredProfileSha256: null,
+            expectedProfileSha256: null,
+            planFingerprint: null,
+            stateLifecycle: null,
+            baselinePersisted: false,
+            desiredPersisted: false,
+            expectedPersisted: false,
+            statePersisted: false,
+            exactProtectedStateVerified: false,
+            workspaceRetained: false,
+            detail: detail);
     }
 
     private static bool IsSmartExpectedFailure(Exception exception)

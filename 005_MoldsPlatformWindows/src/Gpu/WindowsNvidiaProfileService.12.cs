@@ -146,10 +146,10 @@ public sealed partial class WindowsNvidiaProfileService
             if (File.Exists(appliedPath))
             {
                 applied = ReadBaseProfileSettings(appliedPath, NvidiaNipProfileValidationMode.Snapshot);
-                // Ownership counts only in the Applied lifecycle when live settings equal the
+                // Ownership counts only in the Active lifecycle when live settings equal the
                 // applied snapshot exactly. Any other lifecycle or a single differing value blocks
                 // restore.
-                ownUnchanged = current0.Lifecycle == NvidiaProfileTransactionLifecycle.Applied && SettingsEqual(current, applied);
+                ownUnchanged = current0.Lifecycle == NvidiaProfileTransactionLifecycle.Active && SettingsEqual(current, applied);
             }
         }
 
@@ -183,13 +183,13 @@ public sealed partial class WindowsNvidiaProfileService
                     ToCoreSnapshot(expected));
                 // An unchanged owned state belonging to another profile id is reported inactive
                 // but restorable, because MOLDS still holds the exact snapshot of that other plan.
-                if (decision.Kind == NvidiaProfileApplyDecisionKind.SwitchProfile)
+                if (decision.Kind == NvidiaProfileApplyDecisionKind.RestoreThenSwitchProfile)
                 {
                     results[profileId] = new NvidiaProfileDetectionResult(false, true, "Inactive", "The MOLDS " + current0.ProfileId + " profile currently owns the NVIDIA global profile.");
                 }
                 else
                 {
-                    var active = decision.Kind == NvidiaProfileApplyDecisionKind.AlreadyApplied;
+                    var active = decision.Kind == NvidiaProfileApplyDecisionKind.NoOpCurrentDefinition;
                     // Preserve the exact full-state owner for either a current or earlier Maximum
                     // Performance plan definition.
                     results[profileId] = new NvidiaProfileDetectionResult(
@@ -382,7 +382,7 @@ public sealed partial class WindowsNvidiaProfileService
                     ToCoreSnapshot(expected));
                 // Both refusals persist RecoveryRequired, so later detection and apply calls see
                 // the blocked state instead of retrying against foreign changes.
-                if (decision.Kind is NvidiaProfileApplyDecisionKind.RefuseExternalChanges or
+                if (decision.Kind is NvidiaProfileApplyDecisionKind.BlockExternalChange or
                     NvidiaProfileApplyDecisionKind.RecoveryRequired)
                 {
                     SaveState(document with
@@ -397,7 +397,7 @@ public sealed partial class WindowsNvidiaProfileService
                         "Apply is blocked: " + decision.Reason);
                 }
 
-                if (decision.Kind == NvidiaProfileApplyDecisionKind.AlreadyApplied)
+                if (decision.Kind == NvidiaProfileApplyDecisionKind.NoOpCurrentDefinition)
                 {
                     return new NvidiaProfileOperationResult(true, true, true, "Active · Restorable");
                 }
@@ -408,7 +408,7 @@ public sealed partial class WindowsNvidiaProfileService
                 {
                     document = document with
                     {
-                        Lifecycle = NvidiaProfileTransactionLifecycle.InspectorRestoreInProgress,
+                        Lifecycle = NvidiaProfileTransactionLifecycle.Restoring,
                         UpdatedUtc = DateTimeOffset.UtcNow
                     };
                     // The in-progress lifecycle is saved before the restore import runs, so an
@@ -435,7 +435,7 @@ public sealed partial class WindowsNvidiaProfileService
                     TransactionId = transactionId,
                     ProfileId = profileId,
                     ProfileSha256 = ComputeSha256(profilePath),
-                    Lifecycle = NvidiaProfileTransactionLifecycle.None,
+                    Lifecycle = NvidiaProfileTransactionLifecycle.Preparing,
                     DesiredProfileSha256 = null,
                     ExpectedProfileSha256 = null,
                     AppliedProfileSha256 = null,
@@ -467,7 +467,7 @@ public sealed partial class WindowsNvidiaProfileService
                     AppliedProfileSha256 = null,
                     PlanFingerprint = null,
                     InspectorVersion = InspectorVersion,
-                    Lifecycle = NvidiaProfileTransactionLifecycle.None,
+                    Lifecycle = NvidiaProfileTransactionLifecycle.Preparing,
                     CreatedUtc = DateTimeOffset.UtcNow,
                     UpdatedUtc = DateTimeOffset.UtcNow
                 };
@@ -492,7 +492,8 @@ public sealed partial class WindowsNvidiaProfileService
                 workspace.InspectorPath,
                 NvidiaProfileInspectorAutomatedCommandKind.MergeImportSilent,
                 desiredPath,
-                desiredSha);
+                desiredSha,
+                expectedImportLength: null);
             // The hashes and the in-progress lifecycle are persisted before the live state is
             // re-proved and the import runs. Recovery can then tell that an import may have
             // happened and which exact files it used.
@@ -501,7 +502,7 @@ public sealed partial class WindowsNvidiaProfileService
                 DesiredProfileSha256 = desiredSha,
                 ExpectedProfileSha256 = expectedSha,
                 PlanFingerprint = ToCoreSnapshot(expected).Fingerprint,
-                Lifecycle = NvidiaProfileTransactionLifecycle.ApplyInspectorImportInProgress,
+                Lifecycle = NvidiaProfileTransactionLifecycle.Applying,
                 UpdatedUtc = DateTimeOffset.UtcNow
             };
             SaveState(document);
@@ -529,12 +530,12 @@ public sealed partial class WindowsNvidiaProfileService
             }
 
             // The applied snapshot comes from the verified post-state export. Only then is the
-            // lifecycle set to Applied, so Applied always has a matching snapshot file.
+            // lifecycle set to Active, so Active always has a matching snapshot file.
             PersistStrictSnapshot(finalOwnedProfile.Path, GetAppliedSnapshotPath());
             document = document with
             {
                 AppliedProfileSha256 = ComputeSha256(GetAppliedSnapshotPath()),
-                Lifecycle = NvidiaProfileTransactionLifecycle.Applied,
+                Lifecycle = NvidiaProfileTransactionLifecycle.Active,
                 UpdatedUtc = DateTimeOffset.UtcNow
             };
             SaveState(document);
@@ -554,10 +555,10 @@ public sealed partial class WindowsNvidiaProfileService
             // The import lifetime is only set once the prepared mutation returned, so a rollback
             // disposition from it takes priority over one carried by a lifetime exception.
             var preparationDisposition = importLifetime == null
-                ? null
+                ? default(NvidiaProfileLifetimeFailureRecoveryDisposition?)
                 : ClassifyLifetimeFailureRecoveryDisposition(importLifetime);
             var failureDisposition = lifetimeFailure == null
-                ? null
+                ? default(NvidiaProfileLifetimeFailureRecoveryDisposition?)
                 : ClassifyLifetimeFailureRecoveryDisposition(lifetimeFailure.Result);
             // A pre-mutation proof failure is a safe stop, while ordinary trace/disposal
             // cleanup failures are generically recovery-required.

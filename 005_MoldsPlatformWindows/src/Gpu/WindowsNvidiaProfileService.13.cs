@@ -77,12 +77,12 @@ public sealed partial class WindowsNvidiaProfileService
                     ToCoreSnapshot(observedBeforeRestore),
                     ToCoreSnapshot(observedBeforeMutation)))
             {
-                // Marking the state Ambiguous makes later restores stop at the Active check above
+                // Marking the state RecoveryRequired makes later restores stop at the Active check above
                 // until recovery adjudication runs, instead of asking the same question again each
                 // time.
                 state = state with
                 {
-                    Lifecycle = NvidiaProfileTransactionLifecycle.Ambiguous,
+                    Lifecycle = NvidiaProfileTransactionLifecycle.RecoveryRequired,
                     UpdatedUtc = DateTimeOffset.UtcNow
                 };
                 SaveState(state);
@@ -99,12 +99,12 @@ public sealed partial class WindowsNvidiaProfileService
                 workspace.InspectorPath,
                 state.OriginalProfileSha256))
             {
-                // MutationStarted is saved before the import runs. If the process dies mid-import,
+                // Restoring is saved before the import runs. If the process dies mid-import,
                 // the next reconcile sees that a mutation may have happened rather than trusting
                 // the old Active state.
                 state = state with
                 {
-                    Lifecycle = NvidiaProfileTransactionLifecycle.MutationStarted,
+                    Lifecycle = NvidiaProfileTransactionLifecycle.Restoring,
                     UpdatedUtc = DateTimeOffset.UtcNow
                 };
                 SaveState(state);
@@ -129,7 +129,7 @@ public sealed partial class WindowsNvidiaProfileService
                 "the exact pre-MOLDS NVIDIA profile");
 
             // The state is archived only after the live export equals the backup exactly,
-            // including setting count. A partial import leaves the state in MutationStarted for
+            // including setting count. A partial import leaves the state in Restoring for
             // the catch path.
             ArchiveCurrentState("restored");
             return new NvidiaProfileOperationResult(
@@ -141,7 +141,7 @@ public sealed partial class WindowsNvidiaProfileService
         catch (Exception exception) when (IsExpectedFailure(exception))
         {
             // When the Inspector's exit could not be proven, its workspace is kept instead of
-            // deleted and the state becomes Ambiguous. No later run may treat the profile as
+            // deleted and the state becomes RecoveryRequired. No later run may treat the profile as
             // known.
             if (IsUnverifiedProcessLifetime(exception))
             {
@@ -153,7 +153,7 @@ public sealed partial class WindowsNvidiaProfileService
                     {
                         SaveState(state with
                         {
-                            Lifecycle = NvidiaProfileTransactionLifecycle.Ambiguous,
+                            Lifecycle = NvidiaProfileTransactionLifecycle.RecoveryRequired,
                             UpdatedUtc = DateTimeOffset.UtcNow
                         });
                     }
@@ -191,7 +191,7 @@ public sealed partial class WindowsNvidiaProfileService
                     {
                         SaveState(state with
                         {
-                            Lifecycle = NvidiaProfileTransactionLifecycle.Ambiguous,
+                            Lifecycle = NvidiaProfileTransactionLifecycle.RecoveryRequired,
                             UpdatedUtc = DateTimeOffset.UtcNow
                         });
                     }
@@ -835,12 +835,12 @@ public sealed partial class WindowsNvidiaProfileService
         var latest = ReadBaseProfileSettings(
             ExportCustomizedProfiles(inspectorPath),
             NvidiaNipProfileValidationMode.LiveExport);
-        // Only an ExternalModification decision blocks the mutation. Every other decision lets the
+        // Only a BlockForRecovery decision blocks the mutation. Every other decision lets the
         // mutation proceed.
         var decision = NvidiaProfileOwnershipAdjudicator.AdjudicateImmediatePreMutation(
             ToCoreSnapshot(intendedPreMutationState),
             ToCoreSnapshot(latest));
-        if (decision == NvidiaProfileMutationAuthorityDecision.ExternalModification)
+        if (decision == NvidiaProfileMutationAuthorityDecision.BlockForRecovery)
         {
             throw new NvidiaProfilePreMutationMismatchException(
                 $"The NVIDIA global profile changed immediately before {operation}; no NPI mutation was authorized.");

@@ -59,7 +59,7 @@ public sealed partial class WindowsNvidiaProfileService
                 {
                     // A candidate with a recorded hash must match that hash and the protected
                     // manifest; any mismatch throws and, through the expected-failure handler,
-                    // leaves the transaction marked NeedsReview instead of rolling back onto
+                    // leaves the transaction marked RecoveryRequired instead of rolling back onto
                     // unproven evidence.
                     if (!IsSha256(candidate.Item2!) || !System.IO.File.Exists(candidate.Item1) ||
                         !ComputeSha256(candidate.Item1).Equals(candidate.Item2, StringComparison.OrdinalIgnoreCase) ||
@@ -76,7 +76,7 @@ public sealed partial class WindowsNvidiaProfileService
             {
                 SaveState(state with
                 {
-                    Lifecycle = NvidiaProfileTransactionLifecycle.NeedsReview,
+                    Lifecycle = NvidiaProfileTransactionLifecycle.RecoveryRequired,
                     UpdatedUtc = DateTimeOffset.UtcNow
                 });
                 return false;
@@ -84,9 +84,9 @@ public sealed partial class WindowsNvidiaProfileService
             // After this process fence is held, prove pre mutation was still exact, then validate and
             // write the frozen ORIGINAL snapshot authority exactly like any other process-owned state.
             using NvidiaProfileInspectorPreparedMutationExecution preparedRestore = PrepareOriginalProfileRestore(inspectorPath, state.OriginalProfileSha256);
-            // RollingBack is persisted only after the restore is prepared and before the live
+            // Restoring is persisted only after the restore is prepared and before the live
             // check, so a crash from here on is recovered as an in-flight rollback.
-            SaveState(state with { Lifecycle = NvidiaProfileTransactionLifecycle.RollingBack, UpdatedUtc = DateTimeOffset.UtcNow });
+            SaveState(state with { Lifecycle = NvidiaProfileTransactionLifecycle.Restoring, UpdatedUtc = DateTimeOffset.UtcNow });
             // Fails if the live profile moved away from the snapshot taken above, so the restore
             // never overwrites a change made in between.
             RequireFreshPreMutationState(
@@ -111,7 +111,7 @@ public sealed partial class WindowsNvidiaProfileService
             // classification even on a busy path-specific lock; do not wait behind that ambiguous owner.
             try
             {
-                SaveState(state with { Lifecycle = NvidiaProfileTransactionLifecycle.NeedsReview, UpdatedUtc = DateTimeOffset.UtcNow });
+                SaveState(state with { Lifecycle = NvidiaProfileTransactionLifecycle.RecoveryRequired, UpdatedUtc = DateTimeOffset.UtcNow });
             }
             catch (Exception reviewEx) when (IsExpectedFailure(reviewEx))
             {
@@ -127,13 +127,13 @@ public sealed partial class WindowsNvidiaProfileService
             // best-effort review marker overwrite the already proven rollback/lock fault.
             try
             {
-                SaveState(state with { Lifecycle = NvidiaProfileTransactionLifecycle.NeedsReview, UpdatedUtc = DateTimeOffset.UtcNow });
+                SaveState(state with { Lifecycle = NvidiaProfileTransactionLifecycle.RecoveryRequired, UpdatedUtc = DateTimeOffset.UtcNow });
             }
             catch (Exception reviewEx) when (IsExpectedFailure(reviewEx))
             {
                 // See above: preserve the first evidence fault.
             }
-            // Any expected failure reports "not rolled back"; the NeedsReview marker is best
+            // Any expected failure reports "not rolled back"; the RecoveryRequired marker is best
             // effort only.
             return false;
         }
@@ -273,13 +273,13 @@ public sealed partial class WindowsNvidiaProfileService
 
         var artifacts = new List<(string Path, string? Sha256)> { (original, state.OriginalProfileSha256) };
         // A bounded transaction needs all three of desired hash, expected hash and plan
-        // fingerprint; a partial set counts as unbounded, which is only allowed outside Prepared,
-        // Verified and RollingBack.
+        // fingerprint; a partial set counts as unbounded, which is only allowed outside Applying,
+        // Active and Restoring.
         bool hasBoundedTransaction = !string.IsNullOrWhiteSpace(state.DesiredProfileSha256) &&
                                      !string.IsNullOrWhiteSpace(state.ExpectedProfileSha256) &&
                                      !string.IsNullOrWhiteSpace(state.PlanFingerprint);
-        if ((state.Lifecycle is NvidiaProfileTransactionLifecycle.Prepared or
-                NvidiaProfileTransactionLifecycle.Verified or NvidiaProfileTransactionLifecycle.RollingBack) &&
+        if ((state.Lifecycle is NvidiaProfileTransactionLifecycle.Applying or
+                NvidiaProfileTransactionLifecycle.Active or NvidiaProfileTransactionLifecycle.Restoring) &&
             !hasBoundedTransaction)
         {
             throw new InvalidDataException("The NVIDIA profile lifecycle is missing desired/expected authority.");
@@ -293,9 +293,9 @@ public sealed partial class WindowsNvidiaProfileService
             artifacts.Add((GetDesiredSnapshotPath(), state.DesiredProfileSha256));
             artifacts.Add((GetExpectedSnapshotPath(), state.ExpectedProfileSha256));
         }
-        // Prepared may have a bounded transaction but no applied authority yet;
-        // Verified and RollingBack deliberately require it.
-        if (state.Lifecycle is NvidiaProfileTransactionLifecycle.Verified or NvidiaProfileTransactionLifecycle.RollingBack &&
+        // Applying may have a bounded transaction but no applied authority yet;
+        // Active and Restoring deliberately require it.
+        if (state.Lifecycle is NvidiaProfileTransactionLifecycle.Active or NvidiaProfileTransactionLifecycle.Restoring &&
             string.IsNullOrWhiteSpace(state.AppliedProfileSha256))
         {
             throw new InvalidDataException("The active NVIDIA profile lifecycle is missing applied authority.");
@@ -358,7 +358,7 @@ public sealed partial class WindowsNvidiaProfileService
                 throw new InvalidDataException("The NVIDIA profile plan fingerprint or expected full post-state is inconsistent.");
             }
 
-            // An applied snapshot must equal the expected post-state exactly, so Verified can
+            // An applied snapshot must equal the expected post-state exactly, so Active can
             // never point at a different outcome.
             if (!string.IsNullOrWhiteSpace(state.AppliedProfileSha256) &&
                 !SettingsEqual(ReadBaseProfileSettings(GetAppliedSnapshotPath(), NvidiaNipProfileValidationMode.Snapshot), expectedSettings))
@@ -499,9 +499,9 @@ public sealed partial class WindowsNvidiaProfileService
                 out _,
                 provenNoExecution);
         }
-        // Verified returns before any snapshot is read, so steady state never changes lifecycle
+        // Active returns before any snapshot is read, so steady state never changes lifecycle
         // here.
-        if (document.Lifecycle == NvidiaProfileTransactionLifecycle.Verified)
+        if (document.Lifecycle == NvidiaProfileTransactionLifecycle.Active)
         {
             // A verified transaction is a post-commit steady state, not interrupted ownership.
             return document;
@@ -516,12 +516,12 @@ public sealed partial class WindowsNvidiaProfileService
             ? ToCoreSnapshot(ReadBaseProfileSettings(GetAppliedSnapshotPath(), NvidiaNipProfileValidationMode.Snapshot))
             : null;
 
-        // A shortcut only for Prepared with proven no execution: live still equal to the original
+        // A shortcut only for Applying with proven no execution: live still equal to the original
         // means nothing ran, so the authority is archived instead of adjudicated.
-        if (provenNoExecution && document.Lifecycle == NvidiaProfileTransactionLifecycle.Prepared &&
+        if (provenNoExecution && document.Lifecycle == NvidiaProfileTransactionLifecycle.Applying &&
             originalSnapshot is not null && NvidiaProfileOwnershipAdjudicator.ExactStateEquals(ToCoreSnapshot(current), originalSnapshot))
         {
-            // A Prepared transaction whose live state still equals the original proves no execution
+            // An Applying transaction whose live state still equals the original proves no execution
             // happened. Archive its valid authority.
             ArchiveCurrentState("pre-resume-proved-no-mutation");
             return null;
@@ -531,12 +531,12 @@ public sealed partial class WindowsNvidiaProfileService
             document.Lifecycle, ToCoreSnapshot(current), originalSnapshot, expectedSnapshot, appliedSnapshot);
         switch (decision.Decision)
         {
-            case NvidiaProfileRecoveryDecision.MarkVerified:
-                if (document.Lifecycle != NvidiaProfileTransactionLifecycle.Verified)
+            case NvidiaProfileRecoveryDecision.ContinueActive:
+                if (document.Lifecycle != NvidiaProfileTransactionLifecycle.Active)
                 {
                     document = document with
                     {
-                        Lifecycle = NvidiaProfileTransactionLifecycle.Verified,
+                        Lifecycle = NvidiaProfileTransactionLifecycle.Active,
                         UpdatedUtc = DateTimeOffset.UtcNow
                     };
                     SaveState(document);
@@ -545,7 +545,7 @@ public sealed partial class WindowsNvidiaProfileService
 
             // The applied file is written before the state that references its hash, so a crash
             // between the two leaves the earlier lifecycle to be adjudicated again.
-            case NvidiaProfileRecoveryDecision.CompleteApplied:
+            case NvidiaProfileRecoveryDecision.CompleteApplyingAsActive:
                 // Record the expected full post-state as the applied authority rather than
                 // replaying it through NPI.
                 WriteStrictSnapshot(GetAppliedSnapshotPath(),
@@ -553,21 +553,21 @@ public sealed partial class WindowsNvidiaProfileService
                 document = document with
                 {
                     AppliedProfileSha256 = ComputeSha256(GetAppliedSnapshotPath()),
-                    Lifecycle = NvidiaProfileTransactionLifecycle.Verified,
+                    Lifecycle = NvidiaProfileTransactionLifecycle.Active,
                     UpdatedUtc = DateTimeOffset.UtcNow
                 };
                 SaveState(document);
                 return document;
 
-            case NvidiaProfileRecoveryDecision.DiscardUnownedPreparation:
-            case NvidiaProfileRecoveryDecision.CleanupActiveBaseline:
+            case NvidiaProfileRecoveryDecision.ArchivePreparingWithoutMutation:
+            case NvidiaProfileRecoveryDecision.CompleteRestoringAsRestored:
                 ArchiveCurrentState("crash-adjudicated-no-active-ownership");
                 return null;
 
-            // Any other decision is persisted as NeedsReview and returned instead of changing the
+            // Any other decision is persisted as RecoveryRequired and returned instead of changing the
             // live profile.
             default:
-                document = document with { Lifecycle = NvidiaProfileTransactionLifecycle.NeedsReview, UpdatedUtc = DateTimeOffset.UtcNow };
+                document = document with { Lifecycle = NvidiaProfileTransactionLifecycle.RecoveryRequired, UpdatedUtc = DateTimeOffset.UtcNow };
                 SaveState(document);
                 return document;
         }

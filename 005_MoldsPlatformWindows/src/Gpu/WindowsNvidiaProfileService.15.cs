@@ -147,7 +147,7 @@ public sealed partial class WindowsNvidiaProfileService
             if (!ReceiptBoundDirectoryMatches(
                     transactionRoot,
                     transactionRootIdentity,
-                    requireProtection: true))
+                    requireProtected: true))
             {
                 throw new UnauthorizedAccessException(
                     "The transaction root changed while its protected receipt was established.");
@@ -167,7 +167,7 @@ public sealed partial class WindowsNvidiaProfileService
             if (!ReceiptBoundDirectoryMatches(
                     workspaceRoot,
                     workspaceRootIdentity,
-                    requireProtection: true))
+                    requireProtected: true))
             {
                 throw new UnauthorizedAccessException(
                     "The NPI workspace root changed while its protected receipt was established.");
@@ -493,8 +493,8 @@ public sealed partial class WindowsNvidiaProfileService
             var recoveryFailure = ReconcileInterruptedState(
                 workspace,
                 importedBase,
-                rollbackCustomizationsOnLedgerMismatch: false,
-                treatWorkerCancellationAsCompleted: true);
+                includeSmartPreparing: false,
+                provenNoExecution: true);
             if (recoveryFailure is null)
             {
                 return true;

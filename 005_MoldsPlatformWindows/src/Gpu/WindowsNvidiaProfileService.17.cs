@@ -85,32 +85,8 @@ public sealed partial class WindowsNvidiaProfileService
     /// Holds the path, the exact bytes written and the on-disk identity together for each file
     /// created.
     /// </summary>
-    private sealed record NvidiaSmartCreatedArtifact(
+    private sealed partial record NvidiaSmartCreatedArtifact(
         string Path,
         byte[] ExpectedBytes,
         NvidiaSmartFileSystemIdentity Identity);
-
-    /// <summary>
-    /// Each path is paired with a created artifact, and the purpose root also records whether it
-    /// was created here.
-    /// </summary>
-    private sealed record NvidiaSmartMutationCanaryRuntimeReceipt(
-        NvidiaSmartMutationCanarySafetyReceipt Receipt,
-        string PurposeRoot,
-        bool PurposeRootCreated,
-        NvidiaSmartFileSystemIdentity PurposeRootIdentity,
-        string RootPath,
-        NvidiaSmartFileSystemIdentity RootIdentity,
-        string NaturalBaseProfilePath,
-        NvidiaSmartCreatedArtifact NaturalArtifact,
-        string PreconditionDesiredPath,
-        NvidiaSmartCreatedArtifact PreconditionDesiredArtifact,
-        string PreconditionExpectedPath,
-        NvidiaSmartCreatedArtifact PreconditionExpectedArtifact,
-        string StatePath,
-        NvidiaSmartCreatedArtifact StateArtifact,
-        NvidiaProfileStateSnapshot NaturalSnapshot,
-        NvidiaProfileStateSnapshot PreconditionDesired,
-        NvidiaProfileStateSnapshot PreconditionExpected,
-        NvidiaSmartMutationCanaryStateDocument StateDocument);
 }

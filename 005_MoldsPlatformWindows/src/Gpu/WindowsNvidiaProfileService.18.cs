@@ -164,7 +164,8 @@ public sealed partial class WindowsNvidiaProfileService
                     "The test fixture directory identity cannot be bound in this receipt state.");
             // Absence is tolerated here, but a present directory must carry the given identity, so
             // a replaced directory is refused.
-            if (!ReceiptBoundDirectoryMatches(resolved, createdIdentity, allowAbsent: true))
+            if (GetSmartPathPresence(resolved) != SmartPathPresence.Absent &&
+                !ReceiptBoundDirectoryMatches(resolved, createdIdentity, requireProtected: true))
                 throw new UnauthorizedAccessException(
                     "The test fixture refused a replaced create-only directory.");
             _directories[resolved] = createdIdentity;
@@ -173,8 +174,10 @@ public sealed partial class WindowsNvidiaProfileService
         public void CaptureDirectoryIfPresent(string path)
         {
             var resolved = RequireAllowedPath(path);
-            var identity = CaptureSmartPathIdentity(resolved, allowAbsent: true);
-            if (!ReceiptBoundDirectoryMatches(resolved, identity, allowAbsent: true))
+            NvidiaSmartFileSystemIdentity? identity = GetSmartPathPresence(resolved) == SmartPathPresence.Absent
+                ? null
+                : CaptureSmartPathIdentity(resolved, expectedDirectory: true);
+            if (identity is { } present && !ReceiptBoundDirectoryMatches(resolved, present, requireProtected: true))
                 throw new UnauthorizedAccessException(
                     "The test fixture refused to record an unproven directory.");
             // Records a null identity when the directory is absent, so later checks can require
@@ -223,7 +226,7 @@ public sealed partial class WindowsNvidiaProfileService
                     resolved,
                     createdIdentity,
                     artifact.ExpectedBytes,
-                    allowAbsent: false))
+                    allowExpectedPrefix: false))
                 throw new InvalidDataException(
                     "The test fixture refused to bind a replaced create-only file.");
             artifact.Identity = createdIdentity;
@@ -240,7 +243,7 @@ public sealed partial class WindowsNvidiaProfileService
                     resolved,
                     boundIdentity,
                     expectedBytes,
-                    allowAbsent: false))
+                    allowExpectedPrefix: false))
                 throw new InvalidDataException(
                     "The test fixture refused to refresh a different filesystem object.");
             _files[resolved] = new NvidiaSmartCreationArtifact(resolved, expectedBytes)
@@ -309,7 +312,7 @@ public sealed partial class WindowsNvidiaProfileService
                     resolved,
                     boundIdentity,
                     artifact.ExpectedBytes,
-                    allowAbsent: false)
+                    allowExpectedPrefix: false)
                 || !_files.Remove(resolved))
                 throw new InvalidDataException(
                     "The test fixture refused to delete a file outside its exact receipt.");
@@ -324,7 +327,7 @@ public sealed partial class WindowsNvidiaProfileService
                     resolved,
                     originalIdentity,
                     artifact.ExpectedBytes,
-                    allowAbsent: false))
+                    allowExpectedPrefix: false))
                 throw new InvalidDataException(
                     "The adversarial fixture could not remove its original filesystem object.");
 
@@ -341,7 +344,7 @@ public sealed partial class WindowsNvidiaProfileService
                 // object this stream created.
                 replacementIdentity = CaptureSmartHandleIdentity(
                     stream.SafeFileHandle,
-                    allowAbsent: false);
+                    expectedDirectory: false);
                 stream.Write(artifact.ExpectedBytes);
                 stream.Flush(flushToDisk: true);
             }
@@ -353,7 +356,7 @@ public sealed partial class WindowsNvidiaProfileService
                     resolved,
                     replacementIdentity,
                     artifact.ExpectedBytes,
-                    allowAbsent: false))
+                    allowExpectedPrefix: false))
                 throw new InvalidDataException(
                     "The adversarial fixture did not create a distinct exact-byte replacement.");
             _files[resolved] = new NvidiaSmartCreationArtifact(resolved, artifact.ExpectedBytes)
@@ -369,7 +372,10 @@ public sealed partial class WindowsNvidiaProfileService
             var resolvedTarget = RequireAllowedPath(expectedTarget);
             // Reparse points are allowed here because the entry is expected to be a link and not a
             // plain directory.
-            var identity = CaptureSmartPathIdentity(resolvedLink, allowAbsent: true, allowReparsePoint: true);
+            // An absent link records nothing.
+            if (GetSmartPathPresence(resolvedLink) == SmartPathPresence.Absent)
+                return;
+            var identity = CaptureSmartPathIdentity(resolvedLink, expectedDirectory: true, expectedReparsePoint: true);
             if (!RecordedDirectoryLinkMatches(resolvedLink, resolvedTarget, identity))
                 throw new UnauthorizedAccessException(
                     "The test fixture refused to record an unexpected directory link.");
@@ -388,7 +394,7 @@ public sealed partial class WindowsNvidiaProfileService
             {
                 // Production cleanup can only be acknowledged before fixture cleanup starts;
                 // afterwards the receipt fails closed.
-                if (_cleanupState != NvidiaSmartCleanupState.NotAttempted)
+                if (_cleanupState != NvidiaSmartCleanupState.NotStarted)
                     return FailCleanup(
                         "The fixture receipt cannot acknowledge production cleanup after fixture cleanup started.");
 

@@ -101,7 +101,7 @@ public sealed partial class WindowsNvidiaProfileService
         {
             if (artifact.Identity is not { } identity)
                 return false;
-            return ReceiptBoundFileMatches(artifact.Path, identity, artifact.ExpectedBytes, openForWriteChallenge: false);
+            return ReceiptBoundFileMatches(artifact.Path, identity, artifact.ExpectedBytes, allowExpectedPrefix: false);
         }
 
         private static bool RecordedDirectoryLinkMatches(string linkPath, string expectedTarget, NvidiaSmartFileSystemIdentity identity)

@@ -69,7 +69,7 @@ public sealed partial class WindowsNvidiaProfileService
                         result = result with
                         {
                             Status = ownership == NvidiaSmartInternalActivationStatus.ExistingOwnershipRequiresRestore
-                                ? NvidiaSmartMutationCanaryStatus.ProductOwnershipRequiresRecovery
+                                ? NvidiaSmartMutationCanaryStatus.ExistingOwnershipBlocksCanary
                                 : NvidiaSmartMutationCanaryStatus.RecoveryRequired,
                             ProductionCurrentPresent = true,
                             RecoveryRequired =
@@ -84,7 +84,7 @@ public sealed partial class WindowsNvidiaProfileService
                     {
                         NvidiaSmartMutationCanaryReceiptLoadResult existing =
                             LoadSmartMutationCanaryReceiptForRecovery();
-                        if (existing.Status == NvidiaSmartMutationCanaryReceiptLoadStatus.Success
+                        if (existing.Status == NvidiaSmartMutationCanaryReceiptLoadStatus.Loaded
                             && existing.Receipt is not null)
                         {
                             receipt = existing.Receipt;
@@ -387,7 +387,7 @@ public sealed partial class WindowsNvidiaProfileService
                 receipt,
                 result,
                 completeCycle: true,
-                naturalRestoreFailureStatus: status);
+                terminalFailureStatus: status);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -474,7 +474,7 @@ public sealed partial class WindowsNvidiaProfileService
                             with
                             { RecoveryRequired = true };
                     }
-                    if (load.Status != NvidiaSmartMutationCanaryReceiptLoadStatus.Success
+                    if (load.Status != NvidiaSmartMutationCanaryReceiptLoadStatus.Loaded
                         || load.Receipt is null
                         || !ValidateSmartMutationCanaryReceipt(load.Receipt))
                     {

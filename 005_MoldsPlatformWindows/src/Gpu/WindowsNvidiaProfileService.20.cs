@@ -39,7 +39,7 @@ public sealed partial class WindowsNvidiaProfileService
                 // Only a Prepared result with a retained workspace, on the owning thread and
                 // before disposal, can be claimed; every other state reports InvalidPreparation.
                 if (_disposed || global::System.Environment.CurrentManagedThreadId != _ownerThreadId
-                    || _result.Status != global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationStatus.Prepared
+                    || _result.Status != global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationStatus.PreparedFresh
                     || !_result.WorkspaceRetained)
                 {
                     status = global::Molds.Platform.Windows.Gpu.NvidiaSmartPreparedMutationClaimStatus.InvalidPreparation;
@@ -181,8 +181,8 @@ public sealed partial class WindowsNvidiaProfileService
                 {
                     _result = _result.WithTerminalStatus(
                         removed
-                            ? global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationStatus.Disposed
-                            : global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationStatus.DisposalResidue,
+                            ? global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationStatus.WorkspaceDisposed
+                            : global::Molds.Platform.Windows.Gpu.NvidiaSmartPreImportPreparationStatus.CleanupFailedProtectedResidue,
                         false,
                         removed
                             ? "The private SMART pre-import workspace was disposed without changing durable Preparing evidence."

@@ -68,8 +68,8 @@ public sealed partial class WindowsNvidiaProfileService
                 // same directory that was created.
                 _verifiedPlanRootIdentity = CaptureSmartPathIdentity(
                     Path.Combine(transactionRoot, SmartPlanRootName),
-                    directory: true,
-                    allowReparsePoint: false);
+                    expectedDirectory: true,
+                    expectedReparsePoint: false);
                 // The staged plan must match a fixed length of 367 bytes and a fixed SHA-256
                 // digest, and the full layout must validate with the new receipt in place. On any
                 // mismatch both receipt fields are cleared before throwing, so a later disposal
@@ -112,7 +112,7 @@ public sealed partial class WindowsNvidiaProfileService
             {
                 // Retention cannot be entered after disposal or after a cleanup attempt, because
                 // the folder may already be gone or have a recorded outcome.
-                if (_transactionRoot is null || _cleanupState != NvidiaSmartCleanupState.Unknown)
+                if (_transactionRoot is null || _cleanupState != NvidiaSmartCleanupState.NotStarted)
                 {
                     throw new InvalidOperationException(
                         "The NVIDIA transaction workspace cannot enter retained recovery disposition.");
@@ -135,7 +135,7 @@ public sealed partial class WindowsNvidiaProfileService
                 // run. It also requires that no different authority already holds it, and
                 // repeating the call with the same authority succeeds.
                 if (_transactionRoot is null ||
-                    _cleanupState != NvidiaSmartCleanupState.Unknown ||
+                    _cleanupState != NvidiaSmartCleanupState.NotStarted ||
                     _retainedPreparedMutationAuthority is not null &&
                     !ReferenceEquals(_retainedPreparedMutationAuthority, authority))
                 {
@@ -259,11 +259,11 @@ public sealed partial class WindowsNvidiaProfileService
                             planPath,
                             _verifiedPlan.Identity,
                             _verifiedPlan.ExpectedBytes,
-                            allowReparsePoint: false) ||
+                            allowExpectedPrefix: false) ||
                         !TryDeleteReceiptBoundDirectory(
                             planRoot,
                             planRootIdentity,
-                            allowReparsePoint: true))
+                            requireProtected: true))
                     {
                         return false;
                     }
@@ -283,7 +283,7 @@ public sealed partial class WindowsNvidiaProfileService
                             createdArtifact.Path,
                             createdArtifactIdentity,
                             createdArtifact.ExpectedBytes,
-                            allowReparsePoint: false))
+                            allowExpectedPrefix: false))
                         {
                             return false;
                         }
@@ -297,7 +297,7 @@ public sealed partial class WindowsNvidiaProfileService
                             _verifiedExport.Path,
                             _verifiedExport.Identity,
                             _verifiedExport.ExpectedBytes,
-                            allowReparsePoint: false))
+                            allowExpectedPrefix: false))
                     {
                         return false;
                     }
@@ -308,9 +308,9 @@ public sealed partial class WindowsNvidiaProfileService
                 // proven absent afterward.
                 return
                     _creationReceipt.WorkspaceRootIdentity is { } workspaceIdentity &&
-                    TryDeleteReceiptBoundDirectory(Root, workspaceIdentity, allowReparsePoint: true) &&
+                    TryDeleteReceiptBoundDirectory(Root, workspaceIdentity, requireProtected: true) &&
                     _creationReceipt.TransactionRootIdentity is { } transactionIdentity &&
-                    TryDeleteReceiptBoundDirectory(transactionRoot, transactionIdentity, allowReparsePoint: true) &&
+                    TryDeleteReceiptBoundDirectory(transactionRoot, transactionIdentity, requireProtected: true) &&
                     GetSmartPathPresence(transactionRoot) == SmartPathPresence.Absent &&
                     GetSmartPathPresence(Root) == SmartPathPresence.Absent;
             }
@@ -339,8 +339,8 @@ public sealed partial class WindowsNvidiaProfileService
                     _creationReceipt.TransactionRootIdentity is not { } transactionIdentity ||
                     _creationReceipt.WorkspaceRootIdentity is not { } rootIdentity ||
                     !Path.GetFullPath(Root).Equals(workspaceFullPath, StringComparison.OrdinalIgnoreCase) ||
-                    !ReceiptBoundDirectoryMatches(transactionFullPath, transactionIdentity, allowReparsePoint: true) ||
-                    !ReceiptBoundDirectoryMatches(Root, rootIdentity, allowReparsePoint: true))
+                    !ReceiptBoundDirectoryMatches(transactionFullPath, transactionIdentity, requireProtected: true) ||
+                    !ReceiptBoundDirectoryMatches(Root, rootIdentity, requireProtected: true))
                 {
                     return false;
                 }
@@ -439,7 +439,7 @@ public sealed partial class WindowsNvidiaProfileService
                 if (!IsNormalDirectory(planRoot) ||
                     PathIsReparsePoint(planRoot) ||
                     _verifiedPlanRootIdentity is not { } planRootIdentity ||
-                    !ReceiptBoundDirectoryMatches(planRoot, planRootIdentity, allowReparsePoint: true))
+                    !ReceiptBoundDirectoryMatches(planRoot, planRootIdentity, requireProtected: true))
                 {
                     return false;
                 }
@@ -542,7 +542,7 @@ public sealed partial class WindowsNvidiaProfileService
                     exportPath,
                     _verifiedExport.Identity,
                     _verifiedExport.ExpectedBytes,
-                    allowReparsePoint: false))
+                    allowExpectedPrefix: false))
                 {
                     throw new IOException("The receipt-owned NPI export could not be proven absent after deletion.");
                 }
@@ -600,7 +600,7 @@ public sealed partial class WindowsNvidiaProfileService
                 artifact.Path,
                 artifact.Identity,
                 artifact.ExpectedBytes,
-                allowReparsePoint: false);
+                allowExpectedPrefix: false);
         }
 
         private static NvidiaProfileTransactionWorkspace GetRegisteredWorkspace(string inspectorPath)

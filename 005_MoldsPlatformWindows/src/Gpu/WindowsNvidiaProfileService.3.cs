@@ -675,7 +675,7 @@ public sealed partial class WindowsNvidiaProfileService
                 }
 
                 var runtimeReceipt = load.Receipt;
-                if (load.Status != NvidiaSmartMutationCanaryReceiptLoadStatus.Valid
+                if (load.Status != NvidiaSmartMutationCanaryReceiptLoadStatus.Loaded
                     || runtimeReceipt is null
                     || !ValidateSmartMutationCanaryReceipt(runtimeReceipt))
                 {

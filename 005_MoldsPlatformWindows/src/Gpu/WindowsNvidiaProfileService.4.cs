@@ -21,7 +21,7 @@ public sealed partial class WindowsNvidiaProfileService
                 try
                 {
                     var preparation = context.Result;
-                    result = preparation.Status == NvidiaSmartPreImportPreparationStatus.Prepared
+                    result = preparation.Status == NvidiaSmartPreImportPreparationStatus.PreparedFresh
                         ? ExecutePreparedSmartTransactionImport(context, operationAuthority)
                         : MapPreparationToPrivateApplyResult(preparation);
                 }
@@ -87,14 +87,14 @@ public sealed partial class WindowsNvidiaProfileService
                     || !claim.Workspace.TryValidateRetainedSmartPlan(claim.PreparedNipPath)
                     || !ReceiptOwnsExactCurrentSet(claim.StateReceipt, claim.Paths))
                 {
-                    return CreateApplyResult(NvidiaSmartApplyTransactionStatus.PreparationAuthorityChanged, preparation, null, false, false, false, false, false, false, "The retained Stage 10 or Stage 11 authority changed before the private import.", null, null, null, null, null);
+                    return CreateApplyResult(NvidiaSmartApplyTransactionStatus.InvalidPreparation, preparation, null, false, false, false, false, false, false, "The retained Stage 10 or Stage 11 authority changed before the private import.", null, null, null, null, null);
                 }
 
                 ValidatePreparedSmartNipForImport(claim.PreparedNipPath, claim.PlanAuthority);
                 state = LoadState(claim.Paths);
                 if (!IsExactPreparedState(state, preparation, claim.PlanAuthority, claim.Paths))
                 {
-                    return CreateApplyResult(NvidiaSmartApplyTransactionStatus.PreparationAuthorityChanged, preparation, state, false, false, false, false, false, false, "The durable SMART Preparing state no longer matches its retained preparation authority.", null, null, null, null, null);
+                    return CreateApplyResult(NvidiaSmartApplyTransactionStatus.InvalidPreparation, preparation, state, false, false, false, false, false, false, "The durable SMART Preparing state no longer matches its retained preparation authority.", null, null, null, null, null);
                 }
 
                 // IsExactPreparedState has already accepted this state, so a null here signals an
@@ -107,7 +107,7 @@ public sealed partial class WindowsNvidiaProfileService
                 // means the prepared files no longer agree with one another.
                 if (!NvidiaProfileOwnershipAdjudicator.ExactStateEquals(expected, NvidiaProfileOwnershipAdjudicator.BuildExpectedFullPostState(original, desired)))
                 {
-                    return CreateApplyResult(NvidiaSmartApplyTransactionStatus.PreparationAuthorityChanged, preparation, state, false, false, false, false, false, false, "The expected full post-state is not the exact original-plus-desired state.", null, null, null, null, null);
+                    return CreateApplyResult(NvidiaSmartApplyTransactionStatus.InvalidPreparation, preparation, state, false, false, false, false, false, false, "The expected full post-state is not the exact original-plus-desired state.", null, null, null, null, null);
                 }
 
                 using var mutation = PrepareInspectorMutation(
@@ -187,7 +187,7 @@ public sealed partial class WindowsNvidiaProfileService
                 failureStatus = NvidiaSmartApplyTransactionStatus.ActiveStatePersistenceFailed;
                 state = CompleteSmartAppliedAuthorityAsActive(state, claim.Paths, null, NvidiaSmartApplyTestPersistenceFailpoint.None);
                 return CreateApplyResult(
-                    NvidiaSmartApplyTransactionStatus.Applied,
+                    NvidiaSmartApplyTransactionStatus.AppliedAndVerified,
                     preparation,
                     state,
                     importProcessResumed,
@@ -360,7 +360,7 @@ public sealed partial class WindowsNvidiaProfileService
         // unconfirmed.
         var recoveryState = current is null ? null : TryPersistSmartRecoveryRequired(current, claim.Paths);
         return CreateApplyResult(
-            recoveryState is null ? NvidiaSmartApplyTransactionStatus.RecoveryEvidenceUnconfirmed : NvidiaSmartApplyTransactionStatus.RollbackUnverified,
+            recoveryState is null ? NvidiaSmartApplyTransactionStatus.RecoveryEvidenceUnconfirmed : NvidiaSmartApplyTransactionStatus.RollbackFailedRecoveryRequired,
             preparation,
             recoveryState ?? current,
             importProcessResumed,
@@ -406,9 +406,9 @@ public sealed partial class WindowsNvidiaProfileService
             }
 
             var reconciled = ReconcileSmartStateAtPaths(liveSettings, claim.Paths, null, true, out var decision, true);
-            // Only a null reconciled state together with ArchiveOriginal proves the Applying
+            // Only a null reconciled state together with ArchivePreparingWithoutMutation proves the Applying
             // ownership was archived; any other result is treated as ambiguous.
-            if (reconciled is null && decision == NvidiaProfileRecoveryDecision.ArchiveOriginal)
+            if (reconciled is null && decision == NvidiaProfileRecoveryDecision.ArchivePreparingWithoutMutation)
             {
                 return CreateApplyResult(
                     NvidiaSmartApplyTransactionStatus.InterruptedStateReconciled,
@@ -472,7 +472,7 @@ public sealed partial class WindowsNvidiaProfileService
         var status = recoveryState is null
             ? NvidiaSmartApplyTransactionStatus.RecoveryEvidenceUnconfirmed
             : disposition == NvidiaProfileLifetimeFailureRecoveryDisposition.RecoveryRequiredWithoutFurtherNpi
-                ? NvidiaSmartApplyTransactionStatus.ProcessQuiescenceUnverified
+                ? NvidiaSmartApplyTransactionStatus.ProcessQuiescenceUnverifiedRecoveryRequired
                 : NvidiaSmartApplyTransactionStatus.PreResumeRecoveryRequired;
         return CreateApplyResult(
             status,
@@ -506,7 +506,7 @@ public sealed partial class WindowsNvidiaProfileService
         claim.RetainWorkspaceForRecovery();
         var recoveryState = state is null ? null : TryPersistSmartRecoveryRequired(state, claim.Paths);
         return CreateApplyResult(
-            recoveryState is null ? NvidiaSmartApplyTransactionStatus.RecoveryEvidenceUnconfirmed : NvidiaSmartApplyTransactionStatus.ProcessQuiescenceUnverified,
+            recoveryState is null ? NvidiaSmartApplyTransactionStatus.RecoveryEvidenceUnconfirmed : NvidiaSmartApplyTransactionStatus.ProcessQuiescenceUnverifiedRecoveryRequired,
             preparation,
             recoveryState ?? state,
             importProcessResumed,

@@ -36,7 +36,7 @@ public sealed partial class WindowsNvidiaProfileService
         var presence = GetSmartPathPresence(paths.AppliedPath);
         // A missing applied snapshot is created here; an existing one is reused but must still
         // match the expected post-state exactly.
-        if (presence == SmartPathPresence.Missing)
+        if (presence == SmartPathPresence.Absent)
         {
             CreateSmartAppliedSnapshotCreateOnly(
                 verifiedExportPath, expectedState, paths, testFixture, testFailpoint);
@@ -125,7 +125,9 @@ public sealed partial class WindowsNvidiaProfileService
             if (cleanupVerified && productionArtifactCaptured && testFixture is not null)
             {
                 cleanupVerified = testFixture.TryAcknowledgeVerifiedProductionCleanup(
-                    creationReceipt.Artifacts);
+                    creationReceipt.Artifacts,
+                    null,
+                    null);
             }
             if (!cleanupVerified)
                 throw new InvalidDataException(
@@ -150,7 +152,7 @@ public sealed partial class WindowsNvidiaProfileService
                 // current set is exact.
                 if (!receipt.HasCreatedArtifacts)
                     return GetSmartPathPresence(paths.AppliedPath)
-                           == SmartPathPresence.Missing
+                           == SmartPathPresence.Absent
                            && HasExactSmartCurrentSet(paths, false);
                 // Exactly one artifact is expected: the applied snapshot, a direct child of the
                 // state root, still present, and deleted only if its identity and bytes match the
@@ -174,7 +176,7 @@ public sealed partial class WindowsNvidiaProfileService
                     return false;
                 }
                 return GetSmartPathPresence(paths.AppliedPath)
-                       == SmartPathPresence.Missing
+                       == SmartPathPresence.Absent
                        && HasExactSmartCurrentSet(paths, false);
             }
             catch (Exception ex) when (IsSmartExpectedFailure(ex))
@@ -205,7 +207,7 @@ public sealed partial class WindowsNvidiaProfileService
             {
                 CoreSmartTransactionLifecycle.Active =>
                     NvidiaSmartApplyTestPersistenceFailpoint.BeforeActiveState,
-                CoreSmartTransactionLifecycle.CrashRecoveryRequired =>
+                CoreSmartTransactionLifecycle.RecoveryRequired =>
                     NvidiaSmartApplyTestPersistenceFailpoint.BeforeRecoveryRequiredState,
                 _ => NvidiaSmartApplyTestPersistenceFailpoint.None
             });
@@ -249,12 +251,12 @@ public sealed partial class WindowsNvidiaProfileService
             NvidiaSmartApplyTransactionStatus.ApplyingStatePersistenceFailed,
             preparation,
             observed ?? previous,
-            ownershipCreated: false,
-            inspectorInvoked: false,
-            previousRestored: false,
-            verifiedRestoreInvoked: false,
+            importAttempted: false,
+            postStateVerified: false,
+            rollbackAttempted: false,
+            rollbackVerified: false,
             recoveryRequired: false,
-            restorePointPublished: false,
+            restoreAuthorityAvailable: false,
             observed is null
                 ? "The SMART Applying transition failed and its durable lifecycle "
                     + "could not be confirmed; no import was attempted."
@@ -329,37 +331,37 @@ public sealed partial class WindowsNvidiaProfileService
             throw new InvalidDataException(
                 "The SMART transition changed immutable authority or violated monotonic time.");
         }
-        // Allowed edges: PreparedNoMutation to Applying or CrashRecoveryRequired; Applying to
-        // itself, Active, Restored or CrashRecoveryRequired; Active and Restored to each other or
-        // CrashRecoveryRequired; CrashRecoveryRequired only to itself.
+        // Allowed edges: Preparing to Applying or RecoveryRequired; Applying to
+        // itself, Active, Restoring or RecoveryRequired; Active and Restoring to each other or
+        // RecoveryRequired; RecoveryRequired only to itself.
         var valid = (current.Lifecycle, candidate.Lifecycle) switch
         {
-            (CoreSmartTransactionLifecycle.PreparedNoMutation,
+            (CoreSmartTransactionLifecycle.Preparing,
                 CoreSmartTransactionLifecycle.Applying
-                or CoreSmartTransactionLifecycle.CrashRecoveryRequired) => true,
+                or CoreSmartTransactionLifecycle.RecoveryRequired) => true,
             (CoreSmartTransactionLifecycle.Applying,
                 CoreSmartTransactionLifecycle.Applying
                 or CoreSmartTransactionLifecycle.Active
-                or CoreSmartTransactionLifecycle.Restored
-                or CoreSmartTransactionLifecycle.CrashRecoveryRequired) => true,
+                or CoreSmartTransactionLifecycle.Restoring
+                or CoreSmartTransactionLifecycle.RecoveryRequired) => true,
             (CoreSmartTransactionLifecycle.Active,
-                CoreSmartTransactionLifecycle.Restored
-                or CoreSmartTransactionLifecycle.CrashRecoveryRequired) => true,
-            (CoreSmartTransactionLifecycle.Restored,
+                CoreSmartTransactionLifecycle.Restoring
+                or CoreSmartTransactionLifecycle.RecoveryRequired) => true,
+            (CoreSmartTransactionLifecycle.Restoring,
                 CoreSmartTransactionLifecycle.Active
-                or CoreSmartTransactionLifecycle.CrashRecoveryRequired) => true,
-            (CoreSmartTransactionLifecycle.CrashRecoveryRequired,
-                CoreSmartTransactionLifecycle.CrashRecoveryRequired) => true,
+                or CoreSmartTransactionLifecycle.RecoveryRequired) => true,
+            (CoreSmartTransactionLifecycle.RecoveryRequired,
+                CoreSmartTransactionLifecycle.RecoveryRequired) => true,
             _ => false
         };
-        // Entering Active or Restored additionally requires a recorded applied-snapshot hash, so
+        // Entering Active or Restoring additionally requires a recorded applied-snapshot hash, so
         // those states always point at a durable applied snapshot.
         if (!valid || (candidate.Lifecycle == CoreSmartTransactionLifecycle.Active
                        && current.Lifecycle is not
                            (CoreSmartTransactionLifecycle.Applying
-                           or CoreSmartTransactionLifecycle.Restored))
+                           or CoreSmartTransactionLifecycle.Restoring))
             || (candidate.Lifecycle is CoreSmartTransactionLifecycle.Active
-                    or CoreSmartTransactionLifecycle.Restored
+                    or CoreSmartTransactionLifecycle.Restoring
                 && string.IsNullOrWhiteSpace(candidate.AppliedProfileSha256)))
         {
             throw new InvalidOperationException(
@@ -377,14 +379,14 @@ public sealed partial class WindowsNvidiaProfileService
             // A missing durable state falls back to the caller's copy, and an already
             // recovery-required state is returned unchanged so repeated calls write nothing.
             durable = LoadState(paths) ?? state;
-            if (durable.Lifecycle == CoreSmartTransactionLifecycle.CrashRecoveryRequired)
+            if (durable.Lifecycle == CoreSmartTransactionLifecycle.RecoveryRequired)
                 return durable;
             // No test fixture is passed, so failpoints are never triggered on this recovery path.
             return PersistSmartStateTransition(
                 durable,
                 durable with
                 {
-                    Lifecycle = CoreSmartTransactionLifecycle.CrashRecoveryRequired,
+                    Lifecycle = CoreSmartTransactionLifecycle.RecoveryRequired,
                     UpdatedUtc = NextSmartUpdatedUtc(durable.UpdatedUtc)
                 },
                 paths,
@@ -413,9 +415,9 @@ public sealed partial class WindowsNvidiaProfileService
         if (!IsSmartStateProfileId(state.ProfileId))
             throw new InvalidDataException("The SMART reconciler received historical ownership.");
         // A recovery-required state is left as is and blocks automatic recovery.
-        if (state.Lifecycle == CoreSmartTransactionLifecycle.CrashRecoveryRequired)
+        if (state.Lifecycle == CoreSmartTransactionLifecycle.RecoveryRequired)
         {
-            recoveryDecision = NvidiaProfileRecoveryDecision.BlockRecovery;
+            recoveryDecision = NvidiaProfileRecoveryDecision.BlockForRecovery;
             return state;
         }
         var original = ReadSnapshot(paths.OriginalPath);
@@ -431,7 +433,7 @@ public sealed partial class WindowsNvidiaProfileService
                 ToCoreSnapshot(current), original))
         {
             recoveryDecision =
-                NvidiaProfileRecoveryDecision.ClearApplyingNoMutation;
+                NvidiaProfileRecoveryDecision.ArchivePreparingWithoutMutation;
             if (archiveProductionState)
                 ArchiveCurrentState("pre-resume-proved-no-mutation");
             return null;
@@ -441,10 +443,10 @@ public sealed partial class WindowsNvidiaProfileService
                 state.Lifecycle, ToCoreSnapshot(current), original, expected, applied);
         recoveryDecision = adjudication.Decision;
         // Decisions that bind or clear ownership return the resulting state or null; any other
-        // decision escalates to CrashRecoveryRequired.
+        // decision escalates to RecoveryRequired.
         return adjudication.Decision switch
         {
-            NvidiaProfileRecoveryDecision.PersistActiveFromObservedPostState =>
+            NvidiaProfileRecoveryDecision.ContinueActive =>
                 state.Lifecycle == CoreSmartTransactionLifecycle.Active
                     ? state
                     : PersistSmartStateTransition(
@@ -456,18 +458,18 @@ public sealed partial class WindowsNvidiaProfileService
                         },
                         paths,
                         testFixture),
-            NvidiaProfileRecoveryDecision.BindAbsentToActiveDriverState =>
+            NvidiaProfileRecoveryDecision.CompleteApplyingAsActive =>
                 CompleteSmartApplyingAsActive(
-                    state, sourcePath: null, paths, testFixture),
-            NvidiaProfileRecoveryDecision.ClearApplyingNoMutation =>
+                    state, verifiedExportPath: null, paths, testFixture),
+            NvidiaProfileRecoveryDecision.ArchivePreparingWithoutMutation =>
                 ArchiveAndReturnNone(),
-            NvidiaProfileRecoveryDecision.ClearActiveAfterNaturalRestore =>
+            NvidiaProfileRecoveryDecision.CompleteRestoringAsRestored =>
                 ArchiveAndReturnNone(),
             _ => PersistSmartStateTransition(
                 state,
                 state with
                 {
-                    Lifecycle = CoreSmartTransactionLifecycle.CrashRecoveryRequired,
+                    Lifecycle = CoreSmartTransactionLifecycle.RecoveryRequired,
                     UpdatedUtc = NextSmartUpdatedUtc(state.UpdatedUtc)
                 },
                 paths,
@@ -480,7 +482,7 @@ public sealed partial class WindowsNvidiaProfileService
             // natural restore from a run that left no active ownership.
             if (archiveProductionState)
                 ArchiveCurrentState(
-                    adjudication.Decision == NvidiaProfileRecoveryDecision.ClearActiveAfterNaturalRestore
+                    adjudication.Decision == NvidiaProfileRecoveryDecision.CompleteRestoringAsRestored
                         ? "crash-adjudicated-restored"
                         : "crash-adjudicated-no-active-ownership");
             return null;
@@ -547,11 +549,11 @@ public sealed partial class WindowsNvidiaProfileService
         NvidiaSmartPlanAuthority authority,
         NvidiaSmartStatePaths paths)
     {
-        // A prepared state matches only if it is still PreparedNoMutation, every identity and hash
+        // A prepared state matches only if it is still Preparing, every identity and hash
         // field equals the preparation, and the current state set is exact without archiving
         // orphans.
         return state is not null
-               && state.Lifecycle == CoreSmartTransactionLifecycle.PreparedNoMutation
+               && state.Lifecycle == CoreSmartTransactionLifecycle.Preparing
                && state.ProfileId.Equals(authority.ProfileId, StringComparison.Ordinal)
                && state.TransactionId.Equals(preparation.TransactionId, StringComparison.Ordinal)
                && state.ProfileSha256.Equals(preparation.ProfileSha256, StringComparison.Ordinal)
@@ -569,7 +571,7 @@ public sealed partial class WindowsNvidiaProfileService
                    state.PlanFingerprint,
                    preparation.PlanFingerprint,
                    StringComparison.Ordinal)
-               && HasExactSmartCurrentSet(paths, archiveIfOrphaned: false);
+               && HasExactSmartCurrentSet(paths, includeApplied: false);
     }
 
     private static NvidiaSmartApplyTransactionResult MapPreparationToPrivateApplyResult(
@@ -595,23 +597,22 @@ public sealed partial class WindowsNvidiaProfileService
                 => NvidiaSmartApplyTransactionStatus.CleanupFailedProtectedResidue,
             _ => NvidiaSmartApplyTransactionStatus.InvalidPreparation
         };
-        // Workspace failures map to InvalidPreparation but are flagged separately as
-        // workspace-blocked.
-        var workspaceBlocked = preparation.Status is
-            NvidiaSmartPreImportPreparationStatus.WorkspaceUnavailable
-            or NvidiaSmartPreImportPreparationStatus.WorkspaceIdentityMismatch
-            or NvidiaSmartPreImportPreparationStatus.UnknownResidueQuarantined;
+        // Restore authority exists only where preparation found existing MOLDS ownership.
+        var restoreAuthorityAvailable = preparation.Status is
+            NvidiaSmartPreImportPreparationStatus.AlreadyOwnedCurrentDefinition
+            or NvidiaSmartPreImportPreparationStatus.RequiresRestoreBeforeSwitch
+            or NvidiaSmartPreImportPreparationStatus.RequiresRestoreBeforeDefinitionUpdate;
         return CreateApplyResult(
             status,
             preparation,
             state: null,
-            ownershipCreated: false,
-            inspectorInvoked: false,
-            previousRestored: false,
-            verifiedRestoreInvoked: false,
+            importAttempted: false,
+            postStateVerified: false,
+            rollbackAttempted: false,
+            rollbackVerified: false,
             preparation.Status is NvidiaSmartPreImportPreparationStatus.RecoveryRequired
                 or NvidiaSmartPreImportPreparationStatus.ProcessQuiescenceUnverifiedRecoveryRequired,
-            workspaceBlocked,
+            restoreAuthorityAvailable,
             "The private SMART preparation completed without import authority.");
     }
 
@@ -661,12 +662,12 @@ public sealed partial class WindowsNvidiaProfileService
             status,
             preparation,
             state: null,
-            ownershipCreated: false,
-            inspectorInvoked: false,
-            previousRestored: false,
-            verifiedRestoreInvoked: false,
+            importAttempted: false,
+            postStateVerified: false,
+            rollbackAttempted: false,
+            rollbackVerified: false,
             recoveryRequired: false,
-            restorePointPublished: false,
+            restoreAuthorityAvailable: false,
             "The retained SMART preparation could not grant an exclusive mutation claim.");
     }
 }

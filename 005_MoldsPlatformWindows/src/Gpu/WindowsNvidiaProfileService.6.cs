@@ -48,7 +48,7 @@ public sealed partial class WindowsNvidiaProfileService
             expectedProfileSha256: state?.ExpectedProfileSha256 ?? preparation.ExpectedProfileSha256,
             appliedProfileSha256: state?.AppliedProfileSha256,
             planFingerprint: state?.PlanFingerprint ?? preparation.PlanFingerprint,
-            stateLifecycle: state?.Lifecycle ?? preparation.StateLifecycle,
+            finalLifecycle: state?.Lifecycle ?? preparation.StateLifecycle,
             restoreAuthorityAvailable: restoreAuthorityAvailable,
             detail: detail,
             failureStatus: failureStatus,

@@ -36,12 +36,14 @@ public sealed partial class WindowsNvidiaProfileService
         // never creates fixture folders. When plan validation fails, its own result is reported;
         // the synthetic InvalidPlan result is used only when the scenario alone was rejected,
         // because then the plan check never ran and invalidPlan is still null.
+        NvidiaSmartPlanAuthority? authority = null;
+        NvidiaSmartPreImportPreparationResult? invalidPlan = null;
         if (!Enum.IsDefined(scenario) ||
-            !TryCreateSmartPlanAuthority(resolution, out NvidiaSmartPlanAuthority? authority, out NvidiaSmartPreImportPreparationResult? invalidPlan))
+            !TryCreateSmartPlanAuthority(resolution, out authority, out invalidPlan))
             return EmptySmartApplyTestObservation(CreateApplyResult(
                 NvidiaSmartApplyTransactionStatus.InvalidPreparation,
                 invalidPlan ?? NvidiaSmartPreImportPreparationResult.Create(
-                    NvidiaSmartPreImportPreparationStatus.InvalidPlan,
+                    NvidiaSmartPreImportPreparationStatus.InvalidResolution,
                     null,
                     null,
                     null,
@@ -57,7 +59,7 @@ public sealed partial class WindowsNvidiaProfileService
                     false,
                     false,
                     false,
-                    diagnostic: "The private SMART apply test scenario is undefined."),
+                    detail: "The private SMART apply test scenario is undefined."),
                 null,
                 false,
                 false,
@@ -65,7 +67,7 @@ public sealed partial class WindowsNvidiaProfileService
                 false,
                 false,
                 false,
-                diagnostic: "The enum-driven private SMART test seam rejected invalid input."), scenario, true);
+                detail: "The enum-driven private SMART test seam rejected invalid input."), scenario, true);
 
         // Past the guard the authority is known to be non-null; copying it to a non-nullable local
         // lets the catch block use it without null checks.
@@ -101,7 +103,7 @@ public sealed partial class WindowsNvidiaProfileService
         // source as the owner of the profile.
         NvidiaSmartStatePaths statePaths = CreateSmartStatePaths(
             authorityRoot,
-            enterpriseActiveSourceAuthority: false);
+            isProduction: false);
         // These are the shared "purpose" folders (".../Tests/NvidiaSmartTransactionNip" and
         // ".../Tests/NvidiaSmartPrivateApply"). Other runs may use them, so they are deleted only
         // if this run created them.
@@ -160,7 +162,7 @@ public sealed partial class WindowsNvidiaProfileService
                 syntheticLivePath,
                 NvidiaNipProfileValidationMode.LiveExport);
 
-            // Any outcome other than Success, including one needing quarantine, stops the run; the
+            // Any outcome other than Ready, including one needing quarantine, stops the run; the
             // state machine must never write into an authority root it could not establish.
             if (WindowsNvidiaProfileProtectedStorage.EnsureAuthorityRoot(authorityRoot) !=
                 NvidiaProfileStorageBootstrapDisposition.Ready)
@@ -192,7 +194,7 @@ public sealed partial class WindowsNvidiaProfileService
                 NvidiaSmartPreImportTestScenario.None).Result;
             // Every scenario below assumes a persisted and verified Preparing document, so nothing
             // else is accepted.
-            if (prepared.Status != NvidiaSmartPreImportPreparationStatus.PreparingPersisted)
+            if (prepared.Status != NvidiaSmartPreImportPreparationStatus.PreparedFresh)
                 throw new InvalidDataException("The isolated SMART apply seam did not reach verified Preparing evidence.");
 
             // Hashes and the creation time are taken from the Preparing document before any
@@ -298,7 +300,7 @@ public sealed partial class WindowsNvidiaProfileService
                     statePaths,
                     fixture,
                     scenario == NvidiaSmartApplyTestScenario.ApplyingStatePostWriteReadBackFailure
-                        ? NvidiaSmartApplyTestPersistenceFailpoint.AfterApplyingStateWriteBeforeReadBack
+                        ? NvidiaSmartApplyTestPersistenceFailpoint.AfterStateWriteBeforeReadBack
                         : NvidiaSmartApplyTestPersistenceFailpoint.None);
             }
             catch (NvidiaSmartApplyTestPersistenceException) when
@@ -361,7 +363,7 @@ public sealed partial class WindowsNvidiaProfileService
                 // It is kept as RecoveryRequired and never archived or overwritten.
                 if (!NvidiaProfileOwnershipAdjudicator.ExactStateEquals(currentState, original))
                 {
-                    fixtureRecoveryDecision = NvidiaProfileRecoveryDecision.ObservedUnowned;
+                    fixtureRecoveryDecision = NvidiaProfileRecoveryDecision.BlockForRecovery;
                     preparingState = PersistSmartStateTransition(
                         preparingState,
                         preparingState with
@@ -414,7 +416,7 @@ public sealed partial class WindowsNvidiaProfileService
                 }
 
                 // The last argument asks for archive-only reconciliation: it must archive (return
-                // null) with the ExactOriginal decision, or the fixture is treated as broken.
+                // null) with the ArchivePreparingWithoutMutation decision, or the fixture is treated as broken.
                 ProfileStateDocument? archiveReconciliation = ReconcileSmartStateAtPaths(
                     ToProfileSettingSnapshots(currentState),
                     statePaths,
@@ -423,7 +425,7 @@ public sealed partial class WindowsNvidiaProfileService
                     out NvidiaProfileRecoveryDecision archiveDecision,
                     true);
                 fixtureRecoveryDecision = archiveDecision;
-                if (archiveReconciliation is not null || archiveDecision != NvidiaProfileRecoveryDecision.ExactOriginal)
+                if (archiveReconciliation is not null || archiveDecision != NvidiaProfileRecoveryDecision.ArchivePreparingWithoutMutation)
                     throw new InvalidDataException("The verified pre-resume fixture did not archive exact original ownership.");
                 NvidiaSmartApplyTransactionResult resultSnapshot = CreateApplyResult(
                     NvidiaSmartApplyTransactionStatus.InterruptedStateReconciled,
@@ -668,8 +670,8 @@ public sealed partial class WindowsNvidiaProfileService
                 return observation;
             }
 
-            // These scenarios first reach Active. Restoring scenarios then move to RollingBack, so
-            // reconciliation starts from either an Active or a RollingBack document.
+            // These scenarios first reach Active. Restoring scenarios then move to Restoring, so
+            // reconciliation starts from either an Active or a Restoring document.
             if (scenario is NvidiaSmartApplyTestScenario.ImportReturnsExpectedAfterSnapshotWriteFailure
                 or NvidiaSmartApplyTestScenario.ReconcileRestoringOriginal
                 or NvidiaSmartApplyTestScenario.ReconcileRestoringApplied
@@ -691,7 +693,7 @@ public sealed partial class WindowsNvidiaProfileService
                         preparingState,
                         preparingState with
                         {
-                            Lifecycle = NvidiaProfileTransactionLifecycle.RollingBack,
+                            Lifecycle = NvidiaProfileTransactionLifecycle.Restoring,
                             UpdatedUtc = NextSmartUpdatedUtc(preparingState.UpdatedUtc)
                         },
                         statePaths,
@@ -860,8 +862,8 @@ public sealed partial class WindowsNvidiaProfileService
                         statePaths,
                         fixture,
                         scenario == NvidiaSmartApplyTestScenario.AppliedSnapshotPersistenceFailure
-                            ? NvidiaSmartApplyTestPersistenceFailpoint.BeforeAppliedSnapshotWrite
-                            : NvidiaSmartApplyTestPersistenceFailpoint.BeforeAppliedHashWrite);
+                            ? NvidiaSmartApplyTestPersistenceFailpoint.AfterAppliedSnapshotCreated
+                            : NvidiaSmartApplyTestPersistenceFailpoint.BeforeActiveState);
                 }
                 catch (NvidiaSmartApplyTestPersistenceException)
                 {
@@ -875,7 +877,7 @@ public sealed partial class WindowsNvidiaProfileService
                     throw new InvalidDataException("The requested SMART persistence failure was not injected through the shared finalization core.");
             }
 
-            // A verified rollback must archive with ExactOriginal, so no current SMART ownership
+            // A verified rollback must archive with ArchivePreparingWithoutMutation, so no current SMART ownership
             // remains afterwards.
             if (scenario is NvidiaSmartApplyTestScenario.ImportReturnsOriginal
                 or NvidiaSmartApplyTestScenario.ImportReturnsUnknown
@@ -890,7 +892,7 @@ public sealed partial class WindowsNvidiaProfileService
                     out NvidiaProfileRecoveryDecision rollbackVerifiedDecision,
                     false);
                 fixtureRecoveryDecision = rollbackVerifiedDecision;
-                if (rollbackVerified is not null || rollbackVerifiedDecision != NvidiaProfileRecoveryDecision.ExactOriginal)
+                if (rollbackVerified is not null || rollbackVerifiedDecision != NvidiaProfileRecoveryDecision.ArchivePreparingWithoutMutation)
                     throw new InvalidDataException("The synthetic verified rollback did not clear current SMART ownership.");
                 observation = BuildArchivedSmartApplyTestObservation(
                     prepared,
@@ -1004,7 +1006,7 @@ public sealed partial class WindowsNvidiaProfileService
             // The failure is reported as fixture cleanup failure with protected residue, because
             // partial fixtures may remain until the finally block runs.
             NvidiaSmartPreImportPreparationResult setupFailure = NvidiaSmartPreImportPreparationResult.Create(
-                NvidiaSmartPreImportPreparationStatus.TestFixtureCleanupFailed,
+                NvidiaSmartPreImportPreparationStatus.CleanupFailedProtectedResidue,
                 requiredAuthority.ProfileId,
                 requiredAuthority.PlanId,
                 null,
@@ -1020,7 +1022,7 @@ public sealed partial class WindowsNvidiaProfileService
                 false,
                 false,
                 false,
-                diagnostic: "The isolated private SMART apply seam failed closed.");
+                detail: "The isolated private SMART apply seam failed closed.");
             observation = EmptySmartApplyTestObservation(CreateApplyResult(
                 NvidiaSmartApplyTransactionStatus.CleanupFailedProtectedResidue,
                 setupFailure,
@@ -1037,13 +1039,12 @@ public sealed partial class WindowsNvidiaProfileService
         finally
         {
             // Purpose roots are removed only after the per-run fixtures are fully gone, and only
-            // when this run created them. The sentinel-only allowance lets such a root be deleted
-            // when just its marker is left.
+            // when this run created them.
             bool fixtureCleaned = fixture.TryCleanup();
             if (fixtureCleaned && stage10PurposeCreated)
-                DeleteEmptyProtectedTestPurposeRoot(testPurposeParent, allowSentinelOnly: true, createdStage10PurposeIdentity);
+                DeleteEmptyProtectedTestPurposeRoot(testPurposeParent, created: true, createdStage10PurposeIdentity);
             if (fixtureCleaned && stage12PurposeCreated)
-                DeleteEmptyProtectedTestPurposeRoot(applyPurposeParent, allowSentinelOnly: true, createdStage12PurposeIdentity);
+                DeleteEmptyProtectedTestPurposeRoot(applyPurposeParent, created: true, createdStage12PurposeIdentity);
             // Cleanup counts as done only if the receipt cleanup succeeded and both run roots are
             // verified absent on disk.
             bool testRootsCleaned = fixtureCleaned &&

@@ -74,23 +74,23 @@ public sealed partial class WindowsNvidiaProfileService
         return new NvidiaSmartApplyTestObservation(
             result,
             scenario,
-            ImportProcessInvoked: simulatedImport,
-            LiveHandlesUsed: false,
-            ApplyingPersisted: applyingPersisted,
-            ImmediateComparisonPassed: immediateComparisonPassed,
-            AppliedSnapshotCreated: appliedCreated,
-            ActiveWrittenLast: activeWrittenLast,
-            ActiveIntentCurrent: HasExactSmartCurrentSet(paths, hasState: appliedPresent),
-            OriginalHashMatches: ComputeSha256(paths.OriginalPath).Equals(originalHash, StringComparison.Ordinal),
-            DesiredHashMatches: ComputeSha256(paths.DesiredPath).Equals(desiredHash, StringComparison.Ordinal),
-            ExpectedHashMatches: ComputeSha256(paths.ExpectedPath).Equals(expectedHash, StringComparison.Ordinal),
-            RecoveryStateCreated: GetSmartPathPresence(paths.StateRoot) == SmartPathPresence.Present,
-            OriginalSnapshotUnchanged: state.CreatedUtc == initialCreatedUtc,
-            ActiveStateUpdated: state.UpdatedUtc > initialCreatedUtc,
-            ActiveCompleteUsingOwnSet: activeCompleteUsingOwnSet,
-            ActiveMatchesApplied: activeMatchesApplied,
-            TestRootsCleaned: false,
-            RecoveryDecision: recoveryDecision);
+            simulatedImportOutcome: simulatedImport,
+            npiImportExecuted: false,
+            applyingPersistedBeforeSimulatedImport: applyingPersisted,
+            immediateComparisonPassed: immediateComparisonPassed,
+            appliedSnapshotCreated: appliedCreated,
+            activeWrittenLast: activeWrittenLast,
+            exactCurrentSetVerified: HasExactSmartCurrentSet(paths, includeApplied: appliedPresent),
+            originalPreserved: ComputeSha256(paths.OriginalPath).Equals(originalHash, StringComparison.Ordinal),
+            desiredPreserved: ComputeSha256(paths.DesiredPath).Equals(desiredHash, StringComparison.Ordinal),
+            expectedPreserved: ComputeSha256(paths.ExpectedPath).Equals(expectedHash, StringComparison.Ordinal),
+            currentOwnershipPresent: GetSmartPathPresence(paths.StateRoot) == SmartPathPresence.Present,
+            createdUtcPreserved: state.CreatedUtc == initialCreatedUtc,
+            updatedUtcAdvanced: state.UpdatedUtc > initialCreatedUtc,
+            appliedEqualsExpected: activeCompleteUsingOwnSet,
+            appliedHashVerified: activeMatchesApplied,
+            testRootsCleaned: false,
+            recoveryDecision: recoveryDecision);
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public sealed partial class WindowsNvidiaProfileService
         NvidiaSmartApplyTransactionResult? resultOverride = null)
     {
         var appliedPresent = GetSmartPathPresence(paths.AppliedPath) == SmartPathPresence.Present;
-        var activeIntentCurrent = HasExactSmartCurrentSet(paths, hasState: appliedPresent);
+        var activeIntentCurrent = HasExactSmartCurrentSet(paths, includeApplied: appliedPresent);
         var originalHashMatches = ComputeSha256(paths.OriginalPath).Equals(originalHash, StringComparison.Ordinal);
         var desiredHashMatches = ComputeSha256(paths.DesiredPath).Equals(desiredHash, StringComparison.Ordinal);
         var expectedHashMatches = ComputeSha256(paths.ExpectedPath).Equals(expectedHash, StringComparison.Ordinal);
@@ -134,7 +134,7 @@ public sealed partial class WindowsNvidiaProfileService
         // Hashes and comparisons are taken above, before cleanup, so the observation reflects the
         // files as they stood before archiving. After cleanup the state root must be gone, and
         // anything left behind fails the scenario.
-        if (!fixture.TryCleanup() || GetSmartPathPresence(paths.StateRoot) != SmartPathPresence.Missing)
+        if (!fixture.TryCleanup() || GetSmartPathPresence(paths.StateRoot) != SmartPathPresence.Absent)
         {
             throw new InvalidDataException("The synthetic archived SMART outcome did not clear current ownership exactly.");
         }
@@ -162,23 +162,23 @@ public sealed partial class WindowsNvidiaProfileService
         return new NvidiaSmartApplyTestObservation(
             result,
             scenario,
-            ImportProcessInvoked: simulatedImport,
-            LiveHandlesUsed: false,
-            ApplyingPersisted: applyingPersisted,
-            ImmediateComparisonPassed: immediateComparisonPassed,
-            AppliedSnapshotCreated: appliedCreated,
-            ActiveWrittenLast: false,
-            ActiveIntentCurrent: activeIntentCurrent,
-            OriginalHashMatches: originalHashMatches,
-            DesiredHashMatches: desiredHashMatches,
-            ExpectedHashMatches: expectedHashMatches,
-            RecoveryStateCreated: false,
-            OriginalSnapshotUnchanged: state.CreatedUtc == initialCreatedUtc,
-            ActiveStateUpdated: state.UpdatedUtc > initialCreatedUtc,
-            ActiveCompleteUsingOwnSet: activeCompleteUsingOwnSet,
-            ActiveMatchesApplied: activeMatchesApplied,
-            TestRootsCleaned: false,
-            RecoveryDecision: recoveryDecision);
+            simulatedImportOutcome: simulatedImport,
+            npiImportExecuted: false,
+            applyingPersistedBeforeSimulatedImport: applyingPersisted,
+            immediateComparisonPassed: immediateComparisonPassed,
+            appliedSnapshotCreated: appliedCreated,
+            activeWrittenLast: false,
+            exactCurrentSetVerified: activeIntentCurrent,
+            originalPreserved: originalHashMatches,
+            desiredPreserved: desiredHashMatches,
+            expectedPreserved: expectedHashMatches,
+            currentOwnershipPresent: false,
+            createdUtcPreserved: state.CreatedUtc == initialCreatedUtc,
+            updatedUtcAdvanced: state.UpdatedUtc > initialCreatedUtc,
+            appliedEqualsExpected: activeCompleteUsingOwnSet,
+            appliedHashVerified: activeMatchesApplied,
+            testRootsCleaned: false,
+            recoveryDecision: recoveryDecision);
     }
 
     /// <summary>
@@ -286,23 +286,23 @@ public sealed partial class WindowsNvidiaProfileService
             new(
                 result,
                 scenario,
-                ImportProcessInvoked: false,
-                LiveHandlesUsed: false,
-                ApplyingPersisted: false,
-                ImmediateComparisonPassed: false,
-                AppliedSnapshotCreated: false,
-                ActiveWrittenLast: false,
-                ActiveIntentCurrent: false,
-                OriginalHashMatches: false,
-                DesiredHashMatches: false,
-                ExpectedHashMatches: false,
-                RecoveryStateCreated: false,
-                OriginalSnapshotUnchanged: false,
-                ActiveStateUpdated: false,
-                ActiveCompleteUsingOwnSet: false,
-                ActiveMatchesApplied: false,
-                TestRootsCleaned: testRootsCleaned,
-                RecoveryDecision: null);
+                simulatedImportOutcome: false,
+                npiImportExecuted: false,
+                applyingPersistedBeforeSimulatedImport: false,
+                immediateComparisonPassed: false,
+                appliedSnapshotCreated: false,
+                activeWrittenLast: false,
+                exactCurrentSetVerified: false,
+                originalPreserved: false,
+                desiredPreserved: false,
+                expectedPreserved: false,
+                currentOwnershipPresent: false,
+                createdUtcPreserved: false,
+                updatedUtcAdvanced: false,
+                appliedEqualsExpected: false,
+                appliedHashVerified: false,
+                testRootsCleaned: testRootsCleaned,
+                recoveryDecision: null);
 
     /// <summary>
     /// Builds a state that is neither the original nor the expected state. Scenarios use it to
@@ -467,9 +467,9 @@ public sealed partial class WindowsNvidiaProfileService
                 NvidiaSmartPreImportPreparationFailpoint.None,
                 null,
                 NvidiaSmartPreImportTestScenario.None);
-            // The workspace is passed on only when preparation reached PreparedForImport. Every
+            // The workspace is passed on only when preparation reached PreparedFresh. Every
             // other result disposes it here.
-            if (execution.Result.Status == NvidiaSmartPreImportPreparationStatus.PreparedForImport)
+            if (execution.Result.Status == NvidiaSmartPreImportPreparationStatus.PreparedFresh)
             {
                 var prepared = NvidiaSmartPreparedTransactionContext.Prepared(
                     execution.Result,

@@ -49,7 +49,7 @@ public sealed partial class WindowsNvidiaProfileService
             receipt.StateRootProtected = true;
             // Identity is rechecked after the DACL change to detect the root being swapped between
             // creation and protection.
-            if (!ReceiptBoundDirectoryMatches(paths.StateRoot, creationIdentity, requireProtectedDacl: true))
+            if (!ReceiptBoundDirectoryMatches(paths.StateRoot, creationIdentity, requireProtected: true))
             {
                 throw new UnauthorizedAccessException(
                     "The SMART state root changed while its protected receipt was established.");
@@ -110,7 +110,7 @@ public sealed partial class WindowsNvidiaProfileService
             InjectSmartFailpoint(failpoint, NvidiaSmartPreImportPreparationFailpoint.BeforeStatePersisted);
 
             pendingFailureStatus = NvidiaSmartPreImportPreparationStatus.StatePersistenceFailed;
-            // One timestamp is used for both fields because a Planned state must have CreatedUtc
+            // One timestamp is used for both fields because a Preparing state must have CreatedUtc
             // equal to UpdatedUtc; the validator rejects anything else.
             var now = DateTimeOffset.UtcNow;
             var state = new ProfileStateDocument
@@ -120,7 +120,7 @@ public sealed partial class WindowsNvidiaProfileService
                 OriginalProfileSha256 = ComputeSha256(paths.OriginalPath),
                 DesiredProfileSha256 = ComputeSha256(paths.DesiredPath), ExpectedProfileSha256 = ComputeSha256(paths.ExpectedPath),
                 AppliedProfileSha256 = null, PlanFingerprint = desiredSnapshot.Fingerprint,
-                InspectorVersion = InspectorVersion, Lifecycle = NvidiaProfileTransactionLifecycle.Planned,
+                InspectorVersion = InspectorVersion, Lifecycle = NvidiaProfileTransactionLifecycle.Preparing,
                 CreatedUtc = now, UpdatedUtc = now,
             };
             SaveState(state, paths, receipt);
@@ -137,16 +137,16 @@ public sealed partial class WindowsNvidiaProfileService
             // written. Any drift in serialization fails the read-back.
             if (verified is null || verified != state) throw new InvalidDataException("The SMART Preparing state failed exact read-back.");
             ValidateSmartStateArtifacts(verified, paths);
-            // Planned has no applied snapshot, so the root must hold exactly original, desired,
+            // Preparing has no applied snapshot, so the root must hold exactly original, desired,
             // expected and state, and nothing more.
             if (!HasExactSmartCurrentSet(paths, includeApplied: false)) throw new InvalidDataException("The SMART Preparing current root is not the exact four-file set.");
             var success = NvidiaSmartPreImportPreparationResult.Create(
                 NvidiaSmartPreImportPreparationStatus.PreparedFresh, authority.ProfileId, authority.PlanId,
                 transactionId, state.ProfileSha256, state.OriginalProfileSha256, state.DesiredProfileSha256,
                 state.ExpectedProfileSha256, state.PlanFingerprint, state.Lifecycle,
-                plannedImportAmountReproduced: true, planDecodable: true, originalSaved: true,
-                desiredSaved: true, expectedSaved: true, stateSaved: true,
-                message: "The exact protected SMART Preparing evidence is durable; no import is authorized.");
+                baselinePersisted: true, desiredPersisted: true, expectedPersisted: true,
+                statePersisted: true, exactProtectedStateVerified: true, workspaceRetained: false,
+                detail: "The exact protected SMART Preparing evidence is durable; no import is authorized.");
             return new NvidiaSmartPreparationExecution(success, receipt);
         }
         catch (NvidiaCreateOnlyDirectoryCollisionException exception)
@@ -157,7 +157,7 @@ public sealed partial class WindowsNvidiaProfileService
             bool cleaned = CleanupReceiptBoundPreparation(receipt, paths);
             return new NvidiaSmartPreparationExecution(Failure(
                 cleaned ? NvidiaSmartPreImportPreparationStatus.StateArtifactCollision
-                    : NvidiaSmartPreImportPreparationStatus.CleanupFailed, authority, transactionId,
+                    : NvidiaSmartPreImportPreparationStatus.CleanupFailedProtectedResidue, authority, transactionId,
                 cleaned ? exception.Message : "A create-only state-root collision left receipt-owned residue."),
                 receipt);
         }
@@ -165,8 +165,8 @@ public sealed partial class WindowsNvidiaProfileService
         {
             bool cleaned = CleanupReceiptBoundPreparation(receipt, paths);
             return new NvidiaSmartPreparationExecution(Failure(
-                cleaned ? NvidiaSmartPreImportPreparationStatus.TestFailpoint
-                    : NvidiaSmartPreImportPreparationStatus.CleanupFailed, authority, transactionId,
+                cleaned ? NvidiaSmartPreImportPreparationStatus.TestFailpointInjected
+                    : NvidiaSmartPreImportPreparationStatus.CleanupFailedProtectedResidue, authority, transactionId,
                 cleaned ? exception.Message
                     : "A test failpoint left protected residue that could not be proven receipt-bound."),
                 receipt);
@@ -176,7 +176,7 @@ public sealed partial class WindowsNvidiaProfileService
             bool cleaned = CleanupReceiptBoundPreparation(receipt, paths);
             return new NvidiaSmartPreparationExecution(Failure(
                 cleaned ? pendingFailureStatus
-                    : NvidiaSmartPreImportPreparationStatus.CleanupFailed, authority, transactionId,
+                    : NvidiaSmartPreImportPreparationStatus.CleanupFailedProtectedResidue, authority, transactionId,
                 cleaned
                     ? "SMART Preparing evidence persistence failed closed."
                     : "Protected residue could not be proven safe for bounded cleanup."), receipt);
@@ -274,7 +274,7 @@ public sealed partial class WindowsNvidiaProfileService
         // Both offsets must be zero. For example, a time stored with a +01:00 offset is rejected
         // even when it names the same instant.
         if (state.CreatedUtc.Offset != TimeSpan.Zero || state.UpdatedUtc.Offset != TimeSpan.Zero || state.UpdatedUtc < state.CreatedUtc ||
-            (state.Lifecycle == NvidiaProfileTransactionLifecycle.Planned && state.CreatedUtc != state.UpdatedUtc))
+            (state.Lifecycle == NvidiaProfileTransactionLifecycle.Preparing && state.CreatedUtc != state.UpdatedUtc))
         {
             throw new InvalidDataException("The SMART lifecycle timestamps are not monotonic UTC evidence.");
         }
@@ -285,15 +285,15 @@ public sealed partial class WindowsNvidiaProfileService
         bool appliedPresent = appliedPresence == SmartPathPresence.Present;
         bool hasAppliedHash = !string.IsNullOrWhiteSpace(state.AppliedProfileSha256);
         if (hasAppliedHash && !IsSha256(state.AppliedProfileSha256)) throw new CryptographicException("The SMART applied snapshot hash is malformed.");
-        // The applied file and the applied hash must agree with the lifecycle. Planned allows
-        // neither; Importing and Reconcile require both; Prepared and Applied allow a file without
+        // The applied file and the applied hash must agree with the lifecycle. Preparing allows
+        // neither; Active and Restoring require both; Applying and RecoveryRequired allow a file without
         // a hash, but never a hash without a file.
         bool lifecycleMatches = state.Lifecycle switch
         {
-            NvidiaProfileTransactionLifecycle.Planned => !appliedPresent && !hasAppliedHash,
-            NvidiaProfileTransactionLifecycle.Prepared => appliedPresent || !hasAppliedHash,
-            NvidiaProfileTransactionLifecycle.Importing or NvidiaProfileTransactionLifecycle.Reconcile => appliedPresent && hasAppliedHash,
-            NvidiaProfileTransactionLifecycle.Applied => appliedPresent || !hasAppliedHash,
+            NvidiaProfileTransactionLifecycle.Preparing => !appliedPresent && !hasAppliedHash,
+            NvidiaProfileTransactionLifecycle.Applying => appliedPresent || !hasAppliedHash,
+            NvidiaProfileTransactionLifecycle.Active or NvidiaProfileTransactionLifecycle.Restoring => appliedPresent && hasAppliedHash,
+            NvidiaProfileTransactionLifecycle.RecoveryRequired => appliedPresent || !hasAppliedHash,
             _ => false,
         };
         if (!lifecycleMatches || (!appliedPresent && hasAppliedHash)) throw new InvalidDataException("The SMART lifecycle does not match its applied-snapshot authority.");
@@ -373,10 +373,10 @@ public sealed partial class WindowsNvidiaProfileService
     {
         NvidiaSmartPreImportPreparationStatus status = decision.Kind switch
         {
-            NvidiaProfileApplyDecisionKind.OwnedReady => NvidiaSmartPreImportPreparationStatus.AlreadyOwnedCurrentDefinition,
-            NvidiaProfileApplyDecisionKind.RequiresRestoreBeforeSwitch => NvidiaSmartPreImportPreparationStatus.RequiresRestoreBeforeSwitch,
-            NvidiaProfileApplyDecisionKind.RequiresRestoreBeforeDefinitionUpdate => NvidiaSmartPreImportPreparationStatus.RequiresRestoreBeforeDefinitionUpdate,
-            NvidiaProfileApplyDecisionKind.PriorTool or NvidiaProfileApplyDecisionKind.RepairRequired => NvidiaSmartPreImportPreparationStatus.RecoveryRequired,
+            NvidiaProfileApplyDecisionKind.NoOpCurrentDefinition => NvidiaSmartPreImportPreparationStatus.AlreadyOwnedCurrentDefinition,
+            NvidiaProfileApplyDecisionKind.RestoreThenSwitchProfile => NvidiaSmartPreImportPreparationStatus.RequiresRestoreBeforeSwitch,
+            NvidiaProfileApplyDecisionKind.RestoreThenApplyUpdatedDefinition => NvidiaSmartPreImportPreparationStatus.RequiresRestoreBeforeDefinitionUpdate,
+            NvidiaProfileApplyDecisionKind.BlockExternalChange or NvidiaProfileApplyDecisionKind.RecoveryRequired => NvidiaSmartPreImportPreparationStatus.RecoveryRequired,
             _ => NvidiaSmartPreImportPreparationStatus.FinalVerificationFailed,
         };
         return Failure(status, authority, transactionId, decision.Reason);
@@ -392,7 +392,7 @@ public sealed partial class WindowsNvidiaProfileService
             // A valid receipt must carry success and matching plan identity, while every authority
             // and readiness flag is false. Preparation receives content only, never permission to
             // import or mutate.
-            if (!receipt.Succeeded || receipt.Status != NvidiaSmartTransactionNipPreparationStatus.Succeeded ||
+            if (!receipt.Succeeded || receipt.Status != NvidiaSmartTransactionNipPreparationStatus.Prepared ||
                 receipt.PlanId != authority.PlanId || receipt.RequestedTier != authority.CompiledPlan.RequestedTier ||
                 receipt.DeviceClass != authority.CompiledPlan.DeviceClass ||
                 !string.Equals(receipt.CanonicalPlanId, authority.CanonicalPlanId, StringComparison.Ordinal) ||

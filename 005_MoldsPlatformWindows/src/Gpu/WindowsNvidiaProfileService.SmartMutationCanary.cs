@@ -116,7 +116,7 @@ public sealed partial class WindowsNvidiaProfileService
         {
             var profileState = LoadStateIncludingSmartPreparing();
             if (profileState is null ||
-                profileState.Lifecycle != NvidiaProfileTransactionLifecycle.Applied ||
+                profileState.Lifecycle != NvidiaProfileTransactionLifecycle.Active ||
                 !IsSmartStateProfileId(profileState.ProfileId) ||
                 !CanaryStatePermitsActiveProductRecovery(receipt.StateDocument))
             {

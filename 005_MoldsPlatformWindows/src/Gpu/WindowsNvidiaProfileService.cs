@@ -377,10 +377,10 @@ public sealed partial class WindowsNvidiaProfileService
         }
 
         var evaluation = EvaluateSmartProfile(syntheticProfile);
-        // OwnershipOnly stops after evaluation, so a Ready result comes back without applying
+        // EvaluateOnly stops after evaluation, so a Ready result comes back without applying
         // anything.
         if (evaluation.Result.Status != NvidiaSmartInternalActivationStatus.Ready ||
-            scenario == NvidiaSmartInternalActivationTestScenario.OwnershipOnly)
+            scenario == NvidiaSmartInternalActivationTestScenario.EvaluateOnly)
         {
             return evaluation.Result;
         }
@@ -434,14 +434,14 @@ public sealed partial class WindowsNvidiaProfileService
         if (state is null)
         {
             var rootPresence = GetSmartPathPresence(paths.StateRoot);
-            return rootPresence == NvidiaSmartPathPresence.Absent
+            return rootPresence == SmartPathPresence.Absent
                 ? NvidiaSmartOwnershipInspectionStatus.Absent
                 : NvidiaSmartOwnershipInspectionStatus.RecoveryRequired;
         }
 
-        // A loaded state in any lifecycle other than ActiveFromMolds, such as one that is still
+        // A loaded state in any lifecycle other than Active, such as one that is still
         // preparing, is treated as needing recovery.
-        return state.Lifecycle == NvidiaProfileTransactionLifecycle.ActiveFromMolds
+        return state.Lifecycle == NvidiaProfileTransactionLifecycle.Active
             ? NvidiaSmartOwnershipInspectionStatus.Active
             : NvidiaSmartOwnershipInspectionStatus.RecoveryRequired;
     }
@@ -460,7 +460,7 @@ public sealed partial class WindowsNvidiaProfileService
         // not as missing evidence. For the customer this means "detection failed" rather than
         // "ineligible".
         if (preview.ResolverEvidence.GraphicsAdapterStatus ==
-            GraphicsAdapterEnumerationStatus.Access)
+            GraphicsAdapterEnumerationStatus.DetectionError)
         {
             return SmartProfileEvaluation.Blocked(
                 NvidiaSmartInternalActivationStatus.DetectionFailed,
@@ -468,7 +468,7 @@ public sealed partial class WindowsNvidiaProfileService
         }
 
         if (preview.ResolverEvidence.GraphicsAdapterStatus !=
-            GraphicsAdapterEnumerationStatus.Success)
+            GraphicsAdapterEnumerationStatus.Complete)
         {
             return SmartProfileEvaluation.Blocked(
                 NvidiaSmartInternalActivationStatus
@@ -485,7 +485,7 @@ public sealed partial class WindowsNvidiaProfileService
         }
 
         if (resolution?.BlockingReason ==
-            NvidiaProfilePlanBlockingReason.TopologyUnknown)
+            NvidiaProfilePlanBlockingReason.DeviceTopologyUnknown)
         {
             return SmartProfileEvaluation.Blocked(
                 NvidiaSmartInternalActivationStatus.TopologyUnknown,
@@ -493,7 +493,7 @@ public sealed partial class WindowsNvidiaProfileService
         }
 
         if (resolution?.BlockingReason ==
-            NvidiaProfilePlanBlockingReason.TopologyContradictory)
+            NvidiaProfilePlanBlockingReason.DeviceTopologyContradictory)
         {
             return SmartProfileEvaluation.Blocked(
                 NvidiaSmartInternalActivationStatus.TopologyContradictory,
@@ -507,9 +507,9 @@ public sealed partial class WindowsNvidiaProfileService
         // Any one mismatch gives SmartIneligible rather than a partial result.
         var smartEligible = resolution is not null &&
             preview.PreviewStatus ==
-                NvidiaProfilePlanPreviewStatus.BasicApplyAvailable &&
+                NvidiaProfilePlanPreviewStatus.Resolved &&
             preview.RecommendationStatus ==
-                NvidiaProfilePlanRecommendationStatus.PreferredApplyAvailable &&
+                NvidiaProfilePlanRecommendationStatus.Eligible &&
             preview.Authority ==
                 NvidiaProfilePlanPreviewAuthority.PreviewOnly &&
             preview.HasApplyAuthority == false &&
@@ -549,9 +549,9 @@ public sealed partial class WindowsNvidiaProfileService
         var expectedPlanId = ready.Evidence?.SelectedPlanId;
         // Success must be shown by every step together. The import must have been launched,
         // resumed, quiesced and attempted. The post-state must be verified with no rollback, the
-        // final state must be ActiveFromMolds with restore authority, and the plan id must equal
+        // final state must be Active with restore authority, and the plan id must equal
         // the one in the evidence. A null expected plan id never matches a real one.
-        if (transaction.Status == NvidiaSmartApplyTransactionStatus.Succeeded &&
+        if (transaction.Status == NvidiaSmartApplyTransactionStatus.AppliedAndVerified &&
             transaction.FailureStatus is null &&
             transaction.ImportLaunchRequested &&
             transaction.ImportProcessResumed &&
@@ -561,7 +561,7 @@ public sealed partial class WindowsNvidiaProfileService
             !transaction.RollbackAttempted &&
             !transaction.RollbackVerified &&
             transaction.FinalLifecycle ==
-                NvidiaProfileTransactionLifecycle.ActiveFromMolds &&
+                NvidiaProfileTransactionLifecycle.Active &&
             transaction.RestoreAuthorityAvailable &&
             !transaction.RecoveryRequired &&
             transaction.PlanId == expectedPlanId)
@@ -589,8 +589,8 @@ public sealed partial class WindowsNvidiaProfileService
         }
 
         if (transaction.Status is
-            NvidiaSmartApplyTransactionStatus.StateOwnershipExists or
-            NvidiaSmartApplyTransactionStatus.NativeProfileExists)
+            NvidiaSmartApplyTransactionStatus.RequiresRestoreBeforeSwitch or
+            NvidiaSmartApplyTransactionStatus.RequiresRestoreBeforeDefinitionUpdate)
         {
             return ready with
             {
@@ -608,8 +608,8 @@ public sealed partial class WindowsNvidiaProfileService
                     NvidiaProfileTransactionLifecycle.RecoveryRequired) ||
             transaction.Status is
                 NvidiaSmartApplyTransactionStatus.StateAuthorityUnavailable or
-                NvidiaSmartApplyTransactionStatus.StateFailed or
-                NvidiaSmartApplyTransactionStatus.ProcessTreeQuiescenceFailed)
+                NvidiaSmartApplyTransactionStatus.RollbackFailedRecoveryRequired or
+                NvidiaSmartApplyTransactionStatus.ProcessQuiescenceUnverifiedRecoveryRequired)
         {
             return ready with
             {
@@ -771,10 +771,10 @@ public sealed partial class WindowsNvidiaProfileService
     private static bool IsExactSmartPlanDevicePair(
         NvidiaProfilePlanId? planId,
         NvidiaProfileDeviceClass deviceClass) => (planId, deviceClass) is
-        (NvidiaProfilePlanId.ModernSmartDesktopOrNonPortableFixed,
-            NvidiaProfileDeviceClass.DesktopOrNonPortableFixed) or
-        (NvidiaProfilePlanId.ModernSmartPortableAc,
-            NvidiaProfileDeviceClass.ModernPortableAc);
+        (NvidiaProfilePlanId.SmartDesktop,
+            NvidiaProfileDeviceClass.Desktop) or
+        (NvidiaProfilePlanId.SmartLaptop,
+            NvidiaProfileDeviceClass.Laptop);
 
     private static string ToCanonicalPlanId(NvidiaProfilePlanId? planId) =>
         planId?.ToCanonicalId() ?? "None";

@@ -43,9 +43,9 @@ public sealed partial class WindowsNvidiaProfileService
         string stage10TestRoot = Path.Combine(trustRoot, "Gpu", "Tests", "NvidiaSmartTransactionNip", runId);
         string stage11TestParent = Path.Combine(trustRoot, "Gpu", "Tests", "NvidiaSmartPreImport", runId);
         string stage11TestRoot = Path.Combine(stage11TestParent, "authority");
-        // create: false only computes the paths. The state root is not created here, which lets
+        // These test paths are only computed. The state root is not created here, which lets
         // the CurrentPreexisting scenario and the collision check observe its absence or presence.
-        NvidiaSmartStatePaths paths = CreateSmartStatePaths(stage11TestRoot, create: false);
+        NvidiaSmartStatePaths paths = CreateSmartStatePaths(stage11TestRoot, isProduction: false);
         string transactionId = $"smart-{Guid.NewGuid():N}";
         string stage10PurposeRoot = Path.GetDirectoryName(stage10TestRoot)!;
         string stage11PurposeRoot = Path.GetDirectoryName(stage11TestParent)!;
@@ -138,7 +138,7 @@ public sealed partial class WindowsNvidiaProfileService
                 };
                 ReplaceSyntheticLiveExport(liveExportPath, new NvidiaProfileStateSnapshot(mutated), testFixture);
             }
-            // Anything other than Created means the authority root already existed or was
+            // Anything other than Ready means the authority root was untrusted and
             // quarantined. A fresh GUID path should always be created, so any other outcome stops
             // the seam.
             if (WindowsNvidiaProfileProtectedStorage.EnsureAuthorityRoot(stage11TestRoot) != NvidiaProfileStorageBootstrapDisposition.Ready)
@@ -174,7 +174,7 @@ public sealed partial class WindowsNvidiaProfileService
             // Stage 12 attacks persisted test state directly. There is still no DRS API,
             // shared-plan writer, target/backup replacement, apply/exit, production claim, or
             // IPC state. An unexpected production promotion is contained by scenario cleanup.
-            if (execution.Result.Status == NvidiaSmartPreImportPreparationStatus.PreparedReadyForApply &&
+            if (execution.Result.Status == NvidiaSmartPreImportPreparationStatus.PreparedFresh &&
                 IsPostPersistenceAdversarialScenario(scenario))
             {
                 string adversarialPath = ApplyPostPersistenceAdversarialScenario(scenario, paths, stage11TestParent, testFixture);
@@ -520,7 +520,7 @@ public sealed partial class WindowsNvidiaProfileService
                     authority,
                     transactionId,
                     "The desired SMART delta already exists externally; MOLDS claimed no ownership."), creationReceipt);
-            if (earlyDecision.Kind != NvidiaProfileApplyDecisionKind.ApplyDesired)
+            if (earlyDecision.Kind != NvidiaProfileApplyDecisionKind.ApplyFresh)
                 return new NvidiaSmartPreparationExecution(MapApplyDecision(authority, state?.TransactionId ?? transactionId, earlyDecision), creationReceipt);
 
             return PersistFreshSmartPreparingState(
@@ -542,7 +542,7 @@ public sealed partial class WindowsNvidiaProfileService
             bool cleanupProved = CleanupReceiptBoundPreparation(creationReceipt, paths);
             NvidiaSmartPreImportPreparationResult result = Failure(
                 cleanupProved
-                    ? NvidiaSmartPreImportPreparationStatus.PersistenceFailed
+                    ? NvidiaSmartPreImportPreparationStatus.StatePersistenceFailed
                     : NvidiaSmartPreImportPreparationStatus.CleanupFailedProtectedResidue,
                 authority,
                 transactionId,

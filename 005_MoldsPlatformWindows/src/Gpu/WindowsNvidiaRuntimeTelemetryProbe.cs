@@ -111,8 +111,8 @@ internal static class WindowsNvidiaRuntimeTelemetryProbe
         return new()
         {
             Status = samples.Count == reportedGpuCount &&
-                     samples.All(sample => sample.Status == NvidiaDynamicPstateTelemetryStatus.Available)
-                ? NvidiaDynamicPstateTelemetryStatus.Available
+                     samples.All(sample => sample.Status == NvidiaDynamicPstateTelemetryStatus.Supported)
+                ? NvidiaDynamicPstateTelemetryStatus.Supported
                 : NvidiaDynamicPstateTelemetryStatus.Partial,
             Message = limitations,
             CurrentPstate = commonPstate,
@@ -194,7 +194,7 @@ internal static class WindowsNvidiaRuntimeTelemetryProbe
             return result(NvidiaDiagnosticSnapshotStatus.Unavailable,
                 $"Physical GPU enumeration returned API status {enumerationStatus}.", enumerationStatus, count);
         if (count == 0)
-            return result(NvidiaDiagnosticSnapshotStatus.NotApplicable,
+            return result(NvidiaDiagnosticSnapshotStatus.NoDevicesReported,
                 "No physical GPU handles were reported by this enumeration.", enumerationStatus, count);
         // A count above the buffer length would make Take read past what the driver could have
         // filled, and a zero or repeated handle would make later per-device queries ambiguous, so
@@ -232,7 +232,7 @@ internal static class WindowsNvidiaRuntimeTelemetryProbe
         var complete = observations.Count == count && observations.All(item =>
             item.EccStatus.HasValue && item.EccConfiguration.HasValue && item.PerformanceDecrease.HasValue);
         return result(canceled ? NvidiaDiagnosticSnapshotStatus.Canceled
-                : (complete ? NvidiaDiagnosticSnapshotStatus.Available : NvidiaDiagnosticSnapshotStatus.Partial),
+                : (complete ? NvidiaDiagnosticSnapshotStatus.Complete : NvidiaDiagnosticSnapshotStatus.Partial),
             canceled
                 ? "Inspection canceled; completed device observations are retained."
                 : "Sequential per-GPU observations; queries are not an atomic device snapshot.",
@@ -246,13 +246,13 @@ internal static class WindowsNvidiaRuntimeTelemetryProbe
         NvidiaDiagnosticRead<T> value;
         try
         {
-            // A query that returns null is recorded as Incompatible, and a recognized read
-            // exception is recorded as Error. Either way, the timing stamps are still applied.
-            value = query() ?? new() { Status = NvidiaDiagnosticReadStatus.Incompatible };
+            // A query that returns null is recorded as InvalidPayload, and a recognized read
+            // exception is recorded as NativeError. Either way, the timing stamps are still applied.
+            value = query() ?? new() { Status = NvidiaDiagnosticReadStatus.InvalidPayload };
         }
         catch (Exception exception) when (IsDiagnosticReadError(exception))
         {
-            value = new() { Status = NvidiaDiagnosticReadStatus.Error };
+            value = new() { Status = NvidiaDiagnosticReadStatus.NativeError };
         }
         return value with { StartedUtc = started, EndedUtc = clock.GetUtcNow() };
     }
@@ -269,17 +269,17 @@ internal static class WindowsNvidiaRuntimeTelemetryProbe
             or EntryPointNotFoundException or BadImageFormatException or ArgumentException or OverflowException;
 
     /// <summary>
-    /// A nonzero status is an Error regardless of the struct contents. A successful call whose
-    /// echoed version differs from the requested one is treated as Incompatible, and its fields are
+    /// A nonzero status is a NativeError regardless of the struct contents. A successful call whose
+    /// echoed version differs from the requested one is treated as InvalidPayload, and its fields are
     /// not used.
     /// </summary>
     internal static NvidiaDiagnosticRead<NvidiaEccStatus> ProjectEccStatus(int status, EccStatusNative value) =>
         status != NvapiSuccessStatus
-            ? new() { Status = NvidiaDiagnosticReadStatus.Error, NativeStatus = status }
+            ? new() { Status = NvidiaDiagnosticReadStatus.NativeError, NativeStatus = status }
             : value.Version == EccStatusVersion
                 ? NvidiaDiagnosticRead<NvidiaEccStatus>.FromNative(status,
                     new(value.SupportFlags, value.ConfigurationOptions, value.ActiveFlags))
-                : new() { Status = NvidiaDiagnosticReadStatus.Incompatible, NativeStatus = status };
+                : new() { Status = NvidiaDiagnosticReadStatus.InvalidPayload, NativeStatus = status };
 
     /// <summary>
     /// This uses the same three-way projection as ProjectEccStatus, checked against the
@@ -288,11 +288,11 @@ internal static class WindowsNvidiaRuntimeTelemetryProbe
     internal static NvidiaDiagnosticRead<NvidiaEccConfiguration> ProjectEccConfiguration(
         int status, EccConfigurationNative value) =>
         status != NvapiSuccessStatus
-            ? new() { Status = NvidiaDiagnosticReadStatus.Error, NativeStatus = status }
+            ? new() { Status = NvidiaDiagnosticReadStatus.NativeError, NativeStatus = status }
             : value.Version == EccConfigurationVersion
                 ? NvidiaDiagnosticRead<NvidiaEccConfiguration>.FromNative(status,
                     new(value.StoredFlags, value.FactoryDefaultFlags))
-                : new() { Status = NvidiaDiagnosticReadStatus.Incompatible, NativeStatus = status };
+                : new() { Status = NvidiaDiagnosticReadStatus.InvalidPayload, NativeStatus = status };
 
     internal struct EccStatusNative
     {
@@ -441,7 +441,7 @@ internal static class WindowsNvidiaRuntimeTelemetryProbe
                 samples.Add(new()
                 {
                     Status = clocksAvailable && clocks && utilizationAvailable && temperatureAvailable
-                        ? NvidiaDynamicPstateTelemetryStatus.Available
+                        ? NvidiaDynamicPstateTelemetryStatus.Supported
                         : NvidiaDynamicPstateTelemetryStatus.Partial,
                     CurrentPstate = clocksAvailable ? pstate : null,
                     GraphicsClockKHz = graphics,

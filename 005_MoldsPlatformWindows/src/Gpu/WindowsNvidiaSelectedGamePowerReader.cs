@@ -59,7 +59,7 @@ public sealed class WindowsNvidiaSelectedGamePowerReader : INvidiaSelectedGamePo
         var end = default(DateTimeOffset);
         DateTimeOffset? applicationStart = null;
         DateTimeOffset? applicationEnd = null;
-        var status = NvidiaSelectedGamePowerReadStatus.ObservationUnavailable;
+        var status = NvidiaSelectedGamePowerReadStatus.Unavailable;
         NvidiaDwordSettingProvenance? preferred = null;
         int? count = null;
         string? unavailable = null;
@@ -75,7 +75,7 @@ public sealed class WindowsNvidiaSelectedGamePowerReader : INvidiaSelectedGamePo
             token.ThrowIfCancellationRequested();
             if (string.IsNullOrWhiteSpace(executablePath))
             {
-                status = NvidiaSelectedGamePowerReadStatus.IdentityUnavailable;
+                status = NvidiaSelectedGamePowerReadStatus.SelectionRequired;
             }
             else if (QualificationPendingReason is not null)
             {
@@ -142,7 +142,7 @@ public sealed class WindowsNvidiaSelectedGamePowerReader : INvidiaSelectedGamePo
             // Expected read failures become an unavailable observation named by exception type,
             // and any partial result is cleared so a failed read never reports a value.
             unavailable = error.GetType().Name;
-            status = NvidiaSelectedGamePowerReadStatus.ObservationUnavailable;
+            status = NvidiaSelectedGamePowerReadStatus.Unavailable;
             preferred = null;
             count = null;
         }
@@ -160,7 +160,7 @@ public sealed class WindowsNvidiaSelectedGamePowerReader : INvidiaSelectedGamePo
         catch (Exception error) when (IsReadFailure(error))
         {
             unavailable = "ACQUISITION_CLOCK_UNAVAILABLE";
-            status = NvidiaSelectedGamePowerReadStatus.ObservationUnavailable;
+            status = NvidiaSelectedGamePowerReadStatus.Unavailable;
             preferred = null;
             count = null;
         }
@@ -179,7 +179,7 @@ public sealed class WindowsNvidiaSelectedGamePowerReader : INvidiaSelectedGamePo
             || applicationIntervalInvalid)
         {
             unavailable = "ACQUISITION_INTERVAL_UNAVAILABLE";
-            status = NvidiaSelectedGamePowerReadStatus.ObservationUnavailable;
+            status = NvidiaSelectedGamePowerReadStatus.Unavailable;
             preferred = null;
             count = null;
         }

@@ -14,5 +14,8 @@ public enum LicenseVaultState
 {
     Missing,
     Ok,
-    Unreadable
+    Unreadable,
+
+    /// <summary>The desktop licence service's name for <see cref="Ok"/>: the record loaded and decrypted.</summary>
+    Active = Ok,
 }

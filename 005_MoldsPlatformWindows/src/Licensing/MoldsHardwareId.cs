@@ -20,6 +20,13 @@ public sealed record MoldsHardwareComponents(
     string? BoardSerial,
     string? CpuId);
 
+/// <summary>The raw hardware facts read from Windows; an unread source is null.</summary>
+public sealed record HardwareIdSources(
+    string? MachineGuid,
+    string? SmbiosUuid,
+    string? BaseBoardSerial,
+    string? ProcessorId);
+
 /// <summary>
 /// Entitlement HWID: HMAC-SHA256 over canonical Windows hardware facts.
 /// </summary>

@@ -78,7 +78,7 @@ internal static class WindowsClearPagefileShutdownPolicyFactory
             "Pagefile clearing is configured off for normal shutdown;effective behavior is not verified.",
             "Pagefile clearing is not configured off for normal shutdown.",
             "The selected shutdown-clearing policy was configured off;effective behavior is not verified.",
-            unsupportedReason: () => ReadSupportReason(unsupportedReasonProvider));
+            unsupportedReasonProvider: () => ReadSupportReason(unsupportedReasonProvider));
 
     /// <summary>
     /// Null means supported and passes through; a non-empty string is the reason the tweak is

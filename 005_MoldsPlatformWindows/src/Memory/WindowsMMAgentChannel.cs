@@ -6,8 +6,6 @@ using Molds.Platform.Windows.Recipes;
 
 namespace Molds.Platform.Windows.Memory;
 
-internal enum MMAgentChannelOperation { AsyncStart, ResultStatus, FinalJob }
-
 /// <summary>
 /// Expected is null when the request carries no resource identity to check against.
 /// </summary>

@@ -237,6 +237,54 @@ internal sealed partial class WindowsMMAgentCommandChannel
         return new(identity, enabled);
     }
 
+    /// <summary>
+    /// Reads the channel receipt of one invocation: a clean exit, exactly the receipt fields, this
+    /// request's id, operation and feature, the same identity before and after the operation (the
+    /// expected one when the request carried it), and a Boolean for Read only.
+    /// </summary>
+    internal static (MMAgentResourceIdentity Identity, bool? Enabled) DecodeInvocation(MMAgentChannelRequest request, WindowsCommandResult result)
+    {
+        ValidateRequest(request);
+        ArgumentNullException.ThrowIfNull(result);
+        var errorOutput = !string.IsNullOrWhiteSpace(result.StandardError);
+        if (result.ExitCode != 0 || errorOutput)
+        {
+            throw new MMAgentProviderCommandException(result.ExitCode, errorOutput);
+        }
+
+        if (string.IsNullOrWhiteSpace(result.StandardOutput) || result.StandardOutput.Length > 65536)
+        {
+            throw new InvalidDataException("The MMAgent channel receipt is missing or oversized.");
+        }
+
+        using var document = JsonDocument.Parse(result.StandardOutput);
+        var root = document.RootElement;
+        Fields(root, "schema", "request", "operation", "feature", "before", "after", "enabled");
+        if (root.GetProperty("schema") is not { ValueKind: JsonValueKind.Number } schema || !schema.TryGetInt32(out var version) || version != 1 ||
+            root.GetProperty("request").GetString() != request.RequestId.ToString("N") ||
+            root.GetProperty("operation").GetString() != request.Operation.ToString() ||
+            root.GetProperty("feature").GetString() != Feature)
+        {
+            throw new InvalidDataException("The MMAgent channel receipt belongs to another request.");
+        }
+
+        var before = Identity(root.GetProperty("before"));
+        var after = Identity(root.GetProperty("after"));
+        if (before != after || (request.Expected is { } expected && before != expected))
+        {
+            throw new InvalidDataException("The MMAgent execution context changed during the operation.");
+        }
+
+        var enabled = root.GetProperty("enabled");
+        bool? value = enabled.ValueKind switch
+        {
+            JsonValueKind.True or JsonValueKind.False when request.Operation == MMAgentChannelOperation.Read => enabled.GetBoolean(),
+            JsonValueKind.Null when request.Operation != MMAgentChannelOperation.Read => null,
+            _ => throw new InvalidDataException("The MMAgent channel receipt state does not fit its operation."),
+        };
+        return (after, value);
+    }
+
     private static MMAgentResourceIdentity Identity(JsonElement element)
     {
         // The object must have exactly these four properties before deserialisation, so extra or

@@ -32,7 +32,7 @@ internal sealed class WindowsMMAgentProviderInvocation
                 lease = open(token) ?? throw new InvalidDataException("MMAgent provider read lease is unavailable.");
                 var before = lease.Observe(token); before.Validate();
                 MMAgentChannelRequest invocation;
-                if (request.Operation == MMAgentChannelOperation.AcquirePageCombining) invocation = request;
+                if (request.Operation == MMAgentChannelOperation.Identity) invocation = request;
                 else
                 {
                     // A non-acquire call needs an acquisition from the immediately preceding call,
@@ -69,7 +69,7 @@ internal sealed class WindowsMMAgentProviderInvocation
                     token.ThrowIfCancellationRequested();
                     var key = Bind(decoded.Value.Context, before.BindingSha256);
                     if (request.Expected is not null && key != request.Expected) throw new InvalidDataException("MMAgent provider invocation belongs to another acquired context.");
-                    if (request.Operation == MMAgentChannelOperation.AcquirePageCombining) acquired = new(decoded.Value.Context, key);
+                    if (request.Operation == MMAgentChannelOperation.Identity) acquired = new(decoded.Value.Context, key);
                     completed = new(0, JsonSerializer.Serialize(new
                     {
                         Version = 1, RequestId = request.RequestId.ToString("N"), Operation = request.Operation.ToString(),

@@ -116,7 +116,7 @@ internal sealed class NetworkSnapshotResourceEvidence
         if (write?.State != ResourceMutationState.WriteVerified || view.History.Records.LastOrDefault(r =>
             r.Binding.ResourceSha256 == spec.ResourceSha256) != write) return false;
         if ((await _scope.AssessRestoreAsync(ResourceMutationEvidencePolicy.Reference(write),
-            write.Binding, _context, _selection, state).ConfigureAwait(false)).Kind != ResourceRestoreEvidenceKind.VerifiedWriteEvidence)
+            write.Binding, _context, _selection, state, CancellationToken.None).ConfigureAwait(false)).Kind != ResourceRestoreEvidenceKind.VerifiedWriteEvidence)
         { return false; }
         // History is read again after the restore assessment, so a write or retirement made during
         // the await makes the check fail.
@@ -136,7 +136,7 @@ internal sealed class NetworkSnapshotResourceEvidence
     {
         // A throwaway mutation id is used only to look up the resource hash for filtering.
         var binding = Binding(id, Guid.NewGuid());
-        var view = await _scope.LoadLatestAsync().ConfigureAwait(false);
+        var view = await _scope.LoadLatestAsync(CancellationToken.None).ConfigureAwait(false);
         var matching = view.History.Records.Where(r => r.Binding.OriginalBackup == _scope.OriginalBackup &&
             r.Binding.WriterTweakId == _writer && r.Binding.ResourceSha256 == binding.ResourceSha256).ToArray();
         // Every matching record must equal the expected binding apart from its mutation id, and
@@ -174,14 +174,14 @@ internal sealed class NetworkSnapshotResourceEvidence
         if (view.History.Records.Any(r => r.Sequence > own[0].Sequence &&
             r.Binding.ResourceSha256 == spec.ResourceSha256 && r.Binding.MutationId != mutation))
         { return false; }
-        var latest = await _scope.LoadLatestAsync().ConfigureAwait(false);
+        var latest = await _scope.LoadLatestAsync(CancellationToken.None).ConfigureAwait(false);
         // A second load must see the same head, otherwise history moved between reads.
         if (latest.Checkpoint.Head != view.Checkpoint.Head) return false;
         _restoreHead = latest.Checkpoint.Head; return true;
     }
     internal async ValueTask ConfirmRestoreHeadAsync()
     {
-        var latest = await _scope.LoadLatestAsync().ConfigureAwait(false);
+        var latest = await _scope.LoadLatestAsync(CancellationToken.None).ConfigureAwait(false);
         // Throws if no restore head was taken or the head moved since BeginRestoreAsync.
         if (_restoreHead is null || latest.Checkpoint.Head != _restoreHead)
         {
@@ -198,7 +198,7 @@ internal sealed class NetworkSnapshotResourceEvidence
         // Nothing is recorded when this writer has no history or its last record is already
         // Restored.
         if (own.Length == 0 || own[^1].State == ResourceMutationState.RestoreVerified) return;
-        await _scope.RecordObservedOriginalAsync(own[^1].Binding, _context, _selection, state, _scope.UtcNow).ConfigureAwait(false);
+        await _scope.RecordObservedOriginalAsync(own[^1].Binding, _context, _selection, state, _scope.UtcNow, CancellationToken.None).ConfigureAwait(false);
     }
     internal async ValueTask ExternalAsync(string id)
     {
@@ -208,7 +208,7 @@ internal sealed class NetworkSnapshotResourceEvidence
         if (own.Length > 0 && own[^1].State == ResourceMutationState.WriteVerified &&
             view.History.Records.LastOrDefault(r => r.Binding.ResourceSha256 == own[^1].Binding.ResourceSha256)?.Binding == own[^1].Binding)
         {
-            await _scope.RecordUncertainAsync(own[^1].Binding, _scope.UtcNow).ConfigureAwait(false);
+            await _scope.RecordUncertainAsync(own[^1].Binding, _scope.UtcNow, CancellationToken.None).ConfigureAwait(false);
         }
     }
     internal async ValueTask RetireAcquiredConflictAsync(string id)

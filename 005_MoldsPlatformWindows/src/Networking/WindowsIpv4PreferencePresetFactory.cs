@@ -47,9 +47,9 @@ internal static class WindowsIpv4PreferencePresetFactory
             "This clears other flags and may re-enable IPv6 components after restart. IPv6-dependent applications, " +
             "VPNs and tunnels may behave differently. Adapter bindings, active prefix precedence and a performance " +
             "benefit are not verified. No restart is performed automatically.",
-        Classification = TweakClassification.AvailableWithConfirmation | TweakClassification.ReversibleSetting | TweakClassification.SecuritySensitive,
-        Decision = ProductDecision.AdvancedOnly,
-        Reversibility = Reversibility.Conditional,
+        Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+        Decision = ProductDecision.Advanced,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = true,
         Evidence =
         [

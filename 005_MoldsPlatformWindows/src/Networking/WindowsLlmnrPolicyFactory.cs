@@ -64,9 +64,9 @@ internal static class WindowsLlmnrPolicyFactory
                     "Names that rely on local multicast fallback may stop resolving. " +
                     "DNS, mDNS and NetBIOS are separate. Effective traffic, existing " +
                     "connections and latency gains are not verified.",
-                Classification = TweakClassification.AdaptiveIntervention,
-                Decision = ProductDecision.ManualOnly,
-                Reversibility = Reversibility.PartiallyReversible,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence =
                 [
                     "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-admx-dnsclient#turn_off_multicast",

@@ -5,7 +5,6 @@ using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
 using Microsoft.Win32;
 using Molds.Core;
-using Molds.Core.Presentation;
 using Molds.Core.Recovery;
 using Molds.Platform.Windows.Processes;
 

@@ -68,9 +68,9 @@ internal static class WindowsAeroShakePolicyFactory
             Name = "Disable Aero Shake policy",
             Description =
                 "Configures the user policy to prevent minimizing or restoring other windows by shaking the active window. Other Snap features are separate. Gesture behavior is not verified; no performance gain is claimed.",
-            Classification = Core.Domain.TweakClassification.SearchAndCortanaPolicy,
-            Decision = Core.Domain.ProductDecision.Enabled,
-            Reversibility = Core.Domain.Reversibility.Reversible,
+            Classification = Core.Domain.TweakClassification.Experimental | Core.Domain.TweakClassification.VersionSensitive,
+            Decision = Core.Domain.ProductDecision.Advanced,
+            Reversibility = Core.Domain.Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [

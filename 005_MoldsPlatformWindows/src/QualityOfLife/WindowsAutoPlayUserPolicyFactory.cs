@@ -14,9 +14,9 @@ internal static class WindowsAutoPlayUserPolicyFactory
     /// </summary>
     internal static IReadOnlyList<ITweak> CreateAll() =>
     [
-        Create(AutoPlayUserPolicy.TurnOffDefault),
-        Create(AutoPlayUserPolicy.DisallowDriveType91),
-        Create(AutoPlayUserPolicy.DontSetAutorunBehaviour),
+        Create(AutoPlayUserPolicy.AllDriveTypes),
+        Create(AutoPlayUserPolicy.NonVolumeDevices),
+        Create(AutoPlayUserPolicy.AutorunCommands),
     ];
 
     /// <summary>
@@ -84,9 +84,9 @@ internal static class WindowsAutoPlayUserPolicyFactory
             Id = definition.Id,
             Name = definition.Name,
             Description = definition.Description,
-            Classification = Core.Domain.TweakClassification.SearchAndCortanaPolicy,
-            Decision = Core.Domain.ProductDecision.Enabled,
-            Reversibility = Core.Domain.Reversibility.Reversible,
+            Classification = Core.Domain.TweakClassification.Experimental | Core.Domain.TweakClassification.VersionSensitive,
+            Decision = Core.Domain.ProductDecision.Advanced,
+            Reversibility = Core.Domain.Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [

@@ -77,9 +77,9 @@ internal static class WindowsClickToDoPolicyFactory
                 Id = "qol.disable-click-to-do-policy",
                 Name = "Disable Click to Do entry points",
                 Description = "Configures the device policy that makes Click to Do entry points unavailable to users. Does not affect Click to Do inside Recall. Requires the relevant Windows feature; effective behavior is not verified.",
-                Classification = TweakClassification.QualityOfLife,
-                Decision = ProductDecision.StrongDefault,
-                Reversibility = Reversibility.Automatic,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence = new[]
                 {

@@ -79,9 +79,9 @@ internal static class WindowsClickToDoUserPolicyFactory
                 Id = "qol.disable-click-to-do-user-policy",
                 Name = "Disable Click to Do for this user",
                 Description = "Configures the current-user Click to Do policy. Device and managed policies may also apply; effective precedence and rendered behavior are not verified. Does not change Click to Do inside Recall or erase Recall content.",
-                Classification = TweakClassification.QualityOfLife,
-                Decision = ProductDecision.StrongDefault,
-                Reversibility = Reversibility.Automatic,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence = new[]
                 {

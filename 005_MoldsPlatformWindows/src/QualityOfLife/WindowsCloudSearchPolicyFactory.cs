@@ -77,9 +77,9 @@ internal static class WindowsCloudSearchPolicyFactory
                 Id = "qol.disable-cloud-search-policy",
                 Name = "Disable cloud-search policy",
                 Description = "Requests the device policy to exclude cloud sources such as OneDrive and SharePoint from Windows Search. Local indexing, web results and background file sync are separate. Effective search behavior is not verified.",
-                Classification = TweakClassification.Privacy,
-                Decision = ProductDecision.StrongDefault,
-                Reversibility = Reversibility.Automatic,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence = new[]
                 {

@@ -72,9 +72,9 @@ internal static class WindowsFirstSignInAnimationPolicyFactory
                 Id = "qol.disable-first-sign-in-animation-policy",
                 Name = "Disable first-sign-in animation",
                 Description = "Optional device policy for the first sign-in of new users. Also suppresses the Microsoft account services opt-in prompt. Does not disable all Windows animations or speed up every sign-in. Effective behavior is not verified.",
-                Classification = TweakClassification.Cosmetic,
-                Decision = ProductDecision.StrongDefault,
-                Reversibility = Reversibility.Automatic,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence = new[]
                 {

@@ -113,10 +113,9 @@ internal static class WindowsPaintAiPolicyTweaks
                 Description = "Requests a device policy to make this Paint feature unavailable. " +
                               "Paint remains installed; other AI features are separate. " +
                               "Effective app behavior and performance benefit are not verified.",
-                Classification = TweakClassification.Cosmetic | TweakClassification.Privacy |
-                                 TweakClassification.MachineWide,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
                 Decision = ProductDecision.Advanced,
-                Reversibility = Reversibility.Partial,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [

@@ -101,11 +101,9 @@ internal static class WindowsPreviewBuildExitPolicyFactory
                               "Does not immediately downgrade Windows, select a channel, disable " +
                               "security updates or restart the device. Effective update behavior " +
                               "is not verified.",
-                Classification = TweakClassification.ReversibleRegistry |
-                                 TweakClassification.PolicyOnly |
-                                 TweakClassification.MachineWide,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
                 Decision = ProductDecision.Advanced,
-                Reversibility = Reversibility.Partial,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [

@@ -108,8 +108,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored file-name-extension visibility preference is already set to on.",
             "The stored file-name-extension visibility preference is not explicitly set to on.",
             "The file-name-extension visibility preference was set to on; the visible effect is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             testPorts: ports);
 
     internal static ITweak CreateShowHiddenFiles() => CreateShowHiddenFilesCore(null);
@@ -132,8 +132,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored hidden-items visibility preference is already set to on.",
             "The stored hidden-items visibility preference is not explicitly set to on.",
             "The hidden-items visibility preference was set to on; the visible effect is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             testPorts: ports);
 
     internal static ITweak CreateOpenExplorerToThisPc() => CreateOpenExplorerToThisPcCore(null);
@@ -156,8 +156,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored File Explorer launch-location preference is already set to This PC.",
             "The stored File Explorer launch-location preference is not explicitly set to This PC.",
             "The File Explorer launch-location preference was set to This PC; the visible effect is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             testPorts: ports);
 
     internal static ITweak CreateShowExplorerFullPath() => CreateShowExplorerFullPathCore(null);
@@ -184,8 +184,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored File Explorer title-bar full-path preference is already set to on.",
             "The stored File Explorer title-bar full-path preference is not explicitly set to on.",
             "The File Explorer title-bar full-path preference was set to on; the visible effect is not verified.",
-            classification: TweakClassification.RiskyCompatibility,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+            decision: ProductDecision.Core,
             testPorts: ports);
 
     /// <summary>
@@ -226,8 +226,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored Widgets button preference is already set to hidden.",
             "The stored Widgets button preference is not explicitly set to hidden.",
             "The Widgets button preference was set to hidden; the visible effect is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.WindowsTenProbation,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             testPorts: ports);
 
@@ -266,8 +266,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored Task View button preference is already set to hidden.",
             "The stored Task View button preference is not explicitly set to hidden.",
             "The Task View button preference was set to hidden; the visible effect is not verified.",
-            classification: TweakClassification.RiskyCompatibility,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+            decision: ProductDecision.Core,
             store: store);
 
     /// <summary>
@@ -285,8 +285,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored taskbar Search preference is already set to hidden.",
             "The stored taskbar Search preference is not explicitly set to hidden.",
             "The taskbar Search preference was set to hidden; the visible effect is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.WindowsTenProbation);
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core);
 
     internal static ITweak CreateLeftAlignTaskbar() =>
         CreateLeftAlignTaskbarCore(null, WindowsQualityOfLifeSupport.GetWindows11UnsupportedReason);
@@ -320,8 +320,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored taskbar icon-alignment preference is already set to left.",
             "The stored taskbar icon-alignment preference is not explicitly set to left.",
             "The taskbar icon-alignment preference was set to left; the visible alignment is not verified.",
-            classification: TweakClassification.RiskyCompatibility,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+            decision: ProductDecision.Core,
             requiresRestart: true,
             unsupportedReasonProvider,
             testPorts: ports);
@@ -360,8 +360,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The current-user Start suggestion preference is already set to off.",
             "The current-user Start suggestion preference is not explicitly set to off.",
             "The current-user Start suggestion preference was set to off.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             testPorts: ports);
 
@@ -399,8 +399,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored taskbar End Task preference is already set to on.",
             "The stored taskbar End Task preference is not explicitly set to on.",
             "The taskbar End Task preference was set to on; menu availability is not verified.",
-            classification: TweakClassification.RiskyCompatibility,
-            decision: ProductDecision.WindowsTenProbation,
+            classification: TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             testPorts: ports);
 
@@ -432,8 +432,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored Snap Layouts hover preference is already set to off.",
             "The stored Snap Layouts hover preference is not explicitly set to off.",
             "The Snap Layouts hover preference was set to off; the visible effect is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.WindowsTenProbation,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             testPorts: ports);
 
@@ -452,8 +452,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored JPEG wallpaper import-quality preference is already set to 100; output quality is not verified.",
             "The stored JPEG wallpaper import-quality preference is not explicitly set to 100; output quality is not verified.",
             "The stored JPEG wallpaper import-quality preference was set to 100; output quality is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.WindowsTenProbation);
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core);
 
     internal static ITweak CreateEnableLongPaths() =>
         CreateEnableLongPathsCore(new LocalMachineRegistryPreferenceGroupStore(LongPathsTargets()));
@@ -496,9 +496,9 @@ internal static class WindowsQualityOfLifePreferenceTweaks
                 Id = EnableLongPathsId,
                 Name = "Enable Win32 long paths",
                 Description = "Enables the Windows long-path capability for applications that explicitly declare long-path awareness. Unsupported applications remain limited by their own behavior.",
-                Classification = TweakClassification.RiskyCompatibility,
-                Decision = ProductDecision.WindowsTenProbation,
-                Reversibility = Reversibility.AutomaticWithRestart,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.SnapshotAndRestart,
                 RequiresRestart = true,
                 Evidence = new[] { "Microsoft Learn: Maximum Path Length Limitation — LongPathsEnabled.", "Cross-source QoL audit: WinUtil, Ultimate, OneClick and supplied scripts." }
             },
@@ -540,8 +540,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored Control Panel desktop-icon visibility preferences are already set to shown.",
             "The stored Control Panel desktop-icon visibility preferences are not explicitly set to shown.",
             "The Control Panel desktop-icon visibility preferences were set to shown; the visible effect is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.WindowsTenProbation,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             testPorts: ports);
 
     /// <summary>
@@ -580,8 +580,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored legacy Alt+Tab preference is already set to enabled; the visible switcher is not verified.",
             "The stored legacy Alt+Tab preference is not set to enabled.",
             "The current-user legacy Alt+Tab preference was set to enabled; the visible switcher is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.WindowsTenProbation,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             testPorts: ports);
 
@@ -595,9 +595,9 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             Id = ClassicContextMenuId,
             Name = "Classic right-click menu",
             Description = "Configures a Windows 11 compatibility override for the full classic context menu. Availability depends on the Windows build; Explorer may need to reload the preference.",
-            Classification = TweakClassification.IndirectVerification,
-            Decision = ProductDecision.WindowsTenProbation,
-            Reversibility = Reversibility.AutomaticSafe,
+            Classification = TweakClassification.SafeAndDocumented,
+            Decision = ProductDecision.Core,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence = new[] { "Cross-source QoL audit: WinUtil, Ultimate, OneClick, WinSux and supplied scripts.", "Windows 11 compatibility boundary: exact CLSID default-value override with compare-before-restore." }
         });
@@ -634,8 +634,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The legacy Chat button preference is already configured hidden; visible behavior is not verified.",
             "The legacy Chat button preference is not explicitly configured hidden; visible behavior is not verified.",
             "The legacy Chat button preference was configured hidden; visible behavior is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.WindowsTenProbation,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             testPorts: ports);
 
@@ -650,9 +650,9 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             Id = EnableNumLockStartupId,
             Name = "Enable NumLock on startup",
             Description = "Enables the Windows NumLock default for the current user and the sign-in screen while preserving the other InitialKeyboardIndicators bits. Firmware and Fast Startup can still influence the physical keyboard state.",
-            Classification = TweakClassification.IndirectVerification,
-            Decision = ProductDecision.WindowsTenProbation,
-            Reversibility = Reversibility.AutomaticWithRestart,
+            Classification = TweakClassification.SafeAndDocumented,
+            Decision = ProductDecision.Core,
+            Reversibility = Reversibility.SnapshotAndRestart,
             RequiresRestart = true,
             Evidence = new[] { "Cross-source QoL audit: WinUtil, Maho and supplied scripts.", "Exact-state multi-hive restore: HKCU plus HKEY_USERS\\.DEFAULT only; firmware and Fast Startup remain untouched." }
         });
@@ -691,8 +691,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored app-tab visibility preference is already set to windows only.",
             "The stored app-tab visibility preference is not set to windows only.",
             "The current-user app-tab visibility preference was set to windows only; the visible effect is not verified.",
-            classification: TweakClassification.RiskyCompatibility,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             testPorts: ports);
 
@@ -717,8 +717,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored recent-file display preference is set to hide recommendations.",
             "The stored recent-file display preference is not explicitly set to hide recommendations; visible shell behavior is not verified.",
             "The recent-file display preference was set to hide recommendations; visible shell behavior is not verified.",
-            classification: TweakClassification.RiskyCompatibility,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+            decision: ProductDecision.Core,
             testPorts: ports);
 
     internal static ITweak CreateDisableTaskbarAppFlashing() =>
@@ -756,8 +756,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored taskbar flashing preference is set to disabled.",
             "The stored taskbar flashing preference is not explicitly disabled; visible taskbar behavior is not verified.",
             "The taskbar flashing preference was set to disabled; visible taskbar behavior is not verified.",
-            classification: TweakClassification.RiskyCompatibility,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             store: store);
 
@@ -783,8 +783,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored taskbar app badge preference is set to disabled.",
             "The stored taskbar app badge preference is not explicitly disabled; visible badge behavior is not verified.",
             "The taskbar app badge preference was set to disabled; visible badge behavior is not verified.",
-            classification: TweakClassification.RiskyCompatibility,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+            decision: ProductDecision.Core,
             store: store);
 
     /// <summary>
@@ -845,8 +845,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The battery-percentage preference is already enabled; Windows controls whether the visible taskbar surface is available.",
             "The battery-percentage preference is not explicitly configured on; visible taskbar availability is not verified.",
             "The battery-percentage preference was enabled and verified. Windows controls visible taskbar availability and gradual rollout.",
-            classification: TweakClassification.RuntimeVerifiableSetting,
-            decision: ProductDecision.Supported,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             testPorts: ports);
 
@@ -882,8 +882,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The top-of-screen Snap bar preference is already configured off; visible behavior is not verified.",
             "The top-of-screen Snap bar preference is not explicitly configured off; visible behavior is not verified.",
             "The top-of-screen Snap bar preference was configured off; visible behavior is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.WindowsTenProbation,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             testPorts: ports);
 
@@ -917,8 +917,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The Snap Groups preference is already configured off; visible behavior is not verified.",
             "The Snap Groups preference is not explicitly configured off; visible behavior is not verified.",
             "The Snap Groups preference was configured off; visible behavior is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.WindowsTenProbation,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             unsupportedReasonProvider: unsupportedReasonProvider,
             testPorts: ports);
 
@@ -947,8 +947,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             "The stored file-transfer dialog preference is already set to more details.",
             "The stored file-transfer dialog preference is not set to more details.",
             "The current-user file-transfer dialog preference was set to more details; the visible effect is not verified.",
-            classification: TweakClassification.IndirectVerification,
-            decision: ProductDecision.WindowsTenProbation,
+            classification: TweakClassification.SafeAndDocumented,
+            decision: ProductDecision.Core,
             testPorts: ports);
 
     /// <summary>
@@ -982,8 +982,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
         string compliantMessage,
         string applicableMessage,
         string appliedMessage,
-        TweakClassification classification = TweakClassification.RiskyCompatibility,
-        ProductDecision decision = ProductDecision.Supported,
+        TweakClassification classification = TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+        ProductDecision decision = ProductDecision.Core,
         bool requiresRestart = false,
         Func<string?>? unsupportedReasonProvider = null,
         CurrentUserRegistryPreferenceGroupStore? store = null,
@@ -1016,8 +1016,8 @@ internal static class WindowsQualityOfLifePreferenceTweaks
         string compliantMessage,
         string applicableMessage,
         string appliedMessage,
-        TweakClassification classification = TweakClassification.RiskyCompatibility,
-        ProductDecision decision = ProductDecision.Supported,
+        TweakClassification classification = TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+        ProductDecision decision = ProductDecision.Core,
         bool requiresRestart = false,
         Func<string?>? unsupportedReasonProvider = null,
         CurrentUserRegistryPreferenceGroupStore? store = null,
@@ -1033,7 +1033,7 @@ internal static class WindowsQualityOfLifePreferenceTweaks
             Description = description,
             Classification = classification,
             Decision = decision,
-            Reversibility = requiresRestart ? Reversibility.AutomaticWithRestart : Reversibility.AutomaticSafe,
+            Reversibility = requiresRestart ? Reversibility.SnapshotAndRestart : Reversibility.Simple,
             RequiresRestart = requiresRestart,
             Evidence = new[] { "MOLDS v0.84 QoL line-by-line source audit.", "Windows Settings or current Windows shell preference, with exact-state restore." }
         };

@@ -63,7 +63,7 @@ internal static class WindowsQualityUpdateDriverPolicyFactory
                 Id = QualityUpdateDriverPolicyDefinition.Id,
                 Name = "Exclude drivers from quality updates",
                 Description = "Configures the device policy that keeps Windows quality updates from including driver packages. Installed drivers are unchanged and driver fixes may be withheld; effective delivery is not verified.",
-                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
                 Decision = ProductDecision.Advanced,
                 Reversibility = Reversibility.Simple,
                 RequiresRestart = false,

@@ -56,9 +56,9 @@ internal static class WindowsRemoteJumpListPolicyFactory
             Id = "qol.exclude-remote-jump-list-items",
             Name = "Exclude remote Jump List items",
             Description = "Configures the user policy to stop tracking remote files in Jump Lists. Explicitly pinned items remain. Network benefit depends on use; no files are deleted.",
-            Classification = TweakClassification.OperatingSystemMutation | TweakClassification.Reversible,
-            Decision = ProductDecision.Preview,
-            Reversibility = Reversibility.Reversible,
+            Classification = TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+            Decision = ProductDecision.Advanced,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence = [
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-admx-taskbar#noremotedestinations",

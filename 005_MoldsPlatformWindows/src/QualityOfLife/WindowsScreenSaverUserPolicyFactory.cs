@@ -50,8 +50,8 @@ internal static class WindowsScreenSaverUserPolicyFactory
         {
             Id = "qol.disable-screen-saver-user-policy", Name = "Disable screen saver user policy",
             Description = "Configures the current-user policy to prevent the screen saver. May affect a lock workflow that depends on the screen saver; independent Windows locking is separate. Effective session behavior is not verified.",
-            Classification = TweakClassification.OperatingSystemMutation | TweakClassification.UserExperienceImpacting,
-            Decision = ProductDecision.Preview, Reversibility = Reversibility.Reversible, RequiresRestart = false,
+            Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+            Decision = ProductDecision.Advanced, Reversibility = Reversibility.Simple, RequiresRestart = false,
             Evidence = [
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-admx-controlpaneldisplay#cpl_personalization_enablescreensaver",
                 "Reviewed official ControlPanelDisplay ADMX: User CPL_Personalization_EnableScreenSaver serializes ScreenSaveActive as REG_SZ text 1 when enabled and text 0 when disabled. The selected recipe writes only policy text 0, not the local preference.",

@@ -45,8 +45,8 @@ internal static class WindowsSettingsSyncPolicyFactory
         {
             Id = "qol.disable-settings-synchronization", Name = "Disable settings synchronization",
             Description = "Enforces the device policy that prevents users from enabling Windows settings synchronization. Affects all users. OneDrive file sync, individual backup groups and cloud content are separate. Effective synchronization behavior is not verified.",
-            Classification = TweakClassification.OperatingSystemMutation | TweakClassification.UserExperienceImpacting,
-            Decision = ProductDecision.Preview, Reversibility = Reversibility.Reversible, RequiresRestart = false,
+            Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+            Decision = ProductDecision.Advanced, Reversibility = Reversibility.Simple, RequiresRestart = false,
             Evidence = [
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-admx-settingsync",
                 "Acquired Microsoft SettingSync.admx: DisableSettingSync=2 enables the policy; DisableSettingSyncUserOverride=1 prevents user override. The 2/0 pair permits user override and is not the same intent.",

@@ -56,9 +56,9 @@ internal static class WindowsStartRecommendedSectionPolicyFactory
             Id = "qol.hide-start-recommended-section-policy",
             Name = "Hide the Start Recommended section",
             Description = "Configures the user policy that hides Start's Recommended section. Device management may override it; the rendered menu is not verified.",
-            Classification = TweakClassification.OperatingSystemMutation | TweakClassification.Reversible,
-            Decision = ProductDecision.Preview,
-            Reversibility = Reversibility.Reversible,
+            Classification = TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
+            Decision = ProductDecision.Advanced,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence = [
                 "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-start#hiderecommendedsection",

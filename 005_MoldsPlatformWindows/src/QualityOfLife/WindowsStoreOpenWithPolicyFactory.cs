@@ -37,8 +37,8 @@ internal static class WindowsStoreOpenWithPolicyFactory
     {
         Id = "qol.disable-store-open-with-suggestions", Name = "Hide Store suggestions in Open With",
         Description = "Configures the user policy that removes the Store lookup option for unassociated file types and protocols in Open With. Local app selection remains. Does not disable the Store app or change file associations. Rendered behavior is not verified.",
-        Classification = TweakClassification.OperatingSystemMutation | TweakClassification.UserExperienceImpacting,
-        Decision = ProductDecision.Preview, Reversibility = Reversibility.Reversible, RequiresRestart = false,
+        Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+        Decision = ProductDecision.Advanced, Reversibility = Reversibility.Simple, RequiresRestart = false,
         Evidence = ["https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-admx-icm#shellnousestoreopenwith_1",
             "Acquired Microsoft ICM.admx and matching help: user NoUseStoreOpenWith DWORD1 enables this policy; DWORD0 disables it. Separate from the older NoInternetOpenWith Web lookup policy.",
             "Selected user policy only. Existing exact backup, account/session/view binding, verification and owned compare-before-restore apply. Reviewed Windows build and edition support is checked before forward operations. No performance gain or rendered effect has been demonstrated."]

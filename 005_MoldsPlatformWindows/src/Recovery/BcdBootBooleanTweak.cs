@@ -89,9 +89,9 @@ internal sealed class BcdBootBooleanTweak : ITweak
                 Id = definition.Id,
                 Name = "Disable Synthetic Timer Tick (Use Platform Tick)",
                 Description = "Sets useplatformtick on the running Windows boot entry, so the clock tick is backed by a platform timer and Windows does not use synthetic timers. Takes effect after restart; Restore returns the entry's exact original, including absence.",
-                Classification = TweakClassification.HighRisk | TweakClassification.BootConfiguration | TweakClassification.RequiresExplicitConfirmation,
-                Decision = ProductDecision.Case,
-                Reversibility = Reversibility.Restart,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.SnapshotAndRestart,
                 RequiresRestart = true,
                 Evidence =
                 [
@@ -111,9 +111,9 @@ internal sealed class BcdBootBooleanTweak : ITweak
                 Id = definition.Id,
                 Name = "Remove Forced Platform Tick",
                 Description = "Removes a useplatformtick override from the running Windows boot entry so the clock tick is no longer forced onto a platform timer source and Windows may use its default synthetic timers. Takes effect after restart; Restore returns the saved override.",
-                Classification = TweakClassification.HighRisk | TweakClassification.BootConfiguration | TweakClassification.RequiresExplicitConfirmation,
-                Decision = ProductDecision.Case,
-                Reversibility = Reversibility.Restart,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.SnapshotAndRestart,
                 RequiresRestart = true,
                 Evidence =
                 [
@@ -132,9 +132,9 @@ internal sealed class BcdBootBooleanTweak : ITweak
                 Id = definition.Id,
                 Name = "Disable Dynamic Tick",
                 Description = "Sets disabledynamictick on the running Windows boot entry for a benchmark-compared test. Takes effect after restart; idle power use and heat rise. Restore returns the entry's exact original, including absence.",
-                Classification = TweakClassification.HighRisk | TweakClassification.BootConfiguration | TweakClassification.RequiresExplicitConfirmation,
-                Decision = ProductDecision.Case,
-                Reversibility = Reversibility.Restart,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.SnapshotAndRestart,
                 RequiresRestart = true,
                 Evidence =
                 [
@@ -150,9 +150,9 @@ internal sealed class BcdBootBooleanTweak : ITweak
                 Id = definition.Id,
                 Name = "Remove Forced Platform Clock",
                 Description = "Removes a useplatformclock override from the running Windows boot entry so Windows chooses its default clock source. Takes effect after restart; Restore returns the saved override.",
-                Classification = TweakClassification.HighRisk | TweakClassification.BootConfiguration | TweakClassification.RequiresExplicitConfirmation,
-                Decision = ProductDecision.Case,
-                Reversibility = Reversibility.Restart,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.SnapshotAndRestart,
                 RequiresRestart = true,
                 Evidence =
                 [

@@ -82,10 +82,9 @@ internal sealed class BcdBootElementTweak : ITweak
             Id = definition.Id,
             Name = definition.Name,
             Description = definition.Description,
-            Classification = TweakClassification.DestructiveGuarded | TweakClassification.ManualRestore
-                | TweakClassification.RequiresRestart,
-            Decision = ProductDecision.Keep,
-            Reversibility = Reversibility.ConditionallyReversible,
+            Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+            Decision = ProductDecision.Advanced,
+            Reversibility = Reversibility.SnapshotAndRestart,
             RequiresRestart = true,
             Evidence = definition.Evidence.Append("Exact original (presence and typed value of the entry's "
                 + "own element) saved before the write; Restore returns it only while the element still holds "

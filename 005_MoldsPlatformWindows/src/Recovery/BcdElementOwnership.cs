@@ -23,3 +23,18 @@ internal interface IBcdBooleanElementPort
     void Write(Guid entry, uint elementType, bool value);
     void Delete(Guid entry, uint elementType);
 }
+
+/// <summary>
+/// One typed element of a boot entry: the entry's own value when it has one, and otherwise the
+/// value it inherits and the object it inherits it from.
+/// </summary>
+internal sealed record BcdElementObservation(
+    Guid EntryId,
+    bool OwnPresent,
+    BcdElementValue? Own,
+    Guid? InheritedSource,
+    BcdElementValue? Inherited)
+{
+    /// <summary>The entry's own setting takes precedence over the inherited value.</summary>
+    public BcdElementValue? Effective => OwnPresent ? Own : Inherited;
+}

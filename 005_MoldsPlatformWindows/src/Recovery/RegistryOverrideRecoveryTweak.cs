@@ -28,7 +28,7 @@ internal sealed partial class RegistryOverrideRecoveryTweak : ITweak
         ArgumentNullException.ThrowIfNull(metadata);
         // Metadata is forced to non-reversible and no-restart with the deferred message, whatever
         // the catalog passed in, so callers never see this as an applying tweak.
-        Metadata = metadata with { Reversibility = Reversibility.None, RequiresRestart = false, Description = DeferredMessage };
+        Metadata = metadata with { Reversibility = Reversibility.NonReversible, RequiresRestart = false, Description = DeferredMessage };
         ArgumentNullException.ThrowIfNull(targets);
         var copy = targets.ToArray();
         if (copy.Length == 0) throw new ArgumentException("At least one declared Registry recovery target is required.", nameof(targets));

@@ -54,7 +54,7 @@ public sealed class WindowsBaselineRecoveryCatalog
     private static ITweak CreateBootMemoryPolicy() => new BcdOverrideRecoveryTweak(Metadata(BootMemoryPolicyId,
         "Restore OS-managed BCD memory policy", "Removes only tracked generic memory-policy overrides after exact-state backup.", true) with
         {
-            Reversibility = Reversibility.OfflineBackup,
+            Reversibility = Reversibility.ComplexRecovery,
             Description = "Read-only review of tracked BCD memory-policy overrides. Automatic removal requires qualified entry identity, originals and recovery ownership.",
             Evidence = [AllowlistEvidence, RecoveryGate, ResearchOpportunity]
         }, ["truncatememory", "removememory", "firstmegabytepolicy", "nolowmem", "pae"]);
@@ -62,7 +62,7 @@ public sealed class WindowsBaselineRecoveryCatalog
     private static ITweak CreateProcessorLimit() => new BcdOverrideRecoveryTweak(Metadata(ProcessorLimitId,
         "Remove explicit BCD processor limits", "Removes numproc and onecpu overrides so Windows can manage the detected topology.", true) with
         {
-            Reversibility = Reversibility.OfflineBackup,
+            Reversibility = Reversibility.ComplexRecovery,
             Description = "Read-only review of explicit BCD processor limits. Automatic removal requires qualified entry identity, originals and recovery ownership.",
             Evidence = [AllowlistEvidence, RecoveryGate, ResearchOpportunity]
         }, ["numproc", "onecpu"]);
@@ -114,7 +114,7 @@ public sealed class WindowsBaselineRecoveryCatalog
 
     private static TweakMetadata Metadata(string id, string name, string description, bool requiresRestart) => new()
     {
-        Id = id, Name = name, Description = description, Classification = TweakClassification.Apply, Decision = ProductDecision.Include,
-        Reversibility = Reversibility.Reversible, RequiresRestart = requiresRestart, Evidence = [AllowlistEvidence, RecoveryGate]
+        Id = id, Name = name, Description = description, Classification = TweakClassification.SafeAndDocumented, Decision = ProductDecision.Core,
+        Reversibility = Reversibility.Simple, RequiresRestart = requiresRestart, Evidence = [AllowlistEvidence, RecoveryGate]
     };
 }

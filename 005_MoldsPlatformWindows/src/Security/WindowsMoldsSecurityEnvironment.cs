@@ -3,27 +3,30 @@ using System.Buffers.Binary;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices.ComTypes;
 using Microsoft.Win32.SafeHandles;
-using Molds.Core.Security;
 
 namespace Molds.Platform.Windows.Security;
 
 /// <summary>
-/// NotConfigured is the zero value, so default never reads as Verified.
+/// Unverifiable (the build holds no release verification key) is the zero value, so default never
+/// reads as Verified.
 /// </summary>
 public enum MoldsReleaseIntegrity
 {
-    NotConfigured,
-    ManifestMissing,
+    Unverifiable,
+    MissingManifest,
     InvalidManifest,
-    FileMismatch,
-    Unavailable,
+    TamperedFile,
+    VerificationFailed,
     Verified,
+
+    /// <summary>The startup refusal's name for <see cref="MissingManifest"/>: the manifest or its signature is missing.</summary>
+    MissingSignature = MissingManifest,
 }
 
 public enum MoldsRuntimeProtectionReason
 {
     DebuggerAttached,
-    AnalysisToolPresent,
+    RestrictedAnalysisTool,
     ReleaseIntegrityRejected,
 }
 

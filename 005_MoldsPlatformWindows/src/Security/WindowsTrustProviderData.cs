@@ -1,7 +1,5 @@
 using System.Buffers.Binary;
 using System.Text.Json.Serialization;
-using Molds.Application.Security;
-using Molds.Core.Models.Security;
 
 namespace Molds.Platform.Windows.Security;
 

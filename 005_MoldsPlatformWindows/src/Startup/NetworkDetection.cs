@@ -136,7 +136,7 @@ internal static class WindowsNetCfgBindingProbe
       // The instance GUID is formatted with "D" and wrapped in literal braces, giving a subkey
       // such as {xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}\Connection. A missing key or missing value
       // yields null.
-      using var key = Registry.LocalMachine.OpenSubKey(
+      using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
          $"{NetworkConnectionRoot}\\{{{instanceGuid:D}}}\\Connection");
       // Environment references in the stored name are kept as written, not expanded.
       return key?.GetValue(

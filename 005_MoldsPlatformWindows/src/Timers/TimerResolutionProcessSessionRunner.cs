@@ -164,11 +164,11 @@ public sealed class TimerResolutionProcessSessionRunner
         }
         else if (cancellationObserved)
         {
-            status = TimerResolutionProcessSessionStatus.CancellationObserved;
+            status = TimerResolutionProcessSessionStatus.Cancelled;
         }
         else if (timeoutObserved)
         {
-            status = TimerResolutionProcessSessionStatus.TimeoutObserved;
+            status = TimerResolutionProcessSessionStatus.TimedOut;
         }
         else
         {
@@ -214,7 +214,7 @@ public sealed class TimerResolutionProcessSessionRunner
         if (lease is null)
         {
             return new TimerResolutionSessionReleaseObservation(
-                Succeeded: true,
+                Released: true,
                 Result: null,
                 PendingLease: null,
                 CompletionUnknown: false,
@@ -225,7 +225,7 @@ public sealed class TimerResolutionProcessSessionRunner
         {
             var result = lease.Release();
             return new TimerResolutionSessionReleaseObservation(
-                Succeeded: result.Succeeded,
+                Released: result.Succeeded,
                 Result: result,
                 PendingLease: lease.IsActive ? lease : null,
                 CompletionUnknown: false,
@@ -239,7 +239,7 @@ public sealed class TimerResolutionProcessSessionRunner
             and not AccessViolationException)
         {
             return new TimerResolutionSessionReleaseObservation(
-                Succeeded: false,
+                Released: false,
                 Result: null,
                 PendingLease: lease.IsActive ? lease : null,
                 CompletionUnknown: true,

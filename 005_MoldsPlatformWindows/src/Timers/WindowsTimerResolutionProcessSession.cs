@@ -29,7 +29,7 @@ public sealed record TimerResolutionProcessSessionResult
     public bool ReleaseCompletionUnknown { get; init; }
     public string? ReleaseError { get; init; }
     public TimerResolutionRequestScope RequestScope =>
-        TimerResolutionRequestScope.WindowsProcessScoped;
+        TimerResolutionRequestScope.CallingProcess;
     /// <summary>
     /// Always false: the shown code has no way to confirm the effect on the launched process.
     /// </summary>

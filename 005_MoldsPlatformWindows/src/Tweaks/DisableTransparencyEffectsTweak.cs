@@ -96,7 +96,7 @@ public sealed partial class DisableTransparencyEffectsTweak : ITweak, IMutationT
         new(
             "Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize",
             "EnableTransparency",
-            RegistryValueKind.Unknown)
+            0)
     ];
 
     public IReadOnlyCollection<MutationTarget> DescribeMutationTargets(
@@ -372,6 +372,78 @@ public sealed partial class DisableTransparencyEffectsTweak : ITweak, IMutationT
         return ValueTask.FromResult(matches
             ? OperationResult.Ok("The exact previous Windows transparency state was restored and verified.")
             : OperationResult.Fail("The exact previous Windows transparency state could not be restored."));
+    }
+
+    /// <summary>
+    /// Reads a schema-1 transparency backup of this tweak: the key-existence flag and the exact
+    /// EnableTransparency snapshot, each field present exactly once and well formed. An absent key
+    /// cannot hold a value.
+    /// </summary>
+    private TransparencyEffectsState ReadBackup(BackupArtifact backup)
+    {
+        ArgumentNullException.ThrowIfNull(backup);
+        if (backup.SchemaVersion != 1 ||
+            !string.Equals(backup.TweakId, Metadata.Id, StringComparison.Ordinal) ||
+            backup.Metadata is null ||
+            !backup.Metadata.TryGetValue("scope", out var scope) ||
+            scope != @"HKCU\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize\EnableTransparency" ||
+            string.IsNullOrWhiteSpace(backup.PayloadJson))
+        {
+            throw new InvalidDataException("The transparency backup identity, schema or scope is unsupported.");
+        }
+
+        using var document = JsonDocument.Parse(backup.PayloadJson);
+        var root = document.RootElement;
+        var keyExisted = RequireBoolean(root, "KeyExisted");
+        var snapshotElement = RequireProperty(root, "EnableTransparency");
+        var existed = RequireBoolean(snapshotElement, "Existed");
+        var kindElement = RequireProperty(snapshotElement, "Kind");
+        RegistryValueKind? kind = kindElement.ValueKind switch
+        {
+            JsonValueKind.Null => null,
+            JsonValueKind.Number when kindElement.TryGetInt32(out var number) && Enum.IsDefined((RegistryValueKind)number) => (RegistryValueKind)number,
+            _ => throw new InvalidDataException("The transparency backup has a malformed value kind."),
+        };
+        var valueElement = RequireProperty(snapshotElement, "Value");
+        RegistryCapturedValue? value = null;
+        if (valueElement.ValueKind != JsonValueKind.Null)
+        {
+            string? Text(string name)
+            {
+                var field = RequireProperty(valueElement, name);
+                return field.ValueKind switch
+                {
+                    JsonValueKind.Null => null,
+                    JsonValueKind.String => field.GetString(),
+                    _ => throw new InvalidDataException("The transparency backup has a malformed text field."),
+                };
+            }
+
+            var dword = RequireProperty(valueElement, "DWordValue");
+            var qword = RequireProperty(valueElement, "QWordValue");
+            var multi = RequireProperty(valueElement, "MultiStringValue");
+            var binary = Text("BinaryBase64");
+            if (binary is not null && !ValidBinary(binary))
+            {
+                throw new InvalidDataException("The transparency backup has malformed binary material.");
+            }
+
+            value = new RegistryCapturedValue(
+                Text("StringValue"),
+                dword.ValueKind == JsonValueKind.Null ? null : dword.GetInt32(),
+                qword.ValueKind == JsonValueKind.Null ? null : qword.GetInt64(),
+                multi.ValueKind == JsonValueKind.Null ? null : multi.Deserialize<string[]>(),
+                binary);
+        }
+
+        var snapshot = new RegistryValueSnapshot(existed, kind, value);
+        ExactRegistryValueStore.ValidateSnapshot(snapshot);
+        if (!keyExisted && snapshot.Existed)
+        {
+            throw new InvalidDataException("An absent transparency key cannot hold a value.");
+        }
+
+        return new TransparencyEffectsState(keyExisted, snapshot);
     }
 
     private static JsonElement RequireProperty(JsonElement root, string name)

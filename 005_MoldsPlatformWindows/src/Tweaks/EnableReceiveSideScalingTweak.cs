@@ -79,7 +79,7 @@ public sealed class EnableReceiveSideScalingTweak : ITweak, IResourceMutationEvi
                 cancellationToken)
             .ConfigureAwait(false);
         observed = bound ?? await _capture(cancellationToken).ConfigureAwait(false);
-        ReceiveSideScalingStore.ValidateSnapshot(observed, requireSupported: true);
+        ReceiveSideScalingStore.ValidateSnapshot(observed, allowEmpty: false);
         var eligible = SelectTargets(observed, candidateIds);
         if (eligible.Adapters.Count == 0)
             return TweakDetection.NotApplicable(
@@ -320,7 +320,7 @@ public sealed class EnableReceiveSideScalingTweak : ITweak, IResourceMutationEvi
             throw new InvalidDataException(
                 "The saved Network scope is missing.");
         ReceiveSideScalingStore.ValidateSnapshot(
-            saved.Original, requireSupported: false);
+            saved.Original, allowEmpty: true);
         if (backup.SchemaVersion == 2)
         {
             ValidateBackup(saved);
@@ -452,12 +452,12 @@ public sealed class EnableReceiveSideScalingTweak : ITweak, IResourceMutationEvi
     {
         var snapshot = await _capture(cancellationToken);
         ReceiveSideScalingStore.ValidateSnapshot(
-            snapshot, requireSupported: false);
+            snapshot, allowEmpty: true);
         // Scope is the current candidate adapters; every one must report Status "Up" or the read
         // throws.
         var selected = SelectTargets(snapshot, GetCandidateIds(context.System));
         ReceiveSideScalingStore.ValidateSnapshot(
-            selected, requireSupported: false);
+            selected, allowEmpty: true);
         if (selected.Adapters.Any(static value =>
                 !string.Equals(value.Status, "Up", StringComparison.OrdinalIgnoreCase)))
             throw new InvalidDataException(

@@ -222,7 +222,7 @@ internal sealed class ExactRegistryRecipeTweak : ITweak, IMutationTargetSource
                         return TweakDetection.AlreadyCompliant("The Windows default values are in place.", fingerprint);
                     }
 
-                    return currentState.Applicability is Applicability.Blocked or Applicability.Orphaned
+                    return currentState.Applicability is Applicability.Blocked or Applicability.NotApplicable
                         ? currentState
                         : TweakDetection.Blocked("This optimization is not active, so there is nothing to reset.");
                 }

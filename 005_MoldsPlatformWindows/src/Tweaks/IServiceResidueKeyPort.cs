@@ -1,5 +1,4 @@
 using System.Collections.Frozen;
-using Molds.Core.Security;
 
 namespace Molds.Platform.Windows.Tweaks;
 

@@ -1192,7 +1192,7 @@ internal sealed class LocalMachineRegistryPreferenceTweak
                         await evidence.ObserveCurrentOriginalAsync(
                             target.ValueName, WsusContextHash(saved),
                             WsusSelection(artifact), WsusStateHash(origin),
-                            retainOwnership: true)
+                            ifKnown: true)
                             .ConfigureAwait(false);
                     }
                     continue;
@@ -1237,7 +1237,7 @@ internal sealed class LocalMachineRegistryPreferenceTweak
                         await evidence.ObserveCurrentOriginalAsync(
                             id, WsusContextHash(saved),
                             WsusSelection(artifact), WsusStateHash(origin),
-                            retainOwnership: true)
+                            ifKnown: true)
                             .ConfigureAwait(false);
                     }
                     continue;

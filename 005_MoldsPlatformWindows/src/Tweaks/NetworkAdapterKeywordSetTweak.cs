@@ -74,18 +74,19 @@ internal sealed class NetworkAdapterKeywordSetTweak : ITweak, IMutationTargetSou
     {
         switch (entry.Target)
         {
-            case NetworkAdapterKeywordTarget.Preferred:
+            case NetworkAdapterKeywordTarget.DeclaredValue:
                 string? value = entry.Value;
                 // The preferred value is used only if the driver lists it and also lists every
                 // required enumeration value. Otherwise the keyword is skipped for this adapter.
                 return value is not null && parameter.AllowedValues.Contains(value, StringComparer.Ordinal)
                        && entry.RequiredEnumValues.All(required => parameter.AllowedValues.Contains(required, StringComparer.Ordinal))
                     ? value : null;
-            case NetworkAdapterKeywordTarget.Minimum:
+            case NetworkAdapterKeywordTarget.LowestDeclaredValue:
                 if (parameter.AllowedValues.Count == 0) return null;
                 (string Text, bool Numeric, long Number)[] numbers = [.. parameter.AllowedValues.Select(text => (Text: text, Numeric: long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out long number), Number: number))];
-                return numbers.All(item => item.Numeric) ? numbers.MinBy(item => item.Number).Text : null;
-            case NetworkAdapterKeywordTarget.Maximum:
+                // Only a declared value of zero is selected, never just the smallest nonzero one.
+                return numbers.All(item => item.Numeric) && numbers.MinBy(item => item.Number) is { Number: 0 } lowest ? lowest.Text : null;
+            case NetworkAdapterKeywordTarget.DeclaredMaximum:
                 string? kind = parameter.Type;
                 if (kind is null || (!kind.Equals("int", StringComparison.OrdinalIgnoreCase)
                     && !kind.Equals("long", StringComparison.OrdinalIgnoreCase)
@@ -213,7 +214,7 @@ internal sealed class NetworkAdapterKeywordSetTweak : ITweak, IMutationTargetSou
         IReadOnlyList<Resolved> adapters = Select();
         // The fingerprint ties the backup to the exact state that detection saw. If an adapter, a
         // keyword or a current value changes in between, nothing is saved.
-        if (detection.Applicability != Applicability.Appropriate || detection.StateFingerprint != Fingerprint(adapters))
+        if (detection.Applicability != Applicability.Applicable || detection.StateFingerprint != Fingerprint(adapters))
         {
             throw new InvalidOperationException("The network adapters changed after detection; nothing was saved or changed.");
         }

@@ -79,7 +79,7 @@ public sealed class NetworkInterruptModerationTweak : ITweak, IResourceMutationE
         var plan = await ReadAsync(token).ConfigureAwait(false);
         // A backup is captured only for a Supported detection whose fingerprint still matches a
         // fresh read that is not already compliant.
-        if (plan.OriginalStateSha256 == plan.DesiredStateSha256 || detection.Applicability != Applicability.Supported || detection.StateFingerprint != Fingerprint(context, plan)) throw new InvalidDataException("The acquired interrupt-moderation original differs from detection.");
+        if (plan.OriginalStateSha256 == plan.DesiredStateSha256 || detection.Applicability != Applicability.Applicable || detection.StateFingerprint != Fingerprint(context, plan)) throw new InvalidDataException("The acquired interrupt-moderation original differs from detection.");
         var original = new BackupArtifact { TweakId=Id, SchemaVersion=2, CapturedAtUtc=Now(), PayloadJson=JsonSerializer.Serialize(plan,Json),
             Metadata=new Dictionary<string,string>(StringComparer.Ordinal){["imResourceContract"]=Contract,["imOriginTransaction"]=context.TransactionId.ToString("D"),["imConfigurationContext"]=ConfigurationContext(context!,plan)}};
         // Cancellation is checked before any field is set, so a cancelled capture leaves no

@@ -155,7 +155,7 @@ public sealed class ReduceWindowsAnimationsTweak : ITweak
                 // A boolean animation tuple is only a destination; the native writes themselves
                 // do not guarantee one atomic prior-to-WindowsDefault transition.
                 Metadata = WindowsDefaultTransportResetDefinitions.ReceiptMetadata(
-                    WindowsDefaultResetTransport.PreDefaultPartialMetadataAtomic,
+                    WindowsDefaultResetTransport.WindowsAnimations,
                     $"minimize/restore {OnOff(original.MinimizeRestore)}, client area {OnOff(original.ClientArea)}, menus {OnOff(original.Menu)}")
             };
         // The freshly built backup is parsed back, so a payload ReadBackup would reject fails now
@@ -401,7 +401,7 @@ public sealed class ReduceWindowsAnimationsTweak : ITweak
         // reduce instance rejects a reset backup, and the reverse.
         if (backup.SchemaVersion != 1 ||
             !string.Equals(backup.TweakId, Metadata.Id, StringComparison.Ordinal) ||
-            _reset != WindowsDefaultTransportResetDefinitions.IsReceipt(backup, WindowsDefaultResetTransport.PreDefaultPartialMetadataAtomic))
+            _reset != WindowsDefaultTransportResetDefinitions.IsReceipt(backup, WindowsDefaultResetTransport.WindowsAnimations))
         {
             throw new InvalidDataException("The Windows animation backup identity/schema is unsupported.");
         }

@@ -199,7 +199,7 @@ public sealed class SuppressAccessibilityShortcutsTweak : ITweak
         var state = _capture();
         // The fingerprint is the formatted flags and timing values; an ordinal mismatch with the
         // one from detection means the state moved, and no backup is produced.
-        if (state is null || detection.Applicability is not (Applicability.ActionRequired or Applicability.PartiallyApplied)
+        if (state is null || detection.Applicability is not (Applicability.Applicable or Applicability.AlreadyCompliant)
             || !string.Equals(detection.StateFingerprint, Format(state), StringComparison.Ordinal))
         {
             throw new InvalidOperationException("The accessibility state changed between detection and backup.");
@@ -216,7 +216,7 @@ public sealed class SuppressAccessibilityShortcutsTweak : ITweak
             backup = backup with
             {
                 Metadata = WindowsDefaultTransportResetDefinitions.ReceiptMetadata(
-                    WindowsDefaultResetTransport.AccessibilityShortcutSupportedApi,
+                    WindowsDefaultResetTransport.AccessibilityShortcuts,
                     $"Sticky Keys flags {state.StickyKeysFlags}, Filter Keys flags {state.FilterKeysFlags}, Toggle Keys flags {state.ToggleKeysFlags}"),
             };
         cancellationToken.ThrowIfCancellationRequested();
@@ -319,7 +319,7 @@ public sealed class SuppressAccessibilityShortcutsTweak : ITweak
         // An empty transaction id never matches, even if the stored id is also empty.
         return prepared is not null && context.TransactionId != Guid.Empty
             && context.TransactionId == prepared.TransactionId
-            && detection.Applicability is Applicability.ActionRequired or Applicability.PartiallyApplied
+            && detection.Applicability is Applicability.Applicable or Applicability.AlreadyCompliant
             && string.Equals(detection.StateFingerprint, prepared.DetectionFingerprint, StringComparison.Ordinal)
             && string.Equals(context.System.OperatingSystemVersion.ToString(), prepared.Build, StringComparison.Ordinal)
             && string.Equals(context.System.Architecture, prepared.Architecture, StringComparison.Ordinal);
@@ -470,7 +470,7 @@ public sealed class SuppressAccessibilityShortcutsTweak : ITweak
         // instance, so one mode never restores the other's backup.
         if (backup.SchemaVersion != 1 || !string.Equals(backup.TweakId, Metadata.Id, StringComparison.Ordinal)
             || _reset != WindowsDefaultTransportResetDefinitions.IsReceipt(
-                backup, WindowsDefaultResetTransport.AccessibilityShortcutSupportedApi))
+                backup, WindowsDefaultResetTransport.AccessibilityShortcuts))
             throw new InvalidDataException("The accessibility-shortcut backup identity/schema is unsupported.");
         if (string.IsNullOrWhiteSpace(backup.PayloadJson))
             throw new InvalidDataException("The accessibility-shortcut backup payload is missing.");

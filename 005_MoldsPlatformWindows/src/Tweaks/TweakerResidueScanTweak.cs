@@ -176,7 +176,7 @@ internal sealed class TweakerResidueScanTweak : ITweak
         {
             // A missing Services root is raised as InvalidDataException so IsFailure catches it
             // and marks services unreadable instead of reporting zero orphans.
-            using var services = Registry.LocalMachine.OpenSubKey(ServicesRoot, writable: false)
+            using var services = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ServicesRoot, writable: false)
                 ?? throw new InvalidDataException("The Services root is unavailable.");
             var keys = new List<ServiceKey>();
             foreach (var name in services.GetSubKeyNames())

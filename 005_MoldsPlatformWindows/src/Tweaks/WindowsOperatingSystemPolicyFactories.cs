@@ -1,5 +1,6 @@
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
+using Molds.Platform.Windows.Networking;
 using Molds.Platform.Windows.Registry;
 
 namespace Molds.Platform.Windows.Tweaks;
