@@ -7,8 +7,8 @@ namespace Molds.Application.Bios;
 /// milliseconds.
 /// </summary>
 public sealed record BiosSchemaDiscoveryResult(
-    BiosSchemaCacheEntry Entry,
-    NvramReadMap ReadMap,
+    BiosSchemaCacheEntry? Entry,
+    NvramReadMap? ReadMap,
     string Source,
     string Detail,
     double CacheReadMilliseconds,

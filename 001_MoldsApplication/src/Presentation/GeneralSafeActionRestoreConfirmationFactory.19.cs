@@ -264,16 +264,16 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
         CompatibilityTelemetrySurfaceKind kind)
     {
         var surfaceId = TelemetryPresentationField(item, "SurfaceId");
-        // SingleOrDefault throws when two preserved catalog entries share the id and a matching
-        // kind. A saved registry value may also match a CPU-feature-level surface.
+        // SingleOrDefault throws when two lockdown-candidate catalog entries share the id and a
+        // matching kind. A saved registry value may also match an autologger surface.
         var preserved = CompatibilityTelemetrySurfaceCatalog.All.SingleOrDefault(
             candidate => candidate.Id == surfaceId &&
                 candidate.Disposition ==
-                    CompatibilityTelemetrySurfaceDisposition.Preserved &&
+                    CompatibilityTelemetrySurfaceDisposition.LockdownCandidate &&
                 (candidate.Kind == kind ||
                  (kind == CompatibilityTelemetrySurfaceKind.RegistryValue &&
                   candidate.Kind ==
-                      CompatibilityTelemetrySurfaceKind.CpuFeatureLevel)));
+                      CompatibilityTelemetrySurfaceKind.Autologger)));
         // The catalog name is shown only when the saved item's own location fields match the
         // catalog entry; otherwise a generic unverified label is used, so a reused id cannot
         // borrow a trusted name.

@@ -293,9 +293,9 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
                     throw new InvalidDataException("The saved task definition fields are ambiguous.");
                 var surfaceId = RequireString(definition, "SurfaceId");
                 // Each task must match exactly one catalog surface that is a scheduled task
-                // disabled immediately. The HashSet on the next line rejects a surface repeated in
+                // lockdown candidate. The HashSet on the next line rejects a surface repeated in
                 // the array, and the task path must equal the catalog path, ignoring case.
-                var surface = CompatibilityTelemetrySurfaceCatalog.All.SingleOrDefault(s => s.Id == surfaceId && s.Kind == CompatibilityTelemetrySurfaceKind.ScheduledTask && s.Disposition == CompatibilityTelemetrySurfaceDisposition.DisableImmediately);
+                var surface = CompatibilityTelemetrySurfaceCatalog.All.SingleOrDefault(s => s.Id == surfaceId && s.Kind == CompatibilityTelemetrySurfaceKind.ScheduledTask && s.Disposition == CompatibilityTelemetrySurfaceDisposition.LockdownCandidate);
                 if (surface is null || !task.Add(surfaceId) || !string.Equals(RequireString(definition, "TaskPath"), surface.Path, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The saved task identity is outside its declared scope.");
                 // A task that existed must carry a non-blank registration XML. A task that was
                 // absent must carry no RegistrationXml at all, not even an empty one.

@@ -14,25 +14,25 @@ public sealed class InterruptModerationConfigurationInspectionFactory
             return Unknown("Not inspected", "No selected adapter configuration has been inspected.");
         }
 
-        // Each non-Observed status gets its own explanation, and any status not listed falls back
+        // Each non-Succeeded status gets its own explanation, and any status not listed falls back
         // to the generic unavailable text.
-        if (report.ProbeStatus != Molds.Core.Devices.InterruptModerationConfigurationReadStatus.Observed)
+        if (report.ProbeStatus != Molds.Core.Devices.InterruptModerationConfigurationReadStatus.Succeeded)
         {
             return report.ProbeStatus switch
             {
-                Molds.Core.Devices.InterruptModerationConfigurationReadStatus.InconsistentFrames =>
+                Molds.Core.Devices.InterruptModerationConfigurationReadStatus.ChangedDuringRead =>
                     Unknown(
                         "Configuration changed during reading",
                         "The read did not establish one stable configured value."),
-                Molds.Core.Devices.InterruptModerationConfigurationReadStatus.InputIncomplete =>
+                Molds.Core.Devices.InterruptModerationConfigurationReadStatus.NotAcquired =>
                     Unknown(
                         "Configuration not acquired",
                         "A complete selected configuration was not acquired. Missing material is not a disabled setting or a driver default."),
-                Molds.Core.Devices.InterruptModerationConfigurationReadStatus.UnavailableOrUnsupported =>
+                Molds.Core.Devices.InterruptModerationConfigurationReadStatus.UnsupportedObservation =>
                     Unknown(
                         "Configuration shape unsupported",
                         "The acquired material does not establish the supported standardized configuration shape."),
-                Molds.Core.Devices.InterruptModerationConfigurationReadStatus.InvalidTimeInterval =>
+                Molds.Core.Devices.InterruptModerationConfigurationReadStatus.InvalidObservationInterval =>
                     Unknown(
                         "Observation interval invalid",
                         "A complete ordered observation interval was not established."),
@@ -42,7 +42,7 @@ public sealed class InterruptModerationConfigurationInspectionFactory
             };
         }
 
-        // An Observed status alone is not trusted. The report must also have exactly two complete
+        // A Succeeded status alone is not trusted. The report must also have exactly two complete
         // frames and an observation, no error fields, and both timestamps set, in UTC and in
         // order.
         if (report.CompleteFrameCount != 2

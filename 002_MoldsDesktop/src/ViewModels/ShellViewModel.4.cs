@@ -20,7 +20,7 @@ public sealed partial class ShellViewModel : ObservableObject
 {
     private string _adamWarningDialogTitle = "Important warning";
     private string _adamWarningDialogText = string.Empty;
-    private Molds.Platform.Windows.Apps.ApplicationOptimizationLevel _selectedApplicationOptimizationLevel = Molds.Platform.Windows.Apps.ApplicationOptimizationLevel.Recommended;
+    private Molds.Platform.Windows.Apps.ApplicationOptimizationLevel _selectedApplicationOptimizationLevel = Molds.Platform.Windows.Apps.ApplicationOptimizationLevel.Balanced;
     private string[] _visibleAppSuiteKeys = Array.Empty<string>();
     private string _appSuiteSearchText = string.Empty;
     private SelectionOptionViewModel _selectedAppSuiteFilter = AppSuiteFilterOptions[0];

@@ -407,9 +407,9 @@ public sealed class AtomicJsonGameModeProfileStore : IGameModeProfileStore
             GetCompatibilityReportsPath(LatestCompatibilityReportFileName),
             report,
             cancellationToken).ConfigureAwait(false);
-        // Unknown results still update the per-check and latest files but never replace the
+        // NotChecked results still update the per-check and latest files but never replace the
         // per-executable report, so a previous definite result stays available.
-        if (report.State != GameModeCompatibilityState.Unknown)
+        if (report.State != GameModeCompatibilityState.NotChecked)
         {
             await WriteAtomicAsync(
                 GetCompatibilityReportsPath(GetCompatibilityIdentityFileName(

@@ -21,6 +21,14 @@ public sealed record BrowserBalancedMemoryPolicyDefinition(
     public const string ChromeMaximumId = "apps.chrome.maximum-memory-saver-policy";
     public const string BraveMaximumId = "apps.brave.maximum-memory-saver-policy";
     public const string EdgeMaximumId = "apps.edge.maximum-efficiency-policy";
+
+    /// <summary>
+    /// The retained official Brave.admx source manifest and the observation that checked its
+    /// policy entries, the same ones the separate Brave preference policies cite.
+    /// </summary>
+    public const string BraveAdmxSourceManifestArtifactId = "brave9595";
+    public const string BraveAdmxEnableObservationId = "brave9596";
+    public const string BraveAdmxModeObservationId = "brave9596";
     /// <summary>
     /// Not a positional parameter, so entries built by the single-argument For keep the default
     /// enum value. Only Maximum sets it explicitly.

@@ -16,7 +16,7 @@ public sealed record SelectedPowerIndexDefinition(
     /// <summary>
     /// A null Eligibility applies no machine check.
     /// </summary>
-    public Func<Domain.SystemProfile, string>? Eligibility { get; init; }
+    public Func<Domain.SystemProfile, string?>? Eligibility { get; init; }
     public bool IsWindowsDefaultReset { get; init; }
     /// <summary>
     /// Dots in Id become hyphens, so Id "a.b" yields "selected-plan-a-b-v1", or

@@ -97,7 +97,7 @@ internal sealed class ApplicationBrowserPolicyResourceTransport : IApplicationBr
             if (!SameContainer(ObserveContainer(path, context, CancellationToken.None), result.After))
                 throw new InvalidDataException("Acquired new container changed before readback.");
             await evidence.ObserveObjectAsync(id, contextDigest, selectionDigest, ContainerPresentHash,
-                CreationObject(result), complete: result.ErrorType is null).ConfigureAwait(false);
+                CreationObject(result), completed: result.ErrorType is null).ConfigureAwait(false);
             acquiredRecorded = true;
             // Cancellation is checked only after the acquired creation is durably recorded, so a
             // created leaf is never left without evidence because of a cancel.

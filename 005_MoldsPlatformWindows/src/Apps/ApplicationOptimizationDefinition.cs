@@ -16,13 +16,12 @@ internal sealed record ApplicationOptimizationDefinition
     public required string Description { get; init; }
 
     /// <summary>
-    /// Defaults to experimental, revertible and needing an application restart; a definition
-    /// overrides this only by setting it explicitly.
+    /// Defaults to experimental and needing an application restart; a definition overrides this
+    /// only by setting it explicitly.
     /// </summary>
     public TweakClassification Classification { get; init; } =
         TweakClassification.Experimental |
-        TweakClassification.Revertible |
-        TweakClassification.RequiresApplicationRestart;
+        TweakClassification.RestartRequired;
 
     public required IReadOnlyList<string> InstallEvidencePaths { get; init; }
 

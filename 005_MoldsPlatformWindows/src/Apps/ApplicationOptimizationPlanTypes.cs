@@ -1,5 +1,3 @@
-using Molds.Core.Apps;
-
 namespace Molds.Platform.Windows.Apps;
 
 /// <summary>

@@ -31,6 +31,13 @@ internal sealed record ApplicationRegistrySnapshot
     public long? IntegerValue { get; init; }
 
     public string? BinaryBase64 { get; init; }
+
+    /// <summary>
+    /// True while the captured value still differs from the requested DWORD, so a write is
+    /// pending. Not serialized.
+    /// </summary>
+    internal bool Exists =>
+        !(Existed && Kind == RegistryValueKind.DWord && IntegerValue == DesiredValue);
 }
 
 internal sealed record ApplicationServiceSnapshot
@@ -45,6 +52,12 @@ internal sealed record ApplicationServiceSnapshot
     public required int StartValue { get; init; }
 
     public required bool WasRunning { get; init; }
+
+    /// <summary>
+    /// True unless the service was captured already disabled (Start 4) and stopped, the state
+    /// Apply leaves behind. Not serialized.
+    /// </summary>
+    internal bool Exists => !(StartValueExisted && StartValue == 4 && !WasRunning);
 }
 
 internal sealed record ApplicationTaskSnapshot
@@ -52,6 +65,9 @@ internal sealed record ApplicationTaskSnapshot
     public required string TaskPath { get; init; }
 
     public required bool WasEnabled { get; init; }
+
+    /// <summary>True while the task was captured enabled, so disabling it is pending. Not serialized.</summary>
+    internal bool Exists => WasEnabled;
 }
 
 internal sealed record ApplicationIniFileSnapshot
@@ -69,4 +85,7 @@ internal sealed record ApplicationIniFileSnapshot
 
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public ApplicationIniFileBinding? FileBinding { get; init; }
+
+    /// <summary>True while the desired bytes differ from the original bytes. Not serialized.</summary>
+    internal bool Exists => OriginalBase64 != DesiredBase64;
 }

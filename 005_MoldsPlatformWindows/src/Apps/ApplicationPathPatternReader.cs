@@ -284,7 +284,7 @@ internal sealed class ApplicationPathPatternReader
 			IReadOnlyList<string> roots = Expand(root, cancellationToken);
 			if (roots.Count == 0)
 			{
-				return new ApplicationDirectoryPreview(Complete: true, Missing: true, 0, 0,
+				return new ApplicationDirectoryPreview(IsComplete: true, RootAbsent: true, 0, 0,
 					[], []);
 			}
 			// A root that is a file is reported as a preview issue rather than thrown.

@@ -7,7 +7,6 @@ using System.Security;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Molds.Application.Ini;
 using Molds.Core.Contracts;
 using Molds.Platform.Windows.Security;
 

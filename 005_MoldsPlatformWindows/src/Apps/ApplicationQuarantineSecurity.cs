@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Molds.Platform.Windows.Security;
-using Molds.Platform.Windows.Storage;
 
 namespace Molds.Platform.Windows.Apps;
 

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using Molds.Platform.Windows.Storage;
 
 namespace Molds.Platform.Windows.Apps;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Molds.Core.Apps;
 
 namespace Molds.Platform.Windows.Apps;
 

@@ -152,9 +152,8 @@ internal sealed record ApplicationQuarantineTreeOriginal
                 token.ThrowIfCancellationRequested();
                 // Offline, recall and reparse files are rejected. Reading them could fetch remote
                 // content or follow to another object outside the walked tree.
-                if ((file.Attributes&(FileAttributes.Offline|FileAttributes
-                        .RecallOnDataAccess|FileAttributes.ReparsePoint|FileAttributes
-                        .RecallOnOpen)) is not 0)
+                if ((file.Attributes&(FileAttributes.Offline|(FileAttributes)0x00400000
+                        |FileAttributes.ReparsePoint|(FileAttributes)0x00040000)) is not 0)
                     throw new InvalidDataException("Tree file material requires unsupported indirection or recall.");
                 var child=FileItem(item,file.RelativePath);
                 var original=(readDestination is null

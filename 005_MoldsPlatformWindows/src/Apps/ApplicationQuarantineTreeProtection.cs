@@ -46,7 +46,7 @@ internal sealed record ApplicationQuarantineTreeProtection
             && Coverage == AcquiredCoverage
             && SourceParentBefore is null
             && SourceParentAfter is null;
-        bool sourceParent = SchemaVersion == 2
+        bool withSourceParent = SchemaVersion == 2
             && Coverage == SourceParentCoverage
             && SourceParentBefore is not null
             && SourceParentAfter is not null;
@@ -54,7 +54,7 @@ internal sealed record ApplicationQuarantineTreeProtection
         // requires Started <= BeforeWalkStarted <= BeforeWalkEnded <= AfterWalkStarted <=
         // AfterWalkEnded <= Ended. Evidence must cover exactly as many directories as the tree,
         // and at most 128.
-        if (!acquired && !sourceParent || StartedTimestamp < 0
+        if (!acquired && !withSourceParent || StartedTimestamp < 0
             || BeforeWalkStartedTimestamp < StartedTimestamp
             || BeforeWalkEndedTimestamp < BeforeWalkStartedTimestamp
             || AfterWalkStartedTimestamp < BeforeWalkEndedTimestamp

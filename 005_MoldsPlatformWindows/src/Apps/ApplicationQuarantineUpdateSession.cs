@@ -21,11 +21,11 @@ internal sealed class ApplicationQuarantineUpdateSession : IApplicationQuarantin
   var x=new ApplicationQuarantineUpdateSession(source,target,scope,paths,context,api,rename,clock,token);
   // The target parent is leased first and recorded under its path. When the source parent is the
   // same folder, that lease is reused rather than opened a second time.
-  try{var targetParent=Path.GetDirectoryName(target)??throw new InvalidDataException("Selected target parent is missing.");x._targetParent=x.Own(targetParent,scope.IsDirectory?ApplicationQuarantineObjectRole.DirectoryTargetParent:ApplicationQuarantineObjectRole.FileTargetParent,token);x._parents.Add(targetParent,x._targetParent);
+  try{var targetParent=Path.GetDirectoryName(target)??throw new InvalidDataException("Selected target parent is missing.");x._targetParent=x.Own(targetParent,scope.IsDirectory?ApplicationQuarantineObjectRole.TargetParentForDirectory:ApplicationQuarantineObjectRole.TargetParentForFile,token);x._parents.Add(targetParent,x._targetParent);
    var sourceParent=Path.GetDirectoryName(source)??throw new InvalidDataException("Selected source parent is missing.");if(!x._parents.ContainsKey(sourceParent))x._parents.Add(sourceParent,x.Own(sourceParent,ApplicationQuarantineObjectRole.ObservationDirectory,token));
    // The selected item is leased last and the context is checked again. The read phase then sees
    // the item only through the leases held here.
-   x._source=x.Own(source,scope.IsDirectory?ApplicationQuarantineObjectRole.SelectedDirectory:ApplicationQuarantineObjectRole.SelectedFile,token);x.Check(token);x._phase=x.ReadPhase(source,target,token);return x;}
+   x._source=x.Own(source,scope.IsDirectory?ApplicationQuarantineObjectRole.SourceDirectory:ApplicationQuarantineObjectRole.SourceFile,token);x.Check(token);x._phase=x.ReadPhase(source,target,token);return x;}
   catch(Exception e) when(e is not OutOfMemoryException){var cleanup=x.Close();if(e is OperationCanceledException&&cleanup.Count==0)throw;throw new ApplicationQuarantineReadSessionFailure(null,Array.AsReadOnly<ApplicationQuarantineAcquisitionFailure>([Failure("OpenUpdate",e),..cleanup]),e is OperationCanceledException);}}
  internal static ApplicationQuarantineUpdateSession OpenNativeForQualification(string source,string target,ApplicationQuarantineReadScope scope,Func<CancellationToken,ApplicationIniFileContext> context,IClock clock,CancellationToken token)
   =>Open(source,target,scope,new ApplicationPathPatternReader(File.GetAttributes,Directory.EnumerateFileSystemEntries,null),context,WindowsApplicationQuarantineObjectLease.NativeApiForQualification,WindowsApplicationQuarantineRename.RenameNative,clock,token);

@@ -21,6 +21,39 @@ internal sealed class ApplicationTaskStateReader
         nativeStateReader = readNative;
         compatibilityReader = readCompatibility;
     }
+
+    /// <summary>
+    /// Reads the Enabled setting through the Task Scheduler service. Only a refused or unavailable
+    /// native route (COM, access, security or platform errors) falls back to the schtasks XML
+    /// query; an identity or shape failure of the native read throws. An absent task or an
+    /// unreadable definition yields null.
+    /// </summary>
+    internal bool? ReadEnabled(
+        string taskPath,
+        CancellationToken cancellationToken = default,
+        Action<ApplicationTaskReadChannel>? observeChannel = null)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(taskPath);
+        cancellationToken.ThrowIfCancellationRequested();
+        WindowsScheduledTaskState state;
+        try
+        {
+            state = nativeStateReader(taskPath, cancellationToken);
+        }
+        catch (Exception exception) when (exception is COMException or UnauthorizedAccessException or
+            SecurityException or PlatformNotSupportedException or NotSupportedException)
+        {
+            observeChannel?.Invoke(ApplicationTaskReadChannel.Compatibility);
+            return compatibilityReader(taskPath);
+        }
+        cancellationToken.ThrowIfCancellationRequested();
+        observeChannel?.Invoke(ApplicationTaskReadChannel.Native);
+        if (state is null || !string.Equals(state.Path, taskPath, StringComparison.OrdinalIgnoreCase))
+        {
+            throw new InvalidDataException("The native task read belongs to another selection.");
+        }
+        return state.Exists && state.Xml is { } xml ? ApplicationTaskXmlStateParser.ParseEnabled(xml) : null;
+    }
 }
 
 public static class ApplicationTaskXmlStateParser

@@ -94,6 +94,32 @@ internal sealed class EdgeBrowserPolicyQualification
         }
         return true;
     }
+    /// <summary>
+    /// Applies the bounds Read enforces to stored metadata: one or two fully qualified msedge.exe
+    /// paths, distinct ignoring case, each at least major 106 with no negative component.
+    /// </summary>
+    internal static void ValidateCapturedMetadata(IReadOnlyList<ApplicationBinaryVersion> captured)
+    {
+        if (captured is null || captured.Count is < 1 or > MaximumLocations)
+        {
+            throw new InvalidDataException(
+                "The captured Edge browser selection is missing or exceeds its declared location bound.");
+        }
+        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var entry in captured)
+        {
+            if (entry is null || string.IsNullOrWhiteSpace(entry.Path) ||
+                !Path.IsPathFullyQualified(entry.Path) ||
+                !string.Equals(Path.GetFileName(entry.Path), "msedge.exe", StringComparison.OrdinalIgnoreCase) ||
+                !paths.Add(entry.Path) || entry.Major < MinimumBundleMajor ||
+                entry.Minor < 0 || entry.Build < 0 || entry.Revision < 0)
+            {
+                throw new InvalidDataException(
+                    "The captured Edge browser version metadata is incomplete or outside the supported bundle.");
+            }
+        }
+    }
+
     internal static Version? ReadReportedFileVersion(string path)
     {
         var version = FileVersionInfo.GetVersionInfo(path);

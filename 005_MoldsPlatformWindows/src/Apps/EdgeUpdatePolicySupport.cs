@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Security;
 using Molds.Core.Domain;
-using Molds.Application.Contracts;
 using Molds.Platform.Windows.Interop;
 using Molds.Platform.Windows.Privacy;
 
@@ -12,10 +11,10 @@ namespace Molds.Platform.Windows.Apps;
 internal static partial class EdgeUpdatePolicySupport
 {
     /// <summary>
-    /// Upper bound on a service binary path in bytes; nothing in this file reads it.
+    /// Upper bound on a service binary path in bytes, terminator included.
     /// </summary>
     private const int MaximumBinaryPathBytes = 8192;
-    internal static string? GetUnavailableReason() => GetUnavailableReason(EdgeChannelUpdateMode.StableManual);
+    internal static string? GetUnavailableReason() => GetUnavailableReason(EdgeChannelUpdateMode.ManualOnly);
     /// <summary>
     /// Production wiring: real file system, folder lookup, service configuration probe, file
     /// version reader and the fresh domain-join reading.
@@ -32,7 +31,7 @@ internal static partial class EdgeUpdatePolicySupport
         Func<string, ServiceBaseConfigurationObservation> readService,
         Func<string, Version> readVersion,
         Func<bool?> readJoined) => GetUnavailableReason(
-            EdgeChannelUpdateMode.StableManual,
+            EdgeChannelUpdateMode.ManualOnly,
             paths,
             readRoot,
             readService,
@@ -84,7 +83,7 @@ internal static partial class EdgeUpdatePolicySupport
                     observation.ErrorCode is not null || observation.IncompleteReason is not null)
                     throw new InvalidDataException("Updater service configuration was not acquired.");
                 var path = ParseServiceExecutable(details.BinaryPath);
-                var matches = paths.ExpandAll(path);
+                var matches = paths.Expand(path);
                 // The parsed path must name exactly one existing file and expand to itself, so a
                 // path containing wildcards or resolving elsewhere is refused.
                 if (matches.Count != 1 || !string.Equals(matches[0], path, StringComparison.OrdinalIgnoreCase) ||
@@ -113,6 +112,47 @@ internal static partial class EdgeUpdatePolicySupport
             throw new InvalidDataException("Edge Update executable, version or domain acquisition was incomplete; no installation absence or policy support was inferred.");
         }
     }
+    /// <summary>
+    /// Takes the executable from a service binary path: the quoted part when it starts with a
+    /// quote, otherwise the text before the first space. The query text must be terminated UTF-16
+    /// within the bound; environment variables are expanded, and the result must be a fully
+    /// qualified .exe path.
+    /// </summary>
+    private static string ParseServiceExecutable(ServiceConfigurationText binaryPath)
+    {
+        var bytes = binaryPath is { IsNull: false, IsMultiString: false } ? binaryPath.CopyQueryBytes() : [];
+        if (bytes.Length is < 4 or > MaximumBinaryPathBytes || bytes.Length % sizeof(char) != 0 ||
+            bytes[^1] != 0 || bytes[^2] != 0)
+            throw new InvalidDataException("The updater service binary path was not acquired completely.");
+        string text;
+        try { text = new System.Text.UnicodeEncoding(false, false, true).GetString(bytes, 0, bytes.Length - 2).TrimStart(); }
+        catch (System.Text.DecoderFallbackException error)
+        {
+            throw new InvalidDataException("The updater service binary path is not valid UTF-16.", error);
+        }
+        if (text.Length == 0 || text.Contains('\0'))
+            throw new InvalidDataException("The updater service binary path is missing.");
+        string executable;
+        if (text[0] == '"')
+        {
+            var close = text.IndexOf('"', 1);
+            // The closing quote must exist and be followed by the end or by whitespace.
+            if (close < 2 || close + 1 < text.Length && !char.IsWhiteSpace(text[close + 1]))
+                throw new InvalidDataException("The quoted updater service binary path is malformed.");
+            executable = text[1..close];
+        }
+        else
+        {
+            var space = text.IndexOfAny([' ', '\t']);
+            executable = space < 0 ? text : text[..space];
+        }
+        executable = Environment.ExpandEnvironmentVariables(executable);
+        if (!Path.IsPathFullyQualified(executable) || executable.Contains('"') ||
+            !executable.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("The updater service binary path does not name a qualified executable.");
+        return executable;
+    }
+
     /// <summary>
     /// Returns null when the file carries no file version string, which the caller treats as
     /// incomplete acquisition.

@@ -1,4 +1,3 @@
-using Molds.Core.Recipes;
 using Molds.Platform.Windows.Security;
 using System.Collections.Concurrent;
 using System.Diagnostics;

@@ -1,6 +1,5 @@
 using System.IO.MemoryMappedFiles;
 
-using Molds.Application.Contracts;
 
 namespace Molds.Platform.Windows.Apps;
 

@@ -1,6 +1,4 @@
 using System.IO;
-using Molds.Core.Apps;
-using Molds.Platform.Windows.Filesystem;
 using Molds.Platform.Windows.Security;
 
 namespace Molds.Platform.Windows.Apps;

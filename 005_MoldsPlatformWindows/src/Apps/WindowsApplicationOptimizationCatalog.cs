@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Platform.Windows.Runtime;
 
 namespace Molds.Platform.Windows.Apps;
 
@@ -82,7 +81,7 @@ public static class WindowsApplicationOptimizationCatalog
         return Definitions.Select(definition =>
             definition.Id switch
             {
-                ObsId => WindowsObsFileRecipeFactory.Create(),
+                ObsId => (ITweak)WindowsObsFileRecipeFactory.Create(),
                 DiscordId => WindowsDiscordFileRecipeFactory.Create(),
                 SpotifyId => WindowsSpotifyFileRecipeFactory.Create(),
                 EdgeId => WindowsEdgeMixedRecipeFactory.Create(),
@@ -265,7 +264,7 @@ public static class WindowsApplicationOptimizationCatalog
         new()
         {
             Id = DiscordId,
-            Classification = Molds.Core.Domain.TweakClassification.ExperimentalRuntimeUnqualified,
+            Classification = Molds.Core.Domain.TweakClassification.Experimental,
             DisplayName = "Optimize Discord",
             Description = "Relocates selected Discord logs, crash reports and caches, with optional updater and locale-pack relocation. Discord must be closed before file changes; runtime effects and exact session recovery are not verified.",
             InstallEvidencePaths = [@"%LocalAppData%\Discord\Update.exe", @"%LocalAppData%\Discord\app-*\Discord.exe", @"%AppData%\discord"],
@@ -449,7 +448,7 @@ public static class WindowsApplicationOptimizationCatalog
         new()
         {
             Id = SpotifyId,
-            Classification = Molds.Core.Domain.TweakClassification.ExperimentalRuntimeUnqualified,
+            Classification = Molds.Core.Domain.TweakClassification.Experimental,
             DisplayName = "Optimize Spotify",
             Description = "Relocates selected Spotify logs and caches, with optional desktop updater-folder and locale-pack relocation. Spotify and SpotifyWebHelper must be closed before file changes; runtime effects are not verified.",
             InstallEvidencePaths = [@"%AppData%\Spotify\Spotify.exe", @"%LocalAppData%\Packages\SpotifyAB.SpotifyMusic_*"],

@@ -206,6 +206,31 @@ internal sealed partial class WindowsApplicationPreferenceFileSession : IApplica
     public byte[] ReadExactBytes(int length) =>
         ReadExactBytesFromHandle(_file, length);
 
+    /// <summary>
+    /// Reads from offset 0 until <paramref name="length"/> bytes are held or the file ends, so a
+    /// shorter file returns fewer bytes and callers comparing lengths see the difference.
+    /// </summary>
+    internal static byte[] ReadExactBytesFromHandle(Microsoft.Win32.SafeHandles.SafeFileHandle file, int length)
+    {
+        ArgumentNullException.ThrowIfNull(file);
+        if (length < 0 || length > MaximumFileLength)
+        {
+            throw new ArgumentOutOfRangeException(nameof(length));
+        }
+        var buffer = new byte[length];
+        var read = 0;
+        while (read < length)
+        {
+            var count = RandomAccess.Read(file, buffer.AsSpan(read), read);
+            if (count == 0)
+            {
+                break;
+            }
+            read += count;
+        }
+        return read == length ? buffer : buffer[..read];
+    }
+
     public void WriteContent(ReadOnlySpan<byte> content)
     {
         RequireWritable();

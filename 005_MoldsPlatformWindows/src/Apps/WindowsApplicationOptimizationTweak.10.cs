@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Execution;
-using Molds.Core.Execution.Windows;
 using Molds.Platform.Windows.Interop;
 
 namespace Molds.Platform.Windows.Apps;
@@ -325,10 +324,10 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             if (State != PreparedApplicationAttemptState.Applying)
                 return false;
 
-            // An apply rejected before any mutation goes straight to Consumed, because there is
-            // nothing to verify; otherwise verification must follow.
+            // An apply rejected before any mutation becomes Rejected, because there is nothing to
+            // verify and recovery writes nothing; otherwise verification must follow.
             State = rejectedBeforeMutation
-                ? PreparedApplicationAttemptState.Consumed
+                ? PreparedApplicationAttemptState.Rejected
                 : PreparedApplicationAttemptState.Completed;
             return true;
         }

@@ -5,13 +5,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Win32.SafeHandles;
 using Microsoft.Win32;
-using Molds.Application.Actions;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Execution;
 using Molds.Platform.Windows.Interop;
 using Molds.Platform.Windows.Registry;
-using static Molds.Platform.Windows.Interop.NativeMethods;
 
 namespace Molds.Platform.Windows.Apps;
 

@@ -14,14 +14,9 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Core.Modeling;
 using Molds.Core.Execution;
-using Molds.Platform.Windows.Apps.ApplicationRecipes;
-using Molds.Platform.Windows.Command;
 using Molds.Platform.Windows.Diagnostics;
-using Molds.Platform.Windows.Infrastructure;
 using Molds.Platform.Windows.Processes;
-using Molds.Platform.Windows.QuarantineStorage;
 using Molds.Platform.Windows.Registry;
 
 namespace Molds.Platform.Windows.Apps;
@@ -476,7 +471,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak
         var failures = string.Join(
             "|",
             result.Failures.Take(8).Select(f =>
-                $"{Sanitize(f.Stage)}:{Sanitize(f.Type)}:HRESULT=0x{unchecked((uint)f.HResult):X8}:native={f.NativeError?.ToString(CultureInfo.InvariantCulture) ?? "unknown"}"));
+                $"{DiagnosticIdentifier(f.Stage)}:{DiagnosticIdentifier(f.Type)}:HRESULT=0x{unchecked((uint)f.HResult):X8}:native={f.NativeError?.ToString(CultureInfo.InvariantCulture) ?? "unknown"}"));
         return $" update[entered={result.NativeWriteEntered};writeAck={result.WriteSequenceCompleted};readback={result.ReadbackMatches};disposeRequested={result.DisposeRequested};nativeClose=unobserved;failures={failures};omitted={Math.Max(0, result.Failures.Count - 8)}]";
     }
 
@@ -803,6 +798,164 @@ internal sealed partial class WindowsApplicationOptimizationTweak
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Restores each changed preference file, latest first, only while it still holds exactly its
+    /// desired bytes under a known restore owner. Content changed by someone else is preserved and
+    /// its owner retired; content already original resolves a known owner without a write.
+    /// </summary>
+    private async ValueTask<OperationResult> RestoreBoundIniAsync(
+        TweakExecutionContext context,
+        BackupArtifact artifact)
+    {
+        ApplicationOptimizationBackup backup;
+        IResourceMutationExecutionScope scope;
+        BoundResourceMutationEvidence evidence;
+        try
+        {
+            backup = ReadScopedRollbackBackup(artifact);
+            RequireBoundScope(backup);
+            scope = BoundScope(context, artifact);
+            if (!IsBoundFileRecipe && ReleaseRejectedAttempt(scope, artifact))
+            {
+                return OperationResult.Ok(
+                    "No preference write was attempted;current content was left unchanged,not restored.");
+            }
+            evidence = Evidence(scope, artifact, backup);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            return OperationResult.Blocked(
+                $"Preference Restore is unavailable ({ex.GetType().Name});saved originals remain preserved.");
+        }
+
+        var selection = BoundResourceMutationEvidence.Hash(artifact.PayloadJson);
+        _pendingBackups.TryGetValue(scope.OriginalBackup.TransactionId, out var live);
+        var failures = new List<string>();
+        for (var index = backup.IniFiles.Count - 1; index >= 0; index--)
+        {
+            var file = backup.IniFiles[index];
+            if (!Changed(file))
+            {
+                continue;
+            }
+            var id = IniId(index);
+            var binding = file.FileBinding!;
+            var contextDigest = binding.ContextDigest();
+            ApplicationPreferenceFileUpdateResult? update = null;
+            try
+            {
+                var original = DecodeCanonicalIniBytes(file.OriginalBase64);
+                var observation = ReadBoundFile(file, CancellationToken.None, false);
+                var current = observation.Bytes!;
+                if (SameBytes(current, original))
+                {
+                    await evidence.ObserveCurrentOriginalAsync(
+                        id, contextDigest, selection, binding.OriginalContentSha256, true).ConfigureAwait(false);
+                    continue;
+                }
+                if (!SameBytes(current, DecodeCanonicalIniBytes(file.DesiredBase64)))
+                {
+                    await evidence.InvalidateLatestKnownOwnerAsync(id).ConfigureAwait(false);
+                    throw new InvalidDataException("A changed preference file was preserved.");
+                }
+                var hash = ApplicationIniFileBinding.ContentDigest(current);
+                if (await evidence.CanRestoreAsync(id, contextDigest, selection, hash).ConfigureAwait(false))
+                {
+                    await evidence.BeginRestoreAsync(id, contextDigest, selection, hash).ConfigureAwait(false);
+                }
+                else if (!await evidence.TryBeginIncompleteRestoreAsync(id, contextDigest, selection, hash)
+                    .ConfigureAwait(false))
+                {
+                    // Without a durable owner, only the live attempt that entered this write may
+                    // restore it; its evidence then records the remaining files too.
+                    var knownOwner = live?.IniEvidence;
+                    if (knownOwner is null
+                        || !await knownOwner.AcknowledgeLiveRestoreAsync(id, contextDigest, selection, hash)
+                            .ConfigureAwait(false))
+                    {
+                        throw new InvalidDataException("No current preference output owner is known.");
+                    }
+                    evidence = knownOwner;
+                }
+                var owner = evidence;
+                var entered = false;
+                update = _boundIniTransport!.Update(
+                    file.FilePath,
+                    BindingContext(backup),
+                    ApplicationPreferenceFileUpdate.Require(observation.Information),
+                    current,
+                    original,
+                    () => owner.ConfirmHeadAsync().AsTask().GetAwaiter().GetResult(),
+                    () =>
+                    {
+                        RequireFileRecipeProcesses(BindingContext(backup), CancellationToken.None);
+                        owner.ConfirmHeadAsync().AsTask().GetAwaiter().GetResult();
+                        if (entered)
+                        {
+                            throw new InvalidDataException("File setter entry was repeated.");
+                        }
+                        entered = true;
+                    },
+                    CancellationToken.None);
+                // An entered write is read back independently and recorded before any reported
+                // failure is raised, so the evidence names what the file now holds.
+                if (entered && update.NativeWriteEntered)
+                {
+                    var after = ReadBoundFile(file, CancellationToken.None, false).Bytes!;
+                    if (SameBytes(after, original))
+                    {
+                        await evidence.ObserveOriginalAsync(
+                            id, contextDigest, selection, binding.OriginalContentSha256).ConfigureAwait(false);
+                    }
+                    else
+                    {
+                        await evidence.ObserveEnteredIncompleteAsync(
+                            id, contextDigest, selection, ApplicationIniFileBinding.ContentDigest(after))
+                            .ConfigureAwait(false);
+                        throw new IOException("The restored preference content was not independently observed.");
+                    }
+                }
+                if (!entered || !update.WriteSequenceCompleted || !update.ReadbackMatches
+                    || update.Outcome != ApplicationPreferenceFileOutcome.WrittenAndObserved)
+                {
+                    throw new IOException("The entered preference restore did not retain a complete acknowledgement and readback.");
+                }
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                failures.Add($"{id}:{ex.GetType().Name}{IniUpdateDiagnostic(update)}");
+                try { await evidence.MarkUncertainAsync(new[] { id }).ConfigureAwait(false); }
+                catch (Exception evidenceFailure) when (evidenceFailure is not OutOfMemoryException)
+                {
+                    failures.Add(evidenceFailure.GetType().Name);
+                }
+            }
+        }
+        if (failures.Count == 0 && !IsBoundFileRecipe && live is not null)
+        {
+            ReleaseBoundAttempt(scope.OriginalBackup.TransactionId, live);
+        }
+        return failures.Count == 0
+            ? OperationResult.Ok("Saved preference content independently verified;file metadata restoration is not claimed.")
+            : OperationResult.Fail("Preference recovery is incomplete: " + string.Join(";", failures));
+    }
+
+    /// <summary>
+    /// An attempt rejected before mutation for this exact payload wrote nothing: it is released
+    /// and true is returned, so Restore leaves the current state as it is.
+    /// </summary>
+    private bool ReleaseRejectedAttempt(IResourceMutationExecutionScope scope, BackupArtifact artifact)
+    {
+        if (!_pendingBackups.TryGetValue(scope.OriginalBackup.TransactionId, out var attempt)
+            || attempt.State != PreparedApplicationAttemptState.Rejected
+            || attempt.BackupJson != artifact.PayloadJson)
+        {
+            return false;
+        }
+        ReleaseBoundAttempt(scope.OriginalBackup.TransactionId, attempt);
+        return true;
     }
 
     private void ReleaseBoundAttempt(

@@ -50,7 +50,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         }
         foreach (var tree in backup.Quarantine)
         {
-            _ = ApplicationQuarantineState.Validate(tree);
+            ApplicationQuarantineState.Validate(tree);
         }
     }
 
@@ -258,9 +258,9 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
                         var loaded = await scope.LoadLatestAsync(CancellationToken.None)
                             .ConfigureAwait(false);
                         var ownRecords = loaded.History.Records.Where(
-                                record => record.Role == ResourceMutationRole.Apply
-                                          && (record.Outcome is ResourceMutationOutcome.Entered or ResourceMutationOutcome.Applied or ResourceMutationOutcome.RestoreVerified || record.NativeCallEntered || record.PostActionObserved)
-                                          && record.BeforeObservationSha256 == resource)
+                                record => record.Binding.OriginalBackup == scope.OriginalBackup
+                                          && record.Binding.WriterTweakId == Metadata.Id
+                                          && record.Binding.ResourceSha256 == resource)
                             .ToArray();
                         // Mark the tree uncertain only when no Apply record for this resource
                         // exists, or when the newest history record still belongs to this
@@ -471,6 +471,104 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Moves each quarantined item back, latest first, only while it still sits at its quarantine
+    /// path with exactly its acquired material under a known restore owner. An item already back
+    /// with its original material resolves a known owner without a move.
+    /// </summary>
+    private async ValueTask<OperationResult> RestoreBoundQuarantineAsync(
+        TweakExecutionContext context,
+        BackupArtifact artifact)
+    {
+        ApplicationOptimizationBackup backup;
+        IResourceMutationExecutionScope scope;
+        BoundResourceMutationEvidence evidence;
+        try
+        {
+            backup = ReadScopedRollbackBackup(artifact);
+            RequireTreeScope(backup);
+            scope = BoundScope(context, artifact);
+            if (!IsBoundFileRecipe && ReleaseRejectedAttempt(scope, artifact))
+            {
+                return OperationResult.Ok(
+                    "No tree operation was attempted;current resources were left unchanged,not restored.");
+            }
+            evidence = TreeEvidence(context, artifact, backup);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            return OperationResult.Blocked(
+                $"Tree Restore is unavailable ({ex.GetType().Name});saved originals remain preserved.");
+        }
+
+        var selection = BoundResourceMutationEvidence.Hash(artifact.PayloadJson);
+        _pendingBackups.TryGetValue(scope.OriginalBackup.TransactionId, out var live);
+        var failures = new List<string>();
+        for (var index = backup.Quarantine.Count - 1; index >= 0; index--)
+        {
+            var item = backup.Quarantine[index];
+            var id = TreeId(index);
+            var contextDigest = ApplicationQuarantineState.Root(item).ContextDigest();
+            try
+            {
+                if (PathExists(item.OriginalPath))
+                {
+                    if (!ApplicationQuarantineState.OriginalMatches(item, ReadTree(item, false, CancellationToken.None), null))
+                    {
+                        throw new InvalidDataException("The original location holds other material;nothing was moved.");
+                    }
+                    await evidence.ObserveCurrentOriginalAsync(
+                        id, contextDigest, selection, ApplicationQuarantineState.Expected(item, false), true)
+                        .ConfigureAwait(false);
+                    continue;
+                }
+                var hash = ApplicationQuarantineState.Observed(item, ReadTree(item, true, CancellationToken.None), null);
+                if (hash != ApplicationQuarantineState.Expected(item, true))
+                {
+                    await evidence.InvalidateLatestKnownOwnerAsync(id).ConfigureAwait(false);
+                    throw new InvalidDataException("A changed quarantined resource was preserved.");
+                }
+                if (await evidence.CanRestoreAsync(id, contextDigest, selection, hash).ConfigureAwait(false))
+                {
+                    await evidence.BeginRestoreAsync(id, contextDigest, selection, hash).ConfigureAwait(false);
+                }
+                else if (!await evidence.TryBeginIncompleteRestoreAsync(id, contextDigest, selection, hash)
+                    .ConfigureAwait(false))
+                {
+                    var knownOwner = live?.TreeEvidence;
+                    if (knownOwner is null
+                        || !await knownOwner.AcknowledgeLiveRestoreAsync(id, contextDigest, selection, hash)
+                            .ConfigureAwait(false))
+                    {
+                        throw new InvalidDataException("No current tree output owner is known.");
+                    }
+                    evidence = knownOwner;
+                }
+                if (!await MoveTreeAsync(item, true, evidence, id, artifact, CancellationToken.None, () => { })
+                    .ConfigureAwait(false))
+                {
+                    throw new IOException("The entered tree restore did not complete.");
+                }
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                failures.Add($"{id}:{ex.GetType().Name}{(ex as TreePhaseException)?.Diagnostic}");
+                try { await evidence.MarkUncertainAsync(new[] { id }).ConfigureAwait(false); }
+                catch (Exception evidenceFailure) when (evidenceFailure is not OutOfMemoryException)
+                {
+                    failures.Add(evidenceFailure.GetType().Name);
+                }
+            }
+        }
+        if (failures.Count == 0 && !IsBoundFileRecipe && live is not null)
+        {
+            ReleaseBoundAttempt(scope.OriginalBackup.TransactionId, live);
+        }
+        return failures.Count == 0
+            ? OperationResult.Ok("Saved tree namespace and content independently verified;timestamps and full security restoration are not claimed.")
+            : OperationResult.Fail("Tree recovery is incomplete: " + string.Join(";", failures));
     }
 
     private bool IsBoundFileRecipe => _boundFileRecipeProcesses is not null;

@@ -9,7 +9,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
-using Molds.Application.Operations;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Execution;
@@ -383,8 +382,8 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             Name = definition.DisplayName,
             Description = definition.Description,
             Classification = definition.Classification,
-            Decision = ProductDecision.Keep,
-            Reversibility = Reversibility.Partial,
+            Decision = ProductDecision.Core,
+            Reversibility = Reversibility.ComplexRecovery,
             RequiresRestart = false,
             Evidence = definition.Evidence
         };

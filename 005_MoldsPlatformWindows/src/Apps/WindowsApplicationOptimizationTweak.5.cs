@@ -149,7 +149,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             // same payload that fallback can replay instead of keeping the live
             // state, and keep this staged state off Core durable storage until
             // ownership/recovery semantics are accepted separately.
-            var published = ReadScopedBackup(artifact);
+            var published = ReadScopedBackup(artifact, allowHistoricalScope: false);
             if (_boundQuarantineTransport is null)
                 RequireQualifiedQuarantineRecovery(published);
             else
@@ -220,7 +220,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         if (_nativeForwardUnavailableReason is { } nativeReason)
         {
             lock (_pendingBackups)
-                preparation.TryCompleteApply(fallbackConsumed: true);
+                preparation.TryCompleteApply(rejectedBeforeMutation: true);
             return ValueTask.FromResult(OperationResult.Blocked(nativeReason));
         }
 
@@ -231,7 +231,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         if (plan.BrowserPolicyOriginal is not null)
         {
             lock (_pendingBackups)
-                preparation.TryCompleteApply(fallbackConsumed: true);
+                preparation.TryCompleteApply(rejectedBeforeMutation: true);
             return ValueTask.FromResult(OperationResult.Blocked(
                 "Contextual browser policy originals require the mixed resource mutation and recovery consumer. The legacy Registry writer was not entered."));
         }

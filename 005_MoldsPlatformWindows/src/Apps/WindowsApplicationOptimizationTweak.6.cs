@@ -58,11 +58,11 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         {
             if (_pendingBackups.TryGetValue(context.TransactionId, out PreparedApplicationAttempt prepared))
             {
-                // Only a Rejected or Contradicted attempt whose serialized original equals this
+                // Only a Rejected or Completed attempt whose serialized original equals this
                 // backup may be compensated; any other state or any byte difference in the JSON
                 // fails without touching resources.
                 if (prepared.State is not (PreparedApplicationAttemptState.Rejected
-                    or PreparedApplicationAttemptState.Contradicted) ||
+                    or PreparedApplicationAttemptState.Completed) ||
                     prepared.BackupJson != JsonSerializer.Serialize(backup))
                 {
                     return ValueTask.FromResult(OperationResult.Fail("Application recovery was not started because the live attempt or exact original does not match."));

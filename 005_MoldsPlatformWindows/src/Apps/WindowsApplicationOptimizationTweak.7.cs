@@ -2,13 +2,9 @@ using System.Formats.Asn1;
 using System.Collections.Immutable;
 using System.Management;
 using Microsoft.Win32;
-using Molds.Application.Application;
 using Molds.Core;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Core.Services;
-using Molds.Platform.Windows.Execution;
-using Molds.Platform.Windows.Operations;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.IO.Enumeration;
@@ -441,7 +437,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             // Edge version evidence is accepted only for the Edge application from schema 3 on.
             if (artifact.SchemaVersion < 3 || backup.ApplicationId != "apps.optimize-edge")
                 throw new InvalidDataException("Edge browser identity evidence has no supported application envelope.");
-            EdgeVersionEvidence.Validate(edgeBrowserEvidence);
+            EdgeBrowserPolicyQualification.ValidateCapturedMetadata(edgeBrowserEvidence);
         }
         var obsStandardProfile = backup.ObsStandardProfile;
         if (obsStandardProfile is not null)

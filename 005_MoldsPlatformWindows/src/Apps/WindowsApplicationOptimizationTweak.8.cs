@@ -25,10 +25,10 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         {
             throw new InvalidDataException("The selected Edge browser version changed or was not captured.");
         }
-        // From EnterpriseK12 upward the selected registry targets depend on the domain-join state,
+        // At Maximum the selected registry targets depend on the domain-join state,
         // so it must be read again and match the backup exactly; an unreadable state (null) is
         // rejected.
-        if (backup.Level >= ApplicationOptimizationLevel.EnterpriseK12)
+        if (backup.Level >= ApplicationOptimizationLevel.Maximum)
         {
             var currentAdDomainJoined = _readEdgeAdDomainJoined();
             cancellationToken.ThrowIfCancellationRequested();
@@ -48,7 +48,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             // state stays null rather than defaulting to false.
             return ApplicationPolicyJoinStateParser.ParseComplete(
                 result.ExitCode,
-                result.StandardOutput)?.DomainJoined;
+                result.StandardOutput)?.IsDomainJoined;
         }
         catch (Exception exception) when (IsExpectedMutationException(exception))
         {
@@ -89,9 +89,9 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         bool? edgeAdDomainJoined = null)
     {
         var edge = _definition.Id == "apps.optimize-edge";
-        // At EnterpriseK12 and above, Edge targets gated on Active Directory join need the freshly
+        // At Maximum, Edge targets gated on Active Directory join need the freshly
         // observed join state, so a missing value is an error rather than a guess.
-        if (edge && level >= ApplicationOptimizationLevel.EnterpriseK12 &&
+        if (edge && level >= ApplicationOptimizationLevel.Maximum &&
             !edgeAdDomainJoined.HasValue)
         {
             throw new InvalidDataException(
@@ -132,11 +132,11 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             var joined = ApplicationPolicyJoinStateParser.Parse(
                 result.ExitCode,
                 result.StandardOutput);
-            using var chrome = Registry.LocalMachine.OpenSubKey(
+            using var chrome = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                 @"SOFTWARE\Google\Chrome\Enrollment");
             return new ApplicationPolicyJoinState(
-                joined.DomainJoined,
-                joined.AzureAdJoined,
+                joined.IsDomainJoined,
+                joined.IsAzureAdJoined,
                 chrome is not null);
         }
         catch (Exception exception) when (IsExpectedMutationException(exception))
@@ -159,7 +159,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             return [];
         }
 
-        using var services = Registry.LocalMachine.OpenSubKey(
+        using var services = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
             @"SYSTEM\CurrentControlSet\Services");
         return services?.GetSubKeyNames()
             .Where(name => patterns.Any(pattern => Matches(pattern, name)))

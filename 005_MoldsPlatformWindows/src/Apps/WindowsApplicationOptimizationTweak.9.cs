@@ -11,10 +11,8 @@ using System.Text.Json;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using System.Runtime.Versioning;
-using Molds.Core.Backups;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Core.Operations;
 
 namespace Molds.Platform.Windows.Apps;
 
@@ -23,10 +21,10 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
     internal void CloseSelectedProcess(string processName, Action<bool> kill, Func<int, bool> waitForExit)
     { ArgumentNullException.ThrowIfNull(kill); ArgumentNullException.ThrowIfNull(waitForExit); kill(_definition.CloseProcessTree); if(!waitForExit(5000)) throw new TimeoutException(processName+" did not close within five seconds."); }
     /// <summary>
-    /// Level one with no INI or quarantine work only touches values that can change while the
+    /// Balanced with no INI or quarantine work only touches values that can change while the
     /// application runs.
     /// </summary>
-    private static bool RequiresProcessClosure(ApplicationOptimizationBackup backup)=>backup.Level>ApplicationOptimizationLevel.LevelOne||backup.IniFiles.Count>0||backup.Quarantine.Count>0;
+    private static bool RequiresProcessClosure(ApplicationOptimizationBackup backup)=>backup.Level>ApplicationOptimizationLevel.Balanced||backup.IniFiles.Count>0||backup.Quarantine.Count>0;
     /// <summary>
     /// Names are de-duplicated case-insensitively. Every Process handle returned is disposed,
     /// including those of names that matched.
@@ -83,7 +81,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
     }
     private static int? ReadServiceStart(string serviceName)
     {
-        using var key=Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\"+serviceName,false);
+        using var key=Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\"+serviceName,false);
         // The delegates only run when the key exists, so the null-forgiving operators never see a
         // null key.
         return ReadServiceStartValue(
@@ -128,7 +126,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
     }
     private static bool IsServiceRunning(string serviceName)=>ServiceRuntime.ReadStableRunning(serviceName);
     private static bool WaitForServiceState(string serviceName,bool shouldBeRunning)=>ServiceRuntime.WaitForState(serviceName,shouldBeRunning);
-    private static IEnumerable<string> EnumerateTaskPaths(){using var key=Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Schedule\\TaskCache\\Tree",false);return key is null?Array.Empty<string>():EnumerateTaskPaths(key,string.Empty).ToArray();}
+    private static IEnumerable<string> EnumerateTaskPaths(){using var key=Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Schedule\\TaskCache\\Tree",false);return key is null?Array.Empty<string>():EnumerateTaskPaths(key,string.Empty).ToArray();}
     /// <summary>
     /// Only keys with an "Id" value are reported as tasks, but the walk still descends into every
     /// child folder. Paths start with a backslash.
@@ -307,7 +305,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             token.ThrowIfCancellationRequested();
             var compatibilityResult=compatibility(serviceName);token.ThrowIfCancellationRequested();
             readEnded=clock();
-            var (query,_)=SelectServiceQueryObservation(compatibilityResult);
+            var (query,_)=compatibilityResult;
             point=new(readStarted,readEnded,point.RawState,point.Status,
                 query,point.TransitionState,point.CanStart,
                 point.CanContinue,point.CanPause,point.CanStop,

@@ -69,13 +69,13 @@ internal static class WindowsBravePreferencePolicyFactory
             Description = "Stores the selected Brave policy preference for all users." +
                 " " + definition.Warning +
                 " Close and reopen Brave manually; MOLDS does not close it. Effective policy consumption is not verified. Updates, tasks, services and profile files are unchanged; no performance gain is claimed.",
-            Classification = TweakClassification.Hardening | TweakClassification.Helpful | TweakClassification.SecurityAffecting | TweakClassification.CompatibilityAffecting,
+            Classification = TweakClassification.None,
             Decision = definition.Decision,
-            Reversibility = Reversibility.Native,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence = [definition.EvidenceUrl, "https://support.brave.app/hc/en-us/articles/360039248271-Group-Policy", "The retained official Brave.admx from source manifest brave9595 contains the exact " + definition.ValueName + " Boolean entry checked in observation brave9596. Template presence does not certify the installed browser, profile, channel, runtime policy consumption or a Brave-version minimum.", "Fixed Registry64 preference: " + definition.ValueName + " REG_DWORD " + definition.DesiredDword + ", independent of apps.optimize-brave and the privacy.browser-brave module.", "Basic executable acquisition uses every selected executable in the existing Program Files, Program Files (x86) and current-user application locations. A residual profile directory is not installation evidence; no Brave minimum or Chromium-to-Brave version mapping is inferred.", "Uses the existing contextual typed Registry backup and compare-before-restore pipeline, including absent BraveSoftware/Brave containers. Restore does not require Brave to remain installed and does not recover feature accounts, content or sessions.", "The existing browser-family Native context and container-recovery gate remains closed. Complete fake resource ports test software behavior only."],
         }, store, "The stored Brave " + definition.ValueName + " preference matches the requested value; effective browser behavior is not verified.", "The stored Brave " + definition.ValueName + " preference does not match the requested value.", "The Brave " + definition.ValueName + " preference was stored. Reopen Brave manually; effective browser behavior is not verified.",
-        readSupport: () =>
+        unsupportedReasonProvider: () =>
         {
             // A null reason means Brave is supported, and a non-blank string is passed through as
             // the reason it is unavailable.
@@ -84,5 +84,5 @@ internal static class WindowsBravePreferencePolicyFactory
             // the tweak fails closed.
             if (value is not null && string.IsNullOrWhiteSpace(value)) throw new InvalidDataException("Brave executable acquisition was not established.");
             return value;
-        }, qualification: qualification);
+        }, qualificationUnavailableReasonProvider: qualification);
 }

@@ -119,9 +119,9 @@ internal static class WindowsBrowserBalancedMemoryPolicyFactory
                 $"Stores the {definition.BrowserName} {definition.Preset} policy pair for all users. {definition.Warning} " +
                 $"Close and reopen {definition.BrowserName} manually; MOLDS does not close it. Effective policy consumption is " +
                 "not verified. Updates, tasks, services and profile files are unchanged; no performance gain is claimed.",
-            Classification = TweakClassification.Optimize | TweakClassification.Debloat | TweakClassification.PrivacyPreference,
-            Decision = ProductDecision.DefaultPreference,
-            Reversibility = Reversibility.Reversible,
+            Classification = TweakClassification.Privacy,
+            Decision = ProductDecision.Core,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [
@@ -152,10 +152,10 @@ internal static class WindowsBrowserBalancedMemoryPolicyFactory
         return new LocalMachineRegistryPreferenceTweak(
             metadata,
             store,
-            applySuccessMessage: $"The stored {definition.BrowserName} {definition.Preset} policy pair matches the requested values; effective browser behavior is not verified.",
-            verificationFailureMessage: $"The stored {definition.BrowserName} {definition.Preset} policy pair does not match the requested values.",
-            restoreSuccessMessage: $"The {definition.BrowserName} {definition.Preset} policy pair was stored. Reopen the browser manually; effective browser behavior is not verified.",
-            nativeContext: () =>
+            compliantMessage: $"The stored {definition.BrowserName} {definition.Preset} policy pair matches the requested values; effective browser behavior is not verified.",
+            applicableMessage: $"The stored {definition.BrowserName} {definition.Preset} policy pair does not match the requested values.",
+            appliedMessage: $"The {definition.BrowserName} {definition.Preset} policy pair was stored. Reopen the browser manually; effective browser behavior is not verified.",
+            unsupportedReasonProvider: () =>
             {
                 // A null result means the browser is supported; a non-blank string is the reason
                 // it is not.
@@ -166,8 +166,8 @@ internal static class WindowsBrowserBalancedMemoryPolicyFactory
                     throw new InvalidDataException("Browser executable and reported-version acquisition was not established.");
                 return unavailable;
             },
-            describeState: (state, desired) => DescribeStoredPair(definition, state, desired),
-            qualification: qualification);
+            detectionMessageProvider: (state, desired) => DescribeStoredPair(definition, state, desired),
+            qualificationUnavailableReasonProvider: qualification);
     }
 
     /// <summary>

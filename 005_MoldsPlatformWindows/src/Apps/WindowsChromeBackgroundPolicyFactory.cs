@@ -11,7 +11,7 @@ internal static class WindowsChromeBackgroundPolicyFactory
 {
     /// <summary>Creates the rendering and background-running policy pair defaults.</summary>
     internal static IReadOnlyList<LocalMachineRegistryPreferenceTweak> CreateAll() =>
-        [Create(ChromeBackgroundPolicy.RenderingDefault), Create(ChromeBackgroundPolicy.BackgroundDisabled)];
+        [Create(ChromeBackgroundPolicy.IntensiveWakeUpThrottling), Create(ChromeBackgroundPolicy.BackgroundMode)];
 
     /// <summary>Creates one Chrome background policy preference.</summary>
     internal static LocalMachineRegistryPreferenceTweak Create(ChromeBackgroundPolicy policy)
@@ -80,9 +80,9 @@ internal static class WindowsChromeBackgroundPolicyFactory
                 $"Stores the Chrome {definition.ValueName} policy preference for all users. {definition.Warning} " +
                 "Close and reopen Chrome manually; MOLDS does not close it. Effective policy consumption is " +
                 "not verified. Updates, tasks, services and profile files are unchanged; no performance gain is claimed.",
-            Classification = TweakClassification.Debloat | TweakClassification.PrivacyPreference | TweakClassification.Optimize,
+            Classification = TweakClassification.Privacy,
             Decision = definition.Decision,
-            Reversibility = Reversibility.Reversible,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [
@@ -102,10 +102,10 @@ internal static class WindowsChromeBackgroundPolicyFactory
         return new LocalMachineRegistryPreferenceTweak(
             metadata,
             store,
-            applySuccessMessage: $"The stored Chrome {definition.ValueName} preference matches the requested value; effective browser behavior is not verified.",
-            verificationFailureMessage: $"The stored Chrome {definition.ValueName} preference does not match the requested value.",
-            restoreSuccessMessage: $"The Chrome {definition.ValueName} preference was stored. Reopen Chrome manually; effective browser behavior is not verified.",
-            nativeContext: () =>
+            compliantMessage: $"The stored Chrome {definition.ValueName} preference matches the requested value; effective browser behavior is not verified.",
+            applicableMessage: $"The stored Chrome {definition.ValueName} preference does not match the requested value.",
+            appliedMessage: $"The Chrome {definition.ValueName} preference was stored. Reopen Chrome manually; effective browser behavior is not verified.",
+            unsupportedReasonProvider: () =>
             {
                 // A null result means Chrome is supported; a non-blank string is the reason it is
                 // not.
@@ -116,6 +116,6 @@ internal static class WindowsChromeBackgroundPolicyFactory
                     throw new InvalidDataException("Chrome executable and reported-version acquisition was not established.");
                 return unavailable;
             },
-            qualification: qualification);
+            qualificationUnavailableReasonProvider: qualification);
     }
 }

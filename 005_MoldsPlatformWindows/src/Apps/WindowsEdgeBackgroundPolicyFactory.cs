@@ -8,11 +8,11 @@ using Molds.Platform.Windows.Tweaks;
 namespace Molds.Platform.Windows.Apps;
 
 /// <summary>
-/// Builds the two Edge background-mode tweaks, one per policy direction, each writing a single
+/// Builds the two Edge background tweaks, background mode and Startup Boost, each writing a single
 /// machine-wide REG_DWORD under the Edge policy key.
 /// </summary>
 internal static class WindowsEdgeBackgroundPolicyFactory {
-  internal static IReadOnlyList<LocalMachineRegistryPreferenceTweak> CreateAll() => [Create(EdgeBackgroundPolicy.Disable), Create(EdgeBackgroundPolicy.Enable)];
+  internal static IReadOnlyList<LocalMachineRegistryPreferenceTweak> CreateAll() => [Create(EdgeBackgroundPolicy.BackgroundMode), Create(EdgeBackgroundPolicy.StartupBoost)];
 
   /// <summary>
   /// The production path binds to the native registry and gates on the browser-family container
@@ -53,7 +53,7 @@ internal static class WindowsEdgeBackgroundPolicyFactory {
     Id = definition.Id,
     Name = definition.Name,
     Description = $"Stores the Edge {definition.ValueName} policy preference for all users. {definition.Warning} Close and reopen Edge manually; MOLDS does not close it. Effective policy consumption is not verified. Updater, crash reports, energy settings and profile files are unchanged; no performance gain is claimed.",
-    Classification = TweakClassification.AdvancedTradeoff, Decision = ProductDecision.DefaultEligible, Reversibility = Reversibility.TypedOriginalRestore, RequiresRestart = false,
+    Classification = TweakClassification.None, Decision = ProductDecision.Core, Reversibility = Reversibility.Simple, RequiresRestart = false,
     Evidence = [
       definition.EvidenceUrl,
       $"Fixed Registry64 preference: {definition.ValueName} REG_DWORD {definition.DesiredDword}, independent of apps.optimize-edge.",
@@ -61,11 +61,11 @@ internal static class WindowsEdgeBackgroundPolicyFactory {
       "Uses the existing contextual typed Registry backup and compare-before-restore pipeline, including absent Microsoft/Edge containers. Restore does not require Edge to remain installed.",
       "The existing browser-family Native context and container-recovery gate remains closed. Complete fake resource ports test software behavior only.",
     ],
-  }, store, $"The stored Edge {definition.ValueName} preference matches the requested value; effective browser behavior is not verified.", $"The stored Edge {definition.ValueName} preference does not match the requested value.", $"The Edge {definition.ValueName} preference was stored. Reopen Edge manually; effective browser behavior is not verified.", supportReason: () => {
+  }, store, $"The stored Edge {definition.ValueName} preference matches the requested value; effective browser behavior is not verified.", $"The stored Edge {definition.ValueName} preference does not match the requested value.", $"The Edge {definition.ValueName} preference was stored. Reopen Edge manually; effective browser behavior is not verified.", unsupportedReasonProvider: () => {
     string? result = readSupport();
     // An empty or whitespace reason is neither "supported" nor a usable explanation, so it is
     // treated as failed acquisition instead of being shown to the user.
     if (result is not null && string.IsNullOrWhiteSpace(result)) throw new InvalidDataException("Edge executable and reported-version acquisition was not established.");
     return result;
-  }, qualificationReason: qualification);
+  }, qualificationUnavailableReasonProvider: qualification);
 }

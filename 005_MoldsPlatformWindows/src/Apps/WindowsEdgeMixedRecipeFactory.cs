@@ -62,7 +62,8 @@ internal static class WindowsEdgeMixedRecipeFactory {
         currentToken.ThrowIfCancellationRequested();
         return original.CaptureForFiles(contextToken => ApplicationNativeReadContextReader.AcquireNative(clock, contextToken), currentToken);
       },
-      WindowsExistingBrowserPolicyValueSession.OpenEdge);
+      WindowsExistingBrowserPolicyValueSession.OpenEdge,
+      WindowsBrowserPolicyContainerSession.OpenEdge);
     // The null arguments leave those composition slots unset; the AD-join reader is passed as a
     // delegate so it is read fresh each time.
     return new(new(definition, roots, rootsProducer.Observe, File.GetAttributes, Directory.EnumerateFileSystemEntries, iniTransport, quarantineTransport, null, null, null, level => CaptureSelectedEdgePolicyLevel(level),
@@ -76,9 +77,9 @@ internal static class WindowsEdgeMixedRecipeFactory {
   private static ApplicationBrowserPolicyOriginalCapture CaptureSelectedEdgePolicyLevel(ApplicationOptimizationLevel level) {
     // Undefined enum values are rejected rather than falling back to a default level.
     if (!Enum.IsDefined(level)) throw new InvalidDataException("The Edge policy level is invalid; no default selection was acquired.");
-    // AD join state is read only for Balanced and higher levels; lower levels pass null, so their
-    // capture does not depend on domain membership.
-    bool? adDomainJoined = level >= ApplicationOptimizationLevel.Balanced ? CurrentEdgeAdDomainJoined() : null;
+    // AD join state is read only above Balanced; Balanced passes null, so its capture does not
+    // depend on domain membership.
+    bool? adDomainJoined = level > ApplicationOptimizationLevel.Balanced ? CurrentEdgeAdDomainJoined() : null;
     return ApplicationBrowserPolicyOriginalCapture.EdgeForSelectedOriginal(level, adDomainJoined, LocalMachineRegistryPreferenceGroupStore.CreateEdgePolicyOriginalNativeBound);
   }
 }

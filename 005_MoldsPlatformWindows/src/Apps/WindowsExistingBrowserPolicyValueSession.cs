@@ -10,6 +10,7 @@ namespace Molds.Platform.Windows.Apps;
 internal sealed class WindowsExistingBrowserPolicyValueSession : IApplicationBrowserPolicyValueSession
 {
     private readonly RegistryKey _key;
+    private readonly ApplicationRegistrySnapshot _target;
     private readonly string _name;
     private readonly LocalMachineRegistryPreferenceContext _context;
     private readonly bool _writable;
@@ -17,12 +18,13 @@ internal sealed class WindowsExistingBrowserPolicyValueSession : IApplicationBro
 
     private WindowsExistingBrowserPolicyValueSession(
         RegistryKey key,
-        string name,
+        ApplicationRegistrySnapshot target,
         LocalMachineRegistryPreferenceContext context,
         bool writable)
     {
         _key = key;
-        _name = name;
+        _target = target;
+        _name = target.ValueName;
         _context = context;
         _writable = writable;
     }
@@ -59,7 +61,7 @@ internal sealed class WindowsExistingBrowserPolicyValueSession : IApplicationBro
                 "Existing policy key is absent; key creation is not qualified by this session.");
         var session = new WindowsExistingBrowserPolicyValueSession(
             key,
-            target.ValueName,
+            target,
             context,
             writable);
         // If the first check fails the opened key is released before the error goes on.
@@ -97,8 +99,10 @@ internal sealed class WindowsExistingBrowserPolicyValueSession : IApplicationBro
         // the read is never returned.
         Check();
         var value = ExactRegistryValueStore.Capture(_key, _name);
+        using var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        var container = WindowsBrowserPolicyContainerSession.Observe(root, @"SOFTWARE\Policies\BraveSoftware\Brave", _context);
         Check();
-        return new ApplicationBrowserPolicyValueRead(_context, value);
+        return new ApplicationBrowserPolicyValueRead(_context, value) { Container = container };
     }
 
     public void Write(
@@ -119,6 +123,22 @@ internal sealed class WindowsExistingBrowserPolicyValueSession : IApplicationBro
         // Flush before the final check, so the check follows the stored write.
         _key.Flush();
         Check();
+    }
+
+    /// <summary>
+    /// Writes a value inside a container this recipe created: the held key must still be that
+    /// container, holding only selected names, before and after the write.
+    /// </summary>
+    public void WriteInContainer(
+        RegistryValueSnapshot expected,
+        RegistryValueSnapshot replacement,
+        ApplicationBrowserPolicyValueContainerBinding container,
+        Action entered,
+        CancellationToken token)
+    {
+        ApplicationBrowserPolicyResourceTransport.ValidateValueContainer(Read(), _target, container);
+        Write(expected, replacement, entered, token);
+        ApplicationBrowserPolicyResourceTransport.ValidateValueContainer(Read(), _target, container);
     }
 
     public void Dispose()
@@ -455,8 +475,9 @@ internal sealed class WindowsExistingBrowserPolicyValueSession : IApplicationBro
             var value = FreezeEdgeExistingSnapshot(
                 _target,
                 _handle.CaptureValue(_target.ValueName, token));
+            var container = _handle.ReadContainer(_context, token);
             Check(token);
-            return new(_context, value);
+            return new(_context, value) { Container = container };
         }
 
         public ApplicationBrowserPolicyValueRead Read() => Read(CancellationToken.None);
@@ -496,6 +517,22 @@ internal sealed class WindowsExistingBrowserPolicyValueSession : IApplicationBro
             // reached the key.
             _handle.Flush(token);
             Check(token);
+        }
+
+        /// <summary>
+        /// Writes a value inside a container this recipe created: the held key must still be that
+        /// container, holding only selected names, before and after the write.
+        /// </summary>
+        public void WriteInContainer(
+            RegistryValueSnapshot expected,
+            RegistryValueSnapshot replacement,
+            ApplicationBrowserPolicyValueContainerBinding container,
+            Action entered,
+            CancellationToken token)
+        {
+            ApplicationBrowserPolicyResourceTransport.ValidateValueContainer(Read(token), _target, container);
+            Write(expected, replacement, entered, token);
+            ApplicationBrowserPolicyResourceTransport.ValidateValueContainer(Read(token), _target, container);
         }
 
         public void Dispose()
@@ -566,6 +603,14 @@ internal sealed class WindowsExistingBrowserPolicyValueSession : IApplicationBro
             token.ThrowIfCancellationRequested();
             _key.Flush();
             token.ThrowIfCancellationRequested();
+        }
+
+        public ApplicationBrowserPolicyContainerRead ReadContainer(
+            LocalMachineRegistryPreferenceContext context,
+            CancellationToken token)
+        {
+            token.ThrowIfCancellationRequested();
+            return WindowsBrowserPolicyContainerSession.Observe(_root, _path, context);
         }
 
         public void Dispose()

@@ -37,7 +37,7 @@ internal static class WindowsFirefoxTelemetryPolicyFactory {
     Id = "apps.firefox.disable-telemetry-policy",
     Name = "Disable Firefox telemetry (policy only)",
     Description = "Sets the Firefox telemetry policy for all users. Restart Firefox to consume the change; MOLDS does not close it. Mozilla advises against disabling telemetry. Updates, tasks, services and profile files are unchanged; browser behavior and performance gains are not verified.",
-    Classification = TweakClassification.AdvancedTradeoff, Decision = ProductDecision.DefaultEligible, Reversibility = Reversibility.TypedOriginalRestore, RequiresRestart = false,
+    Classification = TweakClassification.None, Decision = ProductDecision.Core, Reversibility = Reversibility.Simple, RequiresRestart = false,
     Evidence = [
       "https://firefox-admin-docs.mozilla.org/reference/policies/disabletelemetry/",
       "Supported subset: reported Firefox major version 83 or later from the two declared Program Files executables. This includes the documented additional local telemetry-storage restriction; no earlier ESR/channel support is inferred.",
@@ -45,11 +45,11 @@ internal static class WindowsFirefoxTelemetryPolicyFactory {
       "Uses the existing contextual typed Registry backup and compare-before-restore pipeline, including absent Mozilla/Firefox containers. Restore does not require Firefox to remain installed.",
       "The existing browser-family Native context and container-recovery gate remains closed. Software tests with all resource ports replaced do not qualify that transport.",
     ]
-  }, store, "The Firefox telemetry policy is configured disabled; runtime consumption is not verified.", "The Firefox telemetry policy is not configured disabled.", "The Firefox telemetry policy was configured disabled. Restart Firefox; runtime consumption is not verified.", supportReason: () => {
+  }, store, "The Firefox telemetry policy is configured disabled; runtime consumption is not verified.", "The Firefox telemetry policy is not configured disabled.", "The Firefox telemetry policy was configured disabled. Restart Firefox; runtime consumption is not verified.", unsupportedReasonProvider: () => {
     string? result = readSupport();
     // A whitespace-only reason signals that eligibility could not be read, so it throws instead of
     // being shown to the user as a reason.
     if (result is not null && string.IsNullOrWhiteSpace(result)) throw new InvalidDataException("Firefox telemetry policy eligibility was not established.");
     return result;
-  }, qualificationReason: qualification);
+  }, qualificationUnavailableReasonProvider: qualification);
 }

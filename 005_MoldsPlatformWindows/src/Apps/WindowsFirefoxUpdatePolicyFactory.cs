@@ -13,7 +13,7 @@ internal static class WindowsFirefoxUpdatePolicyFactory {
     /// Yields exactly three tweaks, one for each update policy, in this fixed order.
     /// </summary>
     internal static IReadOnlyList<LocalMachineRegistryPreferenceTweak> CreateAll() => [
-        Create(FirefoxUpdatePolicy.DisableAppUpdate), Create(FirefoxUpdatePolicy.DisableBackgroundUpdates), Create(FirefoxUpdatePolicy.DisableSystemAddonUpdate)
+        Create(FirefoxUpdatePolicy.DisableAppUpdate), Create(FirefoxUpdatePolicy.BackgroundAppUpdate), Create(FirefoxUpdatePolicy.ManualAppUpdateOnly)
     ];
 
     internal static LocalMachineRegistryPreferenceTweak Create(FirefoxUpdatePolicy policy) {
@@ -49,8 +49,7 @@ internal static class WindowsFirefoxUpdatePolicyFactory {
     ];
 
     /// <summary>
-    /// Every update tweak carries the SecurityRisk flag, because turning off updates leaves a
-    /// browser unpatched. Restore is not needed when the stored value already matched.
+    /// Restore is not needed when the stored value already matched.
     /// </summary>
     private static LocalMachineRegistryPreferenceTweak CreateCore(
         FirefoxUpdatePolicyDefinition definition, LocalMachineRegistryPreferenceGroupStore store,
@@ -59,9 +58,9 @@ internal static class WindowsFirefoxUpdatePolicyFactory {
             Id = definition.Id,
             Name = definition.Name,
             Description = $"Stores the Firefox {definition.ValueName} policy preference for all users. {definition.Warning} Restart Firefox manually; MOLDS does not close it. Effective policy support and consumption are not verified. Tasks, services, profiles and other update policies are unchanged; no performance or security benefit is claimed.",
-            Classification = TweakClassification.ConfigurationPolicyChange | TweakClassification.SecurityRisk,
+            Classification = TweakClassification.None,
             Decision = definition.Decision,
-            Reversibility = Reversibility.NoneNeededWhenOriginalStateIsAlreadyDesired,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence = [definition.EvidenceUrl, $"Fixed Registry64 preference: {definition.ValueName} REG_DWORD {definition.DesiredDword}, independent of apps.optimize-firefox.",
                 "Basic executable acquisition is limited to the two declared Program Files Firefox executables and complete reported version tuples. This does not establish channel, edition, an effective supported version or runtime policy consumption; no policy version floor is inferred.",
@@ -71,7 +70,7 @@ internal static class WindowsFirefoxUpdatePolicyFactory {
         $"The stored Firefox {definition.ValueName} preference matches the requested value; effective policy consumption is not verified.",
         $"The stored Firefox {definition.ValueName} preference does not match the requested value.",
         $"The Firefox {definition.ValueName} preference was stored. Restart Firefox manually; effective policy consumption is not verified.",
-        readCurrentBlockingReason: () => {
+        unsupportedReasonProvider: () => {
             // Null means the tweak is supported and no blocking reason applies. A non-null string
             // is the reason it is blocked.
             string? support = readSupport();
@@ -79,5 +78,5 @@ internal static class WindowsFirefoxUpdatePolicyFactory {
             // throws.
             if (support is not null && string.IsNullOrWhiteSpace(support))
                 throw new InvalidDataException("Firefox executable and reported-version acquisition was not established.");
-            return support; }, qualification: qualification);
+            return support; }, qualificationUnavailableReasonProvider: qualification);
 }

@@ -42,9 +42,9 @@ public sealed class WindowsGoogleUpdaterStartupTweak : ITweak, IMutationTargetSo
         {
             Id = _definition.Id, Name = _definition.Name,
             Description = $"Sets only the freshly selected matching service startup configuration to Disabled. {_definition.Warning} No stop, restart, task, process, file or credential change is requested. Restore uses only the exact saved service names, not newly discovered updater instances.",
-            Decision = ProductDecision.Restore,
-            Classification = TweakClassification.ExperimentalControl,
-            Reversibility = Reversibility.AutomaticUntilApply,
+            Decision = ProductDecision.Advanced,
+            Classification = TweakClassification.Experimental,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence = ["https://raw.githubusercontent.com/chromium/chromium/main/docs/updater/design_doc.md",
                 "Retained Google updater service-name prefixes; complete bounded selection and existing matching Win32 SCM/Registry configuration are required. Service names do not certify publisher or executable identity. The common SCM startup/recovery transport is Native family-qualified once; no per-recipe canary is added."]

@@ -91,13 +91,13 @@ internal static class WindowsObsFileRecipeFactory
         // Review is an observation path. It deliberately cannot open either a
         // quarantine destination or a file update transport.
         var files = new ApplicationIniSessionResourceTransport(
-            runtime: AcquireCurrentRoots,
-            openReadOnly: (path, current) =>
+            context: AcquireCurrentRoots,
+            openRead: (path, current) =>
             {
                 current.ThrowIfCancellationRequested();
                 return WindowsApplicationPreferenceFileSession.OpenExistingReadOnly(path);
             },
-            openForUpdate: (_, _) => throw new NotSupportedException(
+            openUpdate: (_, _) => throw new NotSupportedException(
                 "Configuration review has no file update capability."));
         var standard = new ObsStandardProfileSelection(
             roots,
@@ -193,7 +193,7 @@ internal static class WindowsObsFileRecipeFactory
             throw new InvalidDataException(
                 "The selected standard OBS consumer and configuration were not " +
                 "acquired together.");
-        var localeReviewState = ObsConfigurationLocaleReviewState.NotRequired;
+        var localeReviewState = ObsConfigurationLocaleReviewState.NotRequested;
         var localeDirectoryCount = 0;
         if (includeLocaleRequirements)
         {
@@ -227,9 +227,9 @@ internal static class WindowsObsFileRecipeFactory
                             "OBS locale review exceeds its complete selection bound.");
                 }
             }
-            // Set to rejected before evaluation. If no preserved locale resource is found, the
-            // review reports rejected instead of validated.
-            localeReviewState = ObsConfigurationLocaleReviewState.EvaluationRejected;
+            // Set to no files observed before evaluation. If no preserved locale resource is
+            // found, the review reports that instead of observed requirements.
+            localeReviewState = ObsConfigurationLocaleReviewState.NoFilesObserved;
             if (selectedResources.Count != 0)
             {
                 // Ordinal ordering gives the locale observer the same input sequence regardless of
@@ -264,7 +264,7 @@ internal static class WindowsObsFileRecipeFactory
                 // Validation is immediately followed by this final publication
                 // with no Molds-owned read, parser or file mutation in between.
                 localeReviewState =
-                    ObsConfigurationLocaleReviewState.EvidenceValidated;
+                    ObsConfigurationLocaleReviewState.RequirementsObserved;
                 localeDirectoryCount = evidence.Directories.Count;
             }
         }
@@ -301,13 +301,13 @@ internal static class WindowsObsFileRecipeFactory
         // scope for their complete mediation. Reads observe, updates quarantine,
         // and recovery requires the update path's native write-lock proof.
         var files = new ApplicationIniSessionResourceTransport(
-            runtime: AcquireCurrentRoots,
-            openReadOnly: (path, current) =>
+            context: AcquireCurrentRoots,
+            openRead: (path, current) =>
             {
                 current.ThrowIfCancellationRequested();
                 return WindowsApplicationPreferenceFileSession.OpenExistingReadOnly(path);
             },
-            openForUpdate: (path, current) =>
+            openUpdate: (path, current) =>
             {
                 current.ThrowIfCancellationRequested();
                 return WindowsApplicationPreferenceFileSession.OpenExistingForUpdate(path);
@@ -316,11 +316,11 @@ internal static class WindowsObsFileRecipeFactory
         // Quarantine reads and updates both receive the reacquisition delegate and clock, so every
         // session checks the scope for itself.
         var quarantine = new ApplicationQuarantineSessionResourceTransport(
-            runtime: AcquireCurrentRoots,
-            openSource: (source, destination, scope, current) =>
+            context: AcquireCurrentRoots,
+            read: (source, destination, scope, current) =>
                 ApplicationQuarantineReadSession.OpenNativeReadOnly(
                     source, destination, scope, AcquireCurrentRoots, clock, current),
-            openForUpdate: (source, destination, scope, current) =>
+            update: (source, destination, scope, current) =>
                 ApplicationQuarantineUpdateSession.OpenNativeForQualification(
                     source, destination, scope, AcquireCurrentRoots, clock, current));
         // The same version probe as review, so the consumer binaries are recognised identically on
@@ -365,8 +365,8 @@ internal static class WindowsObsFileRecipeFactory
             Directory.EnumerateFileSystemEntries,
             files,
             quarantine,
-            resourceSelection: resources,
-            localeSelection: localeSelection);
+            obsSelection: resources,
+            obsLocales: localeSelection);
         var processObserver = WindowsApplicationProcessActivityObserver.Native(clock);
         return new ApplicationFileRecipeComposition(
             capture,

@@ -97,7 +97,7 @@ public sealed partial class WindowsNvidiaProfileService
                 // stored outcome and do not run the delegate again.
                 if (_cleanupState == NvidiaSmartCleanupState.Succeeded) return true;
                 if (_cleanupState == NvidiaSmartCleanupState.Failed) return false;
-                // If the delegate throws, the state stays NotAttempted, so a later call runs
+                // If the delegate throws, the state stays NotStarted, so a later call runs
                 // cleanup again.
                 var cleaned = cleanup();
                 _cleanupState = cleaned

@@ -43,7 +43,7 @@ public sealed partial class WindowsNvidiaProfileService
         }
         else if (presence != SmartPathPresence.Present)
         {
-            // Any presence other than Missing or Present is rejected rather than guessed at.
+            // Any presence other than Absent or Present is rejected rather than guessed at.
             throw new InvalidDataException(
                 "The SMART applied snapshot presence is ambiguous.");
         }

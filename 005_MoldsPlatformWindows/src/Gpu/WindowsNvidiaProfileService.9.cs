@@ -145,7 +145,7 @@ public sealed partial class WindowsNvidiaProfileService
                 transactionId, state.ProfileSha256, state.OriginalProfileSha256, state.DesiredProfileSha256,
                 state.ExpectedProfileSha256, state.PlanFingerprint, state.Lifecycle,
                 baselinePersisted: true, desiredPersisted: true, expectedPersisted: true,
-                statePersisted: true, exactProtectedStateVerified: true, workspaceRetained: false,
+                statePersisted: true, exactProtectedStateVerified: true, workspaceRetained: true,
                 detail: "The exact protected SMART Preparing evidence is durable; no import is authorized.");
             return new NvidiaSmartPreparationExecution(success, receipt);
         }

@@ -27,8 +27,8 @@ public sealed partial class WindowsNvidiaProfileService
     private const string BaseProfileName = "Base Profile";
 
     /// <summary>State-document profile ids of the two SMART plans, equal to their canonical plan ids.</summary>
-    private const string SmartDesktopProfileId = "smart-desktop";
-    private const string SmartLaptopProfileId = "smart-laptop";
+    internal const string SmartDesktopProfileId = "smart-desktop";
+    internal const string SmartLaptopProfileId = "smart-laptop";
 
     /// <summary>The pinned serialized SMART shared-base plan.</summary>
     private const string SmartPlanNipSha256 = "C0D4BDA2B95793E4D2A06995FFCDE7EB137BA206E1CD49A3DF9EB303571A7CAD";

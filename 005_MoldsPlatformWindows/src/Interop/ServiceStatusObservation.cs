@@ -24,6 +24,32 @@ internal sealed record ServiceStatusObservation(
     /// </summary>
     public bool HasKnownState => Status?.CurrentState is >= 1 and <= 7;
 
+    /// <summary>The reported current state, or null when no status was read.</summary>
+    public int? RawState => Status is { } status ? (int)status.CurrentState : null;
+
+    /// <summary>
+    /// Stopped, running and paused are Stable; the four pending states are Pending; anything else,
+    /// or no status, is Unknown.
+    /// </summary>
+    public string EffectiveState => RawState switch
+    {
+        1 or 4 or 7 => "Stable",
+        2 or 3 or 5 or 6 => "Pending",
+        _ => "Unknown",
+    };
+
+    /// <summary>Only a stopped service can be started.</summary>
+    public bool CanStart => RawState == 1;
+
+    /// <summary>A running or paused service that accepts SERVICE_ACCEPT_STOP (0x1).</summary>
+    public bool CanStop => RawState is 4 or 7 && (Status!.Value.ControlsAccepted & 0x1) != 0;
+
+    /// <summary>A running service that accepts SERVICE_ACCEPT_PAUSE_CONTINUE (0x2).</summary>
+    public bool CanPause => RawState == 4 && (Status!.Value.ControlsAccepted & 0x2) != 0;
+
+    /// <summary>A paused service that accepts SERVICE_ACCEPT_PAUSE_CONTINUE (0x2).</summary>
+    public bool CanContinue => RawState == 7 && (Status!.Value.ControlsAccepted & 0x2) != 0;
+
     /// <summary>
     /// Process id reported for a user-mode service process (own or shared,
     /// optionally per-user or interactive) whose state is running, continue

@@ -62,9 +62,9 @@ internal static class WindowsClearPagefileShutdownPolicyFactory
                     "Disables selected pagefile clearing at normal shutdown; may avoid clearing overhead if it was enabled. "
                     + "Can leave sensitive paged data accessible after shutdown. Does not change paging-file size, dump or encryption settings. "
                     + "Hibernation-file clearing may also be affected; effective behavior is not verified.",
-                Classification = TweakClassification.Performance | TweakClassification.Privacy,
-                Decision = ProductDecision.Include,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive | TweakClassification.Privacy,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence = [
                     "https://learn.microsoft.com/en-us/windows/security/threat-protection/security-policy-settings/shutdown-clear-virtual-memory-pagefile",

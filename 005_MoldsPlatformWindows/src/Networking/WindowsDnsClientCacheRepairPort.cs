@@ -18,7 +18,7 @@ public sealed class WindowsDnsClientCacheRepairPort : IDnsClientCacheRepairPort
     private readonly WindowsCommandRunner _commands = new();
 
     /// <summary>The flush is a supported system command, so nothing is pending on Windows.</summary>
-    public string QualificationPendingReason => null!;
+    public string? QualificationPendingReason => null;
 
     public ValueTask<DnsCacheRepairScopeObservation> ObserveLocalContextAsync(CancellationToken token)
     {

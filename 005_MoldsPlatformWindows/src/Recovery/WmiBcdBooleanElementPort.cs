@@ -1,6 +1,7 @@
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using Molds.Core.Power;
 
 namespace Molds.Platform.Windows.Recovery;
 
@@ -11,7 +12,7 @@ namespace Molds.Platform.Windows.Recovery;
 /// objects the entry inherits (element 0x14000006), depth first.
 /// </summary>
 [SupportedOSPlatform("windows10.0.19041")]
-internal sealed partial class WmiBcdBooleanElementPort : IBcdBooleanElementPort
+internal sealed partial class WmiBcdBooleanElementPort : IBcdBooleanElementPort, IBcdBootElementPort
 {
     private const string CurrentAlias = "{fa926493-6f1c-4193-a414-58f0b2456d1e}";
     private const uint InheritedObjects = 0x14000006;
@@ -81,15 +82,71 @@ internal sealed partial class WmiBcdBooleanElementPort : IBcdBooleanElementPort
     {
         using var target = OpenObject(entry.ToString("B"))
             ?? throw new BcdTransportException("The boot entry was not found in the BCD store.");
-        Invoke(target, "SetBooleanElement", ("Type", elementType), ("Boolean", value));
+        using var result = Invoke(target, "SetBooleanElement", ("Type", elementType), ("Boolean", value));
     }
 
     public void Delete(Guid entry, uint elementType)
     {
         using var target = OpenObject(entry.ToString("B"))
             ?? throw new BcdTransportException("The boot entry was not found in the BCD store.");
-        Invoke(target, "DeleteElement", ("Type", elementType));
+        using var result = Invoke(target, "DeleteElement", ("Type", elementType));
     }
+
+    /// <summary>
+    /// Reads one typed element: the entry's own value, else the first inherited one. An element
+    /// stored in another form than <paramref name="kind"/> is refused rather than converted.
+    /// </summary>
+    public BcdElementObservation Read(Guid entry, uint elementType, BcdElementKind kind)
+    {
+        using var target = OpenObject(entry.ToString("B"))
+            ?? throw new BcdTransportException("The boot entry was not found in the BCD store.");
+        var own = ReadElement(target, elementType);
+        if (own is not null)
+        {
+            using (own)
+            {
+                return new BcdElementObservation(entry, true, ToValue(own, kind), null, null);
+            }
+        }
+
+        var inherited = FindInherited(target, elementType, 0, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        if (inherited is { } found)
+        {
+            using (found.Element)
+            {
+                return new BcdElementObservation(entry, false, null, found.Source, ToValue(found.Element, kind));
+            }
+        }
+
+        return new BcdElementObservation(entry, false, null, null, null);
+    }
+
+    /// <summary>Sets the entry's own element in the form of the value's kind.</summary>
+    public void Write(Guid entry, uint elementType, BcdElementValue value)
+    {
+        ArgumentNullException.ThrowIfNull(value);
+        if (!value.IsWellFormed)
+        {
+            throw new BcdTransportException("A malformed BCD element value is not written.");
+        }
+
+        using var target = OpenObject(entry.ToString("B"))
+            ?? throw new BcdTransportException("The boot entry was not found in the BCD store.");
+        using var result = value.Kind switch
+        {
+            BcdElementKind.Boolean => Invoke(target, "SetBooleanElement", ("Type", elementType), ("Boolean", value.Boolean!.Value)),
+            BcdElementKind.Integer => Invoke(target, "SetIntegerElement", ("Type", elementType), ("Integer", value.Integer!.Value)),
+            _ => Invoke(target, "SetIntegerListElement", ("Type", elementType), ("Integers", value.Integers!.ToArray())),
+        };
+    }
+
+    private static BcdElementValue ToValue(ManagementBaseObject element, BcdElementKind kind) => kind switch
+    {
+        BcdElementKind.Boolean => BcdElementValue.FromBoolean(ToBoolean(element)),
+        BcdElementKind.Integer when element["Integer"] is ulong integer => BcdElementValue.FromInteger(integer),
+        BcdElementKind.IntegerList when element["Integers"] is ulong[] integers => BcdElementValue.FromIntegers(integers),
+        _ => throw new BcdTransportException("The BCD element is stored in another form than the requested kind."),
+    };
 
     private static bool ToBoolean(ManagementBaseObject element) =>
         element["Boolean"] is bool value

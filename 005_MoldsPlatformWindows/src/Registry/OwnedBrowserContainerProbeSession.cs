@@ -50,9 +50,9 @@ internal sealed class OwnedBrowserContainerProbeSession(
             {
                 Id = id, Name = "Owned browser-container family probe",
                 Description = "One closed own-object configuration stage; no production admission.",
-                Classification = TweakClassification.Advanced,
-                Decision = ProductDecision.BlockedUntilCleanNativeVmProof,
-                Reversibility = Reversibility.Full, RequiresRestart = false,
+                Classification = TweakClassification.Experimental,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple, RequiresRestart = false,
                 Evidence = ["Explicit own-object transport exercise only; Native qualification and production admission remain false."]
             }, store, "Own stage already configured.", "Own stage can be configured.", "Own stage configured.", null, null, null, null, null, null, null);
     }

@@ -50,9 +50,9 @@ public sealed partial class DisableStartupRegistryEntryTweak : ITweak
             Id = _definition.Id,
             Name = "Disable startup entry: " + _definition.DisplayName,
             Description = "Removes one explicitly selected current-user Run entry while preserving its exact Registry value for rollback.",
-            Classification = TweakClassification.ConditionalOptimization,
-            Decision = ProductDecision.Condition,
-            Reversibility = Reversibility.DurableRollback,
+            Classification = TweakClassification.SafeAndDocumented,
+            Decision = ProductDecision.Advanced,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [

@@ -57,9 +57,9 @@ public static class WindowsStartupViewCanary
                     Id = SeedTweakId,
                     Name = "Create startup-view canary entry",
                     Description = "Temporarily creates one harmless app-owned current-user Run value so WOW64 identity, transactional disable, and exact restore can be verified.",
-                    Classification = TweakClassification.Safe,
-                    Decision = ProductDecision.AddByDefault,
-                    Reversibility = Reversibility.FullyReversible,
+                    Classification = TweakClassification.SafeAndDocumented,
+                    Decision = ProductDecision.Core,
+                    Reversibility = Reversibility.Simple,
                     RequiresRestart = false,
                     Evidence =
                     [

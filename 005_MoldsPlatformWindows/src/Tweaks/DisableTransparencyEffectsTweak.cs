@@ -39,9 +39,9 @@ public sealed partial class DisableTransparencyEffectsTweak : ITweak, IMutationT
         Id = "ui.disable-transparency-effects",
         Name = "Disable Windows transparency effects",
         Description = "Turns off the documented current-user transparency preference to reduce optional Windows visual effects. This is a visual preference, not a guaranteed FPS or latency improvement.",
-        Classification = TweakClassification.VisualPreference,
-        Decision = ProductDecision.Include,
-        Reversibility = Reversibility.Reversible,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Core,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = false,
         Evidence = ["https://learn.microsoft.com/windows/apps/develop/settings/settings-common"]
     };

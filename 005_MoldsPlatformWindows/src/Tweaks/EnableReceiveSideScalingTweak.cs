@@ -28,9 +28,9 @@ public sealed class EnableReceiveSideScalingTweak : ITweak, IResourceMutationEvi
         Id = "network.enable-rss",
         Name = "Enable Receive Side Scaling",
         Description = "Enables RSS only on active physical adapters that expose RSS support. The adapter can restart briefly and momentarily interrupt the connection.",
-        Classification = TweakClassification.StateChangingTweak,
-        Decision = ProductDecision.SafeAllowed,
-        Reversibility = Reversibility.RequiresDisruptiveRollback,
+        Classification = TweakClassification.HardwareSpecific,
+        Decision = ProductDecision.Core,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = false,
         Evidence =
         [

@@ -186,9 +186,11 @@ internal static class ExactRegistryRecipeFactory
         Id = recipe.Id,
         Name = recipe.Name,
         Description = recipe.Description,
-        Classification = recipe.Level == 'X' ? TweakClassification.Advanced : TweakClassification.Safe,
-        Decision = recipe.Level == 'S' ? ProductDecision.Recommended : ProductDecision.OptIn,
-        Reversibility = Reversibility.Full,
+        Classification = recipe.Level == 'X'
+            ? TweakClassification.Experimental | TweakClassification.VersionSensitive
+            : TweakClassification.SafeAndDocumented,
+        Decision = recipe.Level == 'S' ? ProductDecision.Core : ProductDecision.Advanced,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = recipe.RequiresRestart,
         Evidence = [.. recipe.Evidence, TransportEvidence]
     };

@@ -121,11 +121,9 @@ internal sealed class ExactRegistryRecipeTweak : ITweak, IMutationTargetSource
             throw new ArgumentException("The Windows default recipe belongs to another optimization.", nameof(recipe));
         }
 
-        // A reset is itself not marked reversible, even though it saves a backup.
-        var metadata = original.Metadata with
-        {
-            Classification = original.Metadata.Classification & ~TweakClassification.Reversible,
-        };
+        // The reset carries the original's metadata; no classification flag marks a tweak as
+        // reversible, so there is nothing to clear for the reset.
+        var metadata = original.Metadata;
 
         return new ExactRegistryRecipeTweak(
             metadata,

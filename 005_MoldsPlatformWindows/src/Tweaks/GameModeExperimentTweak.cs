@@ -74,8 +74,8 @@ public sealed class GameModeExperimentTweak : ITweak, IMutationTargetSource
                 : "Configure Game Mode off for benchmark",
             Description = "Configures the current-user Registry value associated with the Windows Game Mode Settings toggle. This is an experimental benchmark variant, not proof that the runtime scheduling path changed or performance improved.",
             Classification = TweakClassification.Experimental,
-            Decision = ProductDecision.Experimental,
-            Reversibility = Reversibility.Reversible,
+            Decision = ProductDecision.Advanced,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence = [
                 "https://learn.microsoft.com/windows/apps/develop/settings/settings-windows-11#gaming-game-bar-game-mode-gaming-shortcuts",

@@ -75,15 +75,15 @@ internal sealed class NetworkAdapterBindingTweak : ITweak
         {
             Id = definition.Id, Name = "Disable " + definition.DisplayName,
             Description = "Turns off " + definition.DisplayName + " on the network adapters.",
-            Classification = TweakClassification.Standard | TweakClassification.CategorySpecific,
-            Decision = ProductDecision.Include, Reversibility = Reversibility.Reversible
+            Classification = TweakClassification.SafeAndDocumented | TweakClassification.HardwareSpecific,
+            Decision = ProductDecision.Core, Reversibility = Reversibility.Simple
         };
 
         // Whatever row is inherited, reversibility, restart and evidence are always overridden,
         // since this class performs its own restore.
         Metadata = inherited with
         {
-            Reversibility = Reversibility.Reversible, RequiresRestart = false,
+            Reversibility = Reversibility.Simple, RequiresRestart = false,
             Evidence = [.. definition.Evidence, "Every adapter binding's state is saved first; Restore turns back on only the bindings MOLDS turned off that still read off, and keeps any later change made outside MOLDS."]
         };
     }

@@ -45,9 +45,9 @@ internal sealed class NetworkAdapterKeywordSetTweak : ITweak, IMutationTargetSou
             Id = definition.Id,
             Name = definition.Name,
             Description = definition.Description,
-            Classification = TweakClassification.OfflineProfile | TweakClassification.ReversibleSetting,
-            Decision = definition.Level == 'S' ? ProductDecision.SafeDefault : ProductDecision.AvailableOption,
-            Reversibility = Molds.Core.Domain.Reversibility.Installed,
+            Classification = TweakClassification.HardwareSpecific,
+            Decision = definition.Level == 'S' ? ProductDecision.Core : ProductDecision.Advanced,
+            Reversibility = Molds.Core.Domain.Reversibility.Simple,
             RequiresRestart = false,
             Evidence = [.. definition.Evidence, "Only present physical adapters whose driver declares a keyword under Ndi\\params are selected, and only declared keywords are written.", "Each changed adapter restarts once through the class installer (DIF_PROPERTYCHANGE); inside a multi-action operation it restarts once when the operation ends. Restore returns only keywords that still hold what MOLDS wrote."]
         };

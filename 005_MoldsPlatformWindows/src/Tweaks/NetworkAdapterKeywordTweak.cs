@@ -42,8 +42,8 @@ internal sealed class NetworkAdapterKeywordTweak : ITweak, IMutationTargetSource
         Metadata = new TweakMetadata {
             Id = definition.Id, Name = definition.Name, Description = definition.Description,
             Classification = TweakClassification.Experimental,
-            Decision = definition.Level == 'S' ? ProductDecision.Recommended : ProductDecision.Optional,
-            Reversibility = Reversibility.RestoreAvailable, RequiresRestart = false,
+            Decision = definition.Level == 'S' ? ProductDecision.Core : ProductDecision.Advanced,
+            Reversibility = Reversibility.Simple, RequiresRestart = false,
             Evidence = [
                 .. definition.Evidence,
                 "Only present physical adapters whose driver declares the keyword and the requested value under Ndi\\params are selected.",

@@ -74,9 +74,9 @@ public sealed class NetworkEeeExperimentTweak : ITweak, IResourceMutationEvidenc
         Id = enabled ? "experiment.network-eee.eee-enabled" : "experiment.network-eee.eee-disabled",
         Name = enabled ? "Configure EEE enabled for benchmark" : "Configure EEE disabled for benchmark",
         Description = "Configures only the standardized *EEE property on the physical adapter recorded in a trusted benchmark session. Exact captured configuration is retained for comparison; interrupted-session restoration remains unqualified. Verification follows the adapter and route and requires three consecutive stable observations.",
-        Classification = TweakClassification.Experiment,
-        Decision = ProductDecision.KeepExperimental,
-        Reversibility = Reversibility.ReversibleAfterInterruption,
+        Classification = TweakClassification.Experimental | TweakClassification.HardwareSpecific,
+        Decision = ProductDecision.Advanced,
+        Reversibility = Reversibility.ComplexRecovery,
         RequiresRestart = false,
         Evidence =
         [

@@ -31,9 +31,9 @@ internal sealed class QosNetworkControlStoredMappingsTweak : IQosNetworkControlS
         Id = "network.qos-network-control-stored-mappings",
         Name = "Network Control QoS class mappings (stored policy)",
         Description = "Stores three explicitly chosen Network Control service-class policy mappings: conforming DSCP, nonconforming DSCP and layer-2 priority. This does not classify games or other traffic into that service class. Adapter overrides, effective packet markings, activation and performance effects are not verified.",
-        Classification = TweakClassification.AdvancedPlatform | TweakClassification.AccountLevel | TweakClassification.NetworkImpact | TweakClassification.RequiresEvidenceBeforePromotion,
-        Decision = ProductDecision.Hidden,
-        Reversibility = Reversibility.Partial,
+        Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+        Decision = ProductDecision.Advanced,
+        Reversibility = Reversibility.ComplexRecovery,
         RequiresRestart = false,
         Evidence = [
             "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-admx-qos",
@@ -468,7 +468,7 @@ internal sealed class QosNetworkControlStoredMappingsTweak : IQosNetworkControlS
                 }
                 // A record not in Applied state needs explicit restore permission, or a live
                 // acknowledgment backed by a setter output retained in this instance.
-                if (known.Records[^1].State != ResourceMutationState.Applied)
+                if (known.Records[^1].State != ResourceMutationState.WriteVerified)
                 {
                     if (await bound.Evidence.CanRestoreAsync(id, ContextHash(bound), Selection(bound), StateHash(current)).ConfigureAwait(false))
                     {
@@ -700,7 +700,7 @@ internal sealed class QosNetworkControlStoredMappingsTweak : IQosNetworkControlS
             return false;
         }
         var known = await KnownAsync(bound, id).ConfigureAwait(false);
-        if (known.Records.Length == 0 || known.Records[^1].State != ResourceMutationState.Verified ||
+        if (known.Records.Length == 0 || known.Records[^1].State != ResourceMutationState.WriteVerified ||
             known.Evidence.History.Records.Last(row => row.Binding.ResourceSha256 == bound.Specs[id].ResourceSha256) != known.Records[^1])
         {
             return false;
@@ -715,7 +715,7 @@ internal sealed class QosNetworkControlStoredMappingsTweak : IQosNetworkControlS
             Selection(bound),
             bound.Specs[id].AppliedSha256,
             CancellationToken.None).ConfigureAwait(false);
-        if (assessment.Kind != ResourceRestoreEvidenceKind.LiveOriginalTransaction)
+        if (assessment.Kind != ResourceRestoreEvidenceKind.VerifiedWriteEvidence)
         {
             return false;
         }
@@ -756,7 +756,7 @@ internal sealed class QosNetworkControlStoredMappingsTweak : IQosNetworkControlS
             throw new InvalidDataException("An older QoS original cannot close a newer resource owner.");
         }
         // Already closed in an original state, so closing twice is a no-op.
-        if (known.Records[^1].State is ResourceMutationState.ReconciledOriginal or ResourceMutationState.ConvergedOriginal or ResourceMutationState.IncompleteOriginal)
+        if (known.Records[^1].State is ResourceMutationState.RestoreVerified or ResourceMutationState.OriginalVerified)
         {
             return;
         }

@@ -93,9 +93,9 @@ public sealed class ReduceWindowsAnimationsTweak : ITweak
         Id = "ui.reduce-windows-animations",
         Name = "Reduce Windows UI animations",
         Description = "Disables minimize/restore, client-area, and menu animations as an optional visual preference.",
-        Classification = TweakClassification.UserOptIn,
-        Decision = ProductDecision.NoneByEvidence,
-        Reversibility = Reversibility.FullyReversible,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Core,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = false,
         Evidence = ["https://learn.microsoft.com/windows/win32/api/winuser/nf-winuser-systemparametersinfoa"]
     };

@@ -9,7 +9,7 @@ namespace Molds.Platform.Windows.Tweaks;
 public sealed class RegistryCanaryTweak:ITweak
 {
     public const string Id="dev.registry-canary";private readonly RegistryCanaryStore store;
-    public RegistryCanaryTweak(RegistryCanaryStore store){this.store=store;Metadata=new(){Id=Id,Name="Registry transaction canary",Description="Temporarily writes one app-owned HKCU value to validate backup and rollback.",Classification=TweakClassification.InternalSafe,Decision=ProductDecision.Default,Reversibility=Reversibility.Automatic,RequiresRestart=false,Evidence=["Internal integration test; app-owned HKCU path only."]};}
+    public RegistryCanaryTweak(RegistryCanaryStore store){this.store=store;Metadata=new(){Id=Id,Name="Registry transaction canary",Description="Temporarily writes one app-owned HKCU value to validate backup and rollback.",Classification=TweakClassification.SafeAndDocumented,Decision=ProductDecision.Core,Reversibility=Reversibility.Simple,RequiresRestart=false,Evidence=["Internal integration test; app-owned HKCU path only."]};}
     public TweakMetadata Metadata{get;}
     /// <summary>
     /// Detection always reports applicable, since the canary lives under an app-owned HKCU path.

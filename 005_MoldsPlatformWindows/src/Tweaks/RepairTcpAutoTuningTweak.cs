@@ -30,9 +30,9 @@ public sealed class RepairTcpAutoTuningTweak : ITweak, IResourceMutationEvidence
         Id = "network.tcp-autotuning-normal",
         Name = "Restore TCP Receive Window Auto-Tuning",
         Description = "Repairs disabled or restricted local TCP receive-window levels to Normal while preserving Experimental settings.",
-        Classification = TweakClassification.RecommendedTweak,
-        Decision = ProductDecision.Include,
-        Reversibility = Reversibility.FullyReversible,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Core,
+        Reversibility = Reversibility.ComplexRecovery,
         RequiresRestart = false,
         Evidence =
         [

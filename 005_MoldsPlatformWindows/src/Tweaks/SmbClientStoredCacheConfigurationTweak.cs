@@ -13,8 +13,8 @@ internal sealed class SmbClientStoredCacheConfigurationTweak :
     {
         Id = "network.smb-client-stored-cache-capacity", Name = "SMB client cache limits (stored configuration)",
         Description = "Configures three explicitly chosen SMB client cache capacities in the local Registry. This stores configuration only; active caches, retained handles and performance effects are not verified. No default preset, restart, connection reset or cache flush is applied.",
-        Classification = TweakClassification.DaytimeExperimental, Decision = ProductDecision.Manual,
-        Reversibility = Reversibility.Partial, RequiresRestart = false,
+        Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive, Decision = ProductDecision.Advanced,
+        Reversibility = Reversibility.ComplexRecovery, RequiresRestart = false,
         Evidence = new[] {
             "https://learn.microsoft.com/en-us/windows-server/administration/performance-tuning/role/file-server/",
             "Only FileInfoCacheEntriesMax, DirectoryCacheEntriesMax and FileNotFoundCacheEntriesMax REG_DWORD values are selected. DormantFileLimit, timeouts, security settings and provider defaults are separate.",
@@ -253,7 +253,7 @@ internal sealed class SmbClientStoredCacheConfigurationTweak :
                 if (known.Records.Length == 0 || known.View.History.Records.Last(row => row.Binding.ResourceSha256 == known.Records[^1].Binding.ResourceSha256) != known.Records[^1]) throw new InvalidDataException("No current SMB resource attempt belongs to this original.");
                 // A restore already dispatched in an earlier run is resumed instead of started
                 // again.
-                if (known.Records[^1].State != ResourceMutationState.RestoreDispatched)
+                if (known.Records[^1].State != ResourceMutationState.RestoreIntent)
                 {
                     // Restore needs either evidence of a completed owner, or this same live
                     // instance still holding the normally returned output for the id.
@@ -367,13 +367,13 @@ internal sealed class SmbClientStoredCacheConfigurationTweak :
         var known = await KnownAsync(bound, id).ConfigureAwait(false);
         // A completed owner must be the newest record for the resource in the whole history, not
         // only among this original's records.
-        if (known.Records.Length == 0 || known.Records[^1].State != ResourceMutationState.MutationCompleted ||
+        if (known.Records.Length == 0 || known.Records[^1].State != ResourceMutationState.WriteVerified ||
             known.View.History.Records.Last(row => row.Binding.ResourceSha256 == bound.Specs[id].ResourceSha256) != known.Records[^1]) return false;
         var receipt = known.Records[^1];
         // The assessment must report that the mutation has not been undone. The history is then
         // reloaded, and the receipt must still be the latest, to rule out a change during the
         // check.
-        if ((await bound.Scope.AssessRestoreAsync(ResourceMutationEvidencePolicy.Reference(receipt), receipt.Binding, ContextHash(bound), Selection(bound), bound.Specs[id].AppliedSha256, CancellationToken.None).ConfigureAwait(false)).Kind != ResourceRestoreEvidenceKind.MutationNotApplied) return false;
+        if ((await bound.Scope.AssessRestoreAsync(ResourceMutationEvidencePolicy.Reference(receipt), receipt.Binding, ContextHash(bound), Selection(bound), bound.Specs[id].AppliedSha256, CancellationToken.None).ConfigureAwait(false)).Kind != ResourceRestoreEvidenceKind.VerifiedWriteEvidence) return false;
         var again = await KnownAsync(bound, id).ConfigureAwait(false); return again.Records.LastOrDefault() == receipt && again.View.History.Records.Last(row => row.Binding.ResourceSha256 == receipt.Binding.ResourceSha256) == receipt;
     }
     private async ValueTask FenceAsync(BoundOriginal bound, string id, ResourceMutationBinding binding, ResourceMutationReference head)
@@ -391,8 +391,7 @@ internal sealed class SmbClientStoredCacheConfigurationTweak :
             throw new InvalidDataException("An older SMB original cannot close a newer resource owner.");
         // States that already close the original are left alone, so repeated rollbacks do not add
         // records.
-        if (known.Records[^1].State is ResourceMutationState.OriginalRestored or ResourceMutationState.CurrentOriginalReacquired or
-            ResourceMutationState.OriginalExternallyVerified) return;
+        if (known.Records[^1].State is ResourceMutationState.RestoreVerified or ResourceMutationState.OriginalVerified) return;
         await bound.Evidence.ObserveCurrentOriginalAsync(id, ContextHash(bound), Selection(bound), bound.Specs[id].OriginalSha256, true).ConfigureAwait(false);
         if (IsLive(bound)) { _completed = false; _outputs.Remove(id); }
     }

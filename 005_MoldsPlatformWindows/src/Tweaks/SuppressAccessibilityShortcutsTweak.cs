@@ -14,9 +14,9 @@ public sealed class SuppressAccessibilityShortcutsTweak : ITweak
         Id = "input.suppress-accessibility-shortcuts",
         Name = "Prevent accessibility shortcut interruptions",
         Description = "Disables activation shortcuts for currently inactive Sticky Keys, Filter Keys, and Toggle Keys features while preserving enabled accessibility features and their exact settings.",
-        Classification = TweakClassification.Personalization,
-        Decision = ProductDecision.ApplyByDefault,
-        Reversibility = Reversibility.Reversible,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Core,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = false,
         Evidence = [
             "https://learn.microsoft.com/windows/win32/dxtecharts/disabling-shortcut-keys-in-games",

@@ -20,9 +20,9 @@ public sealed partial class TrimDeleteNotificationAuditTweak : ITweak
         Id = "storage.trim-delete-notification",
         Name = "TRIM/delete notification audit",
         Description = "Reads the NTFS and ReFS delete-notification state without changing Windows.",
-        Classification = TweakClassification.AuditOnly,
-        Decision = ProductDecision.Later,
-        Reversibility = Reversibility.NotReversible,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Informational,
+        Reversibility = Reversibility.ReadOnly,
         RequiresRestart = false,
         Evidence = ["https://learn.microsoft.com/windows-server/administration/windows-commands/fsutil-behavior"]
     };

@@ -32,9 +32,9 @@ internal sealed class TrimOptimizationStatusTweak : ITweak
         Id = "storage.trim-delete-notification",
         Name = "TRIM and drive optimization status",
         Description = "Shows whether Windows sends TRIM (delete notifications) to SSDs and whether scheduled drive optimization is enabled. Nothing is changed.",
-        Classification = TweakClassification.AuditOnly,
-        Decision = ProductDecision.Later,
-        Reversibility = Reversibility.NotReversible,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Informational,
+        Reversibility = Reversibility.ReadOnly,
         RequiresRestart = false,
         Evidence = [
             "https://learn.microsoft.com/windows-server/administration/windows-commands/fsutil-behavior",

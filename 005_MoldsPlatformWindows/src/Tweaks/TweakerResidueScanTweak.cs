@@ -41,9 +41,9 @@ internal sealed class TweakerResidueScanTweak : ITweak
         Id = Id,
         Name = "Leftovers from other tuning tools",
         Description = "Lists service keys for services that are not installed, BCD timer settings forced on the running boot entry and MMCSS tasks that Windows does not create. Nothing is changed.",
-        Classification = TweakClassification.Diagnostics | TweakClassification.RecommendedOptIn | TweakClassification.AdvancedOnly | TweakClassification.ReadOnlyObservation,
-        Decision = ProductDecision.BestEffortSupport,
-        Reversibility = Reversibility.Irreversible,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.ReadOnly,
         RequiresRestart = false,
         Evidence = new[]
         {

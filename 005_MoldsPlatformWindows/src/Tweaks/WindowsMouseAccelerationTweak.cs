@@ -31,9 +31,9 @@ public sealed class WindowsMouseAccelerationTweak : ITweak, IResourceMutationEvi
         Description =
             "Studies the Windows pointer-acceleration tuple. " +
             "Exact caller scope and persisted-preference recovery require qualification before changes are available.",
-        Classification = TweakClassification.High,
-        Decision = ProductDecision.High,
-        Reversibility = Reversibility.Full,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Core,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = false,
         Evidence =
         [
@@ -57,7 +57,7 @@ public sealed class WindowsMouseAccelerationTweak : ITweak, IResourceMutationEvi
         {
             Metadata = Metadata with
             {
-                Reversibility = Reversibility.Manual,
+                Reversibility = Reversibility.Simple,
                 Description =
                     "Turns off Windows pointer acceleration (Enhance pointer precision): the live mouse tuple " +
                     "and the three stored mouse preferences are set to 0. Games using raw input may already " +
@@ -77,7 +77,7 @@ public sealed class WindowsMouseAccelerationTweak : ITweak, IResourceMutationEvi
         Action<CurrentUserRegistryPreferenceContext, string, RegistryValueSnapshot> writePersistent)
         : this()
     {
-        Metadata = Metadata with { Reversibility = Reversibility.Manual };
+        Metadata = Metadata with { Reversibility = Reversibility.Simple };
         _compound = MouseAccelerationMutationHandler.CreateForTesting(
             Metadata,
             reader,

@@ -60,9 +60,9 @@ internal static class WindowsUserPresenceQosPolicyFactory
 			Id = "power.disable-user-presence-qos",
 			Name = "Keep foreground QoS during unattended battery tests",
 			Description = "Device-wide request to disable foreground QoS reduction after user inactivity, intended for unattended tests on battery. Battery use and heat may increase. Only the selected Registry configuration is verified; effective QoS and a performance benefit are not verified.",
-			Classification = TweakClassification.Power | TweakClassification.Performance | TweakClassification.Heat,
-			Decision = ProductDecision.PrimaryControl,
-			Reversibility = Reversibility.Reversible,
+			Classification = TweakClassification.Experimental | TweakClassification.VersionSensitive,
+			Decision = ProductDecision.Advanced,
+			Reversibility = Reversibility.Simple,
 			RequiresRestart = false,
 			Evidence =
 			[

@@ -1,4 +1,5 @@
 using Molds.Core.Bios.Nvram;
+using Molds.Core.Domain;
 
 namespace Molds.Tests.Core;
 
@@ -38,5 +39,60 @@ public sealed class NvramTweakTests
         Assert.False(edited.IsComplete);
         Assert.Equal("Unreadable", NvramOffsetPolicy.Evaluate(Binding, "context-a", edited).State);
         Assert.Equal("Unreadable", NvramOffsetPolicy.Evaluate(Binding, "context-a", null).State);
+    }
+
+    private sealed class MemoryPort(byte[] stored) : INvramVariablePort
+    {
+        public byte[] Stored = stored;
+        public string ReadContextIdentity() => "context-a";
+        public NvramVariableSnapshot Read(NvramVariableId variable) =>
+            new(variable, NvramReadStatus.Readable, 7u, Convert.ToBase64String(Stored), NvramVariableSnapshot.Hash(Stored));
+        public NvramWriteResult Write(NvramVariableId variable, byte[] bytes, uint attributes)
+        {
+            Stored = (byte[])bytes.Clone();
+            return new NvramWriteResult(true, 0);
+        }
+    }
+
+    private static TweakExecutionContext Context() => new(Guid.NewGuid(), DateTimeOffset.UtcNow, new SystemProfile
+    {
+        OperatingSystem = "Windows", OperatingSystemVersion = new Version(10, 0, 26100), Architecture = "X64",
+        IsElevated = true, CpuName = "CPU", LogicalProcessorCount = 8, PhysicalMemoryBytes = 1UL << 34,
+    }, new Dictionary<string, string>());
+
+    [Fact]
+    public async Task Writes_only_the_bound_scalar_verifies_it_and_restores_the_full_original()
+    {
+        var port = new MemoryPort([9, 8, 0, 7]);
+        var tweak = new NvramVariableTweak(Binding, port, () => true);
+        var context = Context();
+
+        var detection = await tweak.DetectAsync(context, default);
+        Assert.Equal(Applicability.Applicable, detection.Applicability);
+        var backup = await tweak.CaptureBackupAsync(context, detection, default);
+        Assert.True((await tweak.ApplyAsync(context, detection, default)).Success);
+        Assert.Equal([9, 8, 1, 7], port.Stored);
+        Assert.True((await tweak.VerifyAsync(context, detection, default)).Success);
+
+        Assert.True((await tweak.RollbackAsync(context, backup, default)).Success);
+        Assert.Equal([9, 8, 0, 7], port.Stored);
+    }
+
+    [Fact]
+    public async Task Rollback_preserves_a_variable_changed_outside_its_receipt()
+    {
+        var port = new MemoryPort([9, 8, 0, 7]);
+        var tweak = new NvramVariableTweak(Binding, port, () => true);
+        var context = Context();
+        var detection = await tweak.DetectAsync(context, default);
+        var backup = await tweak.CaptureBackupAsync(context, detection, default);
+        await tweak.ApplyAsync(context, detection, default);
+        port.Stored = [5, 8, 1, 7];
+
+        var result = await tweak.RollbackAsync(context, backup, default);
+
+        Assert.False(result.Success);
+        Assert.True(result.BlockedBeforeMutation);
+        Assert.Equal([5, 8, 1, 7], port.Stored);
     }
 }
