@@ -1,4 +1,3 @@
-using Molds.Application.Diagnostics;
 using Molds.Core.Domain;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32;

@@ -3,7 +3,6 @@ using System.Security;
 using Microsoft.Win32;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Platform.Windows.Elevation;
 
 namespace Molds.Platform.Windows.Diagnostics;
 

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32.SafeHandles;
 using Molds.Core.Diagnostics;
-using Molds.Core.Diagnostics.Contracts;
-using Molds.Core.Results;
 
 namespace Molds.Platform.Windows.Diagnostics;
 

@@ -1,4 +1,3 @@
-using Molds.Application.Windows;
 
 namespace Molds.Platform.Windows.Diagnostics;
 

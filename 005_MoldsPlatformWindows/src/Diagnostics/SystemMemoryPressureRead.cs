@@ -6,8 +6,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using Microsoft.Win32;
 using Molds.Application;
-using Molds.Platform.Windows.NativePerformanceEngine;
-using Molds.Platform.Windows.SystemOperations;
 
 namespace Molds.Platform.Windows.Diagnostics;
 

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Molds.Platform.Responses;
 using Molds.Platform.Windows.Processes;
 using System.ComponentModel;
 using System.Globalization;

@@ -4,6 +4,18 @@ using Molds.Platform.Windows.Registry;
 
 namespace Molds.Platform.Windows.Input;
 
+/// <summary>
+/// One round trip of the transport probe: the named value (or "Logical" for the live tuple), its
+/// original and candidate text, whether the candidate was read back and whether the original was
+/// read back after the restore write.
+/// </summary>
+internal sealed record MouseTransportProbeStep(
+    string Name,
+    string Original,
+    string Candidate,
+    bool RoundTripVerified,
+    bool OriginalRestored);
+
 internal sealed record MouseTransportProbeResult(
     IReadOnlyList<MouseTransportProbeStep> Steps,
     bool FinalMatchesOriginal,
