@@ -38,5 +38,6 @@ public enum ProductAreaSection
     StorageAndCleanup = 25,
     HyperV = 26,
     Battery = 27,
-    DisplayGraphics = 28
+    DisplayGraphics = 28,
+    IntelGraphics = 29
 }

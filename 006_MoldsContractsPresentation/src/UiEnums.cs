@@ -46,7 +46,20 @@ public enum UiCategory
     InputAccuracy = 37,
     BackgroundActivity = 38,
     Maintenance = 39,
-    StartupBehavior = 40
+    StartupBehavior = 40,
+    Overview = 41,
+    Visibility = 42,
+    DisplayGraphics = 43,
+    HardwareSafety = 44,
+    Workspaces = 45,
+    MoldsPlus = 46,
+    DiagnosticPack = 47,
+    QualityGuardrails = 48,
+    Deliverables = 49,
+    NetworkQuality = 50,
+    Volume = 51,
+    HighPriority = 52,
+    VisualSmoothness = 53
 }
 
 /// <summary>

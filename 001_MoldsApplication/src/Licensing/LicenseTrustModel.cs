@@ -64,6 +64,9 @@ public static class LicenseKeyFormat
     }
 
     public static string? Normalize(string? key) => string.IsNullOrWhiteSpace(key) ? null : key.Trim().ToUpperInvariant();
+
+    /// <summary>True when the key has the shape of a Premium or Elite key (<see cref="TierOf"/> names a tier).</summary>
+    public static bool IsValid([System.Diagnostics.CodeAnalysis.NotNullWhen(true)] string? key) => key is not null && TierOf(key) is not null;
     /// <summary>
     /// Hashes the normalised key, so " mld-prem-..." and "MLD-PREM-..." give the same digest. Null
     /// or blank input hashes the empty string rather than throwing.

@@ -59,7 +59,8 @@ public sealed class DesktopBiosServices
             new WindowsBiosMachineContextSource(Profiles.GetAsync),
             WindowsBiosProviders.CreateReadOnly(),
             WindowsBiosProviders.DocumentedMappings,
-            FileBiosPlanStore.FromLayout(layout));
+            FileBiosPlanStore.FromLayout(layout),
+            BiosExecutionMode.Production);
     }
 
     /// <summary>Preview coordinator: simulated context/provider/store with up
@@ -79,8 +80,8 @@ public sealed class DesktopBiosServices
         // real filter, exactly as in production; of the eligible entries, up
         // to three low-risk ones the OEM interface can carry are simulated.
         BiosSettingEntry[] eligible = catalog.Entries
-            .Where(e => e.Recommendation == BiosRecommendation.Recommended && e.ConsideredChange is not null
-                        && e.ApplicationRoutes.Contains(BiosApplicationRoute.ManualFirmwareSetup)
+            .Where(e => e.Recommendation == BiosRecommendation.ConditionalOption && e.ConsideredChange is not null
+                        && e.ApplicationRoutes.Contains(BiosApplicationRoute.GuideUefi)
                         && BiosPlanAdmission.IsApplicable(
                             e, context.Context, out _))
             .ToArray();
@@ -88,7 +89,7 @@ public sealed class DesktopBiosServices
         // a subset of what production could plan; at most three are taken, in catalog order.
         BiosSettingEntry[] oemCandidates = eligible
             .Where(e => (int)BiosCatalogSearch.ConsideredRisk(e) <= 2
-                        && e.ApplicationRoutes.Contains(BiosApplicationRoute.OemSecureInterface))
+                        && e.ApplicationRoutes.Contains(BiosApplicationRoute.OemDocumented))
             .Take(3)
             .ToArray();
 
@@ -97,9 +98,9 @@ public sealed class DesktopBiosServices
         // "conflict" and "pending", stages with AcceptAll.
         var behavior = scenarioId switch
         {
-            "divergent" => SimulatedStageBehavior.VerifyLikeFirmware,
-            "partial" => SimulatedStageBehavior.Unsupported,
-            _ => SimulatedStageBehavior.AcceptAll
+            "divergent" => SimulatedStageBehavior.AcceptThenDiverge,
+            "partial" => SimulatedStageBehavior.Reject,
+            _ => SimulatedStageBehavior.Accept
         };
         for (var i = 0; i < oemCandidates.Length; i++)
         {
@@ -127,9 +128,9 @@ public sealed class DesktopBiosServices
             // part rather than as a whole.
             provider.Add(attributeName, current.ToUpperInvariant(), values.Select(v => v.Item2).ToArray(),
                 scenarioId == "partial" && i > 0
-                    ? SimulatedStageBehavior.AcceptAll
+                    ? SimulatedStageBehavior.Accept
                     : behavior,
-                appliedOnBoot: current.ToUpperInvariant());
+                divergeTo: current.ToUpperInvariant());
         }
 
         if (scenarioId is "guide" or "conflict")
@@ -150,7 +151,7 @@ public sealed class DesktopBiosServices
         }
 
         var coordinator = new BiosPlanCoordinator(
-            catalog, context, new[] { provider }, mappings, store, BiosExecutionMode.Ratified);
+            catalog, context, new[] { provider }, mappings, store, BiosExecutionMode.Simulation);
 
         // Scenario chains drive a real application plan through its lifecycle
         // by the simulated provider's rules alone, so pending/divergent/
@@ -158,7 +159,7 @@ public sealed class DesktopBiosServices
         if (scenarioId is "pending" or "divergent" or "partial" && oemCandidates.Length > 0)
         {
             var snapshot = await coordinator.RefreshAsync(false, cancellationToken).ConfigureAwait(false);
-            var draft = coordinator.CreateDraft(BiosApplicationRoute.OemSecureInterface, snapshot.Context, "simulated");
+            var draft = coordinator.CreateDraft(BiosApplicationRoute.OemDocumented, snapshot.Context, "simulated");
             foreach (var candidate in oemCandidates)
             {
                 // A candidate the snapshot reports nothing for is left out of the draft rather
@@ -172,7 +173,7 @@ public sealed class DesktopBiosServices
                 {
                     Entry = candidate,
                     Proposed = candidate.ConsideredChange!.To,
-                    Route = BiosApplicationRoute.OemSecureInterface,
+                    Route = BiosApplicationRoute.OemDocumented,
                     Capability = availability.Capability,
                     RiskAcknowledged = true
                 }, snapshot).Plan;

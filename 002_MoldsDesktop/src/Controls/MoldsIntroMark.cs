@@ -37,7 +37,7 @@ public sealed class MoldsIntroMark : FrameworkElement
     private static readonly Geometry TopBand = BrandGeometry.Parse("M5,7 L24,16.5 L43,7 L43,15 L24,24.5 L5,15 Z");
     private static readonly Geometry LowerBand = BrandGeometry.Parse("M5,19 L24,28.5 L43,19 L43,30 L35,41 L37,28 L24,36.5 L11,28 L13,41 L5,30 Z");
     private static readonly Geometry Silhouette = BrandGeometry.CreateSilhouette();
-    private static readonly IReadOnlyList<(Geometry Geometry, Color Color)> Facets = BrandGeometry.CreateFacets(reveal: false);
+    private static readonly IReadOnlyList<(Geometry Geometry, Color Color)> Facets = BrandGeometry.CreateFacets(forLightBackground: false);
     private static readonly Brush[] FacetBrushes = [.. Facets.Select(facet => (Brush)BrandGeometry.Frozen(facet.Color))];
     private static readonly Brush MonoBrush = BrandGeometry.Frozen(BrandGeometry.MonoOnDark);
     private static readonly (Geometry Geometry, double Left, double Right)[] Glyphs =

@@ -543,7 +543,7 @@ public sealed class MoldsIntroStage : FrameworkElement
         {
             // The factory decodes the key it was given rather than the outer locals, so the lambda
             // captures nothing and any thread building the same key builds the same pen.
-            Color light = packed / 10000 switch
+            Color light = (packed / 10000) switch
             {
                 0 => MoldsIntroMark.HotWhite,
                 1 => MoldsIntroMark.HotIce,

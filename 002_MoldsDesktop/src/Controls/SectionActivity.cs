@@ -77,7 +77,7 @@ public static class SectionActivity
     public static string? ExpansionKey(object? group) =>
         group is CollectionViewGroup { Name: { } name } items
         && items.Items.OfType<ViewModels.TweakCardViewModel>().FirstOrDefault() is { } card
-            ? $"{card.EvtenoPageCategory}/{name}"
+            ? $"{card.AdamPageCategory}/{name}"
             : null;
 
     public static void RestoreExpansion(ToggleButton toggle)

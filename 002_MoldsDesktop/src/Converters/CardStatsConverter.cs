@@ -19,7 +19,7 @@ public sealed class CardStatsConverter : IMultiValueConverter
         UiCategory.Volume,
         UiCategory.HighPriority,
         UiCategory.VisualSmoothness,
-        UiCategory.Networking,
+        UiCategory.Network,
     ];
 
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)

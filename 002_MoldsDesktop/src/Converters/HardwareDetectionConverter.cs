@@ -48,10 +48,10 @@ public sealed class HardwareDetectionConverter : IMultiValueConverter
     /// </summary>
     public static string? DetectionId(ProductAreaSection section) => section switch
     {
-        ProductAreaSection.Processor => "cpu",
-        ProductAreaSection.Memory => "memory",
-        ProductAreaSection.LoadingTime => "storage",
-        ProductAreaSection.Peripherals => "peripherals",
+        ProductAreaSection.HardwareCpu => "cpu",
+        ProductAreaSection.HardwareMemory => "memory",
+        ProductAreaSection.HardwareStorage => "storage",
+        ProductAreaSection.HardwarePeripherals => "peripherals",
         _ => null,
     };
 }

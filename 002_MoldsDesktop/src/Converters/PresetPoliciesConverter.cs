@@ -39,19 +39,19 @@ public sealed class PresetPoliciesConverter : IValueConverter
             return facts;
         }
 
-        // Any mode other than Ignore counts, so the facts follow the catalog enums rather than
+        // Any mode other than WindowsManaged counts, so the facts follow the catalog enums rather than
         // fixed text. A preset using all three axes yields five labels.
-        if (definition.CpuSetPolicyMode != GameModeCpuSetPolicyMode.Ignore)
+        if (definition.CpuSetPolicyMode != GameModeCpuSetPolicyMode.WindowsManaged)
         {
             facts.Add("Performance cores");
         }
 
-        if (definition.PowerPolicyMode != GameModePowerPolicyMode.Ignore)
+        if (definition.PowerPolicyMode != GameModePowerPolicyMode.WindowsManaged)
         {
             facts.Add("Plugged-in plan");
         }
 
-        if (definition.NetworkPolicyMode != GameModeNetworkPolicyMode.Ignore)
+        if (definition.NetworkPolicyMode != GameModeNetworkPolicyMode.WindowsManaged)
         {
             facts.Add("Traffic priority");
         }

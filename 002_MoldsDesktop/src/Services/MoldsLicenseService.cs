@@ -234,7 +234,7 @@ public sealed class MoldsLicenseService
         if (existing is { State: LicenseVaultState.Active, Record: { } other } && api is null)
         {
             var offline = LicenseCertificateCodec.Verify(LicenseCertificateCodec.FromJson(other.CertificateJson), _anchors, hardware.Digest, key, _now());
-            if (offline.Status == LicenseCertificateStatus.LicenseMismatch)
+            if (offline.Status == LicenseCertificateStatus.WrongKey)
             {
                 return Outcome(false, "This licence key doesn't match the licence activated on this PC.");
             }
@@ -515,7 +515,7 @@ public sealed class MoldsLicenseService
         // The cheap binding comparison runs before any signature work.
         if (!string.Equals(record.BoundHwidHash, hwid, StringComparison.OrdinalIgnoreCase))
         {
-            return new LicenseCertificateCheck(LicenseCertificateStatus.HwidMismatch, null, "The licence is bound to another PC.");
+            return new LicenseCertificateCheck(LicenseCertificateStatus.WrongMachine, null, "The licence is bound to another PC.");
         }
 
         var check = LicenseCertificateCodec.Verify(LicenseCertificateCodec.FromJson(record.CertificateJson), _anchors, hwid, record.FullLicenseKey, EffectiveNow(record));
@@ -528,13 +528,13 @@ public sealed class MoldsLicenseService
             && (record.FullOrderId is null
                 || !string.Equals(LicenseKeyFormat.OrderSha256(record.FullOrderId), orderIdSha256, StringComparison.OrdinalIgnoreCase)))
         {
-            return new LicenseCertificateCheck(LicenseCertificateStatus.LicenseMismatch, check.Payload, "The order saved on this PC doesn't match the licence.");
+            return new LicenseCertificateCheck(LicenseCertificateStatus.WrongKey, check.Payload, "The order saved on this PC doesn't match the licence.");
         }
 
         // The tier the record claims must be the tier the certificate holds.
         if (record.Tier is { } recordedTier && MoldsTiers.Parse(recordedTier) != check.Tier)
         {
-            return new LicenseCertificateCheck(LicenseCertificateStatus.TierMismatch, check.Payload, "The plan saved on this PC doesn't match the licence.");
+            return new LicenseCertificateCheck(LicenseCertificateStatus.WrongTier, check.Payload, "The plan saved on this PC doesn't match the licence.");
         }
 
         return check;
@@ -683,5 +683,3 @@ public sealed record MoldsLicenseServerNotice(string Status, string Message, Dat
         : Message;
 }
 
-/// <summary>Whether the stored PC licence is still usable for today's hardware signature.</summary>
-public sealed record MoldsHardwareCheck(bool Matches, string Message, MoldsHardwareIdentity CurrentHardware);

@@ -7,9 +7,9 @@ public sealed record MoldsLicenseSnapshot(
     MoldsLicenseStatus Status,
     LicensePayload? Payload,
     MoldsHardwareIdentity? Hardware,
-    string? FullLicenseKey,
-    string? FullOrderId,
-    string Message)
+    string? FullLicenseKey = null,
+    string? FullOrderId = null,
+    string Message = "")
 {
     public static MoldsLicenseSnapshot Checking { get; } = new(
         MoldsLicenseStatus.Checking,
@@ -25,7 +25,7 @@ public sealed record MoldsLicenseSnapshot(
     /// </summary>
     public MoldsTier Tier => Status is MoldsLicenseStatus.Active && CertificateTier is { } tier
         ? tier
-        : MoldsTier.None;
+        : MoldsTier.Free;
 
     public bool IsElite => Tier is MoldsTier.Elite;
 
@@ -54,11 +54,18 @@ public sealed record MoldsActivationOutcome(
     string Message,
     MoldsLicenseSnapshot Snapshot);
 
+
 /// <summary>
-/// Server records which server the change concerned, reported alongside the resulting snapshot.
+/// The licence of this PC in a window of its own: activation, the active licence, its key and the
+/// hardware passport. Its DataContext is the <see cref="ViewModels.AccountViewModel"/> that the
+/// shell's Account page also shows.
 /// </summary>
-public sealed record MoldsServerOutcome(
-    bool Success,
-    string Message,
-    MoldsLicenseSnapshot Snapshot,
-    Uri Server);
+public sealed partial class MoldsLicenseWindow : System.Windows.Window
+{
+    public MoldsLicenseWindow(ViewModels.AccountViewModel account)
+    {
+        ArgumentNullException.ThrowIfNull(account);
+        InitializeComponent();
+        DataContext = account;
+    }
+}

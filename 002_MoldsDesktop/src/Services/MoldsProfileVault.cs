@@ -25,6 +25,14 @@ public sealed record MoldsProfileMachine(
     string Windows);
 
 /// <summary>
+/// One tweak the profile lists: its id, and the title and page it showed under when exported.
+/// </summary>
+public sealed record MoldsProfileTweak(
+    string Id,
+    string Title,
+    string Category);
+
+/// <summary>
 /// Reads and writes the .moldsprofile interchange format.
 ///
 /// Everything arriving from a file is untrusted: it may be hand edited, truncated,

@@ -197,7 +197,7 @@ public static class MoldsTextTranslator
     /// </summary>
     private static bool OnUiThread(DependencyObject element)
     {
-        var application = Application.Current;
+        var application = System.Windows.Application.Current;
         // With no Application there is no UI dispatcher to compare against, so every element is
         // skipped.
         return application != null && element.Dispatcher == application.Dispatcher;
@@ -230,7 +230,7 @@ public static class MoldsTextTranslator
     /// </summary>
     private static void OnLanguageChanged()
     {
-        var application = Application.Current;
+        var application = System.Windows.Application.Current;
         if (application == null) return;
 
         if (MoldsLocalization.Instance.IsEnglish)

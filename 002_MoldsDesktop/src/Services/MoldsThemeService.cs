@@ -195,7 +195,7 @@ public sealed class MoldsThemeService
 
     public void Apply(MoldsTheme theme)
     {
-        var resources = _resources ?? Application.Current?.Resources;
+        var resources = _resources ?? System.Windows.Application.Current?.Resources;
         if (resources == null) return;
 
         // If Initialize was never called, the palette is snapshotted now, before the first write
@@ -231,7 +231,7 @@ public sealed class MoldsThemeService
     /// </summary>
     public Color CurrentAccent()
     {
-        var resources = _resources ?? Application.Current?.Resources;
+        var resources = _resources ?? System.Windows.Application.Current?.Resources;
         // If the resource is missing or not a solid brush, the catalogue accent for the current
         // theme is used instead.
         return resources?["AccentBrush"] is SolidColorBrush brush

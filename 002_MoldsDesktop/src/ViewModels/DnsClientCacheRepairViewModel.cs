@@ -65,6 +65,8 @@ public sealed partial class DnsClientCacheRepairViewModel : ObservableObject
     /// is looked up.
     /// </summary>
     public bool CanReadSavedResult => _visible && IsExpanded && !IsBusy && _coordinator is not null && HasSavedAttemptFromThisSession;
+    /// <summary>True once an attempt was prepared in this process, so its saved result can be read back.</summary>
+    public bool HasSavedAttemptFromThisSession => _lastAttemptId is not null;
     public bool IsBusy => _isBusy;
     public bool CanEditConsent => _visible && IsExpanded && !IsBusy && _reviewReady;
     public bool QualificationPending

@@ -70,12 +70,12 @@ public sealed class GeneralSafeActionHistoryItemViewModel
         Record.CanRestore &&
         Record.State is
             GeneralSafeActionHistoryState.RecoveryRequired or
-            GeneralSafeActionHistoryState.RestoreBlocked;
+            GeneralSafeActionHistoryState.RestoreRejected;
 
     public bool NeedsAttention =>
         Record.State is
             GeneralSafeActionHistoryState.RecoveryRequired or
-            GeneralSafeActionHistoryState.RestoreBlocked;
+            GeneralSafeActionHistoryState.RestoreRejected;
 
     /// <summary>
     /// The switch discard covers any state not listed here, so a new state reads as blocked before
@@ -86,18 +86,18 @@ public sealed class GeneralSafeActionHistoryItemViewModel
             ? $"{StoredConfigurationLabel} recovery needs review"
         : Record.State switch
         {
-            GeneralSafeActionHistoryState.VerifiedOwnedApply => "Applied and verified",
-            GeneralSafeActionHistoryState.ExactRestoreVerified => "Exact previous state restored",
-            GeneralSafeActionHistoryState.ExternallyDecided => "External change preserved",
-            GeneralSafeActionHistoryState.RestoreBlocked => "Restore blocked · retry available",
+            GeneralSafeActionHistoryState.Applied => "Applied and verified",
+            GeneralSafeActionHistoryState.Restored => "Exact previous state restored",
+            GeneralSafeActionHistoryState.ExternalChangePreserved => "External change preserved",
+            GeneralSafeActionHistoryState.RestoreRejected => "Restore blocked · retry available",
             GeneralSafeActionHistoryState.RecoveryRequired =>
-                Record.RestoreEligibility == GeneralSafeActionRestoreEligibility.RecoveryRequired
+                Record.RestoreEligibility == GeneralSafeActionRestoreEligibility.NoVerifiedBackup
                     ? "Recovery required · backup unavailable"
                     : "Recovery required · retry available",
             GeneralSafeActionHistoryState.Superseded => "Superseded by a newer transaction",
-            GeneralSafeActionHistoryState.ReappliedWithoutNewBackup => "Applied again · original kept in the earlier receipt",
-            GeneralSafeActionHistoryState.NoChange => "No change required",
-            GeneralSafeActionHistoryState.ApplyFailedFromRecordedOriginal => "Apply failed · original state restored",
+            GeneralSafeActionHistoryState.Reapplied => "Applied again · original kept in the earlier receipt",
+            GeneralSafeActionHistoryState.NoChangeRequired => "No change required",
+            GeneralSafeActionHistoryState.FailedAndRolledBack => "Apply failed · original state restored",
             _ => "Blocked before mutation"
         };
 
@@ -108,15 +108,15 @@ public sealed class GeneralSafeActionHistoryItemViewModel
     public string StatusColor =>
         Record.State switch
         {
-            GeneralSafeActionHistoryState.VerifiedOwnedApply => "#26BDF2",
-            GeneralSafeActionHistoryState.ExactRestoreVerified or
-                GeneralSafeActionHistoryState.ExternallyDecided => "#5CE1A6",
-            GeneralSafeActionHistoryState.RestoreBlocked or
+            GeneralSafeActionHistoryState.Applied => "#26BDF2",
+            GeneralSafeActionHistoryState.Restored or
+                GeneralSafeActionHistoryState.ExternalChangePreserved => "#5CE1A6",
+            GeneralSafeActionHistoryState.RestoreRejected or
                 GeneralSafeActionHistoryState.RecoveryRequired => "#F5C15D",
             GeneralSafeActionHistoryState.Superseded => "#9CA9BB",
-            GeneralSafeActionHistoryState.ReappliedWithoutNewBackup => "#26BDF2",
-            GeneralSafeActionHistoryState.NoChange => "#9CA9BB",
-            GeneralSafeActionHistoryState.ApplyFailedFromRecordedOriginal => "#5CE1A6",
+            GeneralSafeActionHistoryState.Reapplied => "#26BDF2",
+            GeneralSafeActionHistoryState.NoChangeRequired => "#9CA9BB",
+            GeneralSafeActionHistoryState.FailedAndRolledBack => "#5CE1A6",
             _ => "#9CA9BB"
         };
 
@@ -137,8 +137,8 @@ public sealed class GeneralSafeActionHistoryItemViewModel
     public string RestoreButtonLabel =>
         IsStoredRegistryConfiguration && Record.CanRestore
             ? $"{StoredConfigurationLabel} restore unavailable"
-            : Record.LatestRestore?.Status is RestoreStatus.PartiallyRestored or
-                  RestoreStatus.FailedUnchanged
+            : Record.LatestRestore?.Status is RestoreStatus.Failed or
+                  RestoreStatus.Rejected
                 ? "Retry exact restore"
                 : "Restore exact previous state";
 
@@ -147,33 +147,33 @@ public sealed class GeneralSafeActionHistoryItemViewModel
             ? $"Needs attention · {StoredConfigurationLabel} restore unavailable"
             : Record.State switch
             {
-                GeneralSafeActionHistoryState.VerifiedOwnedApply => "Changed by MOLDS · verified",
-                GeneralSafeActionHistoryState.ExactRestoreVerified => "Original restored",
-                GeneralSafeActionHistoryState.ExternallyDecided => "Changed outside MOLDS · that change was kept",
-                GeneralSafeActionHistoryState.RestoreBlocked => "Restore was blocked · you can try again",
+                GeneralSafeActionHistoryState.Applied => "Changed by MOLDS · verified",
+                GeneralSafeActionHistoryState.Restored => "Original restored",
+                GeneralSafeActionHistoryState.ExternalChangePreserved => "Changed outside MOLDS · that change was kept",
+                GeneralSafeActionHistoryState.RestoreRejected => "Restore was blocked · you can try again",
                 GeneralSafeActionHistoryState.RecoveryRequired =>
-                    Record.RestoreEligibility == GeneralSafeActionRestoreEligibility.RecoveryRequired
+                    Record.RestoreEligibility == GeneralSafeActionRestoreEligibility.NoVerifiedBackup
                         ? "Needs attention · no verified original saved"
                         : "Needs attention · restore can be retried",
                 GeneralSafeActionHistoryState.Superseded => "Replaced by a newer change",
-                GeneralSafeActionHistoryState.ReappliedWithoutNewBackup => "Applied again by MOLDS · your original stays saved",
-                GeneralSafeActionHistoryState.NoChange => "Already set · nothing was changed",
-                GeneralSafeActionHistoryState.ApplyFailedFromRecordedOriginal => "Didn't complete · original setting kept",
+                GeneralSafeActionHistoryState.Reapplied => "Applied again by MOLDS · your original stays saved",
+                GeneralSafeActionHistoryState.NoChangeRequired => "Already set · nothing was changed",
+                GeneralSafeActionHistoryState.FailedAndRolledBack => "Didn't complete · original setting kept",
                 _ => "Stopped before any change"
             };
 
     /// <summary>
-    /// ApplyFailedFromRecordedOriginal shares the restored tone because the original setting was
+    /// FailedAndRolledBack shares the restored tone because the original setting was
     /// put back.
     /// </summary>
     public string CustomerTone =>
         Record.State switch
         {
-            GeneralSafeActionHistoryState.VerifiedOwnedApply => "Owned",
-            GeneralSafeActionHistoryState.ExactRestoreVerified or
-                GeneralSafeActionHistoryState.ExternallyDecided or
-                GeneralSafeActionHistoryState.ApplyFailedFromRecordedOriginal => "Restored",
-            GeneralSafeActionHistoryState.RestoreBlocked or
+            GeneralSafeActionHistoryState.Applied => "Owned",
+            GeneralSafeActionHistoryState.Restored or
+                GeneralSafeActionHistoryState.ExternalChangePreserved or
+                GeneralSafeActionHistoryState.FailedAndRolledBack => "Restored",
+            GeneralSafeActionHistoryState.RestoreRejected or
                 GeneralSafeActionHistoryState.RecoveryRequired => "Attention",
             _ => "Neutral"
         };
@@ -183,19 +183,19 @@ public sealed class GeneralSafeActionHistoryItemViewModel
             ? $"Original saved · {StoredConfigurationLabel} restore unavailable"
         : Record.RestoreEligibility switch
         {
-            GeneralSafeActionRestoreEligibility.ExactBackupEligible => "Original saved · can be restored",
-            GeneralSafeActionRestoreEligibility.RestoreCompletedAfterExternalDecision => "Already restored",
-            GeneralSafeActionRestoreEligibility.NoWriteRequiredAfterExternalDecision => "Changed outside MOLDS · nothing to restore",
-            GeneralSafeActionRestoreEligibility.RestoreBlockedByNewerOwner => "A newer change owns this setting",
-            GeneralSafeActionRestoreEligibility.SupersededBySuccessfulNewerTransaction => "Original kept in the earlier change",
-            GeneralSafeActionRestoreEligibility.RecoveryRequired => "No verified original saved",
+            GeneralSafeActionRestoreEligibility.Eligible => "Original saved · can be restored",
+            GeneralSafeActionRestoreEligibility.AlreadyRestored => "Already restored",
+            GeneralSafeActionRestoreEligibility.ExternalChangePreserved => "Changed outside MOLDS · nothing to restore",
+            GeneralSafeActionRestoreEligibility.SupersededByNewerTransaction => "A newer change owns this setting",
+            GeneralSafeActionRestoreEligibility.OriginalKeptByEarlierTransaction => "Original kept in the earlier change",
+            GeneralSafeActionRestoreEligibility.NoVerifiedBackup => "No verified original saved",
             _ => "Nothing to restore"
         };
     public string CustomerRestoreLabel =>
         IsStoredRegistryConfiguration && Record.CanRestore
             ? $"{StoredConfigurationLabel} restore unavailable"
-        : Record.LatestRestore?.Status is RestoreStatus.PartiallyRestored or
-            RestoreStatus.FailedUnchanged
+        : Record.LatestRestore?.Status is RestoreStatus.Failed or
+            RestoreStatus.Rejected
             ? "Try restore again"
             : "Restore original";
     public string WhenLabel =>
@@ -210,10 +210,10 @@ public sealed class GeneralSafeActionHistoryItemViewModel
     {
         get
         {
-            // Requires both the verified state and a latest restore with Restored status;
+            // Requires both the verified state and a latest restore with Succeeded status;
             // otherwise the line falls back to the change time and eligibility.
-            if (Record.State == GeneralSafeActionHistoryState.ExactRestoreVerified &&
-                Record.LatestRestore is { Status: RestoreStatus.Restored } restore)
+            if (Record.State == GeneralSafeActionHistoryState.Restored &&
+                Record.LatestRestore is { Status: RestoreStatus.Succeeded } restore)
             {
                 var changedAt = Transaction.FinishedAtUtc.LocalDateTime;
                 var restoredAt = restore.FinishedAtUtc.LocalDateTime;
@@ -262,12 +262,12 @@ public sealed class GeneralSafeActionHistoryItemViewModel
             ? $"Original saved · {StoredConfigurationLabel} restore unavailable"
         : Record.RestoreEligibility switch
         {
-            GeneralSafeActionRestoreEligibility.ExactBackupEligible => "Exact backup eligible",
-            GeneralSafeActionRestoreEligibility.RestoreCompletedAfterExternalDecision => "Restore completed",
-            GeneralSafeActionRestoreEligibility.NoWriteRequiredAfterExternalDecision => "No write · external state kept",
-            GeneralSafeActionRestoreEligibility.RestoreBlockedByNewerOwner => "Restore unavailable · newer owner",
-            GeneralSafeActionRestoreEligibility.SupersededBySuccessfulNewerTransaction => "Restore runs from the earlier receipt",
-            GeneralSafeActionRestoreEligibility.RecoveryRequired => "Restore unavailable · no verified backup",
+            GeneralSafeActionRestoreEligibility.Eligible => "Exact backup eligible",
+            GeneralSafeActionRestoreEligibility.AlreadyRestored => "Restore completed",
+            GeneralSafeActionRestoreEligibility.ExternalChangePreserved => "No write · external state kept",
+            GeneralSafeActionRestoreEligibility.SupersededByNewerTransaction => "Restore unavailable · newer owner",
+            GeneralSafeActionRestoreEligibility.OriginalKeptByEarlierTransaction => "Restore runs from the earlier receipt",
+            GeneralSafeActionRestoreEligibility.NoVerifiedBackup => "Restore unavailable · no verified backup",
             _ => "Restore unavailable · no applied state"
         };
 

@@ -66,11 +66,11 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
 
     public string ClassificationLabel => Classification switch
     {
-        GpuOptimizationClassification.Recommended => "Recommended",
-        GpuOptimizationClassification.Optional => "Optional",
+        GpuOptimizationClassification.SafeAction => "Recommended",
+        GpuOptimizationClassification.Adaptive => "Optional",
         GpuOptimizationClassification.Diagnostic => "Diagnostic",
-        GpuOptimizationClassification.Experimental => "Advanced",
-        GpuOptimizationClassification.Critical => "Critical warning",
+        GpuOptimizationClassification.ExperimentalLab => "Advanced",
+        GpuOptimizationClassification.CriticalWarning => "Critical warning",
         _ => "Review"
     };
 
@@ -78,11 +78,11 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
 
     public string ClassificationColor => Classification switch
     {
-        GpuOptimizationClassification.Recommended => "#51D88A",
-        GpuOptimizationClassification.Optional => "#26BDF2",
+        GpuOptimizationClassification.SafeAction => "#51D88A",
+        GpuOptimizationClassification.Adaptive => "#26BDF2",
         GpuOptimizationClassification.Diagnostic => "#9A8CFF",
-        GpuOptimizationClassification.Experimental => "#F5C15D",
-        GpuOptimizationClassification.Critical => "#FF657A",
+        GpuOptimizationClassification.ExperimentalLab => "#F5C15D",
+        GpuOptimizationClassification.CriticalWarning => "#FF657A",
         _ => "#8798AC"
     };
 
@@ -92,10 +92,10 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
 
     public string RiskColor => Definition.Risk switch
     {
-        GpuOptimizationRisk.None => "#51D88A",
-        GpuOptimizationRisk.Low => "#26BDF2",
-        GpuOptimizationRisk.Elevated => "#F5C15D",
-        GpuOptimizationRisk.High => "#FF657A",
+        GpuOptimizationRisk.Low => "#51D88A",
+        GpuOptimizationRisk.Moderate => "#26BDF2",
+        GpuOptimizationRisk.High => "#F5C15D",
+        GpuOptimizationRisk.Critical => "#FF657A",
         _ => "#8798AC"
     };
 
@@ -188,7 +188,7 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
                 : !IsRegistryToggle
                     ? "Open the supported configuration surface and make the final choice per game, display or OEM profile."
                     : !IsEnabled
-                        ? (Classification == GpuOptimizationClassification.Experimental
+                        ? (Classification == GpuOptimizationClassification.ExperimentalLab
                             ? "Apply only as a measured, reversible experiment after reading the warning and preparing recovery."
                             : "Apply the audited reversible state, then verify the affected application or game.")
                         : !IsOwnedByMolds
@@ -197,10 +197,10 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
 
     public string ImpactLabel => Definition.Risk switch
     {
-        GpuOptimizationRisk.None => "Minimal system impact",
-        GpuOptimizationRisk.Low => "May affect performance or visuals",
-        GpuOptimizationRisk.Elevated => "May affect stability, heat or power",
-        GpuOptimizationRisk.High => "May affect security, thermals or compatibility",
+        GpuOptimizationRisk.Low => "Minimal system impact",
+        GpuOptimizationRisk.Moderate => "May affect performance or visuals",
+        GpuOptimizationRisk.High => "May affect stability, heat or power",
+        GpuOptimizationRisk.Critical => "May affect security, thermals or compatibility",
         _ => "Impact review required"
     };
 
@@ -218,7 +218,7 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
         ? "On-demand read only"
         : IsHagsRequest
             ? "Apply needs evidence"
-            : Definition.ActionKind == GpuOptimizationActionKind.GuidedConfiguration
+            : Definition.ActionKind == GpuOptimizationActionKind.NvidiaReflexGuide
                 ? "Game-specific instructions"
                 : (!IsRegistryToggle
                     ? (IsInformationOnly ? "Read-only explanation" : "Guided supported setting")
@@ -228,7 +228,7 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
         ? "Reads public GPU diagnostics only. No setting, error counter or performance limit is changed; observations do not grant mutation or restore ownership."
         : IsHagsRequest
             ? "This stored request leaves hardware support and effective scheduling unverified. New Apply is unavailable; any existing owned restore concerns only its saved Registry value."
-            : Definition.ActionKind == GpuOptimizationActionKind.GuidedConfiguration
+            : Definition.ActionKind == GpuOptimizationActionKind.NvidiaReflexGuide
                 ? "MOLDS opens instructions only. Configure Reflex in a supported game; no game setting or driver profile is changed or owned by this card."
                 : !IsRegistryToggle
                     ? (IsCriticalWarning
@@ -364,7 +364,7 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
                 ? "Active outside MOLDS — no owned restore point is available."
                 : HasWarning
                     ? Warning
-                    : (Definition.Risk is GpuOptimizationRisk.High or GpuOptimizationRisk.Elevated
+                    : (Definition.Risk is GpuOptimizationRisk.Critical or GpuOptimizationRisk.High
                         ? "High-impact GPU change — review compatibility before applying."
                         : (!string.IsNullOrWhiteSpace(RestartLabel) && !RestartLabel.Equals("No restart", StringComparison.OrdinalIgnoreCase)
                             ? RestartLabel
@@ -377,20 +377,20 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
     public string InlineNoticeColor => !IsAvailable || IsCriticalWarning
         ? "#FF657A"
         : (IsRegistryToggle && IsEnabled && !IsOwnedByMolds ||
-           Definition.Risk is GpuOptimizationRisk.High or GpuOptimizationRisk.Elevated ||
-           Classification == GpuOptimizationClassification.Experimental)
+           Definition.Risk is GpuOptimizationRisk.Critical or GpuOptimizationRisk.High ||
+           Classification == GpuOptimizationClassification.ExperimentalLab)
             ? "#F5C15D"
             : "#8798AC";
-    public bool ShowsAdamWarning => Definition.Risk is GpuOptimizationRisk.High or GpuOptimizationRisk.Elevated ||
-        Classification == GpuOptimizationClassification.Experimental ||
+    public bool ShowsAdamWarning => Definition.Risk is GpuOptimizationRisk.Critical or GpuOptimizationRisk.High ||
+        Classification == GpuOptimizationClassification.ExperimentalLab ||
         IsCriticalWarning;
     /// <summary>
     /// Risk is checked before classification, so a high-risk experimental card gets the
     /// compatibility title. A card that only has a critical warning gets "What this affects".
     /// </summary>
-    public string AdamWarningTitle => Definition.Risk is GpuOptimizationRisk.High or GpuOptimizationRisk.Elevated
+    public string AdamWarningTitle => Definition.Risk is GpuOptimizationRisk.Critical or GpuOptimizationRisk.High
         ? "GPU compatibility warning"
-        : (Classification == GpuOptimizationClassification.Experimental
+        : (Classification == GpuOptimizationClassification.ExperimentalLab
             ? "Experimental GPU control"
             : "What this affects");
     /// <summary>
@@ -401,11 +401,11 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
         ? Warning
         : (IsCriticalWarning
             ? "This control crosses a security, thermal, or compatibility boundary."
-            : (Definition.Risk == GpuOptimizationRisk.High
+            : (Definition.Risk == GpuOptimizationRisk.Critical
                 ? "This GPU change can materially affect security, thermals, stability, or compatibility."
-                : (Definition.Risk == GpuOptimizationRisk.Elevated
+                : (Definition.Risk == GpuOptimizationRisk.High
                     ? "This GPU change can affect stability, heat, power use, or driver compatibility."
-                    : (Classification == GpuOptimizationClassification.Experimental
+                    : (Classification == GpuOptimizationClassification.ExperimentalLab
                         ? "This is an experimental GPU control. Keep it only after repeatable A/B validation."
                         : string.Empty))));
     public bool HasAdamAvailabilityNote => !string.IsNullOrWhiteSpace(AdamAvailabilityText);
@@ -443,7 +443,7 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
                 return "Services";
             }
 
-            return Classification is GpuOptimizationClassification.Diagnostic or GpuOptimizationClassification.Experimental or GpuOptimizationClassification.Critical
+            return Classification is GpuOptimizationClassification.Diagnostic or GpuOptimizationClassification.ExperimentalLab or GpuOptimizationClassification.CriticalWarning
                 ? "Advanced"
                 : "General";
         }
@@ -494,7 +494,7 @@ public sealed class GpuOptimizationCardViewModel : ObservableObject
     /// </summary>
     public string AppliedLabel => Definition.IsEvidenceGatedDriverExperiment
         ? "Stored configuration"
-        : (Classification == GpuOptimizationClassification.Experimental
+        : (Classification == GpuOptimizationClassification.ExperimentalLab
             ? "Applied"
             : "Optimized");
     /// <summary>

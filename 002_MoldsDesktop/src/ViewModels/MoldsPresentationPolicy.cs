@@ -242,10 +242,10 @@ internal static class MoldsPresentationPolicy
         }
 
         // The segment is lower-cased, so "molds.Privacy.x" maps like "molds.privacy.x". "basic"
-        // maps to the Service page, not Services.
+        // maps to the Basic page, not Services.
         return parts[1].ToLowerInvariant() switch
         {
-            "basic" => UiCategory.Service,
+            "basic" => UiCategory.Basic,
             "privacy" => UiCategory.Privacy,
             "power" => UiCategory.Power,
             "network" => UiCategory.Network,
@@ -313,15 +313,15 @@ internal static class MoldsPresentationPolicy
         ProductAreaSection? section) =>
         section switch
         {
-            ProductAreaSection.CentralProcessing when CpuIdleGroup.Contains(id) => (CpuIdleGroupLabel, 0),
-            ProductAreaSection.CentralProcessing when CpuKernelGroup.Contains(id) => (CpuKernelGroupLabel, 2),
-            ProductAreaSection.CentralProcessing => (CpuSchedulingGroupLabel, 1),
-            ProductAreaSection.Intel when IntelInterruptGroup.Contains(id) => (IntelInterruptGroupLabel, 0),
-            ProductAreaSection.Intel when IntelPowerGroup.Contains(id) => (IntelPowerGroupLabel, 2),
-            ProductAreaSection.Intel => (IntelDisplayGroupLabel, 1),
-            ProductAreaSection.Memory => ("Memory", 0),
-            ProductAreaSection.Storage => ("Storage", 1),
-            ProductAreaSection.Peripherals => ("Peripherals", 2),
+            ProductAreaSection.HardwareCpu when CpuIdleGroup.Contains(id) => (CpuIdleGroupLabel, 0),
+            ProductAreaSection.HardwareCpu when CpuKernelGroup.Contains(id) => (CpuKernelGroupLabel, 2),
+            ProductAreaSection.HardwareCpu => (CpuSchedulingGroupLabel, 1),
+            ProductAreaSection.IntelGraphics when IntelInterruptGroup.Contains(id) => (IntelInterruptGroupLabel, 0),
+            ProductAreaSection.IntelGraphics when IntelPowerGroup.Contains(id) => (IntelPowerGroupLabel, 2),
+            ProductAreaSection.IntelGraphics => (IntelDisplayGroupLabel, 1),
+            ProductAreaSection.HardwareMemory => ("Memory", 0),
+            ProductAreaSection.HardwareStorage => ("Storage", 1),
+            ProductAreaSection.HardwarePeripherals => ("Peripherals", 2),
             _ => ("Settings", 0),
         };
 
@@ -373,19 +373,19 @@ internal static class MoldsPresentationPolicy
             UiCategory.Apps when normalized.StartsWith("apps.steam.", StringComparison.Ordinal) => ("Steam", 7),
             UiCategory.Apps when normalized.StartsWith("apps.obs.", StringComparison.Ordinal) => ("OBS Studio", 8),
             UiCategory.Apps when normalized.StartsWith("apps.streamlabs.", StringComparison.Ordinal) => ("Streamlabs", 9),
-            UiCategory.Service when normalized.Contains("driver-wu") || normalized.Contains("auto-updates")
+            UiCategory.Basic when normalized.Contains("driver-wu") || normalized.Contains("auto-updates")
                 || normalized.Contains("store-autodownload") => ("Updates", 1),
-            UiCategory.Service when normalized.Contains("mouse") || normalized.Contains("menu-delay")
+            UiCategory.Basic when normalized.Contains("mouse") || normalized.Contains("menu-delay")
                 || normalized.Contains("desktop-switch") || normalized.Contains("audio-duck") => ("Responsiveness", 2),
-            UiCategory.Service when normalized == "background.restrict-store-background-activity"
+            UiCategory.Basic when normalized == "background.restrict-store-background-activity"
                 || normalized.Contains("background-app") || normalized.Contains("news-interests")
                 || normalized.Contains("onedrive") => ("Background Apps", 3),
-            UiCategory.Service when normalized.Contains("maintenance") || normalized.Contains("sleep-study") => ("Maintenance & Reporting", 4),
-            UiCategory.Service when normalized.Contains("accessibility")
+            UiCategory.Basic when normalized.Contains("maintenance") || normalized.Contains("sleep-study") => ("Maintenance & Reporting", 4),
+            UiCategory.Basic when normalized.Contains("accessibility")
                 || normalized is "background.disable-content-suggestions"
                     or "background.disable-automatic-storage-sense"
                     or "background.disable-toast-notifications" => ("Convenience", 5),
-            UiCategory.Service => ("Gaming", 0),
+            UiCategory.Basic => ("Gaming", 0),
             UiCategory.Privacy when IsCapabilityConsent(normalized) => ("App Permissions", 5),
             UiCategory.Privacy when normalized is "privacy.disable-activity-feed"
                 or "privacy.disable-timeline-sync"
@@ -1542,15 +1542,15 @@ internal static class MoldsPresentationPolicy
         ["privacy.advanced-telemetry.diagnostic-limits"] = (UiCategory.Privacy, 60, null, null),
         ["privacy.disable-settings-online-tips"] = (UiCategory.Privacy, 61, "Disable Settings Online Tips (Settings only)", null),
         ["privacy.disable-find-my-device-policy"] = (UiCategory.Privacy, 62, null, null),
-        ["background.disable-content-suggestions"] = (UiCategory.Service, 16, "Disable Windows Tips (4 Preferences)", null),
-        ["background.disable-automatic-storage-sense"] = (UiCategory.Service, 17, null, null),
-        ["background.disable-toast-notifications"] = (UiCategory.Service, 18, null, null),
-        ["gaming.disable-controller-gamebar-launch"] = (UiCategory.Service, 19, null, null),
-        ["background.restrict-store-background-activity"] = (UiCategory.Service, 9, "Restrict Background Apps", "Sets the background-app default policy to Force Deny. Per-app overrides still apply; actual app activity is not verified."),
-        ["gaming.disable-game-capture"] = (UiCategory.Service, 0, "Disable Windows game capture", "Turns off selected Windows game-capture preferences. Game Bar remains installed."),
-        ["gaming.enable-game-mode"] = (UiCategory.Service, 1, null, null),
-        ["input.windows-mouse-acceleration"] = (UiCategory.Service, 2, "Disable Mouse Acceleration", "Turns off Enhance pointer precision: the live Windows mouse parameters and three stored pointer preferences are set to 0. Raw-input games may already ignore it; Restore returns the saved originals."),
-        ["input.suppress-accessibility-shortcuts"] = (UiCategory.Service, 15, "Disable Accessibility Shortcut Prompts", "Stops Sticky, Filter and Toggle Keys shortcut prompts without disabling accessibility features already in use."),
+        ["background.disable-content-suggestions"] = (UiCategory.Basic, 16, "Disable Windows Tips (4 Preferences)", null),
+        ["background.disable-automatic-storage-sense"] = (UiCategory.Basic, 17, null, null),
+        ["background.disable-toast-notifications"] = (UiCategory.Basic, 18, null, null),
+        ["gaming.disable-controller-gamebar-launch"] = (UiCategory.Basic, 19, null, null),
+        ["background.restrict-store-background-activity"] = (UiCategory.Basic, 9, "Restrict Background Apps", "Sets the background-app default policy to Force Deny. Per-app overrides still apply; actual app activity is not verified."),
+        ["gaming.disable-game-capture"] = (UiCategory.Basic, 0, "Disable Windows game capture", "Turns off selected Windows game-capture preferences. Game Bar remains installed."),
+        ["gaming.enable-game-mode"] = (UiCategory.Basic, 1, null, null),
+        ["input.windows-mouse-acceleration"] = (UiCategory.Basic, 2, "Disable Mouse Acceleration", "Turns off Enhance pointer precision: the live Windows mouse parameters and three stored pointer preferences are set to 0. Raw-input games may already ignore it; Restore returns the saved originals."),
+        ["input.suppress-accessibility-shortcuts"] = (UiCategory.Basic, 15, "Disable Accessibility Shortcut Prompts", "Stops Sticky, Filter and Toggle Keys shortcut prompts without disabling accessibility features already in use."),
         ["qol.classic-alt-tab"] = (UiCategory.Appearance, 3, "Restore Classic Alt+Tab Style", "Sets the legacy Alt+Tab compatibility preference; the visible switcher is not verified."),
         ["qol.hide-task-view-button"] = (UiCategory.Appearance, 17, null, null),
         ["qol.disable-taskbar-app-flashing"] = (UiCategory.Appearance, 18, null, null),

@@ -19,7 +19,7 @@ public static class MoldsTierPolicy
     /// </summary>
     public const string PowerTimerSectionLabel = "Advanced";
     /// <summary>
-    /// Both labels are compared with ordinal ==, so the text must match GetSection's Section
+    /// Both labels are compared with ordinal ==, so the text must match GetSection's Label
     /// exactly, case included.
     /// </summary>
     public const string NetworkAdapterSectionLabel = "Network adapter";
@@ -62,7 +62,7 @@ public static class MoldsTierPolicy
         // Premium.
         return page switch
         {
-            UiCategory.Input or UiCategory.Network
+            UiCategory.InputAndUsb or UiCategory.Network
                 or UiCategory.UsefulPrograms or UiCategory.Profiles or UiCategory.DisplayGraphics
                 or UiCategory.DiagnosticPack or UiCategory.HardwareSafety
                 or UiCategory.QualityGuardrails or UiCategory.Deliverables
@@ -70,9 +70,9 @@ public static class MoldsTierPolicy
             UiCategory.Power
                 when string.Equals(id, PerformancePowerPlanId, StringComparison.OrdinalIgnoreCase)
                     || id.Contains("nvme", StringComparison.OrdinalIgnoreCase)
-                    || MoldsPresentationPolicy.GetSection(id, page).Section == PowerTimerSectionLabel
+                    || MoldsPresentationPolicy.GetSection(id, page).Label == PowerTimerSectionLabel
                 => MoldsTier.Elite,
-            UiCategory.NetworkQuality when MoldsPresentationPolicy.GetSection(id, page).Section
+            UiCategory.NetworkQuality when MoldsPresentationPolicy.GetSection(id, page).Label
                     == NetworkAdapterSectionLabel
                 => MoldsTier.Elite,
             _ => MoldsTier.Premium
@@ -80,13 +80,14 @@ public static class MoldsTierPolicy
     }
 
     /// <summary>
-    /// True for the CPU, GPU, G-Sync, graphics and hardware sections, which always
-    /// require Elite.
+    /// True for the CPU, GPU, graphics (display and Intel) and other hardware sections, which
+    /// always require Elite.
     /// </summary>
     public static bool IsHardwareSection(ProductAreaSection? section) =>
-        section is ProductAreaSection.Cpu or ProductAreaSection.Gpu
-        or ProductAreaSection.GSync or ProductAreaSection.Graphics
-        or ProductAreaSection.Hardware;
+        section is ProductAreaSection.HardwareCpu or ProductAreaSection.HardwareGpu
+        or ProductAreaSection.DisplayGraphics or ProductAreaSection.IntelGraphics
+        or ProductAreaSection.HardwareMemory or ProductAreaSection.HardwarePeripherals
+        or ProductAreaSection.HardwareStorage;
 
     /// <summary>
     /// The tweak ids a free customer may use without Elite.

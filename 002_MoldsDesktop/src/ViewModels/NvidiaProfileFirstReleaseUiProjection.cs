@@ -38,14 +38,14 @@ internal static class NvidiaProfileFirstReleaseUiProjection
 
         var policy = NvidiaProfileFirstReleaseAvailability.Policy;
         var smart = NvidiaProfileFirstReleaseAvailability.GetDescriptor(NvidiaProfilePublicMode.Smart);
-        var restore = NvidiaProfileFirstReleaseAvailability.GetDescriptor(NvidiaProfilePublicMode.RestoreOriginal);
-        var maxDescriptor = NvidiaProfileFirstReleaseAvailability.GetDescriptor(NvidiaProfilePublicMode.MaximumPerformance);
+        var restore = NvidiaProfileFirstReleaseAvailability.GetDescriptor(NvidiaProfilePublicMode.Off);
+        var maxDescriptor = NvidiaProfileFirstReleaseAvailability.GetDescriptor(NvidiaProfilePublicMode.Maximum);
         // The Maximum card is available precisely when its v3 descriptor is visible,
         // selectable and customer-authorized (the fail-closed card state).
         var maximumCardAvailable = maxDescriptor.Visible
             && maxDescriptor.Selectable
             && maxDescriptor.CustomerApplyAuthorized
-            && maxDescriptor.Availability == NvidiaProfileModeAvailability.AvailableV3;
+            && maxDescriptor.Availability == NvidiaProfileModeAvailability.AvailableThroughBaseProfileSettings;
         var maximumEnabled = maximumCardAvailable
             && hasNvidiaGpu
             && !operationBusy
@@ -80,7 +80,7 @@ internal static class NvidiaProfileFirstReleaseUiProjection
             && smart.Visible
             && smart.Selectable
             && smart.CustomerApplyAuthorized
-            && detection.Status == NvidiaFirstReleaseProfileDetectionStatus.ReadOnlyReady
+            && detection.Status == NvidiaFirstReleaseProfileDetectionStatus.OriginalUnowned
             && !detection.IsMoldsOwned
             && !detection.IsSmartOwnedActive
             && detection.ActiveSmartPlanId is null
@@ -91,11 +91,11 @@ internal static class NvidiaProfileFirstReleaseUiProjection
         // yields false, so restore stays blocked there.
         var restoreVisibleForCurrentState = detection.Status switch
         {
-            NvidiaFirstReleaseProfileDetectionStatus.OwnedProfileMatches
+            NvidiaFirstReleaseProfileDetectionStatus.SmartActiveRestorable
                 => detection.IsMoldsOwned && detection.IsSmartOwnedActive
-                    && detection.ActiveSmartPlanId is NvidiaProfilePlanId.Smart or NvidiaProfilePlanId.SmartReassert
+                    && detection.ActiveSmartPlanId is NvidiaProfilePlanId.SmartDesktop or NvidiaProfilePlanId.SmartLaptop
                     && !detection.RequiresRestoreBeforeSmart,
-            NvidiaFirstReleaseProfileDetectionStatus.ExternalProfileHasPreviousMoldsProfile
+            NvidiaFirstReleaseProfileDetectionStatus.LegacyActiveRestorable
                 => detection.IsMoldsOwned && !detection.IsSmartOwnedActive
                     && detection.ActiveSmartPlanId is null
                     && detection.RequiresRestoreBeforeSmart,
@@ -113,32 +113,32 @@ internal static class NvidiaProfileFirstReleaseUiProjection
         // authorization, so unknown results never unlock an action.
         var (overall, message, off, smartStatus) = detection.Status switch
         {
-            NvidiaFirstReleaseProfileDetectionStatus.ReadOnlyReady => (
+            NvidiaFirstReleaseProfileDetectionStatus.OriginalUnowned => (
                 "OFF / Original · Current",
                 "No MOLDS-owned NVIDIA profile is active.",
                 "Current · No MOLDS ownership",
                 "Ready to review"),
-            NvidiaFirstReleaseProfileDetectionStatus.ExternalProfileAlreadyMatchesSmart => (
+            NvidiaFirstReleaseProfileDetectionStatus.SmartMatchedExternally => (
                 "OFF / Original · Current",
                 "The approved SMART value is already matched externally. MOLDS did not create ownership or a Restore Original point.",
                 "Current · No MOLDS ownership",
                 "Already matched externally"),
-            NvidiaFirstReleaseProfileDetectionStatus.ExternalProfileHasPreviousMoldsProfile => (
+            NvidiaFirstReleaseProfileDetectionStatus.LegacyActiveRestorable => (
                 "Previous MOLDS NVIDIA profile",
                 "Previous MOLDS NVIDIA profile · Restore Original required before SMART can be applied.",
                 "Restore Original available",
                 "Restore Original required"),
-            NvidiaFirstReleaseProfileDetectionStatus.OwnedProfileMatches => (
+            NvidiaFirstReleaseProfileDetectionStatus.SmartActiveRestorable => (
                 "SMART · Current",
                 "The exact MOLDS-owned SMART state is active and Restore Original is available.",
                 "Restore Original available",
                 "Current · MOLDS-owned"),
-            NvidiaFirstReleaseProfileDetectionStatus.OwnedProfileOrProvenanceChanged => (
+            NvidiaFirstReleaseProfileDetectionStatus.ChangedExternally => (
                 "Changed externally",
                 "The NVIDIA global profile no longer matches the state MOLDS applied. Automatic actions are blocked to protect the newer state.",
                 "Automatic restore blocked",
                 "Unavailable while state differs"),
-            NvidiaFirstReleaseProfileDetectionStatus.OwnershipIndeterminateOrRecoveryRequired => (
+            NvidiaFirstReleaseProfileDetectionStatus.RecoveryRequired => (
                 "Recovery review required",
                 "Protected NVIDIA ownership is incomplete or inconsistent. Use Restore Center or the accepted recovery path before another profile action.",
                 "Recovery review required",
@@ -173,7 +173,7 @@ internal static class NvidiaProfileFirstReleaseUiProjection
             ? "Review and apply"
             : isSmartSelected
                 ? "Current"
-                : detection.Status == NvidiaFirstReleaseProfileDetectionStatus.ExternalProfileAlreadyMatchesSmart
+                : detection.Status == NvidiaFirstReleaseProfileDetectionStatus.SmartMatchedExternally
                     ? "Already matched"
                     : detection.RequiresRestoreBeforeSmart ? "Restore first" : "Unavailable";
 
@@ -181,8 +181,8 @@ internal static class NvidiaProfileFirstReleaseUiProjection
         // ownership. These are the two statuses whose message points to recovery rather than to an
         // action.
         var showRecoveryWarning = detection.Status
-            is NvidiaFirstReleaseProfileDetectionStatus.OwnedProfileOrProvenanceChanged
-            or NvidiaFirstReleaseProfileDetectionStatus.OwnershipIndeterminateOrRecoveryRequired;
+            is NvidiaFirstReleaseProfileDetectionStatus.ChangedExternally
+            or NvidiaFirstReleaseProfileDetectionStatus.RecoveryRequired;
 
         return new NvidiaProfileFirstReleaseUiState(
             selectedMode,
@@ -215,19 +215,19 @@ internal static class NvidiaProfileFirstReleaseUiProjection
 
         // An external SMART match still counts as Off, because MOLDS holds no ownership or restore
         // point for it.
-        if (detection.Status is NvidiaFirstReleaseProfileDetectionStatus.ReadOnlyReady
-            or NvidiaFirstReleaseProfileDetectionStatus.ExternalProfileAlreadyMatchesSmart)
+        if (detection.Status is NvidiaFirstReleaseProfileDetectionStatus.OriginalUnowned
+            or NvidiaFirstReleaseProfileDetectionStatus.SmartMatchedExternally)
         {
             return NvidiaProfileUiSelectedMode.Off;
         }
 
-        // The `is Smart or SmartReassert` pattern binds only to ActiveSmartPlanId, so either plan
+        // The `is SmartDesktop or SmartLaptop` pattern binds only to ActiveSmartPlanId, so either plan
         // id counts as SMART. Any other combination, such as a changed or previous-profile state,
         // leaves no mode selected.
-        var activeSmart = detection.Status == NvidiaFirstReleaseProfileDetectionStatus.OwnedProfileMatches
+        var activeSmart = detection.Status == NvidiaFirstReleaseProfileDetectionStatus.SmartActiveRestorable
             && detection.IsMoldsOwned
             && detection.IsSmartOwnedActive
-            && detection.ActiveSmartPlanId is NvidiaProfilePlanId.Smart or NvidiaProfilePlanId.SmartReassert;
+            && detection.ActiveSmartPlanId is NvidiaProfilePlanId.SmartDesktop or NvidiaProfilePlanId.SmartLaptop;
         return activeSmart
             ? NvidiaProfileUiSelectedMode.Smart
             : null;

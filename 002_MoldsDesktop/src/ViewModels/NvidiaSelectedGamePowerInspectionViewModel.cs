@@ -122,9 +122,9 @@ public sealed class NvidiaSelectedGamePowerInspectionViewModel : ObservableObjec
         catch (System.Exception)
         {
             if (generation != _generation) return;
-            // Any reader failure is shown as an Unsupported observation with an empty id instead
+            // Any reader failure is shown as an Unavailable observation with an empty id instead
             // of propagating.
-            _inspection = _factory.Create(new(System.Guid.Empty, default, default, NvidiaSelectedGamePowerReadStatus.Unsupported, null, null, null));
+            _inspection = _factory.Create(new(System.Guid.Empty, default, default, NvidiaSelectedGamePowerReadStatus.Unavailable, null, null, null));
             _statusOverride = null;
             NotifyInspection();
         }
@@ -140,9 +140,9 @@ public sealed class NvidiaSelectedGamePowerInspectionViewModel : ObservableObjec
     }
 
     /// <summary>
-    /// Blank path reports AwaitingSelection; otherwise the factory's neutral state.
+    /// Blank path reports SelectionRequired; otherwise the factory's neutral state.
     /// </summary>
-    private NvidiaSelectedGamePowerInspectionContract EmptyInspection() => string.IsNullOrWhiteSpace(_executablePath) ? _factory.Create(new(System.Guid.Empty, default, default, NvidiaSelectedGamePowerReadStatus.AwaitingSelection, null, null, null)) : _factory.Create(null);
+    private NvidiaSelectedGamePowerInspectionContract EmptyInspection() => string.IsNullOrWhiteSpace(_executablePath) ? _factory.Create(new(System.Guid.Empty, default, default, NvidiaSelectedGamePowerReadStatus.SelectionRequired, null, null, null)) : _factory.Create(null);
 
     private void NotifyInspection()
     {

@@ -25,13 +25,13 @@ public ObsConfigurationSelection Selection { get => _selection; set { if (!Enum.
 /// option's setter takes over.
 /// </summary>
 public bool IsStandardUserConfigurationSelected { get => Selection == ObsConfigurationSelection.StandardUserConfiguration; set { if (value) Selection = ObsConfigurationSelection.StandardUserConfiguration; } }
-public bool IsPortableOrCustomSelected { get => Selection == ObsConfigurationSelection.PortableOrCustomRoot; set { if (value) Selection = ObsConfigurationSelection.PortableOrCustomRoot; } }
+public bool IsPortableOrCustomSelected { get => Selection == ObsConfigurationSelection.PortableOrCustom; set { if (value) Selection = ObsConfigurationSelection.PortableOrCustom; } }
 public bool IncludeLocaleRequirements { get => _includeLocaleRequirements; set { if (SetProperty(ref _includeLocaleRequirements, value)) Invalidate(); } }
 /// <summary>
 /// Fields are set directly so Invalidate runs once, then every dependent property is raised by
 /// hand.
 /// </summary>
-public void Reset() { _selection = ObsConfigurationSelection.None; _includeLocaleRequirements = false; Invalidate(); OnPropertyChanged(nameof(Selection)); OnPropertyChanged(nameof(IncludeLocaleRequirements)); OnPropertyChanged(nameof(IsStandardUserConfigurationSelected)); OnPropertyChanged(nameof(IsPortableOrCustomSelected)); }
+public void Reset() { _selection = ObsConfigurationSelection.Unselected; _includeLocaleRequirements = false; Invalidate(); OnPropertyChanged(nameof(Selection)); OnPropertyChanged(nameof(IncludeLocaleRequirements)); OnPropertyChanged(nameof(IsStandardUserConfigurationSelected)); OnPropertyChanged(nameof(IsPortableOrCustomSelected)); }
 /// <summary>
 /// Generation bump makes any in-flight result stale; if cancellation throws, the message says the
 /// old result will be discarded.

@@ -19,12 +19,12 @@ internal sealed record StoredRegistryApplyPresentation(
 {
     /// <summary>
     /// True when the apply was not blocked, its transaction was persisted with
-    /// the Applied status, and no immediate restore followed.
+    /// the Succeeded status, and no immediate restore followed.
     /// </summary>
     internal bool AppliedAndRecorded =>
         !HasBlockReason
        && TransactionPersisted
-       && Transaction?.Status == Molds.Core.Domain.TransactionStatus.Applied
+       && Transaction?.Status == Molds.Core.Domain.TransactionStatus.Succeeded
        && ImmediateRestore is null;
 }
 
@@ -40,14 +40,14 @@ internal sealed record StoredRegistryRestorePresentation(
 {
     /// <summary>
     /// True only when the restore was not blocked, its report was persisted, and the report's
-    /// status is Restored. Restore is declared non-nullable, but the null-conditional access makes
+    /// status is Succeeded. Restore is declared non-nullable, but the null-conditional access makes
     /// a null report yield false instead of throwing. Unlike AppliedAndRecorded, a persisted report
     /// with any other status, such as a partial or failed restore, does not count as recorded
     /// success, so callers that key follow-up work on this flag skip it for those outcomes.
     /// </summary>
     internal bool RestoredAndRecorded => !HasBlockReason
         && ReportPersisted
-        && Restore?.Status == Molds.Core.Domain.RestoreStatus.Restored;
+        && Restore?.Status == Molds.Core.Domain.RestoreStatus.Succeeded;
 }
 
 /// <summary>

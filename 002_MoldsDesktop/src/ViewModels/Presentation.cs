@@ -111,12 +111,12 @@ public static class AppSuiteMembers
 
         // The checks run in this order, so a card whose detection is stale reads as Checking even
         // if it is also unavailable or active.
-        if (!card.IsDetectionFresh || card.State == TweakCardState.Unknown)
+        if (!card.IsDetectionFresh || card.State == TweakCardState.Scanning)
         {
             return AppSuiteMemberState.Checking;
         }
 
-        if (card.IsUnavailable || card.State is TweakCardState.HardwareUnavailable or TweakCardState.PendingUnavailable)
+        if (card.IsUnavailable || card.State is TweakCardState.NotSupported or TweakCardState.PolicyUnavailable)
         {
             return AppSuiteMemberState.Unavailable;
         }
@@ -126,9 +126,9 @@ public static class AppSuiteMembers
             return AppSuiteMemberState.Active;
         }
 
-        // The pattern binds before &&, so this reads as (Modified or NeedsAttention) and
+        // The pattern binds before &&, so this reads as (Recommended or Optional) and
         // toggleable; anything else left over is Blocked.
-        if (card.State is TweakCardState.Modified or TweakCardState.NeedsAttention && card.CanToggleInteract)
+        if (card.State is TweakCardState.Recommended or TweakCardState.Optional && card.CanToggleInteract)
         {
             return AppSuiteMemberState.Pending;
         }

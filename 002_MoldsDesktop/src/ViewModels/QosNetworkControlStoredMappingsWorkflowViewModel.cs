@@ -44,9 +44,9 @@ public sealed class QosNetworkControlStoredMappingsWorkflowViewModel : StoredReg
         => editor.TryGetReviewedRequest(out var request) ? request! : null;
 
     private static StoredRegistryWorkflowDescriptor<QosNetworkControlStoredMappingsRequest> Descriptor() => new(
-        WorkflowId: "network.qos-network-control-stored-mappings",
-        SafetyWarning: "Network Control QoS stored mappings require target-Windows applicability, exact mutation/recovery and activation qualification. No value will be changed.",
-        CreateParticipant: request =>
+        Id: "network.qos-network-control-stored-mappings",
+        NativePendingReason: "Network Control QoS stored mappings require target-Windows applicability, exact mutation/recovery and activation qualification. No value will be changed.",
+        CopyRequest: request =>
         {
             // Copies only the three values into a fresh request and validates it, so the
             // participant never holds the caller's instance.
@@ -54,7 +54,7 @@ public sealed class QosNetworkControlStoredMappingsWorkflowViewModel : StoredReg
             safe.Validate();
             return safe;
         },
-        RequestSummary: request => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Confirmed requested stored mappings: conforming DSCP={request.ConformingDscp}; nonconforming DSCP={request.NonConformingDscp}; layer-2 priority={request.Layer2Priority}. These are not observed current values or packet markings."),
+        ConfirmationSummary: request => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Confirmed requested stored mappings: conforming DSCP={request.ConformingDscp}; nonconforming DSCP={request.NonConformingDscp}; layer-2 priority={request.Layer2Priority}. These are not observed current values or packet markings."),
         CreateOptions: (request, advanced, stored, effects) => new()
         {
             Mode = ExecutionMode.Apply,
@@ -97,9 +97,6 @@ public sealed class QosNetworkControlStoredMappingsWorkflowViewModel : StoredReg
         System.Func<bool> canRestoreStart,
         System.Func<System.Threading.Tasks.Task> refreshHistory)
         => new(
-            "qos-network-control-stored-mappings",
-            cachedProfile,
-            nativeQualificationReason,
             factory,
             async (participant, profile, options, token) =>
             {
@@ -113,6 +110,9 @@ public sealed class QosNetworkControlStoredMappingsWorkflowViewModel : StoredReg
                 var outcome = await transactions.RestoreAsync(participant, profile, reference, token);
                 return new StoredRegistryRestorePresentation(outcome.Restore, outcome.ReportPersisted, outcome.BlockReason is not null, Entry(outcome.EntryState));
             },
+            transactions.ConfirmRestoreReportAsync,
+            cachedProfile,
+            nativeQualificationReason,
             canApplyStart,
             canRestoreStart,
             refreshHistory);

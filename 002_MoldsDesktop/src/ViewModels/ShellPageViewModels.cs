@@ -32,7 +32,7 @@ public static class NotificationCenterText
         int premiumControls,
         int freeTweaks)
     {
-        if (status == MoldsLicenseStatus.Loading)
+        if (status == MoldsLicenseStatus.Checking)
         {
             return new(
                 "Checking your MOLDS licence",
@@ -107,7 +107,7 @@ public static class NotificationCenterText
         var current = MoldsAppRelease.Display(status.CurrentVersion);
         return status.State switch
         {
-            MoldsAppUpdateState.Available => new(
+            MoldsAppUpdateState.UpdateAvailable => new(
                 "Update Available · MOLDS " + MoldsAppRelease.Display(status.LatestVersion) + " is ready to download",
                 status.ReleaseNotes
                     ?? "A newer MOLDS build is published on the MOLDS website. You are running " + current + " Release.",
@@ -122,7 +122,7 @@ public static class NotificationCenterText
                 "success",
                 "\uE930",
                 false),
-            MoldsAppUpdateState.CheckFailed => new(
+            MoldsAppUpdateState.Unavailable => new(
                 "MOLDS " + current + " Release · Update Check Unavailable",
                 "MOLDS couldn't reach the MOLDS website to compare versions. You are running " + current + " Release for Windows 10 & 11 x64.",
                 "Check for Updates",
@@ -506,7 +506,7 @@ public sealed class PreFlightItemViewModel : ObservableObject
     /// </summary>
     internal static bool NeedsChecklistRead(TweakCardViewModel card) =>
         !card.IsDetectionFresh
-        || card.State == TweakCardState.Unknown
+        || card.State == TweakCardState.Scanning
         || card.RequiresBenchmark;
 
     /// <summary>
@@ -536,11 +536,11 @@ public sealed class PreFlightItemViewModel : ObservableObject
             _ when NeedsChecklistRead(card) => read is null
                 ? ("Pending", "Checking…")
                 : FromRead(read),
-            { State: TweakCardState.Unknown } => ("Pending", "Checking…"),
+            { State: TweakCardState.Scanning } => ("Pending", "Checking…"),
             { ToggleIsOn: true, HasOwnedRestorePoint: true } => ("Ready", "Ready · set by MOLDS"),
             { ToggleIsOn: true } => ("Ready", "Ready · already set"),
-            { State: TweakCardState.NeedsReview or TweakCardState.HighImpact } => ("Improve", "Can be improved"),
-            { State: TweakCardState.RecommendedAfterTest } => ("Improve", "Needs a measured test"),
+            { State: TweakCardState.Optional or TweakCardState.Recommended } => ("Improve", "Can be improved"),
+            { State: TweakCardState.BenchmarkRequired } => ("Improve", "Needs a measured test"),
             _ => ("Unavailable", "Not available on this PC")
         };
     }
@@ -552,11 +552,11 @@ public sealed class PreFlightItemViewModel : ObservableObject
         // map to "Ready · already set" and never to "set by MOLDS".
         return read.State switch
         {
-            TweakCardState.AlreadyEnabled or TweakCardState.Compatible =>
+            TweakCardState.AlreadyOptimized or TweakCardState.Applied =>
                 ("Ready", "Ready · already set"),
-            TweakCardState.NeedsReview or TweakCardState.HighImpact =>
+            TweakCardState.Optional or TweakCardState.Recommended =>
                 ("Improve", "Can be improved"),
-            TweakCardState.RecommendedAfterTest =>
+            TweakCardState.BenchmarkRequired =>
                 ("Improve", "Needs a measured test"),
             _ => ("Unavailable", "Not available on this PC")
         };

@@ -169,7 +169,7 @@ public sealed class SmbClientCacheRequestEditorViewModel : ObservableObject
                     $"These are not observed current values."),
                 (request, advanced, stored, effects) => new ExecutionOptions
                 {
-                    Mode = ExecutionMode.Execute,
+                    Mode = ExecutionMode.Apply,
                     AdvancedConsent = advanced,
                     SmbClientStoredCacheConfirmation = new SmbClientStoredCacheRequestConfirmation(
                         request, "smb-stored-cache-capacity-confirmation-v1", stored, effects)

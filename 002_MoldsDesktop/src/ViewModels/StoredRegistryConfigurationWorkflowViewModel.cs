@@ -244,14 +244,14 @@ public abstract class StoredRegistryConfigurationWorkflowViewModel<TRequest, TPa
             }
             var candidates = new List<RestoreCandidate>();
             // Starts from the transactions already marked for recovery, so a snapshot that omits
-            // an earlier RequiresRecovery record does not clear it. Only a matching successful
+            // an earlier RecoveryRequired record does not clear it. Only a matching successful
             // restore record removes one.
             var recoveryTransactions = new HashSet<Guid>(_historyRecoveryTransactions);
             BackupReference? closedOriginal = null;
             foreach (var item in snapshot.Records) {
                 if (item.Result.TweakId != _descriptor.Id)
                     continue;
-                if (item.State == GeneralSafeActionHistoryState.RequiresRecovery)
+                if (item.State == GeneralSafeActionHistoryState.RecoveryRequired)
                     recoveryTransactions.Add(item.Transaction.TransactionId);
                 if (item.CanRestore) {
                     var reference = item.Result.Backup;
@@ -264,8 +264,8 @@ public abstract class StoredRegistryConfigurationWorkflowViewModel<TRequest, TPa
                         candidates.Add(new(item.Transaction.TransactionId, reference));
                     }
                 }
-                if (item.State is GeneralSafeActionHistoryState.RestoreSucceeded or
-                    GeneralSafeActionHistoryState.RestoreFailedOrBlocked) {
+                if (item.State is GeneralSafeActionHistoryState.Restored or
+                    GeneralSafeActionHistoryState.RestoreRejected) {
                     var restore = item.LatestRestore;
                     if (restore != null && restore.Status == RestoreStatus.Succeeded &&
                         restore.TweakId == _descriptor.Id &&
@@ -463,7 +463,7 @@ public abstract class StoredRegistryConfigurationWorkflowViewModel<TRequest, TPa
         var report = outcome.Transaction;
         // Entry was blocked with no artifacts at all. This is the only case reported as not
         // entered, and the owned state is left untouched.
-        if (outcome.EntryState == StoredRegistryWorkflowEntryState.EntryBlocked &&
+        if (outcome.EntryState == StoredRegistryWorkflowEntryState.NotEntered &&
             report is null && !outcome.TransactionPersisted &&
             outcome.ImmediateRestore is null && !outcome.ImmediateRestorePersisted) {
             _outcomeReviewIssue = true;
@@ -494,30 +494,30 @@ public abstract class StoredRegistryConfigurationWorkflowViewModel<TRequest, TPa
         // matching backup and a status that could have produced one.
         if (backup != null && (backup.TweakId != _descriptor.Id || backup.TransactionId != report.TransactionId) ||
             outcome.ImmediateRestore is { } immediate && (backup is null || !Matches(immediate, backup) ||
-            report.Status is not (TransactionStatus.Succeeded or TransactionStatus.RequiresRecovery))) {
+            report.Status is not (TransactionStatus.Succeeded or TransactionStatus.RollbackIncomplete))) {
             _unknownUnlinkedOutcome = true;
             _resultSummary = "The transaction and recovery references do not agree. No recovered state is claimed.";
             return;
         }
-        if (report.Status is TransactionStatus.Succeeded or TransactionStatus.RequiresRecovery) {
+        if (report.Status is TransactionStatus.Succeeded or TransactionStatus.RollbackIncomplete) {
             _outstandingOriginal = backup;
             if (backup is null)
                 _unknownUnlinkedOutcome = true;
             // Review stays open unless a backup exists, the status is Succeeded, and the result
             // was both applied and recorded.
-            _requiresRecoveryReview = backup is null || report.Status == TransactionStatus.RequiresRecovery ||
+            _requiresRecoveryReview = backup is null || report.Status == TransactionStatus.RollbackIncomplete ||
                                       !outcome.AppliedAndRecorded;
             if (outcome.ImmediateRestore is { } immediateReport && backup != null)
                 RetainRestore(immediateReport, backup, outcome.ImmediateRestorePersisted);
         }
         _resultSummary = report.Status switch {
-            TransactionStatus.NoChanges => _descriptor.Text.NoChanges,
+            TransactionStatus.NoChangesRequired => _descriptor.Text.NoChanges,
             TransactionStatus.Succeeded => outcome.AppliedAndRecorded
                 ? _descriptor.Text.ApplySucceeded
                 : "The Apply result is retained, but publication or recovery requires review. No operation was replayed.",
-            TransactionStatus.RequiresRecovery =>
+            TransactionStatus.RollbackIncomplete =>
                 "The transaction requires recovery review. Any immediate recovery result is retained separately.",
-            TransactionStatus.RolledBack or TransactionStatus.RecoveredFromInterruptedTransaction =>
+            TransactionStatus.FailedAndRolledBack or TransactionStatus.CancelledAndRolledBack =>
                 "Apply did not complete; Core reported the stored original restored. Receipt persistence is assessed separately.",
             _ => _descriptor.Text.ApplyUnsuccessful
         };
@@ -526,7 +526,7 @@ public abstract class StoredRegistryConfigurationWorkflowViewModel<TRequest, TPa
     private void PresentRestore(StoredRegistryRestorePresentation outcome, BackupReference parent)
     {
         _outcomeReviewIssue |= outcome.HasBlockReason;
-        if (outcome.EntryState == StoredRegistryWorkflowEntryState.EntryBlocked &&
+        if (outcome.EntryState == StoredRegistryWorkflowEntryState.NotEntered &&
             outcome.Restore is null && !outcome.ReportPersisted) {
             _outcomeReviewIssue = true;
             _resultSummary = "Restore did not enter Core. The saved original and previous recovery review are unchanged.";

@@ -54,7 +54,7 @@ public static class SwitchOutcomeNotices
             return null;
 
         // A changed system with an unsaved receipt is reported before any other status.
-        if (report.Status is TransactionStatus.Applied or TransactionStatus.Simulated)
+        if (report.Status is TransactionStatus.Succeeded or TransactionStatus.DryRunSucceeded)
             return persisted ? null : ReceiptNotSaved;
 
         // Known phrases found anywhere in the summary, per-change messages or timeline outrank the
@@ -65,8 +65,8 @@ public static class SwitchOutcomeNotices
 
         return report.Status switch
         {
-            TransactionStatus.RolledBack or TransactionStatus.RollbackFailed => RolledBack,
-            TransactionStatus.NeedsRecovery => NeedsHistory,
+            TransactionStatus.FailedAndRolledBack or TransactionStatus.CancelledAndRolledBack => RolledBack,
+            TransactionStatus.RollbackIncomplete => NeedsHistory,
             _ => NotChanged,
         };
     }
@@ -78,12 +78,12 @@ public static class SwitchOutcomeNotices
             return null;
 
         // A restored value yields no notice unless its receipt failed to save.
-        if (report.Status == RestoreStatus.Restored)
+        if (report.Status == RestoreStatus.Succeeded)
             return persisted ? null : ReceiptNotSaved;
 
         return Recognize(report.Message) ?? (report.Status switch
         {
-            RestoreStatus.NeedsRecovery => NeedsHistory,
+            RestoreStatus.Failed => NeedsHistory,
             _ => RestoreRefused,
         });
     }

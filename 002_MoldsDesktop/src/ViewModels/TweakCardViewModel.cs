@@ -68,26 +68,26 @@ public sealed class TweakCardViewModel : ObservableObject
     public string PerformanceTierLabel => Contract.PerformanceTier.ToString();
     public string PerformanceTierColor => Contract.PerformanceTier switch
     {
-        UiPerformanceTier.Neutral => "#51D88A",
-        UiPerformanceTier.Live => "#9A8CFF",
-        UiPerformanceTier.Interface => "#26BDF2",
-        UiPerformanceTier.Caution => "#F5C15D",
-        UiPerformanceTier.High => "#FF657A",
+        UiPerformanceTier.Privacy => "#51D88A",
+        UiPerformanceTier.Performance => "#9A8CFF",
+        UiPerformanceTier.Advanced => "#26BDF2",
+        UiPerformanceTier.Experimental => "#F5C15D",
+        UiPerformanceTier.Extreme => "#FF657A",
         _ => "#8798AC"
     };
     /// <summary>
-    /// A Standard recommendation is downgraded to OptIn for tweaks marked as not for everyone.
+    /// A Recommended recommendation is downgraded to Optional for tweaks marked as not for everyone.
     /// Every label and color derived from it follows this.
     /// </summary>
-    public UiRecommendationLevel RecommendationLevel => Contract.RecommendationLevel == UiRecommendationLevel.Standard &&
+    public UiRecommendationLevel RecommendationLevel => Contract.RecommendationLevel == UiRecommendationLevel.Recommended &&
         CustomerCopy.IsNotForEveryone(Id)
-            ? UiRecommendationLevel.OptIn
+            ? UiRecommendationLevel.Optional
             : Contract.RecommendationLevel;
     public string RecommendationLabel => RecommendationLevel.ToString();
     public string RecommendationColor => RecommendationLevel switch
     {
-        UiRecommendationLevel.Standard => "#51D88A",
-        UiRecommendationLevel.OptIn => "#26BDF2",
+        UiRecommendationLevel.Recommended => "#51D88A",
+        UiRecommendationLevel.Optional => "#26BDF2",
         UiRecommendationLevel.Advanced => "#F5C15D",
         UiRecommendationLevel.Experimental => "#FF657A",
         _ => "#8798AC"
@@ -190,7 +190,7 @@ public sealed class TweakCardViewModel : ObservableObject
     /// </summary>
     public bool ToggleIsOn => State switch
     {
-        TweakCardState.Optimized or TweakCardState.Applied => true,
+        TweakCardState.AlreadyOptimized or TweakCardState.Applied => true,
         _ => HasOwnedReceiptOutsideEdition
     };
 
@@ -200,7 +200,7 @@ public sealed class TweakCardViewModel : ObservableObject
     /// </summary>
     public bool HasOwnedReceiptOutsideEdition => HasOwnedRestorePoint &&
         IsDetectionFresh &&
-        State == TweakCardState.Unavailable &&
+        State == TweakCardState.NotApplicable &&
         Contract.IsReversible &&
         MoldsPresentationPolicy.RestoresOwnedReceiptOutsideEdition(Id);
 
@@ -384,7 +384,7 @@ public sealed class TweakCardViewModel : ObservableObject
         IsDetectionFresh &&
         ShowsPremiumToggle &&
         !IsHeldBySharedValueOwner &&
-        (State is TweakCardState.Available or TweakCardState.NeedsReview ||
+        (State is TweakCardState.Available or TweakCardState.Recommended or TweakCardState.Optional ||
          (ToggleIsOn && SupportsWindowsDefaultReset) ||
          (ToggleIsOn && IsReversible && (HasOwnedRestorePoint || SupportsMoldsExternalReset)));
 
@@ -396,7 +396,7 @@ public sealed class TweakCardViewModel : ObservableObject
         HasConnectedDesktopAction &&
         !ShowsPremiumToggle &&
         (!IsFixedBrowserPolicyChoice || !IsUnavailable) &&
-        (State is TweakCardState.Available or TweakCardState.NeedsReview or TweakCardState.TestRequired ||
+        (State is TweakCardState.Available or TweakCardState.Recommended or TweakCardState.Optional or TweakCardState.BenchmarkRequired ||
          (IsFixedBrowserPolicyChoice && ToggleIsOn && IsDetectionFresh) ||
          (IsApplicationOptimization && ToggleIsOn && IsReversible && HasOwnedRestorePoint) ||
          CanChooseAnotherApplicationLevel);
@@ -458,7 +458,7 @@ public sealed class TweakCardViewModel : ObservableObject
 
     public string InlineStateLabel => IsUnavailable
         ? "Unavailable"
-        : State is TweakCardState.Unknown or TweakCardState.Applying or TweakCardState.Verifying or TweakCardState.Reverting
+        : State is TweakCardState.Scanning or TweakCardState.Applying or TweakCardState.Verifying or TweakCardState.Restoring
             ? StateLabel
             : ToggleIsOn ? "On" : RequiresBenchmark ? "Measure" : IsReadOnlyAudit ? "Read only" : "Off";
 
@@ -482,24 +482,24 @@ public sealed class TweakCardViewModel : ObservableObject
             return IsToggleTransitioning ? "Changing · verification pending"
                 : State switch
             {
-                TweakCardState.Unknown => "Not checked",
+                TweakCardState.Scanning => "Not checked",
                 TweakCardState.Applying => "Applying",
                 TweakCardState.Verifying => "Verification pending",
-                TweakCardState.Reverting => "Restoring original",
+                TweakCardState.Restoring => "Restoring original",
                 TweakCardState.RecoveryRequired => "Recovery required",
                 TweakCardState.Failed => "Needs attention",
                 TweakCardState.Unsupported => "Unsupported",
-                TweakCardState.Unavailable when HasOwnedReceiptOutsideEdition => "Changed by MOLDS",
-                TweakCardState.Unavailable => "Unavailable on this system",
-                TweakCardState.PendingRestart => "Restart required",
+                TweakCardState.NotApplicable when HasOwnedReceiptOutsideEdition => "Changed by MOLDS",
+                TweakCardState.NotApplicable => "Unavailable on this system",
+                TweakCardState.RestartRequired => "Restart required",
                 _ when !IsDetectionFresh => "Not checked · refresh pending",
                 _ when IsExternallyControlled || HasExternalConfiguration => "Managed outside MOLDS",
                 _ when ToggleIsOn && HasOwnedRestorePoint => "Changed by MOLDS",
                 _ when ToggleIsOn => "Set outside MOLDS",
-                TweakCardState.Reverted => "Original restored",
-                TweakCardState.ReportOnly => "Read only",
-                TweakCardState.TestRequired => "Measurement required",
-                TweakCardState.Available or TweakCardState.NeedsReview => "Ready for review",
+                TweakCardState.Restored => "Original restored",
+                TweakCardState.Informational => "Read only",
+                TweakCardState.BenchmarkRequired => "Measurement required",
+                TweakCardState.Available or TweakCardState.Recommended or TweakCardState.Optional => "Ready for review",
                 _ => "Unknown"
             };
         }
@@ -522,9 +522,9 @@ public sealed class TweakCardViewModel : ObservableObject
                         : "This action does not have an automatic exact-restore path. Review its scope and recovery limitations before proceeding.";
 
     public string CustomerConsequenceSummary => ShowsAdamWarning ? AdamWarningText :
-        RiskLevel == UiRiskLevel.Risky
+        RiskLevel == UiRiskLevel.Advanced
             ? "This has meaningful system trade-offs. Review the effect and affected Windows features before changing it."
-            : RiskLevel == UiRiskLevel.Expert
+            : RiskLevel == UiRiskLevel.Critical
                 ? "This can materially reduce security, stability or compatibility. Review the effects before enabling it."
                 : RecommendationLevel == UiRecommendationLevel.Experimental
                     ? "Experimental: stability and performance depend on your system and workload."
@@ -616,7 +616,7 @@ public sealed class TweakCardViewModel : ObservableObject
             // The browser policy arms apply only to fresh, available cards in one of these four
             // states. Other states such as Failed use the shared switch below.
             if (IsFixedBrowserPolicyChoice && IsDetectionFresh && !IsUnavailable &&
-                State is TweakCardState.Optimized or TweakCardState.Applied or TweakCardState.Available or TweakCardState.NeedsReview)
+                State is TweakCardState.AlreadyOptimized or TweakCardState.Applied or TweakCardState.Available or TweakCardState.Recommended or TweakCardState.Optional)
             {
                 return _browserMemoryOwnerIssue ?? BrowserPolicyRowText();
             }
@@ -627,15 +627,15 @@ public sealed class TweakCardViewModel : ObservableObject
             return IsToggleTransitioning ? PendingIntentLabel :
             State switch
             {
-                TweakCardState.Unknown => "Checking this PC…",
+                TweakCardState.Scanning => "Checking this PC…",
                 TweakCardState.Applying => "Applying · not verified yet",
                 TweakCardState.Verifying => "Verifying the change…",
-                TweakCardState.Reverting => "Restoring your original setting…",
+                TweakCardState.Restoring => "Restoring your original setting…",
                 TweakCardState.RecoveryRequired => "Couldn't confirm the last change · review it in History",
                 TweakCardState.Failed => "The last change didn't complete · review it in History",
-                TweakCardState.Unavailable when HasOwnedReceiptOutsideEdition => "Changed by MOLDS · not supported on this Windows edition · turn it off to restore your original setting",
-                TweakCardState.Unsupported or TweakCardState.Unavailable => UnavailableRowText,
-                TweakCardState.PendingRestart => "Restart Windows to finish this change",
+                TweakCardState.NotApplicable when HasOwnedReceiptOutsideEdition => "Changed by MOLDS · not supported on this Windows edition · turn it off to restore your original setting",
+                TweakCardState.Unsupported or TweakCardState.NotApplicable => UnavailableRowText,
+                TweakCardState.RestartRequired => "Restart Windows to finish this change",
                 _ when !IsDetectionFresh => "Checking this PC…",
                 _ when IsExternallyControlled || HasExternalConfiguration => "Managed outside MOLDS · it won't be changed here",
                 _ when HasSettingsPreview && RecipeCountSentence(Contract.CurrentState) is { } countSentence => ToggleIsOn
@@ -664,11 +664,11 @@ public sealed class TweakCardViewModel : ObservableObject
                 _ when SupportsMoldsExternalReset => "On · set outside MOLDS · turning it off resets the Windows default",
                 _ when ToggleIsOn && IsReversible => "Already on · set outside MOLDS, so there's no saved original",
                 _ when ToggleIsOn => "On · can't be undone automatically",
-                TweakCardState.Reverted => "Original setting restored",
-                TweakCardState.ReportOnly => Id is "storage.trim-delete-notification" or "diagnostics.tweaker-residue-scan" or "molds.nvidia.services-parent"
+                TweakCardState.Restored => "Original setting restored",
+                TweakCardState.Informational => Id is "storage.trim-delete-notification" or "diagnostics.tweaker-residue-scan" or "molds.nvidia.services-parent"
                     && Contract.CurrentState is { Length: > 0 } activityState ? activityState : "Information only · nothing is changed here",
-                TweakCardState.TestRequired => "Needs a measured test before use",
-                TweakCardState.Available or TweakCardState.NeedsReview when EditionNote is { } edition => edition,
+                TweakCardState.BenchmarkRequired => "Needs a measured test before use",
+                TweakCardState.Available or TweakCardState.Recommended or TweakCardState.Optional when EditionNote is { } edition => edition,
                 _ => string.Empty
             };
         }
@@ -681,9 +681,9 @@ public sealed class TweakCardViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<string> SettingsPreview => _settingsPreview ??= Contract.Id switch
     {
-        "nvidia.v3-base-profile-gsync" => NvidiaV3ProfileDefinitions.PreviewLines(forGsyncDisplays: true),
+        "nvidia.v3-base-profile-gsync" => NvidiaV3ProfileDefinitions.PreviewLines(gsync: true),
         "nvidia.v3-base-profile-competitive" or "nvidia.drs.maximum-profile"
-            => NvidiaV3ProfileDefinitions.PreviewLines(forGsyncDisplays: false),
+            => NvidiaV3ProfileDefinitions.PreviewLines(gsync: false),
         _ => Array.Empty<string>()
     };
 
@@ -746,17 +746,17 @@ public sealed class TweakCardViewModel : ObservableObject
     /// A row line is shown only for transient, failed, unavailable or noticed states, and never
     /// while a vendor label is shown.
     /// </summary>
-    public bool ShowsRowStateLine => HasRowStateText && !HasRequiredVendorLabel && (IsToggleTransitioning || HasSwitchOutcomeNotice || IsUnavailable || !string.IsNullOrEmpty(BiosWriteNotice) || State is TweakCardState.Applying or TweakCardState.Verifying or TweakCardState.Reverting or TweakCardState.Failed or TweakCardState.RecoveryRequired);
+    public bool ShowsRowStateLine => HasRowStateText && !HasRequiredVendorLabel && (IsToggleTransitioning || HasSwitchOutcomeNotice || IsUnavailable || !string.IsNullOrEmpty(BiosWriteNotice) || State is TweakCardState.Applying or TweakCardState.Verifying or TweakCardState.Restoring or TweakCardState.Failed or TweakCardState.RecoveryRequired);
     public string RowStateTone => IsToggleTransitioning
         ? "Pending"
         : HasSwitchOutcomeNotice
             ? "Attention"
         : State switch
         {
-            TweakCardState.Unknown or TweakCardState.Applying or TweakCardState.Verifying or TweakCardState.Reverting => "Pending",
+            TweakCardState.Scanning or TweakCardState.Applying or TweakCardState.Verifying or TweakCardState.Restoring => "Pending",
             TweakCardState.RecoveryRequired => "Recovery",
-            TweakCardState.Failed or TweakCardState.PendingRestart => "Attention",
-            TweakCardState.Unsupported or TweakCardState.Unavailable or TweakCardState.TestRequired => "Unavailable",
+            TweakCardState.Failed or TweakCardState.RestartRequired => "Attention",
+            TweakCardState.Unsupported or TweakCardState.NotApplicable or TweakCardState.BenchmarkRequired => "Unavailable",
             _ when !IsDetectionFresh => "Pending",
             _ when IsExternallyControlled || HasExternalConfiguration => "External",
             _ when ToggleIsOn && HasOwnedRestorePoint => "Owned",
@@ -766,7 +766,7 @@ public sealed class TweakCardViewModel : ObservableObject
     /// <summary>
     /// A pending restart counts as active even when the toggle reads off.
     /// </summary>
-    public bool CountsAsActive => ToggleIsOn || State == TweakCardState.PendingRestart;
+    public bool CountsAsActive => ToggleIsOn || State == TweakCardState.RestartRequired;
     /// <summary>
     /// Ownership marking requires fresh detection and no transition in flight. Off with an opposite
     /// receipt also counts as changed by MOLDS.
@@ -776,14 +776,14 @@ public sealed class TweakCardViewModel : ObservableObject
     public string AccentTone => IsToggleTransitioning ? "Pending" :
         State switch
         {
-            TweakCardState.Applying or TweakCardState.Verifying or TweakCardState.Reverting => "Pending",
+            TweakCardState.Applying or TweakCardState.Verifying or TweakCardState.Restoring => "Pending",
             TweakCardState.RecoveryRequired or TweakCardState.Failed => "Recovery",
-            TweakCardState.PendingRestart => "Restart",
-            TweakCardState.Unknown => "Neutral",
+            TweakCardState.RestartRequired => "Restart",
+            TweakCardState.Scanning => "Neutral",
             _ when !IsDetectionFresh => "Neutral",
             _ when IsRestartPending => "Restart",
             _ when IsChangedByMolds => "Owned",
-            TweakCardState.Unsupported or TweakCardState.Unavailable or TweakCardState.ReportOnly or TweakCardState.TestRequired => "Neutral",
+            TweakCardState.Unsupported or TweakCardState.NotApplicable or TweakCardState.Informational or TweakCardState.BenchmarkRequired => "Neutral",
             _ when ToggleIsOn => "Outside",
             _ => "Neutral"
         };
@@ -796,9 +796,9 @@ public sealed class TweakCardViewModel : ObservableObject
                                  State is not TweakCardState.Failed and not TweakCardState.RecoveryRequired;
     public string ClassificationLabel => RecommendationLevel switch
     {
-        UiRecommendationLevel.OptIn when CustomerCopy.RemovesFeature(Id) => "If unused",
-        UiRecommendationLevel.OptIn => "Optional",
-        UiRecommendationLevel.Standard => "Recommended",
+        UiRecommendationLevel.Optional when CustomerCopy.RemovesFeature(Id) => "If unused",
+        UiRecommendationLevel.Optional => "Optional",
+        UiRecommendationLevel.Recommended => "Recommended",
         UiRecommendationLevel.Advanced => "Advanced",
         UiRecommendationLevel.Experimental => "Experimental",
         _ => string.Empty
@@ -835,13 +835,13 @@ public sealed class TweakCardViewModel : ObservableObject
           SupportsWindowsDefaultReset ? IsBiosFirmwareCard ? "Already stored outside MOLDS — turning off backs up the full variable and selects the documented alternative." : "Already on outside MOLDS — toggle off to reset to Windows default." :
           ToggleIsOn && IsReversible && !HasOwnedRestorePoint ? "Active outside MOLDS — no owned restore point is available." :
           ToggleIsOn && !IsReversible ? "Active — automatic restore is not available for this action." :
-          RiskLevel is UiRiskLevel.Risky or UiRiskLevel.Expert ? "High-impact change — review compatibility before changing it." :
+          RiskLevel is UiRiskLevel.Advanced or UiRiskLevel.Critical ? "High-impact change — review compatibility before changing it." :
           RecommendationLevel == UiRecommendationLevel.Experimental ? "Experimental — validate stability and performance on this system." :
           !string.IsNullOrWhiteSpace(ImpactLabel) && !ImpactLabel.Equals("Review impact", StringComparison.OrdinalIgnoreCase) ? ImpactLabel :
           !RestartLabel.Equals("No restart", StringComparison.OrdinalIgnoreCase) ? RestartLabel :
           string.Empty;
     public bool HasInlineNotice => !string.IsNullOrWhiteSpace(InlineNoticeText);
-    public string InlineNoticeColor => IsUnavailable || RiskLevel is UiRiskLevel.Risky or UiRiskLevel.Expert
+    public string InlineNoticeColor => IsUnavailable || RiskLevel is UiRiskLevel.Advanced or UiRiskLevel.Critical
         ? "#FF657A"
         : ToggleIsOn && (!IsReversible || !HasOwnedRestorePoint) || RecommendationLevel == UiRecommendationLevel.Experimental || RequiresRestart
             ? "#F5C15D"
@@ -870,8 +870,8 @@ public sealed class TweakCardViewModel : ObservableObject
 
             return RiskLevel switch
             {
-                UiRiskLevel.Risky => "This is a high-impact change. Review what it affects before enabling it.",
-                UiRiskLevel.Expert => "This can materially reduce security, stability, or compatibility.",
+                UiRiskLevel.Advanced => "This is a high-impact change. Review what it affects before enabling it.",
+                UiRiskLevel.Critical => "This can materially reduce security, stability, or compatibility.",
                 _ when RecommendationLevel == UiRecommendationLevel.Experimental => "This is experimental. Test stability and performance on your own system.",
                 _ when ToggleIsOn && !IsReversible => "This active state does not have an automatic restore path.",
                 _ => string.Empty
@@ -904,6 +904,8 @@ public sealed class TweakCardViewModel : ObservableObject
     /// </summary>
     public MoldsTier RequiredTier => _requiredTier ??= MoldsTierPolicy.RequiredTier(Id, AdamPageCategory, ProductAreaSection);
     public MoldsTier? LockedTier => _lockedTier;
+    /// <summary>True while the user's tier is below the one this card needs (a locked tier is set).</summary>
+    public bool IsTierLocked => _lockedTier is not null;
     public bool ShowsTierBadge => _lockedTier is not null && _requiredVendorLabel is null;
     public string TierBadgeLabel => _lockedTier is { } tier ? MoldsTiers.BadgeLabel(tier) : string.Empty;
     public bool IsPremiumBadge => _lockedTier == MoldsTier.Premium;
@@ -920,7 +922,7 @@ public sealed class TweakCardViewModel : ObservableObject
 
         _lockedTier = tier;
         OnPropertyChanged(nameof(LockedTier));
-        OnPropertyChanged("IsTierLocked");
+        OnPropertyChanged(nameof(IsTierLocked));
         OnPropertyChanged(nameof(ShowsTierBadge));
         OnPropertyChanged(nameof(TierBadgeLabel));
         OnPropertyChanged(nameof(IsPremiumBadge));
@@ -1071,9 +1073,9 @@ public sealed class TweakCardViewModel : ObservableObject
         : string.Empty;
     public bool HasRestartStateText => !string.IsNullOrEmpty(RestartStateText);
     public UnifiedCardActionSurface ActionSurface => UnifiedCardPresentationPolicy.GetActionSurface(Contract);
-    public bool ShowsConnectedActionButton => ActionSurface == UnifiedCardActionSurface.Connected;
+    public bool ShowsConnectedActionButton => ActionSurface == UnifiedCardActionSurface.ConnectedAction;
     public bool ShowsOptimizedIndicator => ActionSurface == UnifiedCardActionSurface.Optimized;
-    public bool ShowsReadOnlyActionIndicator => ActionSurface == UnifiedCardActionSurface.ReadOnlyIndicator;
+    public bool ShowsReadOnlyActionIndicator => ActionSurface == UnifiedCardActionSurface.ReadOnly;
     public string FooterActionStateLabel => UnifiedCardPresentationPolicy.GetReadOnlyActionLabel(Contract);
     public string FooterActionStateColor => HasConnectedDesktopAction ? StatusColor : "#8798AC";
     public bool IsExternallyControlled => Contract.IsExternallyControlled;
@@ -1146,7 +1148,7 @@ public sealed class TweakCardViewModel : ObservableObject
     public string GeneralDescription => DisplayDescription;
     public string StateLabel => Contract.StateLabel;
     public string ActionLabel => Id.StartsWith("apps.optimize-", StringComparison.OrdinalIgnoreCase) &&
-                                State is not TweakCardState.Optimized and not TweakCardState.Applied
+                                State is not TweakCardState.AlreadyOptimized and not TweakCardState.Applied
         ? "Optimize" : Contract.ActionLabel;
     public string RiskLabel => IsCompatibilityTelemetryAudit || IsAdvancedDiagnosticsAudit || IsPrivacyInfrastructureAudit ? "No system changes" : IsExternallyControlled || (IsUnavailable && HasExternalConfiguration) ? "No MOLDS change" : $"{Contract.RiskLevel} risk";
     public string RestartLabel => IsAdvancedTelemetry ? "Restart only for some Windows changes"
@@ -1166,17 +1168,17 @@ public sealed class TweakCardViewModel : ObservableObject
     /// </summary>
     public bool IsReversible => Contract.IsReversible && !IsExternallyControlled && !(IsUnavailable && HasExternalConfiguration);
     public bool RequiresBenchmark => Contract.RequiresBenchmark;
-    public bool IsOptimized => State is TweakCardState.Optimized or TweakCardState.Applied or TweakCardState.Reverted;
+    public bool IsOptimized => State is TweakCardState.AlreadyOptimized or TweakCardState.Applied or TweakCardState.Restored;
     /// <summary>
     /// Precedence: the &amp;&amp; binds to the whole "is … or …" pattern, so an Unsupported or
     /// Unavailable card with an owned receipt outside its edition is not treated as unavailable.
     /// </summary>
-    public bool IsUnavailable => State is TweakCardState.Unsupported or TweakCardState.Unavailable && !HasOwnedReceiptOutsideEdition;
-    public bool NeedsReview => State is TweakCardState.Available or TweakCardState.NeedsReview or TweakCardState.PendingRestart or TweakCardState.Failed or TweakCardState.RecoveryRequired;
+    public bool IsUnavailable => State is TweakCardState.Unsupported or TweakCardState.NotApplicable && !HasOwnedReceiptOutsideEdition;
+    public bool NeedsReview => State is TweakCardState.Available or TweakCardState.Recommended or TweakCardState.Optional or TweakCardState.RestartRequired or TweakCardState.Failed or TweakCardState.RecoveryRequired;
     public string CurrentState => Contract.CurrentState ?? "Waiting for detection";
     public string RecommendedState => UnifiedCardPresentationPolicy.GetDetailsRecommendedState(Contract);
     public bool ShowsStandardDetailsStatus => UnifiedCardPresentationPolicy.ShowsStandardDetailsStatus(Contract);
-    public bool ShowsRestartDetailsStatus => ShowsStandardDetailsStatus && (!IsAdvancedTelemetry || State != TweakCardState.Optimized);
+    public bool ShowsRestartDetailsStatus => ShowsStandardDetailsStatus && (!IsAdvancedTelemetry || State != TweakCardState.AlreadyOptimized);
     public bool ShowsUnavailableDetailsStatus => !ShowsStandardDetailsStatus;
     public string UnavailableDetailsStatusLabel => UnifiedCardPresentationPolicy.GetUnavailableDetailsStatusLabel(Contract);
     public string UnavailableDetailsChangeLabel => HasExternalConfiguration ? "No MOLDS changes" : "No system changes";
@@ -1184,29 +1186,29 @@ public sealed class TweakCardViewModel : ObservableObject
     public string SearchIndex => TweakCardSearchIndex.Build(Contract);
     public string StatusIconGlyph => State switch
     {
-        TweakCardState.Optimized or TweakCardState.Applied or TweakCardState.Reverted => "\uE73E",
-        TweakCardState.TestRequired => "\uE9D2",
-        TweakCardState.Available => "\uE8FB",
-        TweakCardState.NeedsReview or TweakCardState.PendingRestart => "\uE7BA",
-        TweakCardState.Unsupported or TweakCardState.Unavailable => "\uE711",
+        TweakCardState.AlreadyOptimized or TweakCardState.Applied or TweakCardState.Restored => "\uE73E",
+        TweakCardState.BenchmarkRequired => "\uE9D2",
+        TweakCardState.Available or TweakCardState.Recommended => "\uE8FB",
+        TweakCardState.Optional or TweakCardState.RestartRequired => "\uE7BA",
+        TweakCardState.Unsupported or TweakCardState.NotApplicable => "\uE711",
         TweakCardState.Failed or TweakCardState.RecoveryRequired => "\uEA39",
-        TweakCardState.ReportOnly => "\uE946",
+        TweakCardState.Informational => "\uE946",
         _ => "\uE895"
     };
     public string StatusColor => State switch
     {
-        TweakCardState.Optimized or TweakCardState.Applied or TweakCardState.Reverted => "#51D88A",
-        TweakCardState.TestRequired or TweakCardState.PendingRestart => "#F5C15D",
-        TweakCardState.Available or TweakCardState.NeedsReview => "#26BDF2",
+        TweakCardState.AlreadyOptimized or TweakCardState.Applied or TweakCardState.Restored => "#51D88A",
+        TweakCardState.BenchmarkRequired or TweakCardState.RestartRequired => "#F5C15D",
+        TweakCardState.Available or TweakCardState.Recommended or TweakCardState.Optional => "#26BDF2",
         TweakCardState.Unsupported or TweakCardState.Failed or TweakCardState.RecoveryRequired => "#FF657A",
-        TweakCardState.Unavailable or TweakCardState.ReportOnly => "#8798AC",
+        TweakCardState.NotApplicable or TweakCardState.Informational => "#8798AC",
         _ => "#26BDF2"
     };
     public string RiskColor => RiskLevel switch
     {
         UiRiskLevel.Safe => "#51D88A",
-        UiRiskLevel.Medium => "#F5C15D",
-        UiRiskLevel.Risky or UiRiskLevel.Expert => "#FF657A",
+        UiRiskLevel.Moderate => "#F5C15D",
+        UiRiskLevel.Advanced or UiRiskLevel.Critical => "#FF657A",
         _ => "#9AA9BC"
     };
 

@@ -9,4 +9,9 @@ public enum Applicability
     AlreadyCompliant = 1,
     NotApplicable = 2,
     Blocked = 3,
+    /// <summary>
+    /// Current state was read for a read-only research control; nothing may be changed and a person
+    /// has to review the acquired configuration.
+    /// </summary>
+    ManualReviewRequired = 4,
 }

@@ -9,5 +9,11 @@ public enum UsefulProgramStage
     Downloading,
     Verifying,
     Extracting,
-    Launching
+    Launching,
+
+    /// <summary>
+    /// A progress report inside Downloading that carries the bytes received so far and, when
+    /// known, the total.
+    /// </summary>
+    DownloadProgress
 }

@@ -14,7 +14,6 @@ using Molds.Core.Execution;
 using Molds.Core.Storage;
 using Molds.Platform.Windows.Detection;
 using Molds.Platform.Windows.Diagnostics;
-using Molds.Platform.Windows.Knowledge;
 using Molds.Platform.Windows.Networking;
 using Molds.Platform.Windows.Tweaks;
 
@@ -130,7 +129,7 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
         _machineRoot = machineRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MoldsTweaksSuite");
         // The experiment is disabled outright unless the tweak metadata declares verifiable
         // reversibility.
-        _recoveryUnavailableReason = NetworkEeeExperimentTweak.CreateMetadata(false).Reversibility == Reversibility.Verifiable
+        _recoveryUnavailableReason = NetworkEeeExperimentTweak.CreateMetadata(false).Reversibility == Reversibility.Simple
             ? null
             : "Network power-saving tests are unavailable until exact adapter recovery and measurement attribution are validated.";
     }
@@ -212,7 +211,7 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
             // earlier session stops the run without touching the adapter.
             if (HasRecoveryMarkerObligation(recoveryMarkerPath))
                 return Finish(sessionId, NetworkEeeBenchmarkRunStatus.RecoveryRequired, "Recovery required", "An EEE recovery record is present or could not be read. Its adapter state has not been acquired by this operation; further execution requires review.", "Resolve recovery", BaselineVariantId, false, false, null, null, null, Array.Empty<NetworkEeeMetricResult>());
-            if (tweak.Metadata.Reversibility != Reversibility.Verifiable || UnavailableReason is not null)
+            if (tweak.Metadata.Reversibility != Reversibility.Simple || UnavailableReason is not null)
                 return Finish(sessionId, NetworkEeeBenchmarkRunStatus.Blocked, "Experiment unavailable", UnavailableReason ?? "Exact adapter recovery is not qualified.", "Keep current EEE state", BaselineVariantId, true, false, null, null, null, Array.Empty<NetworkEeeMetricResult>());
             var attributionError = WindowsNetworkBenchmarkCollector.GetAdapterAttributionError();
             if (attributionError is not null)
@@ -244,13 +243,13 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
 
             for (var index = 0; index < SampleCountPerVariant; index++)
             {
-                Report(progress, NetworkEeeBenchmarkStage.MeasuringBaseline, "Measuring EEE enabled", $"Collecting baseline sample {index + 1} of {SampleCountPerVariant} on {readiness.AdapterName} through gateway {target}.", 1 + index, false, false);
+                Report(progress, NetworkEeeBenchmarkStage.BaselineSampling, "Measuring EEE enabled", $"Collecting baseline sample {index + 1} of {SampleCountPerVariant} on {readiness.AdapterName} through gateway {target}.", 1 + index, false, false);
                 var sample = await CollectBoundSampleAsync(target, readiness.AdapterName, readiness.InterfaceDescription, cancellationToken);
                 session = AddSample(session, BaselineVariantId, sample);
                 await SaveJsonAtomicAsync(sessionPath, session, cancellationToken);
             }
 
-            Report(progress, NetworkEeeBenchmarkStage.ApplyingCandidate, "Creating backup and disabling EEE temporarily", "Persisting an exact-state backup before applying *EEE=0 to the session-bound adapter.", 6, false, false);
+            Report(progress, NetworkEeeBenchmarkStage.ApplyCandidate, "Creating backup and disabling EEE temporarily", "Persisting an exact-state backup before applying *EEE=0 to the session-bound adapter.", 6, false, false);
             // The marker is reserved before the transaction engine touches the adapter, and with
             // CancellationToken.None. That way a crash after mutation always leaves a marker
             // behind. markerReserved is set only after reservation returns, so a failed
@@ -261,10 +260,10 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
 
             // These statuses mean the engine itself restored the original value. The marker is
             // closed and no metrics are reported.
-            if (candidateReport.Status is TransactionStatus.RolledBack or TransactionStatus.VerificationRolledBack)
+            if (candidateReport.Status is TransactionStatus.FailedAndRolledBack or TransactionStatus.CancelledAndRolledBack)
             {
                 await CompleteRecoveryMarkerAsync();
-                return Finish(sessionId, NetworkEeeBenchmarkRunStatus.RolledBack, "Original state restored", "The temporary EEE candidate could not be applied and verified, so the transaction engine restored the exact original state.", "Keep EEE enabled", BaselineVariantId, true, true, sessionPath, null, candidateReport.TransactionId, Array.Empty<NetworkEeeMetricResult>());
+                return Finish(sessionId, NetworkEeeBenchmarkRunStatus.FailedAndRestored, "Original state restored", "The temporary EEE candidate could not be applied and verified, so the transaction engine restored the exact original state.", "Keep EEE enabled", BaselineVariantId, true, true, sessionPath, null, candidateReport.TransactionId, Array.Empty<NetworkEeeMetricResult>());
             }
 
             if (candidateReport.Status == TransactionStatus.RollbackIncomplete)
@@ -296,7 +295,7 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
 
             for (var index = 0; index < SampleCountPerVariant; index++)
             {
-                Report(progress, NetworkEeeBenchmarkStage.MeasuringCandidate, "Measuring EEE disabled", $"Collecting candidate sample {index + 1} of {SampleCountPerVariant}. The temporary *EEE=0 state remains active until mandatory restoration.", 7 + index, true, true);
+                Report(progress, NetworkEeeBenchmarkStage.CandidateSampling, "Measuring EEE disabled", $"Collecting candidate sample {index + 1} of {SampleCountPerVariant}. The temporary *EEE=0 state remains active until mandatory restoration.", 7 + index, true, true);
                 var sample = await CollectBoundSampleAsync(target, readiness.AdapterName, readiness.InterfaceDescription, cancellationToken);
                 session = AddSample(session, CandidateVariantId, sample);
                 // The session save ignores cancellation while the candidate is active, so a
@@ -305,13 +304,13 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
                 await SaveJsonAtomicAsync(sessionPath, session, CancellationToken.None);
             }
 
-            Report(progress, NetworkEeeBenchmarkStage.Restoring, "Restoring EEE enabled", "Restoring the exact backed-up adapter value. Cancellation is ignored until this recovery attempt finishes.", 12, true, true);
+            Report(progress, NetworkEeeBenchmarkStage.RestoreOriginal, "Restoring EEE enabled", "Restoring the exact backed-up adapter value. Cancellation is ignored until this recovery attempt finishes.", 12, true, true);
             // On restore failure the marker is not completed. The marker and transaction manifest
             // stay on disk as the evidence a later recovery needs.
             if (!await RestoreCandidateAsync(tweak, candidateReport, profile, backupStore, journal))
                 return Finish(sessionId, NetworkEeeBenchmarkRunStatus.RecoveryRequired, "Recovery required", "The exact original EEE value could not be restored and verified automatically. The recovery marker and transaction manifest were preserved.", "Resolve recovery", BaselineVariantId, false, true, sessionPath, null, candidateReport.TransactionId, Array.Empty<NetworkEeeMetricResult>());
 
-            Report(progress, NetworkEeeBenchmarkStage.VerifyingRestoration, "Verifying original adapter state", "Requiring three stable *EEE=1 observations and confirming the same gateway route remains on the original adapter.", 13, false, true);
+            Report(progress, NetworkEeeBenchmarkStage.VerifyRestore, "Verifying original adapter state", "Requiring three stable *EEE=1 observations and confirming the same gateway route remains on the original adapter.", 13, false, true);
             var restoreAudit = await new WindowsNetworkEeeSessionBaselineAuditor().AuditAsync(session, CancellationToken.None);
             if (!restoreAudit.BaselineRestored)
                 return Finish(sessionId, NetworkEeeBenchmarkRunStatus.RecoveryRequired, "Recovery verification failed", restoreAudit.Assessment, "Resolve recovery", BaselineVariantId, false, true, sessionPath, null, candidateReport.TransactionId, Array.Empty<NetworkEeeMetricResult>());
@@ -321,7 +320,7 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
             originalRestored = true;
             await CompleteRecoveryMarkerAsync();
 
-            Report(progress, NetworkEeeBenchmarkStage.Comparing, "Comparing measured results", "Evaluating median latency, P95 latency, successive jitter, and packet delivery without accepting any required-metric regression.", 14, false, true);
+            Report(progress, NetworkEeeBenchmarkStage.Analyze, "Comparing measured results", "Evaluating median latency, P95 latency, successive jitter, and packet delivery without accepting any required-metric regression.", 14, false, true);
             var recommendation = new BenchmarkRecommendationEngine().Recommend(session);
             var metrics = recommendation.Evaluation.Metrics.Select(metric => new NetworkEeeMetricResult
             {
@@ -333,10 +332,10 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
                 Outcome = metric.Outcome.ToString()
             }).ToArray();
 
-            Report(progress, NetworkEeeBenchmarkStage.SavingEvidence, "Saving benchmark evidence", "Persisting the measured session, recommendation, restoration proof, and candidate transaction reference.", 15, false, true);
+            Report(progress, NetworkEeeBenchmarkStage.PersistReport, "Saving benchmark evidence", "Persisting the measured session, recommendation, restoration proof, and candidate transaction reference.", 15, false, true);
             reportPath = await SaveFinalizationAsync(session, sessionPath, recommendation, restoreAudit, candidateReport.TransactionId, CancellationToken.None);
             var label = recommendation.RecommendedVariantId.Equals(CandidateVariantId, StringComparison.Ordinal) ? "EEE disabled measured better" : "Keep EEE enabled";
-            return Finish(sessionId, NetworkEeeBenchmarkRunStatus.Completed, label, string.Concat(recommendation.Summary, " The original EEE state was restored and verified before this result was accepted."), label, recommendation.RecommendedVariantId, true, true, sessionPath, reportPath, candidateReport.TransactionId, metrics);
+            return Finish(sessionId, NetworkEeeBenchmarkRunStatus.Succeeded, label, string.Concat(recommendation.Summary, " The original EEE state was restored and verified before this result was accepted."), label, recommendation.RecommendedVariantId, true, true, sessionPath, reportPath, candidateReport.TransactionId, metrics);
         }
         catch (OperationCanceledException)
         {
@@ -360,7 +359,7 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
             // RecoveryRequired.
             var status = !candidateApplied && originalRestored
                 ? NetworkEeeBenchmarkRunStatus.Blocked
-                : originalRestored ? NetworkEeeBenchmarkRunStatus.Cancelled : NetworkEeeBenchmarkRunStatus.RecoveryRequired;
+                : originalRestored ? NetworkEeeBenchmarkRunStatus.CancelledAndRestored : NetworkEeeBenchmarkRunStatus.RecoveryRequired;
             return Finish(
                 sessionId,
                 status,
@@ -396,7 +395,7 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
             // reports RolledBack.
             var status = !candidateApplied && originalRestored
                 ? NetworkEeeBenchmarkRunStatus.Blocked
-                : originalRestored ? NetworkEeeBenchmarkRunStatus.RolledBack : NetworkEeeBenchmarkRunStatus.RecoveryRequired;
+                : originalRestored ? NetworkEeeBenchmarkRunStatus.FailedAndRestored : NetworkEeeBenchmarkRunStatus.RecoveryRequired;
             return Finish(
                 sessionId,
                 status,
@@ -497,7 +496,7 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
 
     private static ExecutionOptions CreateExecutionOptions(BenchmarkSessionDocument session, string sessionPath) => new()
     {
-        Mode = ExecutionMode.ApplyChanges,
+        Mode = ExecutionMode.Apply,
         AdvancedConsent = true,
         BenchmarkSessionId = session.SessionId.ToString("D"),
         Properties = new Dictionary<string, string>(StringComparer.Ordinal)
@@ -521,9 +520,9 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
         // and more than one entry throws from SingleOrDefault.
         var backup = report.Tweaks.SingleOrDefault()?.Backup;
         if (backup is null) return false;
-        // Only RestoreStatus.Completed counts as restored. Cancellation is ignored so the restore
+        // Only RestoreStatus.Succeeded counts as restored. Cancellation is ignored so the restore
         // always runs to the end.
-        return (await new TweakRestoreEngine(backupStore, journal).RestoreAsync(tweak, profile, backup, CancellationToken.None)).Status == RestoreStatus.Completed;
+        return (await new TweakRestoreEngine(backupStore, journal).RestoreAsync(tweak, profile, backup, CancellationToken.None)).Status == RestoreStatus.Succeeded;
     }
 
     internal static NetworkEeeBenchmarkResult ReviewRecoveryMetadata(NetworkEeeBenchmarkResult result, bool metadataPending, string? completionError = null)
@@ -967,7 +966,7 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
         => journal.WriteAsync(new StepRecord(
             sessionId,
             ExperimentId,
-            StepStage.FilesystemOperation,
+            StepStage.Backup,
             outcome,
             $"EEE recovery metadata {operation}; marker={RecoveryMarkerDigest(Encoding.UTF8.GetBytes(path))}; " +
             $"session={RecoveryMarkerDigest(Encoding.UTF8.GetBytes(sessionPath))}; " +
@@ -989,7 +988,7 @@ public sealed class WindowsNetworkEeeBenchmarkRunner : INetworkEeeBenchmarkRunne
             await journal.WriteAsync(new StepRecord(
                 sessionId,
                 ExperimentId,
-                StepStage.FilesystemOperation,
+                StepStage.Backup,
                 StepOutcome.Failed,
                 $"EEE recovery metadata {operation} failed; error={operationError.GetType().Name}; " +
                 $"hresult={operationError.HResult}. Preserve the marker and any pending data; do not repeat uncertain operations.",

@@ -644,7 +644,7 @@ public sealed partial class WindowsSystemDetector
         {
             result = await _commands.RunAsync(
                 Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe"),
-                ["-NoLogo", "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-Command", script],
+                ["-NoLogo", "-NoProfile", "-NonInteractive", "-Command", script],
                 cancellationToken).ConfigureAwait(false);
         }
         catch (Win32Exception)

@@ -29,3 +29,15 @@ public sealed record NetworkRepairScopeAuditReport(
     public bool MutationAuthorized => false;
     public bool NativeQualified => false;
 }
+
+/// <summary>
+/// The selected observed state of one interface in one read: its operational status, whether DHCP
+/// for IPv4 is on, and digests of its unicast, gateway and DNS server addresses, each hashed with
+/// its family and scope as named by AddressEncoding. No raw address is held.
+/// </summary>
+public sealed record NetworkRepairInterfaceState(
+    string OperationalStatus,
+    bool? Dhcpv4Enabled,
+    IReadOnlyList<string> UnicastAddressDigests,
+    IReadOnlyList<string> GatewayAddressDigests,
+    IReadOnlyList<string> DnsServerAddressDigests);

@@ -20,6 +20,6 @@ internal readonly record struct ReservedStorageQueryReply(int HResult, uint Valu
 internal sealed record ReservedStorageReadCall(
     string Stage,
     int? HResult,
-    string ErrorKind,
+    string? ErrorKind = null,
     int? ExceptionHResult = null,
     int? Win32ErrorCode = null);

@@ -76,10 +76,10 @@ internal sealed class WindowsReservedStorageReader {
             // a caught OperationCanceledException.
             if (cancelled) outcome = ReservedStorageReadStatus.Cancelled;
             // Failed cleanup outranks cancellation; a clock that moved backwards reports
-            // ObservationTimeout.
+            // ClockOrderInvalid.
             var status = cleanupFailed ? ReservedStorageReadStatus.ProcessRecoveryRequired :
                 cancelled ? ReservedStorageReadStatus.Cancelled :
-                ended < started ? ReservedStorageReadStatus.ObservationTimeout : outcome;
+                ended < started ? ReservedStorageReadStatus.ClockOrderInvalid : outcome;
             return new(status, outcome, started, ended, session, raw, cancelled,
                 _scope.Uncertainty, Array.AsReadOnly(calls.ToArray()));
         }
@@ -132,8 +132,8 @@ internal sealed class WindowsReservedStorageReader {
                     _scope.MarkUncertain("InitializationOutcomeUnknown");
                 cancellationToken.ThrowIfCancellationRequested();
                 if (!ownedInitialization) primary = IsPreCallUnavailable(init.ErrorKind)
-                    ? ReservedStorageReadStatus.DllUnavailable
-                    : ReservedStorageReadStatus.ApiUnavailable;
+                    ? ReservedStorageReadStatus.Unavailable
+                    : ReservedStorageReadStatus.InitializationFailed;
                 else {
                     ReservedStorageOpenReply? opened = null;
                     // opened is assigned inside the lambda, so a zero HRESULT from Invoke implies
@@ -155,10 +155,10 @@ internal sealed class WindowsReservedStorageReader {
                         if (queried is not null) raw = queried.Value.Value;
                         cancellationToken.ThrowIfCancellationRequested();
                         // Values other than 0 and 1 return success from the API but map to
-                        // OfficiallyUnavailable.
+                        // UnknownValue.
                         primary = query.HResult != 0 ? ReservedStorageReadStatus.QueryFailed :
                             raw is 0 or 1 ? ReservedStorageReadStatus.Success :
-                            ReservedStorageReadStatus.OfficiallyUnavailable;
+                            ReservedStorageReadStatus.UnknownValue;
                     }
                 }
             } catch (OperationCanceledException) {

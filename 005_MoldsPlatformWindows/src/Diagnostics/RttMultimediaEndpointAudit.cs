@@ -49,3 +49,21 @@ public sealed record AudioEnginePeriodObservation
     public DateTimeOffset StartedUtc { get; init; }
     public DateTimeOffset FinishedUtc { get; init; }
 }
+
+/// <summary>
+/// The endpoint an audio-engine period session is bound to: data flow, role and a fingerprint of
+/// the endpoint identifier (never the identifier itself). Two identities are equal only when all
+/// three match.
+/// </summary>
+public sealed record AudioEndpointPeriodIdentity(
+    string Flow,
+    string Role,
+    string EndpointFingerprint);
+
+/// <summary>
+/// The audio-engine period observations of one audit, one per flow; Status is "Succeeded" only
+/// when every observation succeeded.
+/// </summary>
+public sealed record AudioEnginePeriodReport(
+    string Status,
+    IReadOnlyList<AudioEnginePeriodObservation> Observations);

@@ -64,6 +64,16 @@ public sealed record StoragePortInfDocumentRead(
     public bool Atomic => false;
 };
 
+/// <summary>
+/// One driver-store location query for the published INF: its outcome, the published name asked
+/// for, a SHA-256 of the returned path (never the path itself) and the native error, if any.
+/// </summary>
+public sealed record StoragePortInfPackageLocationReport(
+    string ReadStatus,
+    string PublishedName,
+    string? LocationSha256,
+    int? NativeError);
+
 internal sealed class StoragePortInfDocumentAcquisition
     : IDisposable
 {

@@ -126,9 +126,9 @@ public sealed class WindowsBaselineIntegrityAuditor
         cancellationToken.ThrowIfCancellationRequested();
         return new BaselineSupplementalProbe
         {
-            Status = (mouse.Status is InputQueueReadStatus.Absent or InputQueueReadStatus.Succeeded)
-                && (keyboard.Status is InputQueueReadStatus.Absent or InputQueueReadStatus.Succeeded)
-                && (split.Status is InputQueueReadStatus.Absent or InputQueueReadStatus.Succeeded)
+            Status = (mouse.Status is InputQueueReadStatus.Absent or InputQueueReadStatus.Acquired)
+                && (keyboard.Status is InputQueueReadStatus.Absent or InputQueueReadStatus.Acquired)
+                && (split.Status is InputQueueReadStatus.Absent or InputQueueReadStatus.Acquired)
                 && (repeatReader is null || repeat!.ScalarObservationsComplete)
                     ? "Succeeded" : "Partial",
             KeyboardRepeat = repeat,
@@ -162,7 +162,7 @@ public sealed class WindowsBaselineIntegrityAuditor
                 || string.IsNullOrWhiteSpace(valueName))
             {
                 return new InputQueueAcquisition(
-                    InputQueueReadStatus.Failed,
+                    InputQueueReadStatus.Invalid,
                     Value: null,
                     Kind: null,
                     Error: "IncompleteSnapshot");
@@ -175,7 +175,7 @@ public sealed class WindowsBaselineIntegrityAuditor
                     || snapshot.Value is not null)
                 {
                     return new InputQueueAcquisition(
-                        InputQueueReadStatus.Failed,
+                        InputQueueReadStatus.Invalid,
                         Value: null,
                         Kind: snapshot.Kind?.ToString(),
                         Error: "InconsistentSnapshot");
@@ -194,7 +194,7 @@ public sealed class WindowsBaselineIntegrityAuditor
                     != snapshot.ValueNames.Length)
             {
                 return new InputQueueAcquisition(
-                    InputQueueReadStatus.Failed,
+                    InputQueueReadStatus.Invalid,
                     Value: null,
                     Kind: snapshot.Kind?.ToString(),
                     Error: "IncompleteEnumeration");
@@ -208,7 +208,7 @@ public sealed class WindowsBaselineIntegrityAuditor
             {
                 return snapshot.Kind is not null || snapshot.Value is not null
                     ? new InputQueueAcquisition(
-                        InputQueueReadStatus.Failed,
+                        InputQueueReadStatus.Invalid,
                         Value: null,
                         Kind: snapshot.Kind?.ToString(),
                         Error: "InconsistentSnapshot")
@@ -224,7 +224,7 @@ public sealed class WindowsBaselineIntegrityAuditor
                 || snapshot.Value is not int raw)
             {
                 return new InputQueueAcquisition(
-                    InputQueueReadStatus.Failed,
+                    InputQueueReadStatus.Invalid,
                     Value: null,
                     Kind: snapshot.Kind?.ToString(),
                     Error: "ExpectedDword");
@@ -232,7 +232,7 @@ public sealed class WindowsBaselineIntegrityAuditor
             // The DWORD comes back from the registry as a signed int, so the cast reinterprets the
             // bits. For example, a raw value of -1 becomes 4294967295 rather than failing.
             return new InputQueueAcquisition(
-                InputQueueReadStatus.Succeeded,
+                InputQueueReadStatus.Acquired,
                 unchecked((uint)raw),
                 snapshot.Kind.Value.ToString(),
                 Error: null);
@@ -241,7 +241,7 @@ public sealed class WindowsBaselineIntegrityAuditor
             or UnauthorizedAccessException or System.Security.SecurityException)
         {
             return new InputQueueAcquisition(
-                InputQueueReadStatus.Inaccessible,
+                InputQueueReadStatus.Unavailable,
                 Value: null,
                 Kind: null,
                 Error: exception.GetType().Name);

@@ -69,9 +69,9 @@ public sealed class WindowsDesktopExperienceAuditor
 
         // Only the startup entries are taken from the optimization audit.
         OptimizationAuditReport startupAudit = await new WindowsOptimizationAuditor().AuditAsync(cancellationToken).ConfigureAwait(false);
-        // Only Unavailable items make the status Partial; Blocked items from failed detection
-        // still leave it Succeeded.
-        bool anyUnavailable = items.Any(item => item.Applicability == Applicability.Unavailable);
+        // Only NotApplicable (unavailable) items make the status Partial; Blocked items from failed
+        // detection still leave it Succeeded.
+        bool anyUnavailable = items.Any(item => item.Applicability == Applicability.NotApplicable);
 
         return new DesktopExperienceAuditReport
         {

@@ -94,11 +94,11 @@ public sealed class WindowsGamingExperienceAuditor
             },
         ];
 
-        // The status is "Partial" only when some item's applicability is Unknown; otherwise it is
-        // "Succeeded".
+        // The status is "Partial" only when some item's applicability is Blocked (detection could
+        // not decide it); otherwise it is "Succeeded".
         return new GamingExperienceAuditReport
         {
-            Status = items.Any(item => item.Applicability == Applicability.Unknown)
+            Status = items.Any(item => item.Applicability == Applicability.Blocked)
                 ? "Partial"
                 : "Succeeded",
             Items = items,

@@ -107,7 +107,7 @@ public static class WindowsPerformanceAssessmentMapper
     {
         if (!string.Equals(profile.ProbeStatus, "Succeeded", StringComparison.Ordinal))
         {
-            return (null, InputQueueReadStatus.ApiError);
+            return (null, InputQueueReadStatus.Unavailable);
         }
 
         RegistryValueProfile? acquiredValue = profile.SystemResponsivenessValue;
@@ -121,40 +121,40 @@ public static class WindowsPerformanceAssessmentMapper
             if (!acquired.HasValue)
             {
                 return acquiredStatus is null
-                    ? (null, InputQueueReadStatus.SchemaMissing)
+                    ? (null, InputQueueReadStatus.Unknown)
                     : acquiredStatus.Value switch
                     {
-                        InputQueueReadStatus.SchemaMissing => (null, InputQueueReadStatus.SchemaMissing),
-                        InputQueueReadStatus.Succeeded => (null, InputQueueReadStatus.UninterpretableValue),
-                        InputQueueReadStatus.AbsentSucceeded => (null, InputQueueReadStatus.AbsentSucceeded),
-                        InputQueueReadStatus.UninterpretableValue => (null, InputQueueReadStatus.UninterpretableValue),
-                        InputQueueReadStatus.ApiError => (null, InputQueueReadStatus.ApiError),
-                        _ => (null, InputQueueReadStatus.UninterpretableValue)
+                        InputQueueReadStatus.Unknown => (null, InputQueueReadStatus.Unknown),
+                        InputQueueReadStatus.Acquired => (null, InputQueueReadStatus.Invalid),
+                        InputQueueReadStatus.Absent => (null, InputQueueReadStatus.Absent),
+                        InputQueueReadStatus.Invalid => (null, InputQueueReadStatus.Invalid),
+                        InputQueueReadStatus.Unavailable => (null, InputQueueReadStatus.Unavailable),
+                        _ => (null, InputQueueReadStatus.Invalid)
                     };
             }
 
             return acquiredStatus.HasValue
-                ? (null, InputQueueReadStatus.UninterpretableValue)
-                : (acquired, InputQueueReadStatus.Succeeded);
+                ? (null, InputQueueReadStatus.Invalid)
+                : (acquired, InputQueueReadStatus.Acquired);
         }
         uint? derived = WindowsPostTweakAuditor.InterpretSystemResponsiveness(acquiredValue);
         // A derived value that differs from the stored one, or a stored status claiming absence,
         // makes the read uninterpretable.
         if (!(derived.HasValue
             && derived == acquired
-            && acquiredStatus != InputQueueReadStatus.AbsentSucceeded))
+            && acquiredStatus != InputQueueReadStatus.Absent))
         {
-            return (null, InputQueueReadStatus.UninterpretableValue);
+            return (null, InputQueueReadStatus.Invalid);
         }
 
         // A non-success status overrides an otherwise matching value; undefined enum values are
         // folded into UninterpretableValue.
-        if (acquiredStatus is { } status && status is not InputQueueReadStatus.Succeeded)
+        if (acquiredStatus is { } status && status is not InputQueueReadStatus.Acquired)
         {
-            return (null, Enum.IsDefined(status) ? status : InputQueueReadStatus.UninterpretableValue);
+            return (null, Enum.IsDefined(status) ? status : InputQueueReadStatus.Invalid);
         }
 
-        return (derived, InputQueueReadStatus.Succeeded);
+        return (derived, InputQueueReadStatus.Acquired);
     }
 
     internal static uint? ResolveSystemResponsiveness(SchedulerAndGamingProfile profile)

@@ -1144,10 +1144,10 @@ catch {
 
         // A DWORD other than 0 or 1 is not accepted as a boolean. For example, 2 becomes
         // InvalidValue with error ExpectedBooleanDword, and the boolean field stays null.
-        if (exceptionStatus == InputQueueReadStatus.Succeeded &&
+        if (exceptionStatus == InputQueueReadStatus.Acquired &&
             exceptionAcquisition.Value is not 0 and not 1)
         {
-            exceptionStatus = InputQueueReadStatus.InvalidValue;
+            exceptionStatus = InputQueueReadStatus.Invalid;
             exceptionError = "ExpectedBooleanDword";
         }
 
@@ -1157,7 +1157,7 @@ catch {
             "Partial",
             overrideAcquisition.Value,
             maskAcquisition.Value,
-            exceptionStatus == InputQueueReadStatus.Succeeded
+            exceptionStatus == InputQueueReadStatus.Acquired
                 ? exceptionAcquisition.Value == 1
                 : null)
         {
@@ -1193,10 +1193,10 @@ catch {
         if (key is null)
         {
             return new InputQueueRegistrySnapshot(
-                KeyPresent: false,
+                KeyExists: false,
                 ValueNames: [],
-                ValueKind: null,
-                RawValue: null);
+                Kind: null,
+                Value: null);
         }
 
         string[] valueNames = key.GetValueNames();
@@ -1204,17 +1204,17 @@ catch {
         if (!valueNames.Contains(name, StringComparer.OrdinalIgnoreCase))
         {
             return new InputQueueRegistrySnapshot(
-                KeyPresent: true,
+                KeyExists: true,
                 ValueNames: valueNames,
-                ValueKind: null,
-                RawValue: null);
+                Kind: null,
+                Value: null);
         }
 
         return new InputQueueRegistrySnapshot(
-            KeyPresent: true,
+            KeyExists: true,
             ValueNames: valueNames,
-            ValueKind: key.GetValueKind(name),
-            RawValue: key.GetValue(
+            Kind: key.GetValueKind(name),
+            Value: key.GetValue(
                 name,
                 defaultValue: null,
                 RegistryValueOptions.DoNotExpandEnvironmentNames));
@@ -1233,41 +1233,41 @@ catch {
         string? error)
     {
         // NotRead is passed through without any consistency check.
-        if (status == InputQueueReadStatus.NotRead)
+        if (status == InputQueueReadStatus.Unknown)
             return new InputQueueAcquisition(status, value, kind, error);
 
-        if (status == InputQueueReadStatus.Succeeded &&
+        if (status == InputQueueReadStatus.Acquired &&
             value.HasValue &&
             kind == "DWord" &&
             error is null)
         {
-            return new InputQueueAcquisition(status, value, kind, error: null);
+            return new InputQueueAcquisition(status, value, kind, Error: null);
         }
 
-        if (status == InputQueueReadStatus.ValueMissing &&
+        if (status == InputQueueReadStatus.Absent &&
             value is null &&
             kind is null &&
             error is null)
         {
             return new InputQueueAcquisition(
                 status,
-                value: null,
-                kind: null,
-                error: null);
+                Value: null,
+                Kind: null,
+                Error: null);
         }
 
         // Error statuses are kept only when they carry no value. An error that came with a value
         // is treated as inconsistent.
-        if ((status is InputQueueReadStatus.InvalidValue
-                    or InputQueueReadStatus.ReadError) &&
+        if ((status is InputQueueReadStatus.Invalid
+                    or InputQueueReadStatus.Unavailable) &&
             value is null)
         {
-            return new InputQueueAcquisition(status, value: null, kind, error);
+            return new InputQueueAcquisition(status, Value: null, kind, error);
         }
 
         return new InputQueueAcquisition(
-            InputQueueReadStatus.InvalidValue,
-            value: null,
+            InputQueueReadStatus.Invalid,
+            Value: null,
             kind,
             "InconsistentAcquisition");
     }
@@ -1281,10 +1281,10 @@ catch {
         ResolveKernelException(KernelMitigationProfile profile)
     {
         if (profile.DisableExceptionChainValidationReadStatus
-            == InputQueueReadStatus.NotRead)
+            == InputQueueReadStatus.Unknown)
         {
             return (
-                InputQueueReadStatus.NotRead,
+                InputQueueReadStatus.Unknown,
                 profile.DisableExceptionChainValidation);
         }
 
@@ -1294,26 +1294,26 @@ catch {
             profile.DisableExceptionChainValidationValueKind,
             profile.DisableExceptionChainValidationReadError);
 
-        if (acquisition.Status == InputQueueReadStatus.ValueMissing &&
+        if (acquisition.Status == InputQueueReadStatus.Absent &&
             profile.DisableExceptionChainValidation is null)
         {
-            return (InputQueueReadStatus.ValueMissing, null);
+            return (InputQueueReadStatus.Absent, null);
         }
 
-        if (acquisition.Status == InputQueueReadStatus.Succeeded &&
+        if (acquisition.Status == InputQueueReadStatus.Acquired &&
             acquisition.Value is 0 or 1 &&
             profile.DisableExceptionChainValidation ==
             (acquisition.Value == 1))
         {
             return (
-                InputQueueReadStatus.Succeeded,
+                InputQueueReadStatus.Acquired,
                 profile.DisableExceptionChainValidation);
         }
 
         return (
-            acquisition.Status == InputQueueReadStatus.ReadError
-                ? InputQueueReadStatus.ReadError
-                : InputQueueReadStatus.InvalidValue,
+            acquisition.Status == InputQueueReadStatus.Unavailable
+                ? InputQueueReadStatus.Unavailable
+                : InputQueueReadStatus.Invalid,
             null);
     }
 
@@ -1340,14 +1340,14 @@ catch {
         // 'is ... or ...' binds tighter than &&, so each clause tests one status against the two
         // accepted values.
         return feature.Status
-                    is InputQueueReadStatus.Succeeded
-                        or InputQueueReadStatus.ValueMissing &&
+                    is InputQueueReadStatus.Acquired
+                        or InputQueueReadStatus.Absent &&
                 mask.Status
-                    is InputQueueReadStatus.Succeeded
-                        or InputQueueReadStatus.ValueMissing &&
+                    is InputQueueReadStatus.Acquired
+                        or InputQueueReadStatus.Absent &&
                 exceptionStatus
-                    is InputQueueReadStatus.Succeeded
-                        or InputQueueReadStatus.ValueMissing;
+                    is InputQueueReadStatus.Acquired
+                        or InputQueueReadStatus.Absent;
     }
 
     private static CoreIsolationRegistryProfile CaptureCoreIsolationRegistry()
@@ -1515,16 +1515,16 @@ catch {
         if (!selectedKeyPresent)
         {
             return acquired is null
-                ? InputQueueReadStatus.ValueMissing
-                : InputQueueReadStatus.InvalidValue;
+                ? InputQueueReadStatus.Absent
+                : InputQueueReadStatus.Invalid;
         }
 
         if (acquired is null)
-            return InputQueueReadStatus.NotRead;
+            return InputQueueReadStatus.Unknown;
 
         return InterpretSystemResponsiveness(acquired) is null
-            ? InputQueueReadStatus.InvalidValue
-            : InputQueueReadStatus.Succeeded;
+            ? InputQueueReadStatus.Invalid
+            : InputQueueReadStatus.Acquired;
     }
 
     internal static uint? InterpretSystemResponsiveness(

@@ -62,7 +62,7 @@ public sealed class WindowsPrivacyPermissionsAuditor
 
         return new PrivacyPermissionsAuditReport
         {
-            Status = items.Any(item => item.Applicability == Applicability.Unknown) ? "Partial" : "Succeeded",
+            Status = items.Any(item => item.Applicability == Applicability.Blocked) ? "Partial" : "Succeeded",
             Items = items,
             ProtectedCapabilities =
             [

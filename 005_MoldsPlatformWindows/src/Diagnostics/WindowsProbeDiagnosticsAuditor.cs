@@ -56,7 +56,7 @@ public sealed partial class WindowsProbeDiagnosticsAuditor
         // Partial is chosen only for required probes in a failing state, so an absent value or the
         // optional svchost threshold never downgrades the report.
         var requiredFailure = probes.Any(probe => probe.Required
-            && probe.State is WindowsProbeState.AccessDenied or WindowsProbeState.ParseFailed or WindowsProbeState.TimedOut or WindowsProbeState.Failed);
+            && probe.State is WindowsProbeState.AccessDenied or WindowsProbeState.ParseFailed or WindowsProbeState.CommandFailed or WindowsProbeState.Unavailable);
         return new WindowsProbeDiagnosticsReport
         {
             Status = requiredFailure ? "Partial" : "Succeeded",
@@ -136,11 +136,21 @@ public sealed partial class WindowsProbeDiagnosticsAuditor
                 Source = "BCDEdit current-entry probe",
                 State = exception is UnauthorizedAccessException or System.Security.SecurityException
                     ? WindowsProbeState.AccessDenied
-                    : WindowsProbeState.Failed,
+                    : WindowsProbeState.CommandFailed,
                 Required = true,
                 Detail = exception.GetType().Name
             };
         }
+    }
+
+    /// <summary>
+    /// Reads every registry target from the 64-bit HKLM view, one diagnostic per target in
+    /// declaration order.
+    /// </summary>
+    private static IReadOnlyList<WindowsProbeDiagnostic> CaptureRegistryProbes()
+    {
+        using var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        return RegistryTargets.Select(target => CaptureRegistryProbe(localMachine, target)).ToArray();
     }
 
     private static WindowsProbeDiagnostic CaptureRegistryProbe(
@@ -203,7 +213,7 @@ public sealed partial class WindowsProbeDiagnosticsAuditor
                 Source = source,
                 State = exception is UnauthorizedAccessException or System.Security.SecurityException
                     ? WindowsProbeState.AccessDenied
-                    : WindowsProbeState.Failed,
+                    : WindowsProbeState.Unavailable,
                 Required = target.Required,
                 Detail = exception.GetType().Name
             };

@@ -41,8 +41,8 @@ internal sealed class GamePowerPlanCreationTweak : ITweak, IResourceMutationEvid
         Name = "Temporary game power-plan creation",
         Description = "Acquired clone creation and delimited recovery; native qualification is pending.",
         Classification = TweakClassification.Experimental,
-        Decision = ProductDecision.EvidenceOnly,
-        Reversibility = Reversibility.OwnedOnly
+        Decision = ProductDecision.Advanced,
+        Reversibility = Reversibility.ComplexRecovery
     };
 
     internal GamePowerPlanCreationTweak(Guid source, Guid temporary, IClock clock, IGamePowerPlanCreationTransport? transport = null, Func<BackupReference, ValueTask>? publishOriginal = null, GamePowerCreationObservation? preparedBefore = null)
@@ -197,7 +197,7 @@ internal sealed class GamePowerPlanCreationTweak : ITweak, IResourceMutationEvid
         var artifact = recorded.Original; var write = recorded.Write; var dependency = write.Binding.OriginalBackup;
         if (artifact.TweakId != Id || artifact.SchemaVersion != 1 || artifact.PayloadJson.Length > MaximumOriginalChars
             || artifact.Metadata.Count != 1 || artifact.Metadata.GetValueOrDefault("contract") != ObjectKind
-            || write.State != ResourceMutationState.Completed || write.Binding.WriterTweakId != Id
+            || write.State != ResourceMutationState.WriteVerified || write.Binding.WriterTweakId != Id
             || dependency.TweakId != Id || write.Binding.AcquiredObjectKind != ObjectKind)
             throw new InvalidDataException("The dependency is not the supported completed power creation.");
         var b = Decode<Original>(artifact.PayloadJson);

@@ -18,7 +18,7 @@ internal sealed class GamePowerPlanEditsTweak:ITweak,IResourceMutationEvidencePa
  internal bool ApplySetterEntered{get;private set;}
  bool IGamePowerRecipeRuntimeParticipant.ApplySetterEntered=>ApplySetterEntered;
  bool IGamePowerRecipeRuntimeParticipant.AcquiredCreationObserved=>false;
- public TweakMetadata Metadata{get;}=new(){Id=Id,Name="Owned temporary game power-plan edits",Description="Exact selected clone edits with preserved originals. Native qualification remains pending.",Classification=TweakClassification.UserSettings,Decision=ProductDecision.NeedsProductDecision,Reversibility=Reversibility.PartiallyReversible};
+ public TweakMetadata Metadata{get;}=new(){Id=Id,Name="Owned temporary game power-plan edits",Description="Exact selected clone edits with preserved originals. Native qualification remains pending.",Classification=TweakClassification.Gaming,Decision=ProductDecision.Advanced,Reversibility=Reversibility.ComplexRecovery};
 
  internal GamePowerPlanEditsTweak(Guid source,Guid temporary,BackupReference creation,IClock clock,
   IReadOnlyList<GameModePowerSettingTarget> targets,bool name=true,IGamePowerPlanEditTransport? transport=null,Func<BackupReference,ValueTask>? publishOriginal=null){
@@ -154,7 +154,7 @@ internal sealed class GamePowerPlanEditsTweak:ITweak,IResourceMutationEvidencePa
   var before=parent.Before.Temporary!.BackingStateSha256;
   foreach(var phase in phases){
    var phaseRecord=latest.History.Records.LastOrDefault(r=>r.Binding.ResourceSha256==Resource(parent,phase));
-   if(phaseRecord is null||phaseRecord.State!=ResourceMutationState.Completed||phaseRecord.Binding.OriginalBackup!=original||phaseRecord.Binding.WriterTweakId!=Id||
+   if(phaseRecord is null||phaseRecord.State!=ResourceMutationState.WriteVerified||phaseRecord.Binding.OriginalBackup!=original||phaseRecord.Binding.WriterTweakId!=Id||
     phaseRecord.Binding.AcquiredObjectKind!=Kind||phaseRecord.AcquiredObject is null||phaseRecord.Binding.ContextSha256!=GamePowerPlanCreationTweak.H(parent.Before.Context)||
     phaseRecord.Binding.SelectionSha256!=BoundResourceMutationEvidence.Hash(recorded.Original.PayloadJson)||
     phaseRecord.Binding.OriginalStateSha256!=State(phase.BeforePublic)||phaseRecord.Binding.AppliedStateSha256!=State(phase.AfterPublic))
@@ -178,7 +178,7 @@ internal sealed class GamePowerPlanEditsTweak:ITweak,IResourceMutationEvidencePa
   new{b.Before.Context.MachineSha256,b.Before.Context.NamespaceSha256,b.Before.TemporaryGuid,p.Field});
  private async ValueTask Creator(TweakExecutionContext context,Original b){
   var scope=context.ResourceMutations! ;var latest=await scope.LoadLatestAsync(CancellationToken.None).ConfigureAwait(false);
-  var record=latest.History.Records.SingleOrDefault(r=>r.Binding.OriginalBackup==b.Creation&&r.Binding.WriterTweakId==GamePowerPlanCreationTweak.Id&&r.State==ResourceMutationState.Completed)
+  var record=latest.History.Records.SingleOrDefault(r=>r.Binding.OriginalBackup==b.Creation&&r.Binding.WriterTweakId==GamePowerPlanCreationTweak.Id&&r.State==ResourceMutationState.WriteVerified)
    ??throw new InvalidDataException("The actual completed creator is unavailable.");
   GamePowerPlanCreationTweak.ValidateRecordedCreation(await scope.ReadCurrentCompletedOriginalAsync(ResourceMutationEvidencePolicy.Reference(record),CancellationToken.None).ConfigureAwait(false),b.Before,context.System);
  }
@@ -264,7 +264,7 @@ internal sealed class GamePowerPlanEditsTweak:ITweak,IResourceMutationEvidencePa
   {var phase=phases[index];var records=(await context.ResourceMutations!.LoadLatestAsync(CancellationToken.None).ConfigureAwait(false)).History.Records.Where(r=>r.Binding.OriginalBackup==context.ResourceMutations.OriginalBackup&&r.Binding.WriterTweakId==Id&&r.Binding.ResourceSha256==Resource(original,phase)).ToArray();
    // A phase with no record was never written, and a phase whose latest record is Restored has
    // already been undone; both are skipped, so a repeated rollback is idempotent.
-   if(records.Length==0||records[^1].State==ResourceMutationState.Restored)continue;
+   if(records.Length==0||records[^1].State==ResourceMutationState.RestoreVerified)continue;
    var current=Read(CancellationToken.None);SameObject(original,current);var acquired=await evidence.ReadAcquiredObjectAsync(phase.Id,false).ConfigureAwait(false);
    // When this phase has no acquired output, its expected starting backing state comes from the
    // preceding phase's output, or from the captured original for the first phase.

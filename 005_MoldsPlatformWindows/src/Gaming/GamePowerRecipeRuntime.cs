@@ -1,10 +1,6 @@
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Gaming;
-using Molds.Core.Registry;
-using Molds.Core.Tweaks;
-using Molds.Platform.Windows.Observability;
-using Molds.Platform.Windows.ProductEvidence;
 using Molds.Platform.Windows.Power;
 
 namespace Molds.Platform.Windows.Gaming;

@@ -27,7 +27,7 @@ internal sealed class GameProcessAssignmentScope : IDisposable
         ArgumentNullException.ThrowIfNull(attached);
         ArgumentNullException.ThrowIfNull(borrowedIdentity);
         attached.Validate();
-        if (attached.State is not GameModeProcessSessionState.Attached ||
+        if (attached.State is not GameModeProcessSessionState.Monitoring ||
             borrowedIdentity.IsClosed || borrowedIdentity.IsInvalid)
         {
             throw new InvalidOperationException(

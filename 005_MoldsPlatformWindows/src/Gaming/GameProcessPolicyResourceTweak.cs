@@ -51,9 +51,9 @@ namespace Molds.Platform.Windows.Gaming
                 ? "Supervised process priority"
                 : "Supervised process CPU Sets",
             Description = "Exact process policy with preserved originals and resource ownership. Native recovery qualification is pending.",
-            Classification = Molds.Core.Domain.TweakClassification.OptimizeWithRollback,
-            Decision = Molds.Core.Domain.ProductDecision.SelectedByConsent,
-            Reversibility = Molds.Core.Domain.Reversibility.Reversible
+            Classification = Molds.Core.Domain.TweakClassification.Gaming,
+            Decision = Molds.Core.Domain.ProductDecision.Advanced,
+            Reversibility = Molds.Core.Domain.Reversibility.ComplexRecovery
         };
 
 
@@ -91,9 +91,9 @@ namespace Molds.Platform.Windows.Gaming
             normalized.Validate();
             // Attached sessions may apply. Cleared sessions only get past the next check so that a
             // saved original can still be restored.
-            _canApply = prepared.State == GameModeProcessSessionState.Attached;
-            if ((prepared.State != GameModeProcessSessionState.Attached &&
-                    prepared.State != GameModeProcessSessionState.Cleared) ||
+            _canApply = prepared.State == GameModeProcessSessionState.Monitoring;
+            if ((prepared.State != GameModeProcessSessionState.Monitoring &&
+                    prepared.State != GameModeProcessSessionState.Failed) ||
                 prepared.ProcessId is not int processId ||
                 prepared.ProcessStartTimeUtc is not DateTimeOffset started)
                 throw new InvalidDataException("An exact attached process policy is required.");
@@ -102,12 +102,11 @@ namespace Molds.Platform.Windows.Gaming
                 prepared.ExecutableSha256.ToUpperInvariant());
             if (resource == GameProcessPolicyResource.Priority)
             {
-                // An Unknown original class could never be written back, so it is rejected here
-                // rather than at restore.
+                // An unrecorded original class could never be written back, so it is rejected
+                // here rather than at restore.
                 if (!prepared.HasUnrestoredPriorityPolicy ||
                     prepared.ProcessPriorityAssignmentNotAttempted ||
-                    prepared.OriginalProcessPriorityClass ==
-                    GameModeProcessPriorityClass.Unknown)
+                    prepared.OriginalProcessPriorityClass is null)
                     throw new InvalidDataException(
                         "The priority original is unavailable or cannot be adopted.");
                 _before = new(prepared.OriginalProcessPriorityClass, Array.Empty<uint>());

@@ -1,8 +1,6 @@
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Gaming;
-using Molds.Core.Metadata;
-using Molds.Platform.Windows.ProductEvidence;
 
 namespace Molds.Platform.Windows.Gaming;
 

@@ -10,5 +10,9 @@ namespace Molds.Platform.Windows.Gaming;
 /// </summary>
 internal sealed class GameProcessSequenceQueryException : InvalidOperationException
 {
+    internal GameProcessSequenceQueryException(int nativeStatus)
+        : base($"The process sequence number could not be read (NTSTATUS 0x{nativeStatus:X8}).")
+        => NativeStatus = nativeStatus;
+
     internal int NativeStatus { get; }
 }

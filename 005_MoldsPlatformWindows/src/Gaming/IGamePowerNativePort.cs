@@ -1,11 +1,7 @@
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Gaming;
-using Molds.Core.Metadata;
-using Molds.Core.RestorePoints;
-using Molds.Core.States;
 using Molds.Platform.Windows.Power;
-using Molds.Platform.Windows.ProductEvidence;
 using System.Buffers.Binary;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;

@@ -7,47 +7,6 @@ using Molds.Core.Gaming;
 namespace Molds.Platform.Windows.Gaming;
 
 /// <summary>
-/// Immediately committed native Balanced duplication. This transport never applies
-/// targets or selects the candidate, which lets the orchestrator distinguish creation
-/// failures from edit/selection failures and roll back exactly.
-/// </summary>
-public interface IGamePowerPlanCreationTransport
-{
-    /// <summary>
-    /// The candidate comes back unselected and without targets applied, so a failure here means
-    /// only creation failed and rollback just has to remove this duplicate.
-    /// </summary>
-    GamePowerTransportSettlement<GamePowerPlanObservation> CreateFromBalanced(
-        Guid preparedSessionId, GamePowerPlanObservation source);
-}
-
-/// <summary>
-/// Immediately committed native target writes to one already-known owned plan.
-/// </summary>
-public interface IGamePowerPlanEditTransport
-{
-    /// <summary>
-    /// Every target is written to this one plan and committed at once, so a failure part way leaves
-    /// the plan changed rather than rolled back.
-    /// </summary>
-    GamePowerTransportSettlement<GamePowerPlanObservation> Apply(
-        GamePowerPlanObservation plan,
-        IReadOnlyList<GameModePowerSettingTarget> targets);
-}
-
-/// <summary>
-/// Immediately committed native selection of one owned, fully converged target.
-/// </summary>
-public interface IGamePowerPlanSelectionTransport
-{
-    /// <summary>
-    /// The plan is selected only after edits have fully converged, so a selection failure can be
-    /// told apart from an edit failure.
-    /// </summary>
-    GamePowerTransportSettlement<GamePowerPlanObservation> Select(GamePowerPlanObservation plan);
-}
-
-/// <summary>
 /// Complete create/edit/commit order for one adapter-prepared Game Mode session.
 /// </summary>
 internal sealed record GamePowerRecipePreparation(

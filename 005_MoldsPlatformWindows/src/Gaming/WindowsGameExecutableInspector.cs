@@ -186,7 +186,7 @@ public sealed class WindowsGameExecutableInspector
                 var appId = string.IsNullOrWhiteSpace(installDirName)
                     ? null
                     : FindSteamAppId(steamAppsDirectory.FullName, installDirName);
-                return (GameExecutablePlatformKind.SteamDirect, appId);
+                return (GameExecutablePlatformKind.Steam, appId);
             }
         }
         catch

@@ -111,7 +111,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         ArgumentNullException.ThrowIfNull(observeSystem);
         var options = new ExecutionOptions
         {
-            Mode = ExecutionMode.Tweak,
+            Mode = ExecutionMode.Apply,
             AdvancedConsent = true,
             Properties = new Dictionary<string, string>(StringComparer.Ordinal)
             {
@@ -195,11 +195,11 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             ValidateExecutableIdentity(currentSession);
             // A session already in MonitoringActive is resumed against its saved PID. Any other
             // state waits for a fresh process to start.
-            currentSession = currentSession.State == GameModeProcessSessionState.MonitoringActive
+            currentSession = currentSession.State == GameModeProcessSessionState.Monitoring
                 ? await ResumeAttachedSessionAsync(currentSession, progress, durableCheckpoint, cancellationToken)
                 : await WaitForExactProcessAsync(currentSession, progress, cancellationToken);
 
-            if (currentSession.State != GameModeProcessSessionState.MonitoringActive)
+            if (currentSession.State != GameModeProcessSessionState.Monitoring)
                 return currentSession;
 
             return await MonitorAttachedProcessAsync(
@@ -391,9 +391,9 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                     || (!timerStage && (next.TimerReleaseState != restored.TimerReleaseState
                         || next.TimerReleaseReturnCode != restored.TimerReleaseReturnCode))
                     || (restored.HasUnrestoredTimerRequest
-                        && next.TimerReleaseState == GameModeTimerReleaseState.None)
-                    || (restored.TimerReleaseState == GameModeTimerReleaseState.Released
-                        && next.TimerReleaseState != GameModeTimerReleaseState.Released))
+                        && next.TimerReleaseState == GameModeTimerReleaseState.NotRecorded)
+                    || (restored.TimerReleaseState == GameModeTimerReleaseState.VerifiedReleased
+                        && next.TimerReleaseState != GameModeTimerReleaseState.VerifiedReleased))
                 {
                     throw new InvalidDataException(
                         "Recovery changed or discarded an acquired timer release fact.");
@@ -573,10 +573,10 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                 endedSession = await RestorePowerPolicyAsync(endedSession, progress, durableCheckpoint);
             if (endedSession.HasPriorityCheckpoint)
                 endedSession = _planner.MarkProcessPriorityScopeEnded(
-                    endedSession, GameModeProcessScopeEndReason.ProcessExited);
+                    endedSession, GameModeProcessScopeEndReason.Exited);
             if (endedSession.HasCpuSetCheckpoint)
                 endedSession = _planner.MarkCpuSetScopeEnded(
-                    endedSession, GameModeProcessScopeEndReason.ProcessExited);
+                    endedSession, GameModeProcessScopeEndReason.Exited);
             var completedAfterNetwork = _planner.Complete(
                 endedSession, DateTimeOffset.UtcNow, TryReadExitCode(process));
             Report(progress, completedAfterNetwork,
@@ -657,7 +657,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                     Report(progress, policySession,
                         "Process priority remains Windows-managed; assignment is unavailable.");
                 }
-                else if (originalPriority == GameModeProcessPriorityClass.Realtime)
+                else if (originalPriority == GameModeProcessPriorityClass.RealTime)
                 {
                     // An original Realtime priority is left alone. No checkpoint is created, so it
                     // is neither adopted nor restored.
@@ -713,7 +713,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                 }
 
                 GamePowerRecipePreparation? powerPreparation = null;
-                if (policySession.RequestedPowerPolicyMode == GameModePowerPolicyMode.PrepareTemporaryAcPlan)
+                if (policySession.RequestedPowerPolicyMode == GameModePowerPolicyMode.MoldsPerformanceAc)
                 {
                     (policySession, powerPreparation) = await PrepareCorePowerRecipeAsync(
                         policySession, _powerTransactions, _powerRecipe, progress,
@@ -726,7 +726,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                 // Network activation later also requires this flag. A network checkpoint that was
                 // not published in this run is therefore never activated here.
                 var networkCheckpointPublished = false;
-                if (policySession.RequestedNetworkPolicyMode == GameModeNetworkPolicyMode.ConfigureMoldsGameTrafficPriority)
+                if (policySession.RequestedNetworkPolicyMode == GameModeNetworkPolicyMode.MoldsGameTrafficPriority)
                 {
                     try
                     {
@@ -980,7 +980,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                     policySession = RestoreEcoQos(
                         policySession, _powerThrottling, processIdentityLease,
                         processExited || process.HasExited
-                            ? GameModeProcessScopeEndReason.ProcessExited : null);
+                            ? GameModeProcessScopeEndReason.Exited : null);
                     await PublishDurableCheckpointAsync(
                         progress, durableCheckpoint, policySession,
                         "EcoQoS recovery state: " + DescribePowerThrottlingState(policySession) + ".");
@@ -1005,7 +1005,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                         _processTransactions, _processPolicies,
                         processExited ? null : process, processIdentityLease,
                         s => RestoreCpuSetPolicy(s, processExited ? null : process),
-                        processExited ? GameModeProcessScopeEndReason.ProcessExited : ObserveRecordedProcessScopeEnd(policySession, process));
+                        processExited ? GameModeProcessScopeEndReason.Exited : ObserveRecordedProcessScopeEnd(policySession, process));
                     await PublishDurableCheckpointAsync(
                         progress, durableCheckpoint, policySession,
                         DescribeProcessPolicyRecovery(policySession, GameProcessPolicyResource.CpuSets));
@@ -1033,7 +1033,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                         _processTransactions, _processPolicies,
                         processExited ? null : process, processIdentityLease,
                         s => RestorePriorityPolicy(s, processExited ? null : process),
-                        processExited ? GameModeProcessScopeEndReason.ProcessExited : ObserveRecordedProcessScopeEnd(policySession, process));
+                        processExited ? GameModeProcessScopeEndReason.Exited : ObserveRecordedProcessScopeEnd(policySession, process));
                     await PublishDurableCheckpointAsync(
                         progress, durableCheckpoint, policySession,
                         DescribeProcessPolicyRecovery(policySession, GameProcessPolicyResource.Priority));
@@ -1059,7 +1059,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
     private static string DescribeNetworkState(GameModeProcessSession session) => session switch
     {
         { NetworkPolicyEnabled: true, NetworkPolicyRestored: false } => $"DSCP {session.AppliedNetworkQosTarget?.DscpValue} Local Computer policy configured; packet marking unverified",
-        { RequestedNetworkPolicyMode: GameModeNetworkPolicyMode.ConfigureMoldsGameTrafficPriority } => "Windows-managed (candidate unavailable or restored)",
+        { RequestedNetworkPolicyMode: GameModeNetworkPolicyMode.MoldsGameTrafficPriority } => "Windows-managed (candidate unavailable or restored)",
         _ => "Windows Managed"
     };
 
@@ -1092,7 +1092,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             && session.AppliedNetworkQosTarget is { } target
             && session.NetworkAttemptEvidence is
             {
-                Stage: GameModeNetworkAttemptStage.OutcomeRecorded,
+                Stage: GameModeNetworkAttemptStage.ResponseObserved,
                 PolicyCreated: true,
                 PolicyExists: true,
                 PolicyMatches: true,
@@ -1117,7 +1117,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                 ? "External power selection preserved"
                 : "Original power selection restored";
         }
-        return session.RequestedPowerPolicyMode == GameModePowerPolicyMode.PrepareTemporaryAcPlan
+        return session.RequestedPowerPolicyMode == GameModePowerPolicyMode.MoldsPerformanceAc
             ? "Power assignment unavailable" : "Windows Managed";
     }
 
@@ -1131,7 +1131,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
     {
         session.Validate();
         // A missing or exited process ends the scope without any identity read.
-        if (observed is null || observed.HasExited) return GameModeProcessScopeEndReason.ProcessExited;
+        if (observed is null || observed.HasExited) return GameModeProcessScopeEndReason.Exited;
         return ClassifyRecordedProcessScopeEnd(session, Observe(observed));
     }
     internal GameModeProcessSession RestorePowerPolicy(GameModeProcessSession session)
@@ -1161,7 +1161,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         // The CPU Set assignment ended with the process, so the scope is recorded as ended instead
         // of restored.
         if (process is null || process.HasExited)
-            return _planner.MarkCpuSetScopeEnded(session, GameModeProcessScopeEndReason.ProcessExited);
+            return _planner.MarkCpuSetScopeEnded(session, GameModeProcessScopeEndReason.Exited);
         GameModeProcessObservation observation;
         try { observation = Observe(process); }
         catch (Exception exception)
@@ -1170,7 +1170,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             // A read failure caused by the process exiting mid-read counts as an ended scope. Any
             // other read failure is rethrown.
             if (process.HasExited)
-                return _planner.MarkCpuSetScopeEnded(session, GameModeProcessScopeEndReason.ProcessExited);
+                return _planner.MarkCpuSetScopeEnded(session, GameModeProcessScopeEndReason.Exited);
             throw;
         }
         var endReason = ClassifyRecordedProcessScopeEnd(session, observation);
@@ -1261,7 +1261,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             // Every pre-write failure, including a missing delegate, is wrapped as not-attempted,
             // so callers know no setter was entered.
             if (!Enum.IsDefined(original) || !Enum.IsDefined(target)
-                || target == GameModeProcessPriorityClass.Realtime)
+                || target == GameModeProcessPriorityClass.RealTime)
                 throw new InvalidOperationException("Unsupported prepared process priority.");
             // The priority is written only when it still equals the captured original. A
             // concurrent change outside this code is never overwritten.
@@ -1292,14 +1292,14 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         // written.
         if (!ShouldRestorePriorityPolicy(session)) return session;
         if (process is null || process.HasExited)
-            return _planner.MarkProcessPriorityScopeEnded(session, GameModeProcessScopeEndReason.ProcessExited);
+            return _planner.MarkProcessPriorityScopeEnded(session, GameModeProcessScopeEndReason.Exited);
         GameModeProcessObservation observation;
         try { observation = Observe(process); }
         catch (Exception exception)
             when (exception is InvalidOperationException or Win32Exception or ArgumentException)
         {
             if (process.HasExited)
-                return _planner.MarkProcessPriorityScopeEnded(session, GameModeProcessScopeEndReason.ProcessExited);
+                return _planner.MarkProcessPriorityScopeEnded(session, GameModeProcessScopeEndReason.Exited);
             throw;
         }
         var endReason = ClassifyRecordedProcessScopeEnd(session, observation);
@@ -1351,7 +1351,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             GameModeProcessPriorityClass.Idle or GameModeProcessPriorityClass.BelowNormal or GameModeProcessPriorityClass.Normal
                 => GameModeProcessPriorityClass.AboveNormal,
             GameModeProcessPriorityClass.AboveNormal or GameModeProcessPriorityClass.High => originalPriority,
-            GameModeProcessPriorityClass.Realtime
+            GameModeProcessPriorityClass.RealTime
                 => throw new InvalidOperationException("Realtime priority is never selected or adopted by the v0.62 MOLDS process-priority policy."),
             _ => throw new InvalidOperationException("The original process priority is unsupported."),
         };
@@ -1364,7 +1364,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             ProcessPriorityClass.Normal => GameModeProcessPriorityClass.Normal,
             ProcessPriorityClass.AboveNormal => GameModeProcessPriorityClass.AboveNormal,
             ProcessPriorityClass.High => GameModeProcessPriorityClass.High,
-            ProcessPriorityClass.RealTime => GameModeProcessPriorityClass.Realtime,
+            ProcessPriorityClass.RealTime => GameModeProcessPriorityClass.RealTime,
             _ => throw new InvalidOperationException($"Unsupported Windows process priority class: {priority}."),
         };
 
@@ -1376,7 +1376,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             GameModeProcessPriorityClass.Normal => ProcessPriorityClass.Normal,
             GameModeProcessPriorityClass.AboveNormal => ProcessPriorityClass.AboveNormal,
             GameModeProcessPriorityClass.High => ProcessPriorityClass.High,
-            GameModeProcessPriorityClass.Realtime => ProcessPriorityClass.RealTime,
+            GameModeProcessPriorityClass.RealTime => ProcessPriorityClass.RealTime,
             _ => throw new InvalidOperationException($"Unsupported MOLDS process priority class: {priority}."),
         };
 
@@ -1469,7 +1469,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         try
         {
             await PublishDurableCheckpointAsync(progress, durableCheckpoint, bound,
-                evidence.Stage == GameModePowerCreationStage.Armed
+                evidence.Stage == GameModePowerCreationStage.DispatchArmed
                     ? "Temporary power duplication is armed against acquired public source content;creation is not inferred."
                     : "The duplicate callback returned and initial public clone content matched;this is not durable deletion authority.");
         }
@@ -1492,7 +1492,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         try
         {
             await PublishDurableCheckpointAsync(progress, durableCheckpoint, bound,
-                evidence.Stage == GameModePowerTransitionStage.Armed
+                evidence.Stage == GameModePowerTransitionStage.DispatchArmed
                     ? "Temporary power edit is armed against exact acquired public content;setter completion is not inferred."
                     : "Temporary power edit outcome and public readback were recorded;native ownership is not inferred.");
         }
@@ -1518,7 +1518,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         // attempt evidence even if the publish throws.
         retainBoundEvidence(bound);
         await PublishDurableCheckpointAsync(progress, durableCheckpoint, bound,
-            evidence.Stage == GameModeNetworkAttemptStage.Armed
+            evidence.Stage == GameModeNetworkAttemptStage.DispatchArmed
                 ? "The exact Game QoS request is armed;policy creation or absence is not inferred."
                 : "The Game QoS protocol outcome was recorded;packet marking and native ownership remain separate.");
     }
@@ -1731,17 +1731,17 @@ public sealed partial class WindowsGameModeProcessSessionRunner
 
     private static string PowerStageId(GameModePowerRecipeStage stage) => stage switch
     {
-        GameModePowerRecipeStage.CreatePlan => "game.power.temporary-plan-creation",
-        GameModePowerRecipeStage.EditSelectedAcValues => "game.power.temporary-plan-edits",
-        GameModePowerRecipeStage.SelectPlan => "game.power.temporary-plan-selection",
+        GameModePowerRecipeStage.Creation => "game.power.temporary-plan-creation",
+        GameModePowerRecipeStage.Edits => "game.power.temporary-plan-edits",
+        GameModePowerRecipeStage.Selection => "game.power.temporary-plan-selection",
         _ => throw new InvalidDataException("Unsupported Game power stage.")
     };
 
     private static BackupReference? PowerParent(GameModeProcessSession session, GameModePowerRecipeStage stage) => stage switch
     {
-        GameModePowerRecipeStage.CreatePlan => session.PowerCreationBackup,
-        GameModePowerRecipeStage.EditSelectedAcValues => session.PowerEditsBackup,
-        GameModePowerRecipeStage.SelectPlan => session.PowerSelectionBackup,
+        GameModePowerRecipeStage.Creation => session.PowerCreationBackup,
+        GameModePowerRecipeStage.Edits => session.PowerEditsBackup,
+        GameModePowerRecipeStage.Selection => session.PowerSelectionBackup,
         _ => throw new InvalidDataException("Unsupported Game power stage.")
     };
 
@@ -1815,7 +1815,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
     {
         session.Validate();
         token.ThrowIfCancellationRequested();
-        if (session.RequestedPowerPolicyMode != GameModePowerPolicyMode.PrepareTemporaryAcPlan)
+        if (session.RequestedPowerPolicyMode != GameModePowerPolicyMode.MoldsPerformanceAc)
             return (session, null);
         if (session.HasPowerCheckpoint)
             throw new InvalidOperationException("A recorded power checkpoint requires recovery, not another preparation.");
@@ -1908,10 +1908,10 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         ArgumentNullException.ThrowIfNull(preparation);
         var current = session; var planner = new GameModeProcessSessionPlanner();
         IGamePowerRecipeRuntimeParticipant? participant = null;
-        var stage = GameModePowerRecipeStage.CreatePlan;
+        var stage = GameModePowerRecipeStage.Creation;
         // Only a MonitoringActive, prepared-but-unentered recipe for this same session, with
         // matching GUIDs and targets, may run.
-        if (current.State != GameModeProcessSessionState.MonitoringActive
+        if (current.State != GameModeProcessSessionState.Monitoring
             || !current.HasUnrestoredPowerPolicy || current.PowerPolicyEnabled
             || current.PowerCreationBackup is not null
             || current.PowerRecipeLastEnteredStage is not null
@@ -1930,7 +1930,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             if (transactions is null || factory is null || durableCheckpoint is null)
                 throw new InvalidOperationException("The prepared power recipe has no complete runtime or durable publisher.");
             RevalidatePowerRecipe(preparation, factory, token);
-            foreach (var next in new[] { GameModePowerRecipeStage.CreatePlan, GameModePowerRecipeStage.EditSelectedAcValues, GameModePowerRecipeStage.SelectPlan })
+            foreach (var next in new[] { GameModePowerRecipeStage.Creation, GameModePowerRecipeStage.Edits, GameModePowerRecipeStage.Selection })
             {
                 // The participant is cleared at the start of each stage, so failure handling
                 // checks setter entry for the current stage only.
@@ -1941,9 +1941,9 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                     {
                         current = stage switch
                         {
-                            GameModePowerRecipeStage.CreatePlan => await PublishPowerCreationOriginalAsync(current, original, progress, durableCheckpoint),
-                            GameModePowerRecipeStage.EditSelectedAcValues => await PublishPowerEditsOriginalAsync(current, original, progress, durableCheckpoint),
-                            GameModePowerRecipeStage.SelectPlan => await PublishPowerSelectionOriginalAsync(current, original, progress, durableCheckpoint),
+                            GameModePowerRecipeStage.Creation => await PublishPowerCreationOriginalAsync(current, original, progress, durableCheckpoint),
+                            GameModePowerRecipeStage.Edits => await PublishPowerEditsOriginalAsync(current, original, progress, durableCheckpoint),
+                            GameModePowerRecipeStage.Selection => await PublishPowerSelectionOriginalAsync(current, original, progress, durableCheckpoint),
                             _ => throw new InvalidDataException("Unsupported power stage.")
                         };
                     }
@@ -1956,19 +1956,19 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                 var system = factory.ObserveSystem(token);
                 var outcome = stage switch
                 {
-                    GameModePowerRecipeStage.CreatePlan => await ((IGameModePowerCreationTransactions)transactions).ApplyCreationAsync(participant, system, factory.Options, token),
-                    GameModePowerRecipeStage.EditSelectedAcValues => await ((IGameModePowerEditTransactions)transactions).ApplyEditsAsync(participant, system, factory.Options, token),
-                    GameModePowerRecipeStage.SelectPlan => await ((IGameModePowerSelectionTransactions)transactions).ApplySelectionAsync(participant, system, factory.Options, token),
+                    GameModePowerRecipeStage.Creation => await ((IGameModePowerCreationTransactions)transactions).ApplyCreationAsync(participant, system, factory.Options, token),
+                    GameModePowerRecipeStage.Edits => await ((IGameModePowerEditTransactions)transactions).ApplyEditsAsync(participant, system, factory.Options, token),
+                    GameModePowerRecipeStage.Selection => await ((IGameModePowerSelectionTransactions)transactions).ApplySelectionAsync(participant, system, factory.Options, token),
                     _ => throw new InvalidDataException("Unsupported power stage.")
                 };
                 // Setter entry is recorded even when the outcome failed, so recovery knows this
                 // stage may have changed the system.
                 if (participant.ApplySetterEntered) current = planner.RecordPowerRecipeEntry(current, stage);
-                if (stage == GameModePowerRecipeStage.CreatePlan && participant.AcquiredCreationObserved)
+                if (stage == GameModePowerRecipeStage.Creation && participant.AcquiredCreationObserved)
                     current = planner.RecordPowerRecipeCreated(current);
                 // A successful immediate restore is kept as this stage's recovery step, so later
                 // recovery does not undo the stage again.
-                if (outcome.ImmediateRestore is { Status: RestoreStatus.Success } immediate && PowerParent(current, stage) is { } phase)
+                if (outcome.ImmediateRestore is { Status: RestoreStatus.Succeeded } immediate && PowerParent(current, stage) is { } phase)
                    current = planner.RecordPowerRecipeRecovery(current, stage,
                             new GameModePowerRecipeRecoveryStep(phase, immediate, outcome.ImmediateRestorePersisted));
                 if (!outcome.AppliedAndRecorded)
@@ -1976,9 +1976,9 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                     // A stage that did not apply is allowed only as an edit stage that was never
                     // entered and was durably reported as Blocked. Any other failed stage aborts
                     // the recipe.
-                    if (stage != GameModePowerRecipeStage.EditSelectedAcValues
+                    if (stage != GameModePowerRecipeStage.Edits
                         || participant.ApplySetterEntered || !outcome.TransactionPersisted
-                        || outcome.Transaction.Status != TransactionStatus.Blocked)
+                        || outcome.Transaction.Status != TransactionStatus.NoChangesRequired)
                         throw new InvalidOperationException("The power stage or its durable transaction report did not complete.");
                     // A never-entered, verified no-op edit advances to selection
                     // without recording an original.
@@ -1987,9 +1987,9 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                 {
                     if (!participant.ApplySetterEntered || PowerParent(current, stage) is null)
                         throw new InvalidDataException("A completed power stage has no actual entry and original.");
-                    if (stage == GameModePowerRecipeStage.SelectPlan) current = planner.ActivatePowerPolicy(current, preparation.Targets);
+                    if (stage == GameModePowerRecipeStage.Selection) current = planner.ActivatePowerPolicy(current, preparation.Targets);
                     await PublishDurableCheckpointAsync(progress, durableCheckpoint, current,
-                        stage == GameModePowerRecipeStage.SelectPlan
+                        stage == GameModePowerRecipeStage.Selection
                             ? "All selected power stages and their transaction reports were verified; the temporary AC recipe is active."
                             : "The actual power stage and original were recorded; active selection is not inferred.");
                 }
@@ -2001,10 +2001,10 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             // These records are kept only for the stage that was entered and only while nothing
             // has been recovered. Failure handling therefore never hides a mutation that may have
             // happened.
-            if (participant?.ApplySetterEntered == true && current.State == GameModeProcessSessionState.MonitoringActive && current.PowerRecipeRecovery is null && current.PowerRecipeLastEnteredStage != stage)
+            if (participant?.ApplySetterEntered == true && current.State == GameModeProcessSessionState.Monitoring && current.PowerRecipeRecovery is null && current.PowerRecipeLastEnteredStage != stage)
                 current = planner.RecordPowerRecipeEntry(current, stage);
-            if (stage == GameModePowerRecipeStage.CreatePlan && participant?.AcquiredCreationObserved == true
-                && current.State == GameModeProcessSessionState.MonitoringActive && !current.PowerPolicyChanged && current.PowerRecipeRecovery is null)
+            if (stage == GameModePowerRecipeStage.Creation && participant?.AcquiredCreationObserved == true
+                && current.State == GameModeProcessSessionState.Monitoring && !current.PowerPolicyChanged && current.PowerRecipeRecovery is null)
                 current = planner.RecordPowerRecipeCreated(current);
             // If no stage was entered and nothing was recovered, the checkpoint is disarmed
             // instead of restored.
@@ -2039,7 +2039,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             // Stages are undone in reverse of creation order: selection, then edits, then
             // creation. The temporary plan is therefore removed only after it is no longer
             // selected or edited.
-            foreach (var stage in new[] { GameModePowerRecipeStage.SelectPlan, GameModePowerRecipeStage.EditSelectedAcValues, GameModePowerRecipeStage.CreatePlan })
+            foreach (var stage in new[] { GameModePowerRecipeStage.Selection, GameModePowerRecipeStage.Edits, GameModePowerRecipeStage.Creation })
             {
                 // A stage with no recorded original never ran, so it is skipped.
                 if (PowerParent(current, stage) is not { } parent) continue;
@@ -2055,15 +2055,15 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                     var system = factory.ObserveSystem(CancellationToken.None);
                     var outcome = stage switch
                     {
-                        GameModePowerRecipeStage.CreatePlan => await ((IGameModePowerCreationTransactions)transactions).RestoreCreationAsync(participant, system, parent, CancellationToken.None),
-                        GameModePowerRecipeStage.EditSelectedAcValues => await ((IGameModePowerEditTransactions)transactions).RestoreEditsAsync(participant, system, parent, CancellationToken.None),
-                        GameModePowerRecipeStage.SelectPlan => await ((IGameModePowerSelectionTransactions)transactions).RestoreSelectionAsync(participant, system, parent, CancellationToken.None),
+                        GameModePowerRecipeStage.Creation => await ((IGameModePowerCreationTransactions)transactions).RestoreCreationAsync(participant, system, parent, CancellationToken.None),
+                        GameModePowerRecipeStage.Edits => await ((IGameModePowerEditTransactions)transactions).RestoreEditsAsync(participant, system, parent, CancellationToken.None),
+                        GameModePowerRecipeStage.Selection => await ((IGameModePowerSelectionTransactions)transactions).RestoreSelectionAsync(participant, system, parent, CancellationToken.None),
                         _ => throw new InvalidDataException("Unsupported power stage.")
                     };
                     // A stage that was not physically recovered stops the loop. Earlier stages
                     // such as creation are then never removed while something still depends on
                     // them.
-                    if (outcome.Restore.Status != RestoreStatus.Success) throw new InvalidOperationException("The dependent power stage was not physically recovered; parent cleanup remains blocked.");
+                    if (outcome.Restore.Status != RestoreStatus.Succeeded) throw new InvalidOperationException("The dependent power stage was not physically recovered; parent cleanup remains blocked.");
                     recovered = new GameModePowerRecipeRecoveryStep(parent, outcome.Restore, outcome.ReportPersisted);
                     current = planner.RecordPowerRecipeRecovery(current, stage, recovered);
                 }
@@ -2368,8 +2368,8 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             var pending = _pendingTimerRelease;
             return pending is not null && !pending.InFlight
                 && SameTimerSession(pending.Session, session)
-                && pending.State is GameModeTimerReleaseState.Released
-                    or GameModeTimerReleaseState.NotReleased;
+                && pending.State is GameModeTimerReleaseState.VerifiedReleased
+                    or GameModeTimerReleaseState.KnownFailure;
         }
     }
 
@@ -2381,7 +2381,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             // A new run is refused while the tracked request is anything other than a released one
             // whose durable publication was acknowledged. This keeps a second session from
             // starting on top of an unresolved request.
-            if (pending is not null && (pending.State != GameModeTimerReleaseState.Released
+            if (pending is not null && (pending.State != GameModeTimerReleaseState.VerifiedReleased
                 || !pending.PublicationAcknowledged))
                 throw new InvalidOperationException("An owned timer request is still unresolved; use the matching recovery session.");
         }
@@ -2421,14 +2421,14 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                     // calling the native release again. It retries only under explicit recovery
                     // and only after a definite NotReleased. CompletionUnknown is never retried,
                     // because a repeated release could end a request it no longer owns.
-                    if (existing.InFlight || existing.State != GameModeTimerReleaseState.NotReleased
+                    if (existing.InFlight || existing.State != GameModeTimerReleaseState.KnownFailure
                         || !explicitRecovery)
                         return TimerOutcome(session, existing);
                     pending = existing;
                 }
                 else
                 {
-                    if (existing.State != GameModeTimerReleaseState.Released || !existing.PublicationAcknowledged)
+                    if (existing.State != GameModeTimerReleaseState.VerifiedReleased || !existing.PublicationAcknowledged)
                         throw new InvalidOperationException("A different unresolved timer request remains owned.");
                     if (!ownedByThisController)
                         throw new InvalidDataException("The timer lease belongs to another controller.");
@@ -2455,9 +2455,9 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         var observation = TimerResolutionProcessSessionRunner.ReleaseOwnedLease(lease);
         lock (_timerRecoverySync)
         {
-            pending.State = observation.Released ? GameModeTimerReleaseState.Released
+            pending.State = observation.Released ? GameModeTimerReleaseState.VerifiedReleased
                 : observation.CompletionUnknown ? GameModeTimerReleaseState.CompletionUnknown
-                : GameModeTimerReleaseState.NotReleased;
+                : GameModeTimerReleaseState.KnownFailure;
             pending.ReturnCode = observation.Result?.ReturnCode;
             pending.InFlight = false;
             return TimerOutcome(session, pending);
@@ -2472,14 +2472,36 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         result.Validate();
         return new GameModeTimerReleaseOutcome(
             result,
-            entry.State == GameModeTimerReleaseState.Released,
+            entry.State == GameModeTimerReleaseState.VerifiedReleased,
             entry.State switch
             {
-                GameModeTimerReleaseState.Released => null,
-                GameModeTimerReleaseState.NotReleased =>
+                GameModeTimerReleaseState.VerifiedReleased => null,
+                GameModeTimerReleaseState.KnownFailure =>
                     $"The exact MOLDS calling-process timer request remains pending (timeEndPeriod code {entry.ReturnCode}); same-instance recovery is required.",
                 _ => "Timer request release completion is unknown; preserve this session and do not retry the native release."
             });
+    }
+
+    /// <summary>
+    /// Timer stage of explicit recovery: releases the request through the lease this runner still
+    /// tracks for the same session. A saved session alone cannot rebuild a lease, and an outcome
+    /// other than a proven release is returned inside a checkpoint exception.
+    /// </summary>
+    private GameModeProcessSession RestorePendingTimerRequest(GameModeProcessSession session)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        session.Validate();
+        if (!session.HasUnrestoredTimerRequest) return session;
+        if (!CanRecoverTimerRequest(session))
+            throw new InvalidOperationException(
+                "The exact timer request owner is unavailable; saved metadata cannot reconstruct its lease.");
+        TimerResolutionLease lease;
+        lock (_timerRecoverySync) lease = _pendingTimerRelease!.Lease;
+        var outcome = ReleaseTimerRequestCore(session, lease, explicitRecovery: true);
+        if (!outcome.Released)
+            throw new GameModeRecoveryCheckpointException(outcome.Session,
+                new InvalidOperationException(outcome.Error ?? "Timer request release did not complete."));
+        return outcome.Session;
     }
 
     /// <summary>
@@ -2492,14 +2514,14 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         session.Validate();
         // Only a proven release with return code 0 can be acknowledged. Any other state or code
         // leaves the tracked entry open.
-        if (session.TimerReleaseState != GameModeTimerReleaseState.Released
+        if (session.TimerReleaseState != GameModeTimerReleaseState.VerifiedReleased
             || session.TimerReleaseReturnCode != 0) return;
         lock (_timerRecoverySync)
         {
             var pending = _pendingTimerRelease;
             // The acknowledgement applies only to a settled entry of the same session. A stale or
             // foreign session therefore cannot close the current request.
-            if (pending is { InFlight: false, State: GameModeTimerReleaseState.Released,
+            if (pending is { InFlight: false, State: GameModeTimerReleaseState.VerifiedReleased,
                 ReturnCode: 0 } && SameTimerSession(pending.Session, session))
             {
                 pending.PublicationAcknowledged = true;
@@ -2559,7 +2581,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         if (!HasPending()) return current;
         var resourceActive = resource == GameProcessPolicyResource.Priority
             ? current.CpuPolicyEnabled : current.CpuSetPolicyEnabled;
-        if (current.State != GameModeProcessSessionState.MonitoringActive || resourceActive || ExistingBackup(current, resource) is not null)
+        if (current.State != GameModeProcessSessionState.Monitoring || resourceActive || ExistingBackup(current, resource) is not null)
             throw new InvalidOperationException("An active or referenced process checkpoint requires recovery,not another Apply.");
         IGameProcessPolicyRuntimeParticipant? participant = null;
         try
@@ -2601,7 +2623,9 @@ public sealed partial class WindowsGameModeProcessSessionRunner
                 // Setter entry, not the transaction status, is the proof of assignment.
                 current = CancelDraft();
                 var reported = outcome.TransactionPersisted && outcome.Transaction.Status
-                    is TransactionStatus.Blocked or TransactionStatus.Cancelled or TransactionStatus.Failed;
+                    is TransactionStatus.NoChangesRequired or TransactionStatus.Rejected
+                        or TransactionStatus.FailedBeforeMutation or TransactionStatus.CancelledAndRolledBack
+                        or TransactionStatus.FailedAndRolledBack;
                 if (!reported) throw new InvalidOperationException(
                     "The process transaction did not complete its required metadata;no process setter was entered.");
                 await PublishDurableCheckpointAsync(progress, durableCheckpoint, current,
@@ -2610,17 +2634,17 @@ public sealed partial class WindowsGameModeProcessSessionRunner
             }
             if (!outcome.AppliedAndRecorded || ExistingBackup(current, resource) is null)
             {
-                // If the rollback outcome is uncertain, or the immediate restore succeeded, the
-                // resource is marked restored before the error is raised, so recovery is not
-                // repeated.
-                var transactionUncertain = outcome.TransactionPersisted
-                    && outcome.Transaction.Tweaks.Single().RollbackOutcome == StepOutcome.Uncertain;
-                if (transactionUncertain
-                    || outcome.ImmediateRestore is { Status: RestoreStatus.Success })
+                // If the transaction rolled the entered setter back, or the immediate restore
+                // succeeded, the resource is marked restored before the error is raised, so
+                // recovery is not repeated.
+                var transactionRolledBack = outcome.TransactionPersisted
+                    && outcome.Transaction.Tweaks.Single().RollbackOutcome == StepOutcome.Succeeded;
+                if (transactionRolledBack
+                    || outcome.ImmediateRestore is { Status: RestoreStatus.Succeeded })
                     current = Ready();
-                // Cancellation during an uncertain rollback is raised as a cancellation, so the
+                // Cancellation that ended in that rollback is raised as a cancellation, so the
                 // run ends Cancelled instead of Failed.
-                if (transactionUncertain && token.IsCancellationRequested)
+                if (transactionRolledBack && token.IsCancellationRequested)
                     throw new OperationCanceledException(token);
                 throw new InvalidOperationException(
                     "Process assignment or report publication failed;verified recovery progress and remaining obligations were preserved.");
@@ -2634,7 +2658,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         }
         catch (Exception exception)
         {
-            if (proposed is not null && ExistingBackup(current, resource) is null && current.State == GameModeProcessSessionState.MonitoringActive)
+            if (proposed is not null && ExistingBackup(current, resource) is null && current.State == GameModeProcessSessionState.Monitoring)
                 current = resource == GameProcessPolicyResource.Priority
                     ? planner.BindProcessPriorityBackup(current, proposed)
                     : planner.BindCpuSetPolicyBackup(current, proposed);
@@ -2708,10 +2732,10 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         if (observedScopeEnd is { } endReason)
         {
             // The process scope ended, so the native value is not read or consumed.
-            var planner = new GameModeProcessSessionPlanner();
+            var scopePlanner = new GameModeProcessSessionPlanner();
             return resource == GameProcessPolicyResource.Priority
-                ? planner.MarkProcessPriorityScopeEnded(session, endReason)
-                : planner.MarkCpuSetScopeEnded(session, endReason);
+                ? scopePlanner.MarkProcessPriorityScopeEnded(session, endReason)
+                : scopePlanner.MarkCpuSetScopeEnded(session, endReason);
         }
 
         var backup = resource == GameProcessPolicyResource.Priority
@@ -2732,7 +2756,7 @@ public sealed partial class WindowsGameModeProcessSessionRunner
         var planner = new GameModeProcessSessionPlanner();
         // A physically successful restore is recorded even when its report was not acknowledged.
         // The exception then carries that restored state, so the restore is not repeated.
-        var ready = outcome.Restore.Status == RestoreStatus.Success
+        var ready = outcome.Restore.Status == RestoreStatus.Succeeded
             ? resource == GameProcessPolicyResource.Priority
                 ? planner.MarkProcessPriorityRestored(session)
                 : planner.MarkCpuSetPolicyRestored(session)

@@ -62,6 +62,40 @@ internal sealed class WindowsGamePowerPlanNativeTransport : IGamePowerPlanEditTr
         return new(before, after, true, status.Status, false, status.Evidence);
     }
 
+    /// <summary>
+    /// Writes one field of the inactive temporary plan: its friendly name (NUL-terminated UTF-16)
+    /// or one AC index (a 4-byte DWORD). As with removal, the snapshot is compared before and after
+    /// beforeDispatch, and the after-state is read without a token.
+    /// </summary>
+    public GamePowerCreationReply Edit(GamePowerCreationObservation expected, GamePowerEditField field, PowerPolicyRawValue value, Action beforeDispatch, Action entered, CancellationToken token)
+    {
+        ArgumentNullException.ThrowIfNull(field);
+        ArgumentNullException.ThrowIfNull(value);
+        ArgumentNullException.ThrowIfNull(beforeDispatch);
+        ArgumentNullException.ThrowIfNull(entered);
+        var original = GamePowerPlanCreationTweak.FreezeSnapshot(expected, expected.SourceGuid, expected.TemporaryGuid);
+        if (original.Temporary is null || original.ActiveSchemeGuid == original.TemporaryGuid) throw new InvalidDataException("Only an existing inactive temporary plan is edited.");
+        var bytes = Convert.FromBase64String(value.BytesBase64);
+        // A field names either the friendly name or one AC setting, never both, and the value must
+        // have that field's native shape.
+        var nameField = field.FriendlyName && field.Subgroup is null && field.Setting is null
+            && value.NativeType is null && bytes.Length is >= 2 and <= 1024 && bytes.Length % 2 == 0 && bytes[^1] == 0 && bytes[^2] == 0;
+        var acField = !field.FriendlyName && field.Subgroup is { } subgroup && subgroup != Guid.Empty && field.Setting is { } setting && setting != Guid.Empty
+            && value.NativeType == 4 && bytes.Length == 4;
+        if (!nameField && !acField) throw new InvalidDataException("The edit field and its value do not have a supported native shape.");
+        Same(original, token);
+        beforeDispatch();
+        token.ThrowIfCancellationRequested();
+        var before = Same(original, token);
+        token.ThrowIfCancellationRequested();
+        entered();
+        var status = nameField
+            ? Invoke(() => _port.WriteFriendlyName(original.TemporaryGuid, bytes))
+            : Invoke(() => _port.WriteAcIndex(original.TemporaryGuid, field.Subgroup!.Value, field.Setting!.Value, BinaryPrimitives.ReadUInt32LittleEndian(bytes)));
+        var after = Observe(original.SourceGuid, original.TemporaryGuid, default);
+        return new(before, after, true, status.Status, false, status.Evidence);
+    }
+
     private static (uint Status, string? Evidence) Invoke(Func<uint> call)
     {
         // A zero status carries no evidence. A nonzero status is reported under the Win32Exception

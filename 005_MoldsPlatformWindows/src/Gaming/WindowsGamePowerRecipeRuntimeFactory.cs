@@ -78,7 +78,7 @@ internal sealed class WindowsGamePowerRecipeRuntimeFactory : IGamePowerRecipeRun
         token.ThrowIfCancellationRequested();
         // Only CreateExclusivePlan needs a recipe; null tells the caller there is nothing to
         // prepare.
-        if (session.RequestedPowerPolicyMode != GameModePowerPolicyMode.CreateExclusivePlan)
+        if (session.RequestedPowerPolicyMode != GameModePowerPolicyMode.MoldsPerformanceAc)
         {
             return null;
         }
@@ -87,7 +87,7 @@ internal sealed class WindowsGamePowerRecipeRuntimeFactory : IGamePowerRecipeRun
         {
             token.ThrowIfCancellationRequested();
             if (_scopes.ContainsKey(session.SessionId)
-                || session.State != GameModeProcessSessionState.DraftObserved
+                || session.State != GameModeProcessSessionState.Monitoring
                 || session.HasPowerCheckpoint)
             {
                 throw new InvalidOperationException("This session requires one fresh uncheckpointed power recipe.");
@@ -205,7 +205,7 @@ internal sealed class WindowsGamePowerRecipeRuntimeFactory : IGamePowerRecipeRun
                     session.PowerCreationBackup,
                     Clock,
                     targets,
-                    setterEntered: true,
+                    name: true,
                     _edits,
                     publishOriginal),
                 GameModePowerRecipeStage.Selection => new GamePowerPlanSelectionTweak(
@@ -215,7 +215,7 @@ internal sealed class WindowsGamePowerRecipeRuntimeFactory : IGamePowerRecipeRun
                     session.PowerEditsBackup,
                     Clock,
                     targets,
-                    setterEntered: true,
+                    name: true,
                     _selection,
                     publishOriginal),
                 _ => throw new InvalidDataException("The requested power recipe stage is unknown."),
@@ -244,7 +244,7 @@ internal sealed class WindowsGamePowerRecipeRuntimeFactory : IGamePowerRecipeRun
     {
         var targets = GamePowerPlanEditsTweak.FreezeTargets(
             session.RequestedBundleIntent?.RequestedPowerTargets ?? GameModePresetCatalog.CreatePowerTargets(),
-            ac: true);
+            name: true);
         if (targets.Length == 0)
         {
             throw new InvalidDataException("The complete power recipe has no requested setting targets.");
@@ -257,7 +257,7 @@ internal sealed class WindowsGamePowerRecipeRuntimeFactory : IGamePowerRecipeRun
     {
         // Both identities must come from the checkpoint, be nonempty and differ, matching what
         // Prepare enforced when the plan pair was reserved.
-        if (session.RequestedPowerPolicyMode != GameModePowerPolicyMode.CreateExclusivePlan
+        if (session.RequestedPowerPolicyMode != GameModePowerPolicyMode.MoldsPerformanceAc
             || !session.HasUnrestoredPowerPolicy
             || session.OriginalActivePowerSchemeGuid is not { } source
             || session.TemporaryPowerSchemeGuid is not { } temporary
@@ -270,7 +270,7 @@ internal sealed class WindowsGamePowerRecipeRuntimeFactory : IGamePowerRecipeRun
 
         var targets = GamePowerPlanEditsTweak.FreezeTargets(
             session.PreparedPowerSettingTargets ?? session.AppliedPowerSettingTargets,
-            ac: true);
+            name: true);
         var requested = RequestedTargets(session);
         // Recorded targets may be a subset of the requested ones, since unsupported targets were
         // dropped in Prepare, but never empty and never foreign.
@@ -333,7 +333,7 @@ internal sealed class WindowsGamePowerRecipeRuntimeFactory : IGamePowerRecipeRun
             || scope.Prepared is null
             || preparation.PreparedSessionId != session.SessionId
             || !session.PowerRecipePrepared
-            || session.State != GameModeProcessSessionState.DraftObserved
+            || session.State != GameModeProcessSessionState.Monitoring
             || session.PowerPolicyEnabled
             || session.PowerRecipeRecovery is not null
             || !ReferenceEquals(preparation.Creation, _creation)
@@ -448,7 +448,7 @@ internal sealed class WindowsGamePowerRecipeRuntimeFactory : IGamePowerRecipeRun
             var step = session.PowerRecipeRecovery?.Get(child);
             if (step is null
                 || !step.ReportPersisted
-                || step.Report.Status != RestoreStatus.Restored)
+                || step.Report.Status != RestoreStatus.Succeeded)
             {
                 throw new InvalidDataException(
                     "Dependent power stages must be recovered and their reports persisted before parent cleanup.");

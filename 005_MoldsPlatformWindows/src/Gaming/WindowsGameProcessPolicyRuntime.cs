@@ -114,8 +114,8 @@ internal sealed class WindowsGameProcessPolicyTransport : IGameProcessPolicyReso
         _original = Freeze(original); _target = Freeze(target);
         // Realtime is refused in both directions, so this transport never sets it or restores it.
         if (resource == GameProcessPolicyResource.Priority &&
-            (_original.Priority == GameModeProcessPriorityClass.Realtime ||
-             _target.Priority == GameModeProcessPriorityClass.Realtime))
+            (_original.Priority == GameModeProcessPriorityClass.RealTime ||
+             _target.Priority == GameModeProcessPriorityClass.RealTime))
             throw new InvalidDataException("Realtime process priority cannot be adopted.");
         // An empty target would be indistinguishable from clearing the default CPU Sets, so a CPU
         // Set transport requires at least one id.

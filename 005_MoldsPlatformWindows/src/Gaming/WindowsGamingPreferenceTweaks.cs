@@ -85,8 +85,8 @@ internal static class WindowsGamingPreferenceTweaks
                 Name = "Enable Windows Game Mode",
                 Description = "Enables the current-user Windows Game Mode preference. This verifies the documented Settings state only; game-specific performance still requires measurement.",
                 Classification = TweakClassification.Experimental,
-                Decision = ProductDecision.Included,
-                Reversibility = Reversibility.FullyReversible,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -149,8 +149,8 @@ internal static class WindowsGamingPreferenceTweaks
                 Name = "Prevent controllers from opening Xbox Game Bar",
                 Description = "Disables the documented preference that allows a controller button to open Xbox Game Bar. The Win+G shortcut and the Game Bar package are not removed.",
                 Classification = TweakClassification.Experimental,
-                Decision = ProductDecision.Included,
-                Reversibility = Reversibility.FullyReversible,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -218,9 +218,9 @@ internal static class WindowsGamingPreferenceTweaks
                 Id = DisableGameCaptureId,
                 Name = "Disable Windows game capture",
                 Description = "Turns off selected current-user Windows game-capture preferences. Game Bar remains installed. The effect depends on the Windows build; configured preferences do not prove that recording has stopped.",
-                Classification = TweakClassification.Risky,
-                Decision = ProductDecision.Caveated,
-                Reversibility = Reversibility.FullyReversible,
+                Classification = TweakClassification.Experimental,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [

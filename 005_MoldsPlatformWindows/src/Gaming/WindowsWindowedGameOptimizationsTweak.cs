@@ -81,9 +81,9 @@ internal sealed partial class WindowsWindowedGameOptimizationsTweak : ITweak, IM
             "on while preserving other graphics preferences. Compatible DirectX " +
             "10 and 11 games may use a lower-latency presentation path; per-game " +
             "settings still apply.",
-        Classification = TweakClassification.PerformancePreference,
-        Decision = ProductDecision.Accepted,
-        Reversibility = Reversibility.Reversible,
+        Classification = TweakClassification.Gaming,
+        Decision = ProductDecision.Core,
+        Reversibility = Reversibility.Simple,
         RequiresRestart = false,
         Evidence = new[]
         {
@@ -735,6 +735,67 @@ internal sealed partial class WindowsWindowedGameOptimizationsTweak : ITweak, IM
         }
     }
 
+    /// <summary>
+    /// Reads a schema 1 or 2 backup of this tweak strictly: no duplicate fields, every material
+    /// field present, a value whose existence agrees with its kind and payload, and valid Base64
+    /// binary data. Anything else is refused rather than restored.
+    /// </summary>
+    private static WindowedGameOptimizationsRegistryState ReadBackup(BackupArtifact backup)
+    {
+        ArgumentNullException.ThrowIfNull(backup);
+        if (backup.TweakId != "gaming.enable-windowed-game-optimizations" ||
+            backup.SchemaVersion is not (1 or 2) ||
+            string.IsNullOrWhiteSpace(backup.PayloadJson))
+        {
+            throw new InvalidDataException(
+                "The DirectX preference backup belongs to another operation or schema.");
+        }
+
+        try
+        {
+            using JsonDocument document = JsonDocument.Parse(backup.PayloadJson);
+            JsonElement root = document.RootElement;
+            ValidateUniqueObjects(root);
+            bool keyExisted = RequireBoolean(root, "KeyExisted");
+            JsonElement value = RequireProperty(root, "Value");
+            bool existed = RequireBoolean(value, "Existed");
+            JsonElement kind = RequireProperty(value, "Kind");
+            JsonElement captured = RequireProperty(value, "Value");
+            if (existed != (kind.ValueKind == JsonValueKind.Number) ||
+                existed != (captured.ValueKind == JsonValueKind.Object) ||
+                (!existed && (kind.ValueKind != JsonValueKind.Null || captured.ValueKind != JsonValueKind.Null)) ||
+                (existed && !keyExisted))
+            {
+                throw new InvalidDataException(
+                    "The DirectX preference backup value is inconsistent.");
+            }
+
+            if (existed &&
+                RequireProperty(captured, "BinaryBase64") is { ValueKind: JsonValueKind.String } binary &&
+                !ValidBinary(binary.GetString()))
+            {
+                throw new InvalidDataException(
+                    "The DirectX preference backup has malformed binary data.");
+            }
+
+            var state = JsonSerializer.Deserialize<WindowedGameOptimizationsRegistryState>(backup.PayloadJson)
+                ?? throw new InvalidDataException("The DirectX preference backup is empty.");
+            if (state.Value is null ||
+                (state.Value.Existed && (state.Value.Kind is not { } valueKind || !Enum.IsDefined(valueKind))))
+            {
+                throw new InvalidDataException(
+                    "The DirectX preference backup value is inconsistent.");
+            }
+
+            return state;
+        }
+        catch (JsonException exception)
+        {
+            throw new InvalidDataException(
+                "The DirectX preference backup is malformed.", exception);
+        }
+    }
+
     private (WindowedGameOptimizationsValuePlan Plan, string Original)
         Evaluate(WindowedGameOptimizationsRegistryState state)
     {
@@ -822,7 +883,7 @@ internal sealed partial class WindowsWindowedGameOptimizationsTweak : ITweak, IM
             : previousValue[..maximumValueCharacters] + "…";
         foreach (KeyValuePair<string, string?> field in
             WindowsDefaultTransportResetDefinitions.ReceiptMetadata(
-                WindowsDefaultResetTransport.DirectXWindowedGameOptimizations,
+                WindowsDefaultResetTransport.WindowedGameOptimizations,
                 recordedValue))
         {
             // Add throws when a receipt field repeats one of the scope, mutation or

@@ -18,9 +18,12 @@ internal sealed record InterruptModerationConfigurationMapRow(string SubKeyName,
 /// <summary>
 /// Reads the standardized *InterruptModeration keyword of one adapter from the network class key:
 /// the class-to-adapter mapping, the driver identity, the keyword's Ndi schema and its stored value,
-/// and turns one held capture into an observation with hashed identities.
+/// and turns one held capture into an observation with hashed identities. As the inspection reader
+/// it reports two back-to-back captures of one read-only session; its qualification stays the
+/// interface's pending default.
 /// </summary>
-internal static class WindowsInterruptModerationConfigurationObservationReader
+[System.Runtime.Versioning.SupportedOSPlatform("windows10.0.19041")]
+public sealed class WindowsInterruptModerationConfigurationObservationReader : IInterruptModerationConfigurationObservationReader
 {
     internal const string Keyword = "*InterruptModeration";
     private const int MaximumClassRows = 1024;
@@ -189,6 +192,57 @@ internal static class WindowsInterruptModerationConfigurationObservationReader
             frame.Value,
         }));
         return new Selected(observation, material);
+    }
+
+    /// <summary>
+    /// Two captures under one read-only session; they must describe the same material, and the
+    /// reported observation spans both. Every failure becomes a status, never an exception, except
+    /// cancellation.
+    /// </summary>
+    public InterruptModerationConfigurationReadReport ReadSelected(Guid interfaceId, CancellationToken token = default)
+    {
+        var started = DateTimeOffset.UtcNow;
+        InterruptModerationConfigurationReadReport Report(InterruptModerationConfigurationReadStatus status, Exception? failure = null) =>
+            new(status, null, started, DateTimeOffset.UtcNow, 0, failure?.GetType().Name, failure?.HResult,
+                (failure as System.ComponentModel.Win32Exception)?.NativeErrorCode);
+        try
+        {
+            using var session = WindowsInterruptModerationConfigurationPort.OpenNativeSession(interfaceId, writable: false, token);
+            var first = Select(interfaceId, session.Capture(token), DateTimeOffset.UtcNow, DateTimeOffset.UtcNow);
+            var second = Select(interfaceId, session.Capture(token), DateTimeOffset.UtcNow, DateTimeOffset.UtcNow);
+            var finished = DateTimeOffset.UtcNow;
+            if (first.MaterialSha256 != second.MaterialSha256)
+                return Report(InterruptModerationConfigurationReadStatus.ChangedDuringRead);
+            if (finished < started)
+                return Report(InterruptModerationConfigurationReadStatus.InvalidObservationInterval);
+            var observation = InterruptModerationConfigurationPolicy.Freeze(second.Observation with
+            {
+                StartedAtUtc = started,
+                FinishedAtUtc = finished,
+            });
+            return new(InterruptModerationConfigurationReadStatus.Succeeded, observation, started, finished, 2, null, null, null);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (PlatformNotSupportedException exception)
+        {
+            return Report(InterruptModerationConfigurationReadStatus.Unavailable, exception);
+        }
+        catch (NotSupportedException exception)
+        {
+            return Report(InterruptModerationConfigurationReadStatus.UnsupportedObservation, exception);
+        }
+        catch (Exception exception) when (exception is KeyNotFoundException or InvalidDataException)
+        {
+            return Report(InterruptModerationConfigurationReadStatus.NotAcquired, exception);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
+            System.Security.SecurityException or System.ComponentModel.Win32Exception or ObjectDisposedException)
+        {
+            return Report(InterruptModerationConfigurationReadStatus.Unavailable, exception);
+        }
     }
 
     private static string? TrySelectSubKeyName(IReadOnlyList<InterruptModerationConfigurationMapRow> mapping, Guid selected)

@@ -52,6 +52,12 @@ internal sealed class WindowsInterruptModerationConfigurationPort : INetworkInte
         System.Func<System.Guid, bool, System.Threading.CancellationToken, IInterruptModerationConfigurationSession> open,
         IClock clock) => new(interfaceId, open, clock);
 
+    /// <summary>A held session of the adapter's class row in the 64-bit view.</summary>
+    internal static IInterruptModerationConfigurationSession OpenNativeSession(
+        System.Guid interfaceId,
+        bool writable,
+        System.Threading.CancellationToken token) => NativeSession.Open(interfaceId, writable, token);
+
     public string QualificationPendingReason => "Interrupt moderation changes are unavailable until adapter identity, driver schema and exact recovery are qualified.";
 
     public System.Threading.Tasks.ValueTask<InterruptModerationConfigurationObservation> ReadAsync(System.Threading.CancellationToken token)

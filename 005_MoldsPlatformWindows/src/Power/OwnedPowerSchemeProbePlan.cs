@@ -1,7 +1,6 @@
 using System.Runtime.Versioning;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Platform.Windows.Backup;
 
 namespace Molds.Platform.Windows.Power;
 

@@ -201,15 +201,15 @@ public sealed class PowerPlanSystemAuditor
 
     /// <summary>
     /// Any status other than the two explicit ones, including ReviewRequired, maps to
-    /// ReviewRequired.
+    /// Unavailable.
     /// </summary>
     private static PowerPlanExplicitComparison MapComparison(string status)
     {
         return status switch
         {
-            "MatchesAllExplicitSourceValues" => PowerPlanExplicitComparison.MatchesAllExplicitSourceValues,
-            "DiffersFromExplicitSourceValues" => PowerPlanExplicitComparison.DiffersFromExplicitSourceValues,
-            _ => PowerPlanExplicitComparison.ReviewRequired
+            "MatchesAllExplicitSourceValues" => PowerPlanExplicitComparison.Equivalent,
+            "DiffersFromExplicitSourceValues" => PowerPlanExplicitComparison.Different,
+            _ => PowerPlanExplicitComparison.Unavailable
         };
     }
 }

@@ -1,5 +1,4 @@
 using Molds.Core.Power;
-using Molds.Power;
 
 namespace Molds.Platform.Windows.Power;
 
@@ -67,4 +66,21 @@ internal sealed record PowerSchemeContentObservation(
     public bool BackingRegistryObserved => false;
     public bool SecurityDescriptorObserved => false;
     public bool AuthorizesDeletion => false;
+
+    /// <summary>
+    /// Upper-case hex SHA-256 of the public labels, subgroups and settings in their read order; the
+    /// scheme GUID and timestamps are not part of it, so a duplicate hashes like its source.
+    /// </summary>
+    internal static string ComputeContentSha256(
+        PowerPolicyRawValue friendlyName,
+        PowerPolicyRawValue description,
+        IReadOnlyList<Guid> subgroups,
+        IReadOnlyList<PowerPolicySettingContent> settings)
+        => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            friendly_name = friendlyName,
+            description,
+            subgroups,
+            settings,
+        })));
 }

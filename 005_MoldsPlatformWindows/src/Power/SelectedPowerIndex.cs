@@ -13,7 +13,7 @@ internal sealed class WindowsSelectedPowerIndexController : IContextBoundSelecte
     private readonly WindowsSelectedPowerSettingAcController _inner;
     public WindowsSelectedPowerIndexController(WindowsSelectedPowerSettingAcController inner)
         => _inner = inner ?? throw new ArgumentNullException(nameof(inner));
-    public (uint Minimum, uint Maximum)? ReadRange() => _inner.ReadRange();
+    public (uint Min, uint Max)? ReadRange() => _inner.ReadRange();
     public void BindObservationScheme(Guid scheme) => _inner.BindObservationScheme(scheme);
     public PowerSettingAcObservation Observe() => _inner.Observe();
     public void WriteAc(uint value, PowerSettingAcObservation expected) => _inner.WriteAc(value, expected);

@@ -350,6 +350,25 @@ internal static partial class WindowsLocalFastStartupEligibility
         };
     }
 
+    /// <summary>
+    /// Copies the policy snapshot with its own multi-string array, so it cannot change after the
+    /// read; a missing snapshot, or one whose existence disagrees with its kind and value, is refused.
+    /// </summary>
+    private static RegistryValueSnapshot CopyPolicy(RegistryValueSnapshot? value)
+    {
+        if (value == null
+            || value.Existed != (value.Kind != null)
+            || value.Existed != (value.Value != null))
+        {
+            throw new InvalidDataException(
+                "A complete policy observation is required.");
+        }
+
+        return value.Value == null
+            ? value with { }
+            : value with { Value = value.Value with { MultiStringValue = value.Value.MultiStringValue?.ToArray() } };
+    }
+
     private static PowerSystemCapabilityObservation CopyCapabilities(
         PowerSystemCapabilityObservation? value)
     {

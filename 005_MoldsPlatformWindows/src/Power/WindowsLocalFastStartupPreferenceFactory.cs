@@ -89,10 +89,9 @@ internal static class WindowsLocalFastStartupPreferenceFactory
                         "may make startup slower. Does not disable hibernation, change the Fast " +
                         "Startup policy or delete the hibernation file. No shutdown or restart is " +
                         "performed; effective boot behavior is not verified.",
-                    Classification = TweakClassification.Optional |
-                        TweakClassification.SafeWithWarning,
-                    Decision = ProductDecision.Defer,
-                    Reversibility = Reversibility.Full,
+                    Classification = TweakClassification.SafeAndDocumented,
+                    Decision = ProductDecision.Advanced,
+                    Reversibility = Reversibility.Simple,
                     RequiresRestart = false,
                     Evidence =
                     [
@@ -109,11 +108,11 @@ internal static class WindowsLocalFastStartupPreferenceFactory
                     ],
                 },
                 store,
-                enabledMessage: "The local Fast Startup preference is configured off; effective boot behavior is not verified.",
-                disabledMessage: "The local Fast Startup preference is not configured off.",
-                changedMessage: "The local Fast Startup preference was configured off; " +
+                compliantMessage: "The local Fast Startup preference is configured off; effective boot behavior is not verified.",
+                applicableMessage: "The local Fast Startup preference is not configured off.",
+                appliedMessage: "The local Fast Startup preference was configured off; " +
                     "effective boot behavior is not verified.",
-                supportOrManagementReason: supportOrManagementReason,
-                qualificationReason: qualificationReason);
+                unsupportedReasonProvider: supportOrManagementReason,
+                qualificationUnavailableReasonProvider: qualificationReason);
     }
 }

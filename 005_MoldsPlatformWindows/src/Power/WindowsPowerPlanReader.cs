@@ -122,8 +122,8 @@ internal sealed class WindowsPowerPlanReader
         var started = DateTimeOffset.UtcNow;
         var first = ReadContent(scheme, token);
         var second = ReadContent(scheme, token);
-        var firstJson = JsonSerializer.Serialize(first);
-        if (firstJson != JsonSerializer.Serialize(second))
+        var firstSha256 = PowerSchemeContentObservation.ComputeContentSha256(first.FriendlyName, first.Description, first.Subgroups, first.Settings);
+        if (firstSha256 != PowerSchemeContentObservation.ComputeContentSha256(second.FriendlyName, second.Description, second.Subgroups, second.Settings))
         {
             throw new InvalidDataException("The power scheme content changed while it was read.");
         }
@@ -137,7 +137,7 @@ internal sealed class WindowsPowerPlanReader
             first.Description,
             first.Subgroups,
             first.Settings,
-            Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(firstJson))));
+            firstSha256);
     }
 
     internal static Guid ReadActiveSchemeGuid()
@@ -199,6 +199,12 @@ internal sealed class WindowsPowerPlanReader
     internal static ISelectedPowerSettingAcSession OpenSelectedPowerSettingAcSession(SelectedPowerSettingAcScope scope, Guid scheme)
     {
         var (subgroup, setting, _, _) = SelectedPowerSettingAcTargets.Get(scope);
+        return new NativeSelectedPowerSettingAcSession(scheme, subgroup, setting);
+    }
+
+    internal static ISelectedPowerSettingAcSession OpenSelectedPowerSettingAcSession(Molds.Core.Power.SelectedPowerIndexDefinition definition, Guid scheme)
+    {
+        var (subgroup, setting, _, _) = SelectedPowerSettingAcTargets.Get(definition);
         return new NativeSelectedPowerSettingAcSession(scheme, subgroup, setting);
     }
 

@@ -20,7 +20,7 @@ internal sealed record ProcessorIdleAcResourceBinding(
 /// interface member forwards to that inner controller unchanged.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows10.0.19041")]
-internal sealed class WindowsProcessorIdleAcController : Molds.Core.Power.IContextBoundProcessorIdleAcController, Molds.Core.Power.IContextBoundPowerSettingAcController, Molds.Core.Power.IProcessorIdleAcObservationSelection, Molds.Core.Power.IPowerSettingAcObservationSelection
+internal sealed class WindowsProcessorIdleAcController : Molds.Core.Power.IContextBoundProcessorIdleAcController, Molds.Core.Power.IContextBoundPowerSettingAcController, Molds.Core.Power.IPowerSettingAcObservationSelection
 {
     private readonly WindowsSelectedPowerSettingAcController _inner;
 
@@ -49,7 +49,7 @@ internal sealed class WindowsProcessorIdleAcController : Molds.Core.Power.IConte
     /// </summary>
     internal static WindowsProcessorIdleAcController ForTesting(
         Guid selectedSchemeGuid,
-        Func<Guid, IProcessorIdleAcSession> openSession)
+        Func<Guid, ISelectedPowerSettingAcSession> openSession)
     {
         return new WindowsProcessorIdleAcController(WindowsSelectedPowerSettingAcController.ForTesting(SelectedPowerSettingAcScope.ProcessorIdle, selectedSchemeGuid, openSession));
     }
@@ -57,7 +57,7 @@ internal sealed class WindowsProcessorIdleAcController : Molds.Core.Power.IConte
     /// <summary>
     /// The scheme comes from the supplied reader rather than being fixed up front.
     /// </summary>
-    internal static WindowsProcessorIdleAcController ForTesting(Func<Guid> readInitialScheme, Func<Guid, IProcessorIdleAcSession> openSession)
+    internal static WindowsProcessorIdleAcController ForTesting(Func<Guid> readInitialScheme, Func<Guid, ISelectedPowerSettingAcSession> openSession)
     {
         return new WindowsProcessorIdleAcController(WindowsSelectedPowerSettingAcController.ForTesting(SelectedPowerSettingAcScope.ProcessorIdle, readInitialScheme, openSession));
     }

@@ -50,9 +50,18 @@ internal sealed class WindowsSelectedPowerSettingAcController : IContextBoundPow
 	private WindowsSelectedPowerSettingAcController(SelectedPowerSettingAcScope scope, Func<Guid> readInitialScheme, Func<Guid, ISelectedPowerSettingAcSession> openSession) : this(SelectedPowerSettingAcTargets.Get(scope), readInitialScheme, openSession)
 	{
 	}
+	/// <summary>
+	/// Creates a controller for a declared selected power-index definition that binds to the
+	/// active scheme on first use and reads the setting's allowed range from Windows.
+	/// </summary>
+	internal WindowsSelectedPowerSettingAcController(SelectedPowerIndexDefinition definition) : this(SelectedPowerSettingAcTargets.Get(definition), WindowsPowerPlanReader.ReadActiveSchemeGuid, schemeGuid => WindowsPowerPlanReader.OpenSelectedPowerSettingAcSession(definition, schemeGuid))
+	{
+		_readRange = () => WindowsPowerPlanReader.ReadSelectedValueRange(_subgroup, _setting);
+	}
+
         /// <summary>
-        /// Returns null whenever no range reader was supplied; none of the shown constructors
-        /// assign one.
+        /// Returns null when no range reader was supplied (only the definition constructor
+        /// supplies one) or when the setting is an index list rather than a range.
         /// </summary>
         internal (uint First, uint Second)? ReadRange() => _readRange?.Invoke();
 	private WindowsSelectedPowerSettingAcController((Guid Subgroup, Guid Setting, string Reason, string Domain) target, Func<Guid> readInitialScheme, Func<Guid, ISelectedPowerSettingAcSession> openSession)

@@ -53,9 +53,9 @@ internal sealed class ApplicationUpdaterTaskTweak : ITweak, IMutationTargetSourc
             Id = set.Id,
             Name = set.Name,
             Description = set.Description,
-            Classification = TweakClassification.EnhancesPrivacy,
-            Decision = ProductDecision.Eligible,
-            Reversibility = Reversibility.Guaranteed,
+            Classification = TweakClassification.Privacy,
+            Decision = ProductDecision.Core,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [
@@ -176,7 +176,7 @@ internal sealed class ApplicationUpdaterTaskTweak : ITweak, IMutationTargetSourc
         }
         catch (COMException error) when (unchecked((uint)(error.HResult - NotFound)) <= 1)
         {
-            return new CompatibilityTelemetryTaskState(task.SelectionId, task.DisplayName, task.TaskPath, false);
+            return new CompatibilityTelemetryTaskState(task.SelectionId, task.DisplayName, task.TaskPath, false, null);
         }
     }
 

@@ -58,8 +58,8 @@ internal sealed class CatalogTaskBundleTweak : ITweak, IMutationTargetSource
         Metadata = new TweakMetadata
         {
             Id = bundle.Id, Name = bundle.Name, Description = bundle.Description,
-            Classification = TweakClassification.LessTelemetry, Decision = ProductDecision.Review,
-            Reversibility = Reversibility.Reversible, RequiresRestart = false,
+            Classification = TweakClassification.Privacy, Decision = ProductDecision.Advanced,
+            Reversibility = Reversibility.Simple, RequiresRestart = false,
             Evidence = [.. bundle.Evidence,
                 "Task Scheduler COM Enabled with exact registration readback through the Native family-qualified task session (TaskEnabled); absent tasks are recorded and skipped; Restore re-enables only tasks still disabled with the saved definition.",
             ],
@@ -319,6 +319,70 @@ internal sealed class CatalogTaskBundleTweak : ITweak, IMutationTargetSource
             return ValueTask.FromResult(OperationResult.Fail(
                 "Scheduled task readback failed (" + error.GetType().Name + ")."));
         }
+    }
+
+    /// <summary>
+    /// Puts back only tasks the saved original shows in the opposite state and that still hold
+    /// the target with their saved definition; a task changed or removed outside this
+    /// transaction is preserved and reported, never overwritten.
+    /// </summary>
+    public ValueTask<OperationResult> RollbackAsync(
+        TweakExecutionContext context, BackupArtifact backup, CancellationToken cancellationToken)
+    {
+        Saved saved;
+        try { saved = ReadSaved(backup); }
+        catch (InvalidDataException error) { return ValueTask.FromResult(OperationResult.Blocked(error.Message)); }
+        var restored = 0;
+        var kept = 0;
+        var failed = 0;
+        foreach (var (task, original) in _bundle.Tasks.Zip(saved.Tasks))
+        {
+            if (!original.Exists || original.Enabled != !Target)
+            {
+                continue;
+            }
+            try
+            {
+                using var session = _open(task);
+                // Restore runs without cancellation so an interrupted undo does not leave the
+                // bundle half restored.
+                var current = session.Capture(CancellationToken.None);
+                if (CompatibilityTelemetryTaskDefinition.MatchesOriginal(current, original))
+                {
+                    continue;
+                }
+                if (!HoldsTarget(current, original, Target))
+                {
+                    kept++;
+                    continue;
+                }
+                var after = session.CompareSet(current, !Target, () => { }, CancellationToken.None);
+                if (CompatibilityTelemetryTaskDefinition.MatchesOriginal(after, original))
+                {
+                    restored++;
+                }
+                else
+                {
+                    failed++;
+                }
+            }
+            catch (COMException error) when (error.HResult == NotFound || error.HResult == PathNotFound)
+            {
+                kept++;
+            }
+            catch (Exception error) when (IsFailure(error))
+            {
+                failed++;
+            }
+        }
+        // Any failure wins; preserved tasks with none restored is Blocked; a mix is a Fail.
+        return ValueTask.FromResult(failed > 0
+            ? OperationResult.Fail($"{failed} declared scheduled task(s) could not be restored.")
+            : kept > 0 && restored == 0
+                ? OperationResult.Blocked("The recorded scheduled tasks were changed or removed outside this transaction and were preserved.")
+                : kept > 0
+                    ? OperationResult.Fail($"{restored} task(s) were restored; {kept} changed outside this transaction were preserved.")
+                    : OperationResult.Ok($"{restored} scheduled task(s) were {(Target ? "disabled again" : "re-enabled")} with their saved definitions."));
     }
 
     private Saved ReadSaved(BackupArtifact backup)

@@ -49,15 +49,56 @@ internal static partial class CompatibilityTelemetryLockdownBackupValidator
         catch(JsonException exception){ throw new InvalidDataException("The compatibility telemetry backup is malformed or incomplete.",exception); }
     }
 
+    /// <summary>
+    /// Every entry must name a declared lockdown surface once, carry that surface's exact path and
+    /// value or service name, and hold a self-consistent observation: an absent key or service
+    /// carries no value, start type, state or delayed-start value, and an absent task no Enabled
+    /// scalar or definition. Schema 2 existing tasks must carry the definition that agrees with
+    /// their Enabled scalar; schema 1 tasks carry none.
+    /// </summary>
+    private static void Validate(CompatibilityTelemetryLockdownState state,bool requireRegistrationXml)
+    {
+        if(state.RegistryValues is null || state.Services is null || state.Tasks is null) throw InvalidScope();
+        var seen=new HashSet<string>(StringComparer.Ordinal);
+        foreach(var value in state.RegistryValues)
+        {
+            if(value is null) throw InvalidScope();
+            var surface=RequireSurface(value.SurfaceId,RegistryIds,seen,CompatibilityTelemetrySurfaceKind.RegistryValue,CompatibilityTelemetrySurfaceKind.Autologger);
+            if(!HasText(value.DisplayName) || !IdentityEquals(@"HKLM\"+value.KeyPath,surface.Path) || surface.ValueName is null || !IdentityEquals(value.ValueName,surface.ValueName) || value.DesiredDword!=0 || value.Snapshot is null || (!value.KeyExisted && value.Snapshot.Existed)) throw InvalidScope();
+            try{ Molds.Platform.Windows.Registry.ExactRegistryValueStore.ValidateSnapshot(value.Snapshot); }
+            catch(InvalidDataException){ throw InvalidScope(); }
+        }
+        foreach(var service in state.Services)
+        {
+            if(service is null) throw InvalidScope();
+            var surface=RequireSurface(service.SurfaceId,ServiceIds,seen,CompatibilityTelemetrySurfaceKind.Service);
+            if(!HasText(service.DisplayName) || !IdentityEquals(service.ServiceName,surface.Path) || service.DelayedAutoStart is null) throw InvalidScope();
+            if(service.Exists ? service.StartType is not(>=0 and <=4) || service.StateCode is not(>=1 and <=7) : service.StartType is not null || service.StateCode is not null || service.DelayedAutoStart.Existed) throw InvalidScope();
+        }
+        foreach(var task in state.Tasks)
+        {
+            if(task is null) throw InvalidScope();
+            var surface=RequireSurface(task.SurfaceId,TaskIds,seen,CompatibilityTelemetrySurfaceKind.ScheduledTask);
+            if(!HasText(task.DisplayName) || !IdentityEquals(task.TaskPath,surface.Path)) throw InvalidScope();
+            if(!task.Exists || !requireRegistrationXml)
+            {
+                if(task.RegistrationXml is not null || (task.Exists ? task.Enabled is null : task.Enabled is not null)) throw InvalidScope();
+                continue;
+            }
+            try{ CompatibilityTelemetryTaskDefinition.RequireObserved(task); }
+            catch(InvalidDataException){ throw InvalidScope(); }
+        }
+    }
+
     private static CompatibilityTelemetrySurfaceDefinition RequireSurface(string id,string[] allowedIds,HashSet<string> seen,params CompatibilityTelemetrySurfaceKind[] kinds)
     {
         // The seen set makes a repeated SurfaceId fail, so a subset cannot reach its count by
         // repeating one id.
         if(!HasText(id) || !allowedIds.Contains(id,StringComparer.Ordinal) || !seen.Add(id)) throw InvalidScope();
         var surface=CompatibilityTelemetrySurfaceCatalog.All.SingleOrDefault(s=>s.Id==id);
-        // The catalog entry must exist, be of an allowed kind, and be marked for disabling local
-        // transmission. Otherwise an id in the allow list is still refused.
-        if(surface is null || !kinds.Contains(surface.Kind) || surface.Disposition!=CompatibilityTelemetrySurfaceDisposition.DisableLocalTransmission) throw InvalidScope();
+        // The catalog entry must exist, be of an allowed kind, and be a lockdown candidate.
+        // Otherwise an id in the allow list is still refused.
+        if(surface is null || !kinds.Contains(surface.Kind) || surface.Disposition!=CompatibilityTelemetrySurfaceDisposition.LockdownCandidate) throw InvalidScope();
         return surface;
     }
     private static bool HasText(string? text)=>!string.IsNullOrWhiteSpace(text) && !text.Any(char.IsControl);

@@ -22,7 +22,7 @@ internal sealed class CompatibilityTelemetryRegistryServiceEvidence
         _original=CompatibilityTelemetryLockdownBackupValidator.Parse(acquired);
         // A context counts only for schema version 2 evidence bound to the same transaction.
         // Without it no ledger is created, and every method that checks the context throws.
-        var evidence=CompatibilityTelemetryExecutionContext.Read(acquired);_context=evidence?.Context??string.Empty;HasAcquiredContext=acquired.SchemaVersion==2&&evidence is {} bound&&bound.TransactionId==scope.OriginalBackup.TransactionId;
+        var evidence=CompatibilityTelemetryExecutionContext.Read(acquired);_context=evidence?.Context??string.Empty;HasAcquiredContext=acquired.SchemaVersion==2&&evidence is {} bound&&bound.OriginTransactionId==scope.OriginalBackup.TransactionId;
         // The selection hash is over sorted identities and upper-cased service names, so the order
         // of originals in the backup does not change it.
         _selection=Hash(JsonSerializer.Serialize(new{RegistryValues=_original.RegistryValues.Select(r=>MutationTarget.RegistryValue("HKLM",r.KeyPath,r.ValueName).Identity).Order(StringComparer.Ordinal).ToArray(),Services=_original.Services.Select(s=>s.ServiceName.ToUpperInvariant()).Order(StringComparer.Ordinal).ToArray()}));
@@ -140,7 +140,7 @@ internal sealed class CompatibilityTelemetryRegistryServiceEvidence
     /// 1). For example, with original (2, 4) the steps are (2,4), (4,4), (4,4), (4,1). Any other
     /// value means the service moved outside this sequence.
     /// </summary>
-    internal void RequireServiceApplyPhase(CompatibilityTelemetryServiceState value,CompatibilityTelemetryServicePhase phase,string context,bool after)
+    internal void RequireServiceApplyPhase(CompatibilityTelemetryServiceState value,CompatibilityTelemetryServicePhase phase,string context,bool after=false)
     {if(phase is not(CompatibilityTelemetryServicePhase.Startup or CompatibilityTelemetryServicePhase.Runtime))throw new InvalidDataException("Unknown service phase.");var original=PhaseObservation(value,context);if(!original.Exists||!CompatibilityTelemetryServicePhases.HasSupportedRecoverySequence(original))throw new InvalidDataException("This acquired service needs another recovery sequence before a phased write.");var startOld=phase==CompatibilityTelemetryServicePhase.Startup&&!after?original.StartType:4;var stateOld=phase==CompatibilityTelemetryServicePhase.Runtime&&after?1:original.StateCode;if(value.StartType!=startOld||value.StateCode!=stateOld)throw new InvalidDataException("The service changed across its selected phase boundary.");}
     internal async ValueTask BeforeServicePhaseWriteAsync(string id,CompatibilityTelemetryServicePhase phase,string context,CancellationToken token){Context(context);if(_ledger is null)throw new InvalidDataException("No acquired service phase ledger exists.");await _ledger.BeginWriteAsync(PhaseSpec(id,phase).Id,token).ConfigureAwait(false);}
     internal async ValueTask AfterServicePhaseWriteAsync(CompatibilityTelemetryServiceState value,CompatibilityTelemetryServicePhase phase,string context){RequireServiceApplyPhase(value,phase,context,true);if(_ledger is null)throw new InvalidDataException("No acquired service phase ledger exists.");await _ledger.ObserveAppliedAsync(PhaseSpec(value.SurfaceId,phase).Id,Hash(context),_selection,PhaseMaterial(value,phase)).ConfigureAwait(false);}

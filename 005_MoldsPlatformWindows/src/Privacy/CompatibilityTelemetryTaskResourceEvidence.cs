@@ -47,7 +47,7 @@ internal sealed class CompatibilityTelemetryTaskResourceEvidence
         HasAcquiredContext =
             acquired.SchemaVersion == 2 &&
             cv.HasValue &&
-            cv.Value.TransactionId == scope.OriginalBackup.TransactionId;
+            cv.Value.OriginTransactionId == scope.OriginalBackup.TransactionId;
         // The selection hash is built from tasks sorted ordinally by surface id, so the same set
         // of tasks always yields the same hash regardless of backup order.
         _selection = Hash(JsonSerializer.Serialize(
@@ -166,7 +166,7 @@ internal sealed class CompatibilityTelemetryTaskResourceEvidence
         var history = await KnownAsync(id).ConfigureAwait(false);
         // Only an open record (intent, written or restore intent) becomes uncertain; a completed
         // original observation is left as is.
-        if (history.Count > 0 && history[^1].State is ResourceMutationState.Intent or ResourceMutationState.Written or ResourceMutationState.RestoreIntent)
+        if (history.Count > 0 && history[^1].State is ResourceMutationState.Intent or ResourceMutationState.WriteVerified or ResourceMutationState.RestoreIntent)
             await _scope.RecordUncertainAsync(binding, _scope.UtcNow, CancellationToken.None).ConfigureAwait(false);
     }
 
@@ -195,7 +195,7 @@ internal sealed class CompatibilityTelemetryTaskResourceEvidence
             return false;
         var history = await KnownAsync(current.SurfaceId).ConfigureAwait(false);
         // SingleOrDefault throws if the history holds more than one written record.
-        var written = history.SingleOrDefault(row => row.State == ResourceMutationState.Written);
+        var written = history.SingleOrDefault(row => row.State == ResourceMutationState.WriteVerified);
         if (written is null)
             return false;
         var assessment = await _scope.AssessRestoreAsync(
@@ -205,7 +205,7 @@ internal sealed class CompatibilityTelemetryTaskResourceEvidence
             _selection,
             Material(current),
             CancellationToken.None).ConfigureAwait(false);
-        if (assessment.Kind != ResourceRestoreEvidenceKind.Authorized)
+        if (assessment.Kind != ResourceRestoreEvidenceKind.VerifiedWriteEvidence)
             return false;
         // Remembered for BeforeRestoreAsync and ObserveOriginalAsync, which use this written
         // binding rather than a new one.

@@ -25,13 +25,13 @@ internal static class WindowsActivityHistoryPolicySupport
     {
         // A missing key or an unparsable build number yields a null edition and build 0, which the
         // compatibility evaluation then judges.
-        using var keyCurrentVersion = Registry.LocalMachine.OpenSubKey(CurrentVersionPath, writable: false);
+        using var keyCurrentVersion = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(CurrentVersionPath, writable: false);
         var edition = keyCurrentVersion?.GetValue("EditionID", null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
         var currentBuildValue = keyCurrentVersion?.GetValue("CurrentBuildNumber", null, RegistryValueOptions.DoNotExpandEnvironmentNames)?.ToString();
         var currentBuild = int.TryParse(currentBuildValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedCurrentBuild)
             ? parsedCurrentBuild
             : 0;
-        var result = ActivityHistoryPolicyCompatibility.Evaluate(edition, currentBuild, minimumBuild, policyName);
+        var result = WindowsPrivacyFeaturePolicyCompatibility.Evaluate(edition, currentBuild, minimumBuild, policyName);
         return result.IsSupported ? null : result.Message;
     }
 }

@@ -33,9 +33,9 @@ public sealed partial class WindowsAdvancedDiagnosticsAuditTweak : ITweak
         Id = Id,
         Name = "Advanced Windows diagnostics audit",
         Description = "Checks advanced Windows troubleshooting, disk-health, maintenance, and ETW diagnostic components without changing their service, task, or autologger state.",
-        Classification = TweakClassification.Diagnostic | TweakClassification.RequiresAdministrator,
-        Decision = ProductDecision.Observe,
-        Reversibility = Reversibility.NotReversible,
+        Classification = TweakClassification.Privacy,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.ReadOnly,
         RequiresRestart = false,
         Evidence =
         [
@@ -61,7 +61,7 @@ public sealed partial class WindowsAdvancedDiagnosticsAuditTweak : ITweak
         List<(AdvancedDiagnosticsSurfaceDefinition Surface, ServiceAuditResult Result)> serviceAudits = [];
 
         foreach (AdvancedDiagnosticsSurfaceDefinition surface in AdvancedDiagnosticsSurfaceCatalog.All
-                     .Where(static item => item.Kind == AdvancedDiagnosticsSurfaceKind.RegistryService))
+                     .Where(static item => item.Kind == AdvancedDiagnosticsSurfaceKind.Service))
         {
             cancellationToken.ThrowIfCancellationRequested();
             ServiceAuditResult result = await AuditServiceAsync(surface, cancellationToken);
@@ -523,10 +523,10 @@ public sealed partial class WindowsAdvancedDiagnosticsAuditTweak : ITweak
 
     private static string FormatDisposition(AdvancedDiagnosticsSurfaceDisposition disposition) => disposition switch
     {
-        AdvancedDiagnosticsSurfaceDisposition.ProtectedTroubleshootingDependency => "protected troubleshooting dependency",
-        AdvancedDiagnosticsSurfaceDisposition.DependencyReview => "developer/ETW dependency review",
-        AdvancedDiagnosticsSurfaceDisposition.StoragePreserve => "storage-health state preserved; observed only",
-        AdvancedDiagnosticsSurfaceDisposition.MaintenancePreserve => "maintenance state preserved; observed only",
+        AdvancedDiagnosticsSurfaceDisposition.ProtectedTroubleshooting => "protected troubleshooting dependency",
+        AdvancedDiagnosticsSurfaceDisposition.DeveloperToolDependency => "developer/ETW dependency review",
+        AdvancedDiagnosticsSurfaceDisposition.StorageHealthProtection => "storage-health state preserved; observed only",
+        AdvancedDiagnosticsSurfaceDisposition.MaintenanceDiagnostic => "maintenance state preserved; observed only",
         AdvancedDiagnosticsSurfaceDisposition.AdvancedReview => "advanced review; no default mutation",
         _ => disposition.ToString()
     };

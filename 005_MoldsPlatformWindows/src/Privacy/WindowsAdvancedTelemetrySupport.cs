@@ -73,7 +73,7 @@ internal static class WindowsAdvancedTelemetrySupport
 
     public static bool IsDeviceNameDiagnosticDataPolicyAbsent()
     {
-        using var policy = Registry.LocalMachine.OpenSubKey(
+        using var policy = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
             @"SOFTWARE\Policies\Microsoft\Windows\DataCollection",
             writable: false);
 
@@ -90,7 +90,7 @@ internal static class WindowsAdvancedTelemetrySupport
     /// </summary>
     private static (string? EditionId, int Build) ReadWindowsIdentity()
     {
-        using var currentVersion = Registry.LocalMachine.OpenSubKey(CurrentVersionPath, writable: false);
+        using var currentVersion = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(CurrentVersionPath, writable: false);
         // Anything other than a string value yields a null edition, shown as "Unknown" in the
         // reasons.
         var editionId = currentVersion?.GetValue("EditionID", null, RegistryValueOptions.DoNotExpandEnvironmentNames)

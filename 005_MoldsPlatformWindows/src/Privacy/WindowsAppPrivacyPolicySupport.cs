@@ -58,8 +58,8 @@ internal static class WindowsAppPrivacyPolicySupport
     {
         // The key alone is not location-policy evidence because it can carry a different policy.
         return keyExists
-            ? new(AppPrivacyExternalPolicyDisposition.ExperimentalOrOutOfScope, "The AppPrivacy machine-policy key is present, but the complete location-policy boundary is not acquired. This can make the location preference unavailable even when this key contains another policy; existing policy will not be modified.")
-            : new(AppPrivacyExternalPolicyDisposition.NoExternalControlObserved, "The AppPrivacy machine-policy key is absent; no external location policy is inferred.");
+            ? new(AppPrivacyExternalPolicyDisposition.Unsupported, "The AppPrivacy machine-policy key is present, but the complete location-policy boundary is not acquired. This can make the location preference unavailable even when this key contains another policy; existing policy will not be modified.")
+            : new(AppPrivacyExternalPolicyDisposition.Unconfigured, "The AppPrivacy machine-policy key is absent; no external location policy is inferred.");
     }
 
     public static bool IsVoiceForceDeny() => EvaluateVoicePolicy().IsDesiredByExternalControl;
@@ -123,7 +123,7 @@ internal static class WindowsAppPrivacyPolicySupport
             || aboveLockPolicy.Existed && aboveLockPolicy.Value!.DWordValue is not (>= 0 and <= 2))
         {
             return new(
-                AppPrivacyExternalPolicyDisposition.ExperimentalOrOutOfScope,
+                AppPrivacyExternalPolicyDisposition.Unsupported,
                 "The selected voice-activation policy material is incomplete or unsupported.");
         }
 
@@ -138,7 +138,7 @@ internal static class WindowsAppPrivacyPolicySupport
                 "voice-activation");
             if (!support.IsSupported)
             {
-                return new(AppPrivacyExternalPolicyDisposition.ExperimentalOrOutOfScope, support.Message);
+                return new(AppPrivacyExternalPolicyDisposition.Unsupported, support.Message);
             }
         }
 
@@ -152,11 +152,11 @@ internal static class WindowsAppPrivacyPolicySupport
                     AppPrivacyExternalPolicyDisposition.ForceAllow,
                     "The supported machine policy is configured to force-allow voice activation; a current-user preference cannot override it."),
                 _ => new(
-                    AppPrivacyExternalPolicyDisposition.NoExternalControlObserved,
+                    AppPrivacyExternalPolicyDisposition.UserControlled,
                     "Base voice activation remains user-controlled; above-lock configuration alone does not establish global denial.")
             }
             : new(
-                AppPrivacyExternalPolicyDisposition.NoExternalControlObserved,
+                AppPrivacyExternalPolicyDisposition.Unconfigured,
                 "Base voice activation is not configured; above-lock configuration alone does not establish global denial.");
     }
 
@@ -225,7 +225,7 @@ internal static class WindowsAppPrivacyPolicySupport
             || !IsSupportedListMaterial(userControlList))
         {
             return new(
-                AppPrivacyExternalPolicyDisposition.ExperimentalOrOutOfScope,
+                AppPrivacyExternalPolicyDisposition.Unsupported,
                 $"{policyValueName} contains incomplete or unsupported machine-policy material.");
         }
 
@@ -238,7 +238,7 @@ internal static class WindowsAppPrivacyPolicySupport
                 policyValueName);
             if (!support.IsSupported)
             {
-                return new(AppPrivacyExternalPolicyDisposition.ExperimentalOrOutOfScope, support.Message);
+                return new(AppPrivacyExternalPolicyDisposition.Unsupported, support.Message);
             }
         }
 

@@ -104,7 +104,7 @@ internal sealed class WindowsCompatibilityTelemetryTaskEnabledSession : ICompati
         }
         // Single throws when the catalog holds zero or more than one surface with this id.
         var surface = CompatibilityTelemetrySurfaceCatalog.All.Single(surface => surface.Id == surfaceId);
-        if (surface.Kind != CompatibilityTelemetrySurfaceKind.Task || surface.Disposition != CompatibilityTelemetrySurfaceDisposition.Blocked)
+        if (surface.Kind != CompatibilityTelemetrySurfaceKind.ScheduledTask || surface.Disposition != CompatibilityTelemetrySurfaceDisposition.LockdownCandidate)
         {
             throw new InvalidDataException("The selected CEIP declaration is not the existing scheduled-task candidate.");
         }
@@ -137,11 +137,11 @@ internal sealed class WindowsCompatibilityTelemetryTaskEnabledSession : ICompati
         return new WindowsCompatibilityTelemetryTaskEnabledSession(
             new CompatibilityTelemetrySurfaceDefinition(
                 task.SelectionId,
-                CompatibilityTelemetrySurfaceKind.Task,
+                CompatibilityTelemetrySurfaceKind.ScheduledTask,
                 task.DisplayName,
                 task.TaskPath,
                 null,
-                CompatibilityTelemetrySurfaceDisposition.Blocked,
+                CompatibilityTelemetrySurfaceDisposition.LockdownCandidate,
                 "MOLDS v3 catalog fixed task selection."),
             openService, getFolder, getTask, readPath, readXml, readEnabled, writeEnabled, release,
             ownedPlan: null, deleteOwnedTask: null);
@@ -170,11 +170,11 @@ internal sealed class WindowsCompatibilityTelemetryTaskEnabledSession : ICompati
         return new WindowsCompatibilityTelemetryTaskEnabledSession(
             new CompatibilityTelemetrySurfaceDefinition(
                 task.SelectionId,
-                CompatibilityTelemetrySurfaceKind.Task,
+                CompatibilityTelemetrySurfaceKind.ScheduledTask,
                 task.DisplayName,
                 task.TaskPath,
                 null,
-                CompatibilityTelemetrySurfaceDisposition.Blocked,
+                CompatibilityTelemetrySurfaceDisposition.LockdownCandidate,
                 "MOLDS application updater task selected by declared folder and name prefix."),
             openService, getFolder, getTask, readPath, readXml, readEnabled, writeEnabled, release,
             ownedPlan: null, deleteOwnedTask: null);
@@ -248,11 +248,11 @@ internal sealed class WindowsCompatibilityTelemetryTaskEnabledSession : ICompati
         return new WindowsCompatibilityTelemetryTaskEnabledSession(
             new CompatibilityTelemetrySurfaceDefinition(
                 plan.SurfaceId,
-                CompatibilityTelemetrySurfaceKind.Task,
+                CompatibilityTelemetrySurfaceKind.ScheduledTask,
                 "MOLDS own-task Enabled probe",
                 plan.TaskPath,
                 null,
-                CompatibilityTelemetrySurfaceDisposition.Blocked,
+                CompatibilityTelemetrySurfaceDisposition.LockdownCandidate,
                 "Closed own-object diagnostic scope only."),
             openService, getFolder, getTask, readPath, readXml, readEnabled, writeEnabled, release,
             plan, deleteTask);

@@ -27,7 +27,7 @@ internal static class WindowsConsumerFeaturesPolicySupport
     {
         var (edition, build) = ReadWindowsVersion();
         WindowsConsumerFeaturesPolicyCompatibilityResult consumerSupport =
-            WindowsConsumerFeaturesPolicyCompatibility.Evaluate(edition, build, policyValue: null);
+            WindowsConsumerFeaturesPolicyCompatibility.Evaluate(edition, build, existingPolicyValue: null);
         if (!consumerSupport.IsSupported)
         {
             // When consumer features are unsupported, cloud-optimized content is reported
@@ -41,8 +41,8 @@ internal static class WindowsConsumerFeaturesPolicySupport
                 edition,
                 build,
                 minimumBuild: 22000,
-                feature: "cloud optimized content",
-                existingSettingValue: ReadExistingPolicyValue("DisableCloudOptimizedContent"));
+                featureLabel: "cloud optimized content",
+                existingPolicySummary: ReadExistingPolicyValue("DisableCloudOptimizedContent"));
         return result.IsSupported ? null : result.Message;
     }
 

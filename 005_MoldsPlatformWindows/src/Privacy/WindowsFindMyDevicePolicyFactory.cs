@@ -1,4 +1,5 @@
 using Molds.Core.Domain;
+using Molds.Core.Privacy;
 using Molds.Platform.Windows.Registry;
 using Molds.Platform.Windows.Tweaks;
 
@@ -57,9 +58,9 @@ internal static class WindowsFindMyDevicePolicyFactory
             Id = "privacy.disable-find-my-device-policy",
             Name = "Disable Find My Device policy",
             Description = "Requests the device policy to block Find My Device. Lost-device lookup and digitizer last-use location may become unavailable; other location controls remain separate. Effective behavior is not verified.",
-            Classification = TweakClassification.PrivacyReducing | TweakClassification.PerformanceNeutral,
-            Decision = ProductDecision.Keep,
-            Reversibility = Reversibility.Reversible,
+            Classification = TweakClassification.Privacy,
+            Decision = ProductDecision.Core,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [
@@ -77,10 +78,8 @@ internal static class WindowsFindMyDevicePolicyFactory
             "Find My Device policy is configured to disallow the feature; effective behavior is not verified.",
             "Find My Device policy is not configured to disallow the feature; actual feature state is separate.",
             "Find My Device policy was configured to disallow the feature; effective behavior is not verified.",
-            unavailabilityReasonProvider: null,
             unsupportedReasonProvider: () => ReadSupportReason(unsupportedReasonProvider),
-            additionalBlockProvider: null,
-            detectionPresentationProvider: (state, _) =>
+            detectionMessageProvider: (state, _) =>
             {
                 // Assumes exactly one key with one value, matching the single entry in Targets();
                 // other shapes throw.

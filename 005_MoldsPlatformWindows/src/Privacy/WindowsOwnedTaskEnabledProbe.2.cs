@@ -430,8 +430,8 @@ internal sealed class OwnedTaskEnabledProbeSession : IDisposable
         // Only the parsed definitions are compared, so a change in Enabled alone does not count as
         // a definition change.
         return current.SurfaceId == original.SurfaceId && current.TaskPath.Equals(original.TaskPath, StringComparison.OrdinalIgnoreCase)
-            && CompatibilityTelemetryTaskDefinition.Read(current.RegistrationXml).Definition
-                == CompatibilityTelemetryTaskDefinition.Read(original.RegistrationXml).Definition;
+            && CompatibilityTelemetryTaskDefinition.Read(current.RegistrationXml).Xml
+                == CompatibilityTelemetryTaskDefinition.Read(original.RegistrationXml).Xml;
     }
 
     private void RequireReadable()

@@ -103,7 +103,7 @@ internal sealed class OwnedTaskEnabledProbeFrame
         // The definition hash omits the Enabled value, so toggling Enabled leaves DefinitionSha256
         // unchanged while XmlSha256 changes; comparing the two separates a pure toggle from any
         // other edit.
-        DefinitionSha256 = OwnedTaskEnabledProbePlan.Hash(CompatibilityTelemetryTaskDefinition.Read(state.RegistrationXml).withoutEnabled);
+        DefinitionSha256 = OwnedTaskEnabledProbePlan.Hash(CompatibilityTelemetryTaskDefinition.Read(state.RegistrationXml).Xml);
     }
 
     public string TaskPath { get; }

@@ -182,6 +182,7 @@ internal static class WindowsPrivacyFeaturePolicySupport
             build,
             minimumBuild,
             "Cloud-search device policy",
+            existingPolicySummary: null,
             productBuildFloor: true);
         return ReviewedFeaturePolicySupportReason(
             compatibility.IsSupported
@@ -218,7 +219,7 @@ internal static class WindowsPrivacyFeaturePolicySupport
         int build)
     {
         RequirePolicySupportIdentity(editionId, build, "Find My Device policy");
-        var compatibility = Molds.Core.Domain.FindMyDevicePolicyDefinition.EvaluateSupport(
+        var compatibility = Molds.Core.Privacy.FindMyDevicePolicyDefinition.EvaluateSupport(
             editionId,
             build);
 
@@ -418,6 +419,7 @@ internal static class WindowsPrivacyFeaturePolicySupport
             build,
             recentAppsSectionBuild,
             "Recently added apps device policy",
+            existingPolicySummary: null,
             productBuildFloor: true);
         return ReviewedFeaturePolicySupportReason(
             compatibility.IsSupported
@@ -554,6 +556,7 @@ internal static class WindowsPrivacyFeaturePolicySupport
             build,
             19041,
             "Settings online tips",
+            existingPolicySummary: null,
             productBuildFloor: true);
         return ReviewedFeaturePolicySupportReason(
             compatibility.IsSupported
@@ -715,7 +718,7 @@ internal static class WindowsPrivacyFeaturePolicySupport
     {
         // A missing CurrentVersion key yields a null edition and build 0 rather than throwing, so
         // the flags below decide the outcome.
-        using var currentVersion = Registry.LocalMachine.OpenSubKey(CurrentVersionPath);
+        using var currentVersion = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(CurrentVersionPath);
         var editionId = currentVersion?
             .GetValue("EditionID", null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
         // The value is converted with ToString so that both a string and a numeric registry kind
@@ -792,7 +795,7 @@ internal static class WindowsPrivacyFeaturePolicySupport
         string keyPath,
         IReadOnlyCollection<string> valueNames)
     {
-        using var policyKey = Registry.LocalMachine.OpenSubKey(keyPath);
+        using var policyKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath);
         if (policyKey is null)
         {
             return null;

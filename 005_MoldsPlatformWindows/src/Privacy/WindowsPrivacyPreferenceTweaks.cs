@@ -361,9 +361,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Name = "Exclude device name from diagnostic data",
                 Description =
                     "Disables the documented policy that permits the Windows device name to be included in diagnostic data. An unconfigured policy is already privacy-preserving and receives no speculative Registry write.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -376,8 +376,8 @@ internal static class WindowsPrivacyPreferenceTweaks
             "The device name is already excluded from Windows diagnostic data by an absent or disabled supported policy.",
             "The supported device-name diagnostic-data policy explicitly allows the device name or contains a non-compliant representation.",
             "The device name was excluded from Windows diagnostic data by the documented policy.",
-            externalDesired: externalDesired,
-            unsupportedReason: unsupportedReason);
+            isDesiredByExternalControl: externalDesired,
+            unsupportedReasonProvider: unsupportedReason);
     }
 
     /// <summary>
@@ -437,9 +437,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Name = "Limit additional diagnostic log and dump collection",
                 Description =
                     "Applies the documented Windows 11 policies that limit diagnostic log and crash-dump collection when those policies are supported by the detected Windows edition. Unsupported editions are left untouched.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -452,7 +452,7 @@ internal static class WindowsPrivacyPreferenceTweaks
             "Additional diagnostic log and dump collection is already limited by the supported Windows policies.",
             "At least one supported diagnostic log or dump collection limit is not configured.",
             "Additional diagnostic log and dump collection was limited by the supported Windows policies.",
-            unsupportedReason: unsupportedReason);
+            unsupportedReasonProvider: unsupportedReason);
     }
 
     /// <summary>
@@ -495,9 +495,9 @@ internal static class WindowsPrivacyPreferenceTweaks
             Id = id,
             Name = name,
             Description = description,
-            Classification = TweakClassification.Compatibility | TweakClassification.Recommended,
-            Decision = ProductDecision.Accepted,
-            Reversibility = Reversibility.Reversible,
+            Classification = TweakClassification.Privacy,
+            Decision = ProductDecision.Core,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [
@@ -521,12 +521,12 @@ internal static class WindowsPrivacyPreferenceTweaks
             requireSupportedMachinePolicy
                 ? "Selected current-user consent preference was configured to Deny; effective app access is not verified."
                 : name + " was configured for the current user.",
-            externalDesired: testingPorts?.ExternalDesired
+            isDesiredByExternalControl: testingPorts?.ExternalDesired
                 ?? selectedExternalPolicyProvider
                 ?? (policyValueName is null ? null : requireSupportedMachinePolicy
                     ? () => WindowsAppPrivacyPolicySupport.IsForceDenyForSupportedPolicy(policyValueName)
                     : () => WindowsAppPrivacyPolicySupport.IsForceDeny(policyValueName)),
-            unsupportedReason: testingPorts?.UnsupportedReason
+            unsupportedReasonProvider: testingPorts?.UnsupportedReason
                 ?? selectedBlockingReasonProvider
                 ?? (policyValueName is null ? null : requireSupportedMachinePolicy
                     ? () => WindowsAppPrivacyPolicySupport.GetSupportedPolicyBlockingReason(policyValueName)
@@ -577,9 +577,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableOnlineSpeechId,
                 Name = "Disable online speech recognition",
                 Description = "Disables the current-user online speech recognition preference. Offline speech and microphone access are separate settings.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -588,9 +588,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 ]
             },
             store,
-            desiredMessage: "The current-user online speech recognition preference is already configured off.",
-            unknownMessage: "The current-user online speech recognition preference is not explicitly configured off.",
-            successMessage: "The current-user online speech recognition preference was set to off.");
+            compliantMessage: "The current-user online speech recognition preference is already configured off.",
+            applicableMessage: "The current-user online speech recognition preference is not explicitly configured off.",
+            appliedMessage: "The current-user online speech recognition preference was set to off.");
     }
 
 
@@ -632,9 +632,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableInputPersonalizationId,
                 Name = "Disable inking and typing personalization",
                 Description = "Sets selected current-user inking, typing and contact-harvesting preferences to off; effective behavior depends on Windows.",
-                Classification = TweakClassification.Compatibility | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -685,9 +685,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableAdvertisingId,
                 Name = "Disable the current-user advertising ID",
                 Description = "Sets the current-user Advertising ID preference to off; effective behavior depends on Windows.",
-                Classification = TweakClassification.Compatibility | TweakClassification.Recommended,
-                Decision = ProductDecision.Rejected,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.Privacy,
+                Decision = ProductDecision.Excluded,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -735,9 +735,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableInputTipCollectionId,
                 Name = "Disable text-input improvement collection",
                 Description = "Sets the current-user text-input improvement preference to off; effective collection behavior is not verified.",
-                Classification = TweakClassification.Compatibility | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -785,9 +785,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisablePersonalizationPrivacyAcceptanceId,
                 Name = "Disable input-personalization privacy acceptance",
                 Description = "Sets the current-user personalization privacy-acceptance preference to off. This does not revoke app permissions.",
-                Classification = TweakClassification.Compatibility | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -842,9 +842,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableAppLaunchTrackingId,
                 Name = "Disable app-launch tracking for Start",
                 Description = "Sets the current-user app-launch tracking preference to off for Start and search personalization. Most-used app suggestions may change; effective consumer behavior is not verified. Applications remain launchable normally.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -903,9 +903,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableWebsiteLanguagePersonalizationId,
                 Name = "Disable website language-list personalization",
                 Description = "Sets the current-user preference to opt out of website language-list personalization. Browser language settings remain separate; their effective headers are not verified. Installed languages and keyboard layouts remain unchanged.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -986,9 +986,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableDeviceLocationId,
                 Name = "Disable device location",
                 Description = "Configures the documented Windows policy to block device location on supported editions. Location-aware apps and features may be affected; other technologies can still estimate location. Changes only this policy, not services, sensors, radios, map updates, or stored location data.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -1001,7 +1001,7 @@ internal static class WindowsPrivacyPreferenceTweaks
             "The Windows Turn off location policy is already set to on; effective location access is not verified.",
             "The Windows Turn off location policy is not set to on.",
             "The Windows Turn off location policy was set to on; effective location access was not verified.",
-            unsupportedReason: unsupportedReason);
+            unsupportedReasonProvider: unsupportedReason);
     }
     /// <summary>
     /// Cross-device: three System policy values are applied as one group. It is marked
@@ -1049,9 +1049,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableCrossDeviceExperiencesId,
                 Name = "Disable cross-device experiences",
                 Description = "Configures three documented policies to block shared experiences, cross-device clipboard synchronization, and Phone-PC linking on supported editions. Restart is required for relevant effects. Linked phones may need reconnection after policy restore; eligible managed-device settings backup may stop. No packages, network hardware, or local clipboard history are changed.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = true,
                 Evidence =
                 [
@@ -1065,7 +1065,7 @@ internal static class WindowsPrivacyPreferenceTweaks
             "The three documented cross-device policy values are already set to off; effective feature state is not verified.",
             "At least one documented cross-device policy value is not set to off.",
             "The three documented cross-device policy values were set to off; restart is required for relevant effects.",
-            unsupportedReason: unsupportedReason);
+            unsupportedReasonProvider: unsupportedReason);
     }
     /// <summary>
     /// Clipboard history: a single machine policy, AllowClipboardHistory = 0. Clipboard contents
@@ -1107,9 +1107,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableClipboardHistoryId,
                 Name = "Disable clipboard history",
                 Description = "Configures the device policy to block clipboard history. Restore covers only the policy value, not saved, pinned or cloud contents; effective app behavior is not verified.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -1122,7 +1122,7 @@ internal static class WindowsPrivacyPreferenceTweaks
             "The clipboard-history policy is configured to block history; effective clipboard state is not verified.",
             "The clipboard-history policy is not configured to block history.",
             "The clipboard-history policy was configured to block history; clipboard contents and effective app state were not verified.",
-            unsupportedReason: unsupportedReason);
+            unsupportedReasonProvider: unsupportedReason);
     }
 
     /// <summary>
@@ -1179,9 +1179,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableTailoredExperiencesId,
                 Name = "Disable tailored experiences from diagnostic data",
                 Description = "Sets the current-user tailored-experiences preference to off. Windows support varies by version.",
-                Classification = TweakClassification.Compatibility | TweakClassification.Recommended,
-                Decision = ProductDecision.Rejected,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.Privacy,
+                Decision = ProductDecision.Excluded,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -1250,9 +1250,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                     + " organizations; an impact on personal Windows Backup on unmanaged"
                     + " consumer devices has not been established. Windows may show the"
                     + " related setting as managed because this is a device policy.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -1281,10 +1281,10 @@ internal static class WindowsPrivacyPreferenceTweaks
                 ],
             },
             store,
-            desiredMessage: "Windows Activity Feed is already disabled by the audited device policy.",
-            unknownMessage: "Windows Activity Feed is enabled or not explicitly disabled by the audited device policy.",
-            successMessage: "Windows Activity Feed was disabled by the audited device policy.",
-            unsupportedReason: unsupportedReason);
+            compliantMessage: "Windows Activity Feed is already disabled by the audited device policy.",
+            applicableMessage: "Windows Activity Feed is enabled or not explicitly disabled by the audited device policy.",
+            appliedMessage: "Windows Activity Feed was disabled by the audited device policy.",
+            unsupportedReasonProvider: unsupportedReason);
     }
 
     /// <summary>
@@ -1358,9 +1358,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                     + " impact on personal Windows Backup on unmanaged consumer devices"
                     + " has not been established. Windows may show the related settings"
                     + " as managed because these are device policies.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -1388,12 +1388,12 @@ internal static class WindowsPrivacyPreferenceTweaks
                 ],
             },
             store,
-            desiredMessage: "Both activity publishing and upload policy values are configured off.",
-            unknownMessage: "At least one activity publishing or upload policy value is not configured off.",
-            successMessage: "The activity publishing and upload policy values were set to off.",
-            externalDesired: isActivityFeedDisabled,
-            unsupportedReason: unsupportedReason,
-            detectionMessage: (state, desired) => store.IsDesired(state)
+            compliantMessage: "Both activity publishing and upload policy values are configured off.",
+            applicableMessage: "At least one activity publishing or upload policy value is not configured off.",
+            appliedMessage: "The activity publishing and upload policy values were set to off.",
+            isDesiredByExternalControl: isActivityFeedDisabled,
+            unsupportedReasonProvider: unsupportedReason,
+            detectionMessageProvider: (state, desired) => store.IsDesired(state)
                 ? "Both activity publishing and upload policy values are configured off."
                 : desired
                     ? "Activity Feed is configured off by a separate device policy. The publishing/upload policy pair is not fully configured off."
@@ -1458,9 +1458,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableWindowsCeipId,
                 Name = "Disable Windows CEIP",
                 Description = "Sets the documented computer-wide Windows CEIP opt-out preference. Active CEIP policy remains authoritative; participation on the current Windows build is not verified.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -1471,11 +1471,11 @@ internal static class WindowsPrivacyPreferenceTweaks
                 ]
             },
             store,
-            desiredMessage: "The Windows CEIP preference or policy is configured to opt out; effective participation is not verified.",
-            unknownMessage: "The Windows CEIP preference is not explicitly configured to opt out.",
-            successMessage: "The computer-wide Windows CEIP preference was set to opt out. Effective participation was not measured.",
-            externalDesired: externalDesired,
-            unsupportedReason: unsupportedReason,
+            compliantMessage: "The Windows CEIP preference or policy is configured to opt out; effective participation is not verified.",
+            applicableMessage: "The Windows CEIP preference is not explicitly configured to opt out.",
+            appliedMessage: "The computer-wide Windows CEIP preference was set to opt out. Effective participation was not measured.",
+            isDesiredByExternalControl: externalDesired,
+            unsupportedReasonProvider: unsupportedReason,
             manualRestorePreflight: manualRestorePreflight);
     }
 
@@ -1531,9 +1531,9 @@ internal static class WindowsPrivacyPreferenceTweaks
             Name = "Restrict Windows diagnostic data to required",
             Description = "Sets the documented Allow Diagnostic Data policy to the Required level on current Windows 10 and Windows 11 builds. Required diagnostic data still includes basic device, quality,"
                 + " application-compatibility, and application-usage information; this does not disable Windows telemetry completely.",
-            Classification = TweakClassification.Safe | TweakClassification.Recommended,
-            Decision = ProductDecision.Accepted,
-            Reversibility = Reversibility.Reversible,
+            Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+            Decision = ProductDecision.Core,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [
@@ -1549,12 +1549,12 @@ internal static class WindowsPrivacyPreferenceTweaks
         return new LocalMachineRegistryPreferenceTweak(
             metadata,
             store,
-            desiredMessage: "Allow Diagnostic Data is already at value 1 or a preserved value 0. MOLDS will not overwrite an existing 0; the effective meaning of value 0 depends on the Windows edition.",
-            unknownMessage: "Optional Windows diagnostic data is enabled by policy or the documented policy is not configured.",
-            successMessage: "Windows diagnostic data was restricted to the Required level.",
-            externalDesired: externalDesired,
-            unsupportedReason: unsupportedReason,
-            detectionMessage: WindowsDiagnosticPrivacySupport.FormatDiagnosticDataDetection);
+            compliantMessage: "Allow Diagnostic Data is already at value 1 or a preserved value 0. MOLDS will not overwrite an existing 0; the effective meaning of value 0 depends on the Windows edition.",
+            applicableMessage: "Optional Windows diagnostic data is enabled by policy or the documented policy is not configured.",
+            appliedMessage: "Windows diagnostic data was restricted to the Required level.",
+            isDesiredByExternalControl: externalDesired,
+            unsupportedReasonProvider: unsupportedReason,
+            detectionMessageProvider: WindowsDiagnosticPrivacySupport.FormatDiagnosticDataDetection);
     }
 
     /// <summary>
@@ -1629,9 +1629,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                     + " Error Reporting service, remove scheduled tasks, change crash-dump"
                     + " settings, or disable independent LocalDumps and application-specific"
                     + " crash reporters.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -1652,13 +1652,13 @@ internal static class WindowsPrivacyPreferenceTweaks
                 ],
             },
             store,
-            desiredMessage: "Windows Error Reporting is already disabled by an audited policy.",
-            unknownMessage: "Windows Error Reporting is enabled or not explicitly disabled by the audited policy.",
-            successMessage: "Windows Error Reporting was disabled by the audited policy.",
-            externalDesired: externalDesired,
-            unsupportedReason: unsupportedReason,
+            compliantMessage: "Windows Error Reporting is already disabled by an audited policy.",
+            applicableMessage: "Windows Error Reporting is enabled or not explicitly disabled by the audited policy.",
+            appliedMessage: "Windows Error Reporting was disabled by the audited policy.",
+            isDesiredByExternalControl: externalDesired,
+            unsupportedReasonProvider: unsupportedReason,
             manualRestorePreflight: manualRestorePreflight,
-            detectionMessage: detectionMessage);
+            detectionMessageProvider: detectionMessage);
     }
 
     /// <summary>
@@ -1705,9 +1705,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 Id = DisableFeedbackHubId,
                 Name = "Disable Feedback Hub",
                 Description = "Configures the documented device policy to request suppression of automatic Windows feedback notifications on supported editions and builds; effective notification delivery is not verified. This action does not install or uninstall Microsoft.WindowsFeedbackHub; the package's current installed or absent state is preserved. If Feedback Hub is installed, it can still be opened manually and manual feedback submission remains available. This action does not disable Windows diagnostic data, stop services, or disable scheduled tasks.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -1718,10 +1718,10 @@ internal static class WindowsPrivacyPreferenceTweaks
                 ]
             },
             store,
-            desiredMessage: "The feedback-notification policy is configured to request suppression; effective notification delivery is not verified.",
-            unknownMessage: "The feedback-notification policy is not configured to suppress notifications; effective delivery depends on GP and user settings.",
-            successMessage: "The feedback-notification policy was configured to request suppression; effective notification delivery is not verified.",
-            unsupportedReason: unsupportedReason);
+            compliantMessage: "The feedback-notification policy is configured to request suppression; effective notification delivery is not verified.",
+            applicableMessage: "The feedback-notification policy is not configured to suppress notifications; effective delivery depends on GP and user settings.",
+            appliedMessage: "The feedback-notification policy was configured to request suppression; effective notification delivery is not verified.",
+            unsupportedReasonProvider: unsupportedReason);
     }
     /// <summary>
     /// A visible policy component with a deliberately small owned recipe; it does
@@ -1741,9 +1741,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                 + " editions only. This action does not uninstall applications, disable Microsoft"
                 + " Store, turn off all Windows Spotlight features, remove existing pinned or promoted"
                 + " items, or alter the separate current-user Windows suggestions preferences.",
-            Classification = TweakClassification.Safe | TweakClassification.Recommended,
-            Decision = ProductDecision.Rejected,
-            Reversibility = Reversibility.Reversible,
+            Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+            Decision = ProductDecision.Excluded,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [
@@ -1803,10 +1803,10 @@ internal static class WindowsPrivacyPreferenceTweaks
 
         return new LocalMachineRegistryPreferenceTweak(
             metadata, store,
-            desiredMessage: "Microsoft consumer experiences are already disabled by the documented device policy.",
-            unknownMessage: "Microsoft consumer experiences are allowed or the documented device policy is not configured.",
-            successMessage: "Microsoft consumer experiences were disabled by the documented device policy.",
-            unsupportedReason: unsupportedReasonProvider,
+            compliantMessage: "Microsoft consumer experiences are already disabled by the documented device policy.",
+            applicableMessage: "Microsoft consumer experiences are allowed or the documented device policy is not configured.",
+            appliedMessage: "Microsoft consumer experiences were disabled by the documented device policy.",
+            unsupportedReasonProvider: unsupportedReasonProvider,
             validateLegacyBackup: validateLegacyBackup);
     }
     /// <summary>
@@ -1859,9 +1859,9 @@ internal static class WindowsPrivacyPreferenceTweaks
                     + " state is not verified. Restoring the policy values does not recover"
                     + " ended sessions. Remote Desktop, Quick Assist, WinRM, firewall rules,"
                     + " services, and installed applications are not changed.",
-                Classification = TweakClassification.Safe | TweakClassification.Recommended,
-                Decision = ProductDecision.Accepted,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented | TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 RequiresRestart = false,
                 Evidence =
                 [
@@ -1879,10 +1879,10 @@ internal static class WindowsPrivacyPreferenceTweaks
                 ],
             },
             store,
-            desiredMessage: "The solicited and offered Windows Remote Assistance policy values are already set to off; effective session state is not verified.",
-            unknownMessage: "At least one Windows Remote Assistance policy value is not set to off.",
-            successMessage: "The solicited and offered Windows Remote Assistance policy values were set to off; effective session state was not verified.",
-            unsupportedReason: unsupportedReason);
+            compliantMessage: "The solicited and offered Windows Remote Assistance policy values are already set to off; effective session state is not verified.",
+            applicableMessage: "At least one Windows Remote Assistance policy value is not set to off.",
+            appliedMessage: "The solicited and offered Windows Remote Assistance policy values were set to off; effective session state was not verified.",
+            unsupportedReasonProvider: unsupportedReason);
     }
 
     /// <summary>

@@ -142,9 +142,9 @@ public static class WindowsPrivacyProfileCanary
             Id = id,
             Name = name,
             Description = description,
-            Classification = TweakClassification.UserDefault,
-            Decision = ProductDecision.Keep,
-            Reversibility = Reversibility.Reversible,
+            Classification = TweakClassification.SafeAndDocumented,
+            Decision = ProductDecision.Core,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false,
             Evidence =
             [

@@ -124,7 +124,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
 				return TweakDetection.Blocked("No selected NIC Registry material was acquired; hardware applicability is unqualified. Adapter identity, driver value domains and exact recovery are not qualified. Historical Registry configuration remains available for read-only research; no mutation is admitted.");
 			}
 			MoldsDynamicRegistryState state = ReadUnqualifiedNicState(paths);
-			return new TweakDetection(Applicability.Unknown, "Read-only Registry configuration acquired for " + state.Keys.Count + " selected key(s). " + "Adapter identity, driver value domains and exact recovery are not qualified. Historical Registry configuration remains available for read-only research; no mutation is admitted.", JsonSerializer.Serialize(state));
+			return new TweakDetection(Applicability.ManualReviewRequired, "Read-only Registry configuration acquired for " + state.Keys.Count + " selected key(s). " + "Adapter identity, driver value domains and exact recovery are not qualified. Historical Registry configuration remains available for read-only research; no mutation is admitted.", JsonSerializer.Serialize(state));
 		}
 		catch (Exception exception) when (MoldsGenericNicAdmission.IsObservationFailure(exception))
 		{
@@ -233,7 +233,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
 			IReadOnlyList<MoldsDynamicResolvedKey> targets = _keySelector()
 				.Select(path => new MoldsDynamicResolvedKey(path, null))
 				.ToArray();
-			return MoldsDynamicTargetResolution.Success(targets);
+			return MoldsDynamicTargetResolution.Success(targets, CreateNvidiaTargetFingerprint(targets));
 		}
 
 		NvidiaDisplayAdapterTargetResolution resolution = WindowsNvidiaDisplayAdapterResolver.ResolveTargets();

@@ -52,7 +52,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
             previous.Keys
                 .Select(static key => new MoldsDynamicResolvedKey(key.KeyPath, null))
                 .ToArray(),
-            createMissing: false);
+            includeOwnedAppliedState: false);
         if (Matches(current, previous))
         {
             return OperationResult.Ok("The exact saved device state is already present.");
@@ -95,7 +95,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
                 previous.Keys
                     .Select(static key => new MoldsDynamicResolvedKey(key.KeyPath, null))
                     .ToArray(),
-                createMissing: false),
+                includeOwnedAppliedState: false),
             previous)
             ? OperationResult.Ok("The exact per-device Registry state was restored and verified.")
             : OperationResult.Fail("The exact per-device Registry state could not be restored.");
@@ -188,7 +188,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
                 NvidiaDynamicRegistryRestoreTargetDecision decision = NvidiaDynamicRegistryRestorePolicy.Decide(
                     new NvidiaDynamicRegistryRestoreTargetAssessment(
                         keyState.KeyPath,
-                        AdapterMatchesSavedFingerprint: true,
+                        IdentityOwned: true,
                         TargetMatchesBackup(keyState, key),
                         TargetMatchesOwnedAppliedState(keyState, key)),
                     compareBeforeRestore);
@@ -197,10 +197,10 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
                     case NvidiaDynamicRegistryRestoreTargetDisposition.AlreadyBaseline:
                         report.AddAlreadyBaseline();
                         break;
-                    case NvidiaDynamicRegistryRestoreTargetDisposition.PreserveExternalDrift:
+                    case NvidiaDynamicRegistryRestoreTargetDisposition.PreserveExternal:
                         report.AddPreservedExternal();
                         break;
-                    case NvidiaDynamicRegistryRestoreTargetDisposition.StaleOwnership:
+                    case NvidiaDynamicRegistryRestoreTargetDisposition.StaleOrRebound:
                         report.AddStaleFailure(
                             keyState.KeyPath + ": NVIDIA adapter ownership became stale before restore");
                         break;
@@ -490,7 +490,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
         new(JsonSerializerDefaults.Web);
 
     private MoldsDynamicRegistryState Capture(IReadOnlyList<string> paths) =>
-        Capture(paths.Select(path => new MoldsDynamicResolvedKey(path, null)).ToArray(), createMissing: false);
+        Capture(paths.Select(path => new MoldsDynamicResolvedKey(path, null)).ToArray(), includeOwnedAppliedState: false);
 
     private sealed partial class ServiceStartupContract
     {

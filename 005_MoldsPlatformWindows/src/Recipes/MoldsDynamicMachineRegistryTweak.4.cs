@@ -4,11 +4,8 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Molds.Application.Detection;
-using Molds.Application.Execution;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Core.Planning;
 using Microsoft.Win32;
 using Molds.Platform.Windows.Registry;
 
@@ -49,7 +46,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
             // A state must name exactly one value, Start, for the expected path. Any extra field
             // makes the state ambiguous.
             if (state is null || !string.Equals(state.KeyPath, path, StringComparison.Ordinal) || state.NvidiaAdapter is not null || state.OwnedAppliedValues is not null || state.Values is not { Count: 1 } values || values[0] is null || values[0].ValueName != "Start" || values[0].Snapshot is null) throw new InvalidDataException("Service state identity/selection is ambiguous.");
-            ValidateSnapshot(values[0].Snapshot!);
+            ExactRegistryValueStore.ValidateSnapshot(values[0].Snapshot!);
             // An absent key with a present Start value is contradictory.
             if (!state.KeyExisted && values[0].Snapshot!.Existed) throw new InvalidDataException("An absent service key cannot contain Start.");
         }
@@ -100,7 +97,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
             if (existing.Length == 0 || existing.Any(key => key.Values[0].Snapshot is not { Existed: true, Kind: RegistryValueKind.DWord, Value.DWordValue: >= 0 and <= 4 })) throw new InvalidOperationException("The service startup selection is not authoritative.");
             var metadata = new Dictionary<string, string>(StringComparer.Ordinal) { ["dynamicSchema"] = "1", ["dynamicTargetSemantics"] = "generic", ["dynamicTargets"] = existing.Length.ToString(CultureInfo.InvariantCulture), ["serviceStartupContract"] = "1", ["serviceContext"] = ctx, ["serviceOriginTransaction"] = context.TransactionId.ToString("D"), ["serviceDeclaredPaths"] = JsonSerializer.Serialize(_paths), ["serviceAbsentPaths"] = JsonSerializer.Serialize(inventory.Keys.Where(key => !key.KeyExisted).Select(key => key.KeyPath)), ["serviceInventoryComplete"] = "true", ["restore"] = "existing-declared-service-start-with-per-target-compare" };
             if (_resetDefaults is not null) foreach (var item in WindowsDefaultTransportResetDefinitions.ReceiptMetadata(
-                WindowsDefaultResetTransport.WindowsServiceStartup,
+                WindowsDefaultResetTransport.ServiceStartup,
                 string.Join(", ", existing.Select(key => key.KeyPath[(key.KeyPath.LastIndexOf('\\') + 1)..] + " " + StartLabel(key)))))
                 metadata.Add(item.Key, item.Value);
             // The payload contains only existing keys. Absent declared paths are recorded only in

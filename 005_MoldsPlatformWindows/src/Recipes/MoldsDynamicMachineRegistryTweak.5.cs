@@ -6,7 +6,6 @@ using System.Runtime.Versioning;
 using System.Text.Json;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Platform.Windows.Discovery;
 using Molds.Platform.Windows.Registry;
 using Microsoft.Win32;
 
@@ -320,7 +319,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
                 (_resetDefaults is not null) !=
                     WindowsDefaultTransportResetDefinitions.IsReceipt(
                         backup,
-                        WindowsDefaultResetTransport.ParentIndependentServiceStart))
+                        WindowsDefaultResetTransport.ServiceStartup))
             {
                 throw new InvalidDataException("A bound complete service-start backup is required.");
             }

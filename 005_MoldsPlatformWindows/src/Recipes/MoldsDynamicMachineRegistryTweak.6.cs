@@ -26,7 +26,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
         /// </summary>
         private MoldsNetBtInventory ReadInventory()
         {
-            var inventory = mfl.ReadInventory();
+            var inventory = backend.ReadInventory();
             if (inventory is null || inventory.Keys is null || inventory.Keys.Count > 256
                 || (!inventory.RootExisted && inventory.Keys.Count != 0)
                 || inventory.Keys.Any(k => k is null) || inventory.Keys.Select(k => k.KeyPath).Distinct(StringComparer.OrdinalIgnoreCase).Count() != inventory.Keys.Count)
@@ -39,7 +39,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
 
         private string Context(TweakExecutionContext context)
         {
-            var encoding = mfl.ReadContext();
+            var encoding = backend.ReadContext();
             if (string.IsNullOrWhiteSpace(encoding)) throw new InvalidDataException("The NetBT Registry context is unknown.");
             return JsonSerializer.Serialize(new
             {
@@ -68,7 +68,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
         private bool Desired(MoldsDynamicRegistryKeySnapshot state)
         {
             return state.KeyExisted && state.Values[0].Snapshot is { Existed: true, Kind: RegistryValueKind.DWord, Value.DWordValue: { } value }
-                && value == mfm;
+                && value == desiredOption;
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
         /// </summary>
         private MoldsDynamicRegistryKeySnapshot WithDesired(MoldsDynamicRegistryKeySnapshot key)
         {
-            return key with { Values = [new MoldsRegistryValueState("NetbiosOptions", ExactRegistryValueStore.CreateExistingSnapshot(RegistryValueKind.DWord, mfm))] };
+            return key with { Values = [new MoldsRegistryValueState("NetbiosOptions", ExactRegistryValueStore.CreateExistingSnapshot(RegistryValueKind.DWord, desiredOption))] };
         }
 
         /// <summary>
@@ -157,15 +157,15 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
             // The backup must describe exactly the state that Detect fingerprinted. Any drift
             // between detection and backup stops preparation here.
             if (!inventory.RootExisted || inventory.Keys.Count == 0 || string.IsNullOrEmpty(detection.StateFingerprint) || fingerprint != detection.StateFingerprint) throw new InvalidOperationException("The complete NetBT selection changed after detection.");
-            var artifact = new BackupArtifact { TweakId = mfk, SchemaVersion = 1, CapturedAtUtc = DateTimeOffset.UtcNow, PayloadJson = JsonSerializer.Serialize(new MoldsDynamicRegistryState(inventory.Keys)) };
-            artifact.Metadata = new Dictionary<string, string>(StringComparer.Ordinal)
+            var artifact = new BackupArtifact { TweakId = id, SchemaVersion = 1, CapturedAtUtc = DateTimeOffset.UtcNow, PayloadJson = JsonSerializer.Serialize(new MoldsDynamicRegistryState(inventory.Keys)),
+            Metadata = new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["dynamicSchema"] = "1", ["dynamicTargetSemantics"] = "netbt-interfaces", ["dynamicTargets"] = inventory.Keys.Count.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 ["netBtInterfacesContract"] = "1", ["netBtInventoryComplete"] = "true", ["netBtRoot"] = Root,
                 ["netBtContext"] = encoding,
                 ["netBtTransaction"] = context.TransactionId.ToString("D"), ["netBtFingerprint"] = fingerprint,
                 ["restore"] = "selected-existing-netbt-options-with-in-memory-attempt-ownership"
-            };
+            } };
             // The preparation fields are set only after the artifact has been fully built, so they
             // are never left half set.
             _prepared = inventory;
@@ -195,12 +195,12 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
                 if (Context(context) != environment || Fingerprint(environment, current) != fingerprint) return OperationResult.Blocked("NetBT context/selection/material drifted before Apply.");
                 if (context.ResourceMutations is { } resources)
                 {
-                    var originalArtifact = MoldsRegistryResourceEvidence.FindOriginal(resources, mfk);
+                    var originalArtifact = MoldsRegistryResourceEvidence.FindOriginal(resources, id);
                     var (original, originalEnvironment, originalTransaction, originalFingerprint) = ReadBackup(originalArtifact);
                     // The stored original must come from this transaction and context, and it must
                     // hash to the same fingerprint as the prepared inventory.
                     if (originalTransaction != preparedTransaction || originalEnvironment != environment || originalFingerprint != fingerprint || Fingerprint(environment, original) != fingerprint) return OperationResult.Blocked("NetBT original is not the verified acquired child.");
-                    evidence = new MoldsRegistryResourceEvidence(resources, mfk, originalArtifact, preparedTransaction, environment, Selection(prepared), prepared.Keys, WithDesired);
+                    evidence = new MoldsRegistryResourceEvidence(resources, id, originalArtifact, preparedTransaction, environment, Selection(prepared), prepared.Keys, WithDesired);
                 }
                 // Keys that are already desired are left out, so they are never written or claimed
                 // as owned.
@@ -208,7 +208,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
                 {
                     // All handles are opened and checked before any write, so a missing or changed
                     // leaf blocks the call with nothing written.
-                    var handle = mfl.OpenExisting(original.KeyPath);
+                    var handle = backend.OpenExisting(original.KeyPath);
                     if (handle is null) return OperationResult.Blocked("A selected NetBT leaf disappeared before Apply.");
                     handles.Add((original, handle));
                     var state = handle.Read(); ValidateState(state, original.KeyPath, true);
@@ -253,7 +253,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
                     // Stays set until the after-write evidence succeeds. If any step throws while
                     // it is set, the path is marked uncertain.
                     uncertainPath = original.KeyPath;
-                    handle.WriteOptions(mfm);
+                    handle.WriteOptions(desiredOption);
                     handle.Flush();
                     completed.Add(original.KeyPath);
                     if (evidence is not null)
@@ -261,7 +261,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
                         var observedEnvironment = Context(context);
                         // The value is read back through a fresh read rather than the open handle,
                         // to confirm the write.
-                        var observedState = mfl.Read(original.KeyPath);
+                        var observedState = backend.Read(original.KeyPath);
                         ValidateState(observedState, original.KeyPath, true);
                         var observedSelection = Selection(ReadInventory());
                         if (Context(context) != observedEnvironment) throw new InvalidDataException("NetBT context changed during independent readback.");
@@ -355,7 +355,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
             MoldsRegistryResourceEvidence? evidence = null;
             if (context.ResourceMutations is { } resources)
             {
-                try { evidence = new MoldsRegistryResourceEvidence(resources, mfk, backup, transaction, environment, selection, previous.Keys, WithDesired); }
+                try { evidence = new MoldsRegistryResourceEvidence(resources, id, backup, transaction, environment, selection, previous.Keys, WithDesired); }
                 catch (Exception exception) when (Failure(exception)) { return OperationResult.Blocked("NetBT child original does not bind to the verified parent."); }
             }
             var failures = 0; var writes = 0;
@@ -365,7 +365,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
             {
                 try
                 {
-                    var current = mfl.Read(original.KeyPath);
+                    var current = backend.Read(original.KeyPath);
                     ValidateState(current, original.KeyPath, false);
                     // A key that already matches its original needs no write and counts as
                     // restored.
@@ -378,7 +378,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
                     // Only keys that still hold the desired value are restored. A key changed by
                     // anyone else is left alone and counted as a failure.
                     if (!context.System.IsElevated || !eligible || !Desired(current)) { failures++; continue; }
-                    using var handle = mfl.OpenExisting(original.KeyPath);
+                    using var handle = backend.OpenExisting(original.KeyPath);
                     if (handle is null) { failures++; continue; }
                     var state = handle.Read(); ValidateState(state, original.KeyPath, true);
                     if (Same(state, original)) continue;
@@ -423,7 +423,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
             {
                 try
                 {
-                    var state = mfl.Read(expected.KeyPath); ValidateState(state, expected.KeyPath, false);
+                    var state = backend.Read(expected.KeyPath); ValidateState(state, expected.KeyPath, false);
                     if (!Same(state, expected)) { failures++; allOriginal = false; continue; }
                     verifiedOriginals.Add(expected.KeyPath, state);
                 }

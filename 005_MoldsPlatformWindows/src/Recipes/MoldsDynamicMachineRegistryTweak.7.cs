@@ -116,10 +116,10 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
 
             foreach (var key in state.Keys)
             {
-                ValidateState(key, key.KeyPath, requireOriginalExistingLeaf: true);
+                ValidateState(key, key.KeyPath, existingOnly: true);
             }
 
-            var inventory = new MoldsNetBtInventory(InventoryComplete: true, state.Keys);
+            var inventory = new MoldsNetBtInventory(RootExisted: true, state.Keys);
             // A backup without the contract marker returns a null context, an empty transaction
             // and a null audit, so callers must treat those as "no preparation record" rather than
             // as values.

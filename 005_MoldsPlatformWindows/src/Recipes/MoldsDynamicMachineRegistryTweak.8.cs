@@ -6,7 +6,6 @@ using System.Text.Json;
 using Microsoft.Win32;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Core.Results;
 using Molds.Platform.Windows.Gpu;
 
 namespace Molds.Platform.Windows.Recipes;

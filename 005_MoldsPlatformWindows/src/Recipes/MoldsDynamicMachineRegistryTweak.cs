@@ -100,17 +100,17 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
             StorageEnhancedId => metadata with
             {
                 Description = "Stored storage power-management preference. Effective behavior and exact recovery are unverified; this control is read-only.",
-                Classification = TweakClassification.ResearchOnly,
-                Decision = ProductDecision.Preview,
-                Reversibility = Reversibility.NotPossible,
+                Classification = TweakClassification.Experimental,
+                Decision = ProductDecision.Diagnostic,
+                Reversibility = Reversibility.NonReversible,
                 Evidence = ["Historical stored configuration does not qualify a storage driver consumer, fresh mutation ownership or exact recovery."]
             },
             StorageIdleId => metadata with
             {
                 Description = "Stored StorPort idle-management preference. Current device eligibility and exact recovery are unverified; this control is read-only.",
-                Classification = TweakClassification.ResearchOnly,
-                Decision = ProductDecision.Preview,
-                Reversibility = Reversibility.NotPossible,
+                Classification = TweakClassification.Experimental,
+                Decision = ProductDecision.Diagnostic,
+                Reversibility = Reversibility.NonReversible,
                 Evidence = ["StorPort EnableIdlePowerManagement is documented at adapter hardware-key scope for LUN idle management; current topology, fresh target ownership and exact recovery are not qualified."]
             },
             _ when IsUnqualifiedUsbPower(metadata.Id) => RestrictUsbPowerMetadata(metadata),
@@ -126,7 +126,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
 
         // The default NIC read path treats every selected path as a plain key with no adapter
         // binding and never captures NVIDIA-specific state.
-        _nicReadCapture = paths => Capture(paths.Select(path => new MoldsDynamicResolvedKey(path, null)).ToArray(), usesNvidiaAdapterTargets: false);
+        _nicReadCapture = paths => Capture(paths.Select(path => new MoldsDynamicResolvedKey(path, null)).ToArray(), includeOwnedAppliedState: false);
 
         if (targetSemantics == MoldsDynamicRegistryTargetSemantics.NetBtInterfaces)
         {
@@ -273,9 +273,9 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
             UsbIdleD3Id => "Stored USB-device D3 idle preference. Driver effect and exact recovery are unverified; this control is read-only.",
             _ => throw new ArgumentException("Only the three declared USB policy identities are restricted.", nameof(metadata))
         },
-        Classification = TweakClassification.ResearchOnly,
-        Decision = ProductDecision.Preview,
-        Reversibility = Reversibility.NotPossible,
+        Classification = TweakClassification.Experimental,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.NonReversible,
         Evidence = new[]
         {
             metadata.Id switch
@@ -388,7 +388,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
         {
             // Detection reads plain values even for NVIDIA targets; adapter-specific state is
             // captured only at backup time.
-            state = Capture(resolution.Keys, usesNvidiaAdapterTargets: false);
+            state = Capture(resolution.Keys, includeOwnedAppliedState: false);
         }
         catch (Exception exception) when (IsExpectedRegistryFailure(exception))
         {

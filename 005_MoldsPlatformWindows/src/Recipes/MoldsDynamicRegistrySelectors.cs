@@ -21,7 +21,7 @@ internal static class MoldsDynamicRegistrySelectors
 
     public static IReadOnlyList<string> NetBtInterfaceKeys()
     {
-        using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\NetBT\Parameters\Interfaces");
+        using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\NetBT\Parameters\Interfaces");
         // A missing Interfaces key gives an empty list instead of null.
         return key?.GetSubKeyNames()
             .Select(name => @"SYSTEM\CurrentControlSet\Services\NetBT\Parameters\Interfaces\" + name)
@@ -45,7 +45,7 @@ internal static class MoldsDynamicRegistrySelectors
 
     public static IReadOnlyList<string> AuditedIntelNetworkClassKeys()
     {
-        using var key = Registry.LocalMachine.OpenSubKey(NetworkClass);
+        using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(NetworkClass);
         if (key is null)
             return Array.Empty<string>();
 
@@ -75,7 +75,7 @@ internal static class MoldsDynamicRegistrySelectors
     private static IReadOnlyList<string> EnumerateKeysBelow(string rootPath)
     {
         var result = new List<string>();
-        using var root = Registry.LocalMachine.OpenSubKey(rootPath);
+        using var root = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(rootPath);
         if (root is null)
             return result;
 

@@ -24,19 +24,19 @@ internal static class MoldsGenericNicAdmission
     {
         var revised = metadata with
         {
-            Classification = TweakClassification.RegistryConfiguration,
-            Decision = ProductDecision.ObserveOnly,
-            Reversibility = Reversibility.Manual,
+            Classification = TweakClassification.HardwareSpecific,
+            Decision = ProductDecision.Diagnostic,
+            Reversibility = Reversibility.Simple,
             Description = metadata.Id is NicId or NdisId
                 ? "Historical network Registry configuration. " + Limitation
                 : metadata.Description + " " + Limitation
         };
         // Drops the exact-state restore claim and appends the limitation, since the revised
         // metadata admits only manual recovery.
-        revised.Evidence = metadata.Evidence
+        revised = revised with { Evidence = metadata.Evidence
             .Where(item => !string.Equals(item, "MOLDS exact-state restore", StringComparison.Ordinal))
             .Append("Historical reference configuration observation; not qualified adapter identity, effective driver behavior or exact MOLDS recovery.")
-            .ToArray();
+            .ToArray() };
         return revised;
     }
 

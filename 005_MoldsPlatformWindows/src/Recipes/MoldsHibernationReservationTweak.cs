@@ -60,7 +60,7 @@ internal sealed class MoldsHibernationReservationTweak(
         metadata,
         new NativeHibernationReservationPort(),
         static () => NativeFamilyQualifications.HibernationReservation,
-        new MoldsHibernationTweak(metadata with { Reversibility = Reversibility.Compensating }));
+        new MoldsHibernationTweak(metadata with { Reversibility = Reversibility.Simple }));
 
     public TweakMetadata Metadata { get; } =
         metadata ?? throw new ArgumentNullException(nameof(metadata));
@@ -204,7 +204,7 @@ internal sealed class MoldsHibernationReservationTweak(
         {
             foreach (KeyValuePair<string, string> entry
                      in WindowsDefaultTransportResetDefinitions.ReceiptMetadata(
-                         WindowsDefaultResetTransport.Power,
+                         WindowsDefaultResetTransport.Hibernation,
                          "hibernation off; HiberFileType " + Describe(original.HiberFileType) +
                          ", HiberFileSizePercent " + Describe(original.HiberFileSizePercent)))
             {
@@ -633,7 +633,7 @@ internal sealed class MoldsHibernationReservationTweak(
             !metadata.TryGetValue("scope", out string? scope) ||
             scope != (_reset ? ResetScope : Scope) ||
             _reset != WindowsDefaultTransportResetDefinitions.IsReceipt(
-                backup, WindowsDefaultResetTransport.Power))
+                backup, WindowsDefaultResetTransport.Hibernation))
         {
             throw new InvalidDataException("The hibernation backup identity, schema or scope is unsupported.");
         }

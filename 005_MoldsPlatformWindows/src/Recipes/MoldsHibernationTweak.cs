@@ -72,7 +72,7 @@ internal sealed class MoldsHibernationTweak : ITweak
     /// as applicable.
     /// </summary>
     internal static TweakDetection? GetIncompleteRegistryDetection(TweakDetection registry) =>
-        registry.Applicability is Applicability.Skipped or Applicability.Blocked ? registry : null;
+        registry.Applicability is Applicability.NotApplicable or Applicability.Blocked ? registry : null;
 
     public async ValueTask<BackupArtifact> CaptureBackupAsync(TweakExecutionContext context, TweakDetection detection, CancellationToken cancellationToken)
     {

@@ -378,12 +378,12 @@ internal sealed class MoldsMMAgentTweak : ITweak, IResourceMutationEvidenceParti
 
     internal bool IsWindowsDefaultReset => _reset;
 
-    internal ITweak? HistoricalReader { get; init; }
+    internal ITweak? HistoricalReader { get; set; }
 
     private WindowsDefaultResetTransport ResetTransport =>
         _property == "PageCombining"
-            ? WindowsDefaultResetTransport.MMAgentPageCombiningOff
-            : WindowsDefaultResetTransport.MMAgentMemoryCompressionOff;
+            ? WindowsDefaultResetTransport.PageCombining
+            : WindowsDefaultResetTransport.MemoryCompression;
 
     private string FeatureLabel => _property == "PageCombining" ? "Page combining" : "Memory compression";
 

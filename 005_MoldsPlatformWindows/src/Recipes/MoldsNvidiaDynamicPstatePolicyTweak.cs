@@ -151,4 +151,62 @@ internal sealed partial class MoldsNvidiaDynamicPstatePolicyTweak : ITweak
         var result = _restore("force-p0-state");
         return ValueTask.FromResult(result.Succeeded ? OperationResult.Ok(result.Message) : OperationResult.Fail(result.Message));
     }
+
+    /// <summary>
+    /// A receipt is canonical only when it is this alias's schema-1 envelope, its metadata names
+    /// the canonical force-p0-state owner and delegated restore, and its payload holds exactly the
+    /// four observation fields for that owner.
+    /// </summary>
+    private bool TryReadCanonicalReceipt(BackupArtifact backup, out MoldsNvidiaDynamicPstateAliasBackup receipt)
+    {
+        receipt = null!;
+        if (backup is null
+            || !string.Equals(backup.TweakId, Metadata.Id, StringComparison.Ordinal)
+            || backup.SchemaVersion != 1
+            || backup.Metadata is null
+            || backup.Metadata.GetValueOrDefault("canonicalOptimizationId") != "force-p0-state"
+            || backup.Metadata.GetValueOrDefault("mutationOwnerId") != "force-p0-state"
+            || backup.Metadata.GetValueOrDefault("restore") != "delegates-to-canonical-exact-registry-backup"
+            || string.IsNullOrWhiteSpace(backup.PayloadJson))
+        {
+            return false;
+        }
+
+        try
+        {
+            using var document = JsonDocument.Parse(backup.PayloadJson);
+            var root = document.RootElement;
+            string[] fields = [nameof(MoldsNvidiaDynamicPstateAliasBackup.CanonicalOptimizationId), nameof(MoldsNvidiaDynamicPstateAliasBackup.WasConfigured), nameof(MoldsNvidiaDynamicPstateAliasBackup.WasOwnedByMolds), nameof(MoldsNvidiaDynamicPstateAliasBackup.Observation)];
+            if (root.ValueKind != JsonValueKind.Object
+                || !root.EnumerateObject().Select(property => property.Name).Order(StringComparer.Ordinal).SequenceEqual(fields.Order(StringComparer.Ordinal), StringComparer.Ordinal)
+                || root.GetProperty(fields[1]).ValueKind is not (JsonValueKind.True or JsonValueKind.False)
+                || root.GetProperty(fields[2]).ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+            {
+                return false;
+            }
+
+            var parsed = JsonSerializer.Deserialize<MoldsNvidiaDynamicPstateAliasBackup>(backup.PayloadJson);
+            if (parsed is null || parsed.CanonicalOptimizationId != "force-p0-state")
+            {
+                return false;
+            }
+
+            receipt = parsed;
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
 }
+
+/// <summary>
+/// What the alias observed of the canonical force-p0-state policy when its backup was taken; the
+/// exact Registry original belongs to the canonical owner.
+/// </summary>
+internal sealed record MoldsNvidiaDynamicPstateAliasBackup(
+    string CanonicalOptimizationId,
+    bool WasConfigured,
+    bool WasOwnedByMolds,
+    string Observation);

@@ -36,8 +36,8 @@ internal sealed class MoldsNvidiaProfileTweak : Molds.Core.Contracts.ITweak
         {
             // Recorded here because this compatibility type is retained,
             // but intentionally has not been added to the immutable catalog.
-            Decision = ProductDecision.Deprecated,
-            Reversibility = Reversibility.None,
+            Decision = ProductDecision.Excluded,
+            Reversibility = Reversibility.ReadOnly,
             Evidence =
             [
                 "Pinned historical 33-entry NVIDIA profile retained for provenance and shared-service compatibility.",

@@ -109,11 +109,11 @@ internal static partial class MoldsParityTweakCatalog
             "The cloud-optimized-content policy was requested as disabled; verification is required.",
             null,
             unsupportedReason,
-            legacyBackupReader: backup => legacy.ReadLegacyBackup(backup));
+            validateLegacyBackup: backup => legacy.ReadLegacyBackup(backup));
     }
 
     internal static ITweak AppLaunchTracking() => new MoldsRegistryBundleTweak(
-        M("molds.privacy.disable-app-launch-tracking", "Disable App Launch Tracking", "Sets the current-user app-launch tracking preference to off for Start and search personalization; effective behavior is not verified.") with { Decision = ProductDecision.Active },
+        M("molds.privacy.disable-app-launch-tracking", "Disable App Launch Tracking", "Sets the current-user app-launch tracking preference to off for Start and search personalization; effective behavior is not verified.") with { Decision = ProductDecision.Core },
         new[] { CU(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "Start_TrackProgs", 0) });
     internal static ITweak WebsiteLanguagePreference() => R("molds.privacy.disable-language-header", "Disable Language Header Tracking", "Sets the signed-in user's Windows preference to opt out of website language-list personalization; browser language settings remain separate.", new[]
     {
@@ -132,7 +132,7 @@ internal static partial class MoldsParityTweakCatalog
                 "molds.privacy.disable-advertising-id",
                 "Disable Advertising ID",
                 "Sets the user preference and device policy to turn off Advertising ID; effective behavior depends on Windows.")
-                with { Classification = TweakClassification.ReportingAndUpload },
+                with { Classification = TweakClassification.Privacy },
             new[]
             {
                 CU(
@@ -153,8 +153,8 @@ internal static partial class MoldsParityTweakCatalog
     internal static ITweak DiagnosticDataBundle() => new MoldsRegistryBundleTweak(
         M("molds.privacy.disable-telemetry", "Disable Telemetry", "Requests restrictive Windows diagnostic-data configuration. The effect depends on the Windows edition and other policies; effective data collection is not verified.") with
         {
-            Classification = TweakClassification.ReportingAndUpload,
-            Decision = ProductDecision.Active,
+            Classification = TweakClassification.Privacy,
+            Decision = ProductDecision.Core,
             Evidence =
             [
                 "https://learn.microsoft.com/windows/client-management/mdm/policy-csp-system#allowtelemetry",
@@ -223,8 +223,8 @@ internal static partial class MoldsParityTweakCatalog
             "Sets the current-user feedback-frequency count to 0; effective prompting depends on Windows and related settings.")
             with
             {
-                Classification = TweakClassification.ReportingAndUpload,
-                Decision = ProductDecision.Active,
+                Classification = TweakClassification.Privacy,
+                Decision = ProductDecision.Core,
             };
         var selectedStore = store
             ?? new CurrentUserRegistryPreferenceGroupStore(
@@ -268,7 +268,7 @@ internal static partial class MoldsParityTweakCatalog
             "The selected feedback-frequency count is 0; effective prompting is not verified.",
             "The selected feedback-frequency preference is available; notifications and diagnostic data are separate.",
             "The selected feedback-frequency count was requested; verification is required.",
-            legacyBackupReader: backup => legacy.ReadLegacyBackup(backup),
+            validateLegacyBackup: backup => legacy.ReadLegacyBackup(backup),
             legacyOriginal: legacy.CurrentUserLegacyOriginal);
     }
     internal static ITweak UserActivityPolicies(
@@ -313,17 +313,17 @@ internal static partial class MoldsParityTweakCatalog
         // replaces native reads and writes; the context argument passed to capture and restore is
         // ignored.
         var io = new MoldsRegistryBundleIo(
-            selected => selectedStore.Require(selected),
+            _ => ToBundleState(selectedStore.Capture()),
             readContextOrNative,
-            (snapshots, _) => selectedStore.Capture(snapshots),
-            (snapshots, _, _) => selectedStore.Restore(snapshots));
+            (snapshots, _) => selectedStore.Apply(ToLocalMachineState(snapshots)),
+            (snapshots, _, _) => selectedStore.Restore(ToLocalMachineState(snapshots)));
         // captureAndRestoreOnApply records both values before writing so that undo restores the
         // prior state of the pair rather than deleting the policy values.
         return new MoldsRegistryBundleTweak(
             M("molds.privacy.disable-activity-history", "Disable User Activity History", "Configures the device policies that disallow publishing and uploading Windows User Activities; effective behavior depends on Windows and management policy.") with
             {
-                Decision = ProductDecision.Active,
-                Reversibility = Reversibility.Immediate,
+                Decision = ProductDecision.Core,
+                Reversibility = Reversibility.Simple,
                 Evidence =
                 [
                     "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-privacy#publishuseractivities",
@@ -332,9 +332,9 @@ internal static partial class MoldsParityTweakCatalog
                 ],
             },
             names.Select(name => LM(@"SOFTWARE\Policies\Microsoft\Windows\System", name, 0)).ToArray(),
-            support: supportOrEmpty,
-            captureAndRestoreOnApply: true,
-            io: io);
+            unsupportedReasonProvider: supportOrEmpty,
+            exactStateContract: true,
+            exactIo: io);
     }
     /// <summary>
     /// The catalog is the groups below joined in order; the order here sets the order in which

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Runtime.InteropServices;
 using MicrosoftWin32 = global::Microsoft.Win32;
-using Molds.Core.Assets;
 using Molds.Core;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
@@ -43,7 +42,7 @@ internal static partial class MoldsParityTweakCatalog
         R("molds.appearance.hide-network", "Hide Network in Explorer", "Stored user shell-pinning preference for Network. Explorer visibility is unverified; network services and shares are separate.", CU(@"Software\Classes\CLSID\{F02C1A0D-BE21-4350-88B0-7367FC96EF3C}", "System.IsPinnedToNameSpaceTree", 0)),
         R("molds.appearance.hide-gallery", "Hide Gallery in Explorer", "Hides Gallery from the File Explorer navigation pane.", LM(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Desktop\NameSpace\{E88865EA-0E1C-4E20-9AA6-EDCD0212C87C}", "HiddenByDefault", 1)),
         R("molds.appearance.hide-home", "Hide Home in Explorer", "Hides Home from the File Explorer navigation pane.", LM(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Desktop\NameSpace\{F874310E-B6B7-47DC-BC84-B9E6B38F5903}", "HiddenByDefault", 1)),
-        new MoldsRegistryBundleTweak(M("molds.appearance.hide-previous-versions", "Hide Restore Previous Versions", "Configures a shell-extension block for Previous Versions. Menu and properties-tab visibility are unverified; backup data is not deleted.", false) with { Decision = ProductDecision.Advanced, Classification = TweakClassification.SecurityTradeoff, Evidence = ["Selected stored Shell preference was observed historically; the current consumer, reach and contextual recovery remain unqualified."] }, [LMString(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Blocked", "{596AB062-B4D2-4215-9F74-E9109B0A8153}", "")]),
+        new MoldsRegistryBundleTweak(M("molds.appearance.hide-previous-versions", "Hide Restore Previous Versions", "Configures a shell-extension block for Previous Versions. Menu and properties-tab visibility are unverified; backup data is not deleted.", false) with { Decision = ProductDecision.Advanced, Classification = (TweakClassification.HardwareSpecific | TweakClassification.VersionSensitive), Evidence = ["Selected stored Shell preference was observed historically; the current consumer, reach and contextual recovery remain unqualified."] }, [LMString(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Blocked", "{596AB062-B4D2-4215-9F74-E9109B0A8153}", "")]),
         RS("molds.appearance.hide-quick-access", "Hide Pin to Quick Access", "Removes Pin to Quick access from Folder and Drive context menus.", CUString(@"Software\Classes\Folder\shell\pintohome", "ProgrammaticAccessOnly", ""), CUString(@"Software\Classes\Drive\shell\pintohome", "ProgrammaticAccessOnly", "")),
         HidePrint(),
         new MoldsRegistryKeyRemovalTweak(M("molds.appearance.hide-pin-start", "Hide Pin to Start", "Pin to Start context-menu customization. Current Windows behavior and exact recovery are unverified; changes are unavailable.", false), [
@@ -74,8 +73,8 @@ internal static partial class MoldsParityTweakCatalog
         return new MoldsRegistryBundleTweak(
             metadata,
             MoldsRegistryBundleTweak.HidePrintPaths.Select(path => LMString(path, "ProgrammaticAccessOnly", "")).ToArray(),
-            allowDefaultMutation: true,
-            io: io);
+            exactStateContract: true,
+            exactIo: io);
     }
 
     /// <summary>
@@ -83,14 +82,14 @@ internal static partial class MoldsParityTweakCatalog
     /// system surfaces in light mode.
     /// </summary>
     internal static MoldsRegistryBundleTweak DarkMode(MoldsRegistryBundleIo? io = null) => new(M("molds.appearance.dark-mode", "Enable Dark Mode", "Sets the stored Windows app and system color preferences to dark mode. Individual apps may use their own theme.", false),
-        [CU(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize", "AppsUseLightTheme", 0), CU(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize", "SystemUsesLightTheme", 0)], allowDefaultMutation: true, io: io);
+        [CU(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize", "AppsUseLightTheme", 0), CU(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize", "SystemUsesLightTheme", 0)], exactStateContract: true, exactIo: io);
 
     /// <summary>
     /// The policy is written in both the current-user and local-machine hives, so the restart flag
     /// is true and the machine write needs elevated rights.
     /// </summary>
     internal static MoldsRegistryBundleTweak NotificationCenter(MoldsRegistryBundleIo? io = null) => new(M("molds.appearance.disable-notification-center", "Disable Notification Center", "Configures the policy to remove Notification Center and the Windows 11 taskbar calendar. A restart is required for effect; toast delivery is controlled separately.", true),
-        [CU(@"SOFTWARE\Policies\Microsoft\Windows\Explorer", "DisableNotificationCenter", 1), LM(@"SOFTWARE\Policies\Microsoft\Windows\Explorer", "DisableNotificationCenter", 1)], allowDefaultMutation: true, io: io);
+        [CU(@"SOFTWARE\Policies\Microsoft\Windows\Explorer", "DisableNotificationCenter", 1), LM(@"SOFTWARE\Policies\Microsoft\Windows\Explorer", "DisableNotificationCenter", 1)], exactStateContract: true, exactIo: io);
 
     /// <summary>
     /// The support delegate returns the reason the change is refused for a given context.
@@ -119,7 +118,7 @@ internal static partial class MoldsParityTweakCatalog
     /// Writes 38 to Win32PrioritySeparation as a fixed preset; the user's previous value is
     /// whatever the bundle captures before mutation.
     /// </summary>
-    internal static MoldsRegistryBundleTweak ProcessScheduling(MoldsRegistryBundleIo? io=null)=>new(M("molds.advanced.process-scheduling","Process Scheduling","Selects a foreground scheduling preset. Compare it with your current policy; improvements are not guaranteed.",false) with{Classification=TweakClassification.Performance,Decision=ProductDecision.Advanced},[LM(@"SYSTEM\CurrentControlSet\Control\PriorityControl","Win32PrioritySeparation",38)],allowDefaultMutation:true,io:io);
+    internal static MoldsRegistryBundleTweak ProcessScheduling(MoldsRegistryBundleIo? io=null)=>new(M("molds.advanced.process-scheduling","Process Scheduling","Selects a foreground scheduling preset. Compare it with your current policy; improvements are not guaranteed.",false) with{Classification=(TweakClassification.Experimental | TweakClassification.VersionSensitive),Decision=ProductDecision.Advanced},[LM(@"SYSTEM\CurrentControlSet\Control\PriorityControl","Win32PrioritySeparation",38)],exactStateContract:true,exactIo:io);
     /// <summary>
     /// This overload differs only by the restart flag; overload resolution picks it when a bool
     /// precedes the targets.
@@ -133,7 +132,7 @@ internal static partial class MoldsParityTweakCatalog
     /// it to the generic text.
     /// </summary>
     private static MoldsRegistryBundleTweak RSPrivacyConsent(string id, string name, string description, params MoldsRegistryTarget[] targets) => new(
-        M(id, name, description, false) with { Classification = TweakClassification.SecurityTradeoff, Decision = ProductDecision.Advanced,
+        M(id, name, description, false) with { Classification = (TweakClassification.HardwareSpecific | TweakClassification.VersionSensitive), Decision = ProductDecision.Advanced,
             Evidence = ["Historical reference audit 2026.714.3.0 observed the requested machine ConsentStore value; OFF deleted that value rather than proving original recovery.",
                 "Effective capability access, supported systems and policy precedence for this direct machine consent configuration are not qualified.",
                 "Microsoft AppPrivacy policy mappings are distinct mechanisms; they do not qualify this ConsentStore transport.",
@@ -150,7 +149,7 @@ internal static partial class MoldsParityTweakCatalog
     /// </summary>
     internal static MoldsDynamicMachineRegistryTweak NetbiosInterfaces(IMoldsNetBtRegistryBackend? backend = null) =>
         new(MC("molds.network.disable-netbios.interfaces", false),
-            MoldsDynamicRegistrySelectors.NetBtInterfaceKeys, [DV("NetbiosOptions", 2)], 1, MoldsDynamicRegistryTargetSemantics.NetBtInterfaces, backend: backend);
+            MoldsDynamicRegistrySelectors.NetBtInterfaceKeys, [DV("NetbiosOptions", 2)], 1, MoldsDynamicRegistryTargetSemantics.NetBtInterfaces, netBtBackend: backend);
 
     internal static MoldsCompositeTweak NetbiosComposite(IMoldsNetBtRegistryBackend? interfaceBackend = null, IMoldsServiceRegistryBackend? serviceBackend = null) =>
         new(M("molds.network.disable-netbios", "Disable NetBIOS over TCP/IP", "Sets detected NetBIOS interface configuration and LMHOSTS startup. Legacy file sharing, printing and network logon can be affected; the running helper may continue.", false)
@@ -159,9 +158,9 @@ internal static partial class MoldsParityTweakCatalog
                 // These overrides replace the defaults produced by M, so the composite is Advanced
                 // and restorable-to-absent even though its children were built with their own
                 // metadata.
-                Classification = TweakClassification.SecurityTradeoff,
+                Classification = (TweakClassification.HardwareSpecific | TweakClassification.VersionSensitive),
                 Decision = ProductDecision.Advanced,
-                Reversibility = Reversibility.RestorableNativeStateToAbsent,
+                Reversibility = Reversibility.ComplexRecovery,
                 Evidence = [
                     "Selected NetBIOS interface configuration and LMHOSTS Start are separate resources.",
                     "Native adapter identity, durable composite ownership and exact recovery remain unqualified; runtime is not inferred from stored values."

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using Microsoft.Win32;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Platform.Windows.OfficialRecipes;
 using Molds.Platform.Windows.Registry;
-using Molds.Platform.Windows.Services.MicrosoftDefender;
-using Molds.Platform.Windows.Services.Visibility;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Management;
@@ -45,9 +42,9 @@ internal static partial class MoldsParityTweakCatalog
         var metadata = id == "molds.advanced.disable-sysmain"
             ? M(id, name, description) with
             {
-                Classification = TweakClassification.PlatformBaseline,
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = ["Changes SysMain startup configuration only through the Native family-qualified SCM startup transport (ChangeServiceConfig with readback); running state is separate.", "MOLDS v3 catalog: Advanced, only on systems without an HDD; listed in Microsoft soft real-time recommendations. Unavailable when the storage inventory reports an HDD.", "Launch times and hard faults can change; no universal improvement is established and the benefit is not measured.", "Durable exact typed Start original, owned recovery and compare-before-restore through the existing service contract."]
             }
             : M(id, name, description);
@@ -55,8 +52,8 @@ internal static partial class MoldsParityTweakCatalog
         {
             metadata = metadata with
             {
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.Reversible,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = ["Changes only the declared RasAuto, RasMan and SstpSvc startup values; running services and connections are separate.", "New remote-access, automatic-dial and SSTP connections or dependent features can become unavailable. Benefit depends on actual use and is not measured.", "Each present Win32 member must be the exact declared Win32 service with Start 2..4; the Native family-qualified SCM startup transport (ChangeServiceConfig with readback) is its only writer, with durable per-service originals and owned Restore. Declared per-user template members use the qualified template Registry Start route. An absent member or a Registry residue the SCM does not register is recorded and skipped; an undeclared template, driver, per-session instance or unknown member refuses the whole bundle. Current usage, dependencies and connection recovery are not verified.", "Bound historical originals and the existing exact typed Start restore contract remain preserved. OFF values are not acquired originals."]
             };
         }
@@ -64,8 +61,8 @@ internal static partial class MoldsParityTweakCatalog
         {
             metadata = metadata with
             {
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.Reversible,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = ["Changes only WlanSvc, Wcmsvc and EapHost startup values; running services and connections are separate.", "WLAN, connection management and wired or VPN EAP authentication can become unavailable. Absence of Wi-Fi does not establish that these services are unused.", "Benefit is conditional and unmeasured. Each present Win32 member must be the exact declared Win32 service with Start 2..4; the Native family-qualified SCM startup transport (ChangeServiceConfig with readback) is its only writer, with durable per-service originals and owned Restore. Declared per-user template members use the qualified template Registry Start route. An absent member or a Registry residue the SCM does not register is recorded and skipped; an undeclared template, driver, per-session instance or unknown member refuses the whole bundle. Dependencies, management and functional recovery are not verified.", "Bound exact typed Start originals remain supported; historical OFF values are not original acquisition."]
             };
         }
@@ -73,9 +70,9 @@ internal static partial class MoldsParityTweakCatalog
         {
             metadata = metadata with
             {
-                Classification = TweakClassification.PlatformBaseline,
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = ["Changes only the six declared diagnostic and telemetry service startup values; no runtime stop, WER policy, diagnostic-file or ETW-session mutation is included.", "Troubleshooting and developer ETW tooling can become unavailable. A conditional feature opt-out is not a measured CPU, network or latency improvement.", "Each present Win32 member must be the exact declared Win32 service with Start 2..4; the Native family-qualified SCM startup transport (ChangeServiceConfig with readback) is its only writer, with durable per-service originals and owned Restore. Declared per-user template members use the qualified template Registry Start route. An absent member or a Registry residue the SCM does not register is recorded and skipped; an undeclared template, driver, per-session instance or unknown member refuses the whole bundle. Usage, dependencies and functional recovery are not verified. DiagTrack Start also overlaps the separate Compatibility Telemetry mechanism; newest-owner checks keep the two owners apart.", "Existing bound typed Start originals and compare-before-restore are preserved; neither fixed historical OFF values nor a successful configuration write proves feature recovery."]
             };
         }
@@ -83,9 +80,9 @@ internal static partial class MoldsParityTweakCatalog
         {
             metadata = metadata with
             {
-                Classification = TweakClassification.PlatformBaseline,
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = ["Changes only the six declared startup values; running services, pairing data, devices and radio state are separate.", "Device association, Store notification connections and radio management extend beyond Bluetooth; required input, audio or communication features can become unavailable.", "Benefit is conditional and unmeasured. Each present Win32 member must be the exact declared Win32 service with Start 2..4; the Native family-qualified SCM startup transport (ChangeServiceConfig with readback) is its only writer, with durable per-service originals and owned Restore. Declared per-user template members use the qualified template Registry Start route. An absent member or a Registry residue the SCM does not register is recorded and skipped; an undeclared template, driver, per-session instance or unknown member refuses the whole bundle. Current usage, dependencies and functional recovery are not verified.", "Bound exact typed Start originals and compare-before-restore remain preserved. Historical OFF values are not acquired originals or proof of device recovery."]
             };
         }
@@ -93,8 +90,8 @@ internal static partial class MoldsParityTweakCatalog
         {
             metadata = metadata with
             {
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.Reversible,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = ["Changes only VSS and swprv startup values; no service stop, shadow-copy deletion or Windows restore-point creation is included.", "Backup requesters, writers and providers can depend on these services. Original startup restoration does not prove that a shadow copy or restore point is usable.", "Benefit is conditional and unmeasured. Each present Win32 member must be the exact declared Win32 service with Start 2..4; the Native family-qualified SCM startup transport (ChangeServiceConfig with readback) is its only writer, with durable per-service originals and owned Restore. Declared per-user template members use the qualified template Registry Start route. An absent member or a Registry residue the SCM does not register is recorded and skipped; an undeclared template, driver, per-session instance or unknown member refuses the whole bundle. Current backup consumers, lifecycle and functional recovery are not verified.", "Bound exact typed Start originals remain supported. MOLDS saved tweak originals are distinct from Windows System Restore checkpoints; historical OFF values are not original acquisition."]
             };
         }
@@ -102,8 +99,8 @@ internal static partial class MoldsParityTweakCatalog
         {
             metadata = metadata with
             {
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.Reversible,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = ["Changes only PrintNotify, PrintWorkflowUserSvc, Spooler and StiSvc startup values; no runtime stop or management of the temporary per-session workflow instance is included.", "Printing, printer-extension/workflow and WIA scanner/camera features can become unavailable. Conditional opt-out when unused remains useful; benefit is unmeasured.", "Each present Win32 member must be the exact declared Win32 service with Start 2..4; the Native family-qualified SCM startup transport (ChangeServiceConfig with readback) is its only writer, with durable per-service originals and owned Restore. Declared per-user template members use the qualified template Registry Start route. An absent member or a Registry residue the SCM does not register is recorded and skipped; an undeclared template, driver, per-session instance or unknown member refuses the whole bundle. PrintWorkflowUserSvc is a per-user service template (its SCM entry denies configuration changes to administrators): its documented template Registry Start value is written through the Native family-qualified service Registry handle, with Type, UserServiceFlags and the SCM template definition as context. Current jobs, dependents and functional recovery are not verified.", "Bound exact typed Start originals and compare-before-restore are preserved. Historical OFF values are not acquired originals or proof of feature recovery."]
             };
         }
@@ -115,9 +112,9 @@ internal static partial class MoldsParityTweakCatalog
         {
             metadata = metadata with
             {
-                Classification = TweakClassification.PlatformBaseline,
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = [$"MOLDS v3 catalog (Services): {string.Join(", ", studentBundle.ServiceNames)} to Disabled startup; the catalog prefers Manual where it suffices and requires checking dependents first.", "Changes only the declared startup values; running services, data and app settings are separate. Benefit is conditional on the feature being unused and is not measured.", ScmBundleEvidence, "Durable exact typed Start originals and compare-before-restore are preserved; restoring startup does not recreate missed notifications, reports or feature state."]
             };
         }
@@ -127,9 +124,9 @@ internal static partial class MoldsParityTweakCatalog
         {
             metadata = metadata with
             {
-                Classification = TweakClassification.PlatformBaseline,
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.SafeAndDocumented,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = [$"Individual research adjudication (pending12810): {string.Join(", ", adjudicatedBundle.ServiceNames)} is an optional Windows feature service, SUPPORTED_CONDITIONAL only through the SCM startup contract; the historical static recipe value is not an acquired original.", AdjudicatedServiceGuidance(adjudicatedBundle.Id), ScmBundleEvidence, "Durable exact typed Start originals and compare-before-restore are preserved; restoring startup does not repair earlier links or deliver missed trap messages."]
             };
         }
@@ -139,9 +136,9 @@ internal static partial class MoldsParityTweakCatalog
         {
             metadata = metadata with
             {
-                Classification = TweakClassification.OperatingSystemMutation,
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.Reversible,
+                Classification = TweakClassification.HardwareSpecific,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = [$"Sets the {nvidiaServiceName} kernel-driver service to Disabled startup (Start 4) through the SCM ChangeServiceConfig writer with readback; a driver that is already loaded stays loaded until the next restart.", "Only the exact declared NVIDIA driver service of type SERVICE_KERNEL_DRIVER with Start 2..4 is selected; an absent service or a Registry residue the SCM does not register is reported as not installed and never written.", "The NVIDIA feature that uses this driver (virtual audio over HDMI/DisplayPort streaming, virtual controllers, module tracking) stops working while it is disabled. The benefit is one fewer driver loaded and is not measured.", "Durable exact typed Start original and compare-before-restore through the existing service contract; Nvvad_WaveExtensible set outside MOLDS resets to its INF default Manual (3)."]
             };
         }
@@ -151,9 +148,9 @@ internal static partial class MoldsParityTweakCatalog
         {
             metadata = metadata with
             {
-                Classification = TweakClassification.ProductPreferenceUnqualified,
-                Decision = ProductDecision.AutomaticApply,
-                Reversibility = Reversibility.AutoReversible,
+                Classification = TweakClassification.HardwareSpecific,
+                Decision = ProductDecision.Advanced,
+                Reversibility = Reversibility.Simple,
                 Evidence = [$"Windows documents Start=4 as Disabled startup; changing this value does not prove that a running service or driver has stopped.", "Only the exact declared existing Start value is captured, compared and verified; historical absence does not prove current absence.", "Current component identity, dependencies, native context, effective feature recovery and measured benefit remain unqualified; automatic product Apply is unavailable."]
             };
         }
@@ -164,7 +161,7 @@ internal static partial class MoldsParityTweakCatalog
             metadata,
             () => ExistingServiceKeys(serviceNames),
             [DV("Start", Molds.Core.Domain.ServiceStartupBundleDefinitions.Find(id)?.DesiredStart ?? 4)],
-            expectedKeyCountPerTarget: 1,
+            minimumTargets: 1,
             serviceNames: nvidiaServiceName is not null || radeonServiceName is not null || Molds.Core.Domain.ServiceStartupBundleDefinitions.Find(id) is not null || id == "molds.advanced.disable-sysmain" ? serviceNames : null,
             serviceBackend: serviceBackend ?? (Molds.Core.Domain.ServiceStartupBundleDefinitions.Find(id) is { } bundleDefinition ? BundleBackend(bundleDefinition, serviceNames) : id == "molds.advanced.disable-sysmain" ? SysMainBackend(serviceNames) : null),
             sysMainObservationIo: sysMainObservationIo ?? (id == "molds.advanced.disable-sysmain" && serviceBackend is null ? SysMainServiceObservation.NativeIo() : null));
@@ -235,7 +232,7 @@ internal static partial class MoldsParityTweakCatalog
             throw new NotSupportedException("The NetBIOS reset requires the declared interface and LMHOSTS children.");
         // The LMHOSTS child resets to the service defaults declared for the parent NetBIOS id. The
         // receipt metadata records what was in effect before the reset.
-        return new MoldsCompositeTweak(original.Metadata, [interfaces.CreateNetBtWindowsDefaultReset(), lmhosts.CreateWindowsDefaultReset(Molds.Core.Domain.WindowsDefaultTransportResetDefinitions.ServiceDefaults("molds.network.disable-netbios"))]) { ResetReceiptMetadata = Molds.Core.Domain.WindowsDefaultTransportResetDefinitions.ReceiptMetadata(Molds.Core.Domain.WindowsDefaultResetTransport.NetBiosOverTcpIpAndServiceDefaults, "NetBIOS over TCP/IP disabled (NetbiosOptions 2) on the selected interfaces and the LMHOSTS helper startup found before the reset") };
+        return new MoldsCompositeTweak(original.Metadata, [interfaces.CreateNetBtWindowsDefaultReset(), lmhosts.CreateWindowsDefaultReset(Molds.Core.Domain.WindowsDefaultTransportResetDefinitions.ServiceDefaults("molds.network.disable-netbios"))]) { ResetReceiptMetadata = Molds.Core.Domain.WindowsDefaultTransportResetDefinitions.ReceiptMetadata(Molds.Core.Domain.WindowsDefaultResetTransport.NetbiosOverTcpip, "NetBIOS over TCP/IP disabled (NetbiosOptions 2) on the selected interfaces and the LMHOSTS helper startup found before the reset") };
     }
 
     /// <summary>
@@ -298,9 +295,9 @@ internal static partial class MoldsParityTweakCatalog
         Id = id,
         Name = name,
         Description = description,
-        Classification = TweakClassification.ProductPreferenceReverseformerOwned,
-        Decision = ProductDecision.Review,
-        Reversibility = restart ? Reversibility.ReversibleRequiresRestart : Reversibility.Reversible,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Advanced,
+        Reversibility = restart ? Reversibility.SnapshotAndRestart : Reversibility.Simple,
         RequiresRestart = restart,
         Evidence = ["Reference 2026.714.3.0 controlled before/after audit", "MOLDS exact-state restore"]
     };
@@ -310,13 +307,13 @@ internal static partial class MoldsParityTweakCatalog
     /// </summary>
     private static TweakMetadata MA(string id, string name, string description, string warning) => M(id, name, description) with
     {
-        Decision = ProductDecision.AutomaticApply,
+        Decision = ProductDecision.Advanced,
         Evidence = ["Reference 2026.714.3.0 controlled before/after audit", warning]
     };
-    private static TweakMetadata MW(string id, string name, string description, bool restart) => M(id, name, description, restart) with
+    private static TweakMetadata MW(string id, string name, string description, bool restart = false) => M(id, name, description, restart) with
     {
-        Decision = ProductDecision.AutomaticApply,
-        Classification = TweakClassification.ProductPreferenceReverseformerOwned
+        Decision = ProductDecision.Advanced,
+        Classification = TweakClassification.SafeAndDocumented
     };
     /// <summary>
     /// This builds a catalog row that performs no mutation.
@@ -326,9 +323,9 @@ internal static partial class MoldsParityTweakCatalog
         Id = id,
         Name = name,
         Description = description,
-        Classification = TweakClassification.ReadOnly,
-        Decision = ProductDecision.ReadOnlyCatalogEntry,
-        Reversibility = Reversibility.NoMutation,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Informational,
+        Reversibility = Reversibility.ReadOnly,
         Evidence = ["Reference visible row preserved", "No unverified mutation is invented"]
     };
     private static TweakMetadata MAction(string id, string name, string description) => new()
@@ -336,9 +333,9 @@ internal static partial class MoldsParityTweakCatalog
         Id = id,
         Name = name,
         Description = description,
-        Classification = TweakClassification.DirectActionCatalogedMatch,
-        Decision = ProductDecision.Review,
-        Reversibility = Reversibility.NoMutation,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Advanced,
+        Reversibility = Reversibility.ReadOnly,
         Evidence = ["Reference direct action audited"]
     };
 
@@ -351,9 +348,9 @@ internal static partial class MoldsParityTweakCatalog
         Id = id,
         Name = id,
         Description = "Internal exact-state child operation.",
-        Classification = TweakClassification.ProductPreferenceReverseformerOwned,
-        Decision = ProductDecision.AutomaticApply,
-        Reversibility = restart ? Reversibility.ReversibleRequiresRestart : Reversibility.Reversible,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Advanced,
+        Reversibility = restart ? Reversibility.SnapshotAndRestart : Reversibility.Simple,
         RequiresRestart = restart
     };
 

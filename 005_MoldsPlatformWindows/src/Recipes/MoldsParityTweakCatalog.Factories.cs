@@ -93,12 +93,12 @@ internal static partial class MoldsParityTweakCatalog
             "The OneDrive file-storage and sync policy is configured as disabled; effective client behavior is not verified.",
             "The OneDrive file-storage and sync policy is not explicitly configured as disabled.",
             "The OneDrive file-storage and sync policy was requested as disabled; verification is required.",
-            unsupportedReason: unsupportedReason,
-            editionNote: EditionNoted(
+            unsupportedReasonProvider: unsupportedReason,
+            detectionMessageProvider: EditionNoted(
                 "The OneDrive file-storage and sync policy is configured as disabled; effective client behavior is not verified.",
                 "The OneDrive file-storage and sync policy is not explicitly configured as disabled.",
                 editionNote),
-            captureLegacy: backup => legacy.ReadLegacyBackup(backup))
+            validateLegacyBackup: backup => legacy.ReadLegacyBackup(backup))
         {
             LegacyRecovery = restoresLegacy ? legacy.RollbackAsync : null
         };
@@ -130,12 +130,12 @@ internal static partial class MoldsParityTweakCatalog
             "The automatic Store app-update policy is configured as disabled; effective update behavior is not verified.",
             "The automatic Store app-update policy is not explicitly configured as disabled.",
             "The automatic Store app-update policy was requested as disabled; verification is required.",
-            unsupportedReason: unsupportedReason,
-            editionNote: EditionNoted(
+            unsupportedReasonProvider: unsupportedReason,
+            detectionMessageProvider: EditionNoted(
                 "The automatic Store app-update policy is configured as disabled; effective update behavior is not verified.",
                 "The automatic Store app-update policy is not explicitly configured as disabled.",
                 editionNote),
-            captureLegacy: backup => legacy.ReadLegacyBackup(backup))
+            validateLegacyBackup: backup => legacy.ReadLegacyBackup(backup))
         {
             LegacyRecovery = restoresLegacy ? legacy.RollbackAsync : null
         };
@@ -300,8 +300,8 @@ internal static partial class MoldsParityTweakCatalog
             "The stored current-user communications-ducking preference is 3; effective volume behavior is not verified.",
             "The current-user communications-ducking preference is available; audio-session behavior is separate.",
             "The stored current-user communications-ducking preference was requested as 3; verification is required.",
-            captureLegacy: backup => legacy.ReadLegacyBackup(backup),
-            legacyOriginalSelector: backup => legacy.CurrentUserLegacyOriginal(backup));
+            validateLegacyBackup: backup => legacy.ReadLegacyBackup(backup),
+            legacyOriginal: backup => legacy.CurrentUserLegacyOriginal(backup));
     }
 
     /// <summary>
@@ -315,8 +315,8 @@ internal static partial class MoldsParityTweakCatalog
             "Configures current-user Game Mode preferences off. Compare the same game workload; performance improvements are not guaranteed.",
             false) with
         {
-            Classification = TweakClassification.Risky,
-            Decision = ProductDecision.StatusResearch,
+            Classification = TweakClassification.Experimental,
+            Decision = ProductDecision.Advanced,
             Evidence = new[]
             {
                 "https://learn.microsoft.com/windows/apps/develop/settings/settings-windows-11#gaming-game-bar-game-mode-gaming-shortcuts",
@@ -366,8 +366,8 @@ internal static partial class MoldsParityTweakCatalog
             "Sets only the documented current-user Game Mode preference to off. Compare the same game workload; performance improvements are not guaranteed.",
             false) with
             {
-                Classification = TweakClassification.Manual,
-                Decision = ProductDecision.StatusResearch,
+                Classification = TweakClassification.Experimental,
+                Decision = ProductDecision.Advanced,
                 Evidence = new[]
                 {
                     "https://learn.microsoft.com/windows/apps/develop/settings/settings-windows-11#gaming-game-bar-game-mode-gaming-shortcuts",
@@ -385,8 +385,8 @@ internal static partial class MoldsParityTweakCatalog
             "The stored current-user Game Mode preference is off; runtime game scheduling and measured performance are separate.",
             "The current-user Game Mode preference can be set to off; compare the same game workload.",
             "The stored current-user Game Mode preference was requested as off; verification is required.",
-            captureLegacy: backup => legacy.ReadLegacyBackup(backup),
-            legacyOriginalSelector: backup => legacy.CurrentUserLegacyOriginal(backup));
+            validateLegacyBackup: backup => legacy.ReadLegacyBackup(backup),
+            legacyOriginal: backup => legacy.CurrentUserLegacyOriginal(backup));
     }
 
     /// <summary>

@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using Molds.Core.Domain;
 using Molds.Platform.Windows.Cleanup;
 using Molds.Platform.Windows.Gpu;
-using Molds.Platform.Windows.HostsFile;
 using Molds.Platform.Windows.Interop;
 using Molds.Platform.Windows.Privacy;
 using Molds.Platform.Windows.Recovery;
@@ -86,8 +85,8 @@ internal static partial class MoldsParityTweakCatalog
             "Requests no origin-zone marking on future attachments. This weakens risk checks; existing file tags are separate.",
             false) with
         {
-            Classification = TweakClassification.BestWithCaution,
-            Reversibility = Reversibility.Manual,
+            Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+            Reversibility = Reversibility.Simple,
             Evidence =
             [
                 "User Attachment Manager policy; NTFS and consumer support matter. https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-attachmentmanager#donotpreservezoneinformation",
@@ -272,7 +271,7 @@ internal static partial class MoldsParityTweakCatalog
             "Configures the policy to disable automatic Windows updates. Effective behavior depends on Windows and management policy.",
             false) with
         {
-            Decision = ProductDecision.Include
+            Decision = ProductDecision.Core
         };
         // The legacy writer names the same value and data as the active target (NoAutoUpdate = 1),
         // so a legacy backup restores the value the store owns.
@@ -380,8 +379,8 @@ internal static partial class MoldsParityTweakCatalog
             "Sets Device installation settings to No: Windows stops downloading drivers, device apps and icons from Windows Update when devices are connected. Install drivers manually afterwards; drivers delivered with quality updates are a separate policy.",
             false) with
         {
-            Classification = TweakClassification.Recommended,
-            Decision = ProductDecision.Include,
+            Classification = TweakClassification.SafeAndDocumented,
+            Decision = ProductDecision.Core,
             Evidence =
             [
                 "Device installation settings (System Properties > Hardware): SearchOrderConfig 0 and PreventDeviceMetadataFromNetwork 1 under the machine DriverSearching and Device Metadata keys; honored on every edition.",
@@ -474,8 +473,8 @@ internal static partial class MoldsParityTweakCatalog
             "Requests hardware-accelerated GPU scheduling (HwSchMode 2). Required by DLSS Frame Generation; can help or hurt frame pacing depending on the game and GPU, and OBS hardware encoding can be affected. Takes effect after restart.",
             true) with
         {
-            Classification = TweakClassification.BenchmarkFirst,
-            Decision = ProductDecision.Include,
+            Classification = TweakClassification.Experimental,
+            Decision = ProductDecision.Core,
             Evidence =
             [
                 "Microsoft: hardware-accelerated GPU scheduling (Windows 10 2004+, WDDM 2.7); offered when an adapter reports D3DKMT WDDM 2.7 HwSchSupported.",

@@ -29,3 +29,13 @@ internal sealed record MoldsNetworkLinkageState(
     string Path,
     string Name,
     Molds.Platform.Windows.Registry.RegistryValueSnapshot Snapshot);
+
+/// <summary>
+/// The children's own backups of one composite, in apply order; each child restores only its own.
+/// </summary>
+internal sealed record MoldsCompositeBackup(IReadOnlyList<MoldsCompositeChildBackup> Children);
+
+/// <summary>
+/// One child's complete backup envelope, stored under the child's identity.
+/// </summary>
+internal sealed record MoldsCompositeChildBackup(string TweakId, Molds.Core.Domain.BackupArtifact Backup);

@@ -49,8 +49,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
         Metadata = metadata.Id == "molds.advanced.disable-page-combining.registry"
             ? metadata with
             {
-                Decision = ProductDecision.Catalogued,
-                Reversibility = Reversibility.Unqualified,
+                Decision = ProductDecision.Diagnostic,
+                Reversibility = Reversibility.NonReversible,
                 Description =
                     "The private Registry recipe and documented MMAgent capability are distinct. Compound context, ownership and exact recovery are unqualified; this control is read-only. Historical originals are retained, not restored.",
             }
@@ -97,8 +97,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
             : metadata.Id == ActivityPoliciesId
                 ? metadata with
                 {
-                    Decision = ProductDecision.Catalogued,
-                    Reversibility = Reversibility.Unqualified,
+                    Decision = ProductDecision.Diagnostic,
+                    Reversibility = Reversibility.NonReversible,
                     Evidence = [.. metadata.Evidence, "Prepared selected policy-pair capability is inert-tested; native contextual recovery and effective consumer acceptance remain pending."],
                 }
             : metadata.Id == SmartScreenId
@@ -127,7 +127,7 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                 ? metadata with
                 {
                     // Real writes stay unavailable until exact checkpoint restore exists.
-                    Reversibility = Reversibility.None,
+                    Reversibility = Reversibility.ReadOnly,
                     Description =
                         "Print menu preference. Changes are unavailable until exact backup and restore are supported.",
                 }
@@ -341,7 +341,7 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
         // The identity of a target is hive, key path and value name, compared case-insensitively.
         // Example: "SOFTWARE\X\v" and "software\x\V" under the same hive collide. Kind and desired
         // value do not count, so the same value declared twice with different data is rejected.
-        MoldsRegistryTarget? duplicate = targets
+        var duplicate = targets
             .GroupBy(target => $"{target.Hive}:{target.KeyPath}\\{target.ValueName}", StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault(group => group.Count() > 1);
         if (duplicate is not null)
@@ -746,8 +746,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                 || !string.Equals(_targets[0].KeyPath, @"Software\Classes\CLSID\{F02C1A0D-BE21-4350-88B0-7367FC96EF3C}", StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(_targets[0].ValueName, "System.IsPinnedToNameSpaceTree", StringComparison.OrdinalIgnoreCase)
                 || _targets[0].Kind != RegistryValueKind.DWord
-                || _targets[0].DesiredValue is not int value
-                || value != 0))
+                || _targets[0].DesiredValue is not int hideNetworkValue
+                || hideNetworkValue != 0))
         {
             throw new ArgumentException(
                 "The read-only Network candidate requires the single historical user shell-pinning declaration.",
@@ -759,8 +759,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                 || !string.Equals(_targets[0].KeyPath, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Desktop\NameSpace\{E88865EA-0E1C-4E20-9AA6-EDCD0212C87C}", StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(_targets[0].ValueName, "HiddenByDefault", StringComparison.OrdinalIgnoreCase) 
                 || _targets[0].Kind != RegistryValueKind.DWord
-                || _targets[0].DesiredValue is not int value
-                || value != 1))
+                || _targets[0].DesiredValue is not int hideGalleryValue
+                || hideGalleryValue != 1))
         {
             throw new ArgumentException(
                 "The read-only Gallery candidate requires the single historical machine namespace declaration.",
@@ -772,8 +772,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                 || !string.Equals(_targets[0].KeyPath, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Desktop\NameSpace\{F874310E-B6B7-47DC-BC84-B9E6B38F5903}", StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(_targets[0].ValueName, "HiddenByDefault", StringComparison.OrdinalIgnoreCase) 
                 || _targets[0].Kind != RegistryValueKind.DWord
-                || _targets[0].DesiredValue is not int value
-                || value != 1))
+                || _targets[0].DesiredValue is not int hideHomeValue
+                || hideHomeValue != 1))
         {
             throw new ArgumentException(
                 "The read-only Home candidate requires the single historical machine namespace declaration.",
@@ -785,8 +785,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                 || !string.Equals(_targets[0].KeyPath, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(_targets[0].ValueName, "DelayedDesktopSwitchTimeout", StringComparison.OrdinalIgnoreCase) 
                 || _targets[0].Kind != RegistryValueKind.DWord
-                || _targets[0].DesiredValue is not int value
-                || value != 0))
+                || _targets[0].DesiredValue is not int fastDesktopSwitchValue
+                || fastDesktopSwitchValue != 0))
         {
             throw new ArgumentException(
                 "The read-only desktop-switch candidate requires the single historical declaration.",
@@ -798,8 +798,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                 || !string.Equals(_targets[0].KeyPath, @"SYSTEM\CurrentControlSet\Control\Power", StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(_targets[0].ValueName, "CoalescingTimerInterval", StringComparison.OrdinalIgnoreCase) 
                 || _targets[0].Kind != RegistryValueKind.DWord
-                || _targets[0].DesiredValue is not int value
-                || value != 0))
+                || _targets[0].DesiredValue is not int timerCoalescingValue
+                || timerCoalescingValue != 0))
         {
             throw new ArgumentException(
                 "The read-only timer-coalescing candidate requires its historical CoalescingTimerInterval DWORD 0 declaration.",
@@ -811,8 +811,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                 || !string.Equals(_targets[0].KeyPath, @"SYSTEM\CurrentControlSet\Services\stornvme\Parameters\Device", StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(_targets[0].ValueName, "IdlePowerMode", StringComparison.OrdinalIgnoreCase) 
                 || _targets[0].Kind != RegistryValueKind.DWord
-                || _targets[0].DesiredValue is not int value
-                || value != 0))
+                || _targets[0].DesiredValue is not int nvmeIdleValue
+                || nvmeIdleValue != 0))
         {
             throw new ArgumentException(
                 "The read-only NVMe candidate requires its historical IdlePowerMode DWORD 0 declaration.",
@@ -851,8 +851,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                 || !string.Equals(_targets[0].KeyPath, @"SYSTEM\CurrentControlSet\Control\Power", StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(_targets[0].ValueName, "DeepIoCoalescingEnabled", StringComparison.OrdinalIgnoreCase) 
                 || _targets[0].Kind != RegistryValueKind.DWord
-                || _targets[0].DesiredValue is not int value
-                || value != 0))
+                || _targets[0].DesiredValue is not int deepIoValue
+                || deepIoValue != 0))
         {
             throw new ArgumentException(
                 "The read-only Deep I/O candidate requires its historical DWORD 0 declaration.",
@@ -867,8 +867,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                     StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(_targets[0].ValueName, "EnableWsd", StringComparison.OrdinalIgnoreCase)
                 || _targets[0].Kind != RegistryValueKind.DWord
-                || _targets[0].DesiredValue is not int value
-                || value != 0))
+                || _targets[0].DesiredValue is not int tcpHeuristicsValue
+                || tcpHeuristicsValue != 0))
         {
             throw new ArgumentException(
                 "The read-only TCP heuristics candidate requires its historical EnableWsd DWORD 0 declaration.",

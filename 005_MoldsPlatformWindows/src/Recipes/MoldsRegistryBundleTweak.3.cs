@@ -1,4 +1,3 @@
-using Molds.Application.Execution;
 using Molds.Core.Contracts;
 using Microsoft.Win32;
 using Molds.Core.Domain;
@@ -803,7 +802,7 @@ internal sealed partial class MoldsRegistryBundleTweak : Molds.Core.Contracts.IT
             // folded into the fingerprint, so the two stay tied to one context.
             var current = _exactIo is null
                 ? Capture()
-                : ReadExactState(detectionBefore!, echo: true);
+                : ReadExactState(detectionBefore!, requireExisting: true);
             // If the context read after the state differs from the one read before, the state
             // cannot be attributed to either context, so detection throws rather than report it.
             // String comparison here is ordinal, so a case-only difference also counts as a

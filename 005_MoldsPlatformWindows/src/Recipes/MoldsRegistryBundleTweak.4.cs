@@ -4,9 +4,7 @@ using System.Text.Json;
 using Microsoft.Win32;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Platform.Windows.Prompts;
 using Molds.Platform.Windows.Registry;
-using MachinePolicy = Molds.Platform.Windows.Registry.MachineRegistryPolicyRecipes;
 
 namespace Molds.Platform.Windows.Recipes;
 
@@ -320,7 +318,7 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     /// </summary>
     private static TweakMetadata RestrictDiagnosticDataMetadata(TweakMetadata metadata) => metadata with
     {
-        Reversibility = Reversibility.ExternalRemediationRequired,
+        Reversibility = Reversibility.NonReversible,
         Evidence = metadata.Evidence
             .Where(item => !string.Equals(item, "MOLDS exact-state restore", StringComparison.Ordinal))
             .Append("Selected typed configuration is readable; the four-value bundle does not have qualified contextual mutation ownership or partial recovery.")
@@ -360,90 +358,90 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     /// </summary>
     private static TweakMetadata RestrictHideGalleryMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.HighRisk,
+        Classification = TweakClassification.Excluded,
         Decision = ProductDecision.Excluded,
-        Reversibility = Reversibility.Irreversible,
+        Reversibility = Reversibility.NonReversible,
         Description = HideGalleryDescription,
         Evidence = ["Gallery is a documented Explorer feature; the selected HiddenByDefault consumer and current build applicability remain unqualified.", "https://blogs.windows.com/windows-insider/2023/04/14/announcing-windows-11-insider-preview-build-23435/", "Machine/view identity, prepared mutation ownership and exact contextual recovery are not qualified."]
     };
 
     private static TweakMetadata RestrictHideHomeMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.HighRisk,
+        Classification = TweakClassification.Excluded,
         Decision = ProductDecision.Excluded,
-        Reversibility = Reversibility.Irreversible,
+        Reversibility = Reversibility.NonReversible,
         Description = HideHomeDescription,
         Evidence = ["Home is a documented Explorer feature; the selected HiddenByDefault consumer and current build applicability remain unqualified.", "https://support.microsoft.com/en-gb/windows/experience/fileexplorer/file-explorer-in-windows", "Machine/view identity, prepared mutation ownership and exact contextual recovery are not qualified."]
     };
 
     private static TweakMetadata RestrictHideNetworkMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ResearchOnly,
+        Classification = TweakClassification.Experimental,
         Decision = ProductDecision.Excluded,
-        Reversibility = Reversibility.Irreversible,
+        Reversibility = Reversibility.NonReversible,
         Description = HideNetworkDescription,
         Evidence = ["Microsoft documents shell-folder pinning as a Boolean property; the selected Registry binding and current Explorer effect remain unqualified.", "https://learn.microsoft.com/en-us/windows/win32/properties/props-system-ispinnedtonamespacetree", "Fresh interactive-user/view identity, mutation ownership and exact contextual recovery are not qualified."]
     };
 
     private static TweakMetadata RestrictFastDesktopSwitchMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.HighRisk,
+        Classification = TweakClassification.Excluded,
         Decision = ProductDecision.Excluded,
-        Reversibility = Reversibility.ExternalRemediationRequired,
+        Reversibility = Reversibility.NonReversible,
         Description = FastDesktopSwitchDescription,
         Evidence = ["Microsoft documents this timeout for historical logon scenarios, not a universal current Windows optimization.", "The current Windows consumer of value zero and its effective session behavior are unverified.", "Fresh mutation ownership and exact contextual recovery are not qualified."]
     };
 
     private static TweakMetadata RestrictFastStartupMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.HighRisk,
+        Classification = TweakClassification.Excluded,
         Decision = ProductDecision.Excluded,
-        Reversibility = Reversibility.ExternalRemediationRequired,
+        Reversibility = Reversibility.NonReversible,
         Description = FastStartupDescription,
         Evidence = ["The three selected stored preferences were observed; effective full shutdown behavior and exact contextual recovery remain unqualified.", "The local Session Manager Fast Startup preference is documented; policy disabled or unconfigured delegates to local settings, and the Control/Power sibling consumer is not qualified.", "Fresh mutation ownership and partial recovery are not qualified; a documented local preference remains a separate advanced research opportunity with startup-time and shutdown tradeoffs."]
     };
 
     private static TweakMetadata RestrictSleepStudyMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.HighRisk,
+        Classification = TweakClassification.Excluded,
         Decision = ProductDecision.Excluded,
-        Reversibility = Reversibility.ExternalRemediationRequired,
+        Reversibility = Reversibility.NonReversible,
         Description = SleepStudyDescription,
         Evidence = ["The selected stored request was observed; current consumer, supported Windows scope and effective diagnostic behavior remain unqualified.", "Sleep Study is documented Modern Standby diagnostic reporting; that does not qualify this private suppression value or a performance benefit.", "Fresh mutation ownership and exact contextual recovery are not qualified; independently demonstrated diagnostic overhead remains a research opportunity."]
     };
 
     private static TweakMetadata RestrictBackgroundAppsMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.HighRisk,
+        Classification = TweakClassification.Excluded,
         Decision = ProductDecision.Excluded,
-        Reversibility = Reversibility.ExternalRemediationRequired,
+        Reversibility = Reversibility.NonReversible,
         Description = BackgroundAppsDescription,
         Evidence = ["The two selected stored user requests were observed; current consumer, user/view context and effective app activity remain unqualified.", "Documented per-app background permissions and the device-policy default have different scopes; this private preference pair is not qualified by either mechanism.", "Fresh mutation ownership and partial recovery are not qualified; reduced supported-app wakeups remain a workload-dependent research opportunity."]
     };
 
     private static TweakMetadata RestrictMaintenanceMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.HighRisk,
+        Classification = TweakClassification.Excluded,
         Decision = ProductDecision.Excluded,
-        Reversibility = Reversibility.ExternalRemediationRequired,
+        Reversibility = Reversibility.NonReversible,
         Description = MaintenanceDescription,
         Evidence = ["The selected stored suppression request was observed; its current consumer, supported Windows scope and effective scheduling remain unqualified.", "Documented maintenance task scheduling is distinct from this private scalar; delaying reliability or security work is a conditional tradeoff.", "Fresh mutation ownership and exact contextual recovery are not qualified; competing-work reduction remains a workload-dependent research opportunity."]
     };
 
     private static TweakMetadata RestrictCeipMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.HighRisk,
+        Classification = TweakClassification.Excluded,
         Decision = ProductDecision.Excluded,
-        Reversibility = Reversibility.ExternalRemediationRequired,
+        Reversibility = Reversibility.NonReversible,
         Description = CeipDescription,
         Evidence = ["Microsoft documents a computer-wide CEIP preference and a separate overriding policy; these two resources are not interchangeable owners.", "The documented ADMX policy transport is distinct from direct two-value Registry mutation; current encoding, edition and management scope of this bundle remain unqualified.", "Fresh mutation ownership and partial contextual recovery are not qualified; selected historical material remains readable without restore writes."]
     };
 
     private static TweakMetadata RestrictOnlineTipsMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.HighRisk,
+        Classification = TweakClassification.Excluded,
         Decision = ProductDecision.Excluded,
-        Reversibility = Reversibility.ExternalRemediationRequired,
+        Reversibility = Reversibility.NonReversible,
         Description = OnlineTipsDescription,
         Evidence = ["Microsoft documents machine-scoped Settings tips/help retrieval and a separate user-scoped Security and Maintenance icon policy; this historical machine bundle does not qualify both consumers.", "AllowOnlineTips DWORD 0 is a supported Settings-only research opportunity; the selected HideSCAHealth machine request does not prove user policy or effective icon behavior.", "Fresh mutation ownership and exact contextual recovery are not qualified; selected historical two-value material remains readable without restore writes."]
     };

@@ -15,9 +15,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
         // any other Id throws, so only the three consent identities may pass through here.
         var target = metadata with
         {
-            Classification = TweakClassification.ExactRestorable,
-            Decision = ProductDecision.AdaptReputationOnly,
-            Reversibility = Reversibility.ContextualExact,
+            Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+            Decision = ProductDecision.Diagnostic,
+            Reversibility = Reversibility.Simple,
             Description = metadata.Id switch
             {
                 MachineLocationId => "Stored machine location consent request. Effective app access and exact recovery are unverified; this control is read-only.",
@@ -40,9 +40,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
 
     private static TweakMetadata RestrictPreemptionsMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.RequiresIndependentValidation,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = TweakClassification.Experimental,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = PreemptionsDescription,
         Evidence =
         [
@@ -53,9 +53,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictHvciMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = HvciDescription,
         Evidence =
         [
@@ -66,9 +66,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictCfgMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = CfgDescription,
         Evidence =
         [
@@ -80,9 +80,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictSehopMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = SehopDescription,
         Evidence =
         [
@@ -94,9 +94,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictAslrMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = AslrDescription,
         Evidence =
         [
@@ -108,9 +108,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictFaultTolerantHeapMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = FaultTolerantHeapDescription,
         Evidence =
         [
@@ -121,9 +121,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictDriverLoggingMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.RequiresIndependentValidation,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = TweakClassification.Experimental,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = DriverLoggingDescription,
         Evidence =
         [
@@ -135,9 +135,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
 
     private static TweakMetadata RestrictRotatingLockMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = RotatingLockDescription,
         Evidence =
         [
@@ -148,9 +148,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictDriverWindowsUpdateMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.DocumentedConfigurationOnly,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = DriverWindowsUpdateDescription,
         Evidence =
         [
@@ -161,9 +161,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictTimerCoalescingMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = TimerCoalescingDescription,
         Evidence =
         [
@@ -174,9 +174,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictNvmeIdleMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = NvmeIdleDescription,
         Evidence =
         [
@@ -187,9 +187,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictTcpHeuristicsMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = "Stored TCP Registry configuration; effective TCP behavior and exact recovery are unverified.",
         Evidence = metadata.Evidence
             .Where(item => !string.Equals(item, "MOLDS exact-state restore", StringComparison.Ordinal)
@@ -199,9 +199,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictNdisTuningMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = NdisTuningDescription,
         Evidence = metadata.Evidence
             .Where(item => !string.Equals(item, "MOLDS exact-state restore", StringComparison.Ordinal)
@@ -212,9 +212,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictAfdMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = AfdDescription,
         Evidence = metadata.Evidence
             .Where(item => !string.Equals(item, "MOLDS exact-state restore", StringComparison.Ordinal)
@@ -224,9 +224,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictDeepIoMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.ExactRestorable,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.ContextualExact,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.Simple,
         Description = DeepIoDescription,
         Evidence =
         [
@@ -237,9 +237,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictHagsMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.RequiresIndependentValidation,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.NotReversible,
+        Classification = TweakClassification.Experimental,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.NonReversible,
         Description = HagsDescription,
         Evidence =
         [
@@ -251,9 +251,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     };
     private static TweakMetadata RestrictQuickAccessMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.DocumentedConfigurationOnly,
-        Decision = ProductDecision.AdaptReputationOnly,
-        Reversibility = Reversibility.NotReversible,
+        Classification = TweakClassification.SafeAndDocumented,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.NonReversible,
         Description = QuickAccessDescription,
         Evidence =
         [
@@ -316,9 +316,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     /// </summary>
     private static TweakMetadata RestrictSmartScreenMetadata(TweakMetadata metadata) => metadata with
     {
-        Decision = ProductDecision.AdaptReputationOnly,
-        Classification = TweakClassification.LogicalStateRestorable,
-        Reversibility = Reversibility.ContextualExact,
+        Decision = ProductDecision.Diagnostic,
+        Classification = (TweakClassification.Experimental | TweakClassification.VersionSensitive),
+        Reversibility = Reversibility.Simple,
         Evidence =
         [
             "https://learn.microsoft.com/en-us/windows/security/operating-system-security/virus-and-threat-protection/microsoft-defender-smartscreen/available-settings",

@@ -132,7 +132,7 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
         {
             if (ReadExactContext() != registryContext)
                 throw new InvalidDataException("The saved account/view no longer matches the current acquired context.");
-            var current = ReadExactState(registryContext, writable: false);
+            var current = ReadExactState(registryContext, requireExisting: false);
             if (ReadExactContext() != registryContext) throw new InvalidDataException("The acquired context changed during recovery acquisition.");
             if (!SelectedExactMatches(current, original))
             {
@@ -140,8 +140,8 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                 // therefore still reports Fail rather than Blocked, because a write may already
                 // have happened.
                 restored = true;
-                _exactIo.Restore(ReadExactPayload(JsonSerializer.Serialize(original), startSuspended: true),
-                    ReadExactPayload(JsonSerializer.Serialize(current), startSuspended: false), registryContext);
+                _exactIo.Restore(ReadExactPayload(JsonSerializer.Serialize(original), requireExisting: true),
+                    ReadExactPayload(JsonSerializer.Serialize(current), requireExisting: false), registryContext);
             }
         }
         catch (Exception exception) when (IsAppearanceFailure(exception)) { initial = exception; }
@@ -150,7 +150,7 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
         try
         {
             if (ReadExactContext() != registryContext) throw new InvalidDataException("The final acquired context does not match the saved original.");
-            var state = ReadExactState(registryContext, writable: false);
+            var state = ReadExactState(registryContext, requireExisting: false);
             selected = ReadExactContext() == registryContext && SelectedExactMatches(state, original);
         }
         catch (Exception exception) when (IsAppearanceFailure(exception)) { initial ??= exception; }

@@ -333,9 +333,9 @@ internal sealed class MoldsRegistryKeyRemovalTweak : ITweak
 
     private static TweakMetadata RestrictShareMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.NamedHistoricalCandidateUnavailable,
-        Decision = ProductDecision.ResearchOnly,
-        Reversibility = Reversibility.NotReversible,
+        Classification = TweakClassification.Obsolete,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.NonReversible,
         Description = HideShareDescription,
         Evidence = new[]
         {
@@ -346,9 +346,9 @@ internal sealed class MoldsRegistryKeyRemovalTweak : ITweak
 
     private static TweakMetadata RestrictPinStartMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.NamedHistoricalCandidateUnavailable,
-        Decision = ProductDecision.ResearchOnly,
-        Reversibility = Reversibility.NotReversible,
+        Classification = TweakClassification.Obsolete,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.NonReversible,
         Description = HidePinStartDescription,
         Evidence = new[]
         {
@@ -359,9 +359,9 @@ internal sealed class MoldsRegistryKeyRemovalTweak : ITweak
 
     private static TweakMetadata RestrictLibraryMetadata(TweakMetadata metadata) => metadata with
     {
-        Classification = TweakClassification.NamedHistoricalCandidateUnavailable,
-        Decision = ProductDecision.ResearchOnly,
-        Reversibility = Reversibility.NotReversible,
+        Classification = TweakClassification.Obsolete,
+        Decision = ProductDecision.Diagnostic,
+        Reversibility = Reversibility.NonReversible,
         Description = HideLibraryDescription,
         Evidence = new[]
         {

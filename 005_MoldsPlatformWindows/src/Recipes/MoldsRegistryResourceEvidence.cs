@@ -131,13 +131,13 @@ internal sealed class MoldsRegistryResourceEvidence
         // A retired path is never restored again by this instance.
         if (!CanWrite || !Changed(path) || _retired.Contains(path)) return false;
         var rows = await KnownAsync(path).ConfigureAwait(false);
-        var written = rows.SingleOrDefault(row => row.State == ResourceMutationState.AppliedObserved);
+        var written = rows.SingleOrDefault(row => row.State == ResourceMutationState.WriteVerified);
         if (written == null) return false;
         var evidence = await _scope.AssessRestoreAsync(ResourceMutationEvidencePolicy.Reference(written), written.Binding, Hash(environment), Hash(selection), Material(current), CancellationToken.None).ConfigureAwait(false);
-        if (evidence.Kind == ResourceRestoreEvidenceKind.EligibleObserved) { _restoring[path] = written.Binding; return true; }
+        if (evidence.Kind == ResourceRestoreEvidenceKind.VerifiedWriteEvidence) { _restoring[path] = written.Binding; return true; }
         // When another writer took the resource, or ownership is unclear, ownership is given up
         // instead of being restored.
-        if (evidence.Kind is ResourceRestoreEvidenceKind.Reassigned or ResourceRestoreEvidenceKind.ReassignedRestored or ResourceRestoreEvidenceKind.Ambiguous) await InvalidateLatestKnownOwnerAsync(path).ConfigureAwait(false);
+        if (evidence.Kind is ResourceRestoreEvidenceKind.LaterOrInFlightOperation or ResourceRestoreEvidenceKind.BindingMismatch) await InvalidateLatestKnownOwnerAsync(path).ConfigureAwait(false);
         return false;
     }
     internal async ValueTask InvalidateLatestKnownOwnerAsync(string path)
@@ -151,7 +151,7 @@ internal sealed class MoldsRegistryResourceEvidence
         // Only the newest record for this resource across all writers may be retired.
         if (view.History.Records.Last(row => row.Binding.ResourceSha256 == latest.Binding.ResourceSha256).Binding != latest.Binding) throw new InvalidDataException("An older observation cannot invalidate a newer resource owner.");
         // A restore in progress, a completed restore or an earlier retirement needs no new record.
-        if (latest.State is ResourceMutationState.RestoreIntentObserved or ResourceMutationState.RestoredObserved or ResourceMutationState.OwnershipRetired) return;
+        if (latest.State is ResourceMutationState.RestoreIntent or ResourceMutationState.RestoreVerified or ResourceMutationState.OwnershipRetired) return;
         // Adopts the current head so the check below fails only if something is appended before
         // the retirement record.
         _acknowledged[path] = view.Checkpoint.Head ?? throw new InvalidDataException("The acquired resource history has no acknowledged head.");
@@ -170,7 +170,7 @@ internal sealed class MoldsRegistryResourceEvidence
         var rows = await KnownAsync(path).ConfigureAwait(false);
         // Nothing is recorded when no attempt exists or the last record is already a completed
         // restore.
-        if (rows.Count == 0 || rows[^1].State == ResourceMutationState.RestoredObserved) return;
+        if (rows.Count == 0 || rows[^1].State == ResourceMutationState.RestoreVerified) return;
         await _scope.RecordObservedOriginalAsync(rows[^1].Binding, Hash(environment), Hash(selection), Material(actual), _scope.UtcNow, CancellationToken.None).ConfigureAwait(false);
     }
 }

@@ -15,7 +15,7 @@ internal sealed class MoldsServiceGroupSummaryTweak : ITweak
     {
         Metadata = metadata ?? throw new ArgumentNullException(nameof(metadata));
         // Only metadata that declares no reversibility and a curated decision is accepted.
-        if (metadata.Reversibility != Reversibility.None || metadata.Decision != ProductDecision.Curated) throw new ArgumentException("A group summary is read-only.", nameof(metadata));
+        if (metadata.Reversibility != Reversibility.ReadOnly || metadata.Decision != ProductDecision.Informational) throw new ArgumentException("A group summary is read-only.", nameof(metadata));
         if (serviceNames == null || serviceNames.Count <= 0) throw new ArgumentException("A group needs services.", nameof(serviceNames));
         // A reader can be injected for tests; otherwise the 64-bit machine registry is read.
         _serviceNames = serviceNames; _read = read ?? ReadNative;

@@ -18,7 +18,7 @@ internal sealed class NativeMoldsNetBtRegistryBackend : IMoldsNetBtRegistryBacke
         var context = Molds.Platform.Windows.Registry.RegistryAccountContextReader.AcquireNative();
         // The root name is checked after the account context is read, so a swapped root fails
         // before the context is serialized.
-        binding.ValidateServicesRoot(root.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(root.Handle));
+        binding.ValidateServicesRoot(root.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(root.Handle, CancellationToken.None));
         return binding.SerializeContext(Environment.Is64BitProcess, Environment.Is64BitOperatingSystem, context);
     }
     private static RegistryKey OpenRoot()
@@ -32,10 +32,10 @@ internal sealed class NativeMoldsNetBtRegistryBackend : IMoldsNetBtRegistryBacke
     }
     private static void Validate(RegistryKey root, RegistryKey key, string path, Molds.Platform.Windows.Registry.NativeSystemRegistryNameBinding binding)
     {
-        binding.ValidateServicesRoot(root.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(root.Handle));
+        binding.ValidateServicesRoot(root.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(root.Handle, CancellationToken.None));
         if (key is not null)
         {
-            binding.ValidateLeaf(path, key.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(key.Handle));
+            binding.ValidateLeaf(path, key.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(key.Handle, CancellationToken.None));
         }
     }
     public MoldsNetBtInventory ReadInventory()
@@ -47,10 +47,10 @@ internal sealed class NativeMoldsNetBtRegistryBackend : IMoldsNetBtRegistryBacke
         using var family = root.OpenSubKey(RelativeRoot, false);
         if (family is null)
         {
-            binding.ValidateServicesRoot(root.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(root.Handle));
+            binding.ValidateServicesRoot(root.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(root.Handle, CancellationToken.None));
             return new(false, Array.Empty<MoldsDynamicRegistryKeySnapshot>());
         }
-        binding.ValidateFamilyRoot(family.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(family.Handle));
+        binding.ValidateFamilyRoot(family.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(family.Handle, CancellationToken.None));
         var names = family.GetSubKeyNames().Order(StringComparer.Ordinal).ToArray();
         // More than 256 interface keys fails the whole read rather than returning a partial list.
         if (names.Length > 256)
@@ -73,8 +73,8 @@ internal sealed class NativeMoldsNetBtRegistryBackend : IMoldsNetBtRegistryBacke
         {
             throw new InvalidDataException("The NetBT selection changed during acquisition.");
         }
-        binding.ValidateFamilyRoot(family.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(family.Handle));
-        binding.ValidateServicesRoot(root.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(root.Handle));
+        binding.ValidateFamilyRoot(family.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(family.Handle, CancellationToken.None));
+        binding.ValidateServicesRoot(root.Name, Molds.Platform.Windows.Registry.NativeRegistryKeyNameReader.Read(root.Handle, CancellationToken.None));
         return new(true, snapshots);
     }
     public MoldsDynamicRegistryKeySnapshot Read(string path)

@@ -180,5 +180,23 @@ internal sealed partial class NetBtPresentAdapterProducer {
 		1 => UniquePnpSelectionSemantics, 2 => ReadOnlyV2SelectionSemantics, 3 => SharedPnpSelectionSemantics,
 		_ => throw new InvalidDataException("The adapter observation version is unsupported.")
 	};
+	/// <summary>
+	/// Returns a detached copy of an observation after checking it is internally consistent: a known
+	/// version, an ordered interval, at most MaximumAdapters rows with distinct interface GUIDs in
+	/// GUID order, uppercase SHA-256 device hashes, and a selection digest that matches its rows.
+	/// </summary>
+	internal static NetBtPresentAdapterObservation FreezeObservation(NetBtPresentAdapterObservation observation) {
+		if (observation is null || observation.Adapters is null) throw new InvalidDataException("The adapter observation was not acquired.");
+		if (observation.SchemaVersion is not (1 or 2 or 3)) throw new InvalidDataException("The adapter observation version is unsupported.");
+		if (observation.StartedUtc == default || observation.EndedUtc < observation.StartedUtc) throw new InvalidDataException("The adapter acquisition interval is invalid.");
+		var rows = observation.Adapters.ToArray();
+		if (rows.Length > MaximumAdapters || rows.Any(row => row is null || row.InterfaceGuid == Guid.Empty || row.PnpDeviceIdSha256 is not { Length: 64 } hash || hash.Any(c => c is not (>= '0' and <= '9' or >= 'A' and <= 'F'))))
+			throw new InvalidDataException("The adapter observation rows are incomplete or outside their bound.");
+		if (!rows.Select(row => row.InterfaceGuid).SequenceEqual(rows.Select(row => row.InterfaceGuid).Distinct().Order()))
+			throw new InvalidDataException("The adapter observation rows are duplicated or out of canonical order.");
+		if (observation.SelectionSha256 != Selection(observation.SchemaVersion, rows))
+			throw new InvalidDataException("The adapter observation digest does not match its rows.");
+		return observation with { Adapters = Array.AsReadOnly(rows) };
+	}
 	private static string Hash(string value) => Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value)));
 }

@@ -89,16 +89,16 @@ internal sealed class ScopedWin32ServiceStartupBackend(
     internal static bool UsesScm(Win32ServiceStartupScope selected) =>
         selected is
             Win32ServiceStartupScope.WindowsSearch or
-            Win32ServiceStartupScope.SysMain or
-            Win32ServiceStartupScope.WindowsSearchBundle or
-            Win32ServiceStartupScope.SysMainBundle or
-            Win32ServiceStartupScope.WindowsSearchWhenDesired or
-            Win32ServiceStartupScope.SysMainWhenDesired or
-            Win32ServiceStartupScope.WindowsSearchContinuous or
-            Win32ServiceStartupScope.SysMainContinuous or
-            Win32ServiceStartupScope.ExpressTemporary or
-            Win32ServiceStartupScope.ExpressTemporaryBundle or
-            Win32ServiceStartupScope.ExpressWhenDesired;
+            Win32ServiceStartupScope.DiscoveryProvider or
+            Win32ServiceStartupScope.DiscoveryPublication or
+            Win32ServiceStartupScope.CompatibilityAssistant or
+            Win32ServiceStartupScope.SsdpDiscovery or
+            Win32ServiceStartupScope.UpnpDeviceHost or
+            Win32ServiceStartupScope.AdobeUpdateService or
+            Win32ServiceStartupScope.AdobeAcrobatUpdateService or
+            Win32ServiceStartupScope.GoogleLegacyUpdateService or
+            Win32ServiceStartupScope.GoogleLegacyUpdateMachineService or
+            Win32ServiceStartupScope.MozillaMaintenanceService;
 
     /// <summary>
     /// Exact ordinal comparison: a path that differs only in case or separators is rejected.

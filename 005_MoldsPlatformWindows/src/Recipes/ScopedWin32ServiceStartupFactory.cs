@@ -166,11 +166,11 @@ internal static class ScopedWin32ServiceStartupFactory
             Id = selection.Id,
             Name = name,
             Description = description,
-            Decision = ProductDecision.DefaultIncluded,
+            Decision = ProductDecision.Advanced,
             Classification = updater
-                ? TweakClassification.RuntimeRemediation
-                : TweakClassification.RuntimeRemediation | TweakClassification.PolicyReconcilable,
-            Reversibility = Reversibility.FullyReversible,
+                ? TweakClassification.VersionSensitive
+                : TweakClassification.VersionSensitive | TweakClassification.Experimental,
+            Reversibility = Reversibility.Simple,
             RequiresRestart = false
         };
         // The order of checks matters: Mozilla is tested before googleLegacy because googleLegacy
@@ -188,7 +188,7 @@ internal static class ScopedWin32ServiceStartupFactory
             : scope is Win32ServiceStartupScope.SsdpDiscovery or Win32ServiceStartupScope.UpnpDeviceHost
             ? "https://learn.microsoft.com/en-us/windows/iot/iot-enterprise/optimize/services"
             : "https://learn.microsoft.com/en-us/windows/iot/iot-enterprise/optimize/services";
-        metadata.Evidence =
+        metadata = metadata with { Evidence =
         [
             source,
             "Exact existing named service Start DWORD4 only. Typed original, verified parent, per-resource evidence, partial recovery and newest-owner comparison use the existing service contract. Configuration restore is not runtime, index or network-function recovery.",
@@ -201,16 +201,16 @@ internal static class ScopedWin32ServiceStartupFactory
                 : scope is Win32ServiceStartupScope.WindowsSearch
                 ? "The common SCM startup transport and owned recovery are Native family-qualified. Indexed search effects after the service stops are workload-dependent and unmeasured; binary identity and current usage are not certified."
                 : "IoT service guidance is conditional and is not a Windows Home/Pro default or universal performance recommendation. The common SCM startup transport and owned recovery are Native family-qualified; binary identity, usage, dependents and functional effects are not verified."
-        ];
+        ] };
         // The tweak writes only Start = 4 (Disabled) under the selected key, and targets only the
         // selected service name.
         return new MoldsDynamicMachineRegistryTweak(
             metadata, () => [selection.KeyPath],
             [new MoldsDynamicRegistryValue("Start", RegistryValueKind.DWord, 4)],
-            ownershipScope: 1,
+            minimumTargets: 1,
             targetSemantics: MoldsDynamicRegistryTargetSemantics.Generic,
-            discoverTargetNames: [selection.ServiceName],
-            serviceRegistry: new ScopedWin32ServiceStartupBackend(
+            serviceNames: [selection.ServiceName],
+            serviceBackend: new ScopedWin32ServiceStartupBackend(
                 backend, captureMetadata, qualificationReason, scope, changeStart));
     }
 

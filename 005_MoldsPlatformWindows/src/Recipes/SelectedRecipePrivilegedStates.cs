@@ -1,4 +1,3 @@
-using Molds.Core.Networking;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Molds.Platform.Windows.Processes;
@@ -10,9 +9,9 @@ internal interface IMoldsPowerPlanCreationTransport
     MoldsPowerPlanCreationContext Observe(Guid source, Guid destination, CancellationToken token);
     /// <summary>
     /// Takes the expected context and the expected active scheme alongside the command. The result
-    /// is an unnamed (bool, string) pair.
+    /// pairs the success flag with its message.
     /// </summary>
-    ValueTask<(bool, string)> RunAsync(
+    ValueTask<(bool Success, string Message)> RunAsync(
         IReadOnlyList<string> command,
         MoldsPowerPlanCreationContext expected,
         Guid expectedActive,

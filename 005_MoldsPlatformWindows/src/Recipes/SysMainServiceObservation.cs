@@ -41,9 +41,9 @@ internal static partial class SysMainServiceObservation
         cancellationToken.ThrowIfCancellationRequested();
         string statusSummary = ReadStatus(io);
         cancellationToken.ThrowIfCancellationRequested();
-        // The result is always Blocked; this recipe only reports what it observes and never offers
-        // a change.
-        return TweakDetection.Blocked(
+        // The result is always NotApplicable without a fingerprint; this recipe only reports what
+        // it observes and never offers a change.
+        return TweakDetection.NotApplicable(
             $"SysMain read-only observation. {configurationSummary} {statusSummary} " +
             "Separate reads are not atomic. Reported configuration and runtime status do not prove performance benefit, exact recovery or permission to change the service.");
     }
@@ -90,6 +90,47 @@ internal static partial class SysMainServiceObservation
             // Only the platform and access failures listed in IsReadFailure become a summary; any
             // other exception propagates to the caller.
             return $"Configuration: unavailable ({exception.GetType().Name}); no state inferred.";
+        }
+    }
+
+    private static string ReadStatus(SysMainObservationIo io)
+    {
+        try
+        {
+            ServiceStatusObservation? observation = io.Status("SysMain");
+            // A success must carry a status and no error code; a failure must carry a defined stage
+            // and no status.
+            if (observation is null
+                || observation.ServiceName != "SysMain"
+                || observation.CompletedAtUtc < observation.StartedAtUtc
+                || (observation.ReadSucceeded
+                    && (observation.Status is null || observation.ErrorCode is not null))
+                || (!observation.ReadSucceeded
+                    && (!Enum.IsDefined(observation.Stage) || observation.Status is not null)))
+            {
+                return "Status: incomplete or inconsistent observation; no state inferred.";
+            }
+
+            string state = observation.ReadSucceeded
+                ? observation.RawState switch
+                {
+                    1 => "stopped",
+                    2 => "start pending",
+                    3 => "stop pending",
+                    4 => "running",
+                    5 => "continue pending",
+                    6 => "pause pending",
+                    7 => "paused",
+                    var raw => "unknown state " + raw?.ToString(CultureInfo.InvariantCulture),
+                }
+                : observation.ServiceAbsent
+                    ? "service not present at OpenService (1060)"
+                    : $"unavailable at {observation.Stage} (error {observation.ErrorCode?.ToString(CultureInfo.InvariantCulture) ?? "not reported"})";
+            return $"Status [{observation.StartedAtUtc:O} — {observation.CompletedAtUtc:O}]: {state}.";
+        }
+        catch (Exception exception) when (IsReadFailure(exception))
+        {
+            return $"Status: unavailable ({exception.GetType().Name}); no state inferred.";
         }
     }
 

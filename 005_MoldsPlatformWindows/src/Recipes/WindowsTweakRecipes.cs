@@ -106,9 +106,9 @@ internal sealed class MoldsBcdValueTweak : ITweak
                 : metadata.Id == HypervisorId
                     ? HypervisorDescription
                     : metadata.Id == VsmId ? VsmDescription : ElamDescription,
-            Decision = ProductDecision.ExceptionalUnqualified,
-            Classification = TweakClassification.OfficialAndProvenRebootRequired,
-            Reversibility = Reversibility.ExactRestore,
+            Decision = ProductDecision.Diagnostic,
+            Classification = TweakClassification.RestartRequired,
+            Reversibility = Reversibility.Simple,
             Evidence = metadata.Id == DynamicTickId
                 ? [.. metadata.Evidence,
                     "Historical selected dynamic-tick request retained; complete entry identity, original absence and recovery ownership are unqualified.",

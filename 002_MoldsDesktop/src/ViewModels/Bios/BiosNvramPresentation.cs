@@ -61,10 +61,10 @@ public sealed class BiosNvramTweakRowViewModel : ObservableObject
         Definition = definition;
         IsForThisProcessor = isForThisProcessor;
         ExportPatchCommand = new RelayCommand(
-            _ => owner.ExportTweak(this, NvramPatchDirection.Apply),
+            _ => owner.ExportTweak(this, NvramPatchDirection.LowLatency),
             _ => CanExportPatch);
         ExportDefaultCommand = new RelayCommand(
-            _ => owner.ExportTweak(this, NvramPatchDirection.Restore),
+            _ => owner.ExportTweak(this, NvramPatchDirection.FirmwareDefault),
             _ => CanExportDefault);
     }
 
@@ -115,9 +115,9 @@ public sealed class BiosNvramTweakRowViewModel : ObservableObject
         }
         : _evaluation?.State switch
         {
-            NvramTweakState.AlreadyEnabled => "Imported script: on",
-            NvramTweakState.Restorable => "Imported script: off",
-            NvramTweakState.NotPresent => "Not on this board",
+            NvramTweakState.Enabled => "Imported script: on",
+            NvramTweakState.Disabled => "Imported script: off",
+            NvramTweakState.UnsupportedGreyedOut => "Not on this board",
             _ => "Reading live NVRAM…",
         };
 
@@ -135,8 +135,8 @@ public sealed class BiosNvramTweakRowViewModel : ObservableObject
     /// Patch and default exports depend only on the imported-script evaluation, never on the live
     /// reading, and are always refused for another vendor's setting.
     /// </summary>
-    public bool CanExportPatch => IsForThisProcessor && _evaluation?.State == NvramTweakState.Restorable;
-    public bool CanExportDefault => IsForThisProcessor && _evaluation?.State == NvramTweakState.AlreadyEnabled;
+    public bool CanExportPatch => IsForThisProcessor && _evaluation?.State == NvramTweakState.Disabled;
+    public bool CanExportDefault => IsForThisProcessor && _evaluation?.State == NvramTweakState.Enabled;
 
     public System.Windows.Input.ICommand ExportPatchCommand { get; }
     public System.Windows.Input.ICommand ExportDefaultCommand { get; }

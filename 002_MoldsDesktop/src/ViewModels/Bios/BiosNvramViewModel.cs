@@ -4,7 +4,6 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using Molds.Application.Bios;
 using Molds.Contracts.Presentation;
-using Molds.Contracts.TweakCapabilities;
 using Molds.Core.Bios.Nvram;
 using Molds.Desktop.Services;
 using Molds.Infrastructure.Bios;
@@ -269,7 +268,7 @@ public sealed class BiosNvramViewModel : ObservableObject
     public string UefiLabel
     {
         get => _variables.Count == 0 ? "Reading…" :
-            _variables.All(variable => variable.Status == UefiVariableStatus.Accessible) ? "Legacy BIOS boot: UEFI setup variables are not available." :
+            _variables.All(variable => variable.Status == UefiVariableStatus.NotUefi) ? "Legacy BIOS boot: UEFI setup variables are not available." :
             string.Join(" · ", _variables.Select(variable => variable.Name + ": " + WindowsFirmwareIdentityReader.Describe(variable.Status)));
     }
 
@@ -323,9 +322,9 @@ public sealed class BiosNvramViewModel : ObservableObject
             // Each shown definition is evaluated against the imported script. The three counts
             // need not add up to the total when other states exist.
             var states = shown.Select(definition => NvramTweakEvaluator.Evaluate(_script, definition).State).ToArray();
-            int applied = states.Count(state => state == NvramTweakState.Applied);
-            int alternative = states.Count(state => state == NvramTweakState.Alternative);
-            int reserved = states.Count(state => state == NvramTweakState.Unavailable);
+            int applied = states.Count(state => state == NvramTweakState.Enabled);
+            int alternative = states.Count(state => state == NvramTweakState.Disabled);
+            int reserved = states.Count(state => state == NvramTweakState.UnsupportedGreyedOut);
             return $"Imported script: {applied} selected targets · {alternative} alternatives · {reserved} not exposed in this file";
         }
     }
@@ -381,7 +380,7 @@ public sealed class BiosNvramViewModel : ObservableObject
             _liveVariables = liveVariables;
             // Byte lengths are reported only for complete reads. A partial or refused variable
             // shows 0 rather than the size of whatever fragment came back.
-            _variables = _liveVariables.Select(v => new UefiVariableObservation(v.Variable.Name, v.Variable.VendorGuid.ToString("B"), v.Status switch { NvramReadStatus.Accessible => UefiVariableStatus.Accessible, NvramReadStatus.Missing => UefiVariableStatus.NotFound, NvramReadStatus.AccessDenied => UefiVariableStatus.AccessDenied, NvramReadStatus.Oversized => UefiVariableStatus.Oversized, _ => UefiVariableStatus.Unsupported }, v.IsComplete ? v.Bytes.Length : 0)).ToArray();
+            _variables = _liveVariables.Select(v => new UefiVariableObservation(v.Variable.Name, v.Variable.VendorGuid.ToString("B"), v.Status switch { NvramReadStatus.Readable => UefiVariableStatus.Present, NvramReadStatus.Absent => UefiVariableStatus.Absent, NvramReadStatus.AccessDenied => UefiVariableStatus.AccessDenied, NvramReadStatus.TooLarge => UefiVariableStatus.Present, NvramReadStatus.NotUefi => UefiVariableStatus.NotUefi, _ => UefiVariableStatus.Unknown }, v.IsComplete ? v.Bytes.Length : 0)).ToArray();
             _isMapping = true;
             RaiseAll();
 
@@ -466,8 +465,8 @@ public sealed class BiosNvramViewModel : ObservableObject
             NvramTweakEvaluation? evaluation = _script is null ? null : NvramTweakEvaluator.Evaluate(_script, definition);
             // First filter: with an imported script, settings the script does not expose are
             // dropped before any live evaluation is made.
-            if (HideNotOnBoard && CanFilterBoard && evaluation?.State == NvramTweakState.Unavailable) continue;
-            BiosNvramTweakRowViewModel row = new(definition, refresh: this, detected: owned.Contains(definition.Id));
+            if (HideNotOnBoard && CanFilterBoard && evaluation?.State == NvramTweakState.UnsupportedGreyedOut) continue;
+            BiosNvramTweakRowViewModel row = new(definition, owner: this, isForThisProcessor: owned.Contains(definition.Id));
             // Only drill-in-eligible owner recipes may mutate; detection cards stay read-only.
             var binding = WindowsNvramBindings.Reviewed.SingleOrDefault(b => b.TweakId == definition.Id && b.ContextIdentity == _contextIdentity);
             NvramVariableSnapshot? snapshot = binding is null ? null : _liveVariables.SingleOrDefault(v => v.Variable == binding.Variable);
@@ -512,7 +511,7 @@ public sealed class BiosNvramViewModel : ObservableObject
     /// Freshness alone is not enough. The card must be bound to a script or to native state and sit
     /// in one of these five states to count as live evidence.
     /// </summary>
-    private static bool IsFreshBoundCard(TweakCardViewModel? card) => card is { IsDetectionFresh: true } && (card.IsBiosScriptBound || card.IsBiosNativeBound) && card.State is TweakCardState.CapabilityQualifiedLiveMutation or TweakCardState.IndependentlyVerified or TweakCardState.NotRestoredToDefault or TweakCardState.OffAxisDrift or TweakCardState.BoundedReconfiguration;
+    private static bool IsFreshBoundCard(TweakCardViewModel? card) => card is { IsDetectionFresh: true } && (card.IsBiosScriptBound || card.IsBiosNativeBound) && card.State is TweakCardState.Recommended or TweakCardState.AlreadyOptimized or TweakCardState.Applied or TweakCardState.Optional or TweakCardState.RestartRequired;
 
     private void ImportDumpFromDialog()
     {
@@ -618,7 +617,7 @@ public sealed class BiosNvramViewModel : ObservableObject
         var tweaks = NvramTweakCatalog.ForVendor(_identity?.ProcessorVendor ?? NvramProcessorVendor.Unknown)
             .Where(definition => definition.InSafePreset
                                  && NvramTweakEvaluator.Evaluate(_script, definition).State
-                                     == NvramTweakState.Alternative)
+                                     == NvramTweakState.Disabled)
             .ToArray();
         Export(tweaks.Length == 0 ? null : NvramMicroPatchGenerator.Generate(_script, tweaks, NvramPatchDirection.LowLatency, "micro_patch_safe_low_latency_preset.txt"), "Safe low-latency preset");
     }

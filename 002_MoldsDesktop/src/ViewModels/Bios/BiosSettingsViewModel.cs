@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using Molds.Application.Bios;
 using Molds.Core.Bios;
-using Molds.Desktop.Commands;
 
 namespace Molds.Desktop.ViewModels.Bios;
 
@@ -42,7 +41,7 @@ public sealed class BiosSettingCardViewModel : ObservableObject
             ?? "Not documented for this model — use the names above to find it.";
 
         Impacts = BiosCatalogValidator.Impacts(entry.Impacts)
-            .Select(i => new BiosImpactRow(ImpactLabel(i.Field), ExpectationText(i.Value.Expectation), i.Value.Note))
+            .Select(i => new BiosImpactRow(ImpactLabel(i.Name), ExpectationText(i.Impact.Expectation), i.Impact.Note))
             .ToArray();
         Dependencies = Lines(entry.Dependencies);
         IndirectEffects = Lines(entry.IndirectEffects);
@@ -84,7 +83,7 @@ public sealed class BiosSettingCardViewModel : ObservableObject
         DimensionRows = consideredRisk is null
             ? Array.Empty<BiosDimensionRow>()
             : BiosRiskRules.Dimensions(consideredRisk.Dimensions)
-                .Select(d => new BiosDimensionRow(DimensionLabel(d.Name), d.Rating.ToString()))
+                .Select(d => new BiosDimensionRow(DimensionLabel(d.Item1), d.Item2.ToString()))
                 .ToArray();
         RiskReasons = consideredRisk is null
             ? Array.Empty<string>()
@@ -116,9 +115,9 @@ public sealed class BiosSettingCardViewModel : ObservableObject
     public string RiskGlyph => IsPlannable
         ? RiskLevel switch
         {
-            BiosRiskLevel.Low => "\uE73E",
-            BiosRiskLevel.Medium => "\uE7BA",
-            BiosRiskLevel.High => "\uE814",
+            BiosRiskLevel.R1 => "\uE73E",
+            BiosRiskLevel.R2 => "\uE7BA",
+            BiosRiskLevel.R3 => "\uE814",
             _ => "\uE783",
         }
         : "\uE946";
@@ -130,7 +129,7 @@ public sealed class BiosSettingCardViewModel : ObservableObject
     public string RecommendationLabel => Entry.Recommendation switch
     {
         BiosRecommendation.ConditionalOption => "Conditional option",
-        BiosRecommendation.InformationalOnly => "Informational",
+        BiosRecommendation.Informational => "Informational",
         BiosRecommendation.NotRecommended => "Not recommended",
         _ => "Insufficient evidence",
     };
@@ -157,7 +156,7 @@ public sealed class BiosSettingCardViewModel : ObservableObject
             // pattern. A missing timestamp reads "unknown time".
             var seen = current.ObservedUtc?.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture)
                        ?? "unknown time";
-            return $"{current.Provenance switch { BiosValueProvenance.Read => "Read", BiosValueProvenance.Declared => "Declared by you", BiosValueProvenance.Simulated => "Simulated", _ => "Observed" }} · {current.ProviderId ?? "—"} · {seen}";
+            return $"{current.Provenance switch { BiosValueProvenance.ProviderRead => "Read", BiosValueProvenance.UserDeclared => "Declared by you", BiosValueProvenance.Simulated => "Simulated", _ => "Observed" }} · {current.ProviderId ?? "—"} · {seen}";
         }
     }
 
@@ -184,8 +183,8 @@ public sealed class BiosSettingCardViewModel : ObservableObject
     /// </summary>
     public string RouteText => Availability.Capability.State switch
     {
-        BiosCapabilityState.AutomaticallyApplicable => "OEM interface",
-        BiosCapabilityState.OemSupportedPendingValidation => "Guide (OEM interface not yet validated)",
+        BiosCapabilityState.OemSupported => "OEM interface",
+        BiosCapabilityState.PendingValidation => "Guide (OEM interface not yet validated)",
         _ when Availability.GuideAvailable => "Firmware setup guide",
         _ => IsPlannable ? "No route on this PC" : "Information only",
     };
@@ -211,7 +210,7 @@ public sealed class BiosSettingCardViewModel : ObservableObject
     /// Acknowledgement is needed only for plannable entries at High risk or above; this relies on
     /// the enum order of BiosRiskLevel.
     /// </summary>
-    public bool RequiresAcknowledgement => IsPlannable && RiskLevel >= BiosRiskLevel.High;
+    public bool RequiresAcknowledgement => IsPlannable && RiskLevel >= BiosRiskLevel.R3;
 
     public string SelectedValue
     {
@@ -320,9 +319,9 @@ public sealed class BiosSettingCardViewModel : ObservableObject
     /// </summary>
     private static string KindText(BiosSourceKind kind) => kind switch
     {
-        BiosSourceKind.VendorDocumentation => "Vendor documentation",
+        BiosSourceKind.OfficialVendor => "Vendor documentation",
         BiosSourceKind.Standard => "Standard",
-        BiosSourceKind.MicrosoftDocumentation => "Microsoft documentation",
+        BiosSourceKind.Microsoft => "Microsoft documentation",
         BiosSourceKind.OemManual => "OEM manual",
         BiosSourceKind.CommunityHint => "Community hint (not authority)",
         _ => "Competitor inventory (not authority)",
@@ -337,17 +336,17 @@ public static class BiosPresentation
         BiosCategory.Memory => "RAM",
         BiosCategory.PcieGpu => "PCIe / GPU",
         BiosCategory.PowerBoot => "Power & Boot",
-        BiosCategory.StorageFirmware => "Storage",
-        BiosCategory.IntegratedDevices => "Integrated devices",
+        BiosCategory.Storage => "Storage",
+        BiosCategory.Integrated => "Integrated devices",
         _ => "Security & compatibility",
     };
 
     public static string CapabilityLabel(BiosCapabilityState state) => state switch
     {
         BiosCapabilityState.ReadOnly => "Read-only",
-        BiosCapabilityState.GuideRequired => "UEFI guide",
-        BiosCapabilityState.AutomaticallyApplicable => "OEM supported",
-        BiosCapabilityState.OemSupportedPendingValidation => "Pending validation",
+        BiosCapabilityState.GuideUefi => "UEFI guide",
+        BiosCapabilityState.OemSupported => "OEM supported",
+        BiosCapabilityState.PendingValidation => "Pending validation",
         _ => "Unavailable",
     };
 }
@@ -404,7 +403,7 @@ public sealed class BiosPlanItemViewModel
     /// <summary>
     /// Every route other than OemSupported is shown as the firmware guide.
     /// </summary>
-    public string Route => _route == BiosApplicationRoute.OemSupported ? "OEM interface" : "Firmware guide";
+    public string Route => _route == BiosApplicationRoute.OemDocumented ? "OEM interface" : "Firmware guide";
 }
 
 /// <summary>The before/after declaration for one <c>Declared</c> item.
@@ -441,7 +440,7 @@ public sealed class BiosActivePlanViewModel
         // Only items whose original has to be declared manually get a row. The rows are built
         // once, so later changes to plan items do not add or remove rows.
         Declarations = new ObservableCollection<BiosDeclarationRow>(
-            plan.Items.Where(i => i.OriginalStatus == BiosOriginalStatus.DeclaredManually)
+            plan.Items.Where(i => i.OriginalStatus == BiosOriginalStatus.Declared)
                 .Select(i => new BiosDeclarationRow(i.EntryId, i.EntryName, i.Proposed)));
     }
 
@@ -449,7 +448,7 @@ public sealed class BiosActivePlanViewModel
     /// <summary>
     /// The short id takes the first 8 characters; a PlanId shorter than 8 characters throws here.
     /// </summary>
-    public string Title => $"Plan {Plan.PlanId[..8]} · {(Plan.Route == BiosApplicationRoute.OemSupported ? "OEM interface" : "Firmware guide")}";
+    public string Title => $"Plan {Plan.PlanId[..8]} · {(Plan.Route == BiosApplicationRoute.OemDocumented ? "OEM interface" : "Firmware guide")}";
     public string State => BiosPlanStateMachine.Describe(Plan.State);
     public string StateKey => Plan.State.ToString();
     public string Items => string.Join(Environment.NewLine, Plan.Items.Select(i =>
@@ -458,23 +457,23 @@ public sealed class BiosActivePlanViewModel
     /// Shows an empty string when the history has no entries.
     /// </summary>
     public string LastReason => Plan.History.LastOrDefault()?.Reason ?? "";
-    public bool CanDeclareDone => Plan.State == BiosPlanState.NeedsChange;
-    public bool CanVerify => Plan.State is BiosPlanState.AcceptedPendingReboot
-        or BiosPlanState.PartiallyReflected or BiosPlanState.UpdateState;
+    public bool CanDeclareDone => Plan.State == BiosPlanState.GuidedPending;
+    public bool CanVerify => Plan.State is BiosPlanState.PendingReboot
+        or BiosPlanState.UnknownOutcome or BiosPlanState.RecoveryGuided;
     /// <summary>
     /// Reconciling needs an OEM interface to read back from, so it is offered only on that route
     /// while the plan waits for a reboot.
     /// </summary>
-    public bool CanReconcile => Plan.State == BiosPlanState.AcceptedPendingReboot && Plan.Route == BiosApplicationRoute.OemSupported;
-    public bool CanRecover => Plan.State is BiosPlanState.NeedsChange or BiosPlanState.CheckingAvailability
-        or BiosPlanState.DeterminingProposedChanges or BiosPlanState.RecoveryGuideOpened
-        or BiosPlanState.NonSticky or BiosPlanState.RecoveryRequired
-        or BiosPlanState.IntegrityFailed;
+    public bool CanReconcile => Plan.State == BiosPlanState.PendingReboot && Plan.Route == BiosApplicationRoute.OemDocumented;
+    public bool CanRecover => Plan.State is BiosPlanState.GuidedPending or BiosPlanState.Partial
+        or BiosPlanState.UnknownOutcome or BiosPlanState.RecoveryGuided
+        or BiosPlanState.DriftDetected or BiosPlanState.RecoveryRequired
+        or BiosPlanState.Failed;
     /// <summary>
     /// Cancel availability follows the state machine rather than a fixed list, unlike CanVerify and
     /// CanRecover.
     /// </summary>
-    public bool CanCancel => BiosPlanStateMachine.CanTransition(Plan.State, BiosPlanState.Cancelled);
+    public bool CanCancel => BiosPlanStateMachine.CanTransition(Plan.State, BiosPlanState.CancelledBeforeWrite);
     public bool IsClosed => BiosPlanStateMachine.IsTerminal(Plan.State);
 
     /// <summary>The before/after form for every <c>Declared</c> item, with its seen original input
@@ -484,13 +483,13 @@ public sealed class BiosActivePlanViewModel
     private static string OutcomeText(BiosPlannedChange item) => item.Outcome switch
     {
         BiosItemOutcome.NotAttempted => "not applied",
-        BiosItemOutcome.FirmwareAccepted => "accepted, pending reboot",
-        BiosItemOutcome.FirmwareRejected => "rejected by firmware",
-        BiosItemOutcome.UserReportedChanged => "declared by you",
-        BiosItemOutcome.Verified => "verified after reboot",
+        BiosItemOutcome.StagedAccepted => "accepted, pending reboot",
+        BiosItemOutcome.StagedRejected => "rejected by firmware",
+        BiosItemOutcome.UserDeclaredDone => "declared by you",
+        BiosItemOutcome.VerifiedEqual => "verified after reboot",
         BiosItemOutcome.VerifiedDifferent => $"reads {item.LastVerified?.DisplayText ?? "something else"} after reboot",
-        BiosItemOutcome.UnreportedFailure => "outcome unknown",
-        BiosItemOutcome.RevertedLocally => "restored and verified",
+        BiosItemOutcome.OutcomeUnknown => "outcome unknown",
+        BiosItemOutcome.Restored => "restored and verified",
         _ => "restore not verified",
     };
 }

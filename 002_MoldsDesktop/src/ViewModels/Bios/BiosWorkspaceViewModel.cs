@@ -74,18 +74,18 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
         EvidenceFilters =
         [
             new BiosFilterOption<BiosRecommendation?>("Any evidence", null),
-            new BiosFilterOption<BiosRecommendation?>("Conditional options", BiosRecommendation.ConditionallyPreferred),
+            new BiosFilterOption<BiosRecommendation?>("Conditional options", BiosRecommendation.ConditionalOption),
             new BiosFilterOption<BiosRecommendation?>("Informational", BiosRecommendation.Informational),
             new BiosFilterOption<BiosRecommendation?>("Not recommended", BiosRecommendation.NotRecommended),
-            new BiosFilterOption<BiosRecommendation?>("Insufficient evidence", BiosRecommendation.Unknown)
+            new BiosFilterOption<BiosRecommendation?>("Insufficient evidence", BiosRecommendation.InsufficientEvidence)
         ];
         _selectedEvidence = EvidenceFilters[0];
         RouteFilters =
         [
             new BiosFilterOption<BiosApplicationRoute?>("Any route", null),
-            new BiosFilterOption<BiosApplicationRoute?>("Firmware guide", BiosApplicationRoute.FirmwareGuide),
-            new BiosFilterOption<BiosApplicationRoute?>("OEM interface", BiosApplicationRoute.OemInterface),
-            new BiosFilterOption<BiosApplicationRoute?>("Information only", BiosApplicationRoute.InformationOnly)
+            new BiosFilterOption<BiosApplicationRoute?>("Firmware guide", BiosApplicationRoute.GuideUefi),
+            new BiosFilterOption<BiosApplicationRoute?>("OEM interface", BiosApplicationRoute.OemDocumented),
+            new BiosFilterOption<BiosApplicationRoute?>("Information only", BiosApplicationRoute.InformationalOnly)
         ];
         _selectedRoute = RouteFilters[0];
         // Requires at least two scenarios; the second one is the initial selection.
@@ -353,7 +353,7 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
                     var scenario = SelectedScenario.Id;
                     // Provider work runs off the UI thread. The catalog is copied to a local first
                     // so the closure does not read the field later.
-                    _coordinator = await Task.Run(() => DesktopBiosServices.CreatePreviewCoordinatorAsync(catalog!, scenario));
+                    _coordinator = await Task.Run(() => DesktopBiosServices.CreatePreviewCoordinatorAsync(catalog!, scenario, CancellationToken.None));
                     _coordinatorScenario = scenario;
                     _guideDraft = null;
                     _oemDraft = null;
@@ -367,7 +367,7 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
             // Captured locally so a coordinator swapped by a later reload does not affect this
             // refresh.
             var coordinator = _coordinator!;
-            _snapshot = await Task.Run(() => coordinator.RefreshAsync(force));
+            _snapshot = await Task.Run(() => coordinator.RefreshAsync(force, CancellationToken.None));
             var bindingHash = _snapshot.Context.BindingHash();
             // A draft is tied to the machine identity it was created for. If the binding hash
             // changed after a refresh, the draft is dropped so changes planned for one board or
@@ -467,14 +467,14 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
         var owner = snapshot?.Plans.LastOrDefault(p => p.Items.Any(i => i.EntryId == card.Id) && !BiosPlanStateMachine.IsTerminal(p.State));
         var item = owner?.Items.First(i => i.EntryId == card.Id);
         // A pending value is shown only for a declared item whose plan is waiting for a reboot.
-        card.PendingText = item is { Outcome: BiosItemOutcome.Declared, State: BiosPlanState.PendingReboot }
+        card.PendingText = item is { Outcome: BiosItemOutcome.UserDeclaredDone } && owner?.State == BiosPlanState.PendingReboot
             ? item.Proposed + " (pending reboot)"
             : "—";
-        card.EffectiveText = item is { Outcome: BiosItemOutcome.Verified }
+        card.EffectiveText = item is { Outcome: BiosItemOutcome.VerifiedEqual }
             ? item.Proposed + " (verified)"
-            : item is { Outcome: BiosItemOutcome.Drifted }
+            : item is { Outcome: BiosItemOutcome.VerifiedDifferent }
                 ? (item.LastVerified?.DisplayText ?? "different") + " (not as planned)"
-                : item is { Outcome: BiosItemOutcome.Declared or BiosItemOutcome.Attempted }
+                : item is { Outcome: BiosItemOutcome.UserDeclaredDone or BiosItemOutcome.OutcomeUnknown }
                     ? item.Proposed + " (declared, not readable)"
                     : "—";
         card.IsInPlan = (_guideDraft?.Items.Any(i => i.EntryId == card.Id) == true)
@@ -485,7 +485,7 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
             ? "Explained only; not planned."
             : !card.IsApplicable
                 ? card.ApplicabilityText
-                : card.Availability.Capability.State == BiosCapabilityState.NotDocumented
+                : card.Availability.Capability.State == BiosCapabilityState.Unavailable
                     ? card.CapabilityReason
                     : snapshot is null
                         ? "Waiting for the firmware identity."
@@ -535,10 +535,10 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
         // Only a DocumentedSupported capability goes through the OEM interface; everything else
         // uses the firmware guide. Each route keeps its own draft, so one card lands in exactly
         // one of the two.
-        var route = card.Availability.Capability.State == BiosCapabilityState.DocumentedSupported
-            ? BiosApplicationRoute.OemInterface
-            : BiosApplicationRoute.FirmwareGuide;
-        var draft = route == BiosApplicationRoute.OemInterface
+        var route = card.Availability.Capability.State == BiosCapabilityState.OemSupported
+            ? BiosApplicationRoute.OemDocumented
+            : BiosApplicationRoute.GuideUefi;
+        var draft = route == BiosApplicationRoute.OemDocumented
             ? _oemDraft ?? _coordinator.CreateDraft(route, _snapshot.Context, card.Availability.Capability.ProviderId)
             : _guideDraft ?? _coordinator.CreateDraft(route, _snapshot.Context);
         var (plan, decision) = _coordinator.TryAddChange(draft, new BiosChangeRequest
@@ -555,7 +555,7 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
             return;
         }
 
-        if (route == BiosApplicationRoute.OemInterface)
+        if (route == BiosApplicationRoute.OemDocumented)
         {
             _oemDraft = plan;
         }
@@ -609,12 +609,12 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
         // it came from.
         foreach (var item in _guideDraft?.Items ?? [])
         {
-            PlanItems.Add(new BiosPlanItemViewModel(item, BiosApplicationRoute.FirmwareGuide));
+            PlanItems.Add(new BiosPlanItemViewModel(item, BiosApplicationRoute.GuideUefi));
         }
 
         foreach (var item in _oemDraft?.Items ?? [])
         {
-            PlanItems.Add(new BiosPlanItemViewModel(item, BiosApplicationRoute.OemInterface));
+            PlanItems.Add(new BiosPlanItemViewModel(item, BiosApplicationRoute.OemDocumented));
         }
 
         foreach (var card in _allCards)
@@ -641,7 +641,7 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            var prepared = await Task.Run(() => coordinator.PrepareAsync(draft));
+            var prepared = await Task.Run(() => coordinator.PrepareAsync(draft, CancellationToken.None));
             if (!prepared.Succeeded)
             {
                 PlanMessage = prepared.Message + " " + string.Join(" ", prepared.Refusals.Select(r => r.Message + " " + r.AlternativeText));
@@ -650,14 +650,14 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
 
             // Authorization receives the review flag. Any add or remove resets that flag, so a
             // plan edited after review cannot be authorized without reviewing it again.
-            var authorized = await Task.Run(() => coordinator.AuthorizeAsync(prepared.Plan!, PlanReviewed));
+            var authorized = await Task.Run(() => coordinator.AuthorizeAsync(prepared.Plan!, PlanReviewed, CancellationToken.None));
             if (!authorized.Succeeded)
             {
                 PlanMessage = authorized.Message + " " + string.Join(" ", authorized.Refusals.Select(r => r.Message));
                 return;
             }
 
-            var (result, guide) = await Task.Run(() => coordinator.StartGuideAsync(authorized.Plan!));
+            var (result, guide) = await Task.Run(() => coordinator.StartGuideAsync(authorized.Plan!, CancellationToken.None));
             PlanMessage = result.Message;
             if (guide is not null)
             {
@@ -692,21 +692,21 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            var prepared = await Task.Run(() => coordinator.PrepareAsync(draft));
+            var prepared = await Task.Run(() => coordinator.PrepareAsync(draft, CancellationToken.None));
             if (!prepared.Succeeded)
             {
                 PlanMessage = prepared.Message;
                 return;
             }
 
-            var authorized = await Task.Run(() => coordinator.AuthorizeAsync(prepared.Plan!, PlanReviewed));
+            var authorized = await Task.Run(() => coordinator.AuthorizeAsync(prepared.Plan!, PlanReviewed, CancellationToken.None));
             if (!authorized.Succeeded)
             {
                 PlanMessage = authorized.Message;
                 return;
             }
 
-            var staged = await Task.Run(() => coordinator.StageAsync(authorized.Plan!));
+            var staged = await Task.Run(() => coordinator.StageAsync(authorized.Plan!, CancellationToken.None));
             PlanMessage = staged.Message;
             // Once staging has run, the OEM draft is cleared whatever message StageAsync returns.
             _oemDraft = null;
@@ -741,16 +741,16 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
                         .ToDictionary(d => d.EntryId, d => d.SeenOriginal, StringComparer.Ordinal);
                     // The boot id is null when no snapshot has been read yet.
                     var bootId = _snapshot?.Context.BootId;
-                    PlanMessage = (await Task.Run(() => coordinator.DeclareGuideDoneAsync(active.Plan, seen, bootId))).Message;
+                    PlanMessage = (await Task.Run(() => coordinator.DeclareGuideDoneAsync(active.Plan, seen, bootId!, CancellationToken.None))).Message;
                     break;
                 case PlanAction.Verify:
-                    PlanMessage = (await Task.Run(() => coordinator.VerifyAfterBootAsync(active.Plan))).Message;
+                    PlanMessage = (await Task.Run(() => coordinator.VerifyAfterBootAsync(active.Plan, CancellationToken.None))).Message;
                     break;
                 case PlanAction.Reconcile:
-                    PlanMessage = (await Task.Run(() => coordinator.ReconcileAsync(active.Plan))).Message;
+                    PlanMessage = (await Task.Run(() => coordinator.ReconcileAsync(active.Plan, CancellationToken.None))).Message;
                     break;
                 case PlanAction.Recover:
-                    var (recovery, recoveryGuide) = await Task.Run(() => coordinator.StartRecoveryGuideAsync(active.Plan));
+                    var (recovery, recoveryGuide) = await Task.Run(() => coordinator.StartRecoveryGuideAsync(active.Plan, CancellationToken.None));
                     PlanMessage = recovery.Message;
                     if (recoveryGuide is not null)
                     {
@@ -760,7 +760,7 @@ public sealed class BiosWorkspaceViewModel : ObservableObject
 
                     break;
                 case PlanAction.Cancel:
-                    PlanMessage = (await Task.Run(() => coordinator.CancelAsync(active.Plan))).Message;
+                    PlanMessage = (await Task.Run(() => coordinator.CancelAsync(active.Plan, CancellationToken.None))).Message;
                     break;
             }
         }
