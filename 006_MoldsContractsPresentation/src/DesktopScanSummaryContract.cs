@@ -26,6 +26,11 @@ public sealed partial record DesktopScanSummaryContract
     public bool IsElevated { get; init; }
 
     /// <summary>
+    /// A summary built before any scan carries no scan time, so only a scanned summary is complete.
+    /// </summary>
+    public bool IsScanComplete => LastScanUtc.HasValue;
+
+    /// <summary>
     /// Throws on the first broken rule, checked in order: negative counts, then any count above the
     /// total, then the partition rule.
     /// </summary>

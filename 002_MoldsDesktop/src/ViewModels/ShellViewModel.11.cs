@@ -261,7 +261,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private void QueueOnDemandRefreshForCurrentPage()
     {
-        if (SelectedNavigation?.Category == UiCategory.NvidiaProfiles)
+        if (SelectedNavigation?.Category == UiCategory.Nvidia)
         {
             _ = EnsureLiveNvidiaProfileCardStateAsync();
             _ = EnsureNvidiaCleanDriverFeedAsync();
@@ -272,41 +272,41 @@ public sealed partial class ShellViewModel : ObservableObject
             _ = EnsureDeferredPrivacyAuditsAsync();
         }
 
-        if (SelectedNavigation?.Category == UiCategory.TweaksBasicPerformanceWindows)
+        if (SelectedNavigation?.Category == UiCategory.Network)
         {
             _ = EnsureDeferredNetworkProcessStateAsync();
         }
 
-        if (SelectedNavigation?.Category == UiCategory.TweaksAdvancedPerformanceWindows)
+        if (SelectedNavigation?.Category == UiCategory.Advanced)
         {
             _ = EnsureDeferredAdvancedMMAgentAsync();
         }
 
-        if (SelectedNavigation?.Category == UiCategory.AppSuite)
+        if (SelectedNavigation?.Category == UiCategory.Apps)
         {
             _ = EnsureAppSuitePresenceAsync();
         }
 
-        // This can be reached from the same page visit as the call above. The non-blocking gate
-        // inside lets only one of them run.
-        if (SelectedNavigation?.Category == UiCategory.TweaksAdvancedPerformance)
+        // The Hardware page's memory section also shows the memory-agent rows. The non-blocking
+        // gate inside lets only one refresh run at a time.
+        if (SelectedNavigation?.Category == UiCategory.Hardware)
         {
             _ = EnsureDeferredAdvancedMMAgentAsync();
         }
 
-        // BiosUefi needs the detailed hardware inventory but not the storage inventory, which is
-        // why it is absent from the next check.
-        if (SelectedNavigation?.Category is UiCategory.DashboardOverview or UiCategory.Storage or UiCategory.TweaksAdvancedPerformance or UiCategory.Hardware or UiCategory.BiosUefi)
+        // Bios needs the detailed hardware inventory but not the storage inventory, which is why it
+        // is absent from the next check.
+        if (SelectedNavigation?.Category is UiCategory.Home or UiCategory.Hardware or UiCategory.Bios)
         {
             _ = EnsureDetailedHardwareInventoryAsync();
         }
 
-        if (SelectedNavigation?.Category is UiCategory.DashboardOverview or UiCategory.Storage or UiCategory.TweaksAdvancedPerformance or UiCategory.Hardware)
+        if (SelectedNavigation?.Category is UiCategory.Home or UiCategory.Hardware)
         {
             _ = EnsureStorageInventoryDetectionAsync();
         }
 
-        if (SelectedNavigation?.Category == UiCategory.TweaksAdvancedPerformance && SelectedProductAreaSection?.Section == ProductAreaSection.Advanced)
+        if (SelectedNavigation?.Category == UiCategory.Hardware && SelectedProductAreaSection?.Section == ProductAreaSection.HardwarePeripherals)
         {
             _ = EnsurePeripheralInventoryAsync();
         }
@@ -379,7 +379,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     && _cardsById.TryGetValue(tweak.Metadata.Id, out var card)
                     && !card.IsDetectionFresh,
                 "Refreshing privacy diagnostics",
-                concurrencyLimit: 2,
+                maxParallelism: 2,
                 GetStartupDetectionConcurrencyKey,
                 () => IsCurrentPage(UiCategory.Cleanup),
                 new Dictionary<string, string>(StringComparer.Ordinal)
@@ -455,7 +455,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     "privacy.infrastructure-audit",
                     StringComparison.OrdinalIgnoreCase),
                 "Completing privacy infrastructure deep audit",
-                concurrencyLimit: 1,
+                maxParallelism: 1,
                 GetStartupDetectionConcurrencyKey,
                 () => IsCurrentPage(UiCategory.Cleanup),
                 new Dictionary<string, string>(StringComparer.Ordinal)
@@ -527,9 +527,9 @@ public sealed partial class ShellViewModel : ObservableObject
                     && _cardsById.TryGetValue(tweak.Metadata.Id, out var card)
                     && !card.IsDetectionFresh,
                 "Refreshing Network state",
-                concurrencyLimit: 3,
-                concurrencyKey: GetStartupDetectionConcurrencyKey,
-                isStillCurrentPage: () => IsCurrentPage(UiCategory.TweaksBasicPerformanceWindows));
+                maxParallelism: 3,
+                concurrencyKeySelector: GetStartupDetectionConcurrencyKey,
+                shouldPublishProgress: () => IsCurrentPage(UiCategory.Network));
         }
         catch (Exception ex)
         {
@@ -552,7 +552,7 @@ public sealed partial class ShellViewModel : ObservableObject
                         ["SharedNetworkSnapshotAndResolution"] = watch.ElapsedMilliseconds
                     },
                 diagnostics);
-            RestoreOnDemandScanStatusIfCurrent(UiCategory.TweaksBasicPerformanceWindows);
+            RestoreOnDemandScanStatusIfCurrent(UiCategory.Network);
             _networkDetectionGate.Release();
         }
     }
@@ -596,9 +596,9 @@ public sealed partial class ShellViewModel : ObservableObject
                     && _cardsById.TryGetValue(tweak.Metadata.Id, out var card)
                     && !card.IsDetectionFresh,
                 "Refreshing Advanced memory state",
-                concurrencyLimit: 1,
-                concurrencyKey: GetStartupDetectionConcurrencyKey,
-                isStillCurrentPage: () => IsCurrentPage(UiCategory.TweaksAdvancedPerformanceWindows));
+                maxParallelism: 1,
+                concurrencyKeySelector: GetStartupDetectionConcurrencyKey,
+                shouldPublishProgress: () => IsCurrentPage(UiCategory.Advanced));
         }
         catch (Exception ex)
         {
@@ -619,7 +619,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     ["SharedMMAgentSnapshotAndResolution"] = watch.ElapsedMilliseconds
                 },
                 diagnostics);
-            RestoreOnDemandScanStatusIfCurrent(UiCategory.TweaksAdvancedPerformanceWindows);
+            RestoreOnDemandScanStatusIfCurrent(UiCategory.Advanced);
             _advancedMemoryDetectionGate.Release();
         }
     }
@@ -662,14 +662,9 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private DetailedInventoryRequirement GetCurrentDetailedInventoryRequirement()
     {
-        if (SelectedNavigation?.Category == UiCategory.BiosUefi)
+        if (SelectedNavigation?.Category == UiCategory.Bios)
         {
             return DetailedInventoryRequirement.Firmware;
-        }
-
-        if (SelectedNavigation?.Category == UiCategory.Storage)
-        {
-            return DetailedInventoryRequirement.Storage;
         }
 
         if (IsDashboardPage)
@@ -677,14 +672,15 @@ public sealed partial class ShellViewModel : ObservableObject
             return DetailedInventoryRequirement.Overview;
         }
 
-        // Outside the advanced-performance page, only the BIOS, Storage and dashboard pages need
-        // detailed inventory.
-        return SelectedNavigation?.Category != UiCategory.TweaksAdvancedPerformance
+        // Outside the Hardware page, only the BIOS and dashboard pages need detailed inventory; on
+        // it, the processor and memory sections need the SMART/system inventory and the storage
+        // section the storage inventory.
+        return SelectedNavigation?.Category != UiCategory.Hardware
             ? DetailedInventoryRequirement.None
             : SelectedProductAreaSection?.Section switch
             {
-                ProductAreaSection.Smart or ProductAreaSection.Secure => DetailedInventoryRequirement.SmartSystem,
-                ProductAreaSection.Drives => DetailedInventoryRequirement.Storage,
+                ProductAreaSection.HardwareCpu or ProductAreaSection.HardwareMemory => DetailedInventoryRequirement.SmartSystem,
+                ProductAreaSection.HardwareStorage => DetailedInventoryRequirement.Storage,
                 _ => DetailedInventoryRequirement.None
             };
     }
@@ -704,14 +700,12 @@ public sealed partial class ShellViewModel : ObservableObject
         };
 
     /// <summary>
-    /// Any page not listed maps to the advanced-performance category.
+    /// Any page not listed maps to the Hardware category.
     /// </summary>
     private UiCategory ResolveDetailedInventoryStatusCategory() => SelectedNavigation?.Category switch
     {
-        UiCategory.DashboardOverview => UiCategory.DashboardOverview,
-        UiCategory.Storage => UiCategory.Storage,
-        UiCategory.Hardware => UiCategory.Hardware,
-        UiCategory.BiosUefi => UiCategory.BiosUefi,
-        _ => UiCategory.TweaksAdvancedPerformance
+        UiCategory.Home => UiCategory.Home,
+        UiCategory.Bios => UiCategory.Bios,
+        _ => UiCategory.Hardware
     };
 }

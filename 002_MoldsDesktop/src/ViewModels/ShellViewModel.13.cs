@@ -1,12 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using System.Windows;
-using Molds.Application.Navigation;
-using Molds.Application.Services;
-using Molds.Application.Tweaks;
-using Molds.Contracts.Models;
 using Molds.Desktop.Services;
-using Molds.Desktop.Theming;
 
 namespace Molds.Desktop.ViewModels;
 

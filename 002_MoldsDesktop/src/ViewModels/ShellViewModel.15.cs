@@ -1,25 +1,15 @@
 using Molds.Application.Experiments.Network;
 using Molds.Application.Presentation;
-using Molds.Application.SupportReceipts;
-using Molds.Application.Updates;
-using Molds.Contracts.GameMode;
 using Molds.Contracts.Presentation;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Execution;
 using Molds.Core.Recovery;
-using Molds.Core.Tweaks;
 using Molds.Desktop.Controls;
 using Molds.Desktop.Services;
-using Molds.Desktop.Services.GameMode;
-using Molds.Desktop.Services.Network;
-using Molds.Desktop.Services.Privacy;
-using Molds.Desktop.Services.SupportReceipts;
-using Molds.Desktop.Services.Updates;
 using Molds.Desktop.Views;
 using Molds.Platform.Windows.Power;
 using Molds.Platform.Windows.Recovery;
-using Molds.Platform.Windows.Shell;
 
 namespace Molds.Desktop.ViewModels;
 
@@ -64,7 +54,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
                 // An ordinal prefix match on the message text separates a skipped restore from an
                 // exact one. A change of wording in that message changes this label.
-                return restore.Status == RestoreStatus.RestoredPreviousState
+                return restore.Status == RestoreStatus.Succeeded
                     ? restore.Message.StartsWith("Restore skipped", StringComparison.Ordinal)
                         ? "Restore skipped · external change preserved"
                         : "Exact previous state restored"
@@ -73,11 +63,11 @@ public sealed partial class ShellViewModel : ObservableObject
 
             return _latestGeneralTransactionReport?.Status switch
             {
-                TransactionStatus.Applied => "Applied and verified",
-                TransactionStatus.NoChangeRequired => "No change required",
-                TransactionStatus.Failed or TransactionStatus.RolledBack => "Failed · original state restored",
-                TransactionStatus.RecoveryRequired => "Recovery required",
-                TransactionStatus.BlockedAdministratorRequired or TransactionStatus.BlockedBoundary => "Blocked before mutation",
+                TransactionStatus.Succeeded => "Applied and verified",
+                TransactionStatus.NoChangesRequired => "No change required",
+                TransactionStatus.FailedAndRolledBack or TransactionStatus.CancelledAndRolledBack => "Failed · original state restored",
+                TransactionStatus.RollbackIncomplete => "Recovery required",
+                TransactionStatus.Rejected or TransactionStatus.FailedBeforeMutation => "Blocked before mutation",
                 _ => "No General transaction"
             };
         }
@@ -133,18 +123,18 @@ public sealed partial class ShellViewModel : ObservableObject
         SmbClientCacheWorkflow?.RequiresRecoveryReview == true
         || QosNetworkControlStoredMappingsWorkflow?.RequiresRecoveryReview == true
         || GeneralSafeActionHistory.Any(item => item.Record.State == GeneralSafeActionHistoryState.RecoveryRequired)
-        || (_latestGeneralRestoreReport?.Status == RestoreStatus.Blocked
+        || (_latestGeneralRestoreReport?.Status == RestoreStatus.Failed
             && !GeneralSafeActionPolicy.IsRetryableNoWriteRestoreBlock(_latestGeneralRestoreReport))
-        || ((_latestGeneralTransactionReport?.Status == TransactionStatus.RecoveryRequired)
-            && _latestGeneralRestoreReport?.Status != RestoreStatus.RestoredPreviousState);
+        || ((_latestGeneralTransactionReport?.Status == TransactionStatus.RollbackIncomplete)
+            && _latestGeneralRestoreReport?.Status != RestoreStatus.Succeeded);
 
     /// <summary>
     /// Same rule as above but limited to this session's reports. Workflows and stored history are
     /// not counted.
     /// </summary>
     public bool HasGeneralRecoveryFromThisSession =>
-        _latestGeneralRestoreReport?.Status == RestoreStatus.Blocked && !GeneralSafeActionPolicy.IsRetryableNoWriteRestoreBlock(_latestGeneralRestoreReport)
-        || (_latestGeneralTransactionReport?.Status == TransactionStatus.RecoveryRequired && _latestGeneralRestoreReport?.Status != RestoreStatus.RestoredPreviousState);
+        _latestGeneralRestoreReport?.Status == RestoreStatus.Failed && !GeneralSafeActionPolicy.IsRetryableNoWriteRestoreBlock(_latestGeneralRestoreReport)
+        || (_latestGeneralTransactionReport?.Status == TransactionStatus.RollbackIncomplete && _latestGeneralRestoreReport?.Status != RestoreStatus.Succeeded);
 
     public bool CanRestoreLatestGeneralTransaction => FindLatestGeneralRestoreCandidate() is { } item && CanRestoreGeneralHistoryItem(item);
 
@@ -182,13 +172,13 @@ public sealed partial class ShellViewModel : ObservableObject
         RequestCardActionCommand = new RelayCommand(RequestCardAction);
         // The confirm task is discarded, so its failures are not seen by the command.
         ConfirmGeneralActionCommand = new RelayCommand(_ => _ = ConfirmPendingGeneralActionAsync(), _ => CanConfirmPendingGeneralAction);
-        CancelGeneralActionCommand = new RelayCommand(_ => ClearPendingGeneralAction(restoreFocus: true), _ => IsGeneralActionConfirmationOpen && !IsGeneralActionBusy);
+        CancelGeneralActionCommand = new RelayCommand(_ => ClearPendingGeneralAction(clearOverlay: true), _ => IsGeneralActionConfirmationOpen && !IsGeneralActionBusy);
         RestoreLatestGeneralTransactionCommand = new RelayCommand(_ => _ = RequestGeneralRestoreAsync(null), _ => CanRestoreLatestGeneralTransaction);
         RestoreGeneralHistoryTransactionCommand = new RelayCommand(
             parameter => RequestGeneralRestoreAsync(parameter as GeneralSafeActionHistoryItemViewModel),
             parameter => parameter is GeneralSafeActionHistoryItemViewModel item && CanRestoreGeneralHistoryItem(item));
         ConfirmGeneralRestoreCommand = new RelayCommand(_ => _ = RestorePendingGeneralTransactionAsync(), _ => IsGeneralRestoreConfirmationOpen && !IsGeneralActionBusy);
-        CancelGeneralRestoreCommand = new RelayCommand(_ => ClearPendingGeneralRestore(restoreFocus: true), _ => IsGeneralRestoreConfirmationOpen && !IsGeneralActionBusy);
+        CancelGeneralRestoreCommand = new RelayCommand(_ => ClearPendingGeneralRestore(clearOverlay: true), _ => IsGeneralRestoreConfirmationOpen && !IsGeneralActionBusy);
         RestartExplorerForGeneralActionCommand = new RelayCommand(_ => RestartExplorerForGeneralAction(), _ => CanRestartExplorerForGeneralAction);
         InitializeApplicationOptimizationLevelCommands();
         InitializeSupportReceiptExport();
@@ -249,12 +239,12 @@ public sealed partial class ShellViewModel : ObservableObject
             return false;
         }
 
-        // An unknown filter value shows everything. "Restored" also counts entries reset to the
-        // Windows default.
+        // An unknown filter value shows everything. "Restored" also counts restores that kept a
+        // newer change made outside MOLDS.
         return SelectedGeneralRestoreFilter.Value switch
         {
             "restorable" => item.CanRestore,
-            "restored" => item.Record.State is GeneralSafeActionHistoryState.RestoredPreviousState or GeneralSafeActionHistoryState.ResetToWindowsDefault,
+            "restored" => item.Record.State is GeneralSafeActionHistoryState.Restored or GeneralSafeActionHistoryState.ExternalChangePreserved,
             "attention" => item.NeedsAttention,
             _ => true
         };
@@ -483,8 +473,8 @@ public sealed partial class ShellViewModel : ObservableObject
             return null;
         }
 
-        var restoreNotice = SwitchOutcomeNotices.ForRestore(restore, turningOn: true);
-        var transactionNotice = SwitchOutcomeNotices.ForTransaction(transaction, turningOn: true);
+        var restoreNotice = SwitchOutcomeNotices.ForRestore(restore);
+        var transactionNotice = SwitchOutcomeNotices.ForTransaction(transaction);
         // The switch reached its target but another surface reported it. Only the two transaction
         // outcomes that still need History are repeated on the row.
         if (card.ToggleIsOn == targetIsOn)
@@ -541,8 +531,6 @@ public sealed partial class ShellViewModel : ObservableObject
         && card.IsDetectionFresh
         && CanRestoreGeneralHistoryItem(openReceipt);
 
-    private enum OpenReceiptKind { Original, WindowsDefaultReset, Unreadable }
-
     /// <summary>
     /// Unreadable covers a record with no backup and any load or verify failure. Cancellation is
     /// not caught and reaches the caller.
@@ -557,7 +545,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
         try
         {
-            return ExternalResetCatalog.IsResetBackup(await _generalActionBackupStore!.LoadAndVerifyAsync(backup))
+            return ExternalResetCatalog.IsResetBackup(await _generalActionBackupStore!.LoadAndVerifyAsync(backup, CancellationToken.None))
                 ? OpenReceiptKind.WindowsDefaultReset
                 : OpenReceiptKind.Original;
         }
@@ -583,8 +571,9 @@ public sealed partial class ShellViewModel : ObservableObject
                 && record.Result.Backup is not null
                 && record.Transaction.OriginalOwnerTransactionId is null
                 && string.Equals(record.Result.TweakId, candidate.Metadata.Id, StringComparison.OrdinalIgnoreCase)
-                && (record.State == GeneralSafeActionHistoryState.RestorableExactPreviousState
-                    || record.State is GeneralSafeActionHistoryState.Reapplied or GeneralSafeActionHistoryState.RecoveryRequired))
+                && record.State is GeneralSafeActionHistoryState.Applied
+                    or GeneralSafeActionHistoryState.Reapplied
+                    or GeneralSafeActionHistoryState.RecoveryRequired)
             .OrderByDescending(record => record.Transaction.FinishedAtUtc)
             .FirstOrDefault();
 
@@ -621,7 +610,8 @@ public sealed partial class ShellViewModel : ObservableObject
         // An inline restore needs the card active by exact state, managed by its opposite, or
         // owning a receipt outside its edition. It also needs to be reversible and freshly
         // detected, with a receipt that can restore now.
-        return (card.State is TweakCardState.ActiveByExactState or TweakCardState.ManagedByOpposite
+        return (card.State is TweakCardState.Applied or TweakCardState.AlreadyOptimized
+                || card.HasOppositeOwnedRestorePoint
                 || card.HasOwnedReceiptOutsideEdition)
             && card.IsReversible
             && card.IsDetectionFresh

@@ -5,17 +5,9 @@ using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Threading;
 using Molds.Application;
-using Molds.Application.Operations;
-using Molds.Application.Operations.AvailabilityReporting;
-using Molds.Application.Experiments.Bios;
-using Molds.Application.Experiments.Direct;
-using Molds.Application.Experiments.Hardware;
 using Molds.Application.Experiments.Network;
-using Molds.Application.Experiments.Windows;
-using Molds.Application.Experiments.Session;
+using Molds.Application.Licensing;
 using Molds.Application.Presentation;
-using Molds.Application.Recovery;
-using Molds.Application.Reports;
 using Molds.Core;
 using Molds.Contracts.Presentation;
 using Molds.Core.Bios.Nvram;
@@ -23,13 +15,10 @@ using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Execution;
 using Molds.Core.Gpu;
-using Molds.Core.Hardware;
 using Molds.Core.Network;
 using Molds.Core.Recovery;
-using Molds.Core.System;
 using Molds.Desktop.Services;
 using Molds.Infrastructure;
-using Molds.Platform.Windows.Network;
 using Molds.Platform.Windows.Processes;
 using Molds.Platform.Windows.Recovery;
 
@@ -166,7 +155,7 @@ public sealed partial class ShellViewModel : ObservableObject
         ClearPendingGeneralAction();
         if (card is not null)
         {
-            await RunCardToggleTransitionAsync(card, updateState: false,
+            await RunCardToggleTransitionAsync(card, targetIsOn: false,
                 () => ResetExternalMoldsStateAsync(card, true));
         }
     }
@@ -256,7 +245,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 });
             _latestGeneralTransactionReport = report;
             _latestGeneralRestoreReport = null;
-            var reportPersisted = await PersistGeneralTransactionOrRestoreAsync(resetTweak, profile, report);
+            var reportPersisted = await PersistGeneralTransactionReportAsync(report, resetTweak, profile);
             // Persisting may replace the latest report with the stored form, so the outcome shown
             // is built from that form when it exists.
             report = _latestGeneralTransactionReport ?? report;
@@ -271,14 +260,14 @@ public sealed partial class ShellViewModel : ObservableObject
             // latest report is raised, because the stored history has not changed.
             if (reportPersisted)
             {
-                await LoadGeneralTransactionHistoryAsync();
+                await RefreshGeneralSafeActionHistoryAsync();
             }
             else
             {
                 RaiseLatestGeneralTransactionProperties();
             }
 
-            if (report.Status != TransactionStatus.Applied || !reportPersisted)
+            if (report.Status != TransactionStatus.Succeeded || !reportPersisted)
             {
                 IsExecutionOverlayOpen = true;
             }
@@ -296,7 +285,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 _executionOperationId,
                 card.DisplayTitle,
                 report,
-                persisted: false);
+                reportPersisted: false);
             IsExecutionOverlayOpen = true;
             RaiseLatestGeneralTransactionProperties();
         }
@@ -320,7 +309,7 @@ public sealed partial class ShellViewModel : ObservableObject
         ArgumentNullException.ThrowIfNull(card);
         // A new apply is offered only from Available or Review states. Every other state goes
         // through reset or restore paths.
-        return card.State is TweakCardState.Available or TweakCardState.Review &&
+        return card.State is TweakCardState.Available or TweakCardState.Recommended or TweakCardState.Optional &&
             CanReviewGeneralSafeAction(card);
     }
 
@@ -402,11 +391,11 @@ public sealed partial class ShellViewModel : ObservableObject
                 DateTimeOffset.UtcNow,
                 profile,
                 CreateGeneralActionProperties("desktop-general-direct-toggle"));
-            var detection = await tweak.DetectAsync(context);
+            var detection = await tweak.DetectAsync(context, CancellationToken.None);
             await RefreshGeneralCardAsync(tweak, detection);
             // A blocked application level is rolled back only when it is the current selection, so
             // a blocked card that was never selected keeps its selection state.
-            if (detection.Applicability == Applicability.BlockedByRequirements &&
+            if (detection.Applicability == Applicability.Blocked &&
                 IsApplicationOptimizationId(card.Id) &&
                 string.Equals(
                     _selectedApplicationOptimizationId,
@@ -421,7 +410,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
             // Only an Available detection moves on to confirmation. The refreshed card already
             // shows why any other result was not offered.
-            if (detection.Applicability != Applicability.Available)
+            if (detection.Applicability != Applicability.Applicable)
             {
                 return;
             }
@@ -495,7 +484,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // The licence check awaits user interaction. Afterwards the pending card and tweak are
         // compared by reference, and if another request replaced them while the prompt was open,
         // the apply stops.
-        if (_pendingGeneralActionCard is { RequiredTier: not EntitlementTier.Download } paidCard &&
+        if (_pendingGeneralActionCard is { RequiredTier: not MoldsTier.Free } paidCard &&
             !IsGeneralActionBusy)
         {
             var paidTweak = _pendingGeneralActionTweak;
@@ -517,7 +506,7 @@ public sealed partial class ShellViewModel : ObservableObject
             IsGeneralActionBusy ||
             (ShowsBrowserMemoryPresetChoice &&
              (!CanConfirmPendingGeneralAction ||
-              PendingBrowserChoice?.TweakId != tweak.Metadata.Id)) ||
+              PendingBrowserChoice?.Id != tweak.Metadata.Id)) ||
             (requireVisibleConfirmation && !IsGeneralActionConfirmationOpen))
         {
             return;
@@ -578,7 +567,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
             _latestGeneralTransactionReport = report;
             _latestGeneralRestoreReport = null;
-            var reportPersisted = await PersistGeneralTransactionOrRestoreAsync(tweak, profile, report);
+            var reportPersisted = await PersistGeneralTransactionReportAsync(report, tweak, profile);
             report = _latestGeneralTransactionReport ?? report;
             ExecutionExperience = _executionExperienceFactory.CreateGeneralSafeActionOutcome(
                 _executionOperationId,
@@ -587,12 +576,12 @@ public sealed partial class ShellViewModel : ObservableObject
                 reportPersisted);
             ConfigureExplorerRefreshPrompt(
                 tweak.Metadata.Id,
-                report.Status == TransactionStatus.Applied);
+                report.Status == TransactionStatus.Succeeded);
             await RefreshGeneralCardDetectionAsync(tweak);
 
             if (reportPersisted)
             {
-                await LoadGeneralTransactionHistoryAsync();
+                await RefreshGeneralSafeActionHistoryAsync();
             }
             else
             {
@@ -602,7 +591,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // A routine direct toggle succeeds silently.
             if (!requireVisibleConfirmation)
             {
-                if (report.Status != TransactionStatus.Applied || !reportPersisted)
+                if (report.Status != TransactionStatus.Succeeded || !reportPersisted)
                 {
                     IsExecutionOverlayOpen = true;
                 }
@@ -620,7 +609,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 _executionOperationId,
                 card.DisplayTitle,
                 report,
-                persisted: false);
+                reportPersisted: false);
             IsExecutionOverlayOpen = true;
             RaiseLatestGeneralTransactionProperties();
         }
@@ -629,7 +618,7 @@ public sealed partial class ShellViewModel : ObservableObject
             IsGeneralActionBusy = false;
             // The confirmation flag is left alone here because it was already closed before
             // execution began.
-            ClearPendingGeneralAction(clearConfirmation: false);
+            ClearPendingGeneralAction(clearOverlay: false);
             RaiseExecutionExperienceProperties();
         }
     }
@@ -662,10 +651,10 @@ public sealed partial class ShellViewModel : ObservableObject
                 CreateGeneralActionProperties("desktop-general-reset-preview"));
             var detection = await ExternalResetCatalog
                 .CreateResetTweak(current)
-                .DetectAsync(context);
+                .DetectAsync(context, CancellationToken.None);
             // The reset would change something only when its detection reports Available. Any
             // other applicability means the system already matches the default.
-            return detection.Applicability == Applicability.Available;
+            return detection.Applicability == Applicability.Applicable;
         }
         catch (Exception exception) when (
             exception is not OperationCanceledException)
@@ -698,16 +687,16 @@ public sealed partial class ShellViewModel : ObservableObject
             return null;
         }
 
-        // A closure receipt is written only for a Refused status. For other statuses the card is
+        // A closure receipt is written only for a Failed status. For other statuses the card is
         // still returned without writing a receipt.
-        if (outcome.Status == RestoreStatus.Refused)
+        if (outcome.Status == RestoreStatus.Failed)
         {
             var closure = HistoricalReceiptPolicy.CreateClosure(
                 outcome,
                 await IsEarlierVersionReceiptAsync(reference),
                 // Leaving a feature for MOLDS' normal default is an action the user
                 // asked for; the restore safety veto does not protect it.
-                preferMoldsDefault: !turningOn);
+                resetFollows: !turningOn);
             // The closure becomes the latest restore report only after it is persisted, so the
             // screen never shows a receipt that history lacks.
             if (!await TryPersistGeneralRestoreReportAsync(closure))
@@ -720,7 +709,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 _executionOperationId,
                 title,
                 closure);
-            await LoadGeneralTransactionHistoryAsync();
+            await RefreshGeneralSafeActionHistoryAsync();
         }
 
         return card;
@@ -730,7 +719,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         try
         {
-            var artifact = await _generalActionBackupStore.LoadAndVerifyAsync(reference);
+            var artifact = await _generalActionBackupStore.LoadAndVerifyAsync(reference, CancellationToken.None);
             return HistoricalReceiptPolicy.IsFromEarlierVersion(artifact);
         }
         catch (Exception exception) when (
@@ -781,8 +770,8 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private async Task<GeneralSafeActionHistorySnapshot> LoadGeneralHistorySnapshotAsync()
     {
-        var transactionsTask = _transactionReportStore.LoadAllAsync().AsTask();
-        var restoresTask = _restoreReportStore.LoadAllAsync().AsTask();
+        var transactionsTask = _transactionReportStore.LoadAllAsync(CancellationToken.None).AsTask();
+        var restoresTask = _restoreReportStore.LoadAllAsync(CancellationToken.None).AsTask();
         // A missing journal reader does not throw. It gives an Unavailable scan, which the planner
         // then judges like any other scan result.
         var journalTask = _generalHistoryJournalReader is null

@@ -7,25 +7,17 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using Molds.Application.Detection;
-using Molds.Application.Optimization;
 using Molds.Application.Presentation;
-using Molds.Core.Catalog;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Core.Gpu;
 using Molds.Core.Recovery;
 using Molds.Contracts.Presentation;
-using Molds.Infrastructure.Backup;
-using Molds.Infrastructure.Recovery;
 using Molds.Platform.Windows.Apps;
 using Molds.Platform.Windows.Detection;
-using Molds.Platform.Windows.Elevation;
 using Molds.Platform.Windows.Gpu;
-using Molds.Platform.Windows.Network;
 using Molds.Platform.Windows.Recovery;
 using Molds.Platform.Windows.Registry;
-using Molds.Platform.Windows.Transactions;
 
 namespace Molds.Desktop.ViewModels;
 
@@ -60,7 +52,8 @@ public sealed partial class ShellViewModel : ObservableObject
         var tweakId = tweak.Metadata.Id;
         var detection = ApplicationTransportPresenceObserver.Annotate(
             tweakId,
-            await tweak.DetectAsync(context));
+            await tweak.DetectAsync(context, CancellationToken.None),
+            CancellationToken.None);
         await RefreshGeneralCardAsync(tweak, detection);
     }
 
@@ -135,7 +128,7 @@ public sealed partial class ShellViewModel : ObservableObject
         return new()
         {
             TransactionId = Guid.NewGuid(),
-            Status = TransactionStatus.ApplyFailed,
+            Status = TransactionStatus.FailedBeforeMutation,
             StartedAtUtc = now,
             FinishedAtUtc = now,
             RestartRequired = false,
@@ -148,10 +141,10 @@ public sealed partial class ShellViewModel : ObservableObject
                 new()
                 {
                     TweakId = tweakId,
-                    Applicability = Applicability.BlockedByVersion,
-                    ApplyOutcome = StepOutcome.NotStarted,
-                    VerificationOutcome = StepOutcome.NotAttempted,
-                    RollbackOutcome = StepOutcome.NotAttempted,
+                    Applicability = Applicability.Blocked,
+                    ApplyOutcome = StepOutcome.Blocked,
+                    VerificationOutcome = StepOutcome.Skipped,
+                    RollbackOutcome = StepOutcome.Skipped,
                     Message = "The desktop action did not complete."
                 }
             ]
@@ -400,15 +393,13 @@ public sealed partial class ShellViewModel : ObservableObject
         || id.Equals("apps.chrome.disable-current-update-internal-service-startup", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// An updater record still owns its target while it can be restored, is pending, awaits
-    /// verification, or failed to restore.
+    /// An updater record still owns its target while it can be restored or while its ownership is
+    /// unresolved and needs recovery (an incomplete rollback or a failed restore).
     /// </summary>
     private static bool IsActiveGoogleUpdaterOwner(GeneralSafeActionHistoryRecord record)
     {
         return record.CanRestore
-            || record.State is GeneralSafeActionHistoryState.Pending
-                or GeneralSafeActionHistoryState.VerificationPending
-                or GeneralSafeActionHistoryState.RestoreFailed;
+            || record.State is GeneralSafeActionHistoryState.RecoveryRequired;
     }
 
     /// <summary>
@@ -526,11 +517,11 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     public bool IsGpuLabSelected =>
-        SelectedNavigation?.Category == UiCategory.HardwareGpuLab
-        && SelectedProductAreaSection?.Section == ProductAreaSection.GpuLab;
+        SelectedNavigation?.Category == UiCategory.Hardware
+        && SelectedProductAreaSection?.Section == ProductAreaSection.HardwareGpu;
 
     public bool IsFirstReleaseNvidiaProfilePageSelected =>
-        SelectedNavigation?.Category == UiCategory.NvidiaProfile;
+        SelectedNavigation?.Category == UiCategory.Nvidia;
     public bool IsRegularProductAreaSelected => !IsGpuLabSelected;
 
     public ListCollectionView GpuOptimizationCardsView { get; private set; } = null!;

@@ -3,16 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Windows.Input;
-using Molds.Application.Versioning;
-using Molds.Contracts.Asus;
-using Molds.Contracts.Configuration;
-using Molds.Contracts.Diagnostics;
-using Molds.Contracts.Diagnostics.Indexing;
-using Molds.Contracts.Personalization;
 using Molds.Contracts.Presentation;
-using Molds.Contracts.Reclaim;
-using Molds.Contracts.Remediation;
-using Molds.Desktop.Logging;
 using Molds.Desktop.Services;
 using Microsoft.Win32;
 using Molds.Platform.Windows;
@@ -315,19 +306,19 @@ public sealed partial class ShellViewModel
         // this view, not on the underlying collection.
         GpuOptimizationCardsView.GroupDescriptions.Add(new System.Windows.Data.PropertyGroupDescription(nameof(GpuOptimizationCardViewModel.AdamSectionLabel)));
         GpuOptimizationFilterOptions = [
-            new SelectionOptionViewModel("all", "All settings", symbol: "\uE8D4"),
-            new SelectionOptionViewModel("safe", "Recommended", symbol: "\uE8D4"),
-            new SelectionOptionViewModel("adaptive", "Optional", symbol: "\uE8D4"),
-            new SelectionOptionViewModel("diagnostic", "Diagnostics", symbol: "\uE8D4"),
-            new SelectionOptionViewModel("experimental", "Advanced", symbol: "\uE8D4"),
-            new SelectionOptionViewModel("critical", "Critical warnings", symbol: "\uE8D4"),
-            new SelectionOptionViewModel("active", "Optimized", symbol: "\uE8D4")
+            new SelectionOptionViewModel("all", "All settings", IconGlyph: "\uE8D4"),
+            new SelectionOptionViewModel("safe", "Recommended", IconGlyph: "\uE8D4"),
+            new SelectionOptionViewModel("adaptive", "Optional", IconGlyph: "\uE8D4"),
+            new SelectionOptionViewModel("diagnostic", "Diagnostics", IconGlyph: "\uE8D4"),
+            new SelectionOptionViewModel("experimental", "Advanced", IconGlyph: "\uE8D4"),
+            new SelectionOptionViewModel("critical", "Critical warnings", IconGlyph: "\uE8D4"),
+            new SelectionOptionViewModel("active", "Optimized", IconGlyph: "\uE8D4")
         ];
         GpuOptimizationSortOptions = [
-            new SelectionOptionViewModel("default", "Sort", symbol: "\uE8D4"),
-            new SelectionOptionViewModel("name", "Name A-Z", symbol: "\uE8D4"),
-            new SelectionOptionViewModel("risk", "Risk high-low", symbol: "\uE8D4"),
-            new SelectionOptionViewModel("class", "Class", symbol: "\uE8D4")
+            new SelectionOptionViewModel("default", "Sort", IconGlyph: "\uE8D4"),
+            new SelectionOptionViewModel("name", "Name A-Z", IconGlyph: "\uE8D4"),
+            new SelectionOptionViewModel("risk", "Risk high-low", IconGlyph: "\uE8D4"),
+            new SelectionOptionViewModel("class", "Class", IconGlyph: "\uE8D4")
         ];
         // The first entries, "all" and "default", are picked directly through the backing fields,
         // which raises no change notifications, before the first sort is applied.

@@ -10,36 +10,14 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Data;
-using Molds.Application.Commands;
-using Molds.Application.Diagnostics;
 using Molds.Application.Presentation;
-using Molds.Application.SystemActions;
-using Molds.Application.Tuning;
-using Molds.Contracts.Calibration;
-using Molds.Contracts.Diagnostics;
 using Molds.Contracts.Hardware;
-using Molds.Contracts.Lanes;
 using Molds.Contracts.Presentation;
-using Molds.Contracts.Process;
-using Molds.Contracts.Profile;
-using Molds.Contracts.Session;
-using Molds.Contracts.Telemetry;
 using Molds.Core.Gpu;
-using Molds.Core.Native;
 using Molds.Core.Power;
-using Molds.Core.Telemetry;
-using Molds.Desktop.Behaviors;
 using Molds.Desktop.Services;
-using Molds.Infrastructure.Gpu;
-using Molds.Infrastructure.Processes;
-using Molds.Infrastructure.System;
-using Molds.Infrastructure.Telemetry;
 using Molds.Platform.Windows.Gpu;
-using Molds.Platform.Windows.NotificationArea;
 using Molds.Platform.Windows.Processes;
-using Molds.Platform.Windows.Profiles;
-using Molds.Platform.Windows.Telemetry;
-using Molds.Platform.Windows.Uxtu;
 
 namespace Molds.Desktop.ViewModels;
 
@@ -112,11 +90,11 @@ public sealed partial class ShellViewModel : ObservableObject
         // shows every card that passed the visibility and search checks.
         return (SelectedGpuOptimizationFilter.Value) switch
         {
-            "safe" => card.Classification == GpuOptimizationClassification.Safe,
+            "safe" => card.Classification == GpuOptimizationClassification.SafeAction,
             "adaptive" => card.Classification == GpuOptimizationClassification.Adaptive,
             "diagnostic" => card.Classification == GpuOptimizationClassification.Diagnostic,
-            "experimental" => card.Classification == GpuOptimizationClassification.Experimental,
-            "critical" => card.Classification == GpuOptimizationClassification.Critical,
+            "experimental" => card.Classification == GpuOptimizationClassification.ExperimentalLab,
+            "critical" => card.Classification == GpuOptimizationClassification.CriticalWarning,
             "active" => card.IsEnabled,
             _ => true
         };
@@ -334,7 +312,7 @@ public sealed partial class ShellViewModel : ObservableObject
             GpuOptimizationActionKind.WindowsGraphicsSettings => "windows-graphics",
             GpuOptimizationActionKind.NvidiaProfileInspector => "profile-inspector",
             GpuOptimizationActionKind.AsusGpuMode => "asus-gpu-mode",
-            GpuOptimizationActionKind.NvidiaReflex => "nvidia-reflex",
+            GpuOptimizationActionKind.NvidiaReflexGuide => "nvidia-reflex",
             _ => null
         };
 

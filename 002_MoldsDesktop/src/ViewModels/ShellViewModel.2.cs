@@ -7,31 +7,11 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
-using Molds.Application.Execution;
 using Molds.Application.Presentation;
-using Molds.Application.Presentation.Safety;
-using Molds.Application.Security;
 using Molds.Application.Licensing;
-using Molds.Application.History;
 using Molds.Application.Storage;
-using Molds.Application.Support;
-using Molds.Application.Tweaks.Security;
-using Molds.Desktop.Infrastructure;
-using Molds.Desktop.Models;
-using Molds.Diagnostics.Performance.Benchmarks;
-using Molds.Diagnostics.Performance.Benchmarks.Satellite;
-using Molds.Desktop.Support;
-using Molds.Gaming.Capture.Obs;
-using Molds.Contracts.Security;
-using Molds.Contracts.Application;
 using Molds.Core.Contracts;
-using Molds.Gaming.Mode;
-using Molds.Gaming.Advisor;
-using Molds.Gaming.Bindings;
-using Molds.Gaming.Relay;
 using Molds.Platform.Windows.Security;
-using Molds.Infrastructure.Support;
-using Molds.Platform.Windows.Hardware;
 using Molds.Platform.Windows.Apps;
 
 namespace Molds.Desktop.ViewModels;
@@ -355,7 +335,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private static bool IsApplicationOptimizationId(string? id) =>
         !string.IsNullOrWhiteSpace(id) &&
-        ApplicationOptimizationIds.Contains(id);
+        WindowsApplicationOptimizationCatalog.IsApplicationOptimizationId(id);
 
     /// <summary>
     /// Admits only the explicit option. The OBS preview is never the first
@@ -576,9 +556,8 @@ public sealed partial class ShellViewModel : ObservableObject
             foreach (TweakCardViewModel member in suite.Members)
             {
                 AppSuiteMemberState state = AppSuiteMembers.StateOf(member);
-                bool configurable = state is AppSuiteMemberState.Applicable
-                    or AppSuiteMemberState.Active
-                    or AppSuiteMemberState.Offered;
+                bool configurable = state is AppSuiteMemberState.Pending
+                    or AppSuiteMemberState.Active;
                 // The order is deliberate. Add runs only for configurable members and returns
                 // false for a repeat, so a shared Active card counts toward changed only the first
                 // time it is seen.

@@ -26,7 +26,7 @@ public sealed partial class ShellViewModel : ObservableObject
            && topology.PerformanceCoreCount is null && topology.EfficiencyCoreCount is null;
 
     public IReadOnlyList<OverviewSpecRowContract> OverviewSpecRows
-        => [.. SystemOverview.SpecRows.Select(PresentSpecRow)];
+        => [.. SystemOverview.SpecRows.Select(WithOverviewPowerPlan)];
 
     public bool HasOverviewSpecRows => SystemOverview.SpecRows.Count > 0;
 
@@ -107,9 +107,9 @@ public sealed partial class ShellViewModel : ObservableObject
         // every section is shown.
         var section = key switch
         {
-            "storage" => ProductAreaSection.Storage,
-            "peripherals" => ProductAreaSection.Peripherals,
-            _ => ProductAreaSection.Memory,
+            "storage" => ProductAreaSection.HardwareStorage,
+            "peripherals" => ProductAreaSection.HardwarePeripherals,
+            _ => ProductAreaSection.HardwareMemory,
         };
 
         var target = CurrentProductAreaSections.FirstOrDefault(candidate => candidate.Section == section);
@@ -138,7 +138,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private bool ShowsAllMemoryStorageSections => ShowsMemoryStorageSubAreas && _memoryStorageSubArea == "all";
 
     private static bool IsMemoryStorageSection(ProductAreaSection? section)
-        => section is ProductAreaSection.Memory or ProductAreaSection.Peripherals or ProductAreaSection.Storage;
+        => section is ProductAreaSection.HardwareMemory or ProductAreaSection.HardwarePeripherals or ProductAreaSection.HardwareStorage;
 
     private bool IsGpuInventoryKnown => SystemOverview.IsDetected;
 
@@ -162,7 +162,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public string? CurrentAbsentGpuVendor
         => SelectedNavigation?.Category switch
         {
-            UiCategory.Amd when !IsAmdGpuPresent => VendorAmd,
+            UiCategory.Radeon when !IsAmdGpuPresent => VendorAmd,
             UiCategory.Nvidia when !IsNvidiaGpuPresent => VendorNvidia,
             UiCategory.Hardware when CurrentHardwareView == HardwareView.Intel && !IsIntelGpuPresent => VendorIntel,
             _ => null,
@@ -276,7 +276,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private int VendorCatalogCount(string? vendor)
         => vendor switch
         {
-            VendorAmd => Cards.Count(card => FilterCardFor(card, UiCategory.Amd, string.Empty, true)),
+            VendorAmd => Cards.Count(card => FilterCardFor(card, UiCategory.Radeon, string.Empty, true)),
             VendorNvidia => Cards.Count(card => FilterCardFor(card, UiCategory.Nvidia, string.Empty, true)),
             VendorIntel => Cards.Count(card => card.ProductAreaSection == ProductAreaSection.IntelGraphics),
             _ => 0,
@@ -292,7 +292,7 @@ public sealed partial class ShellViewModel : ObservableObject
             return;
         }
 
-        var category = vendor == VendorAmd ? UiCategory.Amd : UiCategory.Nvidia;
+        var category = vendor == VendorAmd ? UiCategory.Radeon : UiCategory.Nvidia;
         var item = Navigation?.FirstOrDefault(candidate => candidate.Category == category);
         if (item is not null)
         {
@@ -328,7 +328,7 @@ public sealed partial class ShellViewModel : ObservableObject
             return null;
         }
 
-        if (card.AdamPageCategory == UiCategory.Amd)
+        if (card.AdamPageCategory == UiCategory.Radeon)
         {
             return IsAmdGpuPresent ? null : "Requires AMD Radeon GPU";
         }
@@ -366,7 +366,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 item.StatusBadge = item.Category switch
                 {
                     UiCategory.Nvidia when !IsNvidiaGpuPresent => "Not detected",
-                    UiCategory.Amd when !IsAmdGpuPresent => "Not detected",
+                    UiCategory.Radeon when !IsAmdGpuPresent => "Not detected",
                     _ => null,
                 };
             }
@@ -520,13 +520,13 @@ public sealed partial class ShellViewModel : ObservableObject
         => CurrentHardwareView switch
         {
             HardwareView.Intel => section == ProductAreaSection.IntelGraphics,
-            HardwareView.Cpu => section == ProductAreaSection.Processor,
-            HardwareView.MemoryStorage => section is ProductAreaSection.Memory or ProductAreaSection.Peripherals or ProductAreaSection.Storage,
+            HardwareView.Cpu => section == ProductAreaSection.HardwareCpu,
+            HardwareView.MemoryStorage => section is ProductAreaSection.HardwareMemory or ProductAreaSection.HardwarePeripherals or ProductAreaSection.HardwareStorage,
             _ => true,
         };
 
     /// <summary>
-    /// The CPU and Mem &amp; Storage items go just before the Devices item, and Intel goes right
+    /// The CPU and Mem &amp; Storage items go just before the BIOS item, and Intel goes right
     /// after NVIDIA. When there is no such anchor, CPU and Mem &amp; Storage are appended at the
     /// end and Intel is put first.
     /// </summary>
@@ -536,7 +536,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var rail = new List<NavigationItemViewModel>(listed.Count + 3);
         foreach (var item in listed)
         {
-            if (item.Category == UiCategory.Devices)
+            if (item.Category == UiCategory.Bios)
             {
                 rail.Add(CpuRailItem);
                 rail.Add(MemoryStorageRailItem);
@@ -591,15 +591,15 @@ public sealed partial class ShellViewModel : ObservableObject
         => category switch
         {
             UiCategory.Home or UiCategory.Overview => "Overview",
-            UiCategory.Gaming or UiCategory.GameProfiles => "Play",
-            UiCategory.Hardware or UiCategory.Nvidia or UiCategory.Amd or UiCategory.Devices => "Hardware",
-            UiCategory.History => "History",
+            UiCategory.Gaming or UiCategory.GameMode => "Play",
+            UiCategory.Hardware or UiCategory.Nvidia or UiCategory.Radeon or UiCategory.Bios => "Hardware",
+            UiCategory.Restore => "History",
             UiCategory.Account or UiCategory.Settings or UiCategory.Notifications => "Account",
             _ => "Tune",
         };
 
     public static bool IsToolArea(UiCategory category)
-        => category is UiCategory.Tools or UiCategory.Diagnostics;
+        => category is UiCategory.Cleanup or UiCategory.UsefulPrograms;
 
     public string ActiveWorkspaceName => WorkspaceFor(SelectedNavigation?.Category ?? UiCategory.Overview);
 

@@ -1,29 +1,15 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using Molds.Application.Backup;
 using Molds.Application.Gpu;
 using Molds.Application.Licensing;
-using Molds.Application.Notifications;
 using Molds.Application.Presentation;
-using Molds.Application.Operations;
-using Molds.Application.Recommendations;
-using Molds.Application.Verification;
 using Molds.Contracts.Presentation;
 using Molds.Core.Domain;
 using Molds.Core.Gaming;
 using Molds.Core.Gpu;
-using Molds.Core.Maintenance;
 using Molds.Core.Performance;
 using Molds.Core.Power;
 using Molds.Core.Privacy;
-using Molds.Infrastructure.Commits;
-using Molds.Infrastructure.Gpu;
-using Molds.Infrastructure.OperatingSystem;
-using Molds.Infrastructure.PeriodicChecks;
-using Molds.Infrastructure.Profiles;
-using Molds.Infrastructure.Telemetry;
-using Molds.Infrastructure.SystemProfile;
-using Molds.Platform.Windows.Native;
 using Molds.Platform.Windows.Security;
 using Molds.Platform.Windows.Services;
 
@@ -74,7 +60,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public string ActiveWorkspaceToolGroupLabel => "Tools";
     public bool HasActiveWorkspaceToolNavigation => ActiveWorkspaceToolNavigation.Any();
     public bool IsFullWidthWorkspace => ActiveWorkspaceName is not ("Tune" or "Hardware")
-        || SelectedNavigation?.Category == UiCategory.Benchmark;
+        || SelectedNavigation?.Category == UiCategory.Benchmarks;
     public bool IsOverviewWorkspace => ActiveWorkspaceName == "Overview";
     public bool IsPlayWorkspace => ActiveWorkspaceName == "Play";
     public bool IsTuneWorkspace => ActiveWorkspaceName == "Tune";
@@ -107,9 +93,9 @@ public sealed partial class ShellViewModel : ObservableObject
             ?? "Choose a configuration, then select Review to acquire its current stored state. No change is prepared yet."
         : _pendingGeneralActionDetection?.Applicability switch
         {
-            Applicability.Mismatch => "Different from the requested configuration",
-            Applicability.Applied => "Requested configuration already present",
-            Applicability.Unavailable => "Unavailable on this system",
+            Applicability.Applicable => "Different from the requested configuration",
+            Applicability.AlreadyCompliant => "Requested configuration already present",
+            Applicability.NotApplicable => "Unavailable on this system",
             Applicability.Blocked => "Blocked — review the compatibility information",
             _ => "Not checked"
         };
@@ -407,8 +393,6 @@ public sealed partial class ShellViewModel : ObservableObject
     // — Elite unlock overlay ———————————————————————————
 
     private bool _isEliteUnlockOpen;
-    private MoldsTier _upgradeTier = MoldsTier.Elite;
-    private string _eliteUnlockFeature = string.Empty;
 
     public bool IsEliteUnlockOpen
     {

@@ -221,7 +221,7 @@ public sealed partial class ShellViewModel : ObservableObject
         {
             // Network, timeout and feed errors collapse into one "Unavailable" status with a fixed
             // version string; other exception types still propagate to the caller.
-            status = new MoldsAppUpdateStatus(MoldsAppUpdateState.Unavailable, "0.85.0");
+            status = new MoldsAppUpdateStatus(MoldsAppUpdateState.Unavailable, "0.85.0", null, null, null, null);
         }
 
         if (generation == _appUpdateGeneration)
@@ -668,10 +668,10 @@ public sealed partial class ShellViewModel : ObservableObject
     public ObservableCollection<NvidiaCleanStageViewModel> NvidiaCleanStages =>
         _nvidiaCleanStages ??= new()
         {
-            new(NvidiaCleanStage.Download, "Fetching Official Package"),
-            new(NvidiaCleanStage.Strip, "Stripping Telemetry & Bloat"),
-            new(NvidiaCleanStage.Install, "Automated Clean Root Install"),
-            new(NvidiaCleanStage.Reapply, "Re-Applying MOLDS GPU Tweaks")
+            new((int)NvidiaCleanStage.Fetching, "Fetching Official Package"),
+            new((int)NvidiaCleanStage.Stripping, "Stripping Telemetry & Bloat"),
+            new((int)NvidiaCleanStage.Installing, "Automated Clean Root Install"),
+            new((int)NvidiaCleanStage.Reapplying, "Re-Applying MOLDS GPU Tweaks")
         };
     public NvidiaCleanStage NvidiaCleanStage => _nvidiaCleanStage;
 }

@@ -11,46 +11,19 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Threading.Channels;
 using Microsoft.Win32;
-using Molds.Application.Administration;
-using Molds.Application.Diagnostics;
-using Molds.Application.Execution;
 using Molds.Application.Gaming;
-using Molds.Application.Gaming.Processes;
 using Molds.Application.Gpu;
-using Molds.Application.Drivers;
 using Molds.Application.Licensing;
-using Molds.Application.Logging;
 using Molds.Application.Presentation;
-using Molds.Application.Presets;
-using Molds.Application.Recommendations;
-using Molds.Application.Recovery;
-using Molds.Application.Reporting;
-using Molds.Application.Services;
-using Molds.Application.Updates;
 using Molds.Core.Domain;
-using Molds.Core.Catalog;
-using Molds.Core.Recommendations;
-using Molds.Core.Catalog.Reliability;
-using Molds.Core.Cpu;
 using Molds.Core.Gaming;
 using Molds.Core.Gpu;
 using Molds.Core.Recovery;
-using Molds.Core.Presets;
-using Molds.Core.Safety;
-using Molds.Desktop.Branding;
-using Molds.Desktop.Pages;
-using Molds.Platform.Windows.Elevation;
 using System.Windows.Automation;
-using Molds.Platform.Windows.Msi;
 using Molds.Platform.Windows.Power;
-using Molds.Platform.Windows.Process;
-using Molds.Platform.Windows.TaskScheduler;
 using Molds.Platform.Windows.Gaming;
-using Molds.Platform.Windows.FlightDeck;
 using Molds.Contracts;
-using Molds.Contracts.Catalog;
 using Molds.Contracts.Presentation;
-using ContractExecutionMode = Molds.Contracts.Presentation.ExecutionMode;
 
 namespace Molds.Desktop.ViewModels;
 
@@ -79,10 +52,10 @@ public sealed partial class ShellViewModel : ObservableObject
             : NvidiaCleanStages[(int)_nvidiaCleanStage - 1].Label;
 
     /// <summary>
-    /// Cancel is offered only while staging or confirmed; once later stages run the token is no
-    /// longer offered to the user.
+    /// Cancel is offered only while the package is fetched or stripped; once NVIDIA's installer
+    /// runs the token is no longer offered to the user.
     /// </summary>
-    public bool CanCancelNvidiaCleanPipeline => _nvidiaCleanStage is NvidiaCleanStage.Staging or NvidiaCleanStage.Confirmed;
+    public bool CanCancelNvidiaCleanPipeline => _nvidiaCleanStage is NvidiaCleanStage.Fetching or NvidiaCleanStage.Stripping;
 
     public ICommand RequestNvidiaCleanInstallCommand => _requestNvidiaCleanInstallCommand ??= new RelayCommand(
         _ => _ = RequestNvidiaCleanInstallAsync(),
@@ -341,7 +314,7 @@ public sealed partial class ShellViewModel : ObservableObject
     /// </summary>
     internal IReadOnlyList<TweakCardViewModel> NvidiaReapplyCandidates() =>
         Cards?
-            .Where(card => card.AdamPageCategory == UiCategory.GraphicsDisplay &&
+            .Where(card => card.AdamPageCategory == UiCategory.DisplayGraphics &&
                 card.CountsAsActive &&
                 card.HasOwnedRestorePoint &&
                 !card.HasRequiredVendorLabel)
@@ -355,8 +328,8 @@ public sealed partial class ShellViewModel : ObservableObject
 
         // The upgrade prompt is checked first; the licensed-tier confirmation is awaited only when
         // no upgrade page was opened, and either outcome stops before the confirmation opens.
-        if (OpenUpgradeIfBelow(MoldsTier.Pro, "NVIDIA Clean Driver Install") ||
-            !await ConfirmLicensedTierAsync(MoldsTier.Pro, "NVIDIA Clean Driver Install"))
+        if (OpenUpgradeIfBelow(MoldsTier.Elite, "NVIDIA Clean Driver Install") ||
+            !await ConfirmLicensedTierAsync(MoldsTier.Elite, "NVIDIA Clean Driver Install"))
         {
             return;
         }
@@ -641,9 +614,9 @@ public sealed partial class ShellViewModel : ObservableObject
         // Navigation pages count only for graphics or tune categories, using the category filter
         // with no search text.
         return SelectedNavigation?.Category is { } category &&
-            (category == UiCategory.GraphicsDisplay ||
+            (category == UiCategory.DisplayGraphics ||
              TuneCardPageCategories.Contains(category)) &&
-            FilterCardFor(card, category, string.Empty, categoryOnly: true);
+            FilterCardFor(card, category, string.Empty, ignoreTierFilter: true);
     }
 
     public ICommand PlayPrimaryCommand => _playPrimaryCommand ??= new RelayCommand(

@@ -1,20 +1,11 @@
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Molds.Application.Backup;
-using Molds.Application.Diagnostics;
-using Molds.Application.Installation;
-using Molds.Application.Installers;
 using Molds.Application.Licensing;
-using Molds.Application.Preparation;
 using Molds.Application.Presentation;
 using Molds.Core.Contracts;
-using Molds.Contracts.Application;
 using Molds.Contracts.Presentation;
 using Molds.Core.Domain;
-using Molds.Infrastructure.Packages;
-using Molds.Platform.Windows.Software;
-using Molds.Platform.Windows.Storage;
 using Molds.Platform.Windows.Networking;
 using Molds.Platform.Windows.Security;
 using Application = System.Windows.Application;
@@ -101,7 +92,7 @@ public sealed partial class ShellViewModel : ObservableObject
             return;
         }
 
-        if (OpenUpgradeIfBelow(MoldsTier.Pro, "Play · System Pre-Flight Check"))
+        if (OpenUpgradeIfBelow(MoldsTier.Premium, "Play · System Pre-Flight Check"))
         {
             return;
         }
@@ -174,7 +165,7 @@ public sealed partial class ShellViewModel : ObservableObject
             return;
         }
 
-        if (OpenUpgradeIfBelow(MoldsTier.Pro, "Play · System Pre-Flight Check"))
+        if (OpenUpgradeIfBelow(MoldsTier.Premium, "Play · System Pre-Flight Check"))
         {
             return;
         }
@@ -275,7 +266,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public ICommand ExportProfileCommand =>
         _exportProfileCommand ??= new RelayCommand(_ =>
         {
-            if (OpenUpgradeIfBelow(MoldsTier.Pro, "Personal Profile Vault"))
+            if (OpenUpgradeIfBelow(MoldsTier.Premium, "Personal Profile Vault"))
             {
                 return;
             }
@@ -287,7 +278,7 @@ public sealed partial class ShellViewModel : ObservableObject
         _importProfileCommand ??= new RelayCommand(
             _ =>
             {
-                if (OpenUpgradeIfBelow(MoldsTier.Pro, "Personal Profile Vault"))
+                if (OpenUpgradeIfBelow(MoldsTier.Premium, "Personal Profile Vault"))
                 {
                     return;
                 }
@@ -505,7 +496,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
         // Check the license once, before anything is queued; tweaks above the local tier are
         // counted and left unchanged.
-        if (OpenUpgradeIfBelow(MoldsTier.Pro, "Apply Imported Profile"))
+        if (OpenUpgradeIfBelow(MoldsTier.Premium, "Apply Imported Profile"))
         {
             return;
         }

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Threading.Channels;
 using System.Windows.Input;
-using Molds.Contracts.Implementation;
 using Molds.Contracts.Presentation;
 using Molds.Core.Domain;
 using Molds.Desktop.Services;
@@ -46,12 +45,12 @@ public sealed partial class ShellViewModel : ObservableObject
         QosNetworkControlStoredMappingsWorkflow = new QosNetworkControlStoredMappingsWorkflowViewModel(
             QosNetworkControlStoredMappingsRequestEditor,
             operationTransactions,
-            participantFactory ?? (request => Molds.Platform.Windows.Networking.WindowsQosNetworkControlStoredMappingsFactory.CreateParticipant(request)),
+            participantFactory ?? (request => Molds.Platform.Windows.Tweaks.WindowsQosNetworkControlStoredMappingsFactory.CreateParticipant(request)),
             () => _currentSystemProfile,
-            qualificationReason ?? (() => Molds.Platform.Windows.Networking.WindowsQosNetworkControlStoredMappingsFactory.NativeQualificationPendingReason),
+            qualificationReason ?? (() => Molds.Platform.Windows.Tweaks.WindowsQosNetworkControlStoredMappingsFactory.NativeQualificationPendingReason),
             CanApplyQosNetworkControlStoredMappingsRequest,
             CanRestoreQosNetworkControlStoredMappingsRequest,
-            refreshHistory ?? LoadGeneralTransactionHistoryAsync);
+            refreshHistory ?? RefreshGeneralSafeActionHistoryAsync);
         QosNetworkControlStoredMappingsWorkflow.PropertyChanged += OnQosNetworkControlStoredMappingsWorkflowChanged;
         PropertyChanged += OnQosNetworkControlStoredMappingsScopeChanged;
     }
@@ -62,7 +61,7 @@ public sealed partial class ShellViewModel : ObservableObject
     /// </summary>
     private bool CanStartQosNetworkControlStoredMappingsOperation()
     {
-        return SelectedNavigation?.Category == UiCategory.Networking
+        return SelectedNavigation?.Category == UiCategory.Network
             && _currentSystemProfile is not null
             && !_isGeneralActionBusy
             && DnsClientCacheRepair?.IsBusy != true
@@ -337,7 +336,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // executing. A running action is left to finish.
         if (IsGeneralActionConfirmationOpen && !IsGeneralActionBusy)
         {
-            ClearPendingGeneralAction(releaseGate: true);
+            ClearPendingGeneralAction(clearOverlay: true);
         }
         RaiseGeneralSafeActionCommandStates();
     }
@@ -432,21 +431,19 @@ public sealed partial class ShellViewModel : ObservableObject
         IEnumerable<GlobalSearchResultViewModel> areas = navigation
             .Where(item => item.Category is not (UiCategory.Dashboard or UiCategory.Settings))
             .Where(item => item.Title.Contains(trimmed, StringComparison.OrdinalIgnoreCase)
-                || item.ShortTitle.Contains(trimmed, StringComparison.OrdinalIgnoreCase)
-                || item.EvtenoPageSignature.Contains(trimmed, StringComparison.OrdinalIgnoreCase)
+                || item.Description.Contains(trimmed, StringComparison.OrdinalIgnoreCase)
                 || AreaTitle(navigation, item.Category).Contains(trimmed, StringComparison.OrdinalIgnoreCase))
             .Select(item => GlobalSearchResultViewModel.Area(
-                item.Category, item.Title, item.EvtenoPageSignature, item.ShortTitle));
+                item.Category, item.Title, item.Description));
 
         var rankedCards = cards
-            .Where(card => card.PreviewVisibility == ConfigurationPreviewVisibility.Visible)
-            .Where(card => GlobalSearchPages.Contains(card.EvtenoPageCategory)
+            .Where(card => GlobalSearchPages.Contains(card.AdamPageCategory)
                 || card.GeneralSection == GeneralSection.Apps)
             .Where(card => !card.IsUnavailable)
             .Where(card => card.Title.Contains(trimmed, StringComparison.OrdinalIgnoreCase)
-                || card.Description.Contains(trimmed, StringComparison.OrdinalIgnoreCase)
-                || RiskLabel(card.Risk).Contains(trimmed, StringComparison.OrdinalIgnoreCase)
-                || card.Area.Contains(trimmed, StringComparison.OrdinalIgnoreCase)
+                || card.DisplayDescription.Contains(trimmed, StringComparison.OrdinalIgnoreCase)
+                || card.RiskLabel.Contains(trimmed, StringComparison.OrdinalIgnoreCase)
+                || card.AdamSectionLabel.Contains(trimmed, StringComparison.OrdinalIgnoreCase)
                 || card.CategoryLabel.Contains(trimmed, StringComparison.OrdinalIgnoreCase))
             .Select(card => new
             {
@@ -473,8 +470,8 @@ public sealed partial class ShellViewModel : ObservableObject
     /// Cleanup, where the Apps library holds them. Cards with a null page are dropped from results.
     /// </summary>
     private static UiCategory? GlobalSearchPage(TweakCardViewModel card)
-        => card.IsVisibleInMoldsSurface && GlobalSearchPages.Contains(card.EvtenoPageCategory)
-            ? card.EvtenoPageCategory
+        => card.IsVisibleInMoldsSurface && GlobalSearchPages.Contains(card.AdamPageCategory)
+            ? card.AdamPageCategory
             : card.GeneralSection == GeneralSection.Apps
                 ? UiCategory.Cleanup
                 : null;
@@ -557,12 +554,12 @@ public sealed partial class ShellViewModel : ObservableObject
         SmbClientCacheWorkflow = new SmbClientCacheWorkflowViewModel(
             SmbClientCacheRequestEditor,
             operationTransactions,
-            participantFactory ?? (request => Molds.Platform.Windows.Networking.WindowsSmbClientStoredCacheConfigurationFactory.CreateParticipant(request)),
+            participantFactory ?? (request => Molds.Platform.Windows.Tweaks.WindowsSmbClientStoredCacheConfigurationFactory.CreateParticipant(request)),
             () => _currentSystemProfile,
-            qualificationReason ?? (() => Molds.Platform.Windows.Networking.WindowsSmbClientStoredCacheConfigurationFactory.NativeQualificationPendingReason),
+            qualificationReason ?? (() => Molds.Platform.Windows.Tweaks.WindowsSmbClientStoredCacheConfigurationFactory.NativeQualificationPendingReason),
             CanApplySmbClientCacheRequest,
             CanRestoreSmbClientCacheRequest,
-            refreshHistory ?? LoadGeneralTransactionHistoryAsync);
+            refreshHistory ?? RefreshGeneralSafeActionHistoryAsync);
         SmbClientCacheWorkflow.PropertyChanged += OnSmbClientCacheWorkflowChanged;
         PropertyChanged += OnSmbClientCacheScopeChanged;
     }

@@ -14,31 +14,21 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Input;
 using System.Windows.Automation;
-using Molds.Core.Backup;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Core.Monitoring;
 using Molds.Core.Gpu;
 using Molds.Core.Gaming;
 using Molds.Core.Tools;
 using Molds.Application.Experiments.Network;
-using Molds.Core.History;
-using Molds.Core.Audio;
 using Molds.Infrastructure.Storage;
-using Molds.Platform.Windows.Audio;
 using Molds.Platform.Windows.Tools;
 using Molds.Platform.Windows.Gpu;
-using Molds.Platform.Windows.Monitoring;
-using Molds.Platform.Windows.Backup;
-using Molds.Application.Catalog;
-using Molds.Application.Optimization;
 using Molds.Application.Presentation;
-using Molds.Application.Tweaks;
-using Molds.Application.Tweaks.Network.Qos;
 using Molds.Contracts.Presentation;
 using Molds.Core;
 using Molds.Desktop.ViewModels.Bios;
 using Molds.Desktop.Services;
+using Molds.Infrastructure.Presentation;
 using Molds.Platform.Windows.Licensing;
 using Molds.Application.Licensing;
 
@@ -250,8 +240,8 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     public BiosNvramViewModel BiosNvram => _biosNvram ??= new BiosNvramViewModel(
-        refreshCardsAsync: RefreshBiosRecipeCardsAsync,
-        cardLookup: id => _cardsById.GetValueOrDefault(id));
+        refreshCards: RefreshBiosRecipeCardsAsync,
+        findCard: id => _cardsById.GetValueOrDefault(id));
 
     private async Task RefreshBiosRecipeCardsAsync()
     {
@@ -264,7 +254,8 @@ public sealed partial class ShellViewModel : ObservableObject
             new StartupScanDiagnostics(),
             CancellationToken.None,
             tweak => tweak.Metadata.Id.StartsWith("bios.nvram.", StringComparison.Ordinal),
-            phase: "Reading stored BIOS settings");
+            progressLabel: "Reading stored BIOS settings",
+            maxParallelism: 1);
         RefreshCardRestoreOwnership();
     }
 
@@ -303,7 +294,7 @@ public sealed partial class ShellViewModel : ObservableObject
             BiosNvram.EnsureLoaded();
         }
 
-        if (SelectedNavigation?.Category == UiCategory.Checklist) {
+        if (SelectedNavigation?.Category == UiCategory.GameMode) {
             RefreshPreFlight();
             EnsurePreFlightReadsAsync();
         }
@@ -382,7 +373,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private bool HasUsefulProgramCopy(string id)
     {
         UsefulProgramDefinition? definition = UsefulProgramCatalog.Find(id);
-        return definition?.Source == UsefulProgramSource.ManagedGpuObservation ||
+        return definition?.Source == UsefulProgramSource.ManagedNvidiaProfileInspector ||
             UsefulProgramLauncher.HasLocalCopy(id);
     }
 
@@ -404,8 +395,8 @@ public sealed partial class ShellViewModel : ObservableObject
             // The catalog launch runs the launcher on a thread-pool thread. The Progress instance
             // is created here on the UI thread, so reports are posted back to it.
             result = definition.Source switch {
-                UsefulProgramSource.ManagedGpuInspector => await LaunchManagedDduAsync(definition, program),
-                UsefulProgramSource.ManagedGpuObservation => await LaunchManagedInspectorAsync(definition),
+                UsefulProgramSource.ManagedDisplayDriverUninstaller => await LaunchManagedDduAsync(definition, program),
+                UsefulProgramSource.ManagedNvidiaProfileInspector => await LaunchNvidiaProfileInspectorAsync(definition),
                 _ => await LaunchCatalogProgramAsync(definition, program)
             };
         } catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException or HttpRequestException) {
@@ -505,17 +496,17 @@ public sealed partial class ShellViewModel : ObservableObject
 
     /// <summary>
     /// The checks run in order, so text containing both "Verifying" and "Downloading" maps to
-    /// Verifying. Text that matches nothing maps to Checking.
+    /// Verifying. Text that matches nothing maps to Resolving.
     /// </summary>
     internal static UsefulProgramStage DduStage(string text)
     {
         return text switch {
             _ when text.Contains("Verifying", StringComparison.OrdinalIgnoreCase) => UsefulProgramStage.Verifying,
             _ when text.Contains("Extracting", StringComparison.OrdinalIgnoreCase) ||
-                text.Contains("Preparing", StringComparison.OrdinalIgnoreCase) => UsefulProgramStage.Preparing,
+                text.Contains("Preparing", StringComparison.OrdinalIgnoreCase) => UsefulProgramStage.Extracting,
             _ when text.Contains("Opening", StringComparison.OrdinalIgnoreCase) => UsefulProgramStage.Launching,
             _ when text.Contains("Downloading", StringComparison.OrdinalIgnoreCase) => UsefulProgramStage.Downloading,
-            _ => UsefulProgramStage.Checking
+            _ => UsefulProgramStage.Resolving
         };
     }
 
@@ -569,7 +560,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private void PersistGameModeCheckpoint(
         GameModeRecoveryJournal candidateJournal,
-        GameModeProcessSessionUpdate candidateUpdate,
+        GameModeProcessSessionProgress candidateUpdate,
         bool hasRecoveryCheckpoint)
     {
         // A session counts as the active one only while the journal being persisted is the same
@@ -579,14 +570,14 @@ public sealed partial class ShellViewModel : ObservableObject
             ? _gameModeProcessSession
             : null;
         // The context is invalidated when the session is gone or its ID changed. Without a
-        // recovery checkpoint, a session already restoring or restored also counts. So does a
-        // session bound to a process whose ID or start time differs. Comparing the start time
-        // catches a reused process ID.
+        // recovery checkpoint, a session that already ended (completed, cancelled or failed) also
+        // counts. So does a session bound to a process whose ID or start time differs. Comparing
+        // the start time catches a reused process ID.
         bool invalidated = activeSession is null ||
             (!hasRecoveryCheckpoint &&
-                activeSession.State is GameModeProcessSessionState.RestorationPending or
-                    GameModeProcessSessionState.Restoring or
-                    GameModeProcessSessionState.Restored) ||
+                activeSession.State is GameModeProcessSessionState.Completed or
+                    GameModeProcessSessionState.Cancelled or
+                    GameModeProcessSessionState.Failed) ||
             activeSession.SessionId != candidateUpdate.Session.SessionId ||
             (activeSession.ProcessId is int processId &&
                 (processId != candidateUpdate.Session.ProcessId ||

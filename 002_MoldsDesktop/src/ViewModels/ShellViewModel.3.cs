@@ -109,9 +109,9 @@ public sealed partial class ShellViewModel : ObservableObject
             }
             case ProductAreaSection section:
             {
-                var comparer = new UnifiedCardComparer(SelectedProductAreaSort.Value, productArea: true);
+                var comparer = new UnifiedCardComparer(SelectedProductAreaSort.Value, byHardwareGroup: true);
                 sorted = Cards
-                    .Where(card => card.IsEditableProductAreaTweak && card.ProductAreaSection == section)
+                    .Where(card => card.ProductAreaSection == section)
                     .OrderBy(card => card, Comparer<TweakCardViewModel>.Create(comparer.Compare))
                     .ToArray();
                 break;

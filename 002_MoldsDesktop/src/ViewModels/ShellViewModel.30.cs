@@ -16,7 +16,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private static int GlobalSearchRelevance((TweakCardViewModel Card, UiCategory? Category) hit, string trimmed)
         => hit.Card.GetSearchRelevance(trimmed);
 
-    private static GlobalSearchResultViewModel ToGlobalSearchResult(
+    private GlobalSearchResultViewModel ToGlobalSearchResult(
         (TweakCardViewModel Card, UiCategory? Category) hit,
         IEnumerable<NavigationItemViewModel> navigation)
         => new(
@@ -217,13 +217,13 @@ public sealed partial class ShellViewModel : ObservableObject
             };
             return false;
         }
-        // With nothing to restore from, the report is raised to RecoveryRequired instead of
-        // attempting a write.
+        // With nothing to restore from, the report is raised to RollbackIncomplete (recovery
+        // required) instead of attempting a write.
         if (result?.Backup is null)
         {
             _latestGeneralTransactionReport = report with
             {
-                Status = TransactionStatus.RecoveryRequired,
+                Status = TransactionStatus.RollbackIncomplete,
                 Summary = $"The setting was applied and verified, but its transaction report could not be persisted ({failureName}) and no verified backup reference was available for immediate restoration. Recovery is required before the application can close."
             };
             return false;
@@ -244,7 +244,7 @@ public sealed partial class ShellViewModel : ObservableObject
             && restore.Message.StartsWith("Restore skipped", StringComparison.Ordinal);
         _latestGeneralTransactionReport = report with
         {
-            Status = restored ? TransactionStatus.RolledBack : TransactionStatus.RecoveryRequired,
+            Status = restored ? TransactionStatus.FailedAndRolledBack : TransactionStatus.RollbackIncomplete,
             Summary = restored
                 ? restoreSkipped
                     ? $"The setting was applied and verified, but its transaction report could not be persisted ({failureName}). A later external change had already replaced the MOLDS-applied state, so MOLDS preserved that external state and performed no restore write."

@@ -5,27 +5,14 @@ using System.Windows.Threading;
 using Molds.Application.Presentation;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
-using Molds.Infrastructure.Diagnostics;
-using Molds.Infrastructure.Execution;
-using Molds.Infrastructure.Backups;
-using Molds.Core.Environment;
-using Molds.Infrastructure.Persistence;
 using Molds.Core.Execution;
-using Molds.Core.Operations;
 using Molds.Core.Recovery;
-using Molds.Core.Semver;
-using Molds.Core.SemVer;
-using Molds.Platform.Windows.Culture;
-using Molds.Platform.Windows.Defender;
-using Molds.Platform.Windows.Executables;
 using Molds.Platform.Windows.Recovery;
 using Molds.Platform.Windows.Services;
 using Molds.Platform.Windows.Privacy;
 using Molds.Platform.Windows.Security;
 using Molds.Platform.Windows.Gaming;
 using Molds.Platform.Windows.Startup;
-using Molds.Platform.Windows.System;
-using Molds.Platform.Windows.Updates;
 using Molds.Platform.Windows.Power;
 
 namespace Molds.Desktop.ViewModels;
@@ -51,7 +38,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var restoreIntent = _cardsById.TryGetValue(selectedItem.TweakId, out var intentCard)
             && intentCard.IsToggleTransitioning
             ? (intentCard.ToggleTransitionTargetIsOn ? GeneralRestoreIntent.SwitchOn : GeneralRestoreIntent.SwitchOff)
-            : GeneralRestoreIntent.RestoreOriginal;
+            : GeneralRestoreIntent.History;
         // Drops any earlier pending restore so stale tweak, backup and confirmation fields cannot
         // leak into this run.
         ClearPendingGeneralRestore(true);
@@ -92,7 +79,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 selectedTweak = ExternalResetCatalog.CreateResetTweak(selectedTweak, backup);
                 // A reset-backed tweak has no separate original to return to, so a plain restore
                 // is treated as switching the reset back on; an explicit toggle intent is kept.
-                if (restoreIntent == GeneralRestoreIntent.RestoreOriginal)
+                if (restoreIntent == GeneralRestoreIntent.History)
                 {
                     restoreIntent = GeneralRestoreIntent.SwitchOn;
                 }
@@ -191,7 +178,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 var persisted = await TryPersistGeneralRestoreReportAsync(rejectedReport).ConfigureAwait(true);
                 if (persisted)
                 {
-                    await LoadGeneralTransactionHistoryAsync().ConfigureAwait(true);
+                    await RefreshGeneralSafeActionHistoryAsync().ConfigureAwait(true);
                 }
 
                 var title = _cardsById.TryGetValue(selectedTweak.Metadata.Id, out var card)

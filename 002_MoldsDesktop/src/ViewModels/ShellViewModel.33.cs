@@ -9,24 +9,10 @@ using Molds.Core.Domain;
 using Molds.Core.Diagnostics;
 using Molds.Core.Execution;
 using Molds.Core.Gaming;
-using Molds.Core.Manifest;
 using Molds.Core.Storage;
 using Molds.Core.Recovery;
-using Molds.Core.Qualification;
-using Molds.Core.Validation;
-using Molds.DesktopApp.Controls;
 using Molds.Platform.Windows.Recovery;
-using Molds.Platform.Windows.WindowsDefender;
-using Molds.Platform.Windows.WindowsUpdate;
-using Molds.Platform.Windows.Optimization;
-using CoreValidationResult = Molds.Core.Validation.ValidationResult;
-using CompositionExecutionPolicy = Molds.Core.Execution.CompositionExecutionPolicy;
-using GeneralSafeActionResult = Molds.Platform.Windows.GeneralSupport.GeneralSafeActionResult;
-using GoogleUpdaterPrerequisiteStage = Molds.Application.Presentation.GoogleUpdaterPrerequisiteStage;
-using GoogleUpdaterRestorePlan = Molds.Application.Presentation.GoogleUpdaterRestorePlan;
-using LatestGeneralTransactionPresentation = Molds.Application.Presentation.LatestGeneralTransactionPresentation;
 using GeneralSafeActionRestoreConfirmationContract = Molds.Application.Presentation.GeneralSafeActionRestoreConfirmationContract;
-using ThemeMode = Molds.Core.Contracts.ThemeMode;
 
 namespace Molds.Desktop.ViewModels;
 
@@ -45,7 +31,7 @@ public sealed partial class ShellViewModel : ObservableObject
         ITweak? pendingTweak = _pendingGeneralRestoreTweak;
         BackupReference? pendingReference = _pendingGeneralRestoreBackupReference;
         GeneralSafeActionRestoreConfirmationContract? confirmation = _pendingGeneralRestoreConfirmation;
-        TweakRestoreReport? sourceReport = _pendingGeneralRestoreSourceReport;
+        TransactionReport? sourceReport = _pendingGeneralRestoreSourceReport;
         GeneralRestoreIntent intent = _pendingGeneralRestoreIntent;
         SystemProfile? profile = _currentSystemProfile;
         // Any missing input, an operation already running, or a dialog closed in the meantime
@@ -74,12 +60,12 @@ public sealed partial class ShellViewModel : ObservableObject
         {
             // History is reloaded inside the gate so that the ownership check and the restore see
             // the same state and cannot race another general action.
-            await using var _ = await _generalActionOperationGate.AcquireAsync();
+            await using var _ = await _generalActionOperationGate.AcquireAsync(CancellationToken.None);
             IReadOnlyList<GeneralSafeActionHistoryRecord> records = await LoadGeneralHistoryRecordsAsync();
             // SingleOrDefault throws if two records share a transaction id. The catch below then
             // records this as Rejected, because effectStarted is still false.
             GeneralSafeActionHistoryRecord? authoritativeRecord = records.SingleOrDefault(record =>
-                record.Result.TransactionId == sourceReport.TransactionId);
+                record.Transaction.TransactionId == sourceReport.TransactionId);
             // A Google Updater owner is re-read from the recorded transaction, but only once
             // ownership and the backup reference are confirmed.
             if (authoritativeRecord is not null && authoritativeRecord.CanRestore &&
@@ -114,7 +100,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 bool receiptPersisted = await TryPersistGeneralRestoreReportAsync(rejectedReport);
                 if (receiptPersisted)
                 {
-                    await LoadGeneralTransactionHistoryAsync();
+                    await RefreshGeneralSafeActionHistoryAsync();
                 }
                 ExecutionExperience = _executionExperienceFactory.CreateGeneralRestoreOutcome(
                     _executionOperationId,
@@ -143,7 +129,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     pendingTweak,
                     profile,
                     pendingReference,
-                    policy: GeneralSafeActionPolicy.CreateCompareBeforeRestoreProperties());
+                    properties: GeneralSafeActionPolicy.CreateCompareBeforeRestoreProperties());
             _latestGeneralRestoreReport = report;
             bool reportPersisted = await TryPersistGeneralRestoreReportAsync(report);
             var visibleReport = reportPersisted
@@ -176,7 +162,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // the latest-transaction bindings are raised.
             if (reportPersisted)
             {
-                await LoadGeneralTransactionHistoryAsync();
+                await RefreshGeneralSafeActionHistoryAsync();
             }
             else
             {
@@ -248,7 +234,7 @@ public sealed partial class ShellViewModel : ObservableObject
             bool receiptPersisted = await TryPersistGeneralRestoreReportAsync(unresolvedReport);
             if (receiptPersisted)
             {
-                await LoadGeneralTransactionHistoryAsync();
+                await RefreshGeneralSafeActionHistoryAsync();
             }
             ExecutionExperience = _executionExperienceFactory.CreateGeneralRestoreOutcome(
                 _executionOperationId,
@@ -286,7 +272,7 @@ public sealed partial class ShellViewModel : ObservableObject
             IsGeneralActionBusy = false;
             // Pending state is always cleared, so a stale confirmation can never be replayed
             // against a newer transaction.
-            ClearPendingGeneralRestore(restoreFocus: false);
+            ClearPendingGeneralRestore(clearOverlay: false);
             RaiseExecutionExperienceProperties();
         }
 
@@ -312,8 +298,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 // A focused reset will open its own execution explanation.
                 await ResetToWindowsDefaultCoreAsync(
                     focusCard,
-                    focusMessage,
-                    restoreFocus: false);
+                    focusMessage);
                 if (requireVisibleConfirmation)
                 {
                     IsExecutionOverlayOpen = true;

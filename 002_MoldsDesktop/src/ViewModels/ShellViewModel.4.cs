@@ -230,12 +230,12 @@ public sealed partial class ShellViewModel : ObservableObject
         ITransactionReportStore transactionReportStore,
         IRestoreReportStore restoreReportStore,
         IGeneralSafeActionOperationGate generalActionOperationGate,
+        Molds.Application.Gpu.INvidiaSelectedGamePowerReader nvidiaSelectedGamePowerReader,
+        Molds.Application.Networking.DnsClientCacheRepairCoordinator dnsClientCacheRepair,
+        Molds.Core.Devices.IInterruptModerationConfigurationObservationReader interruptModerationReader,
+        Func<CancellationToken, ValueTask<Molds.Core.Recovery.GeneralSafeActionJournalScan>> generalHistoryJournalReader,
         InstalledPowerPlanReviewViewModel? powerPlanReview = null,
-        ObsConfigurationReviewViewModel? obsConfigurationReview = null,
-        Molds.Application.Gpu.INvidiaSelectedGamePowerReader? nvidiaSelectedGamePowerReader = null,
-        Molds.Application.Networking.DnsClientCacheRepairCoordinator? dnsClientCacheRepair = null,
-        Molds.Core.Devices.IInterruptModerationConfigurationObservationReader? interruptModerationReader = null,
-        Func<CancellationToken, ValueTask<Molds.Core.Recovery.GeneralSafeActionJournalScan>>? generalHistoryJournalReader = null)
+        ObsConfigurationReviewViewModel? obsConfigurationReview = null)
     {
         // The shell is checked first because Validate and every shell field below would otherwise
         // fail with a less specific error.
@@ -248,7 +248,7 @@ public sealed partial class ShellViewModel : ObservableObject
         _shellCatalog = shellCatalog ?? throw new ArgumentNullException(nameof(shellCatalog));
         _systemDetector = systemDetector ?? throw new ArgumentNullException(nameof(systemDetector));
         _tweaks = tweaks ?? throw new ArgumentNullException(nameof(tweaks));
-        _generalHistoryJournalReader = generalHistoryJournalReader;
+        _generalHistoryJournalReader = generalHistoryJournalReader ?? throw new ArgumentNullException(nameof(generalHistoryJournalReader));
         _networkEeeBenchmarkRunner = networkEeeBenchmarkRunner ?? throw new ArgumentNullException(nameof(networkEeeBenchmarkRunner));
         _gameExecutablePicker = gameExecutablePicker ?? throw new ArgumentNullException(nameof(gameExecutablePicker));
         _gameExecutableInspector = gameExecutableInspector ?? throw new ArgumentNullException(nameof(gameExecutableInspector));

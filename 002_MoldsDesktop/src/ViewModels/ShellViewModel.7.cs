@@ -1,30 +1,14 @@
 using System.ComponentModel;
 using Microsoft.Win32;
-using Molds.Application.Analysis;
-using Molds.Application.Experiments.GameMode;
 using Molds.Application.Experiments.Network;
-using Molds.Application.Experiments.Recovery;
-using Molds.Application.Guidance;
-using Molds.Application.Inventory;
-using Molds.Application.Plans;
 using Molds.Application.Presentation;
-using Molds.Application.Telemetry;
 using Molds.Contracts.Presentation;
 using Molds.Core.Contracts;
 using Molds.Core.Domain;
 using Molds.Desktop.Services;
-using Molds.Infrastructure.GameMode;
-using Molds.Infrastructure.Updates;
 using Molds.Platform.Windows.Detection;
-using Molds.Platform.Windows.Hardware;
-using Molds.Platform.Windows.Tweaks.System;
 using System.Threading;
 using System.Diagnostics;
-using Molds.Platform.Windows.Tweaks.Services;
-using Molds.Platform.Windows.Tweaks.Services.Definitions;
-using Molds.Platform.Windows.Tweaks.Input;
-using Molds.Platform.Windows.Tweaks.Network;
-using Molds.Platform.Windows.Tweaks.Security;
 
 namespace Molds.Desktop.ViewModels;
 
@@ -32,15 +16,12 @@ public sealed partial class ShellViewModel : ObservableObject
 {
     public bool IsTweakListPage =>
         SelectedNavigation?.Category is
-            UiCategory.WindowsServices or UiCategory.WindowsDrivers or
-            UiCategory.MicrosoftDefender or UiCategory.Spectre or
-            UiCategory.Plans or UiCategory.Latency or
-            UiCategory.MovementInput or UiCategory.GameMode or
-            UiCategory.Network or UiCategory.UsbInterrupts or
-            UiCategory.CPU or UiCategory.Hardware or
-            UiCategory.GpuDrivers or UiCategory.GeneralSafety or
-            UiCategory.Networking or UiCategory.Peripherals or
-            UiCategory.DeepOptimizations or UiCategory.AdvancedMemoryCompression;
+            UiCategory.Services or UiCategory.Mitigations or
+            UiCategory.Power or UiCategory.Basic or
+            UiCategory.GameMode or UiCategory.Network or
+            UiCategory.Cpu or UiCategory.Hardware or
+            UiCategory.General or UiCategory.InputAndUsb or
+            UiCategory.Advanced;
     public bool IsPlaceholderPage => SelectedNavigation is { IsImplemented: false };
     public bool HasVisibleCards => CardsView.Cast<object>().Any();
     public ExecutionExperienceContract ExecutionExperience
@@ -186,19 +167,19 @@ public sealed partial class ShellViewModel : ObservableObject
         && (result.Status == NetworkEeeBenchmarkRunStatus.Succeeded
             ? ExecutionExperience.IsSucceeded
             : result.Status is
-                NetworkEeeBenchmarkRunStatus.Failed or
-                NetworkEeeBenchmarkRunStatus.Cancelled
+                NetworkEeeBenchmarkRunStatus.FailedAndRestored or
+                NetworkEeeBenchmarkRunStatus.CancelledAndRestored
                 && ExecutionExperience.IsFailedAndRestored);
 
     private bool CanDisplayNetworkEeeNoChange =>
         _lastNetworkEeeResult is
         {
-            Status: NetworkEeeBenchmarkRunStatus.NoteLaptopSkipped,
+            Status: NetworkEeeBenchmarkRunStatus.Blocked,
             OriginalStateRestored: true,
             TemporaryWindowsChangeMade: false
         } result
         && CanDisplayNetworkEeeResult(result)
-        && ExecutionExperience.State == ExecutionExperienceState.NoChanges
+        && ExecutionExperience.State == ExecutionExperienceState.Blocked
         && !ExecutionExperience.WindowsConfigurationChangesMade;
 
     /// <summary>
@@ -235,7 +216,6 @@ public sealed partial class ShellViewModel : ObservableObject
         {
             ExecutionExperienceState.Succeeded => "#51D88A",
             ExecutionExperienceState.FailedAndRestored => "#F5C15D",
-            ExecutionExperienceState.NoChanges => "#F5C15D",
             ExecutionExperienceState.Blocked => "#FF657A",
             _ => "#26BDF2"
         };
@@ -244,7 +224,6 @@ public sealed partial class ShellViewModel : ObservableObject
         {
             ExecutionExperienceState.Succeeded => "\uE73E",
             ExecutionExperienceState.FailedAndRestored => "\uE777",
-            ExecutionExperienceState.NoChanges => "\uE711",
             ExecutionExperienceState.Blocked => "\uEA39",
             _ => "\uE895"
         };
@@ -413,7 +392,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 diagnostics);
             Task restoreHistoryTask = TrackStartupStageAsync(
                 "RestoreHistory",
-                LoadGeneralTransactionHistoryAsync(),
+                RefreshGeneralSafeActionHistoryAsync(),
                 diagnostics);
 
             // The summary and plan below read card contracts and restore history. Both stages must
@@ -464,7 +443,7 @@ public sealed partial class ShellViewModel : ObservableObject
                         IsProcessHeavyStartupDetection(tweak) &&
                         !IsLazyStartupDetection(tweak),
                     "Refreshing external-process states",
-                    concurrency: 2,
+                    maxParallelism: 2,
                     concurrencyKeySelector: GetStartupDetectionConcurrencyKey),
                 diagnostics);
             // Zero-duration markers record that these stages were deliberately left to their pages

@@ -1,15 +1,14 @@
 using System.Diagnostics;
 using System.Text.Json;
 using Molds.Application.Presentation;
-using Molds.Application.Services;
 using Molds.Desktop.Services;
-using Molds.Desktop.Services.Theme;
-using Molds.Desktop.ViewModels.EvtenoStudio;
 using Molds.Core.Domain;
-using Molds.Contracts.Execution;
 using Molds.Contracts.Presentation;
 using Molds.Core.Contracts;
 using Molds.Core.Execution;
+using Molds.Platform.Windows.Privacy;
+using Molds.Platform.Windows.Recipes;
+using Molds.Platform.Windows.Tweaks;
 using System.IO;
 
 namespace Molds.Desktop.ViewModels;
@@ -184,7 +183,7 @@ public sealed partial class ShellViewModel : ObservableObject
             var detection = default(TweakDetection);
             // A benchmark variant gets the placeholder verdict unless it is a selected
             // configuration or power-index control, or a benchmark row that is shown.
-            benchmarkExperiment = tweak.Metadata.Classification.HasFlag(TweakClassification.Benchmark) &&
+            benchmarkExperiment = tweak.Metadata.Classification.HasFlag(TweakClassification.Experimental) &&
                           !GeneralSafeActionPolicy.IsSelectedConfigurationControl(tweak.Metadata) &&
                           !GeneralSafeActionPolicy.IsSelectedPowerIndexControl(tweak.Metadata) &&
                           !MoldsPresentationPolicy.IsShownBenchmarkRow(tweak.Metadata.Id);
@@ -216,7 +215,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     detection = observed;
                     benchmarkExperiment = false;
                 }
-                else if (observed is { Applicability: Applicability.Current or Applicability.NotNeeded })
+                else if (observed is { Applicability: Applicability.AlreadyCompliant or Applicability.NotApplicable })
                 {
                     detection = observed;
                     benchmarkExperiment = false;
@@ -260,8 +259,8 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private bool IsPresentedBenchmarkRow(TweakMetadata metadata)
     {
-        if (metadata.Decision is ProductDecision.Default or ProductDecision.Decide ||
-            metadata.Reversibility == Reversibility.None)
+        if (metadata.Decision is ProductDecision.Informational or ProductDecision.Diagnostic ||
+            metadata.Reversibility == Reversibility.ReadOnly)
         {
             return true;
         }
@@ -273,9 +272,9 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     private static bool HasNothingToMeasure(TweakMetadata metadata, TweakDetection detection) =>
-        metadata.Decision is ProductDecision.Default or ProductDecision.Decide ||
-        metadata.Reversibility == Reversibility.None ||
-        detection.Applicability is Applicability.Retired or Applicability.ExecutionFailed;
+        metadata.Decision is ProductDecision.Informational or ProductDecision.Diagnostic ||
+        metadata.Reversibility == Reversibility.ReadOnly ||
+        detection.Applicability is Applicability.NotApplicable or Applicability.Blocked;
 
     private int GetStartupDetectionPriority(ITweak tweak)
     {
@@ -289,7 +288,7 @@ public sealed partial class ShellViewModel : ObservableObject
         }
 
         var selectedCategory = SelectedNavigation?.Category;
-        if (selectedCategory.HasValue && card.EvtenoPageCategory == selectedCategory.Value)
+        if (selectedCategory.HasValue && card.AdamPageCategory == selectedCategory.Value)
         {
             return 0;
         }
@@ -331,10 +330,10 @@ public sealed partial class ShellViewModel : ObservableObject
             // Cached transient states are skipped so that a stale "in progress" label is never
             // restored. Cached ids that have no card are ignored.
             if (!_cardsById.TryGetValue(cached.Id, out var card) ||
-                cached.State is TweakCardState.Unknown or
-                    TweakCardState.Analyzing or
-                    TweakCardState.Checking or
-                    TweakCardState.Loading)
+                cached.State is TweakCardState.Scanning or
+                    TweakCardState.Applying or
+                    TweakCardState.Verifying or
+                    TweakCardState.Restoring)
             {
                 continue;
             }

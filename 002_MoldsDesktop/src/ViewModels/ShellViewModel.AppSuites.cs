@@ -74,7 +74,7 @@ public sealed partial class ShellViewModel
         // The tier check comes last, so the upgrade prompt opens only for a suite that could
         // otherwise run.
         if (suite is null || !CanStartAppSuite() || (restore ? !suite.HasRestorableChanges : suite.PendingCount == 0) ||
-            OpenUpgradeIfBelow(MoldsTier.Pro, suite.Title))
+            OpenUpgradeIfBelow(MoldsTier.Premium, suite.Title))
         {
             return;
         }
@@ -289,9 +289,9 @@ public sealed partial class ShellViewModel
 
     public static IReadOnlyList<SelectionOptionViewModel> BrowserMemoryPresetChoices { get; } = Enum.GetValues<BrowserMemoryPreset>().Select(preset =>
     {
-        BrowserBalancedMemoryPolicyDefinition definition = BrowserBalancedMemoryPolicyDefinition.For(BrowserBalancedMemoryPolicy.BalancedWithRivals, preset);
-        // The label shows the DWORD pair each preset writes, taken from the balanced-with-rivals
-        // definition, which is used only for display.
+        BrowserBalancedMemoryPolicyDefinition definition = BrowserBalancedMemoryPolicyDefinition.For(BrowserBalancedMemoryPolicy.Chrome, preset);
+        // The label shows the DWORD pair each preset writes, taken from the Chrome definition,
+        // whose values Brave shares; it is used only for display.
         return new SelectionOptionViewModel(preset.ToString(), $"{preset} ({definition.EnableDword}/{definition.ModeDword})");
     }).ToArray();
 
@@ -387,13 +387,13 @@ public sealed partial class ShellViewModel
     private string? PendingGeneralActionId => _pendingGeneralActionTweak?.Metadata.Id ?? _pendingGeneralActionCard?.Id;
 
     /// <summary>
-    /// A record still counts as an owner when it cannot be restored but is Applied, RestoreFailed
-    /// or RestoreJournaled. That keeps a second variant from being applied over a half-finished
-    /// one.
+    /// A record still counts as an owner when it cannot be restored but is Applied, needs recovery
+    /// or had its restore rejected. That keeps a second variant from being applied over a
+    /// half-finished one.
     /// </summary>
     private GeneralSafeActionHistoryItemViewModel[] BrowserMemoryOwners(string id) => GeneralSafeActionHistory
         .Where(item => BrowserMemoryRowId(item.TweakId).Equals(BrowserMemoryRowId(id), StringComparison.OrdinalIgnoreCase) &&
-            (item.CanRestore || item.Record.State is GeneralSafeActionHistoryState.Applied or GeneralSafeActionHistoryState.RestoreFailed or GeneralSafeActionHistoryState.RestoreJournaled))
+            (item.CanRestore || item.Record.State is GeneralSafeActionHistoryState.Applied or GeneralSafeActionHistoryState.RecoveryRequired or GeneralSafeActionHistoryState.RestoreRejected))
         .ToArray();
     private string? BrowserMemoryOwnerIssue(string id)
     {
@@ -557,7 +557,7 @@ public sealed partial class ShellViewModel
     /// HardwareGpu is left out here and exposed through its own property, so AllCardPages still
     /// lists it only once, at the end.
     /// </summary>
-    public IReadOnlyList<CardPageViewModel> ProductAreaCardPages => _productAreaCardPages ??= System.Enum.GetValues<ProductAreaSection>().Where(section => section != ProductAreaSection.HardwareGpu).Select(section => section is ProductAreaSection.Hardware or ProductAreaSection.Motherboard or ProductAreaSection.Memory or ProductAreaSection.Storage ? new CardPageViewModel(section, true, "HardwareGroupLabel") : new CardPageViewModel(section, false, null)).ToArray();
+    public IReadOnlyList<CardPageViewModel> ProductAreaCardPages => _productAreaCardPages ??= System.Enum.GetValues<ProductAreaSection>().Where(section => section != ProductAreaSection.HardwareGpu).Select(section => section is ProductAreaSection.HardwareCpu or ProductAreaSection.HardwareMemory or ProductAreaSection.HardwarePeripherals or ProductAreaSection.HardwareStorage ? new CardPageViewModel(section, true, "HardwareGroupLabel") : new CardPageViewModel(section, false, null)).ToArray();
     public CardPageViewModel HardwareGpuCardPage => _hardwareGpuCardPage ??= new CardPageViewModel(ProductAreaSection.HardwareGpu, true, "HardwareGroupLabel");
 
     public IEnumerable<CardPageViewModel> AllCardPages

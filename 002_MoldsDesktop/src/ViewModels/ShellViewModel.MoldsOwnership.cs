@@ -241,9 +241,9 @@ public sealed partial class ShellViewModel
                              || IsStandaloneBrowserPreference(entry.Result.TweakId)
                              || AppUpdaterStartupReservations.IsStandalone(entry.Result.TweakId)
                              || IsGoogleUpdaterStartup(entry.Result.TweakId))
-                         && entry.State is GeneralSafeActionHistoryState.Active
-                             or GeneralSafeActionHistoryState.DriftOrPartial
-                             or GeneralSafeActionHistoryState.RestoreRecoveryRequired)))
+                         && entry.State is GeneralSafeActionHistoryState.Applied
+                             or GeneralSafeActionHistoryState.RecoveryRequired
+                             or GeneralSafeActionHistoryState.RestoreRejected)))
         {
             ITweak? tweak = _tweaks.FirstOrDefault(candidate => string.Equals(candidate.Metadata.Id, record.Result.TweakId, StringComparison.OrdinalIgnoreCase));
             // Declared mixed owners take their targets from the catalog, so they count even when

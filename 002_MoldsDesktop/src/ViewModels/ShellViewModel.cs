@@ -49,14 +49,13 @@ public sealed partial class ShellViewModel : ObservableObject
         // returns null.
         var account = AccountFactory?.Invoke()
             ?? new AccountViewModel(new AccountProfileStore());
-        // Rail badges + the Profile hardware column follow the Advanced Mode toggle the instant it
-        // changes — without a restart.
+        // Rail badges + the Profile hardware column follow the smart vendor filtering toggle the
+        // instant it changes — without a restart.
         account.PropertyChanged += (_, e) =>
         {
             // A null property name means every property may have changed, so it also triggers the
             // hardware refresh.
-            if (e.PropertyName is nameof(AccountViewModel.IsAdvancedMode)
-                or nameof(AccountViewModel.SmartVendorFiltering)
+            if (e.PropertyName is nameof(AccountViewModel.SmartVendorFiltering)
                 or null)
                 RaiseHardwareOverhaulProperties();
         };
@@ -87,7 +86,7 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     public ICommand OpenAdamWarningDialogCommand
-        => _openAdamWarningDialogCommand ??= new RelayCommand(OpenAdamWarningDialog);
+        => _openAdamWarningDialogCommand ??= new RelayCommand(ConfirmAdamWarning);
     public ICommand CloseAdamWarningDialogCommand
         => _closeAdamWarningDialogCommand
            ??= new RelayCommand(_ => IsAdamWarningDialogOpen = false);
@@ -95,7 +94,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private DesktopPreferences AppearancePreferences
         => _appearancePreferences ??= DesktopPreferences.Load();
 
-    private MoldsSecurityStatus _securityStatus = MoldsSecurityStatus.NotEvaluated;
+    private MoldsSecurityStatus? _securityStatus;
 
     public IReadOnlyList<MoldsLanguageDefinition> Languages => MoldsLocalization.Languages;
 
@@ -220,12 +219,12 @@ public sealed partial class ShellViewModel : ObservableObject
             var profile = store.Load();
             if (profile is null)
                 return;
-            // English and Obsidian are stored as null, so the profile only records a language or
-            // theme that differs from these two; other values are stored by id.
+            // English and the default Ice Cyan theme are stored as null, so the profile only records
+            // a language or theme that differs from these two; other values are stored by id.
             var language = SelectedLanguage == MoldsLanguage.English
                 ? null
                 : MoldsLocalization.IdOf(SelectedLanguage);
-            var theme = SelectedTheme == MoldsTheme.Obsidian
+            var theme = SelectedTheme == MoldsTheme.IceCyan
                 ? null
                 : MoldsThemeCatalog.IdOf(SelectedTheme);
             // Only Language and Theme are replaced; the rest of the loaded profile is written back

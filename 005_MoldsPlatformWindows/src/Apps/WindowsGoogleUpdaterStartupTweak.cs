@@ -83,6 +83,35 @@ public sealed class WindowsGoogleUpdaterStartupTweak : ITweak, IMutationTargetSo
         }
     }
 
+    /// <summary>
+    /// Binds the exact service names a saved original declares, not a fresh inventory, so a
+    /// restore never reaches an updater instance discovered later. The result can roll back only;
+    /// the whole backup is validated against that selection before it is returned.
+    /// </summary>
+    public ITweak ResolveForRestore(BackupArtifact original)
+    {
+        ArgumentNullException.ThrowIfNull(original);
+        const string servicesRoot = "SYSTEM\\CurrentControlSet\\Services\\";
+        if (original.TweakId != Metadata.Id || original.Metadata is null ||
+            !original.Metadata.TryGetValue("serviceDeclaredPaths", out var declared))
+            throw new InvalidDataException("The saved updater original does not declare its service selection.");
+        string[]? paths;
+        try { paths = JsonSerializer.Deserialize<string[]>(declared); }
+        catch (JsonException failure) { throw new InvalidDataException("The saved updater service selection is malformed.", failure); }
+        // The same bounds as an acquired selection: 1 to 32 distinct Services paths whose names the
+        // definition accepts.
+        if (paths is null || paths.Length is < 1 or > 32 ||
+            paths.Any(path => path is null || !path.StartsWith(servicesRoot, StringComparison.Ordinal)) ||
+            paths.Distinct(StringComparer.OrdinalIgnoreCase).Count() != paths.Length)
+            throw new InvalidDataException("The saved updater service selection is incomplete.");
+        var names = paths.Select(path => path[servicesRoot.Length..]).ToArray();
+        if (names.Any(name => !_definition.IsValidServiceName(name)))
+            throw new InvalidDataException("The saved updater names do not satisfy the bounded literal service contract.");
+        var resolved = new Resolved(this, names, names, null, false);
+        resolved.ReadValidatedBackup(original);
+        return resolved;
+    }
+
     public IReadOnlyCollection<MutationTarget> DescribeMutationTargets(TweakExecutionContext context) =>
         throw new InvalidOperationException("Resolve the exact updater selection before checking target ownership.");
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.Management;
 using System.Runtime.Versioning;
@@ -56,14 +57,35 @@ internal sealed class WindowsPrivacyInfrastructureAuditTweak : ITweak
     {
         ArgumentNullException.ThrowIfNull(context);
         cancellationToken.ThrowIfCancellationRequested();
+        var stages = new Dictionary<string, long>(StringComparer.Ordinal);
+        var total = Stopwatch.StartNew();
+        var stage = Stopwatch.StartNew();
+        long Lap()
+        {
+            var elapsed = stage.ElapsedMilliseconds;
+            stage.Restart();
+            return elapsed;
+        }
+
         var lines = new List<string> { PrivacyInfrastructureAuditPresentation.Overview, string.Empty, "AUTOLOGGER SESSIONS" };
         var autologgers = ReadAutologgers(lines);
+        stages["PrivacyAutologgerInventory"] = Lap();
         cancellationToken.ThrowIfCancellationRequested();
         var (channels, channelUnknown) = ReadVerboseChannels();
+        stages["PrivacyVerboseWmiChannels"] = Lap();
         var (wmiStatus, consumers, executable) = ReadPermanentConsumers();
+        stages["PrivacyPermanentWmiConsumers"] = Lap();
         var binaries = DataCollectionBinaries.Count(name => File.Exists(Path.Combine(Environment.SystemDirectory, name)));
+        stages["PrivacyDataCollectionBinaries"] = Lap();
         var (tasks, taskUnknown) = ReadTasks(cancellationToken);
+        stages["PrivacyDataCollectionTasks"] = Lap();
         var ndu = ReadNduStart();
+        stages["PrivacyNduStart"] = Lap();
+        stages["PrivacyAuditTotal"] = total.ElapsedMilliseconds;
+        lock (StagesSync)
+        {
+            _lastPerformanceStages = stages;
+        }
 
         lines.Add(string.Empty);
         lines.Add($"WMI · {channels} enabled verbose channel(s) · {channelUnknown} unavailable · permanent consumers {(consumers?.ToString(CultureInfo.InvariantCulture) ?? wmiStatus)}");
@@ -97,6 +119,21 @@ internal sealed class WindowsPrivacyInfrastructureAuditTweak : ITweak
     public ValueTask<OperationResult> ApplyAsync(TweakExecutionContext context, TweakDetection detection, CancellationToken cancellationToken) => throw ReadOnly();
     public ValueTask<OperationResult> VerifyAsync(TweakExecutionContext context, TweakDetection detection, CancellationToken cancellationToken) => throw ReadOnly();
     public ValueTask<OperationResult> RollbackAsync(TweakExecutionContext context, BackupArtifact backup, CancellationToken cancellationToken) => throw ReadOnly();
+
+    /// <summary>
+    /// The read times of the last completed audit in this process, per stage, in milliseconds;
+    /// empty until an audit has run. The caller gets a copy.
+    /// </summary>
+    public static IReadOnlyDictionary<string, long> GetLastPerformanceStages()
+    {
+        lock (StagesSync)
+        {
+            return new Dictionary<string, long>(_lastPerformanceStages, StringComparer.Ordinal);
+        }
+    }
+
+    private static readonly object StagesSync = new();
+    private static Dictionary<string, long> _lastPerformanceStages = new(StringComparer.Ordinal);
 
     private static InvalidOperationException ReadOnly() =>
         new("The privacy infrastructure audit is read-only and has no Apply, backup or Restore.");
