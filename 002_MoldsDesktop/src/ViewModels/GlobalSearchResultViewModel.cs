@@ -15,11 +15,8 @@ public sealed record GlobalSearchResultViewModel(
         new(title, description, category, string.Empty, IsArea: true);
 
     /// <summary>A setting result: opening it navigates to its page and filters that page by the setting's title.</summary>
-    public static GlobalSearchResultViewModel Tweak(TweakCardViewModel card, UiCategory page, string areaTitle)
-    {
-        ArgumentNullException.ThrowIfNull(card);
-        return new(card.DisplayTitle, areaTitle, page, card.Title, IsArea: false);
-    }
+    public static GlobalSearchResultViewModel Tweak(string displayTitle, string filterText, UiCategory page, string areaTitle) =>
+        new(displayTitle, areaTitle, page, filterText, IsArea: false);
 
     /// <summary>
     /// Returns only the title, so any text conversion of a result, such as a plain list or

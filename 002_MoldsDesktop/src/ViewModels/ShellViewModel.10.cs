@@ -6,49 +6,16 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Molds.Application.Maintenance;
-using Molds.Application.BackgroundTasks;
-using Molds.Application.SafetyOperations;
-using Molds.Application.Operations;
-using Molds.Application.Packages;
-using Molds.Application.Tweaks;
 using Molds.Application.Presentation;
-using Molds.Application.Logs;
 using Molds.Application.Experiments.Network;
-using Molds.Application.Experiments.Scheduler;
-using Molds.Application.Experiments.Services;
-using Molds.Application.Experiments.Memory;
-using Molds.Application.Experiments.Timer;
-using Molds.Application.Experiments.Nvidia;
-using Molds.Application.Experiments.Gui;
-using Molds.Application.Experiments.OsUi;
-using Molds.Application.GamesControlHub;
 using Molds.Application.Gaming;
-using Molds.Application.Hardware;
-using Molds.Citadel;
-using Molds.Contracts.PresetStudio;
-using Molds.Desktop.Localization;
-using Molds.Desktop.Services.GamesControlHub;
-using Molds.Contracts.Gaming;
-using Molds.Infrastructure.Performance;
-using Molds.Contracts.Operations;
-using Molds.Desktop.Services.Maintenance;
-using Molds.Desktop.Services.Gaming;
-using Molds.Platform.Windows.FrameTelemetry;
-using Molds.Contracts.Packages;
-using Molds.Core.BackgroundTasks;
 using Molds.Core.Gaming;
-using Molds.Core.StartupPerception;
-using Molds.Desktop.Services.Logs;
-using Molds.Desktop.Services.Packages;
-using Molds.Desktop.Services.Production;
-using Molds.Infrastructure.Logging;
 using WpfListViewItem = System.Windows.Controls.ListViewItem;
 using WpfApplication = System.Windows.Application;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfColor = System.Windows.Media.Color;
 using WpfColors = System.Windows.Media.Colors;
-using WpfCursors = System.Windows.Media.Cursors;
+using WpfCursors = System.Windows.Input.Cursors;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
 using WpfProgressBar = System.Windows.Controls.ProgressBar;
@@ -106,7 +73,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     StringComparison.Ordinal));
             _selectedGameModePowerPolicy = GameModePowerPolicyOptions.First(option =>
                 option.Value.Equals(
-                    definition.PowerPolicyMode == GameModePowerPolicyMode.MoldsPerformanceAcPlan
+                    definition.PowerPolicyMode == GameModePowerPolicyMode.MoldsPerformanceAc
                         ? "molds-performance-ac"
                         : "windows-managed",
                     StringComparison.Ordinal));
@@ -201,7 +168,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     StringComparison.Ordinal));
             _selectedGameModePowerPolicy = GameModePowerPolicyOptions.First(option =>
                 option.Value.Equals(
-                    settings.PowerPolicyMode == GameModePowerPolicyMode.MoldsPerformanceAcPlan
+                    settings.PowerPolicyMode == GameModePowerPolicyMode.MoldsPerformanceAc
                         ? "molds-performance-ac"
                         : "windows-managed",
                     StringComparison.Ordinal));
@@ -264,7 +231,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     .OrderBy(settings => settings.ProfileId)
                     .ToArray()
             };
-            await _gameModeProfileStore.SaveProfilePoliciesAsync(document);
+            await _gameModeProfileStore.SaveProfilePoliciesAsync(document, CancellationToken.None);
         }
         finally
         {
@@ -326,7 +293,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 SelectedProfileId = SelectedGameProfile?.ProfileId,
                 Profiles = GameModeProfiles.ToArray()
             };
-            await _gameModeProfileStore.SaveProfilesAsync(document);
+            await _gameModeProfileStore.SaveProfilesAsync(document, CancellationToken.None);
         }
         finally
         {
@@ -354,9 +321,9 @@ public sealed partial class ShellViewModel : ObservableObject
             // Deletions run in order and stop at the first failure. The journal reference is
             // cleared only when all three deletions succeed, so a failed delete leaves recovery
             // state in memory.
-            await _gameModeProfileStore.DeleteSessionDraftAsync();
-            await _gameModeProfileStore.DeleteProcessSessionAsync();
-            await _gameModeProfileStore.DeleteRecoveryJournalAsync();
+            await _gameModeProfileStore.DeleteSessionDraftAsync(CancellationToken.None);
+            await _gameModeProfileStore.DeleteProcessSessionAsync(CancellationToken.None);
+            await _gameModeProfileStore.DeleteRecoveryJournalAsync(CancellationToken.None);
             _gameModeRecoveryJournal = null;
         }
         catch (Exception exception)
@@ -499,33 +466,33 @@ public sealed partial class ShellViewModel : ObservableObject
 
         // These pages take their cards by page placement rather than by the
         // card's own catalog category.
-        var isMoldsSurfacePage = selectedCategory is UiCategory.SimpleTweaks
-            or UiCategory.AdvancedTweaks
-            or UiCategory.DebloatServices
-            or UiCategory.DebloatTaskScheduler
-            or UiCategory.ExperimentsNetworking
-            or UiCategory.ExperimentsMemory
-            or UiCategory.ExperimentsTimer
-            or UiCategory.ExperimentsNvidia
-            or UiCategory.ExperimentsDisk
-            or UiCategory.ExperimentsMemoryStorage
-            or UiCategory.ExperimentsSysMain
-            or UiCategory.ExperimentsOsUi;
+        var isMoldsSurfacePage = selectedCategory is UiCategory.Basic
+            or UiCategory.Privacy
+            or UiCategory.Power
+            or UiCategory.Network
+            or UiCategory.Advanced
+            or UiCategory.Nvidia
+            or UiCategory.Radeon
+            or UiCategory.Mitigations
+            or UiCategory.Services
+            or UiCategory.Bios
+            or UiCategory.Cleanup
+            or UiCategory.Appearance;
 
-        // The network repair action is hosted on the Advanced Tweaks page while
+        // The network repair action is hosted on the Advanced page while
         // it is in a warning state.
-        var isPromotedNetworkRepair = selectedCategory == UiCategory.AdvancedTweaks
+        var isPromotedNetworkRepair = selectedCategory == UiCategory.Advanced
             && (card.Id == "network.disable-interrupt-moderation"
                 || MoldsPresentationPolicy.IsSupersededStoredConfigurationRow(card.Id) && card.HasOwnedRestorePoint)
-            && card.State == TweakCardState.Warning;
+            && card.State is TweakCardState.Failed or TweakCardState.RecoveryRequired;
         var isShownBenchmarkRow = isMoldsSurfacePage
             && MoldsPresentationPolicy.IsShownBenchmarkRow(card.Id);
 
-        // Three source rules apply. The Experiments page shows only benchmark-gated cards. Surface
+        // Three source rules apply. The Benchmarks page shows only benchmark-gated cards. Surface
         // pages match by page placement and keep benchmark cards only as promoted repair or shown
         // benchmark rows. Every other page matches by catalog category and excludes benchmark
         // cards.
-        var sourceMatches = selectedCategory == UiCategory.Experiments
+        var sourceMatches = selectedCategory == UiCategory.Benchmarks
             ? card.RequiresBenchmark
             : isMoldsSurfacePage
                 ? card.AdamPageCategory == selectedCategory
@@ -547,7 +514,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
         // Standalone GPU preparation is never rendered or counted as an
         // available action.
-        if (selectedCategory == UiCategory.ExperimentsNvidia
+        if (selectedCategory == UiCategory.Nvidia
             && card.Id.Equals("molds.nvidia.apply-nvpi", StringComparison.Ordinal))
         {
             return false;
@@ -684,9 +651,8 @@ public sealed partial class ShellViewModel : ObservableObject
             "optional" => card.RecommendationLevel == UiRecommendationLevel.Optional,
             "advanced" => card.RecommendationLevel == UiRecommendationLevel.Advanced,
             "experimental" => card.RecommendationLevel == UiRecommendationLevel.Experimental,
-            "warnings" => card.State is TweakCardState.Warning
-                or TweakCardState.PartialDriftDetected
-                or TweakCardState.FailedUnsafeDrift
+            "warnings" => card.State is TweakCardState.Failed
+                or TweakCardState.RecoveryRequired
                 || card.RiskLevel is UiRiskLevel.Advanced or UiRiskLevel.High
                 || card.RequiresRestart
                 || card.RecommendationLevel is UiRecommendationLevel.Advanced or UiRecommendationLevel.Experimental,
@@ -743,7 +709,7 @@ public sealed partial class ShellViewModel : ObservableObject
             listView.CustomSort = new UnifiedCardComparer(
                 SelectedProductAreaSort.Value,
                 ProductAreaSearchText,
-                preserveSortedRows: true);
+                byHardwareGroup: true);
             listView.Refresh();
         }
     }
@@ -765,11 +731,11 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         foreach (var section in ProductAreaSections)
         {
-            // The Optimization count also includes GPU optimization cards shown on the simple
+            // The GPU section count also includes GPU optimization cards shown on the simple
             // surface. For example, 3 visible GPU cards plus 5 catalog cards makes 8.
-            section.CardCount = section.Section == ProductAreaSection.Optimization
+            section.CardCount = section.Section == ProductAreaSection.HardwareGpu
                 ? GpuOptimizationCards.Count(card => card.IsVisibleInSimpleSurface)
-                    + Cards.Count(card => card.ProductAreaSection == ProductAreaSection.Optimization)
+                    + Cards.Count(card => card.ProductAreaSection == ProductAreaSection.HardwareGpu)
                 : Cards.Count(card => card.ProductAreaSection == section.Section);
         }
     }

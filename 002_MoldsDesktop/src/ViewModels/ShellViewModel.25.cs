@@ -48,7 +48,7 @@ public sealed partial class ShellViewModel
             if (HasPendingGameModeRecovery) return "Recover";
             // A running session that has not yet attached to the game process reads "Waiting", not
             // "On".
-            if (IsGameModeProcessSessionRunning) return _gameModeProcessSession?.State == GameModeProcessSessionState.Attached ? "On" : "Waiting";
+            if (IsGameModeProcessSessionRunning) return _gameModeProcessSession?.State == GameModeProcessSessionState.Monitoring ? "On" : "Waiting";
             if (IsGameModePresetBenchmarkActive) return "Measuring";
             if (SelectedGameProfile is null) return "Off";
             // Any in-flight start, setup, identity check or compatibility check shows "Checking"
@@ -76,7 +76,7 @@ public sealed partial class ShellViewModel
     // The profile exists but its .exe is gone (removed, renamed or moved).
     public bool IsSelectedGameExecutableMissing =>
         SelectedGameProfile is not null &&
-        _selectedGameIdentityAssessment?.Kind == GameExecutableIdentityChangeKind.Missing;
+        _selectedGameIdentityAssessment?.Kind == GameExecutableIdentityChangeKind.ExecutableMissing;
 
     internal static string MissingGameExecutableMessage(GameModeProfile? profile) =>
         profile is null
@@ -385,7 +385,7 @@ public sealed partial class ShellViewModel
         ApplyTimerSwitchToRunner();
         // Startup recovery is kept as a task and not awaited here, so configuration returns
         // without waiting on it.
-        _playBoostStartupRecovery = RecoverPlayBoostsAsync();
+        _playBoostStartupRecovery = RecoverInterruptedPlayBoostsAsync();
         if (IsAutoBoostOn) StartAutoBoostWatcher();
     }
 

@@ -456,7 +456,8 @@ public sealed partial class ShellViewModel : ObservableObject
                 : item.Card.Title.Contains(trimmed, StringComparison.OrdinalIgnoreCase) ? 2 : 1)
             .ThenBy(item => item.Card.Title, StringComparer.CurrentCultureIgnoreCase)
             .Select(item => GlobalSearchResultViewModel.Tweak(
-                item.Card,
+                item.Card.DisplayTitle,
+                item.Card.Title,
                 item.Page!.Value,
                 AreaTitle(navigation, item.Page.Value)));
 

@@ -106,7 +106,7 @@ public sealed partial class ShellViewModel
                 inspection);
             // A verified match is still rewritten when the profile has an older schema, was never
             // confirmed, or its recorded product, company or platform fields differ from the file.
-            if (assessment.Kind == GameExecutableIdentityChangeKind.VerifiedMatch
+            if (assessment.Kind == GameExecutableIdentityChangeKind.Unchanged
                 && (profile.SchemaVersion < 2
                     || !profile.LastIdentityConfirmedAtUtc.HasValue
                     || !string.Equals(
@@ -138,7 +138,7 @@ public sealed partial class ShellViewModel
             }
 
             _selectedGameIdentityAssessment = assessment;
-            if (assessment.Kind == GameExecutableIdentityChangeKind.VerifiedMatch)
+            if (assessment.Kind == GameExecutableIdentityChangeKind.Unchanged)
             {
                 await LoadGameModeCompatibilityStateAsync(profile);
             }
@@ -151,7 +151,7 @@ public sealed partial class ShellViewModel
             // their messages are not replaced.
             if (!HasPendingGameModeRecovery && !IsGameModeProcessSessionRunning)
             {
-                GameModeSetupStatus = assessment.Kind == GameExecutableIdentityChangeKind.VerifiedMatch
+                GameModeSetupStatus = assessment.Kind == GameExecutableIdentityChangeKind.Unchanged
                     ? $"{profile.DisplayName} is verified. Prepare a session, then start monitoring before you launch the game."
                     : assessment.Summary;
             }
@@ -175,7 +175,7 @@ public sealed partial class ShellViewModel
                 // can be confirmed.
                 _selectedGameIdentityAssessment = new GameExecutableIdentityAssessment
                 {
-                    Kind = GameExecutableIdentityChangeKind.CheckUnavailable,
+                    Kind = GameExecutableIdentityChangeKind.ReviewRequired,
                     Title = "IDENTITY CHECK UNAVAILABLE",
                     Summary = "MOLDS could not complete the read-only executable identity check "
                         + $"({exception.GetType().Name}). Session preparation remains blocked.",

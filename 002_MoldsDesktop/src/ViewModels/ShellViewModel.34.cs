@@ -2,16 +2,9 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Windows.Input;
-using Molds.Application.Benchmark;
-using Molds.Application.Ai;
 using Molds.Application.Licensing;
-using Molds.Application.Optimization;
 using Molds.Core.Gaming;
-using Molds.Core.Gaming.Platforms;
-using Molds.Core.System;
 using Molds.Contracts;
-using Molds.Core.Planning;
-using Molds.Core.Safety;
 using Molds.Desktop.Services;
 
 namespace Molds.Desktop.ViewModels;
@@ -77,13 +70,13 @@ public sealed partial class ShellViewModel : ObservableObject
         }
 
         var durableSession = _gameModeProcessSession;
-        // A saved session is reused only when it belongs to this same draft and is still Waiting
-        // or Resuming; any other state, or a different draft, gets a fresh waiting session.
+        // A saved session is reused only when it belongs to this same draft and is still waiting
+        // or monitoring; any other state, or a different draft, gets a fresh waiting session.
         var previous = durableSession is not null
             && durableSession.DraftSessionId == draft.SessionId
             && durableSession.State is
-                GameModeProcessSessionState.Waiting
-                or GameModeProcessSessionState.Resuming;
+                GameModeProcessSessionState.WaitingForProcess
+                or GameModeProcessSessionState.Monitoring;
         var session = previous
             ? durableSession!
             : _gameModeProcessSessionPlanner.CreateWaitingSession(draft, DateTimeOffset.UtcNow);
@@ -125,7 +118,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var cancellation = new CancellationTokenSource();
         _gameModeProcessSessionCancellation = cancellation;
         IsGameModeProcessSessionRunning = true;
-        GameModeSetupStatus = session.State == GameModeProcessSessionState.Resuming
+        GameModeSetupStatus = session.State == GameModeProcessSessionState.Monitoring
             ? "Resuming exact process supervision. Timer, priority, CPU Set, temporary QoS, and temporary power policies will be reverified before use."
             : "Waiting for the exact selected executable. Launch the game normally through Steam or its usual launcher.";
         RaiseGameModeProperties();

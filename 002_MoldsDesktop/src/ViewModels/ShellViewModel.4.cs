@@ -416,7 +416,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // The discarded task means exceptions from InitializeAsync are not observed by the
         // command; CanStartScan keeps a second scan from starting from this button while one runs.
         RescanCommand = new RelayCommand(_ => _ = InitializeAsync(), _ => CanStartScan);
-        OpenPlanCommand = new RelayCommand(_ => NavigateToCategory(UiCategory.Plan));
+        OpenPlanCommand = new RelayCommand(_ => NavigateToCategory(UiCategory.Dashboard));
         OpenBenchmarksCommand = new RelayCommand(_ => NavigateToCategory(UiCategory.Benchmarks));
         OpenRestoreCommand = new RelayCommand(_ => NavigateToCategory(UiCategory.Restore));
         // Preview is blocked while execution runs or its overlay is open, so only one execution
@@ -447,7 +447,7 @@ public sealed partial class ShellViewModel : ObservableObject
         OpenSmartDetectionFromUserMenuCommand = new RelayCommand(_ =>
         {
             IsUserMenuOpen = false;
-            NavigateToCategory(UiCategory.SmartDetection);
+            NavigateToCategory(UiCategory.Home);
         });
 
         // Profile changes are blocked during setup, a running session, pending recovery, an active
@@ -517,10 +517,9 @@ public sealed partial class ShellViewModel : ObservableObject
         // and handlers must accept a null section.
         SelectedGeneralSection = GeneralSections.FirstOrDefault();
         SelectedProductAreaSection = ProductAreaSections.FirstOrDefault();
-        // First() throws unless the shell contract carries a navigation item for the
-        // SmartDetection category, so that entry is a precondition of constructing the shell; it
-        // is set last so any selection side effects see every collection, view and command already
-        // built.
-        SelectedNavigation = Navigation.First(item => item.Category == UiCategory.SmartDetection);
+        // First() throws unless the shell contract carries a navigation item for the Home
+        // category, so that entry is a precondition of constructing the shell; it is set last so
+        // any selection side effects see every collection, view and command already built.
+        SelectedNavigation = Navigation.First(item => item.Category == UiCategory.Home);
     }
 }

@@ -5,22 +5,11 @@ using System.Runtime.InteropServices;
 using System.Timers;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Molds.Application.Abstractions.Optimization;
-using Molds.Application.Configuration;
-using Molds.Application.Execution;
 using Molds.Application.Gaming;
-using Molds.Contracts.Abstractions.Optimization;
 using Molds.Contracts.Presentation;
-using Molds.Core.Benchmarks;
-using Molds.Core.Configuration;
 using Molds.Core.Gaming;
 using Molds.Core.Network;
-using Molds.Core.Optimization;
-using Molds.Core.Shared;
-using Molds.Desktop.BenchmarkPresentation;
 using Molds.Desktop.Services;
-using Molds.Infrastructure.Benchmarks;
-using Molds.Platform.Windows.Metrics;
 using Molds.Platform.Windows.Power;
 using Molds.Platform.Windows.Services;
 
@@ -666,11 +655,11 @@ public sealed partial class ShellViewModel : ObservableObject
                 {
                     return _selectedGameIdentityAssessment?.Kind switch
                     {
-                        GameExecutableIdentityChangeKind.Updated =>
+                        GameExecutableIdentityChangeKind.LikelyGameUpdate =>
                             "Game updated · confirm the new version before preparing",
                         GameExecutableIdentityChangeKind.SecurityReviewRequired =>
                             "Security review required · preparing is blocked",
-                        GameExecutableIdentityChangeKind.Missing =>
+                        GameExecutableIdentityChangeKind.ExecutableMissing =>
                             "Game file missing · preparing is blocked",
                         _ => "Game file needs review · preparing is blocked"
                     };
@@ -691,11 +680,11 @@ public sealed partial class ShellViewModel : ObservableObject
             // recovery.
             return session.State switch
             {
-                GameModeProcessSessionState.Detached =>
+                GameModeProcessSessionState.WaitingForProcess =>
                     IsGameModeProcessSessionRunning
                         ? "Waiting for the game to start · nothing applied yet"
                         : "Waiting session paused · resume or cancel",
-                GameModeProcessSessionState.Attached =>
+                GameModeProcessSessionState.Monitoring =>
                     IsGameModeProcessSessionRunning
                         ? $"Game running · MOLDS is supervising its policies (process {session.ProcessId})"
                         : $"Monitoring interrupted (process {session.ProcessId}) · recovery needed",
@@ -723,9 +712,9 @@ public sealed partial class ShellViewModel : ObservableObject
 
             return session.State switch
             {
-                GameModeProcessSessionState.Detached =>
+                GameModeProcessSessionState.WaitingForProcess =>
                     "Exact executable path armed · no process attached",
-                GameModeProcessSessionState.Attached or GameModeProcessSessionState.Completed =>
+                GameModeProcessSessionState.Monitoring or GameModeProcessSessionState.Completed =>
                     $"PID {session.ProcessId} · exact path and process start time verified",
                 GameModeProcessSessionState.Cancelled when session.ProcessId is { } pid =>
                     $"PID {pid} was supervised before cancellation",

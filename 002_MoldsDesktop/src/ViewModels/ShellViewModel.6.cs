@@ -114,7 +114,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 // Once the session has left Waiting, a missing topology means inspection has not
                 // finished. While still Waiting, it confirms that no CPU Set write happens before
                 // attachment.
-                if (session.State != GameModeProcessSessionState.Waiting)
+                if (session.State != GameModeProcessSessionState.WaitingForProcess)
                 {
                     return FormatCpuSetPolicyMode(session.RequestedCpuSetPolicyMode) + " · topology not yet available";
                 }
@@ -186,12 +186,12 @@ public sealed partial class ShellViewModel : ObservableObject
             }
 
             var session = _gameModeProcessSession;
-            if (session?.TimerReleaseState == GameModeTimerReleaseState.Released)
+            if (session?.TimerReleaseState == GameModeTimerReleaseState.VerifiedReleased)
             {
                 return "Released · the recorded MOLDS timer request returned success; external game timer precision remains unverified";
             }
 
-            if (session?.TimerReleaseState == GameModeTimerReleaseState.EndedWithPreviousProcess)
+            if (session?.TimerReleaseState == GameModeTimerReleaseState.EndedWithEarlierProcess)
             {
                 return EndedTimerRequestLabel;
             }
@@ -202,7 +202,7 @@ public sealed partial class ShellViewModel : ObservableObject
             if (session is
                 {
                     TimerPolicyEnabled: true,
-                    TimerReleaseState: GameModeTimerReleaseState.None,
+                    TimerReleaseState: GameModeTimerReleaseState.NotRecorded,
                     State: GameModeProcessSessionState.Completed
                         or GameModeProcessSessionState.Cancelled
                         or GameModeProcessSessionState.Failed
@@ -271,7 +271,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     return "Unavailable · this build leaves power-plan management to Windows; the request was not applied";
                 }
 
-                return session.State != GameModeProcessSessionState.Waiting
+                return session.State != GameModeProcessSessionState.WaitingForProcess
                     ? "Not applied · external power or supported AC settings were unavailable"
                     : "Requested · no power-plan mutation before exact attachment";
             }
@@ -322,7 +322,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     return "Windows Managed · no QoS policy armed";
                 }
 
-                return session.State != GameModeProcessSessionState.Waiting
+                return session.State != GameModeProcessSessionState.WaitingForProcess
                     ? "Not applied · Policy-based QoS was unavailable or the verified candidate could not be created; Windows handling remains active"
                     : "Requested · no QoS mutation before exact process attachment";
             }
@@ -380,7 +380,7 @@ public sealed partial class ShellViewModel : ObservableObject
             if (session is
                 {
                     TimerPolicyEnabled: true,
-                    TimerReleaseState: GameModeTimerReleaseState.None,
+                    TimerReleaseState: GameModeTimerReleaseState.NotRecorded,
                     State: GameModeProcessSessionState.Completed
                         or GameModeProcessSessionState.Cancelled
                         or GameModeProcessSessionState.Failed
@@ -535,7 +535,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 return null;
             }
 
-            if (session.TimerReleaseState == GameModeTimerReleaseState.Failed)
+            if (session.TimerReleaseState == GameModeTimerReleaseState.KnownFailure)
             {
                 if (!_gameModeProcessSessionRunner.CanRecoverTimerRequest(session))
                 {
@@ -569,21 +569,21 @@ public sealed partial class ShellViewModel : ObservableObject
                     return _gameModeProcessSession is
                         {
                             TimerPolicyEnabled: true,
-                            TimerReleaseState: GameModeTimerReleaseState.None
+                            TimerReleaseState: GameModeTimerReleaseState.NotRecorded
                         }
                         ? "Previous session recovered · timer release completion not recorded"
                         : "Previous session recovered · timer inactive and priority/CPU Set restore verified";
-                case GameModeRecoveryJournalState.ClosedAfterExit:
+                case GameModeRecoveryJournalState.Completed:
                     return "Session journal closed after verified process exit";
-                case GameModeRecoveryJournalState.ClosedAfterCancellation:
+                case GameModeRecoveryJournalState.Cancelled:
                     return "Session journal closed after monitoring cancellation";
-                case GameModeRecoveryJournalState.ClosedAfterFailure:
+                case GameModeRecoveryJournalState.Failed:
                     return "Session journal closed after a supervised failure";
                 case GameModeRecoveryJournalState.Armed:
                     return "Baseline and mandatory restore checkpoint armed";
-                case GameModeRecoveryJournalState.Waiting:
+                case GameModeRecoveryJournalState.WaitingForProcess:
                     return "Waiting checkpoint persisted before process attachment";
-                case GameModeRecoveryJournalState.ProcessAttached:
+                case GameModeRecoveryJournalState.Monitoring:
                     return "Exact process checkpoint persisted";
                 default:
                     return "Recovery journal state unavailable";
@@ -658,7 +658,7 @@ public sealed partial class ShellViewModel : ObservableObject
         && !IsGameModeCompatibilityCheckRunning;
 
     public string GameModeIdentityActionLabel =>
-        _selectedGameIdentityAssessment?.Kind == GameExecutableIdentityChangeKind.Updated
+        _selectedGameIdentityAssessment?.Kind == GameExecutableIdentityChangeKind.LikelyGameUpdate
             ? "Confirm game update"
             : "Confirm this game file";
 
@@ -729,9 +729,9 @@ public sealed partial class ShellViewModel : ObservableObject
                 {
                     return _selectedGameIdentityAssessment?.Kind switch
                     {
-                        GameExecutableIdentityChangeKind.Updated => "UPDATE DETECTED",
+                        GameExecutableIdentityChangeKind.LikelyGameUpdate => "UPDATE DETECTED",
                         GameExecutableIdentityChangeKind.SecurityReviewRequired => "SECURITY REVIEW",
-                        GameExecutableIdentityChangeKind.Missing => "EXECUTABLE MISSING",
+                        GameExecutableIdentityChangeKind.ExecutableMissing => "EXECUTABLE MISSING",
                         _ => "IDENTITY REVIEW",
                     };
                 }
@@ -743,7 +743,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // recovery finishes by marking the session cancelled.
             return session.State switch
             {
-                GameModeProcessSessionState.Waiting => "WAITING",
+                GameModeProcessSessionState.WaitingForProcess => "WAITING",
                 GameModeProcessSessionState.Monitoring => "MONITORING",
                 GameModeProcessSessionState.Completed => "COMPLETE",
                 GameModeProcessSessionState.Cancelled =>

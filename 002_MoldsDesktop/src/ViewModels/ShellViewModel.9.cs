@@ -4,9 +4,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Channels;
 using Molds.Application.Gaming;
-using Molds.Core.Collections;
-using Molds.Core.Oc;
-using Molds.Core.Processes;
 using Molds.Core.Profiles;
 using Microsoft.Win32;
 namespace Molds.Desktop.ViewModels;
@@ -112,11 +109,12 @@ public sealed partial class ShellViewModel : ObservableObject
             var recovered = await _gameModeProcessSessionRunner.RecoverAsync(
                 session,
                 progress,
-                PersistGameModeRecoveryCheckpointAsync);
+                PersistGameModeRecoveryCheckpointAsync,
+                CancellationToken.None);
 
             // Either signal means something is still unrestored; the journal stays open and is not
             // closed.
-            if (recovered.State == GameModeProcessSessionState.RequiresRecovery || recovered.HasUnrestoredLivePolicy)
+            if (recovered.State == GameModeProcessSessionState.Failed || recovered.HasUnrestoredLivePolicy)
             {
                 GameModeSetupStatus = "Interrupted recovery remains incomplete: " + recovered.FailureReason;
                 return;
@@ -289,7 +287,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // reused process id is never measured.
             if (_gameModeProcessSession is not
                 {
-                    State: GameModeProcessSessionState.Running,
+                    State: GameModeProcessSessionState.Monitoring,
                     ProcessId: { } processId,
                     ProcessStartTimeUtc: { } processStartTimeUtc,
                     ExactProcessIdentityVerified: true
@@ -469,9 +467,9 @@ public sealed partial class ShellViewModel : ObservableObject
 
         // Once recovery or verified closure is authoritative, a late progress
         // callback captured while another session was running must not downgrade it.
-        if (previous.State is GameModeProcessSessionState.RequiresRecovery or GameModeProcessSessionState.Completed or GameModeProcessSessionState.CompletedWithError
+        if (previous.State is GameModeProcessSessionState.Failed or GameModeProcessSessionState.Completed or GameModeProcessSessionState.Cancelled
             && update.Session.State != previous.State
-            || previous.State == GameModeProcessSessionState.Running
+            || previous.State == GameModeProcessSessionState.Monitoring
             && update.Session.State == GameModeProcessSessionState.WaitingForProcess)
         {
             return;

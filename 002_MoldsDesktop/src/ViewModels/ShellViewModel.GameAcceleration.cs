@@ -86,7 +86,7 @@ public sealed partial class ShellViewModel
             if (SelectedGameProfile is not { } profile)
                 return "Platform not available";
 
-            var platform = profile.PlatformKind == GameExecutablePlatformKind.SteamWindows
+            var platform = profile.PlatformKind == GameExecutablePlatformKind.Steam
                 ? (string.IsNullOrWhiteSpace(profile.PlatformAppId)
                     ? "Steam · App ID unavailable"
                     : $"Steam · App ID {profile.PlatformAppId}")

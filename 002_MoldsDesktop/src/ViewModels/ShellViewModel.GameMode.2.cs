@@ -3,19 +3,10 @@ using System.Text.Json;
 using System.Threading;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Molds.Application.Profiling;
-using Molds.Application.Reporting;
-using Molds.Core.Appearance;
-using Molds.Core.Audio;
 using Molds.Core.Benchmarking;
 using Molds.Core.Diagnostics;
 using Molds.Core.Display;
 using Molds.Core.Gaming;
-using Molds.Core.History;
-using Molds.Core.Persistence;
-using Molds.Core.Presentation;
-using Molds.Core.Profiling;
-using Molds.Desktop.Infrastructure;
 using Molds.Platform.Windows;
 
 namespace Molds.Desktop.ViewModels;
@@ -52,7 +43,7 @@ public sealed partial class ShellViewModel
     public bool CanCaptureGameModePresetBenchmarkSample =>
         IsGameModePresetBenchmarkActive && _gameModePresetBenchmarkWorkflow?.State == GameModePresetBenchmarkWorkflowState.Active &&
         CanCaptureGameModeFrameTelemetry && !_gameModePresetBenchmarkCaptureArmed && GetGameModePresetBenchmarkNextStep() is { } next &&
-        _gameModeProcessSession is { State: GameModeProcessSessionState.Active } session && session.PresetId.Equals(next.PresetId, StringComparison.Ordinal) &&
+        _gameModeProcessSession is { State: GameModeProcessSessionState.Monitoring } session && session.PresetId.Equals(next.PresetId, StringComparison.Ordinal) &&
         _gameModePresetBenchmarkWorkflow.MatchesCurrentBundleDefinitions() &&
         session.RequestedBundleIntent is { } boundIntent &&
         boundIntent.SemanticallyEquals(_gameModePresetBenchmarkWorkflow.RequestedVariantIntents.Single(item => item.PresetId == next.PresetId));
@@ -311,7 +302,7 @@ public sealed partial class ShellViewModel
             _gameModePresetBenchmarkWorkflow = updatedWorkflow;
             _gameModePresetBenchmarkCaptureAccepted = true;
             var readiness = _gameModePresetBenchmarkPlanner.AssessAdaptiveReadiness(updatedWorkflow);
-            if (updatedWorkflow.State == GameModePresetBenchmarkWorkflowState.ReadyForEvaluation)
+            if (updatedWorkflow.State == GameModePresetBenchmarkWorkflowState.ReadyToEvaluate)
             {
                 _gameModePresetBenchmarkMessage = $"{acceptedStep.Label} accepted. {readiness.Reason} End the current supervised session normally (or stop monitoring safely) so restore can be verified before MOLDS publishes the result.";
             }
@@ -322,7 +313,7 @@ public sealed partial class ShellViewModel
                 // otherwise a restore-verified end is needed before swapping presets.
                 var nextAfterAcceptance = _gameModePresetBenchmarkPlanner.GetNextStep(updatedWorkflow)!;
                 var currentSession = _gameModeProcessSession;
-                var canCaptureNextWithoutSwap = currentSession is { State: GameModeProcessSessionState.Active } &&
+                var canCaptureNextWithoutSwap = currentSession is { State: GameModeProcessSessionState.Monitoring } &&
                                                  currentSession.PresetId.Equals(nextAfterAcceptance.PresetId, StringComparison.Ordinal);
                 var adaptivePrefix = readiness.HasMinimumData ? $"{readiness.Reason} " : string.Empty;
                 _gameModePresetBenchmarkMessage = canCaptureNextWithoutSwap
@@ -377,7 +368,7 @@ public sealed partial class ShellViewModel
 
     private async Task FinalizeGameModePresetBenchmarkIfReadyAsync(GameModeProcessSession terminalSession)
     {
-        if (_gameModePresetBenchmarkWorkflow is not { State: GameModePresetBenchmarkWorkflowState.ReadyForEvaluation } workflow)
+        if (_gameModePresetBenchmarkWorkflow is not { State: GameModePresetBenchmarkWorkflowState.ReadyToEvaluate } workflow)
         {
             return;
         }
@@ -568,14 +559,14 @@ public sealed partial class ShellViewModel
         GameModePresetBenchmarkWorkflow workflow,
         IReadOnlyList<GameModePresetBenchmarkStep> schedule,
         string presetId,
-        bool warmup)
+        bool isWarmup)
     {
         // Capture i is matched to schedule[i] by position. This assumes captures never outnumber
         // the schedule, or the indexer throws. For example, with 3 captures only the first 3
         // scheduled steps are counted.
         return workflow.Captures
             .Select((_, index) => schedule[index])
-            .Count(step => step.IsWarmup == warmup && step.PresetId.Equals(presetId, StringComparison.Ordinal));
+            .Count(step => step.IsWarmup == isWarmup && step.PresetId.Equals(presetId, StringComparison.Ordinal));
     }
 
     private static BenchmarkMetricComparison? FindMetric(GameModePresetBenchmarkResult result, string metricId)

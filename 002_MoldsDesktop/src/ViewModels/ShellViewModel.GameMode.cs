@@ -13,7 +13,7 @@ public sealed partial class ShellViewModel
 
         try
         {
-            var document = await _gameModeProfileStore.LoadProfilesAsync();
+            var document = await _gameModeProfileStore.LoadProfilesAsync(CancellationToken.None);
             GameModeProfiles.Clear();
             foreach (var profile in document.Profiles.OrderBy(
                 static profile => profile.DisplayName,
@@ -22,7 +22,7 @@ public sealed partial class ShellViewModel
                 GameModeProfiles.Add(profile);
             }
 
-            var policyDocument = await _gameModeProfileStore.LoadProfilePoliciesAsync();
+            var policyDocument = await _gameModeProfileStore.LoadProfilePoliciesAsync(CancellationToken.None);
             _gameModeProfilePolicies.Clear();
             // Policy settings for profiles that no longer exist are dropped. When two entries
             // share a profile id, the later one wins. Either case makes the counts differ, which
@@ -63,17 +63,17 @@ public sealed partial class ShellViewModel
                     ?? GameModeProfiles.FirstOrDefault()
                 : GameModeProfiles.FirstOrDefault();
 
-            var recoveryJournal = await _gameModeProfileStore.LoadRecoveryJournalAsync();
+            var recoveryJournal = await _gameModeProfileStore.LoadRecoveryJournalAsync(CancellationToken.None);
             _gameModeRecoveryJournal = recoveryJournal;
 
-            var processSession = await _gameModeProfileStore.LoadProcessSessionAsync();
+            var processSession = await _gameModeProfileStore.LoadProcessSessionAsync(CancellationToken.None);
             // Decided before any draft or process-session file is deleted. While the journal still
             // needs this material, the mismatching draft and process session are kept on disk so
             // recovery has something to work from.
             var preserveRecoveryMaterial = GameModeRecoveryJournalPlanner.RequiresMaterialPreservation(
                 recoveryJournal,
                 processSession);
-            var draft = await _gameModeProfileStore.LoadSessionDraftAsync();
+            var draft = await _gameModeProfileStore.LoadSessionDraftAsync(CancellationToken.None);
             var selectedProfile = SelectedGameProfile;
             // A draft is only reused if it still matches the selected profile exactly: profile id,
             // full path compared case-insensitively, and SHA-256 compared case-insensitively. If
@@ -87,7 +87,7 @@ public sealed partial class ShellViewModel
             _gameModeSessionDraft = draftMatchesProfile ? draft : null;
             if (draft is not null && !draftMatchesProfile && !preserveRecoveryMaterial)
             {
-                await _gameModeProfileStore.DeleteSessionDraftAsync();
+                await _gameModeProfileStore.DeleteSessionDraftAsync(CancellationToken.None);
             }
 
             var processMatchesDraft = processSession is not null
@@ -119,7 +119,7 @@ public sealed partial class ShellViewModel
                     option => option.Value.Equals(restoredProcessSession.PresetId, StringComparison.Ordinal))
                     ?? GameModePresetOptions.First(option => option.Value.Equals("custom", StringComparison.Ordinal));
                 var requestedCpuSetValue =
-                    restoredProcessSession.RequestedCpuSetPolicyMode == GameModeCpuSetPolicyMode.PreferPerformance
+                    restoredProcessSession.RequestedCpuSetPolicyMode == GameModeCpuSetPolicyMode.PreferPerformanceCores
                         ? "prefer-performance"
                         : "windows-managed";
                 _selectedGameModeCpuSetPolicy = GameModeCpuSetPolicyOptions.First(
@@ -140,26 +140,26 @@ public sealed partial class ShellViewModel
 
             if (processSession is not null && !processMatchesDraft && !preserveRecoveryMaterial)
             {
-                await _gameModeProfileStore.DeleteProcessSessionAsync();
+                await _gameModeProfileStore.DeleteProcessSessionAsync(CancellationToken.None);
             }
 
-            var latestEvidenceReport = await _gameModeProfileStore.LoadLatestSessionEvidenceReportAsync();
+            var latestEvidenceReport = await _gameModeProfileStore.LoadLatestSessionEvidenceReportAsync(CancellationToken.None);
             _lastGameModeSessionEvidenceReport = latestEvidenceReport;
             _lastGameModeSessionEvidencePath = null;
-            var latestFrameTelemetryReport = await _gameModeProfileStore.LoadLatestFrameTelemetryReportAsync();
+            var latestFrameTelemetryReport = await _gameModeProfileStore.LoadLatestFrameTelemetryReportAsync(CancellationToken.None);
             _lastGameModeFrameTelemetryReport = latestFrameTelemetryReport;
             _lastGameModeFrameTelemetryPath = null;
             _gameModeFrameTelemetryCollectorStatus = _gameModeFrameTelemetryCollector.GetStatus();
             await LoadGameModePresetBenchmarkStateAsync();
 
-            // A process session that is still monitoring or stopping, or that exited with live
-            // policy still unrestored, but has no journal, is turned into an imported journal.
+            // A process session that is still monitoring, or that failed with live policy still
+            // unrestored, but has no journal, is turned into an imported journal.
             // Without this step it would never reach the interrupted-marking step below, and no
             // recovery would be offered.
             if (_gameModeRecoveryJournal is null
                 && _gameModeProcessSession is { } migratedSession
-                && (migratedSession.State is GameModeProcessSessionState.Monitoring or GameModeProcessSessionState.Stopping
-                    || migratedSession is { State: GameModeProcessSessionState.Exited, HasUnrestoredLivePolicy: true }))
+                && (migratedSession.State is GameModeProcessSessionState.Monitoring
+                    || migratedSession is { State: GameModeProcessSessionState.Failed, HasUnrestoredLivePolicy: true }))
             {
                 var migratedJournal = _gameModeRecoveryJournalPlanner.CreateImportedJournal(
                     migratedSession,
@@ -177,7 +177,7 @@ public sealed partial class ShellViewModel
                     recovery,
                     DateTimeOffset.UtcNow,
                     "MOLDS started with a Game Mode session that did not record verified closure.");
-                await _gameModeProfileStore.SaveRecoveryJournalAsync(interruptedJournal);
+                await _gameModeProfileStore.SaveRecoveryJournalAsync(interruptedJournal, CancellationToken.None);
                 _gameModeRecoveryJournal = interruptedJournal;
             }
 
@@ -186,7 +186,7 @@ public sealed partial class ShellViewModel
                 ? "Recovery required: a previous supervised session did not close normally. The game will not be terminated; verify timer inactivity, exact priority/CPU Set restoration, temporary QoS deletion, and temporary power-plan closure before continuing."
                 : GameModeProfiles.Count == 0
                     ? "Select the exact game executable to create a safe local profile."
-                    : _gameModeProcessSession?.State is GameModeProcessSessionState.Monitoring or GameModeProcessSessionState.Stopping
+                    : _gameModeProcessSession?.State is GameModeProcessSessionState.Monitoring
                         ? "An interrupted supervised monitor was restored from local MOLDS data. Recovery is required before another session; the previous timer lease is inactive, but priority, CPU Set, QoS-policy, or power-plan restoration may still require verification."
                         : _gameModeProcessSession is not null
                             ? "The previous supervised process-session result was restored from local MOLDS data. Its timer, process-priority, and CPU Set restore state is shown below."
@@ -237,7 +237,7 @@ public sealed partial class ShellViewModel
                 profile,
                 inspection,
                 DateTimeOffset.UtcNow,
-                assessment.Kind == GameExecutableIdentityChangeKind.LikelyUpdate
+                assessment.Kind == GameExecutableIdentityChangeKind.LikelyGameUpdate
                     ? "User confirmed a likely game update after reviewing the exact executable identity."
                     : "User reviewed and explicitly confirmed the changed exact executable identity.");
             // Confirming a new identity invalidates every session artifact tied to the old build:
@@ -250,7 +250,7 @@ public sealed partial class ShellViewModel
             _gameModeRecoveryJournal = null;
             _gameModePresetBenchmarkWorkflow = null;
             await DeleteGameModeSessionStateSafeAsync();
-            await _gameModeProfileStore.DeleteActivePresetBenchmarkWorkflowAsync();
+            await _gameModeProfileStore.DeleteActivePresetBenchmarkWorkflowAsync(CancellationToken.None);
             await SaveGameModeProfilesAsync();
             // The assessment is recomputed against the confirmed profile, so it should now read as
             // unchanged for the same inspection.
@@ -374,9 +374,9 @@ public sealed partial class ShellViewModel
             _gameModeProcessSession = null;
             _gameModeProcessProgress = null;
             _gameModeRecoveryJournal = null;
-            await _gameModeProfileStore.DeleteSessionDraftAsync();
-            await _gameModeProfileStore.DeleteProcessSessionAsync();
-            await _gameModeProfileStore.DeleteRecoveryJournalAsync();
+            await _gameModeProfileStore.DeleteSessionDraftAsync(CancellationToken.None);
+            await _gameModeProfileStore.DeleteProcessSessionAsync(CancellationToken.None);
+            await _gameModeProfileStore.DeleteRecoveryJournalAsync(CancellationToken.None);
             _suppressGameModeProfilePersistence = true;
             try
             {
@@ -453,16 +453,16 @@ public sealed partial class ShellViewModel
 
             // The planned document is saved directly, because persistence was suppressed during
             // the rebuild.
-            await _gameModeProfileStore.SaveProfilesAsync(planned);
+            await _gameModeProfileStore.SaveProfilesAsync(planned, CancellationToken.None);
             _gameModeProfilePolicies.Remove(selectedProfile.ProfileId);
             await SaveGameModeProfilePoliciesAsync();
             _gameModeSessionDraft = null;
             _gameModeProcessSession = null;
             _gameModeProcessProgress = null;
             _gameModeRecoveryJournal = null;
-            await _gameModeProfileStore.DeleteSessionDraftAsync();
-            await _gameModeProfileStore.DeleteProcessSessionAsync();
-            await _gameModeProfileStore.DeleteRecoveryJournalAsync();
+            await _gameModeProfileStore.DeleteSessionDraftAsync(CancellationToken.None);
+            await _gameModeProfileStore.DeleteProcessSessionAsync(CancellationToken.None);
+            await _gameModeProfileStore.DeleteRecoveryJournalAsync(CancellationToken.None);
             _selectedGameIdentityAssessment = null;
             ClearGameModeCompatibilityState();
             if (_selectedGameProfile is not null)
@@ -487,7 +487,7 @@ public sealed partial class ShellViewModel
 
     private async Task PrepareGameModeSessionAsync()
     {
-        if (OpenUpgradeIfBelow(Application.Licensing.MoldsTier.Pro, "Play · Game Mode"))
+        if (OpenUpgradeIfBelow(Application.Licensing.MoldsTier.Premium, "Play · Game Mode"))
         {
             return;
         }
@@ -533,9 +533,9 @@ public sealed partial class ShellViewModel
             // The draft is written first, then the old process session and journal are deleted.
             // This way the saved draft is never paired with a stale process session from an
             // earlier draft.
-            await _gameModeProfileStore.SaveSessionDraftAsync(draft);
-            await _gameModeProfileStore.DeleteProcessSessionAsync();
-            await _gameModeProfileStore.DeleteRecoveryJournalAsync();
+            await _gameModeProfileStore.SaveSessionDraftAsync(draft, CancellationToken.None);
+            await _gameModeProfileStore.DeleteProcessSessionAsync(CancellationToken.None);
+            await _gameModeProfileStore.DeleteRecoveryJournalAsync(CancellationToken.None);
             _gameModeSessionDraft = draft;
             _gameModeProcessSession = null;
             _gameModeProcessProgress = null;

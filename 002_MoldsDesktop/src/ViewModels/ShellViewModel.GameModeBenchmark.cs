@@ -23,7 +23,7 @@ public sealed partial class ShellViewModel
     /// Active only while capturing or adaptive-ready; finished or abandoned workflows don't count.
     /// </summary>
     public bool IsGameModePresetBenchmarkActive =>
-        _gameModePresetBenchmarkWorkflow?.State is GameModePresetBenchmarkWorkflowState.AwaitingAcceptedData or GameModePresetBenchmarkWorkflowState.AdaptiveReady;
+        _gameModePresetBenchmarkWorkflow?.State is GameModePresetBenchmarkWorkflowState.Active or GameModePresetBenchmarkWorkflowState.ReadyToEvaluate;
 
     public bool HasCompletedGameModePresetBenchmark => _lastGameModePresetBenchmarkResult is not null;
 
@@ -35,9 +35,9 @@ public sealed partial class ShellViewModel
     private bool HasPreparedGameModePresetBenchmarkDraftForNextStep =>
         IsGameModePresetBenchmarkActive
         && _gameModePresetBenchmarkWorkflow is not null
-        && _gameModePresetBenchmarkWorkflow.State == GameModePresetBenchmarkWorkflowState.AwaitingAcceptedData
+        && _gameModePresetBenchmarkWorkflow.State == GameModePresetBenchmarkWorkflowState.Active
         && _gameModePresetBenchmarkPlanner.GetNextStep(_gameModePresetBenchmarkWorkflow) is { } step
-        && _gameModeSessionDraft is { State: GameModeSessionDraftState.Draft } draft
+        && _gameModeSessionDraft is { State: GameModeSessionDraftState.Ready } draft
         && draft.ProfileId == _gameModePresetBenchmarkWorkflow.ProfileId
         && draft.PresetId.Equals(step.PresetId, StringComparison.Ordinal)
         && _gameModePresetBenchmarkWorkflow.MatchesCurrentBundleDefinitions()
@@ -76,7 +76,7 @@ public sealed partial class ShellViewModel
             if (workflow.SchemaVersion == 1)
                 return 14;
             // Adaptive readiness stops capturing, so the captures already accepted are the total.
-            if (workflow.State == GameModePresetBenchmarkWorkflowState.AdaptiveReady)
+            if (workflow.State == GameModePresetBenchmarkWorkflowState.ReadyToEvaluate)
                 return workflow.Captures.Count;
 
             var minimumTotal = workflow.WarmupRunsPerVariant * 2
@@ -138,7 +138,7 @@ public sealed partial class ShellViewModel
         {
             if (_gameModePresetBenchmarkWorkflow is null)
                 return "Start a smart benchmark to create a trusted adaptive capture sequence.";
-            if (_gameModePresetBenchmarkWorkflow.State == GameModePresetBenchmarkWorkflowState.AdaptiveReady)
+            if (_gameModePresetBenchmarkWorkflow.State == GameModePresetBenchmarkWorkflowState.ReadyToEvaluate)
             {
                 var assessment = _gameModePresetBenchmarkPlanner.AssessAdaptiveReadiness(_gameModePresetBenchmarkWorkflow);
                 return $"Enough trusted data accepted · finish the current supervised session so restore can be verified. {assessment.Reason}";
@@ -254,7 +254,7 @@ public sealed partial class ShellViewModel
         {
             // Waiting for the executable identity is checked first, because a session in that
             // state must not be labelled as monitoring.
-            if (_gameModeProcessSession?.State == GameModeProcessSessionState.WaitingForExecutableIdentity)
+            if (_gameModeProcessSession?.State == GameModeProcessSessionState.WaitingForProcess)
                 return "Waiting for game";
             if (IsGameModeProcessSessionRunning)
                 return "Monitoring active";

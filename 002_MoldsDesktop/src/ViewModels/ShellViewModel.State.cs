@@ -206,6 +206,8 @@ public sealed partial class ShellViewModel
             {
                 OnPropertyChanged(nameof(BenchmarkConsentAdapterLabel));
                 OnSystemOverviewChangedForHardware();
+                RefreshSystemMetrics();
+                RefreshSmartSystemMetrics();
             }
         }
     }
@@ -788,6 +790,7 @@ public sealed partial class ShellViewModel
         }
 
         OnPropertyChanged(nameof(PreFlightCompactTitle));
+        OnPropertyChanged(nameof(PreFlightSummary));
         OnPropertyChanged(nameof(PreFlightRemainingCount));
         OnPropertyChanged(nameof(OptimizeRemainingLabel));
         RaisePreFlightCommands();

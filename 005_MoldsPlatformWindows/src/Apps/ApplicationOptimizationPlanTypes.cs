@@ -28,7 +28,10 @@ internal sealed record ApplicationOptimizationBackup
     public ApplicationBrowserPolicyFileOriginal BrowserPolicyOriginal { get; init; } = default;
     public required IReadOnlyList<ApplicationServiceSnapshot> Services { get; init; }
     public required IReadOnlyList<ApplicationTaskSnapshot> Tasks { get; init; }
-    public IReadOnlyList<ApplicationBinaryVersion> EdgeBrowserVersions { get; init; } = [];
+    /// <summary>
+    /// Present only for Edge; null for every other application.
+    /// </summary>
+    public IReadOnlyList<ApplicationBinaryVersion>? EdgeBrowserVersions { get; init; }
     public ObsStandardProfileObservation ObsStandardProfile { get; init; }
     public ObsConfiguredLocaleEvidence ObsLocaleEvidence { get; init; }
     /// <summary>

@@ -91,7 +91,7 @@ public sealed class WindowsGoogleUpdaterStartupTweak : ITweak, IMutationTargetSo
     public ITweak ResolveForRestore(BackupArtifact original)
     {
         ArgumentNullException.ThrowIfNull(original);
-        const string servicesRoot = "SYSTEM\\CurrentControlSet\\Services\\";
+        const string servicesRoot = GoogleUpdaterStartupDefinitions.ServicesRoot + "\\";
         if (original.TweakId != Metadata.Id || original.Metadata is null ||
             !original.Metadata.TryGetValue("serviceDeclaredPaths", out var declared))
             throw new InvalidDataException("The saved updater original does not declare its service selection.");

@@ -156,7 +156,7 @@ public sealed class WindowsBaselineIntegrityAuditor
         {
             InputQueueRegistrySnapshot snapshot = reader();
             // A null snapshot, a null name list or a blank value name is a reader or caller
-            // defect. It is reported as Failed rather than thrown, so the other probes still run.
+            // defect. It is reported as Invalid rather than thrown, so the other probes still run.
             if (snapshot is null
                 || snapshot.ValueNames is null
                 || string.IsNullOrWhiteSpace(valueName))

@@ -114,8 +114,8 @@ public static class WindowsPerformanceAssessmentMapper
         uint? acquired = profile.SystemResponsiveness;
         InputQueueReadStatus? acquiredStatus = profile.SystemResponsivenessReadStatus;
         // No raw value: a stored number is trusted only if no status was recorded, and with no
-        // number the recorded status is mapped, with Succeeded or unknown statuses becoming
-        // UninterpretableValue since success without a value is contradictory.
+        // number the recorded status is mapped, with Acquired or unknown statuses becoming
+        // Invalid since success without a value is contradictory.
         if (acquiredValue is null)
         {
             if (!acquired.HasValue)
@@ -148,7 +148,7 @@ public static class WindowsPerformanceAssessmentMapper
         }
 
         // A non-success status overrides an otherwise matching value; undefined enum values are
-        // folded into UninterpretableValue.
+        // folded into Invalid.
         if (acquiredStatus is { } status && status is not InputQueueReadStatus.Acquired)
         {
             return (null, Enum.IsDefined(status) ? status : InputQueueReadStatus.Invalid);

@@ -1143,7 +1143,7 @@ catch {
         string? exceptionError = exceptionAcquisition.Error;
 
         // A DWORD other than 0 or 1 is not accepted as a boolean. For example, 2 becomes
-        // InvalidValue with error ExpectedBooleanDword, and the boolean field stays null.
+        // Invalid with error ExpectedBooleanDword, and the boolean field stays null.
         if (exceptionStatus == InputQueueReadStatus.Acquired &&
             exceptionAcquisition.Value is not 0 and not 1)
         {
@@ -1222,8 +1222,8 @@ catch {
 
     /// <summary>
     /// Normalizes one read tuple. Only internally consistent combinations keep their status:
-    /// Succeeded with a DWORD value and no error, or ValueMissing with nothing else set. Anything
-    /// contradictory, such as Succeeded with kind "QWord", becomes InvalidValue with
+    /// Acquired with a DWORD value and no error, or Absent with nothing else set. Anything
+    /// contradictory, such as Acquired with kind "QWord", becomes Invalid with
     /// InconsistentAcquisition.
     /// </summary>
     internal static InputQueueAcquisition ResolveKernelPolicy(
@@ -1232,7 +1232,7 @@ catch {
         string? kind,
         string? error)
     {
-        // NotRead is passed through without any consistency check.
+        // Unknown (not read) is passed through without any consistency check.
         if (status == InputQueueReadStatus.Unknown)
             return new InputQueueAcquisition(status, value, kind, error);
 
@@ -1274,8 +1274,8 @@ catch {
 
     /// <summary>
     /// Cross-checks the stored boolean against its raw DWORD. For example, raw 1 with
-    /// DisableExceptionChainValidation true is Succeeded, but raw 1 with false, or raw 2, is
-    /// InvalidValue.
+    /// DisableExceptionChainValidation true is Acquired, but raw 1 with false, or raw 2, is
+    /// Invalid.
     /// </summary>
     internal static (InputQueueReadStatus Status, bool? Value)
         ResolveKernelException(KernelMitigationProfile profile)
@@ -1505,8 +1505,8 @@ catch {
     }
 
     /// <summary>
-    /// Key absent with no value gives ValueMissing. Key present with no value gives NotRead. A
-    /// value that is present but not a valid DWORD gives InvalidValue.
+    /// Key absent with no value gives Absent. Key present with no value gives Unknown (not read).
+    /// A value that is present but not a valid DWORD gives Invalid.
     /// </summary>
     internal static InputQueueReadStatus ClassifySystemResponsivenessRead(
         bool selectedKeyPresent,

@@ -12,13 +12,13 @@ namespace Molds.Platform.Windows.Privacy;
 /// change when the backup was captured, and restores those alone, in reverse order, from their
 /// own saved backups.
 /// </summary>
-internal abstract class PrivacyComponentGroupTweak : ITweak, IMutationTargetSource
+public abstract class PrivacyComponentGroupTweak : ITweak, IMutationTargetSource
 {
     private readonly IReadOnlyList<ITweak> _components;
     private Prepared? _prepared;
     private readonly List<(ITweak Component, TweakDetection Detection)> _applied = [];
 
-    protected PrivacyComponentGroupTweak(TweakMetadata metadata, IReadOnlyList<ITweak> components)
+    private protected PrivacyComponentGroupTweak(TweakMetadata metadata, IReadOnlyList<ITweak> components)
     {
         Metadata = metadata ?? throw new ArgumentNullException(nameof(metadata));
         ArgumentNullException.ThrowIfNull(components);
@@ -37,19 +37,19 @@ internal abstract class PrivacyComponentGroupTweak : ITweak, IMutationTargetSour
     internal IReadOnlyList<ITweak> Components => _components;
 
     /// <summary>The scope written to and required from the group backup metadata.</summary>
-    protected abstract string BackupScope { get; }
+    private protected abstract string BackupScope { get; }
 
     /// <summary>The group's own record of one component detection, serialized into the fingerprint.</summary>
-    protected abstract object DetectionRecord(string tweakId, TweakDetection detection);
+    private protected abstract object DetectionRecord(string tweakId, TweakDetection detection);
 
     /// <summary>Serializes the owned component backups into the group's backup record.</summary>
-    protected abstract string SerializeBackups(IReadOnlyList<(string TweakId, BackupArtifact Backup)> backups);
+    private protected abstract string SerializeBackups(IReadOnlyList<(string TweakId, BackupArtifact Backup)> backups);
 
     /// <summary>Reads the owned component backups back from the group's backup record.</summary>
-    protected abstract IReadOnlyList<(string TweakId, BackupArtifact Backup)> DeserializeBackups(string payloadJson);
+    private protected abstract IReadOnlyList<(string TweakId, BackupArtifact Backup)> DeserializeBackups(string payloadJson);
 
     /// <summary>Summary of the components still needing the change, added to the detection message.</summary>
-    protected virtual string FormatPending(IReadOnlyList<ITweak> pending) =>
+    private protected virtual string FormatPending(IReadOnlyList<ITweak> pending) =>
         pending.Count + " of " + _components.Count + " module(s) pending: " + string.Join(", ", pending.Select(component => component.Metadata.Name)) + ".";
 
     public IReadOnlyCollection<MutationTarget> DescribeMutationTargets(TweakExecutionContext context) =>

@@ -109,16 +109,16 @@ internal sealed class WindowsAdsSuggestionsTweak : PrivacyComponentGroupTweak
             "At least one selected promoted-content or suggestion preference is not configured off.",
             "The selected promoted-content and suggestion preferences were configured off; visible effects are not verified.");
 
-    protected override string BackupScope => "WindowsAdsSuggestionsGroupedTransaction";
+    private protected override string BackupScope => "WindowsAdsSuggestionsGroupedTransaction";
 
-    protected override object DetectionRecord(string tweakId, TweakDetection detection) =>
+    private protected override object DetectionRecord(string tweakId, TweakDetection detection) =>
         new AdsSuggestionsComponentDetection(tweakId, detection.Applicability, detection.Message, detection.StateFingerprint ?? string.Empty);
 
-    protected override string SerializeBackups(IReadOnlyList<(string TweakId, BackupArtifact Backup)> backups) =>
+    private protected override string SerializeBackups(IReadOnlyList<(string TweakId, BackupArtifact Backup)> backups) =>
         JsonSerializer.Serialize(new AdsSuggestionsBackupState(
             [.. backups.Select(item => new AdsSuggestionsComponentBackup(item.TweakId, item.Backup))]));
 
-    protected override IReadOnlyList<(string TweakId, BackupArtifact Backup)> DeserializeBackups(string payloadJson) =>
+    private protected override IReadOnlyList<(string TweakId, BackupArtifact Backup)> DeserializeBackups(string payloadJson) =>
         (JsonSerializer.Deserialize<AdsSuggestionsBackupState>(payloadJson)?.Components
             ?? throw new InvalidDataException("The Windows ads and suggestions backup is incomplete."))
         .Select(item => (item.TweakId, item.Backup)).ToArray();

@@ -12,7 +12,7 @@ namespace Molds.Platform.Windows.Privacy;
 /// data policies) as one grouped transaction. Unsupported groups are left unchanged.
 /// </summary>
 [SupportedOSPlatform("windows10.0.19041")]
-internal sealed class WindowsAdvancedTelemetryTweak : PrivacyComponentGroupTweak
+public sealed class WindowsAdvancedTelemetryTweak : PrivacyComponentGroupTweak
 {
     public const string Id = "privacy.disable-advanced-telemetry";
 
@@ -51,21 +51,21 @@ internal sealed class WindowsAdvancedTelemetryTweak : PrivacyComponentGroupTweak
     {
     }
 
-    protected override string BackupScope => "AdvancedTelemetryGroupedTransaction";
+    private protected override string BackupScope => "AdvancedTelemetryGroupedTransaction";
 
     /// <summary>Ends with a sentence break so the pending summary can be read back from the message.</summary>
-    protected override string FormatPending(IReadOnlyList<ITweak> pending) =>
+    private protected override string FormatPending(IReadOnlyList<ITweak> pending) =>
         AdvancedTelemetryPresentation.FormatPendingGroups(
             pending.Select(component => (component.Metadata.Name, component.Metadata.Description))) + ".";
 
-    protected override object DetectionRecord(string tweakId, TweakDetection detection) =>
+    private protected override object DetectionRecord(string tweakId, TweakDetection detection) =>
         new AdvancedTelemetryComponentDetection(tweakId, detection.Applicability, detection.Message, detection.StateFingerprint);
 
-    protected override string SerializeBackups(IReadOnlyList<(string TweakId, BackupArtifact Backup)> backups) =>
+    private protected override string SerializeBackups(IReadOnlyList<(string TweakId, BackupArtifact Backup)> backups) =>
         JsonSerializer.Serialize(new AdvancedTelemetryBackupState(
             [.. backups.Select(item => new AdvancedTelemetryComponentBackup(item.TweakId, item.Backup))]));
 
-    protected override IReadOnlyList<(string TweakId, BackupArtifact Backup)> DeserializeBackups(string payloadJson) =>
+    private protected override IReadOnlyList<(string TweakId, BackupArtifact Backup)> DeserializeBackups(string payloadJson) =>
         (JsonSerializer.Deserialize<AdvancedTelemetryBackupState>(payloadJson)?.Components
             ?? throw new InvalidDataException("The advanced telemetry backup is incomplete."))
         .Select(item => (item.TweakId, item.Backup)).ToArray();

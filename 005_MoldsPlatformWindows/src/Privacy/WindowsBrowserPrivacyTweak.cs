@@ -152,16 +152,16 @@ internal sealed class WindowsBrowserPrivacyTweak : PrivacyComponentGroupTweak
             unsupportedReasonProvider: unsupportedReason,
             qualificationUnavailableReasonProvider: testingStore is null ? () => NativeFamilyQualifications.BrowserContainers : null);
 
-    protected override string BackupScope => "BrowserPrivacyGroupedTransaction";
+    private protected override string BackupScope => "BrowserPrivacyGroupedTransaction";
 
-    protected override object DetectionRecord(string tweakId, TweakDetection detection) =>
+    private protected override object DetectionRecord(string tweakId, TweakDetection detection) =>
         new BrowserPrivacyComponentDetection(tweakId, detection.Applicability, detection.Message, detection.StateFingerprint ?? string.Empty);
 
-    protected override string SerializeBackups(IReadOnlyList<(string TweakId, BackupArtifact Backup)> backups) =>
+    private protected override string SerializeBackups(IReadOnlyList<(string TweakId, BackupArtifact Backup)> backups) =>
         JsonSerializer.Serialize(new BrowserPrivacyBackupState(
             [.. backups.Select(item => new BrowserPrivacyComponentBackup(item.TweakId, item.Backup))]));
 
-    protected override IReadOnlyList<(string TweakId, BackupArtifact Backup)> DeserializeBackups(string payloadJson) =>
+    private protected override IReadOnlyList<(string TweakId, BackupArtifact Backup)> DeserializeBackups(string payloadJson) =>
         (JsonSerializer.Deserialize<BrowserPrivacyBackupState>(payloadJson)?.Components
             ?? throw new InvalidDataException("The browser privacy backup is incomplete."))
         .Select(item => (item.TweakId, item.Backup)).ToArray();

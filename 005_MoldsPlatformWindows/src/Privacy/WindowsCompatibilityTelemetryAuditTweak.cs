@@ -18,7 +18,7 @@ namespace Molds.Platform.Windows.Privacy;
 /// disposition. Nothing is changed and no Apply, backup or Restore exists.
 /// </summary>
 [SupportedOSPlatform("windows10.0.19041")]
-internal sealed class WindowsCompatibilityTelemetryAuditTweak : ITweak
+public sealed class WindowsCompatibilityTelemetryAuditTweak : ITweak
 {
     public const string Id = "privacy.compatibility-telemetry-audit";
 

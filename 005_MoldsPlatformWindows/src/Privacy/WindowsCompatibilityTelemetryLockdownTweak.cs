@@ -47,7 +47,7 @@ internal interface ICompatibilityTelemetryLockdownPort
 /// holds what this transaction wrote; with resource evidence, every write and restore is journaled.
 /// </summary>
 [SupportedOSPlatform("windows10.0.19041")]
-internal sealed class WindowsCompatibilityTelemetryLockdownTweak
+public sealed class WindowsCompatibilityTelemetryLockdownTweak
     : ITweak, IMutationTargetSource, IResourceMutationEvidenceParticipant
 {
     public const string Id = "privacy.disable-compatibility-telemetry";

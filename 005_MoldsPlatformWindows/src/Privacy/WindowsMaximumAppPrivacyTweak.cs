@@ -36,16 +36,16 @@ internal sealed class WindowsMaximumAppPrivacyTweak : PrivacyComponentGroupTweak
     {
     }
 
-    protected override string BackupScope => "MaximumAppPrivacyGroupedTransaction";
+    private protected override string BackupScope => "MaximumAppPrivacyGroupedTransaction";
 
-    protected override object DetectionRecord(string tweakId, TweakDetection detection) =>
+    private protected override object DetectionRecord(string tweakId, TweakDetection detection) =>
         new MaximumAppPrivacyComponentDetection(tweakId, detection.Applicability, detection.Message, detection.StateFingerprint ?? string.Empty);
 
-    protected override string SerializeBackups(IReadOnlyList<(string TweakId, BackupArtifact Backup)> backups) =>
+    private protected override string SerializeBackups(IReadOnlyList<(string TweakId, BackupArtifact Backup)> backups) =>
         JsonSerializer.Serialize(new MaximumAppPrivacyBackupState(
             [.. backups.Select(item => new MaximumAppPrivacyComponentBackup(item.TweakId, item.Backup))]));
 
-    protected override IReadOnlyList<(string TweakId, BackupArtifact Backup)> DeserializeBackups(string payloadJson) =>
+    private protected override IReadOnlyList<(string TweakId, BackupArtifact Backup)> DeserializeBackups(string payloadJson) =>
         (JsonSerializer.Deserialize<MaximumAppPrivacyBackupState>(payloadJson)?.Components
             ?? throw new InvalidDataException("The Maximum App Privacy backup is incomplete."))
         .Select(item => (item.TweakId, item.Backup)).ToArray();

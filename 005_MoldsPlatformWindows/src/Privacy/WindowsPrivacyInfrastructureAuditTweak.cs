@@ -20,7 +20,7 @@ namespace Molds.Platform.Windows.Privacy;
 /// presentation parses; nothing is changed.
 /// </summary>
 [SupportedOSPlatform("windows10.0.19041")]
-internal sealed class WindowsPrivacyInfrastructureAuditTweak : ITweak
+public sealed class WindowsPrivacyInfrastructureAuditTweak : ITweak
 {
     public const string Id = "privacy.infrastructure-audit";
     private const string AutologgerRoot = @"SYSTEM\CurrentControlSet\Control\WMI\Autologger";
@@ -49,7 +49,7 @@ internal sealed class WindowsPrivacyInfrastructureAuditTweak : ITweak
         Evidence =
         [
             "AutoLogger sessions are read from HKLM\\" + AutologgerRoot + " one key at a time; the reads are not atomic.",
-            "Permanent WMI consumers are enumerated from root\\subscription; WMI, ETW, tasks and files are never changed."
+            "Permanent WMI consumers are enumerated from root\\subscription in the deep audit only; WMI, ETW, tasks and files are never changed."
         ],
     };
 
@@ -73,7 +73,10 @@ internal sealed class WindowsPrivacyInfrastructureAuditTweak : ITweak
         cancellationToken.ThrowIfCancellationRequested();
         var (channels, channelUnknown) = ReadVerboseChannels();
         stages["PrivacyVerboseWmiChannels"] = Lap();
-        var (wmiStatus, consumers, executable) = ReadPermanentConsumers();
+        // The fast page audit defers the permanent consumer inventory; only the deep mode reads it.
+        var deep = context.Properties.TryGetValue("molds.privacy-infrastructure-audit-mode", out var mode) &&
+            string.Equals(mode, "deep", StringComparison.OrdinalIgnoreCase);
+        var (wmiStatus, consumers, executable) = deep ? ReadPermanentConsumers() : ("Deferred", null, null);
         stages["PrivacyPermanentWmiConsumers"] = Lap();
         var binaries = DataCollectionBinaries.Count(name => File.Exists(Path.Combine(Environment.SystemDirectory, name)));
         stages["PrivacyDataCollectionBinaries"] = Lap();

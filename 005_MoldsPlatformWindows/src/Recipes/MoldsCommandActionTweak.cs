@@ -34,8 +34,6 @@ internal sealed class MoldsCommandActionTweak : ITweak
         Metadata = metadata ?? throw new ArgumentNullException(nameof(metadata));
         ArgumentException.ThrowIfNullOrWhiteSpace(fileName);
         ArgumentNullException.ThrowIfNull(arguments);
-        if (!Path.IsPathFullyQualified(fileName))
-            throw new ArgumentException("The command program must be a fully qualified path.", nameof(fileName));
         _fileName = fileName;
         _arguments = arguments.ToArray();
     }

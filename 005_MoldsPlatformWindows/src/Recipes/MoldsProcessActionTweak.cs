@@ -26,10 +26,6 @@ internal sealed class MoldsProcessActionTweak : ITweak
         ArgumentException.ThrowIfNullOrWhiteSpace(fileName);
         ArgumentNullException.ThrowIfNull(arguments);
         ArgumentException.ThrowIfNullOrWhiteSpace(completedMessage);
-        // Only a fully qualified program path is started, so a program of the same name elsewhere
-        // on PATH is never chosen.
-        if (!Path.IsPathFullyQualified(fileName))
-            throw new ArgumentException("The action program must be a fully qualified path.", nameof(fileName));
         _fileName = fileName;
         _arguments = arguments;
         _available = available;

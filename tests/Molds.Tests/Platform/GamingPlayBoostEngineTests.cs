@@ -61,8 +61,8 @@ public sealed class GamingPlayBoostEngineTests
     {
         public PlayBoostJournal Saved { get; private set; } = new();
 
-        public PlayBoostJournal Load() => System.Text.Json.JsonSerializer.Deserialize<PlayBoostJournal>(System.Text.Json.JsonSerializer.Serialize(Saved))!;
-        public void Save(PlayBoostJournal journal) => Saved = Load() with { Launch = [.. journal.Launch], Background = [.. journal.Background], PowerIndexes = [.. journal.PowerIndexes] };
+        public PlayBoostJournal Load() => Saved with { Launch = [.. Saved.Launch], Background = [.. Saved.Background], PowerIndexes = [.. Saved.PowerIndexes] };
+        public void Save(PlayBoostJournal journal) => Saved = journal with { Launch = [.. journal.Launch], Background = [.. journal.Background], PowerIndexes = [.. journal.PowerIndexes] };
     }
 
     private sealed class Unused : IPlayBoostPowerPort, IPlayBoostProcessPort
