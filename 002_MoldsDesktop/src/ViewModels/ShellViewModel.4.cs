@@ -235,8 +235,12 @@ public sealed partial class ShellViewModel : ObservableObject
         Molds.Core.Devices.IInterruptModerationConfigurationObservationReader interruptModerationReader,
         Func<CancellationToken, ValueTask<Molds.Core.Recovery.GeneralSafeActionJournalScan>> generalHistoryJournalReader,
         InstalledPowerPlanReviewViewModel? powerPlanReview = null,
-        ObsConfigurationReviewViewModel? obsConfigurationReview = null)
+        ObsConfigurationReviewViewModel? obsConfigurationReview = null,
+        Func<AccountViewModel>? accountFactory = null)
     {
+        // Set before anything below can read Account (the card filters read the tier), so the
+        // first account is the licensed one the composition root hands in.
+        AccountFactory = accountFactory;
         // The shell is checked first because Validate and every shell field below would otherwise
         // fail with a less specific error.
         ArgumentNullException.ThrowIfNull(shell);

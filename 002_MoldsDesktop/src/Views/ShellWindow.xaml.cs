@@ -482,7 +482,7 @@ namespace Molds.Desktop.Views
                 if (child is UIElement { IsVisible: false })
                     continue;
                 if (child is ScrollViewer { ScrollableHeight: > 0d, Content: not null } scroller
-                    && Application.Current?.TryFindResource("PageScrollViewerStyle") is { } style
+                    && System.Windows.Application.Current?.TryFindResource("PageScrollViewerStyle") is { } style
                     && ReferenceEquals(scroller.Style, style))
                     return scroller;
                 // Search is limited to 8 levels below the page host.
@@ -566,7 +566,7 @@ namespace Molds.Desktop.Views
                 UiCategory.Nvidia => NvidiaCardList,
                 UiCategory => CategoryCardPages,
                 GeneralSection => GeneralCardList,
-                ProductAreaSection.GpuOptimization => GpuProductAreaCardList,
+                ProductAreaSection.HardwareGpu => GpuProductAreaCardList,
                 ProductAreaSection => ProductAreaCardList,
                 _ => null
             };
@@ -584,12 +584,12 @@ namespace Molds.Desktop.Views
             // Set before warming so the property and intro hooks that call in again cannot queue a
             // second round.
             _cardPageWarmupStarted = true;
-            foreach (var page in viewModel.TuneCardPages.Where(page => page.Key is not UiCategory.PrivacyControl))
+            foreach (var page in viewModel.TuneCardPages.Where(page => page.Key is not UiCategory.Privacy))
                 warmupBuilder.Warm(page, () => viewModel.PrepareCardPageWarmup(page), TunePageRoot);
             warmupBuilder.Warm(viewModel.NvidiaCardPage,
                 () => viewModel.PrepareCardPageWarmup(viewModel.NvidiaCardPage), NvidiaPageRoot);
             foreach (var page in viewModel.ProductAreaCardPages.Where(page =>
-                page.Key is ProductAreaSection section && section - ProductAreaSection.GpuOptimization is >= 1 and <= 4))
+                page.Key is ProductAreaSection section && section - ProductAreaSection.HardwareGpu is >= 1 and <= 4))
                 warmupBuilder.Warm(page, () => viewModel.PrepareCardPageWarmup(page), ProductAreaPageRoot, IsRegularProductAreaHostMeasurable);
         }
 
