@@ -57,6 +57,9 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
         "molds.advanced.process-scheduling",
     }.ToDictionary(id => id, id => id, StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Whether the id names one of the reviewed declarations above, in any casing.</summary>
+    internal static bool IsReviewedDeclaration(string id) => CanonicalContractIds.ContainsKey(id);
+
     /// <summary>
     /// A bundle that only reads and restores historical receipts through the supplied delegates.
     /// It never opens the Registry itself.

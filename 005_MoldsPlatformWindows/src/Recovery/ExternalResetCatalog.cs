@@ -21,7 +21,8 @@ public static class ExternalResetCatalog
     public static bool IsWindowsDefaultReset(string tweakId) =>
         !string.IsNullOrWhiteSpace(tweakId) &&
         !Recipes.MoldsExternalResetCatalog.CanReset(tweakId) &&
-        ((Core.Bios.Nvram.NvramRecipeDefinitions.Find(tweakId) is { HasDocumentedOff: true }) ||
+        ((tweakId.StartsWith("bios.nvram.", StringComparison.Ordinal) &&
+          Core.Bios.Nvram.NvramRecipeDefinitions.Find(tweakId) is { HasDocumentedOff: true }) ||
         (tweakId.StartsWith("bios.nvram.", StringComparison.Ordinal) && Core.Bios.Nvram.NvramTweakCatalog.Find(tweakId["bios.nvram.".Length..]) is not null) ||
         WindowsDefaultResetDefinitions.Find(tweakId) is not null ||
         Core.Privacy.CatalogTaskBundleDefinitions.Find(tweakId) is not null ||
@@ -113,7 +114,9 @@ public static class ExternalResetCatalog
         // Each operation is bound to one schema version and one definition capability: default
         // reset needs schema 2 and a complete default, option reset needs schema 3 and a
         // documented off.
-        if (Core.Bios.Nvram.NvramRecipeDefinitions.Find(backup.TweakId) is { } definition &&
+        // Recipe ids all start with "bios.nvram.", so other backups never load the pinned recipes.
+        if (backup.TweakId.StartsWith("bios.nvram.", StringComparison.Ordinal) &&
+            Core.Bios.Nvram.NvramRecipeDefinitions.Find(backup.TweakId) is { } definition &&
             backup.Metadata.TryGetValue("scope", out var scope) &&
             scope == "bios.nvram.experimental-recipe.v2" &&
             backup.Metadata.TryGetValue("operation", out var operation) &&
