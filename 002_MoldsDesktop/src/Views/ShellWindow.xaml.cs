@@ -1634,6 +1634,13 @@ namespace Molds.Desktop.Views
             return null;
         }
 
+        /// <summary>Shows this PC's licence in its own window, on the same account as the Account page.</summary>
+        private void OpenLicenseWindow_Click(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is ShellViewModel viewModel)
+                new MoldsLicenseWindow(viewModel.Account) { Owner = this }.ShowDialog();
+        }
+
         private void ToggleMaximize() => WindowState = WindowState == WindowState.Maximized
             ? WindowState.Normal : WindowState.Maximized;
     }

@@ -54,6 +54,14 @@ public sealed class BiosCatalogTests
         Assert.Equal("Setting cpu.c-states", result.Catalog!.Entries.Single().Name);
     }
 
+    [Fact]
+    public void The_catalog_shipped_in_Core_loads_as_usable()
+    {
+        var result = BiosCatalogResource.LoadUncached();
+
+        Assert.True(result.IsUsable, string.Join("; ", result.Issues.Select(issue => issue.Message)));
+    }
+
     [Theory]
     [InlineData("community-source-only")]
     [InlineData("level-below-dimensions")]
