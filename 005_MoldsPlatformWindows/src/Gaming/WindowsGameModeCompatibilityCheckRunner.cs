@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Molds.Application.Gaming;
 using Molds.Core.Gaming;
@@ -176,54 +175,9 @@ public sealed class WindowsGameModeCompatibilityCheckRunner : IGameModeCompatibi
     private static Dictionary<int, int> ProcessTable()
     {
         var table = new Dictionary<int, int>();
-        var snapshot = CreateToolhelp32Snapshot(0x2, 0);
-        if (snapshot == -1) throw new System.ComponentModel.Win32Exception(Marshal.GetLastPInvokeError(), "The process snapshot could not be taken.");
-        try
-        {
-            var entry = new ProcessEntry { Size = (uint)Marshal.SizeOf<ProcessEntry>() };
-            for (var more = Process32FirstW(snapshot, ref entry); more; more = Process32NextW(snapshot, ref entry))
-                table[unchecked((int)entry.ProcessId)] = unchecked((int)entry.ParentProcessId);
-        }
-        finally
-        {
-            CloseHandle(snapshot);
-        }
+        foreach (var (processId, parentProcessId, _) in WindowsPlayBoostProcessPort.SnapshotProcesses())
+            table[unchecked((int)processId)] = unchecked((int)parentProcessId);
 
         return table;
     }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct ProcessEntry
-    {
-        public uint Size;
-        public uint Usage;
-        public uint ProcessId;
-        public nint DefaultHeapId;
-        public uint ModuleId;
-        public uint Threads;
-        public uint ParentProcessId;
-        public int PriorityClassBase;
-        public uint Flags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
-        public string ExeFile;
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
-    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
-    private static extern nint CreateToolhelp32Snapshot(uint flags, uint processId);
-
-    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true, CharSet = CharSet.Unicode)]
-    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool Process32FirstW(nint snapshot, ref ProcessEntry entry);
-
-    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true, CharSet = CharSet.Unicode)]
-    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool Process32NextW(nint snapshot, ref ProcessEntry entry);
-
-    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
-    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CloseHandle(nint handle);
 }

@@ -36,25 +36,35 @@ public sealed class WindowsPlayBoostProcessPort : IPlayBoostProcessPort
         if (!ProcessIdToSessionId((uint)Environment.ProcessId, out var session))
             throw new Win32Exception(Marshal.GetLastPInvokeError(), "The current session could not be read.");
         var result = new List<PlayBoostProcessInfo>();
+        foreach (var (processId, _, exeFile) in SnapshotProcesses())
+        {
+            if (processId == 0 || !ProcessIdToSessionId(processId, out var processSession) || processSession != session) continue;
+            using var handle = Open(unchecked((int)processId), ProcessQueryLimitedInformation);
+            if (handle is null || CreationTicks(handle) is not { } ticks) continue;
+            result.Add(new PlayBoostProcessInfo(unchecked((int)processId), ticks, exeFile));
+        }
+
+        return result;
+    }
+
+    /// <summary>Every process of one Toolhelp snapshot: its id, its parent's id and its image name.</summary>
+    internal static IReadOnlyList<(uint ProcessId, uint ParentProcessId, string ExeFile)> SnapshotProcesses()
+    {
+        var processes = new List<(uint, uint, string)>();
         var snapshot = CreateToolhelp32Snapshot(0x2, 0);
         if (snapshot == -1) throw new Win32Exception(Marshal.GetLastPInvokeError(), "The process snapshot could not be taken.");
         try
         {
             var entry = new ProcessEntry { Size = (uint)Marshal.SizeOf<ProcessEntry>() };
             for (var more = Process32FirstW(snapshot, ref entry); more; more = Process32NextW(snapshot, ref entry))
-            {
-                if (entry.ProcessId == 0 || !ProcessIdToSessionId(entry.ProcessId, out var processSession) || processSession != session) continue;
-                using var handle = Open(unchecked((int)entry.ProcessId), ProcessQueryLimitedInformation);
-                if (handle is null || CreationTicks(handle) is not { } ticks) continue;
-                result.Add(new PlayBoostProcessInfo(unchecked((int)entry.ProcessId), ticks, entry.ExeFile));
-            }
+                processes.Add((entry.ProcessId, entry.ParentProcessId, entry.ExeFile));
         }
         finally
         {
             CloseHandle(snapshot);
         }
 
-        return result;
+        return processes;
     }
 
     public bool TryReadState(int processId, long creationTimeUtcTicks, out IReadOnlyList<uint> cpuSetIds, out uint priorityClass)
