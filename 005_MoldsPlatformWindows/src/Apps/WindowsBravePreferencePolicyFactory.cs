@@ -69,7 +69,7 @@ internal static class WindowsBravePreferencePolicyFactory
             Description = "Stores the selected Brave policy preference for all users." +
                 " " + definition.Warning +
                 " Close and reopen Brave manually; MOLDS does not close it. Effective policy consumption is not verified. Updates, tasks, services and profile files are unchanged; no performance gain is claimed.",
-            Classification = TweakClassification.None,
+            Classification = TweakClassification.Privacy | TweakClassification.SafeAndDocumented | TweakClassification.VersionSensitive,
             Decision = definition.Decision,
             Reversibility = Reversibility.Simple,
             RequiresRestart = false,

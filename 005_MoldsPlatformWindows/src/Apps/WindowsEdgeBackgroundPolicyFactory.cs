@@ -53,7 +53,7 @@ internal static class WindowsEdgeBackgroundPolicyFactory {
     Id = definition.Id,
     Name = definition.Name,
     Description = $"Stores the Edge {definition.ValueName} policy preference for all users. {definition.Warning} Close and reopen Edge manually; MOLDS does not close it. Effective policy consumption is not verified. Updater, crash reports, energy settings and profile files are unchanged; no performance gain is claimed.",
-    Classification = TweakClassification.None, Decision = ProductDecision.Core, Reversibility = Reversibility.Simple, RequiresRestart = false,
+    Classification = TweakClassification.AdvancedRecovery, Decision = ProductDecision.Core, Reversibility = Reversibility.Simple, RequiresRestart = false,
     Evidence = [
       definition.EvidenceUrl,
       $"Fixed Registry64 preference: {definition.ValueName} REG_DWORD {definition.DesiredDword}, independent of apps.optimize-edge.",

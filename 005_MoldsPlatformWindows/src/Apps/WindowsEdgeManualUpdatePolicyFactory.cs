@@ -60,7 +60,7 @@ internal static class WindowsEdgeManualUpdatePolicyFactory {
     Id = definition.Id,
     Name = definition.Name,
     Description = $"Stores the Edge Update channel-default {ModeLabel(definition.Mode)} policy for all users. {definition.Warning} Effective update delivery is not verified. Reopen Edge manually; MOLDS does not close browsers or run the updater. No service, scheduled task, profile or updater file is changed, and no performance gain is claimed.",
-    Classification = TweakClassification.None, Decision = ProductDecision.Advanced, Reversibility = Reversibility.Simple, RequiresRestart = false,
+    Classification = TweakClassification.AdvancedRecovery, Decision = ProductDecision.Advanced, Reversibility = Reversibility.Simple, RequiresRestart = false,
     Evidence = [
       definition.EvidenceUrl,
       $"Fixed Registry64 preference: SOFTWARE\\Policies\\Microsoft\\EdgeUpdate / UpdateDefault REG_DWORD {definition.DesiredDword}. This is the explicit {ModeLabel(definition.Mode)} request, not an automatic mode change.",

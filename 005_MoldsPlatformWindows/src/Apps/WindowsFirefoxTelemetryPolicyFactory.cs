@@ -37,7 +37,7 @@ internal static class WindowsFirefoxTelemetryPolicyFactory {
     Id = "apps.firefox.disable-telemetry-policy",
     Name = "Disable Firefox telemetry (policy only)",
     Description = "Sets the Firefox telemetry policy for all users. Restart Firefox to consume the change; MOLDS does not close it. Mozilla advises against disabling telemetry. Updates, tasks, services and profile files are unchanged; browser behavior and performance gains are not verified.",
-    Classification = TweakClassification.None, Decision = ProductDecision.Core, Reversibility = Reversibility.Simple, RequiresRestart = false,
+    Classification = TweakClassification.AdvancedRecovery, Decision = ProductDecision.Core, Reversibility = Reversibility.Simple, RequiresRestart = false,
     Evidence = [
       "https://firefox-admin-docs.mozilla.org/reference/policies/disabletelemetry/",
       "Supported subset: reported Firefox major version 83 or later from the two declared Program Files executables. This includes the documented additional local telemetry-storage restriction; no earlier ESR/channel support is inferred.",

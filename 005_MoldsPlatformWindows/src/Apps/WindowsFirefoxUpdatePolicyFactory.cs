@@ -58,7 +58,7 @@ internal static class WindowsFirefoxUpdatePolicyFactory {
             Id = definition.Id,
             Name = definition.Name,
             Description = $"Stores the Firefox {definition.ValueName} policy preference for all users. {definition.Warning} Restart Firefox manually; MOLDS does not close it. Effective policy support and consumption are not verified. Tasks, services, profiles and other update policies are unchanged; no performance or security benefit is claimed.",
-            Classification = TweakClassification.None,
+            Classification = TweakClassification.VersionSensitive,
             Decision = definition.Decision,
             Reversibility = Reversibility.Simple,
             RequiresRestart = false,

@@ -21,10 +21,14 @@ internal static class CatalogRegistryRecipeFactory
 {
     private const string NvidiaDriverServicePath = @"SYSTEM\CurrentControlSet\Services\nvlddmkm";
 
-    internal static IReadOnlyList<ITweak> CreateAll() =>
-        CatalogRegistryRecipeDefinitions.All.Select(Create).ToArray();
+    /// <summary>
+    /// The installed memory comes from the native call unless a probe is given (the catalog's
+    /// testing factory hands one in).
+    /// </summary>
+    internal static IReadOnlyList<ITweak> CreateAll(Func<int?>? installedMemoryKilobytes = null) =>
+        CatalogRegistryRecipeDefinitions.All.Select(recipe => Create(recipe, installedMemoryKilobytes)).ToArray();
 
-    internal static ITweak Create(CatalogRegistryRecipe recipe)
+    internal static ITweak Create(CatalogRegistryRecipe recipe, Func<int?>? installedMemoryKilobytes = null)
     {
         ArgumentNullException.ThrowIfNull(recipe);
         var metadata = CreateMetadata(recipe);
@@ -43,7 +47,7 @@ internal static class CatalogRegistryRecipeFactory
                 if (value.DwordIsInstalledMemoryKilobytes)
                 {
                     // The literal stays the target only while the tweak is blocked by the reason.
-                    if (ReadInstalledMemoryKilobytes() is { } kilobytes) dword = kilobytes;
+                    if ((installedMemoryKilobytes ?? ReadInstalledMemoryKilobytes)() is { } kilobytes) dword = kilobytes;
                     else memoryReason = "The installed memory of this PC could not be read.";
                 }
                 return new LocalMachineRegistryPreferenceTarget(value.KeyPath, value.ValueName, dword);

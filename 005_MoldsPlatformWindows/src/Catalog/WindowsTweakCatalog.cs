@@ -20,6 +20,21 @@ namespace Molds.Platform.Windows.Catalog;
 /// </summary>
 public sealed class WindowsTweakCatalog
 {
+    private readonly Func<int?>? _installedMemoryKilobytes;
+
+    public WindowsTweakCatalog()
+    {
+    }
+
+    private WindowsTweakCatalog(Func<int?> installedMemoryKilobytes) =>
+        _installedMemoryKilobytes = installedMemoryKilobytes ?? throw new ArgumentNullException(nameof(installedMemoryKilobytes));
+
+    /// <summary>
+    /// The same catalog, with the installed memory that the catalog recipes read taken from the
+    /// given probe instead of the native call.
+    /// </summary>
+    internal static WindowsTweakCatalog CreateForTesting(Func<int?> installedMemoryKilobytes) => new(installedMemoryKilobytes);
+
     public IReadOnlyList<ITweak> CreateAll()
     {
         var tweaks = new List<ITweak>();
@@ -50,7 +65,7 @@ public sealed class WindowsTweakCatalog
         tweaks.AddRange(WindowsSelectedPowerIndexFactory.CreateAll());
         tweaks.AddRange(NvidiaV3BaseProfileTweak.CreateAll());
         tweaks.AddRange(NvidiaBaseProfileSettingTweak.CreateAll());
-        tweaks.AddRange(CatalogRegistryRecipeFactory.CreateAll());
+        tweaks.AddRange(CatalogRegistryRecipeFactory.CreateAll(_installedMemoryKilobytes));
         tweaks.AddRange(CatalogTaskBundleTweak.CreateAll());
         tweaks.AddRange(ApplicationUpdaterTaskTweak.CreateAll());
         tweaks.Add(WindowsUserPresenceQosPolicyFactory.Create());

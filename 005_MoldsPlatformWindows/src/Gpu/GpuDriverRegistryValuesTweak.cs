@@ -76,7 +76,7 @@ internal sealed class GpuDriverRegistryValuesTweak : ITweak, IMutationTargetSour
         }
         // Every value must carry an INF default exactly when the row's default is InfValue. A mix
         // would make ResetSnapshot delete some values and preset others within one row.
-        if (definition.Values.Any(value => value.InfDefault is null) != (definition.DriverDefault == GpuDriverDefault.InfValue))
+        if (definition.Values.Any(value => (value.InfDefault is null) == (definition.DriverDefault == GpuDriverDefault.InfValue)))
         {
             throw new ArgumentException("Only an INF-value row declares INF defaults.", nameof(definition));
         }
