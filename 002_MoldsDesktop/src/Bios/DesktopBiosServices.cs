@@ -185,9 +185,9 @@ public sealed class DesktopBiosServices
                 var prepared = await coordinator.PrepareAsync(draft, cancellationToken).ConfigureAwait(false);
                 var authorized = await coordinator.AuthorizeAsync(prepared.Plan, true, cancellationToken).ConfigureAwait(false);
                 var stagedResult = await coordinator.StageAsync(authorized.Plan, cancellationToken).ConfigureAwait(false);
-                // Reboot and verification run only when staging reached Staged; any other state is
-                // shown as staging left it.
-                if (scenarioId == "divergent" && stagedResult.Plan.State == BiosPlanState.Staged)
+                // Reboot and verification run only when staging succeeded (the plan then waits for
+                // its reboot); any other state is shown as staging left it.
+                if (scenarioId == "divergent" && stagedResult.Succeeded)
                 {
                     // The provider and the context both reboot before verification, so the
                     // after-boot read and the machine context agree.

@@ -390,8 +390,7 @@ public sealed partial class ShellViewModel
 
     /// <summary>
     /// The measured EEE comparison is offered for its own card only, while nothing else runs and no
-    /// recovery is open. The runner's unavailable reason is left to the run itself, so the consent
-    /// dialog still explains the test on a PC that cannot run it.
+    /// recovery is open, and not while the runner reports a reason it cannot run.
     /// </summary>
     private bool CanRequestNetworkEeeBenchmark(object? parameter) =>
         parameter is TweakCardViewModel card
@@ -400,7 +399,7 @@ public sealed partial class ShellViewModel
             IsLiveBenchmarkRunning || IsBenchmarkConsentOpen || IsExecutionRunning || IsGeneralActionBusy
                 || IsGameModeProcessSessionRunning || IsGameModePresetBenchmarkActive,
             _networkEeeBenchmarkRunner.HasPendingRecovery || IsExecutionRecoveryRequired || HasPendingGameModeRecovery,
-            unavailableReason: null);
+            _networkEeeBenchmarkRunner.UnavailableReason);
 
     private void RequestNetworkEeeBenchmark(object? parameter)
     {

@@ -341,7 +341,7 @@ public sealed class TweakCardViewModel : ObservableObject
     /// </summary>
     private bool HasBiosOffOption => IsBiosFirmwareCard && (IsBiosScriptBound
         ? Contract.HasDocumentedFirmwareAlternative == true
-        : NvramRecipeDefinitions.Find(Id)?.HasDocumentedOff == true);
+        : NvramRecipeDefinitions.IsBundled && NvramRecipeDefinitions.Find(Id)?.HasDocumentedOff == true);
     private string BiosWriteNotice => IsBiosFirmwareCard
         ? Desktop.ViewModels.Bios.BiosNvramPresentation.WriteNotice(Contract.CurrentState)
         : string.Empty;

@@ -21,7 +21,7 @@ public static class ExternalResetCatalog
     public static bool IsWindowsDefaultReset(string tweakId) =>
         !string.IsNullOrWhiteSpace(tweakId) &&
         !Recipes.MoldsExternalResetCatalog.CanReset(tweakId) &&
-        ((tweakId.StartsWith("bios.nvram.", StringComparison.Ordinal) &&
+        ((tweakId.StartsWith("bios.nvram.", StringComparison.Ordinal) && Core.Bios.Nvram.NvramRecipeDefinitions.IsBundled &&
           Core.Bios.Nvram.NvramRecipeDefinitions.Find(tweakId) is { HasDocumentedOff: true }) ||
         (tweakId.StartsWith("bios.nvram.", StringComparison.Ordinal) && Core.Bios.Nvram.NvramTweakCatalog.Find(tweakId["bios.nvram.".Length..]) is not null) ||
         WindowsDefaultResetDefinitions.Find(tweakId) is not null ||

@@ -1,5 +1,6 @@
 using Molds.Application.Bios;
 using Molds.Core.Bios;
+using Molds.Desktop.Bios;
 
 namespace Molds.Tests.Application;
 
@@ -60,6 +61,22 @@ public sealed class BiosPlanCoordinatorTests
     }
 
     [Fact]
+    public async Task Divergent_preview_scenario_reaches_its_after_boot_verification()
+    {
+        var catalog = new BiosCatalogDocument
+        {
+            SchemaVersion = 1,
+            CatalogRevision = "test-1",
+            ReviewedUtc = "2026-01-01",
+            Entries = [Rig.Entry with { ConsideredChange = new BiosConsideredChange { From = "*", To = "Disabled" } }],
+        };
+
+        var coordinator = await DesktopBiosServices.CreatePreviewCoordinatorAsync(catalog, "divergent", CancellationToken.None);
+
+        Assert.Equal(BiosPlanState.DriftDetected, Assert.Single(coordinator.Current!.Plans).State);
+    }
+
+    [Fact]
     public async Task Original_changed_outside_molds_stops_before_any_write()
     {
         var rig = new Rig();
@@ -94,7 +111,7 @@ public sealed class BiosPlanCoordinatorTests
         public InMemoryBiosPlanStore Store { get; } = new();
         public BiosPlanCoordinator Coordinator { get; }
 
-        private static readonly BiosSettingEntry Entry = new()
+        public static readonly BiosSettingEntry Entry = new()
         {
             Id = EntryId,
             Category = BiosCategory.Cpu,

@@ -61,6 +61,17 @@ public sealed class NvramTweakTests
     }, new Dictionary<string, string>());
 
     [Fact]
+    public void Without_the_bundled_read_map_every_row_evaluates_as_unmapped()
+    {
+        Assert.False(NvramHistoricalReadMap.IsBundled);
+
+        var states = NvramTweakCatalog.All.Select(definition =>
+            NvramHistoricalReadMap.Evaluate(definition, "GU605CX", "GU605CX.311", [Read(1, 0, 1, 0)]).State);
+
+        Assert.All(states, state => Assert.Equal("Unmapped", state));
+    }
+
+    [Fact]
     public async Task Writes_only_the_bound_scalar_verifies_it_and_restores_the_full_original()
     {
         var port = new MemoryPort([9, 8, 0, 7]);

@@ -12,6 +12,10 @@ public static class NvramHistoricalReadMap
     /// </summary>
     private static readonly Lazy<NvramReadMap> Map=new(Load);
     public static NvramReadMap Gu605Cx311=>Map.Value;
+    /// <summary>
+    /// Whether this build carries the reviewed map; without it no firmware identity has a map.
+    /// </summary>
+    public static bool IsBundled=>typeof(NvramHistoricalReadMap).Assembly.GetManifestResourceInfo(typeof(NvramHistoricalReadMap).Namespace+".gu605cx311-read-map.json") is not null;
     private static NvramReadMap Load()
     {
         using var stream=typeof(NvramHistoricalReadMap).Assembly.GetManifestResourceStream(typeof(NvramHistoricalReadMap).Namespace+".gu605cx311-read-map.json") ?? throw new InvalidDataException("Missing historical read map.");
@@ -28,8 +32,8 @@ public static class NvramHistoricalReadMap
     }
     public static NvramLiveEvaluation Evaluate(NvramTweakDefinition definition,string board,string firmware,IReadOnlyList<NvramVariableSnapshot> snapshots)
     {
-        var map=Gu605Cx311;
-        if(!string.Equals(board.Trim(),map.BoardProduct,StringComparison.OrdinalIgnoreCase)||!string.Equals(firmware.Trim(),map.BiosVersion,StringComparison.OrdinalIgnoreCase)) return new("Unmapped","Offset not matched on this board; no historical schema matches this firmware identity.",null);
+        var map=IsBundled?Gu605Cx311:null;
+        if(map is null||!string.Equals(board.Trim(),map.BoardProduct,StringComparison.OrdinalIgnoreCase)||!string.Equals(firmware.Trim(),map.BiosVersion,StringComparison.OrdinalIgnoreCase)) return new("Unmapped","Offset not matched on this board; no historical schema matches this firmware identity.",null);
         var fields=map.Fields.Where(f=>f.TweakId==definition.Id).ToArray();if(fields.Length==0) return new("Unmapped","No matching question in the preserved IFR schema; current board availability is not established.",null);
         List<string> labels=[];int target=0,known=0;
         // Duplicate map entries for the same stored location count once toward known.

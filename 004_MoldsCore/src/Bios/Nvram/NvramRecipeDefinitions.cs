@@ -62,6 +62,13 @@ public static class NvramRecipeDefinitions
 	public static NvramRecipeDefinition? Find(string id) =>
 		All.SingleOrDefault(r => string.Equals(r.Id, id, StringComparison.Ordinal));
 
+	/// <summary>
+	/// Whether this build carries the reviewed recipes; without them no setting has a recipe.
+	/// </summary>
+	public static bool IsBundled =>
+		typeof(NvramRecipeDefinitions).Assembly.GetManifestResourceInfo(
+			"Molds.Core.Bios.Nvram.gu605cx311-recipes.json") is not null;
+
 	private static IReadOnlyList<NvramRecipeDefinition> Load()
 	{
 		Document document;
