@@ -13,17 +13,6 @@ public sealed class NetworkingStoredMappingsTransactionsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private static SystemProfile System() => new()
-    {
-        OperatingSystem = "Windows",
-        OperatingSystemVersion = new Version(10, 0, 26100),
-        Architecture = "X64",
-        IsElevated = true,
-        CpuName = "Test CPU",
-        LogicalProcessorCount = 8,
-        PhysicalMemoryBytes = 16UL << 30,
-    };
-
     [Fact]
     public async Task Pending_native_qualification_records_no_change_and_out_of_range_values_are_refused()
     {
@@ -38,7 +27,7 @@ public sealed class NetworkingStoredMappingsTransactionsTests : IDisposable
 
         var qosRequest = QosNetworkControlStoredMappingsRequestFactory.Create("46", "0", "7").Request!;
         var qos = await new QosNetworkControlStoredMappingsTransactions(engine, restores, reports, restoreReports, gate, catalog)
-            .ApplyAsync(WindowsQosNetworkControlStoredMappingsFactory.CreateParticipant(qosRequest), System(), new ExecutionOptions
+            .ApplyAsync(WindowsQosNetworkControlStoredMappingsFactory.CreateParticipant(qosRequest), TestSystem.Profile(), new ExecutionOptions
             {
                 Mode = ExecutionMode.Apply,
                 AdvancedConsent = true,
@@ -46,7 +35,7 @@ public sealed class NetworkingStoredMappingsTransactionsTests : IDisposable
             }, CancellationToken.None);
         var smbRequest = SmbClientStoredCacheRequestFactory.Create("4096", "1024", "2048").Request!;
         var smb = await new SmbClientStoredCacheTransactions(engine, restores, reports, restoreReports, gate, catalog)
-            .ApplyAsync(WindowsSmbClientStoredCacheConfigurationFactory.CreateParticipant(smbRequest), System(), new ExecutionOptions
+            .ApplyAsync(WindowsSmbClientStoredCacheConfigurationFactory.CreateParticipant(smbRequest), TestSystem.Profile(), new ExecutionOptions
             {
                 Mode = ExecutionMode.Apply,
                 AdvancedConsent = true,

@@ -21,23 +21,12 @@ public sealed class PlatformTweakTransactionTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private static SystemProfile System() => new()
-    {
-        OperatingSystem = "Windows",
-        OperatingSystemVersion = new Version(10, 0, 26100),
-        Architecture = "X64",
-        IsElevated = true,
-        CpuName = "Test CPU",
-        LogicalProcessorCount = 8,
-        PhysicalMemoryBytes = 16UL << 30,
-    };
-
     private ReduceWindowsAnimationsTweak Animations(Action<WindowsAnimationState> set) =>
         new(() => _animations, set, original => _animations = original);
 
     private Task<TransactionReport> ApplyAsync(ITweak tweak, ITweakExecutionAuthorizer? authorizer = null) =>
         new TweakTransactionEngine(_backups, authorizer: authorizer)
-            .ExecuteAsync([tweak], System(), new ExecutionOptions { Mode = ExecutionMode.Apply }).AsTask();
+            .ExecuteAsync([tweak], TestSystem.Profile(), new ExecutionOptions { Mode = ExecutionMode.Apply }).AsTask();
 
     [Fact]
     public async Task Reducing_animations_is_applied_verified_and_restored_from_its_backup()
@@ -49,7 +38,7 @@ public sealed class PlatformTweakTransactionTests : IDisposable
         Assert.Equal(TransactionStatus.Succeeded, report.Status);
         Assert.True(_animations.IsReduced);
         var restore = await new TweakRestoreEngine(_backups)
-            .RestoreAsync(tweak, System(), report.Tweaks.Single().Backup!);
+            .RestoreAsync(tweak, TestSystem.Profile(), report.Tweaks.Single().Backup!);
         Assert.Equal(RestoreStatus.Succeeded, restore.Status);
         Assert.Equal(AllOn, _animations);
     }

@@ -17,17 +17,6 @@ public sealed class PowerSelectedIndexTransactionTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private static SystemProfile System() => new()
-    {
-        OperatingSystem = "Windows",
-        OperatingSystemVersion = new Version(10, 0, 26100),
-        Architecture = "X64",
-        IsElevated = true,
-        CpuName = "Test CPU",
-        LogicalProcessorCount = 8,
-        PhysicalMemoryBytes = 16UL << 30,
-    };
-
     [Theory]
     [InlineData(0u, TransactionStatus.Succeeded, 2u)]
     [InlineData(5u, TransactionStatus.FailedAndRolledBack, 1u)]
@@ -42,7 +31,7 @@ public sealed class PowerSelectedIndexTransactionTests : IDisposable
         var evidence = new ResourceMutationEvidenceCoordinator(backups, journal, new AtomicJsonResourceMutationCheckpointStore(_root));
 
         var report = await new TweakTransactionEngine(backups, journal, resourceEvidence: evidence)
-            .ExecuteAsync([tweak], System(), new ExecutionOptions { Mode = ExecutionMode.Apply, AdvancedConsent = true });
+            .ExecuteAsync([tweak], TestSystem.Profile(), new ExecutionOptions { Mode = ExecutionMode.Apply, AdvancedConsent = true });
 
         Assert.Equal(expected, report.Status);
         Assert.Equal(acAfterApply, _plan.Ac);
@@ -50,7 +39,7 @@ public sealed class PowerSelectedIndexTransactionTests : IDisposable
         if (expected != TransactionStatus.Succeeded) return;
         _plan.WriteStatus = 0;
         var restore = await new TweakRestoreEngine(backups, journal, resourceEvidence: evidence)
-            .RestoreAsync(tweak, System(), report.Tweaks.Single().Backup!);
+            .RestoreAsync(tweak, TestSystem.Profile(), report.Tweaks.Single().Backup!);
         Assert.Equal(RestoreStatus.Succeeded, restore.Status);
         Assert.Equal(1u, _plan.Ac);
     }

@@ -17,27 +17,16 @@ public sealed class PrivacyTransactionTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private static SystemProfile System() => new()
-    {
-        OperatingSystem = "Windows",
-        OperatingSystemVersion = new Version(10, 0, 26100),
-        Architecture = "X64",
-        IsElevated = true,
-        CpuName = "Test CPU",
-        LogicalProcessorCount = 8,
-        PhysicalMemoryBytes = 16UL << 30,
-    };
-
     private async Task<(TransactionReport Report, FileBackupStore Backups)> ApplyAsync(ITweak tweak)
     {
         var backups = new FileBackupStore(_root);
         var report = await new TweakTransactionEngine(backups).ExecuteAsync(
-            [tweak], System(), new ExecutionOptions { Mode = ExecutionMode.Apply, AdvancedConsent = true });
+            [tweak], TestSystem.Profile(), new ExecutionOptions { Mode = ExecutionMode.Apply, AdvancedConsent = true });
         return (report, backups);
     }
 
     private static Task<TweakRestoreReport> RestoreAsync(ITweak tweak, FileBackupStore backups, TransactionReport report) =>
-        new TweakRestoreEngine(backups).RestoreAsync(tweak, System(), report.Tweaks.Single().Backup!).AsTask();
+        new TweakRestoreEngine(backups).RestoreAsync(tweak, TestSystem.Profile(), report.Tweaks.Single().Backup!).AsTask();
 
     [Fact]
     public async Task A_grouped_action_owns_only_modules_that_needed_the_change_and_restores_them()

@@ -12,13 +12,15 @@ public static class NvramHistoricalReadMap
     /// </summary>
     private static readonly Lazy<NvramReadMap> Map=new(Load);
     public static NvramReadMap Gu605Cx311=>Map.Value;
+    private const string ResourceName="Molds.Core.Bios.Nvram.gu605cx311-read-map.json";
     /// <summary>
     /// Whether this build carries the reviewed map; without it no firmware identity has a map.
+    /// Read once, as the build's resources do not change.
     /// </summary>
-    public static bool IsBundled=>typeof(NvramHistoricalReadMap).Assembly.GetManifestResourceInfo(typeof(NvramHistoricalReadMap).Namespace+".gu605cx311-read-map.json") is not null;
+    public static bool IsBundled{get;}=typeof(NvramHistoricalReadMap).Assembly.GetManifestResourceInfo(ResourceName) is not null;
     private static NvramReadMap Load()
     {
-        using var stream=typeof(NvramHistoricalReadMap).Assembly.GetManifestResourceStream(typeof(NvramHistoricalReadMap).Namespace+".gu605cx311-read-map.json") ?? throw new InvalidDataException("Missing historical read map.");
+        using var stream=typeof(NvramHistoricalReadMap).Assembly.GetManifestResourceStream(ResourceName) ?? throw new InvalidDataException("Missing historical read map.");
         using var memory=new MemoryStream();stream.CopyTo(memory);var bytes=memory.ToArray();
         // The resource bytes are hashed before parsing, so any edit to the embedded map fails the
         // load instead of yielding a different decode.

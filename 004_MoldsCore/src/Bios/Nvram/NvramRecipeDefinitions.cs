@@ -62,18 +62,19 @@ public static class NvramRecipeDefinitions
 	public static NvramRecipeDefinition? Find(string id) =>
 		All.SingleOrDefault(r => string.Equals(r.Id, id, StringComparison.Ordinal));
 
+	private const string ResourceName = "Molds.Core.Bios.Nvram.gu605cx311-recipes.json";
+
 	/// <summary>
 	/// Whether this build carries the reviewed recipes; without them no setting has a recipe.
+	/// Read once, as the build's resources do not change.
 	/// </summary>
-	public static bool IsBundled =>
-		typeof(NvramRecipeDefinitions).Assembly.GetManifestResourceInfo(
-			"Molds.Core.Bios.Nvram.gu605cx311-recipes.json") is not null;
+	public static bool IsBundled { get; } =
+		typeof(NvramRecipeDefinitions).Assembly.GetManifestResourceInfo(ResourceName) is not null;
 
 	private static IReadOnlyList<NvramRecipeDefinition> Load()
 	{
 		Document document;
-		using (var evidence = typeof(NvramRecipeDefinitions).Assembly.GetManifestResourceStream(
-			"Molds.Core.Bios.Nvram.gu605cx311-recipes.json") ??
+		using (var evidence = typeof(NvramRecipeDefinitions).Assembly.GetManifestResourceStream(ResourceName) ??
 			throw new InvalidDataException("Missing experimental firmware recipes."))
 		using (var memory = new MemoryStream())
 		{
