@@ -168,7 +168,8 @@ public sealed class SimulatedBiosProvider : IBiosSettingsWriter
                     default:
                         attribute.Pending = request.Value; // committed at the simulated reboot
                         results.Add(new BiosStageAttributeResult(
-                            request.Attribute, BiosStageOutcome.Accepted, "0"));
+                            request.Attribute, BiosStageOutcome.Accepted, "0",
+                            "Simulated acceptance."));
                         break;
                 }
             }
