@@ -1147,7 +1147,7 @@ public sealed class DesktopShellCatalog
         {
             "NVIDIA" => GpuVendorFamily.Nvidia,
             "Intel" => GpuVendorFamily.Intel,
-            "AMD" or "Radeon" => GpuVendorFamily.Amd,
+            "AMD" or "Radeon" or "Advanced Micro Devices" => GpuVendorFamily.Amd,
             _ => GpuVendorFamily.Other
         };
     }
