@@ -135,7 +135,11 @@ public sealed class CardPageBuilder
         }
         _foregroundActive = true;
         page.IsRealized = true;
-        RunSlice(page, ForegroundSlice);
+        if (RunSlice(page, ForegroundSlice) == 0)
+        {
+            _foregroundActive = false;
+            return;
+        }
         // The next slice goes back through the dispatcher so input and rendering can run between
         // slices.
         QueueForeground();
@@ -195,8 +199,9 @@ public sealed class CardPageBuilder
                 QueueWarm(BusyRetry);
                 return;
             }
-            RunSlice(item.Page, BackgroundSlice);
-            if (!item.Page.HasPendingRows)
+            // A slice that builds nothing drops the page, as the foreground pump stops; it is
+            // built when shown.
+            if (RunSlice(item.Page, BackgroundSlice) == 0 || !item.Page.HasPendingRows)
                 _warmQueue.Dequeue();
             if (_warmQueue.Count > 0)
             {
