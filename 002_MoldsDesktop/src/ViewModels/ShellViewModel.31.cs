@@ -132,6 +132,11 @@ public sealed partial class ShellViewModel
                 // it.
                 profile = refreshed;
                 await SaveGameModeProfilesAsync();
+                if (SelectedGameProfile?.ProfileId != profileId)
+                {
+                    return;
+                }
+
                 assessment = _gameModeProfilePlanner.AssessExecutableIdentity(
                     profile,
                     inspection);
@@ -141,6 +146,10 @@ public sealed partial class ShellViewModel
             if (assessment.Kind == GameExecutableIdentityChangeKind.Unchanged)
             {
                 await LoadGameModeCompatibilityStateAsync(profile);
+                if (SelectedGameProfile?.ProfileId != profileId)
+                {
+                    return;
+                }
             }
             else
             {
