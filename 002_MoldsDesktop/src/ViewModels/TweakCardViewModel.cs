@@ -980,8 +980,8 @@ public sealed class TweakCardViewModel : ObservableObject
         // The finish timestamp is kept only while ownership is true, so dropping ownership also
         // clears any pending-restart state tied to the old receipt.
         var normalizedTimestamp = hasOwnedRestorePoint ? ownedChangeFinishedAtUtc : null;
-        // Restart-related properties are raised here because HasOwnedRestorePoint's setter does
-        // not raise IsRestartPending or RestartStateText.
+        // Restart-related properties are raised here because a timestamp change alone does not
+        // pass through HasOwnedRestorePoint's setter.
         if (_ownedChangeFinishedAtUtc != normalizedTimestamp)
         {
             _ownedChangeFinishedAtUtc = normalizedTimestamp;
@@ -1401,6 +1401,9 @@ public sealed class TweakCardViewModel : ObservableObject
         OnPropertyChanged(nameof(AdamPageCategory));
         OnPropertyChanged(nameof(AdamSectionLabel));
         OnPropertyChanged(nameof(AdamSectionSortOrder));
+        OnPropertyChanged(nameof(IsRestartPending));
+        OnPropertyChanged(nameof(RestartStateText));
+        OnPropertyChanged(nameof(HasRestartStateText));
         RaiseRowProjection();
     }
 
