@@ -128,7 +128,7 @@ public sealed class BiosDualModeTweak:ITweak,IMutationTargetSource{
  /// While the OEM transport is not quiescent no restore is attempted, leaving both originals in the
  /// receipt.
  /// </summary>
- public async ValueTask<OperationResult> RollbackAsync(TweakExecutionContext c,BackupArtifact backup,CancellationToken token){if(!_script.IsTransportQuiescent)return OperationResult.Fail("An OEM process is unresolved; both originals are retained without another firmware write.");_native??=_nativeFactory?.Invoke();
+ public async ValueTask<OperationResult> RollbackAsync(TweakExecutionContext c,BackupArtifact backup,CancellationToken token){if(!_script.IsTransportQuiescent)return OperationResult.Fail("An OEM process is unresolved; both originals are retained without another firmware write.");try{_native??=_nativeFactory?.Invoke();}catch(Exception ex) when(ex is IOException or InvalidOperationException or UnauthorizedAccessException or System.Security.SecurityException){_native=null;}
   // Receipts from the older single-recipe scope are handed whole to the native participant.
   if(backup.Metadata.GetValueOrDefault("scope")=="bios.nvram.experimental-recipe.v2")return _native is null?OperationResult.Blocked("The historical native mapping is unavailable."):await _native.RollbackAsync(c,backup,CancellationToken.None).ConfigureAwait(false);
   try{if(backup.TweakId!=Metadata.Id||backup.SchemaVersion!=4||backup.Metadata.GetValueOrDefault("scope")!=Scope)throw new InvalidDataException("Wrong dual-mode receipt.");
