@@ -132,7 +132,7 @@ public static class BiosSchemaReferences
                         AmiHiiScriptParser.CleanQuestionName(m.Groups["label"].Value)))
                     .ToArray();
                 var token = Regex.Match(block.Text,
-                    @"^(?:Token|Map String)\s*=\s*(?<value>[^\r\n]*?)(?=\s*//|$)",
+                    @"^(?:Token|Map String)\s*=\s*(?<value>[^\r\n]*?)(?=\s*//|\r?$)",
                     RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 // The default is searched only in text before "Options =", so an option label that
                 // looks like a default line cannot be taken for it.
