@@ -33,8 +33,8 @@ public static class LegacyTweakIds
     /// The markers include the opening quote, so only string tokens and property names that begin
     /// with a former prefix trigger the full rewrite.
     /// </summary>
-    private static readonly byte[] ParityMarker = Encoding.UTF8.GetBytes(@"""" + FormerNames.Parity + ".\"");
-    private static readonly byte[] DriverRowMarker = Encoding.UTF8.GetBytes(@"""" + FormerNames.DriverRows + @".""");
+    private static readonly byte[] ParityMarker = Encoding.UTF8.GetBytes(@"""" + FormerNames.Parity + ".");
+    private static readonly byte[] DriverRowMarker = Encoding.UTF8.GetBytes(@"""" + FormerNames.DriverRows + ".");
     public static IReadOnlySet<string> FormerNvidiaDriverRowIds { get; } = new HashSet<string>(StringComparer.Ordinal)
     {
         "molds.nvidia.acpi-d3-elpg",
