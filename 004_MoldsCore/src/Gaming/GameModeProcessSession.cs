@@ -653,8 +653,8 @@ public sealed partial record GameModeProcessSession
     }
 
     /// <summary>
-    /// Terminal states must leave no live obligation; timer, priority, CPU Set, QoS and power are
-    /// checked in that order and the first failure throws.
+    /// Terminal states must leave no live obligation; timer, priority, CPU Set, power throttling,
+    /// QoS and power are checked in that order and the first failure throws.
     /// </summary>
     private void ValidateTerminalRestore()
     {
@@ -667,6 +667,8 @@ public sealed partial record GameModeProcessSession
             throw new InvalidDataException("A terminal Game Mode session must verify process-priority restoration.");
         if (HasUnrestoredCpuSetPolicy)
             throw new InvalidDataException("A terminal Game Mode session must verify process-default CPU Set restoration.");
+        if (HasUnrestoredPowerThrottling)
+            throw new InvalidDataException("A terminal Game Mode session must verify process power-throttling restoration.");
         // Unlike the other checks, this ignores nothing but the restore flag: any network
         // checkpoint without a recorded restore is rejected.
         if (HasNetworkCheckpoint && !NetworkPolicyRestored)
