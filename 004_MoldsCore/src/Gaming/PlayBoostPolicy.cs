@@ -89,7 +89,7 @@ public sealed record PlayBoostSettings
     // A toggle the map omits reads from the selected preset, or from the
     // Competitive preset when the mode has no preset of its own.
     public Dictionary<string, bool> Switches { get; init; } =
-        new(PlayBoostPresets.Competitive, StringComparer.Ordinal);
+        new(StringComparer.Ordinal);
 
     public bool AutoBoost { get; init; }
 
