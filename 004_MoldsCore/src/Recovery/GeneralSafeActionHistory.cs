@@ -205,7 +205,8 @@ public sealed class GeneralSafeActionHistoryPlanner
         var ownerId = GeneralSafeActionPolicy.ResolveMutationOwnerId(result.TweakId);
         // An owner with a newer mutation makes this one superseded, since restoring the older
         // backup would overwrite the newer change.
-        if (latestMutationByTweak.TryGetValue(ownerId, out var latestTransaction) &&
+        if (IsMutationOwner(transaction) &&
+            latestMutationByTweak.TryGetValue(ownerId, out var latestTransaction) &&
             latestTransaction != transaction.TransactionId)
             return new GeneralSafeActionHistoryRecord
             {
