@@ -135,7 +135,7 @@ internal sealed record ApplicationQuarantineFileOriginal
             raw = files.ObserveWithSecurity(item.OriginalPath, token);
             // Enforces the 4 MiB per-file content bound before copying; a null observation, null
             // file or null bytes are all refused here.
-            if (raw?.Streams.File.Bytes is null || raw.Streams.File.Bytes.Length > 4 * 1024 * 1024)
+            if (raw?.Streams.File?.Bytes is null || raw.Streams.File.Bytes.Length > 4 * 1024 * 1024)
             {
                 throw new InvalidDataException("Selected file content is incomplete or exceeds its bound.");
             }
