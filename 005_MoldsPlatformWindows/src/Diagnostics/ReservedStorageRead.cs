@@ -86,7 +86,7 @@ internal sealed class WindowsReservedStorageReader {
         ReservedStorageReadCall Invoke(string stage, Func<int> operation) {
             ReservedStorageReadCall call;
             try {
-                call = new(stage, operation());
+                call = new(stage, operation(), null);
             } catch (Exception error) when (IsAcquisitionFailure(error)) {
                 // HResult holds the exception's HRESULT; NativeErrorCode is set only for
                 // Win32Exception.
