@@ -279,7 +279,7 @@ internal static class NvidiaProfilePlanCompiler
         // counts as unknown, and known space needs a value of zero or more.
         if (capabilities is null ||
             !IsDefined(capabilities.TopologyStatus) ||
-            capabilities.FreeSystemDiskBytes is < 0 ||
+            capabilities.FreeSystemDiskBytes is < -1 ||
             capabilities.HasKnownExternalPowerState != capabilities.IsOnExternalPower.HasValue ||
             capabilities.HasKnownSystemDiskFreeSpace != (capabilities.FreeSystemDiskBytes is >= 0) ||
             capabilities.HasKnownNvidiaDriverVersion != (capabilities.NvidiaDriverVersion is not null))
