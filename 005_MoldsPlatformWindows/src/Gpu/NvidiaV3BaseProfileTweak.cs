@@ -530,6 +530,8 @@ internal sealed class NvidiaV3BaseProfileTweak(
                 $"The Base Profile backup is invalid ({error.GetType().Name})."));
         }
         var definition = NvidiaV3ProfileDefinitions.For(saved.Variant);
+        // Parse has already rejected a backup whose asset hash names no known recipe.
+        var recipe = definition.SettingsForAsset(backup!.Metadata.TryGetValue("asset", out var asset) ? asset : null)!;
         uint[] ids = [.. saved.Originals.Select(static o => o.SettingId)];
         try
         {
@@ -544,7 +546,7 @@ internal sealed class NvidiaV3BaseProfileTweak(
                 {
                     continue;
                 }
-                var setting = definition.Settings.Single(setting => setting.SettingId == original.SettingId);
+                var setting = recipe.Single(setting => setting.SettingId == original.SettingId);
                 // Only a setting still holding what this run left is restored: the recipe value
                 // after Apply, or a driver default after a reset. Anything else was changed later
                 // and is preserved.
