@@ -255,7 +255,7 @@ internal static partial class WindowsGpuPreemptionCapabilitiesReader
                     return new GpuAdapterEnumeration(
                         result,
                         result == 0 && adapter != 0 ? new NativeAdapter(adapter) : null,
-                        result == unchecked((int)0x887A0001u));
+                        result == unchecked((int)0x887A0002u));
                 }
             });
         }
@@ -279,10 +279,28 @@ internal static partial class WindowsGpuPreemptionCapabilitiesReader
                 unsafe
                 {
                     NativeDescriptor native = default;
-                    // Slot 10 of the adapter's vtable fills the descriptor; it is read only when
-                    // the call returns zero.
-                    var getDesc1 = (delegate* unmanaged[Stdcall]<nint, NativeDescriptor*, int>)(*(void***)pointer)[10];
-                    int result = getDesc1(pointer, &native);
+                    // Slot 11 of the IDXGIAdapter2 vtable fills the descriptor with the preemption
+                    // fields; where that interface is missing, slot 10 of the adapter's vtable fills
+                    // the older descriptor. It is read only when the call returns zero.
+                    var iidAdapter2 = new Guid("0aa1ae0a-fa0e-4b84-8644-e05ff8e5acb5");
+                    int result;
+                    if (Marshal.QueryInterface(pointer, ref iidAdapter2, out nint adapter2) == 0 && adapter2 != 0)
+                    {
+                        try
+                        {
+                            var getDesc2 = (delegate* unmanaged[Stdcall]<nint, NativeDescriptor*, int>)(*(void***)adapter2)[11];
+                            result = getDesc2(adapter2, &native);
+                        }
+                        finally
+                        {
+                            _ = Marshal.Release(adapter2);
+                        }
+                    }
+                    else
+                    {
+                        var getDesc1 = (delegate* unmanaged[Stdcall]<nint, NativeDescriptor*, int>)(*(void***)pointer)[10];
+                        result = getDesc1(pointer, &native);
+                    }
                     return new GpuDescriptorRead(
                         result,
                         null,
