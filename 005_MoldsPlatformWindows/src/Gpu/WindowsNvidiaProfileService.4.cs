@@ -359,6 +359,11 @@ public sealed partial class WindowsNvidiaProfileService
         // no state could be loaded there is nothing to persist, so evidence is reported as
         // unconfirmed.
         var recoveryState = current is null ? null : TryPersistSmartRecoveryRequired(current, claim.Paths);
+        if (recoveryState is null)
+        {
+            claim.RetainWorkspaceForRecovery();
+        }
+
         return CreateApplyResult(
             recoveryState is null ? NvidiaSmartApplyTransactionStatus.RecoveryEvidenceUnconfirmed : NvidiaSmartApplyTransactionStatus.RollbackFailedRecoveryRequired,
             preparation,
