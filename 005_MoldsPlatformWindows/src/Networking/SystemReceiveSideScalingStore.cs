@@ -238,7 +238,7 @@ $adapters = @(Get-NetAdapter -ErrorAction Stop | Where-Object {
             .Append("$ProgressPreference = 'SilentlyContinue'\r\n")
             .Append("$WarningPreference = 'SilentlyContinue'\r\n");
         var expectedGuid = expected.InterfaceGuid.ToString("D");
-        builder.Append("$rows = @(Get-NetAdapter -ErrorAction Stop | Where-Object { [string]$_.InterfaceGuid -eq '")
+        builder.Append("$rows = @(Get-NetAdapter -ErrorAction Stop | Where-Object { ($_.InterfaceGuid -as [guid]) -eq [guid]'")
             .Append(expectedGuid)
             .AppendLine("' })");
         builder.AppendLine("if ($rows.Count -ne 1) { " + Guard("The RSS adapter is absent or ambiguous.", attempt) + " }");
