@@ -60,9 +60,9 @@ internal sealed class MoldsHibernationTweak : ITweak
         var registry = await _registry.DetectAsync(context, cancellationToken);
         var registryIncomplete = GetIncompleteRegistryDetection(registry);
         if (registryIncomplete is not null) return registryIncomplete;
-        // Compliance needs both hibernation off and the registry bundle reporting Applicable,
-        // which here marks its targets as matching.
-        if (!IsHibernationEnabled() && registry.Applicability == Applicability.Applicable)
+        // Compliance needs both hibernation off and the registry bundle reporting AlreadyCompliant,
+        // which marks its targets as matching.
+        if (!IsHibernationEnabled() && registry.Applicability == Applicability.AlreadyCompliant)
             return TweakDetection.AlreadyCompliant("Hibernation is disabled.");
         return TweakDetection.Applicable("Hibernation is enabled or its policy state is not fully disabled.");
     }
@@ -120,7 +120,7 @@ internal sealed class MoldsHibernationTweak : ITweak
     public async ValueTask<OperationResult> VerifyAsync(TweakExecutionContext context, TweakDetection detection, CancellationToken cancellationToken)
     {
         var registryDetection = await _registry.DetectAsync(context, cancellationToken);
-        if (!IsHibernationEnabled() && registryDetection.Applicability == Applicability.Applicable)
+        if (!IsHibernationEnabled() && registryDetection.Applicability == Applicability.AlreadyCompliant)
             return OperationResult.Ok("Hibernation is disabled and the audited policy state matches.");
         return OperationResult.Fail("Hibernation still appears enabled or the audited policy state does not match.");
     }
