@@ -525,7 +525,7 @@ internal sealed class MoldsMMAgentTweak : ITweak, IResourceMutationEvidenceParti
             // message.
             if (failure is not null) { ReadLegacyBackup(backup); return OperationResult.Blocked(failure); }
         }
-        if (_readResourceIdentity is not null || backup.SchemaVersion == 2) return await RestoreBoundAsync(context, backup, cancellationToken);
+        if (backup.SchemaVersion == 2 || (_readResourceIdentity is not null && backup.SchemaVersion != 1)) return await RestoreBoundAsync(context, backup, cancellationToken);
         // A valid original is preserved even when Windows transport readiness blocks execution.
         MoldsMMAgentBackup previous = new(ReadLegacyBackup(backup));
         if (QualificationReason() is { } reason) return OperationResult.Blocked(reason);
