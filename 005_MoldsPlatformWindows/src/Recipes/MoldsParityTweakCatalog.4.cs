@@ -54,7 +54,7 @@ internal static partial class MoldsParityTweakCatalog
             @"SOFTWARE\Classes\*\shellex\ContextMenuHandlers\ModernSharing",
             @"SOFTWARE\Classes\AllFilesystemObjects\shellex\ContextMenuHandlers\ModernSharing"]),
         new MoldsRegistryKeyRemovalTweak(M("molds.appearance.hide-library", "Hide Include in Library", "Include in Library context-menu customization. Current menu behavior and exact recovery are unverified; changes are unavailable.", false), [@"SOFTWARE\Classes\Folder\shellex\ContextMenuHandlers\Library Location"]),
-        new MoldsProcessActionTweak(MAction("molds.appearance.restart-explorer", "Restart Explorer", "Unavailable shell refresh workflow. Explorer session identity and restart verification have not been qualified."), Path.Combine(Environment.SystemDirectory, "explorer.exe"), "-shell", false, "File Explorer restart was requested.")
+        new MoldsProcessActionTweak(MAction("molds.appearance.restart-explorer", "Restart Explorer", "Unavailable shell refresh workflow. Explorer session identity and restart verification have not been qualified."), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), "-shell", false, "File Explorer restart was requested.")
     ];
     /// <summary>
     /// A supplied io replaces the default registry access, which lets tests run this bundle without
