@@ -93,6 +93,13 @@ internal static class WindowsNetworkRegistryProbe
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
+                // Adapter instance subkeys have numeric names; other subkeys such as Properties
+                // are not adapters and may deny query access.
+                if (!int.TryParse(subKeyName, NumberStyles.None, CultureInfo.InvariantCulture, out _))
+                {
+                    continue;
+                }
+
                 RegistryKey? adapterKey;
 
                 try
