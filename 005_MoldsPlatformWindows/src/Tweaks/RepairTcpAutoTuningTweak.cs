@@ -385,7 +385,7 @@ public sealed class RepairTcpAutoTuningTweak : ITweak, IResourceMutationEvidence
         }
         // Receipts are cleared only after a complete restore. A partial failure keeps them so a
         // retry can still claim ownership.
-        _attempted.Clear(); _resourceEvidence = null;
+        if (_prepared is not null && _prepared.TransactionId == saved.TransactionId && SameBackup(_prepared, saved)) { _attempted.Clear(); _resourceEvidence = null; }
         return OperationResult.Ok("The exact saved TCP Auto-Tuning state was independently read and verified after recovery.");
     }
 
