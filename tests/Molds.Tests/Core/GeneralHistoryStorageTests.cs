@@ -1,4 +1,5 @@
 using Molds.Core.Domain;
+using Molds.Core.Recovery;
 using Molds.Core.Storage;
 
 namespace Molds.Tests.Core;
@@ -62,5 +63,46 @@ public sealed class GeneralHistoryStorageTests : IDisposable
         var damaged = await journal.ScanBackupsAsync(default);
         Assert.NotNull(damaged.ReadFailure);
         Assert.Empty(damaged.Backups);
+    }
+
+    [Fact]
+    public async Task A_report_saved_under_a_former_tweak_id_loads_under_its_current_id()
+    {
+        var store = new FileRestoreReportStore(_root);
+        var saved = Restore(DateTimeOffset.UtcNow) with { TweakId = LegacyTweakIds.LegacyForms("molds.nvidia.disable-ecc")[0] };
+        await store.SaveAsync(saved, default);
+
+        var loaded = await store.LoadAsync(saved.RestoreTransactionId, default);
+
+        Assert.Equal("molds.nvidia.disable-ecc", loaded.TweakId);
+    }
+
+    [Fact]
+    public void A_rolled_back_transaction_reads_as_failed_not_superseded_by_the_owner_of_its_setting()
+    {
+        const string id = "ui.reduce-windows-animations";
+        var now = DateTimeOffset.UtcNow;
+        TransactionReport Transaction(TransactionStatus status, DateTimeOffset finished)
+        {
+            var transactionId = Guid.NewGuid();
+            return new TransactionReport
+            {
+                TransactionId = transactionId, Status = status, StartedAtUtc = finished.AddSeconds(-1), FinishedAtUtc = finished,
+                RestartRequired = false, Summary = status.ToString(),
+                Tweaks = [new TweakExecutionResult
+                {
+                    TweakId = id, Applicability = Applicability.Applicable, ApplyOutcome = StepOutcome.Succeeded,
+                    VerificationOutcome = StepOutcome.Succeeded, RollbackOutcome = StepOutcome.Skipped,
+                    Backup = new BackupReference(transactionId, id, "backup.json", new string('A', 64)), Message = "Done.",
+                }],
+            };
+        }
+        var applied = Transaction(TransactionStatus.Succeeded, now.AddMinutes(-5));
+        var failed = Transaction(TransactionStatus.FailedAndRolledBack, now);
+
+        var records = new GeneralSafeActionHistoryPlanner().Create([applied, failed], []);
+
+        Assert.Equal(GeneralSafeActionHistoryState.FailedAndRolledBack, records.Single(r => r.Transaction == failed).State);
+        Assert.Equal(GeneralSafeActionHistoryState.Applied, records.Single(r => r.Transaction == applied).State);
     }
 }

@@ -30,6 +30,15 @@ public sealed class GamingPlayBoostEngineTests
         Assert.Equal(changedElsewhere ? ["CpuPriorityClass"] : [], registry.Values.Keys.Select(key => key.Name));
     }
 
+    [Fact]
+    public void Saved_balanced_settings_without_switches_read_the_balanced_preset()
+    {
+        var settings = System.Text.Json.JsonSerializer.Deserialize<PlayBoostSettings>($"{{\"Mode\":{(int)PlayBoostMode.Balanced}}}")!.Normalize();
+
+        Assert.Equal(PlayBoostMode.Balanced, settings.Mode);
+        Assert.Equal(PlayBoostIds.All.Select(id => PlayBoostPresets.Balanced[id]), PlayBoostIds.All.Select(id => settings.Switches[id]));
+    }
+
     private sealed class MemoryRegistry : IPlayBoostRegistryPort
     {
         public HashSet<string> Keys { get; } = new(StringComparer.OrdinalIgnoreCase);

@@ -79,6 +79,9 @@ public sealed class GamingSessionPolicyTests
         var restored = WindowsGameModeProcessSessionRunner.RestoreEcoQos(applied, port, Retained, null);
         Assert.True(restored.ProcessPowerThrottlingRestored);
         Assert.Equal(new GameModeProcessPowerThrottlingState(0, 0), port.State);
+        var planner = new GameModeProcessSessionPlanner();
+        Assert.Throws<InvalidDataException>(() => planner.Complete(applied, Now, 0));
+        Assert.Equal(GameModeProcessSessionState.Completed, planner.Complete(restored, Now, 0).State);
 
         port.State = new(1, 1);
         var kept = WindowsGameModeProcessSessionRunner.RestoreEcoQos(applied, port, Retained, null);
