@@ -26,7 +26,7 @@ public sealed class BiosCatalogSearch
     ArgumentNullException.ThrowIfNull(context);
 
     _aliases = new(StringComparer.Ordinal);
-    var awkward = new HashSet<string>(StringComparer.Ordinal);
+    var ambiguousKeys = new HashSet<string>(StringComparer.Ordinal);
 
     _rows = new Row[catalog.Entries.Count];
     for (var i = 0; i < catalog.Entries.Count; i++)
@@ -40,7 +40,7 @@ public sealed class BiosCatalogSearch
         // A key claimed by two different entries is marked ambiguous; the same entry repeating a
         // key is not.
         if (!_aliases.TryAdd(key, entry) && _aliases[key].Id != entry.Id)
-          awkward.Add(key);
+          ambiguousKeys.Add(key);
       }
 
       // Lowercased once here so each search term only needs an ordinal substring check.
@@ -56,7 +56,7 @@ public sealed class BiosCatalogSearch
     }
 
     // Ambiguous aliases resolve to nothing at all.
-    foreach (var key in awkward)
+    foreach (var key in ambiguousKeys)
       _aliases.Remove(key);
   }
 

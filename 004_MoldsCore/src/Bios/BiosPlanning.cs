@@ -1,6 +1,6 @@
 namespace Molds.Core.Bios;
 
-/// <summary>One audited state transition of a BIOS/UEFI plan (spec §12.2).</summary>
+/// <summary>One audited state transition of a BIOS/UEFI plan.</summary>
 public sealed record BiosPlanTransition(
     BiosPlanState From,
     BiosPlanState To,
@@ -9,7 +9,7 @@ public sealed record BiosPlanTransition(
     string? Reason);
 
 // ---------------------------------------------------------------------------
-// Admission (spec §9). The single check every mutation passes through; returns
+// Admission. The single check every mutation passes through; returns
 // every reason, not just the first.
 // ---------------------------------------------------------------------------
 
@@ -25,7 +25,7 @@ public sealed record BiosChangeRequest
     public required BiosApplicationRoute Route { get; init; }
     public required BiosSettingCapability Capability { get; init; }
 
-    /// <summary>True when the user acknowledged an advanced/critical item (spec §7.2, §18.5).</summary>
+    /// <summary>True when the user acknowledged an advanced/critical item.</summary>
     public bool RiskAcknowledged { get; init; }
 }
 
@@ -33,7 +33,7 @@ public static class BiosPlanAdmission
 {
     /// <summary>
     /// May this change join this plan? Every refusal says what went wrong, why, and the
-    /// action that honours the intent behind the request (spec §9, doctrine 4).
+    /// action that honours the intent behind the request.
     /// </summary>
     public static BiosAdmissionDecision EvaluateAddition(
         BiosChangeRequest request,
@@ -75,7 +75,7 @@ public static class BiosPlanAdmission
                 BiosAlternative.ExploreCatalog,
                 "Simulated data can be explored but never planned for a real machine."));
         }
-        // The value must be exactly one the catalog documents (spec §7.2: numeric near-misses stop here).
+        // The value must be exactly one the catalog documents (numeric near-misses stop here).
         if (!entry.Values.Any(v => string.Equals(v.Value, request.Proposed, StringComparison.OrdinalIgnoreCase)))
         {
             refusals.Add(new BiosRefusal(
@@ -104,7 +104,7 @@ public static class BiosPlanAdmission
                 "Nothing to change."));
         }
 
-        // Risk and acknowledgement (spec §7.2, §18.2, §18.5).
+        // Risk and acknowledgement.
         var risk = BiosRiskRules.Find(entry, current.HasValue ? current.Value : null, request.Proposed);
         // A change with no risk rule is refused, so the level checks below run only when a rule
         // exists.
@@ -239,7 +239,7 @@ public static class BiosPlanAdmission
             }
         }
 
-        // A write-reachable active plan blocks mutation unless identical (spec §12.2, §14.5).
+        // A write-reachable active plan blocks mutation unless identical.
         foreach (var active in otherPlans)
         {
             // This skips the draft's own plan so it cannot block itself. With no draft the
@@ -263,7 +263,7 @@ public static class BiosPlanAdmission
                 && active.State != BiosPlanState.StabilityObserved
                 && active.Items.Any(i => i.EntryId == entry.Id && i.Outcome != BiosItemOutcome.Restored))
             {
-                // StabilityObserved is the deliberate exception (spec §12.2).
+                // StabilityObserved is the deliberate exception.
                 refusals.Add(new BiosRefusal(
                     BiosRefusalCode.OverlappingChange,
                     $"{entry.Name} is still owned by plan {Short(active.PlanId)}; its original must not be replaced.",
@@ -287,7 +287,7 @@ public static class BiosPlanAdmission
 
     /// <summary>
     /// Re-check a plan at confirmation or apply time, because the context may have moved
-    /// and catalog metadata may have changed since the plan was made (spec §9.3).
+    /// and catalog metadata may have changed since the plan was made.
     /// </summary>
     public static BiosAdmissionDecision EvaluateBeforeWrite(
         BiosChangePlan plan,
@@ -328,7 +328,7 @@ public static class BiosPlanAdmission
         }
         if (plan.Route is BiosApplicationRoute.OemDocumented or BiosApplicationRoute.OemProfile)
         {
-            // A firmware write needs a durable original for every item (spec §12.2).
+            // A firmware write needs a durable original for every item.
             if (plan.Items.Any(i => i.OriginalStatus != BiosOriginalStatus.Verified))
             {
                 refusals.Add(new BiosRefusal(

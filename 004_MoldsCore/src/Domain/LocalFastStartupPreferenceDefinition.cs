@@ -3,7 +3,7 @@ using Microsoft.Win32;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-/// <summary>Closed Microsoft-sourced local Registry candidate; it is intentionally never activated or native in this increment.</summary>
+/// <summary>Closed Microsoft-sourced local Registry candidate; it is intentionally never activated or native.</summary>
 public static class LocalFastStartupPreferenceDefinition
 {
     public const string Id = "power.disable-local-fast-startup";

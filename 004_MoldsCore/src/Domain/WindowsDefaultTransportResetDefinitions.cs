@@ -216,10 +216,10 @@ public static class WindowsDefaultTransportResetDefinitions
         WindowsDefaultResetTransport? transport = Find(id)?.Transport;
         // True for the three transports that restore a driver or vendor default. An id that Find
         // does not know yields a null transport and falls to false.
-        bool iswindowsId = transport is WindowsDefaultResetTransport.GpuDriverRegistryDefault
+        bool isDriverDefaultTransport = transport is WindowsDefaultResetTransport.GpuDriverRegistryDefault
             or WindowsDefaultResetTransport.NvidiaBaseProfileDriverDefault
             or WindowsDefaultResetTransport.NvidiaEccFactoryDefault;
-        if (!iswindowsId)
+        if (!isDriverDefaultTransport)
         {
             // Every other transport restores a Windows default, including ids the catalog no
             // longer carries.

@@ -258,10 +258,10 @@ public static class GeneralSafeActionPolicy
             metadata.Reversibility == Reversibility.SnapshotAndRestart &&
             metadata.RequiresRestart &&
             metadata.Classification == (TweakClassification.Experimental | TweakClassification.VersionSensitive)) return true;
-        if (GpuDriverRegistryDefinitions.Find(metadata.Id) is { } gouged &&
-            gouged.Experimental &&
-            gouged.ForwardApply &&
-            string.Equals(gouged.Id, metadata.Id, StringComparison.Ordinal) &&
+        if (GpuDriverRegistryDefinitions.Find(metadata.Id) is { } gpuDriver &&
+            gpuDriver.Experimental &&
+            gpuDriver.ForwardApply &&
+            string.Equals(gpuDriver.Id, metadata.Id, StringComparison.Ordinal) &&
             metadata.Decision == ProductDecision.Advanced &&
             metadata.Reversibility == Reversibility.Simple &&
             metadata.RequiresRestart &&

@@ -2,7 +2,7 @@ namespace Molds.Core.Execution;
 
 /// <summary>
 /// Durable user-intent provenance for a restorable OS action.
-/// PR1 keeps this additive so startup/update-assist can remain action-specific.
+/// This stays additive so startup/update-assist can remain action-specific.
 /// </summary>
 public enum NotificationPreferenceRestoreIntent
 {

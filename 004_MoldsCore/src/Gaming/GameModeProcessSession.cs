@@ -64,10 +64,10 @@ public sealed partial record GameModeProcessSession
     public bool PowerPolicyRestored { get; init; }
     public bool TemporaryPowerSchemeDeleted { get; init; }
     public bool PowerPolicyExternalChangePreserved { get; init; }
-    // Exact per-answer provenance for either the aggregate deleted by v0.65.5 or
-    // a v0.68.0 Core-owned transitional parent.
+    // Exact per-answer provenance for either the deleted legacy aggregate or
+    // a Core-owned transitional parent.
     public GameModePowerCreationEvidence? PowerCreationEvidence { get; init; }
-    // Recovery may read legacy parents, but v0.68 recipes must not use them.
+    // Recovery may read legacy parents, but current recipes must not use them.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public BackupReference? PowerCreationBackup { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
@@ -252,7 +252,7 @@ public sealed partial record GameModeProcessSession
         if (WindowsConfigurationChangesMade && !NetworkPolicyChanged && !PowerPolicyChanged)
         {
             // Only the currently possible temporary network/power policies may
-            // mutate the Windows configuration in v0.61. Reject any report
+            // mutate the Windows configuration. Reject any report
             // which contradicts them instead of certifying a wider broadcast.
             throw new InvalidDataException(
                 "The v0.61 Game Mode session recorded a Windows configuration mutation without a temporary QoS or power-policy change.");
@@ -519,10 +519,10 @@ public sealed partial record GameModeProcessSession
             // network checkpoint.
             if (WindowsConfigurationChangesMade && !HasNetworkCheckpoint)
             {
-                // Later alternate-plan or global/timer policy slices must not
+                // Later alternate-plan or global/timer policies must not
                 // make restore or reconciliation infer a change before its
                 // positive checkpoint exists. The presently possible QoS and
-                // temporary-plan mutations each still have their v0.61 guards.
+                // temporary-plan mutations each still have their own guards.
                 throw new InvalidDataException(
                     "Windows configuration changes cannot be recorded without a complete Game Mode network or power checkpoint.");
             }
@@ -658,7 +658,7 @@ public sealed partial record GameModeProcessSession
     /// </summary>
     private void ValidateTerminalRestore()
     {
-        // Core has no remote timerEndPeriod executor this checkpoint. Any request
+        // Core has no remote timerEndPeriod executor. Any request
         // remains explicitly unreleased, omitted because Core was unavailable, or
         // unknown because a still-running MOLDS process must reconcile it.
         if (HasUnrestoredTimerRequest)

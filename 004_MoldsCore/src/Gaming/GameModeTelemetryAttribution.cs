@@ -94,8 +94,8 @@ public sealed record GameModeCompatibilityCheckRequest
     public required GameExecutableIdentitySnapshot ExecutableIdentity { get; init; }
     public required DateTimeOffset RequestedAtUtc { get; init; }
     public TimeSpan ProcessWaitTimeout { get; init; } = TimeSpan.FromMinutes(2);
-    public TimeSpan TelemetryDuration { get; init; } = TimeSpan.FromSeconds(8);
-    public int MinimumFrameSamples { get; init; } = 60;
+    public TimeSpan TelemetryDuration { get; init; } = TimeSpan.FromSeconds(GameModeCompatibilityConstants.DefaultDurationSeconds);
+    public int MinimumFrameSamples { get; init; } = GameModeCompatibilityConstants.DefaultMinimumFrameSamples;
 
     public void Validate()
     {

@@ -1,7 +1,7 @@
 namespace Molds.Core.Gpu;
 
 /// <summary>
-/// Broad driver-row attribution. Intel is deliberately non-actionable in v0.45; PhysX is
+/// Broad driver-row attribution. Intel is deliberately non-actionable; PhysX is
 /// not expanded into a vendor family and remains separate from the CUDA/NVOCL row attribution.
 /// </summary>
 public enum GpuVendorIdentityFamily

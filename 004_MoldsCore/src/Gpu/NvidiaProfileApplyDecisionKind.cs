@@ -1,8 +1,8 @@
 namespace Molds.Core.Gpu;
 
 /// <summary>
-/// Pure Apply-intent decision. Restart-required is this v0.48 slice's reboot representation;
-/// v0.49 may map its separate Control Panel helper outcome to this equivalent state.
+/// Pure Apply-intent decision. Restart-required is the reboot representation;
+/// a separate Control Panel helper outcome may map to this equivalent state.
 /// </summary>
 public enum NvidiaProfileApplyDecisionKind
 {

@@ -2,7 +2,7 @@ namespace Molds.Core.Gpu;
 
 /// <summary>
 /// Verified subset available before live Maximum mutation acceptance AND adaptive defaults.
-/// Timer Resolution remains unavailable regardless of this value: v0.48 must not reserve
+/// Timer Resolution remains unavailable regardless of this value: MOLDS must not reserve
 /// or release the global high-resolution timer request on unrelated profile paths.
 /// </summary>
 public enum NvidiaProfileFirstReleaseScope

@@ -2,8 +2,8 @@ namespace Molds.Core.Gpu;
 
 /// <summary>
 /// Public availability state, orthogonal to any transaction lifecycle. The three-way spelling
-/// keeps three independent approved bases distinct: pending R39/R40, R29-local absence in
-/// R32-R35, and favorable R13 behavior without an NVIDIA-specific local authority.
+/// keeps three independent approved bases distinct: pending acceptance, local absence,
+/// and favorable behavior without an NVIDIA-specific local authority.
 /// </summary>
 public enum NvidiaProfileModeAvailability
 {

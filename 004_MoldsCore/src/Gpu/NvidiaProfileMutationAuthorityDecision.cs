@@ -2,7 +2,7 @@ namespace Molds.Core.Gpu;
 
 /// <summary>
 /// Host-facing writer gate decision. Preserve refusal semantics are represented by
-/// BlockForRecovery until v0.49 adds user-visible manual-conflict actions.
+/// BlockForRecovery until user-visible manual-conflict actions exist.
 /// </summary>
 public enum NvidiaProfileMutationAuthorityDecision
 {

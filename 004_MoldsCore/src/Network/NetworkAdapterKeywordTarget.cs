@@ -3,7 +3,7 @@ namespace Molds.Core.Network;
 /// <summary>
 /// Normalized keyword selection. DeclaredValue matches an attested exact value such as
 /// EEE=0; LowestDeclaredValue selects only a numerically zero value when the declaration
-/// proves such a value exists; DeclaredMaximum is mandatory for TCP-only Offload (R15.01).
+/// proves such a value exists; DeclaredMaximum is mandatory for TCP-only Offload.
 /// </summary>
 public enum NetworkAdapterKeywordTarget
 {

@@ -2,7 +2,7 @@ namespace Molds.Core.Power;
 
 /// <summary>
 /// Context-bound read and atomic AC-only write for one measured power setting.
-/// R2 locks free native requests after observation authority: an observation may be replayed
+/// This contract locks free native requests after observation authority: an observation may be replayed
 /// under the same request, but every write requires a fresh observe-then-write pair.
 /// </summary>
 public interface IContextBoundPowerSettingAcController

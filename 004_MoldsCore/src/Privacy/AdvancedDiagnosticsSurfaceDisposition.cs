@@ -1,13 +1,13 @@
 namespace Molds.Core.Privacy;
 
 /// <summary>
-/// Five-valued Stage D+C+U owner vocabulary (schema 198). Stage-C Telemetry domains keep their
-/// existing vocabulary; these cases are deliberately separate so durable Stage-C
+/// Five-valued owner vocabulary. Telemetry domains keep their
+/// existing vocabulary; these cases are deliberately separate so durable Telemetry
 /// evidence never changes meaning.
 ///
-/// ProtectedTroubleshooting supersedes the retired R2.01 RejectedProtected terminal.
+/// ProtectedTroubleshooting supersedes the retired RejectedProtected terminal.
 /// WdService and DPS==2 XML verification with the measured PerfLogUtil refusal footer is that
-/// safe-mode-required owner class, which Stage C's Telemetry domains do not model.
+/// safe-mode-required owner class, which the Telemetry domains do not model.
 /// StorageHealthProtection owns StorTrace, whose XML-configured RootPath follows C:\ ->
 /// %WINDIR%\TEMP rather than the frozen collectEtw.cmd fallback.
 /// MaintenanceDiagnostic owns MpCmdRun and IndirectDetectionTrace. DeveloperToolDependency owns

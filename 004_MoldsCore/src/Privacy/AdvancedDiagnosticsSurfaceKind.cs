@@ -1,10 +1,10 @@
 namespace Molds.Core.Privacy;
 
 /// <summary>
-/// PerfLogUtil v1 surface kind over the measured typed facts (schema 198). The pack has no
+/// PerfLogUtil v1 surface kind over the measured typed facts. The pack has no
 /// registry/file/firewall surface. Ctl is vestigial dead data the script never routes to — it
 /// is classified as a PresentMissing Autologger reference and is NOT catalog-managed
-/// (D6: never mutate a configuration smaller than the durable authority).
+/// (never mutate a configuration smaller than the durable authority).
 /// </summary>
 public enum AdvancedDiagnosticsSurfaceKind
 {

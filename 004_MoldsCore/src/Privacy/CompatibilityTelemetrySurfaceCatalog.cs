@@ -3,7 +3,7 @@ namespace Molds.Core.Privacy;
 /// <summary>Static catalog of compatibility-telemetry surfaces observed by MOLDS.</summary>
 /// <remarks>
 /// This catalog contains no Service, Task, Registry, process, or file-system state. It separates established MOLDS actions,
-/// Alpha 2 lockdown candidates, update-readiness guards, separate opt-in boundaries, and observe-only paths so later mutation
+/// lockdown candidates, update-readiness guards, separate opt-in boundaries, and observe-only paths so later mutation
 /// tests cannot confuse an exact compatibility surface with a broad telemetry kill switch.
 /// </remarks>
 public static class CompatibilityTelemetrySurfaceCatalog

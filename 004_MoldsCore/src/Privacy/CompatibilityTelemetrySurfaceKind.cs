@@ -8,7 +8,7 @@ namespace Molds.Core.Privacy;
 /// never mutate it, never use AC/NoConnectedUser to emulate it, and never allow deployment/package
 /// cleanup. ProcessBinary owns the GameInput ingress process identity seen at
 /// %ProgramFiles%\WindowsApps\Microsoft.GameInput_2.1.3403.22907_x86__8wekyb3d8bbwe
-/// \GameInputSvc.exe (schema 187).
+/// \GameInputSvc.exe.
 /// </summary>
 public enum CompatibilityTelemetrySurfaceKind
 {

@@ -3,7 +3,7 @@ namespace Molds.Core.Recovery;
 /// <summary>
 /// Classification of how an observed Windows setting compares with the supervised
 /// baseline. Unknown covers unreadable or unattributable state so the engine never
-/// guesses from the absence of data (spec G32).
+/// guesses from the absence of data.
 /// </summary>
 public enum BaselineControlState
 {

@@ -3,8 +3,8 @@ namespace Molds.Core.Recovery;
 /// <summary>
 /// Evidence-bound eligibility state for one receipt-accepted action.
 /// Transaction-outcome classes and required inventory/sample schemas are defined by
-/// the applicable Stage A spec gate (v0.40-v0.44) before activation.
-/// RestoreApplied is deliberately absent: v0.37 does not mutate the system.
+/// the applicable specification before activation.
+/// RestoreApplied is deliberately absent: eligibility does not mutate the system.
 /// </summary>
 public enum GeneralSafeActionRestoreEligibility
 {

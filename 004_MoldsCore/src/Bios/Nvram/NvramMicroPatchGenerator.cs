@@ -45,30 +45,30 @@ public static partial class NvramMicroPatchGenerator
                 var head = text[..optionsStart];
                 // Clear every existing '*' before an option index in the options part, so after
                 // the next step exactly one option carries the selection mark.
-                var options2 = Star().Replace(text[optionsStart..], "$1");
+                var optionsPart = Star().Replace(text[optionsStart..], "$1");
                 var pattern = @"(\[[0-9A-Fa-f]+\]\s*" + Regex.Escape(selected)
                     + @")(?=\s|$|//)";
                 // Only the first line whose index is followed by the alias and then whitespace,
                 // end of line or '//' gets the mark, so an alias that is a prefix of a longer
                 // option name never matches it.
-                options2 = new Regex(pattern,
+                optionsPart = new Regex(pattern,
                         RegexOptions.IgnoreCase | RegexOptions.Multiline)
-                    .Replace(options2, "*$1", 1);
-                blocks[block.Index] = head + options2;
+                    .Replace(optionsPart, "*$1", 1);
+                blocks[block.Index] = head + optionsPart;
                 changed = true;
             }
             if (changed) tweakIds.Add(definition.Id);
         }
         // Returns null when nothing changed, so no patch is produced at all.
         if (blocks.Count == 0) return null;
-        var text2 = new StringBuilder(script.Header);
-        if (text2.Length > 0 && !script.Header.EndsWith('\n')) text2.Append(script.NewLine);
+        var patchText = new StringBuilder(script.Header);
+        if (patchText.Length > 0 && !script.Header.EndsWith('\n')) patchText.Append(script.NewLine);
         foreach (var block in blocks.Values)
         {
-            text2.Append(block);
-            if (!block.EndsWith('\n')) text2.Append(script.NewLine);
+            patchText.Append(block);
+            if (!block.EndsWith('\n')) patchText.Append(script.NewLine);
         }
-        return new NvramMicroPatch(fileName, text2.ToString(), tweakIds, blocks.Count);
+        return new NvramMicroPatch(fileName, patchText.ToString(), tweakIds, blocks.Count);
     }
 
     public static string FileNameFor(string tweakId)

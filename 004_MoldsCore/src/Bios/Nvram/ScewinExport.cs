@@ -15,7 +15,7 @@ public sealed record ScewinExport(
         byte[] bytes = Convert.FromBase64String(DocumentBase64);
         // Decoded length must be from one byte to 8 MiB (8 * 1024 * 1024 = 8,388,608 bytes); an
         // empty or larger export throws before parsing.
-        if (bytes.Length is < 1 or > 8 * 1024 * 1024)
+        if (bytes.Length is < 1 or > BiosSchemaReferences.MaximumScriptBytes)
             throw new InvalidDataException("Export exceeds its bound.");
         return AmiHiiScriptParser.Parse(bytes);
     }
