@@ -9,7 +9,6 @@ namespace Molds.Application.Bios;
 /// <see cref="BiosPlanStateMachine"/> and is saved; refreshes run
 /// under one lock so that a caller never starts a second read while one is
 /// still running.
-/// :82-98,193-200
 /// </summary>
 public sealed class BiosPlanCoordinator
 {
@@ -66,7 +65,7 @@ public sealed class BiosPlanCoordinator
         foreach (var provider in _providers)
         {
             var discovery = await provider.DiscoverAsync(cancellationToken).ConfigureAwait(false);
-            // Simulated and real are never mixed in one cycle. :106-107
+            // Simulated and real are never mixed in one cycle.
             if (_mode == BiosExecutionMode.Production && discovery.IsSimulated ||
                 _mode == BiosExecutionMode.Simulation && !discovery.IsSimulated)
             {
@@ -122,7 +121,7 @@ public sealed class BiosPlanCoordinator
                 _clock()) with
             {
                 // Honest: whether the interface accepted the write is unknown
-                // until it is read. :417-435
+                // until it is read.
                 WriteIntentUtc = null,
             };
             await SaveAsync(interrupted, cancellationToken).ConfigureAwait(false);
@@ -172,8 +171,8 @@ public sealed class BiosPlanCoordinator
             return (draft, decision);
         }
         var observation = request.Capability.Current;
-        var orderedCurrent = observation.HasValue ? observation.Value : null;
-        var risk = BiosRiskRules.Assess(BiosRiskRules.Find(request.Entry, orderedCurrent, request.Proposed));
+        var current = observation.HasValue ? observation.Value : null;
+        var risk = BiosRiskRules.Assess(BiosRiskRules.Find(request.Entry, current, request.Proposed));
         var item = new BiosPlannedChange
         {
             EntryId = request.Entry.Id,
@@ -206,7 +205,6 @@ public sealed class BiosPlanCoordinator
     /// <summary>
     /// Re-reads every original, recomputes risk against the freshly read
     /// original, re-validates availability, then shows the exact plan.
-    /// :254-271
     /// </summary>
     public async Task<BiosOperationResult> PrepareAsync(BiosChangePlan draft, CancellationToken cancellationToken)
     {
@@ -221,7 +219,7 @@ public sealed class BiosPlanCoordinator
                 return BiosOperationResult.Refused(draft, "The plan is empty.");
             }
             var snapshot = await RefreshAsync(force: true, cancellationToken).ConfigureAwait(false);
-            // The machine identity never changes inside a plan. :264-265
+            // The machine identity never changes inside a plan.
             if (draft.MachineBindingHash != snapshot.Context.BindingHash())
             {
                 return BiosOperationResult.Refused(draft,
@@ -263,7 +261,7 @@ public sealed class BiosPlanCoordinator
 
     /// <summary>
     /// Last instants of admission: the board, firmware, boot mode and
-    /// power condition (battery, :232-235) must still be exactly what the plan
+    /// power condition (battery) must still be exactly what the plan
     /// recorded. Only simulation ignores an unqualified system.
     /// </summary>
     private IReadOnlyList<BiosRefusal> Preflight(BiosChangePlan plan, BiosWorkspaceSnapshot snapshot)
@@ -286,7 +284,6 @@ public sealed class BiosPlanCoordinator
 
     /// <summary>
     /// The single authorization boundary: a deliberate user confirmation.
-    /// :264-271
     /// </summary>
     public async Task<BiosOperationResult> AuthorizeAsync(BiosChangePlan plan, bool userConfirmed,
         CancellationToken cancellationToken)
@@ -325,7 +322,7 @@ public sealed class BiosPlanCoordinator
         }
     }
 
-    /// <summary>Builds the guide and opens it. :284-289</summary>
+    /// <summary>Builds the guide and opens it.</summary>
     public async Task<(BiosOperationResult Result, BiosGuide? Guide)> StartGuideAsync(
         BiosChangePlan plan, CancellationToken cancellationToken)
     {
@@ -354,7 +351,7 @@ public sealed class BiosPlanCoordinator
     /// "I changed these in setup" — the user declares what they entered:
     /// proposed values, and the originals they recorded themselves (the
     /// firmware's setup screen shows them; no interface accepted delivering
-    /// them). :604-606
+    /// them).
     /// </summary>
     public async Task<BiosOperationResult> DeclareGuideDoneAsync(
         BiosChangePlan plan, IReadOnlyDictionary<string, string> declaredOriginals, string bootId,
@@ -400,7 +397,7 @@ public sealed class BiosPlanCoordinator
     /// <summary>
     /// Delivers the authorized plan to the one matching provider, re-checking
     /// every prerequisite at the last instants first. Uncertain outcomes are
-    /// saved as unresolved, never as failure. :467-552
+    /// saved as unresolved, never as failure.
     /// </summary>
     public async Task<BiosOperationResult> StageAsync(BiosChangePlan plan,
         CancellationToken cancellationToken)
@@ -433,7 +430,7 @@ public sealed class BiosPlanCoordinator
             {
                 return BiosOperationResult.Refused(plan, "The plan is no longer valid.", reasons);
             }
-            // Original-may-have-changed (:475-485): every setting is re-read
+            // Original-may-have-changed: every setting is re-read
             // and compared first.
             foreach (var item in plan.Items)
             {
@@ -447,13 +444,13 @@ public sealed class BiosPlanCoordinator
                 {
                     // One mismatch ends the loop and moves the whole plan to DriftDetected before
                     // anything is sent.
-                    var elsewhere = await AdvanceAsync(plan, BiosPlanState.DriftDetected, BiosPlanActor.System,
+                    var drifted = await AdvanceAsync(plan, BiosPlanState.DriftDetected, BiosPlanActor.System,
                         $"{item.EntryName} reads {current.DisplayText}, not the saved original "
                         + $"{item.Original.DisplayText}.", cancellationToken).ConfigureAwait(false);
-                    return BiosOperationResult.Refused(elsewhere, "Changed outside MOLDS; nothing was written.");
+                    return BiosOperationResult.Refused(drifted, "Changed outside MOLDS; nothing was written.");
                 }
             }
-            // Documented provider values, and nothing else. :276-282
+            // Documented provider values, and nothing else.
             var requests = plan.Items.Select(i => new BiosStageRequest(
                 i.ProviderAttribute ?? throw new InvalidOperationException("Item has no provider attribute."),
                 MapToProvider(plan.ProviderId!, i.EntryId, i.Proposed),
@@ -481,7 +478,7 @@ public sealed class BiosPlanCoordinator
                 {
                     // Staging alone is inert; commit is the deliberate final
                     // step, and its uncertainty is treated exactly like
-                    // staging's. :413-415,508-514
+                    // staging's.
                     var commit = await writer.CommitAsync(CancellationToken.None).ConfigureAwait(false);
                     if (commit.Failure != BiosProviderFailureKind.None
                         || commit.Attributes.Any(a => a.Outcome != BiosStageOutcome.Accepted))
@@ -495,7 +492,7 @@ public sealed class BiosPlanCoordinator
                             // mid-flight): an outcome must be Unknown if its own
                             // call didn't return a confirmed result, never the
                             // earlier stage's Accepted. Respect whatever commit
-                            // reported when it did return rows. :508-514
+                            // reported when it did return rows.
                             Attributes = commit.Attributes.Count > 0
                                 ? commit.Attributes
                                 : result.Attributes.Select(a => a with { Outcome = BiosStageOutcome.Unknown })
@@ -538,7 +535,7 @@ public sealed class BiosPlanCoordinator
                         ? "Accepted by the firmware interface; pending until reboot."
                         : $"Write result: {nextState}", cancellationToken)
                 .ConfigureAwait(false);
-            // Accepted only means "stored". :282
+            // Accepted only means "stored".
             if (nextState == BiosPlanState.Staged)
             {
                 // The boot id from the pre-write snapshot is kept so VerifyAfterBootAsync can tell
@@ -566,7 +563,7 @@ public sealed class BiosPlanCoordinator
     /// <summary>
     /// The cross-check read. Only exact documented values sent through a
     /// qualified provider write may conclude applied; everything else stays
-    /// unresolved. :417-435
+    /// unresolved.
     /// </summary>
     public async Task<BiosOperationResult> ReconcileAsync(BiosChangePlan plan, CancellationToken cancellationToken)
     {
@@ -613,7 +610,7 @@ public sealed class BiosPlanCoordinator
     /// <summary>
     /// First comparison after the replacement Windows session: applied
     /// requires *verified* per-setting values; the OS setting alone is never
-    /// a substitute. :518-552
+    /// a substitute.
     /// </summary>
     public async Task<BiosOperationResult> VerifyAfterBootAsync(BiosChangePlan plan, CancellationToken cancellationToken)
     {
@@ -664,7 +661,7 @@ public sealed class BiosPlanCoordinator
         if (restoring)
         {
             // OS-alone restoration is never stated as firmware completion
-            // while any item is still unverified. :602-604
+            // while any item is still unverified.
             if (verifiable.Length == items.Length)
             {
                 final = verifiable.All(i => i.Outcome == BiosItemOutcome.Restored)
@@ -680,7 +677,7 @@ public sealed class BiosPlanCoordinator
         else if (verifiable.Any(i => i.Outcome == BiosItemOutcome.VerifiedDifferent))
         {
             // Partial: anything still unread keeps the whole plan short of
-            // Applied. :552
+            // Applied.
             final = BiosPlanState.Partial;
         }
         var updated = checking with { Items = items };
@@ -707,7 +704,7 @@ public sealed class BiosPlanCoordinator
     /// <summary>
     /// Builds the restoration guide. The recorded original becomes the
     /// Proposed value; settings whose original was never recorded are listed
-    /// by name so the user is asked rather than shown a guess. :604-606
+    /// by name so the user is asked rather than shown a guess.
     /// </summary>
     public async Task<(BiosOperationResult Result, BiosGuide? Guide)> StartRecoveryGuideAsync(
         BiosChangePlan plan, CancellationToken cancellationToken)
@@ -760,7 +757,7 @@ public sealed class BiosPlanCoordinator
                 : "Recovery guide ready; some originals must come from your notes."), guide);
     }
 
-    /// <summary>Abandons or cancels. :49-50</summary>
+    /// <summary>Abandons or cancels.</summary>
     public async Task<BiosOperationResult> CancelAsync(BiosChangePlan plan, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(plan);

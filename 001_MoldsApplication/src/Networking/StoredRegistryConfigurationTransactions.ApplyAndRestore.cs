@@ -364,7 +364,7 @@ internal sealed class StoredRegistryConfigurationTransactions
         token.ThrowIfCancellationRequested();
         // The scans are deep-copied through JSON, so the planner works on private snapshots. The
         // planner receives a limit of 100.
-        return _history.CreateSnapshot(transactions, restores, 100);
+        return _history.CreateSnapshot(transactions, restores, GeneralSafeActionHistoryPlanner.DefaultPresentedRecentCount);
     }
 
     private IReadOnlyList<MutationTargetOwner> DescribeOwners(

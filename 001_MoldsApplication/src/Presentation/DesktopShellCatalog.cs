@@ -546,7 +546,7 @@ public sealed class DesktopShellCatalog
             .Cast<uint?>().FirstOrDefault();
         // Modules are grouped by capacity, largest first. Example: two 16 GB sticks and one 8 GB
         // stick give "2 × 16 GB + 1 × 8 GB".
-        var makeDetail = modules.Count == 0 ? null : string.Join(
+        var moduleDetail = modules.Count == 0 ? null : string.Join(
             " + ",
             modules.GroupBy(static module => module.CapacityBytes)
                 .OrderByDescending(static group => group.Key)
@@ -627,7 +627,7 @@ public sealed class DesktopShellCatalog
                     reportedSpeed is { } ? $"{reportedSpeed} MT/s" : null),
                 JoinNonEmpty(
                     " · ",
-                    makeDetail,
+                    moduleDetail,
                     makers.Length is > 0 and <= 2 ? string.Join(", ", makers) : null)),
             SpecCard(
                 "board",
@@ -1316,7 +1316,7 @@ public sealed class DesktopShellCatalog
             .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         var formFactors = modules.Select(static module => module.FormFactor).OfType<string>()
             .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        var makeSpeed = configuredSpeeds.Length != 0
+        var speedDetail = configuredSpeeds.Length != 0
             ? JoinNonEmpty(
                 " · ",
                 $"{configuredSpeeds[0]} MT/s",
@@ -1326,7 +1326,7 @@ public sealed class DesktopShellCatalog
             : ratedSpeeds.Length != 0
                 ? $"{ratedSpeeds[0]} MT/s rated"
                 : null;
-        var makeDetail = modules.Count == 0
+        var moduleDetail = modules.Count == 0
             ? null
             : string.Join(" + ",
                 modules.GroupBy(static module => module.CapacityBytes)
@@ -1336,10 +1336,10 @@ public sealed class DesktopShellCatalog
         return DetectionItem(
             "memory",
             "Memory",
-            JoinNonEmpty(" · ", JoinNonEmpty(" ", FormatBytes(capacity), types.Length == 1 ? types[0] : null), makeSpeed),
+            JoinNonEmpty(" · ", JoinNonEmpty(" ", FormatBytes(capacity), types.Length == 1 ? types[0] : null), speedDetail),
             "\uE964",
             ProbeStatusLabel(smartProbe),
-            Fact("Modules", makeDetail),
+            Fact("Modules", moduleDetail),
             Fact("Maker", makers.Length is > 0 and <= 2 ? string.Join(", ", makers) : null),
             Fact("Part number", parts.Length is > 0 and <= 2 ? string.Join(", ", parts) : null),
             Fact("Form factor", formFactors.Length == 1 ? formFactors[0] : null),

@@ -298,7 +298,7 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory {
 			: ($"Saved original: {definition.ElementName} {(
 				definition.Desired.Matches(own)
 				? definition.DesiredLabel
-				: definition.WindowsDefault is { } default2 && default2.Matches(own)
+				: definition.WindowsDefault is { } windowsDefault && windowsDefault.Matches(own)
 					? definition.DefaultLabel
 					: own.Text)} on the boot entry.");
 		var contract = new GeneralSafeActionRestoreConfirmationContract {

@@ -464,8 +464,8 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
         if (HasSingleMetadata(
             backup,
             "serviceOriginTransaction",
-            out var origimTransaction)
-            && Guid.ParseExact(origimTransaction, "D") != source)
+            out var originTransaction)
+            && Guid.ParseExact(originTransaction, "D") != source)
         {
             throw new InvalidDataException(
                 "The saved updater origin differs from the source transaction.");

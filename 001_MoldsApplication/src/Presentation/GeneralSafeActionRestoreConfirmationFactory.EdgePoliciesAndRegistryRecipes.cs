@@ -89,8 +89,7 @@ public sealed partial class GeneralSafeActionRestoreConfirmationFactory
 
         // The context must name the 64-bit view and hash to exactly the selected scope, so a
         // record taken under another view or key set cannot be presented as this change.
-        var original64 = RequireProperty(original, "Context");
-        var context = LocalMachineRegistryPreferenceContext.Parse(original64.GetRawText());
+        var context = LocalMachineRegistryPreferenceContext.Parse(RequireProperty(original, "Context").GetRawText());
         if (context.View != LocalMachineRegistryView.Registry64 ||
             context.SelectedKeysSha256 != EdgePolicyPresentationSelectionHash(selectedManagement))
         {

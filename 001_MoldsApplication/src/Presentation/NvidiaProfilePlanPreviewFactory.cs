@@ -56,7 +56,7 @@ public sealed class NvidiaProfilePlanPreviewFactory
             return CreateUnavailablePreview(evidence, graphics.Status);
         }
 
-        var minimumInput = new NvidiaProfilePlanResolverInput(
+        var smartInput = new NvidiaProfilePlanResolverInput(
             isPortable,
             hasBattery,
             isOnExternalPower,
@@ -65,7 +65,7 @@ public sealed class NvidiaProfilePlanPreviewFactory
             storage.FreeSystemDiskBytes,
             driver.Version,
             NvidiaProfileRequestedTier.Smart);
-        var recommendedInput = new NvidiaProfilePlanResolverInput(
+        var maximumInput = new NvidiaProfilePlanResolverInput(
             isPortable,
             hasBattery,
             isOnExternalPower,
@@ -74,22 +74,22 @@ public sealed class NvidiaProfilePlanPreviewFactory
             storage.FreeSystemDiskBytes,
             driver.Version,
             NvidiaProfileRequestedTier.Maximum);
-        var minimum = NvidiaProfilePlanResolver.Resolve(minimumInput);
-        var recommended = NvidiaProfilePlanResolver.Resolve(recommendedInput);
+        var smart = NvidiaProfilePlanResolver.Resolve(smartInput);
+        var maximum = NvidiaProfilePlanResolver.Resolve(maximumInput);
         // The reported fallback tier and plan come from the Smart result alone. The Maximum
         // result is still returned so callers can show both.
-        var minimumAvailable = minimum.IsEligible;
+        var smartAvailable = smart.IsEligible;
 
         return new NvidiaProfilePlanPreview(
             evidence,
-            minimumInput,
-            recommendedInput,
-            minimum,
-            recommended,
+            smartInput,
+            maximumInput,
+            smart,
+            maximum,
             NvidiaProfilePlanResolver.RecommendedTier,
-            minimumAvailable ? NvidiaProfileRequestedTier.Smart : null,
-            minimumAvailable ? minimum.SelectedPlanId : null,
-            minimumAvailable ? NvidiaProfilePlanRecommendationStatus.Eligible : NvidiaProfilePlanRecommendationStatus.Ineligible,
+            smartAvailable ? NvidiaProfileRequestedTier.Smart : null,
+            smartAvailable ? smart.SelectedPlanId : null,
+            smartAvailable ? NvidiaProfilePlanRecommendationStatus.Eligible : NvidiaProfilePlanRecommendationStatus.Ineligible,
             NvidiaProfilePlanPreviewStatus.Resolved,
             NvidiaProfilePlanPreviewAuthority.PreviewOnly);
     }

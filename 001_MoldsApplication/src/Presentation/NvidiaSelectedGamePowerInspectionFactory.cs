@@ -33,8 +33,8 @@ public sealed class NvidiaSelectedGamePowerInspectionFactory
             || observation.StartedAtUtc == default
             || observation.CompletedAtUtc == default
             || observation.StartedAtUtc > observation.CompletedAtUtc
-            || observation.PreferredPower is not { SettingId: 274197361u }
-            || observation.ApplicationCount is not (> 0 and <= 256)
+            || observation.PreferredPower is not { SettingId: NvidiaSelectedGamePowerObservation.PreferredPowerSettingId }
+            || observation.ApplicationCount is not (> 0 and <= NvidiaSelectedGamePowerObservation.MaximumProfileApplications)
             || observation.FailureCode is not null)
         {
             return Unknown("Observation unavailable", "No complete correlated observation is available. An unavailable read is not a driver default.");

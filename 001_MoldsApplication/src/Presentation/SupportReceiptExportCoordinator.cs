@@ -58,7 +58,7 @@ public sealed class SupportReceiptExportCoordinator
         var history = new Molds.Core.Recovery.GeneralSafeActionHistoryPlanner().CreateSnapshot(
             transactionScan,
             restoreScan,
-            100);
+            Molds.Core.Recovery.GeneralSafeActionHistoryPlanner.DefaultPresentedRecentCount);
         var receipt = new SupportReceiptFactory().Create(
             receiptId,
             matches[0],

@@ -929,12 +929,12 @@ public sealed class TweakCardContractFactory
     private static bool AdmitsDirectApply(
         TweakMetadata metadata)
     {
-        var iterativeOrRecoverable =
+        var complexOrNonReversible =
             metadata.Reversibility is
             Reversibility.ComplexRecovery or
             Reversibility.NonReversible;
 
-        return !iterativeOrRecoverable ||
+        return !complexOrNonReversible ||
             GeneralSafeActionPolicy.IsSelectedPowerIndexControl(metadata) ||
             GeneralSafeActionPolicy.IsSelectedPowerPlanCreation(metadata) ||
             GeneralSafeActionPolicy.IsQualifiedTcpAutoTuningRepair(metadata) ||
