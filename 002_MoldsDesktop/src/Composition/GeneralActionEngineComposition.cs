@@ -1,7 +1,7 @@
 using Molds.Core.Contracts;
 using Molds.Core.Execution;
 using Molds.Core.Storage;
-using CoreCompositionRoot = Molds.Infrastructure.Composition.GeneralActionEngineFactory;
+using InfrastructureCompositionRoot = Molds.Infrastructure.Composition.GeneralActionEngineFactory;
 
 namespace Molds.Desktop.Composition;
 
@@ -18,5 +18,5 @@ internal static class GeneralActionEngineComposition
         string transactionsDirectory,
         IClock? clock = null,
         ITweakExecutionAuthorizer? authorizer = null) =>
-        CoreCompositionRoot.Create(backups, journal, transactionsDirectory, clock, authorizer);
+        InfrastructureCompositionRoot.Create(backups, journal, transactionsDirectory, clock, authorizer);
 }

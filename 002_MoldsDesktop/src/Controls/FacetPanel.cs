@@ -110,7 +110,7 @@ public sealed class FacetPanel : Decorator
             drawingContext.PushOpacity(0.045);
             // Scale by size/48 maps the 48-unit silhouette to size; for a 100 px tall panel that
             // is 115 px, offset left by 71.3 and up by 98.9.
-            drawingContext.PushTransform(new MatrixTransform(new Matrix(size / 48, 0, 0, size / 48, width - size * 0.62, height - size * 0.86)));
+            drawingContext.PushTransform(new MatrixTransform(new Matrix(size / BrandGeometry.SymbolExtent, 0, 0, size / BrandGeometry.SymbolExtent, width - size * 0.62, height - size * 0.86)));
             drawingContext.DrawGeometry(Brushes.White, null, Watermark);
             // Three pops, one each for the transform, opacity and clip pushed above, in reverse
             // order.

@@ -82,12 +82,12 @@ public readonly record struct IntroFrameState(
 
         // Load progress saturates at 2.6 seconds; idle time counts only past that point, so at
         // time 3.1 progress is 1 and idle is 0.5.
-        var progress = Math.Clamp(time, 0, 2.6) / 2.6;
-        var idle = Math.Max(0, time - 2.6);
+        var progress = Math.Clamp(time, 0, BrandIntroTimeline.CoreSeconds) / BrandIntroTimeline.CoreSeconds;
+        var idle = Math.Max(0, time - BrandIntroTimeline.CoreSeconds);
 
         // The whole resolve happens at 48 viewBox units. Everything downstream is derived from
         // that, so the arrival frame stays pixel-identical without per-element ratios.
-        var unit = pose.StageHeight / 48;
+        var unit = pose.StageHeight / BrandGeometry.SymbolExtent;
         // The seam centre in pixels, for example a stage height of 96 gives a unit of 2 and
         // doubles each viewBox coordinate.
         var centre = new Vector(MoldsIntroMark.SeamCentre.X * unit, MoldsIntroMark.SeamCentre.Y * unit);

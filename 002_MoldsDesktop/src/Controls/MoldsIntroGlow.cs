@@ -78,8 +78,8 @@ public sealed class MoldsIntroGlow : FrameworkElement
         // they are stacked.
         var scale = Math.Min(
             double.IsInfinity(availableSize.Width) ? 1 : availableSize.Width / MoldsIntroMark.NaturalWidth,
-            double.IsInfinity(availableSize.Height) ? 1 : availableSize.Height / 48);
-        return new Size(MoldsIntroMark.NaturalWidth * scale, 48 * scale);
+            double.IsInfinity(availableSize.Height) ? 1 : availableSize.Height / BrandGeometry.SymbolExtent);
+        return new Size(MoldsIntroMark.NaturalWidth * scale, BrandGeometry.SymbolExtent * scale);
     }
 
     protected override void OnRender(DrawingContext drawingContext)
@@ -88,14 +88,14 @@ public sealed class MoldsIntroGlow : FrameworkElement
 
         var scale = Math.Min(
             RenderSize.Width / MoldsIntroMark.NaturalWidth,
-            RenderSize.Height / 48);
+            RenderSize.Height / BrandGeometry.SymbolExtent);
         drawingContext.PushTransform(new MatrixTransform(
             scale,
             0,
             0,
             scale,
             (RenderSize.Width - (MoldsIntroMark.NaturalWidth * scale)) / 2,
-            (RenderSize.Height - (48 * scale)) / 2));
+            (RenderSize.Height - (BrandGeometry.SymbolExtent * scale)) / 2));
         // The device pixel size in mark units is passed so that the emission can keep thin detail
         // crisp at the current scale.
         MoldsIntroMark.DrawEmission(drawingContext, Progress, IdleTime, Ambient, MoldsIntroMark.DevicePixel(this, scale));

@@ -111,16 +111,16 @@ public sealed class MoldsIntroMark : FrameworkElement
 
     public bool UseFacets { get => (bool)GetValue(UseFacetsProperty); set => SetValue(UseFacetsProperty, value); }
 
-    public static double AspectRatio => NaturalWidth / 48.0;
+    public static double AspectRatio => NaturalWidth / BrandGeometry.SymbolExtent;
 
     protected override Size MeasureOverride(Size availableSize)
     {
         // An unbounded side counts as scale 1, so with nothing bounding it the control asks for
         // its natural size of NaturalWidth by 48.
         double widthScale = double.IsInfinity(availableSize.Width) ? 1 : availableSize.Width / NaturalWidth;
-        double heightScale = double.IsInfinity(availableSize.Height) ? 1 : availableSize.Height / 48.0;
+        double heightScale = double.IsInfinity(availableSize.Height) ? 1 : availableSize.Height / BrandGeometry.SymbolExtent;
         double scale = Math.Min(widthScale, heightScale);
-        return new Size(NaturalWidth * scale, 48.0 * scale);
+        return new Size(NaturalWidth * scale, BrandGeometry.SymbolExtent * scale);
     }
 
     protected override void OnRender(DrawingContext drawingContext)
@@ -129,11 +129,11 @@ public sealed class MoldsIntroMark : FrameworkElement
         if (RenderSize.Width <= 0 || RenderSize.Height <= 0) return;
         // A uniform scale, centred in the render size, keeps the 48-unit-high mark at its aspect
         // ratio.
-        double scale = Math.Min(RenderSize.Width / NaturalWidth, RenderSize.Height / 48.0);
+        double scale = Math.Min(RenderSize.Width / NaturalWidth, RenderSize.Height / BrandGeometry.SymbolExtent);
         drawingContext.PushTransform(new MatrixTransform(
             scale, 0, 0, scale,
             (RenderSize.Width - NaturalWidth * scale) / 2,
-            (RenderSize.Height - 48.0 * scale) / 2));
+            (RenderSize.Height - BrandGeometry.SymbolExtent * scale) / 2));
         // The Foreground property may hold null. Draw passes it on as the glyph brush, and
         // DrawGeometry accepts a null brush.
         Draw(drawingContext, Progress, IdleTime, Ambient, UseFacets, Foreground!,
@@ -152,7 +152,7 @@ public sealed class MoldsIntroMark : FrameworkElement
     {
         progress = BrandIntroTimeline.Clamp01(progress);
         // The timeline functions take t in [0, 2.6], not [0, 1]; at progress 0.5, t is 1.3.
-        double t = progress * 2.6;
+        double t = progress * BrandIntroTimeline.CoreSeconds;
         // At rest the timeline is bypassed; only the finished mark and the idle pulse are drawn.
         if (progress >= 1)
         {
@@ -169,8 +169,8 @@ public sealed class MoldsIntroMark : FrameworkElement
         // Each band has its own times, 1.5 for the top and 1.66 for the lower, so the lower pour
         // lags the top one. These arguments must match the ones in DrawEmission or the glow drifts
         // off the live frame.
-        DrawHeat(drawingContext, TopBand, BrandIntroTimeline.PourTop(t), BrandIntroTimeline.Heat(t, 1.5), BrandIntroTimeline.FrontIntensity(t, 0.95, 1.5), emission: false);
-        DrawHeat(drawingContext, LowerBand, BrandIntroTimeline.PourLower(t), BrandIntroTimeline.Heat(t, 1.66), BrandIntroTimeline.FrontIntensity(t, 1.08, 1.66), emission: false);
+        DrawHeat(drawingContext, TopBand, BrandIntroTimeline.PourTop(t), BrandIntroTimeline.Heat(t, BrandIntroTimeline.TopPourEnd), BrandIntroTimeline.FrontIntensity(t, BrandIntroTimeline.TopPourStart, BrandIntroTimeline.TopPourEnd), emission: false);
+        DrawHeat(drawingContext, LowerBand, BrandIntroTimeline.PourLower(t), BrandIntroTimeline.Heat(t, BrandIntroTimeline.LowerPourEnd), BrandIntroTimeline.FrontIntensity(t, BrandIntroTimeline.LowerPourStart, BrandIntroTimeline.LowerPourEnd), emission: false);
         DrawStrike(drawingContext, t, emission: false);
         DrawSpecular(drawingContext, t, emission: false);
         DrawWordmark(drawingContext, t, wordmarkBrush, pixel);
@@ -184,7 +184,7 @@ public sealed class MoldsIntroMark : FrameworkElement
         double pixel = 0.4)
     {
         progress = BrandIntroTimeline.Clamp01(progress);
-        double t = progress * 2.6;
+        double t = progress * BrandIntroTimeline.CoreSeconds;
 
         if (progress >= 1)
         {
@@ -218,8 +218,8 @@ public sealed class MoldsIntroMark : FrameworkElement
             }
         }
 
-        DrawHeat(drawingContext, TopBand, BrandIntroTimeline.PourTop(t), BrandIntroTimeline.Heat(t, 1.5), BrandIntroTimeline.FrontIntensity(t, 0.95, 1.5), emission: true);
-        DrawHeat(drawingContext, LowerBand, BrandIntroTimeline.PourLower(t), BrandIntroTimeline.Heat(t, 1.66), BrandIntroTimeline.FrontIntensity(t, 1.08, 1.66), emission: true);
+        DrawHeat(drawingContext, TopBand, BrandIntroTimeline.PourTop(t), BrandIntroTimeline.Heat(t, BrandIntroTimeline.TopPourEnd), BrandIntroTimeline.FrontIntensity(t, BrandIntroTimeline.TopPourStart, BrandIntroTimeline.TopPourEnd), emission: true);
+        DrawHeat(drawingContext, LowerBand, BrandIntroTimeline.PourLower(t), BrandIntroTimeline.Heat(t, BrandIntroTimeline.LowerPourEnd), BrandIntroTimeline.FrontIntensity(t, BrandIntroTimeline.LowerPourStart, BrandIntroTimeline.LowerPourEnd), emission: true);
         DrawStrike(drawingContext, t, emission: true);
         DrawSpecular(drawingContext, t, emission: true);
 

@@ -831,8 +831,8 @@ public sealed class MoldsIntroStage : FrameworkElement
         Random random = new(0x4D4F4C44);
         List<IntroSpark> sparks = [];
         // The centre-line functions give each pour's surface height at a given x, peaking at x 24.
-        AddPourSparks(random, sparks, 0.95d, 1.5d, BrandIntroTimeline.PourTop, x => 20.5d - (0.5d * Math.Abs(x - 24d)));
-        AddPourSparks(random, sparks, 1.08d, 1.66d, BrandIntroTimeline.PourLower, x => 32.5d - (0.42d * Math.Abs(x - 24d)));
+        AddPourSparks(random, sparks, BrandIntroTimeline.TopPourStart, BrandIntroTimeline.TopPourEnd, BrandIntroTimeline.PourTop, x => 20.5d - (0.5d * Math.Abs(x - 24d)));
+        AddPourSparks(random, sparks, BrandIntroTimeline.LowerPourStart, BrandIntroTimeline.LowerPourEnd, BrandIntroTimeline.PourLower, x => 32.5d - (0.42d * Math.Abs(x - 24d)));
 
         // 56 landing motes thrown outward from the seam centre.
         for (int index = 0; index < 56; index++)

@@ -40,8 +40,7 @@ public static class UsefulProgramLogos
         lock (Gate)
         {
             if (Cache.TryGetValue(id, out DrawingImage? cached)) return cached;
-            var drawing = Build(id);
-            DrawingImage image = new(drawing);
+            DrawingImage image = new(Build(id));
             image.Freeze();
             Cache[id] = image;
             return image;

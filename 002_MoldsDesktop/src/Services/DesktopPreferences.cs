@@ -15,13 +15,13 @@ namespace Molds.Desktop.Services;
 /// write degrades to session-only behavior instead of throwing into the
 /// shell. CI-constructible — no dispatcher, no media engine, no window.
 ///
-/// Today it owns the intro motion pair (story #110):
-/// <see cref="PlayIntroWithoutWindowsAnimations"/> (the user's own opt-out —
-/// signed PlaybackDecision row 2) and the "Play motion without Windows
+/// Today it owns the intro motion pair:
+/// <see cref="PlayIntroWithoutWindowsAnimations"/> (the user's own opt-out)
+/// and the "Play motion without Windows
 /// animations" checkbox — a SEPARATE reduced-motion preference, shipped UNCHECKED
 /// because every product motion, including the intro, plays by default; checking
 /// it suppresses the decorative MOTION layer while the intro video itself still
-/// plays (signed row 3 — never silence). It also owns the device-wide
+/// plays (never silence). It also owns the device-wide
 /// "Share BIOS settings" toggle (default ON) and the optional best-effort
 /// "Improve MOLDS by sharing usage analytics" toggle (default OFF).
 /// </summary>
@@ -104,15 +104,15 @@ public sealed class DesktopPreferences
     }
 
     /// <summary>false = the user turned the intro off — the engine never
-    /// decodes it (no memory, no first frame; signed PlaybackDecision row 2).</summary>
+    /// decodes it (no memory, no first frame).</summary>
     public bool PlayIntroWithoutWindowsAnimations => _document.PlayIntroWithoutWindowsAnimations;
 
     /// <summary>false = "Play motion without Windows animations" (a SEPARATE
     /// toggle, default OFF — play motion): every decorative MOTION layer is
-    /// suppressed integrally (signed PlaybackDecision row 3) — per-launch
+    /// suppressed integrally — per-launch
     /// splash-card sweep CADENCE and both overlays stay settled, the backdrop
-    /// drift freezes — while the intro VIDEO still decodes and plays (signed:
-    /// never silence). Missing → true (motion plays); true mirrors the Windows
+    /// drift freezes — while the intro VIDEO still decodes and plays
+    /// (never silence). Missing → true (motion plays); true mirrors the Windows
     /// motion setting.</summary>
     public bool PlayMotionWithoutWindowsAnimations => _document.PlayMotionWithoutWindowsAnimations ?? true;
 
@@ -126,19 +126,18 @@ public sealed class DesktopPreferences
     public bool ShowNotAppliedHints => _document.ShowNotAppliedHints ?? true;
 
     /// <summary>true (default) lets the device's BIOS recommended items seed
-    /// new Sessions (story #165). false yields an all-defaults profile and an
+    /// new Sessions. false yields an all-defaults profile and an
     /// inert control; nothing is auto re-enabled.</summary>
     public bool ShareBiosSettings => _document.ShareBiosSettings ?? true;
 
     /// <summary>Missing → false: the usage-analytics opt-in stays OFF until
-    /// the user turns it on (default OFF story; the privacy notice renders
+    /// the user turns it on (default OFF; the privacy notice renders
     /// whether on or off). No analytics transport ships — nothing transmits.</summary>
     public bool UsageAnalytics => _document.UsageAnalytics ?? false;
 
     /// <summary>Smart vendor filtering (default ON, null = ON). OFF = selecting
     /// one motherboard vendor no longer hides the other vendor's items: the
-    /// unavailable dimension dims + secures with the existing toast instead
-    /// (see the vendor-filter unification change).</summary>
+    /// unavailable dimension dims + secures with the existing toast instead.</summary>
     public bool SmartVendorFiltering => _document.SmartVendorFiltering ?? true;
 
     /// <summary>The persisted selectable language id (<see cref="LanguageCatalog"/>);
@@ -147,7 +146,7 @@ public sealed class DesktopPreferences
     public string? Language => _document.Language;
 
     /// <summary>The persisted selectable theme id; null = never chosen.
-    /// Separate from <see cref="Language"/> (story #163: theme is segregated).</summary>
+    /// Separate from <see cref="Language"/>.</summary>
     public string? Theme => _document.Theme;
 
     /// <summary>Atomic best-effort write: a failed write keeps the in-memory

@@ -143,11 +143,9 @@ public sealed partial class ShellViewModel
                 await _gameModeProfileStore.DeleteProcessSessionAsync(CancellationToken.None);
             }
 
-            var latestEvidenceReport = await _gameModeProfileStore.LoadLatestSessionEvidenceReportAsync(CancellationToken.None);
-            _lastGameModeSessionEvidenceReport = latestEvidenceReport;
+            _lastGameModeSessionEvidenceReport = await _gameModeProfileStore.LoadLatestSessionEvidenceReportAsync(CancellationToken.None);
             _lastGameModeSessionEvidencePath = null;
-            var latestFrameTelemetryReport = await _gameModeProfileStore.LoadLatestFrameTelemetryReportAsync(CancellationToken.None);
-            _lastGameModeFrameTelemetryReport = latestFrameTelemetryReport;
+            _lastGameModeFrameTelemetryReport = await _gameModeProfileStore.LoadLatestFrameTelemetryReportAsync(CancellationToken.None);
             _lastGameModeFrameTelemetryPath = null;
             _gameModeFrameTelemetryCollectorStatus = _gameModeFrameTelemetryCollector.GetStatus();
             await LoadGameModePresetBenchmarkStateAsync();

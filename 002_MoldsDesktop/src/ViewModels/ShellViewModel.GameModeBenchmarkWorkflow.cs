@@ -218,8 +218,7 @@ public sealed partial class ShellViewModel
 
     private void ApplyBenchmarkPresetWithoutPersisting(string presetId)
     {
-        var option = GameModePresetOptions.First(item => item.Value.Equals(presetId, StringComparison.Ordinal));
-        _selectedGameModePreset = option;
+        _selectedGameModePreset = GameModePresetOptions.First(item => item.Value.Equals(presetId, StringComparison.Ordinal));
         ApplyPresetDefinition(presetId);
         OnPropertyChanged(nameof(SelectedGameModePreset));
         OnPropertyChanged(nameof(GameModeSelectedPresetDescription));

@@ -781,8 +781,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // The three loaders cover independent enumerations; start them
         // together, then await the already-running tasks in order.
         await Task.WhenAll(transactionsTask, restoresTask, journalTask);
-        var planner = _generalHistoryPlanner;
-        return planner.CreateSnapshot(
+        return _generalHistoryPlanner.CreateSnapshot(
             await transactionsTask,
             await restoresTask,
             100,

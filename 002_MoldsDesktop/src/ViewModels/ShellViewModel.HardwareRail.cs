@@ -376,7 +376,7 @@ public sealed partial class ShellViewModel : ObservableObject
         IntelRailItem.StatusBadge = IsIntelGpuPresent ? null : "Not detected";
     }
 
-    private void RaiseHardwareOverhaulProperties()
+    private void RaiseHardwareProperties()
     {
         OnPropertyChanged(nameof(OverviewSpecRows));
         OnPropertyChanged(nameof(HasOverviewSpecRows));
@@ -405,7 +405,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // that are already current.
         ApplyVendorBadges();
         SyncRailVendorBadges();
-        RaiseHardwareOverhaulProperties();
+        RaiseHardwareProperties();
         RefreshAccountMachine();
     }
 
@@ -424,7 +424,7 @@ public sealed partial class ShellViewModel : ObservableObject
         }
 
         IsVendorPreviewExpanded = false;
-        RaiseHardwareOverhaulProperties();
+        RaiseHardwareProperties();
         if (IsAccountPage)
         {
             RefreshAccountLiveMetrics(0);

@@ -43,8 +43,8 @@ using Microsoft.Win32;
 using Molds.Platform.Windows.Repair;
 
 // The first commit's whole-catalogue NVIDIA profile refresh and its no-argument Profile Inspector launch, kept
-// as they stood in ShellViewModel.20.cs. They rest on a bundled catalogue folder and on types that no file
-// holds; the class uses RefreshNvidiaMaximumProfileStatusAsync (.31) and OpenNvidiaProfileInspectorAsync (.30)
+// as they stood in ShellViewModel.GpuWorkflow.cs. They rest on a bundled catalogue folder and on types that no file
+// holds; the class uses RefreshNvidiaMaximumProfileStatusAsync (GameIdentityCheck) and OpenNvidiaProfileInspectorAsync (GeneralHistory)
 // for the same jobs, so this file stays parked (see the README).
 namespace Molds.Desktop.ViewModels;
 

@@ -561,8 +561,8 @@ public sealed partial class ShellViewModel : ObservableObject
         }
 
         var result = $"Profile applied: {applied} of {targets.Length} turned on" + (notChanged > 0 ? $" · {notChanged} not changed (see the row)" : string.Empty);
-        var campaignGap = locked > 0 ? $" · {locked} ELITE tweak{(locked == 1 ? string.Empty : "s")} left for MOLDS Elite" : string.Empty;
-        ProfileApplyProgress = result + campaignGap + " · each one has its own receipt in History";
+        var lockedNote = locked > 0 ? $" · {locked} ELITE tweak{(locked == 1 ? string.Empty : "s")} left for MOLDS Elite" : string.Empty;
+        ProfileApplyProgress = result + lockedNote + " · each one has its own receipt in History";
 
         // Recount what the file would now do, so the ones just turned on count as already active.
         _importedAnalysis = AnalyzeImportedProfile(analysis.Document, analysis.FileName);

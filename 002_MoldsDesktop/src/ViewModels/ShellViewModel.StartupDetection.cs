@@ -238,8 +238,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     tweak.Metadata.Id, detection, cancellationToken);
             }
 
-            var contractFactory = new TweakCardContractFactory();
-            var contract = contractFactory.Create(tweak.Metadata, detection);
+            var contract = new TweakCardContractFactory().Create(tweak.Metadata, detection);
             if (benchmarkExperiment)
             {
                 // Unsettled benchmark rows take their card contract from the shell catalog instead

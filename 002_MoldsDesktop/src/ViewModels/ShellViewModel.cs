@@ -57,7 +57,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // hardware refresh.
             if (e.PropertyName is nameof(AccountViewModel.SmartVendorFiltering)
                 or null)
-                RaiseHardwareOverhaulProperties();
+                RaiseHardwareProperties();
         };
         return account;
     }

@@ -232,7 +232,7 @@ public abstract class StoredRegistryConfigurationWorkflowViewModel<TRequest, TPa
         Notify();
     }
 
-    /// <summary>Synchronous adapter seam for a complete immutable CF-5 history snapshot.</summary>
+    /// <summary>Synchronous adapter seam for a complete immutable history snapshot.</summary>
     public void UpdateHistory(GeneralSafeActionHistorySnapshot snapshot)
     {
         try {

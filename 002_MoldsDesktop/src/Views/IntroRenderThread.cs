@@ -296,7 +296,7 @@ internal sealed class IntroRenderThread
             caption);
 
         // No handoff before 2.6 seconds into the intro.
-        var atHandoff = elapsed - 2.6;
+        var atHandoff = elapsed - BrandIntroTimeline.CoreSeconds;
         if (atHandoff < 0 || !ShellWindow.ShouldHandOff(atHandoff, _preview, ready, _progress, _awaitsStartup))
         {
             return;

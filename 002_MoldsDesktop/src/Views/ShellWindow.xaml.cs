@@ -884,7 +884,7 @@ namespace Molds.Desktop.Views
                 elapsed = Math.Max(0d, renderingTime - _introTimeOrigin);
                 // Past the 2.6 s build, while the intro is only waiting on a scan, frames drop to
                 // 30 per second to leave the dispatcher to the scan.
-                var interval = elapsed >= 2.6 && double.IsInfinity(_introHandoffStart)
+                var interval = elapsed >= BrandIntroTimeline.CoreSeconds && double.IsInfinity(_introHandoffStart)
                     && _identityIntroViewModel?.IsScanning == true
                     ? 1d / 30d : 1d / 60d;
                 if (!TryScheduleIntroFrame(renderingTime, interval, ref _introNextFrame))
@@ -895,12 +895,12 @@ namespace Molds.Desktop.Views
             // frames, so throttling does not slow the bar.
             UpdateIntroLoad(elapsed - _introLastFrame);
             _introLastFrame = elapsed;
-            if (double.IsInfinity(_introHandoffStart) && elapsed >= 2.6
-                && ShouldHandOff(elapsed - 2.6, _introPreview, _introStartupReady, _introLoadShown, _introAwaitsStartup))
+            if (double.IsInfinity(_introHandoffStart) && elapsed >= BrandIntroTimeline.CoreSeconds
+                && ShouldHandOff(elapsed - BrandIntroTimeline.CoreSeconds, _introPreview, _introStartupReady, _introLoadShown, _introAwaitsStartup))
                 _introHandoffStart = elapsed;
             // The hand-off animation runs 0.8 s; until a hand-off starts the start is +Infinity,
             // so this difference is -Infinity and never finishes early.
-            if (elapsed - _introHandoffStart >= 0.8)
+            if (elapsed - _introHandoffStart >= BrandIntroTimeline.HandoffSeconds)
             {
                 FinishIdentityIntro();
                 return;
@@ -976,7 +976,7 @@ namespace Molds.Desktop.Views
         {
             // A preview holds 0.6 s after the build; a real start waits for readiness and a full
             // bar, with 6 s as the ceiling so the intro never stalls indefinitely.
-            return (preview ? hold >= 0.6 : ready && loadShown >= 1) || hold >= 6;
+            return (preview ? hold >= BrandIntroTimeline.PreviewHoldSeconds : ready && loadShown >= 1) || hold >= BrandIntroTimeline.MaxHoldSeconds;
         }
 
         public static bool ShouldHandOff(double hold, bool preview, bool ready, double loadShown, bool awaitsStartup)
