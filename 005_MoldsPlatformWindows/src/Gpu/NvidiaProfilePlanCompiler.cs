@@ -239,7 +239,7 @@ internal static class NvidiaProfilePlanCompiler
         // fingerprints and exactly one setting.
         if (!definition.DefinitionId.Equals("molds-nvidia-shared-global-base-v1", StringComparison.Ordinal) ||
             definition.SchemaVersion != 1 || definition.CompilationMode != NvidiaProfilePlanCompilationMode.SharedBaseOnly ||
-            !definition.Stage5ClosureFingerprint.Equals("0B36BD56B5CF0936A63DB24E3657BF1B27C947706D1A0021902FB5435560B637", StringComparison.Ordinal) ||
+            !definition.ClosureFingerprint.Equals("0B36BD56B5CF0936A63DB24E3657BF1B27C947706D1A0021902FB5435560B637", StringComparison.Ordinal) ||
             !definition.PlanMembershipFingerprint.Equals("C641EC34BD5D27ADE36629616A3415A8F1B7847A6031683E005B707D21C66655", StringComparison.Ordinal) ||
             !definition.GlobalExclusionFingerprint.Equals("64F56BB180383697A9053C75AD314B44B05E943E2734568D468563A26BE6092A", StringComparison.Ordinal) ||
             definition.Settings.Count != 1)

@@ -22,14 +22,14 @@ internal sealed class NvidiaProfilePlanDefinition
         int schemaVersion,
         NvidiaProfilePlanCompilationMode compilationMode,
         IEnumerable<NvidiaProfilePlanSettingDefinition> settings,
-        string stage5ClosureFingerprint,
+        string closureFingerprint,
         string planMembershipFingerprint,
         string globalExclusionFingerprint,
         string description)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(definitionId);
         ArgumentNullException.ThrowIfNull(settings);
-        ArgumentException.ThrowIfNullOrWhiteSpace(stage5ClosureFingerprint);
+        ArgumentException.ThrowIfNullOrWhiteSpace(closureFingerprint);
         ArgumentException.ThrowIfNullOrWhiteSpace(planMembershipFingerprint);
         ArgumentException.ThrowIfNullOrWhiteSpace(globalExclusionFingerprint);
         ArgumentException.ThrowIfNullOrWhiteSpace(description);
@@ -52,7 +52,7 @@ internal sealed class NvidiaProfilePlanDefinition
         // Settings is exposed only through this read-only wrapper, so callers cannot replace
         // entries in the stored array.
         _settings = Array.AsReadOnly(materialized);
-        Stage5ClosureFingerprint = stage5ClosureFingerprint;
+        ClosureFingerprint = closureFingerprint;
         PlanMembershipFingerprint = planMembershipFingerprint;
         GlobalExclusionFingerprint = globalExclusionFingerprint;
         Description = description;
@@ -66,7 +66,7 @@ internal sealed class NvidiaProfilePlanDefinition
 
     public IReadOnlyList<NvidiaProfilePlanSettingDefinition> Settings => _settings;
 
-    public string Stage5ClosureFingerprint { get; }
+    public string ClosureFingerprint { get; }
 
     public string PlanMembershipFingerprint { get; }
 
@@ -93,7 +93,7 @@ internal static class NvidiaProfilePlanDefinitions
     /// These fingerprints are passed into the shared base plan and must not be blank, since the
     /// constructor rejects whitespace.
     /// </summary>
-    public const string Stage5ClosureFingerprint =
+    public const string ClosureFingerprint =
         "0B36BD56B5CF0936A63DB24E3657BF1B27C947706D1A0021902FB5435560B637";
     public const string PlanMembershipFingerprint =
         "C641EC34BD5D27ADE36629616A3415A8F1B7847A6031683E005B707D21C66655";
@@ -112,7 +112,7 @@ internal static class NvidiaProfilePlanDefinitions
                 new NvidiaProfileDwordSettingValue(1u),
                 "Shader Cache On")
         ],
-        Stage5ClosureFingerprint,
+        ClosureFingerprint,
         PlanMembershipFingerprint,
         GlobalExclusionFingerprint,
         "The Stage 5 shared NVIDIA global configuration base. It describes configuration content and makes no performance claim.");

@@ -48,7 +48,7 @@ internal sealed class WindowsNvidiaCanonicalRegistryStateOwner
             new NvidiaCanonicalRegistryStateDefinition(
                 "nvidia.engine-clocks.rmelcg",
                 "RMElcg",
-                unchecked((int)0x55555555)));
+                0x55555555));
     }
 
     /// <summary>
@@ -1016,7 +1016,7 @@ internal sealed class WindowsNvidiaCanonicalRegistryStateOwner
         // or payload.
         if (!string.Equals(value.Hive, "HKLM", StringComparison.Ordinal)
             || !string.Equals(value.ValueName, "RMElcg", StringComparison.Ordinal)
-            || value.DesiredDword != unchecked((int)0x55555555))
+            || value.DesiredDword != 0x55555555)
         {
             failure = "canonical backup value identity is not the fixed RMElcg HKLM target";
             return false;
@@ -1075,7 +1075,7 @@ internal sealed class WindowsNvidiaCanonicalRegistryStateOwner
     private static bool IsOwnedAppliedSnapshot(RegistryValueSnapshot? snapshot)
     {
         return snapshot is not null && snapshot.Existed && snapshot.Kind == RegistryValueKind.DWord
-            && snapshot.Value?.DWordValue == unchecked((int)0x55555555)
+            && snapshot.Value?.DWordValue == 0x55555555
             && IsDwordOnlyValue(snapshot.Value);
     }
 
@@ -1449,8 +1449,7 @@ internal sealed class WindowsNvidiaCanonicalRegistryStateOwner
     private static bool IsAdministrator()
     {
         using WindowsIdentity identity = WindowsIdentity.GetCurrent();
-        WindowsPrincipal principal = new(identity);
-        return principal.IsInRole(WindowsBuiltInRole.Administrator);
+        return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
     /// <summary>

@@ -595,7 +595,7 @@ internal static class WindowsNvidiaDrsFastProbe
     internal struct NativeApplicationProfile
     {
         public uint Version;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 2048)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NvapiUnicodeStringMax)]
         public string Name;
         public uint GpuSupport;
         public uint IsPredefined;
@@ -609,16 +609,16 @@ internal static class WindowsNvidiaDrsFastProbe
     {
         public uint Version;
         public uint IsPredefined;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 2048)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NvapiUnicodeStringMax)]
         public string AppName;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 2048)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NvapiUnicodeStringMax)]
         public string FriendlyName;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 2048)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NvapiUnicodeStringMax)]
         public string Launcher;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 2048)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NvapiUnicodeStringMax)]
         public string FileInFolder;
         public uint Flags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 2048)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NvapiUnicodeStringMax)]
         public string CommandLine;
     }
 
@@ -627,7 +627,7 @@ internal static class WindowsNvidiaDrsFastProbe
     internal struct NativeApplicationSetting
     {
         public uint Version;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 2048)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NvapiUnicodeStringMax)]
         public string Name;
         public uint SettingId;
         public uint Type;
@@ -641,7 +641,7 @@ internal static class WindowsNvidiaDrsFastProbe
     /// <summary>
     /// Dword and Qword overlay offset 0 of a 4100-byte union. Only the Dword view is read.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit, Size = 4100, Pack = 4)]
+    [StructLayout(LayoutKind.Explicit, Size = NvapiSettingUnionBytes, Pack = 4)]
     internal struct NativePublicSettingUnion
     {
         [FieldOffset(0)] public uint Dword;

@@ -16,7 +16,7 @@ internal sealed record NvidiaSmartPreImportTestObservation(
     bool StateWrittenLast,
     bool ExactProtectedFilesObserved,
     bool SnapshotParsersPassed,
-    bool Stage10PlanVerified,
+    bool PlanVerified,
     bool LiveExportParsed,
     bool AdversarialEvidencePreserved,
     bool ReparseTargetPreserved,

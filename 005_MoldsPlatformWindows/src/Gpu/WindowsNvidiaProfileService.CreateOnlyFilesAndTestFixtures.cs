@@ -152,7 +152,7 @@ public sealed partial class WindowsNvidiaProfileService
 
     private static NvidiaSmartPreImportTestObservation ObserveTestExecution(
         NvidiaSmartPreparationExecution execution, NvidiaSmartStatePaths paths,
-        bool stage10PlanVerified, bool liveExportParsed, bool testRootsCleaned)
+        bool planVerified, bool liveExportParsed, bool testRootsCleaned)
     {
         ProfileStateDocument? state = null;
         NvidiaProfileStateSnapshot? original = null;
@@ -186,7 +186,7 @@ public sealed partial class WindowsNvidiaProfileService
             entries,
             execution.Receipt.Artifacts.LastOrDefault()?.Path.Equals(paths.StatePath,
                 StringComparison.OrdinalIgnoreCase) == true,
-            stateRootProtected, protectedContentComplete, stage10PlanVerified, liveExportParsed,
+            stateRootProtected, protectedContentComplete, planVerified, liveExportParsed,
             AdversarialEvidencePreserved: true, ReparseTargetPreserved: true,
             TestRootsCleaned: testRootsCleaned);
     }
@@ -217,7 +217,7 @@ public sealed partial class WindowsNvidiaProfileService
             or NvidiaSmartPreImportTestScenario.RecoveryRequiredLifecycle;
 
     private static string? ApplyPostPersistenceAdversarialScenario(
-        NvidiaSmartPreImportTestScenario scenario, NvidiaSmartStatePaths paths, string stage11RunRoot,
+        NvidiaSmartPreImportTestScenario scenario, NvidiaSmartStatePaths paths, string stateRunRoot,
         NvidiaSmartTestFixtureReceipt fixture)
     {
         switch (scenario)
@@ -232,7 +232,7 @@ public sealed partial class WindowsNvidiaProfileService
             // The link inside the state root points at a test-owned directory outside it. The
             // sentinel path is returned so evidence can show whether the link target was touched.
             case NvidiaSmartPreImportTestScenario.Reparse:
-                var target = Path.Combine(stage11RunRoot, "reparse-target");
+                var target = Path.Combine(stateRunRoot, "reparse-target");
                 CreateTestOwnedProtectedDirectory(target, fixture);
                 var sentinel = Path.Combine(target, "sentinel.bin");
                 WriteTestOwnedProtectedText(sentinel, SmartStrictUtf8.GetBytes("test-owned-reparse-target"),

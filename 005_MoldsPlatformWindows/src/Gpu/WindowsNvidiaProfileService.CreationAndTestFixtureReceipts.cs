@@ -132,11 +132,11 @@ public sealed partial class WindowsNvidiaProfileService
         private NvidiaSmartCleanupState _cleanupState;
         private string? _cleanupFailure;
 
-        public NvidiaSmartTestFixtureReceipt(string stage10Root, string stage11Root)
+        public NvidiaSmartTestFixtureReceipt(string planRoot, string stateRoot)
         {
             // Roots are made absolute so later path checks compare full paths, and both must be
             // absent at construction, so every fixture object starts out owned by this receipt.
-            _allowedRoots = [Path.GetFullPath(stage10Root), Path.GetFullPath(stage11Root)];
+            _allowedRoots = [Path.GetFullPath(planRoot), Path.GetFullPath(stateRoot)];
             if (_allowedRoots.Any(root =>
                     GetSmartPathPresence(root) != SmartPathPresence.Absent))
                 throw new NvidiaCreateOnlyDirectoryCollisionException(

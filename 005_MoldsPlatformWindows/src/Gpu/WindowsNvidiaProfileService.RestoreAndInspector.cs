@@ -760,8 +760,7 @@ public sealed partial class WindowsNvidiaProfileService
         string path,
         NvidiaNipProfileValidationMode mode)
     {
-        var snapshot = NvidiaNipProfileParser.ParseBaseProfile(path, mode);
-        return snapshot.Settings.ToDictionary(
+        return NvidiaNipProfileParser.ParseBaseProfile(path, mode).Settings.ToDictionary(
             pair => pair.Key,
             pair => new ProfileSettingSnapshot(
                 pair.Value.SettingId,

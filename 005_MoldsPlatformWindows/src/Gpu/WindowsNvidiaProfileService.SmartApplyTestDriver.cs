@@ -87,8 +87,8 @@ public sealed partial class WindowsNvidiaProfileService
             testFixtureRun);
         // The synthetic live export is written under this folder, which sits inside the plan test
         // root and is removed with it.
-        string stage10Parent = Path.Combine(testRoot, "npi");
-        // The apply tree is a sibling of the plan tree, not a child, so the plan's Stage 10 files
+        string liveExportParent = Path.Combine(testRoot, "npi");
+        // The apply tree is a sibling of the plan tree, not a child, so the plan files
         // and the transaction state are kept in separate protected roots.
         string applyParent = Path.Combine(
             testFixtureParent,
@@ -111,12 +111,12 @@ public sealed partial class WindowsNvidiaProfileService
         string? applyPurposeParent = Path.GetDirectoryName(applyParent);
         // The created flags are set by callbacks only when this call actually created the folder,
         // and they gate deletion in the finally block.
-        bool stage10PurposeCreated = false;
-        bool stage12PurposeCreated = false;
+        bool planPurposeCreated = false;
+        bool applyPurposeCreated = false;
         // The identity captured at creation lets cleanup refuse to delete a folder that was
         // replaced by another one at the same path.
-        NvidiaSmartFileSystemIdentity? createdStage10PurposeIdentity = null;
-        NvidiaSmartFileSystemIdentity? createdStage12PurposeIdentity = null;
+        NvidiaSmartFileSystemIdentity? createdPlanPurposeIdentity = null;
+        NvidiaSmartFileSystemIdentity? createdApplyPurposeIdentity = null;
         // The receipt records every directory and file this run creates, so cleanup removes
         // exactly those and nothing else.
         NvidiaSmartTestFixtureReceipt fixture = new(testRoot, applyParent);
@@ -125,26 +125,26 @@ public sealed partial class WindowsNvidiaProfileService
         {
             // Purpose roots must exist and be protected before any per-run folder is created
             // beneath them.
-            createdStage10PurposeIdentity = EnsureProtectedTestPurposeRoot(testPurposeParent, () => stage10PurposeCreated = true);
-            createdStage12PurposeIdentity = EnsureProtectedTestPurposeRoot(applyPurposeParent, () => stage12PurposeCreated = true);
+            createdPlanPurposeIdentity = EnsureProtectedTestPurposeRoot(testPurposeParent, () => planPurposeCreated = true);
+            createdApplyPurposeIdentity = EnsureProtectedTestPurposeRoot(applyPurposeParent, () => applyPurposeCreated = true);
             // The order is parent before child; cleanup in the receipt relies on the children
             // having been recorded after their parents.
             CreateTestOwnedProtectedDirectory(testRoot, fixture);
-            CreateTestOwnedProtectedDirectory(stage10Parent, fixture);
+            CreateTestOwnedProtectedDirectory(liveExportParent, fixture);
             CreateTestOwnedProtectedDirectory(applyParent, fixture);
 
-            // Stage 10 runs for real with no failpoint, so every scenario starts from a genuinely
+            // Plan preparation runs for real with no failpoint, so every scenario starts from a genuinely
             // prepared and verified plan.
-            NvidiaSmartTransactionNipPreparationResult stage10 = NvidiaSmartProfileTransactionNipPreparer.PrepareForTests(
+            NvidiaSmartTransactionNipPreparationResult planReceipt = NvidiaSmartProfileTransactionNipPreparer.PrepareForTests(
                 resolution,
                 testRoot,
                 NvidiaSmartTransactionNipPreparationFailpoint.None);
-            // This is the fixed file name Stage 10 writes under "plan"; the receipt check below
+            // This is the fixed file name plan preparation writes under "plan"; the receipt check below
             // compares it byte for byte.
             string transactionNipPath = Path.Combine(testRoot, "plan", "molds-smart-shared-base.nip");
             // The plan file must match the authority's serialized bytes exactly. Any mismatch
             // aborts through the expected-failure path, before any transaction state exists.
-            if (!VerifyStage10Receipt(stage10, requiredAuthority, transactionNipPath))
+            if (!VerifySmartPlanReceipt(planReceipt, requiredAuthority, transactionNipPath))
                 throw new InvalidDataException("The isolated Stage 10 plan failed exact verification.");
             // The plan directory and file are captured only after verification, so the receipt
             // records the exact bytes it expects to remove.
@@ -156,7 +156,7 @@ public sealed partial class WindowsNvidiaProfileService
             // The synthetic export stands in for the live driver state and is read back through
             // LiveExport validation, so the baseline passes the same parser checks a real export
             // would.
-            string syntheticLivePath = Path.Combine(stage10Parent, "CustomProfiles_Test.nip");
+            string syntheticLivePath = Path.Combine(liveExportParent, "CustomProfiles_Test.nip");
             WriteSyntheticLiveExport(syntheticLivePath, syntheticOriginal, fixture);
             Dictionary<uint, ProfileSettingSnapshot> syntheticSnapshots = ReadBaseProfileSettings(
                 syntheticLivePath,
@@ -183,7 +183,7 @@ public sealed partial class WindowsNvidiaProfileService
             NvidiaSmartPreImportPreparationResult prepared = PrepareSmartTransactionFromVerifiedEvidence(
                 requiredAuthority,
                 attemptId,
-                stage10,
+                planReceipt,
                 transactionNipPath,
                 syntheticLivePath,
                 syntheticSnapshots,
@@ -1041,10 +1041,10 @@ public sealed partial class WindowsNvidiaProfileService
             // Purpose roots are removed only after the per-run fixtures are fully gone, and only
             // when this run created them.
             bool fixtureCleaned = fixture.TryCleanup();
-            if (fixtureCleaned && stage10PurposeCreated)
-                DeleteEmptyProtectedTestPurposeRoot(testPurposeParent, created: true, createdStage10PurposeIdentity);
-            if (fixtureCleaned && stage12PurposeCreated)
-                DeleteEmptyProtectedTestPurposeRoot(applyPurposeParent, created: true, createdStage12PurposeIdentity);
+            if (fixtureCleaned && planPurposeCreated)
+                DeleteEmptyProtectedTestPurposeRoot(testPurposeParent, created: true, createdPlanPurposeIdentity);
+            if (fixtureCleaned && applyPurposeCreated)
+                DeleteEmptyProtectedTestPurposeRoot(applyPurposeParent, created: true, createdApplyPurposeIdentity);
             // Cleanup counts as done only if the receipt cleanup succeeded and both run roots are
             // verified absent on disk.
             bool testRootsCleaned = fixtureCleaned &&

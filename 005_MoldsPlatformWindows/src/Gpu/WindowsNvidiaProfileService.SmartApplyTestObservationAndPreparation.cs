@@ -406,7 +406,7 @@ public sealed partial class WindowsNvidiaProfileService
             var expectedSmartPlanPath = workspace.GetExpectedSmartPlanPath();
             // The plan artifact must match both the plan authority and the workspace's expected
             // plan path before any live export runs.
-            if (!VerifyStage10Receipt(nipPreparation, authority, expectedSmartPlanPath))
+            if (!VerifySmartPlanReceipt(nipPreparation, authority, expectedSmartPlanPath))
             {
                 return CompleteAfterVerifiedWorkspaceDisposal(Failure(
                     NvidiaSmartPreImportPreparationStatus.PlanPreparationFailed,

@@ -83,7 +83,7 @@ public sealed partial class WindowsNvidiaProfileService
             {
                 // All three receipts are checked again under the claim, because the plan file,
                 // workspace or state set may have changed since preparation.
-                if (!VerifyStage10Receipt(claim.PlanReceipt, claim.PlanAuthority, claim.PreparedNipPath)
+                if (!VerifySmartPlanReceipt(claim.PlanReceipt, claim.PlanAuthority, claim.PreparedNipPath)
                     || !claim.Workspace.TryValidateRetainedSmartPlan(claim.PreparedNipPath)
                     || !ReceiptOwnsExactCurrentSet(claim.StateReceipt, claim.Paths))
                 {

@@ -6,7 +6,7 @@ namespace Molds.Platform.Windows.Gpu;
 public sealed partial class WindowsNvidiaProfileService
 {
     /// <summary>
-    /// Stage 10: writes the compiled SMART shared-base plan as "plan\molds-smart-shared-base.nip"
+    /// Writes the compiled SMART shared-base plan as "plan\molds-smart-shared-base.nip"
     /// under a transaction root. The plan directory and file are created create-only, protected,
     /// bound to their handle identities and read back; any failure removes exactly what this call
     /// created, or reports protected residue. The receipt grants no import or mutation authority.

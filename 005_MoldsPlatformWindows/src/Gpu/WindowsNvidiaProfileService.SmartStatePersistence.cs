@@ -381,7 +381,7 @@ public sealed partial class WindowsNvidiaProfileService
         };
         return Failure(status, authority, transactionId, decision.Reason);
     }
-    private static bool VerifyStage10Receipt(NvidiaSmartTransactionNipPreparationResult receipt,
+    private static bool VerifySmartPlanReceipt(NvidiaSmartTransactionNipPreparationResult receipt,
         NvidiaSmartPlanAuthority authority, string expectedPlanPath)
     {
         try
@@ -399,7 +399,7 @@ public sealed partial class WindowsNvidiaProfileService
                 !string.Equals(receipt.DefinitionId, authority.CompiledPlan.DefinitionId, StringComparison.Ordinal) ||
                 !string.Equals(receipt.ContentFingerprintSha256, authority.CompiledPlan.ContentFingerprintSha256, StringComparison.Ordinal) ||
                 !string.Equals(receipt.NipSha256, "C0D4BDA2B95793E4D2A06995FFCDE7EB137BA206E1CD49A3DF9EB303571A7CAD", StringComparison.Ordinal) ||
-                receipt.NipByteLength != 367 ||
+                receipt.NipByteLength != SmartPlanNipByteLength ||
                 receipt.SettingCount != authority.CompiledPlan.SettingCount || !string.Equals(receipt.ProfileName, BaseProfileName, StringComparison.Ordinal) ||
                 !string.Equals(receipt.PlanFileName, "molds-smart-shared-base.nip", StringComparison.Ordinal) ||
                 !receiptedPlanPath.Equals(expectedPlanFullPath, StringComparison.OrdinalIgnoreCase) ||
@@ -426,7 +426,7 @@ public sealed partial class WindowsNvidiaProfileService
                 entries.Length == 1 && entries[0].Equals(expectedPlanFullPath, StringComparison.OrdinalIgnoreCase) &&
                 !Directory.Exists(expectedPlanFullPath) && !IsReparsePoint(expectedPlanFullPath) &&
                 WindowsNvidiaProfileInspectorTrust.IsProtectedMachineFile(expectedPlanFullPath, out _) &&
-                actual.Length == 367 && actual.SequenceEqual(expected) &&
+                actual.Length == SmartPlanNipByteLength && actual.SequenceEqual(expected) &&
                 Convert.ToHexString(SHA256.HashData(actual)).Equals("C0D4BDA2B95793E4D2A06995FFCDE7EB137BA206E1CD49A3DF9EB303571A7CAD", StringComparison.Ordinal) &&
                 NvidiaProfileOwnershipAdjudicator.ExactStateEquals(
                     new NvidiaProfileStateSnapshot(NvidiaNipProfileParser.ParseBaseProfile(expectedPlanFullPath,

@@ -506,7 +506,7 @@ public sealed partial class WindowsNvidiaProfileService
         // The prepared file must match a fixed length and SHA-256, equal the authority's
         // serialized bytes, and be a protected machine file, all checked on the bytes read
         // immediately before import.
-        if (preparedBytes.Length != 367
+        if (preparedBytes.Length != SmartPlanNipByteLength
             || !Convert.ToHexString(SHA256.HashData(preparedBytes))
                 .Equals("C0D4BDA2B95793E4D2A06995FFCDE7EB137BA206E1CD49A3DF9EB303571A7CAD",
                     StringComparison.Ordinal)

@@ -74,7 +74,7 @@ public sealed partial class WindowsNvidiaProfileService
                 // digest, and the full layout must validate with the new receipt in place. On any
                 // mismatch both receipt fields are cleared before throwing, so a later disposal
                 // never treats a rejected plan as owned.
-                if (_verifiedPlan.ExpectedBytes.Length != 367 ||
+                if (_verifiedPlan.ExpectedBytes.Length != SmartPlanNipByteLength ||
                     !Convert.ToHexString(SHA256.HashData(_verifiedPlan.ExpectedBytes)).Equals(
                         "C0D4BDA2B95793E4D2A06995FFCDE7EB137BA206E1CD49A3DF9EB303571A7CAD",
                         StringComparison.Ordinal) ||
@@ -459,7 +459,7 @@ public sealed partial class WindowsNvidiaProfileService
                         (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0 ||
                     !WindowsNvidiaProfileInspectorTrust.IsProtectedMachineFile(planEntries[0], out _) ||
                     !ExactProtectedArtifactMatches(_verifiedPlan, planRoot) ||
-                    new FileInfo(planEntries[0]).Length != 367 ||
+                    new FileInfo(planEntries[0]).Length != SmartPlanNipByteLength ||
                     !WindowsNvidiaProfileService.ComputeSha256(planEntries[0])
                         .Equals("C0D4BDA2B95793E4D2A06995FFCDE7EB137BA206E1CD49A3DF9EB303571A7CAD", StringComparison.Ordinal))
                 {

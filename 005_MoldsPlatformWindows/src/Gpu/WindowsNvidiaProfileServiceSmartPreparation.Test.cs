@@ -13,7 +13,7 @@ namespace Molds.Platform.Windows.Gpu;
 public sealed partial class WindowsNvidiaProfileService
 {
     // Exact-internal seam. This method composes
-    // the test-only SMART state/current seams with the existing fail-closed Stage 10 plan,
+    // the test-only SMART state/current seams with the existing fail-closed plan,
     // ownership, and apply/exit adjudicators in bounded same-volume test roots without
     // calling DRS APIs, creating shared `.nip` files, or launching apply/exit. It is not
     // registrable as a production capability or exported through the unprivileged broker.
@@ -40,21 +40,21 @@ public sealed partial class WindowsNvidiaProfileService
         // runs never share a test root.
         var trustRoot = Path.GetFullPath(WindowsNvidiaProfileInspectorTrust.GetMachineTrustRoot());
         var runId = Guid.NewGuid().ToString("N");
-        string stage10TestRoot = Path.Combine(trustRoot, "Gpu", "Tests", "NvidiaSmartTransactionNip", runId);
-        string stage11TestParent = Path.Combine(trustRoot, "Gpu", "Tests", "NvidiaSmartPreImport", runId);
-        string stage11TestRoot = Path.Combine(stage11TestParent, "authority");
+        string planTestRoot = Path.Combine(trustRoot, "Gpu", "Tests", "NvidiaSmartTransactionNip", runId);
+        string stateTestParent = Path.Combine(trustRoot, "Gpu", "Tests", "NvidiaSmartPreImport", runId);
+        string stateTestRoot = Path.Combine(stateTestParent, "authority");
         // These test paths are only computed. The state root is not created here, which lets
         // the CurrentPreexisting scenario and the collision check observe its absence or presence.
-        NvidiaSmartStatePaths paths = CreateSmartStatePaths(stage11TestRoot, isProduction: false);
+        NvidiaSmartStatePaths paths = CreateSmartStatePaths(stateTestRoot, isProduction: false);
         string transactionId = $"smart-{Guid.NewGuid():N}";
-        string stage10PurposeRoot = Path.GetDirectoryName(stage10TestRoot)!;
-        string stage11PurposeRoot = Path.GetDirectoryName(stage11TestParent)!;
-        bool stage10PurposeCreated = false;
-        bool stage11PurposeCreated = false;
-        NvidiaSmartFileSystemIdentity? stage10PurposeIdentity = null;
-        NvidiaSmartFileSystemIdentity? stage11PurposeIdentity = null;
-        NvidiaSmartTestFixtureReceipt testFixture = new(stage10TestRoot, stage11TestParent);
-        bool stage10PlanVerified = false;
+        string planPurposeRoot = Path.GetDirectoryName(planTestRoot)!;
+        string statePurposeRoot = Path.GetDirectoryName(stateTestParent)!;
+        bool planPurposeCreated = false;
+        bool statePurposeCreated = false;
+        NvidiaSmartFileSystemIdentity? planPurposeIdentity = null;
+        NvidiaSmartFileSystemIdentity? statePurposeIdentity = null;
+        NvidiaSmartTestFixtureReceipt testFixture = new(planTestRoot, stateTestParent);
+        bool planVerified = false;
         bool liveExportParsed = false;
         bool adversarialPreserved = true;
         bool targetPreserved = true;
@@ -63,17 +63,17 @@ public sealed partial class WindowsNvidiaProfileService
         NvidiaSmartPreImportTestObservation? observation = null;
         try
         {
-            stage10PurposeIdentity = EnsureProtectedTestPurposeRoot(
-                stage10PurposeRoot,
-                () => stage10PurposeCreated = true);
-            stage11PurposeIdentity = EnsureProtectedTestPurposeRoot(
-                stage11PurposeRoot,
-                () => stage11PurposeCreated = true);
+            planPurposeIdentity = EnsureProtectedTestPurposeRoot(
+                planPurposeRoot,
+                () => planPurposeCreated = true);
+            statePurposeIdentity = EnsureProtectedTestPurposeRoot(
+                statePurposeRoot,
+                () => statePurposeCreated = true);
             try
             {
-                CreateTestOwnedProtectedDirectory(stage10TestRoot, testFixture);
-                CreateTestOwnedProtectedDirectory(Path.Combine(stage10TestRoot, "npi"), testFixture);
-                CreateTestOwnedProtectedDirectory(stage11TestParent, testFixture);
+                CreateTestOwnedProtectedDirectory(planTestRoot, testFixture);
+                CreateTestOwnedProtectedDirectory(Path.Combine(planTestRoot, "npi"), testFixture);
+                CreateTestOwnedProtectedDirectory(stateTestParent, testFixture);
             }
             catch (Exception isolationWork) when (IsSmartExpectedFailure(isolationWork))
             {
@@ -84,14 +84,14 @@ public sealed partial class WindowsNvidiaProfileService
                     "The isolated test roots could not be created with create-only ownership."));
             }
 
-            // The Stage 10 builder is the sole generator of shared-plan bytes. The seam only
+            // The plan builder is the sole generator of shared-plan bytes. The seam only
             // receives hostile future filesystem states AFTER builder output is verified; it
             // never changes the resolution, trust rules, or shared plan.
             NvidiaSmartTransactionNipPreparationResult planReceipt = NvidiaSmartProfileTransactionNipPreparer.PrepareForTests(
-                resolution, stage10TestRoot, NvidiaSmartTransactionNipPreparationFailpoint.None);
-            string expectedPlanPath = Path.Combine(stage10TestRoot, "plan", "molds-smart-shared-base.nip");
-            stage10PlanVerified = VerifyStage10Receipt(planReceipt, authority, expectedPlanPath);
-            if (!stage10PlanVerified)
+                resolution, planTestRoot, NvidiaSmartTransactionNipPreparationFailpoint.None);
+            string expectedPlanPath = Path.Combine(planTestRoot, "plan", "molds-smart-shared-base.nip");
+            planVerified = VerifySmartPlanReceipt(planReceipt, authority, expectedPlanPath);
+            if (!planVerified)
                 throw new NvidiaSmartTestSeamStopException(Failure(
                     NvidiaSmartPreImportPreparationStatus.PlanPreparationFailed,
                     authority,
@@ -116,7 +116,7 @@ public sealed partial class WindowsNvidiaProfileService
             // The test baseline is exported under this fully owned root and then SEALED before
             // creating the MOLDS authority. It is not a protected state export written into the
             // authority, and the absolute live profile selector is never used.
-            string liveExportPath = Path.Combine(stage10TestRoot, "npi", "CustomProfiles_Test.nip");
+            string liveExportPath = Path.Combine(planTestRoot, "npi", "CustomProfiles_Test.nip");
             WriteSyntheticLiveExport(liveExportPath, syntheticCurrent, testFixture);
             Dictionary<uint, ProfileSettingSnapshot> current = ReadBaseProfileSettings(liveExportPath, NvidiaNipProfileValidationMode.LiveExport);
             liveExportParsed = true;
@@ -141,15 +141,15 @@ public sealed partial class WindowsNvidiaProfileService
             // Anything other than Ready means the authority root was untrusted and
             // quarantined. A fresh GUID path should always be created, so any other outcome stops
             // the seam.
-            if (WindowsNvidiaProfileProtectedStorage.EnsureAuthorityRoot(stage11TestRoot) != NvidiaProfileStorageBootstrapDisposition.Ready)
+            if (WindowsNvidiaProfileProtectedStorage.EnsureAuthorityRoot(stateTestRoot) != NvidiaProfileStorageBootstrapDisposition.Ready)
                 throw new NvidiaSmartTestSeamStopException(Failure(
                     NvidiaSmartPreImportPreparationStatus.StateAuthorityUnavailable,
                     authority,
                     transactionId,
                     "The isolated test authority required quarantine."));
-            testFixture.CaptureDirectoryIfPresent(stage11TestRoot);
+            testFixture.CaptureDirectoryIfPresent(stateTestRoot);
             testFixture.CaptureExactFile(
-                Path.Combine(stage11TestRoot, SmartTestAuthorityMarkerFileName),
+                Path.Combine(stateTestRoot, SmartTestAuthorityMarkerFileName),
                 SmartStrictUtf8.GetBytes(SmartTestAuthorityMarkerContents),
                 null);
             // A state root is pre-created so that preparation hits the StateArtifactCollision
@@ -169,15 +169,15 @@ public sealed partial class WindowsNvidiaProfileService
                 failpoint,
                 testFixture,
                 scenario);
-            observation = ObserveTestExecution(execution, paths, stage10PlanVerified, liveExportParsed, cleanupVerified);
+            observation = ObserveTestExecution(execution, paths, planVerified, liveExportParsed, cleanupVerified);
 
-            // Stage 12 attacks persisted test state directly. There is still no DRS API,
+            // The adversarial scenarios attack persisted test state directly. There is still no DRS API,
             // shared-plan writer, target/backup replacement, apply/exit, production claim, or
             // IPC state. An unexpected production promotion is contained by scenario cleanup.
             if (execution.Result.Status == NvidiaSmartPreImportPreparationStatus.PreparedFresh &&
                 IsPostPersistenceAdversarialScenario(scenario))
             {
-                string adversarialPath = ApplyPostPersistenceAdversarialScenario(scenario, paths, stage11TestParent, testFixture);
+                string adversarialPath = ApplyPostPersistenceAdversarialScenario(scenario, paths, stateTestParent, testFixture);
                 string stateBefore = CaptureBoundedTestEvidence(paths.StateRoot, adversarialPath);
                 string fileBefore = ReadOptionalTestFileHash(adversarialPath);
 
@@ -226,7 +226,7 @@ public sealed partial class WindowsNvidiaProfileService
                     execution.Receipt);
                 observation = EmptyTestObservation(execution.Result, false) with
                 {
-                    Stage10PlanVerified = stage10PlanVerified,
+                    PlanVerified = planVerified,
                     LiveExportParsed = liveExportParsed,
                     AdversarialEvidencePreserved = adversarialPreserved,
                     ReparseTargetPreserved = targetPreserved
@@ -237,7 +237,7 @@ public sealed partial class WindowsNvidiaProfileService
         {
             observation = EmptyTestObservation(stopped.Result, false) with
             {
-                Stage10PlanVerified = stage10PlanVerified,
+                PlanVerified = planVerified,
                 LiveExportParsed = liveExportParsed
             };
         }
@@ -249,7 +249,7 @@ public sealed partial class WindowsNvidiaProfileService
                 transactionId,
                 "The isolated SMART pre-import test seam failed closed."), false) with
             {
-                Stage10PlanVerified = stage10PlanVerified,
+                PlanVerified = planVerified,
                 LiveExportParsed = liveExportParsed,
                 AdversarialEvidencePreserved = adversarialPreserved,
                 ReparseTargetPreserved = targetPreserved
@@ -268,17 +268,17 @@ public sealed partial class WindowsNvidiaProfileService
             cleanupVerified = testFixture.TryCleanup();
             // Remove only the purpose roots this method created, and only after the fixture
             // cleanup was verified. No root-level cleanup.
-            if (cleanupVerified && stage10PurposeCreated)
-                DeleteEmptyProtectedTestPurposeRoot(stage10PurposeRoot, true, stage10PurposeIdentity);
-            if (cleanupVerified && stage11PurposeCreated)
-                DeleteEmptyProtectedTestPurposeRoot(stage11PurposeRoot, true, stage11PurposeIdentity);
+            if (cleanupVerified && planPurposeCreated)
+                DeleteEmptyProtectedTestPurposeRoot(planPurposeRoot, true, planPurposeIdentity);
+            if (cleanupVerified && statePurposeCreated)
+                DeleteEmptyProtectedTestPurposeRoot(statePurposeRoot, true, statePurposeIdentity);
         }
 
         // Roots count as cleaned only when fixture cleanup reported success and both per-run roots
         // are independently observed absent afterwards.
         bool testRootsCleaned = cleanupVerified &&
-            GetSmartPathPresence(stage10TestRoot) == SmartPathPresence.Absent &&
-            GetSmartPathPresence(stage11TestParent) == SmartPathPresence.Absent;
+            GetSmartPathPresence(planTestRoot) == SmartPathPresence.Absent &&
+            GetSmartPathPresence(stateTestParent) == SmartPathPresence.Absent;
         // A null observation is possible only if no assignment ran, for example when an unexpected
         // exception escaped the catches. In that case the result is synthesized as
         // FinalVerificationFailed rather than returned empty.
@@ -457,7 +457,7 @@ public sealed partial class WindowsNvidiaProfileService
         NvidiaSmartCreationReceipt creationReceipt = new();
         // The receipt is verified again because the plan file may have changed since the caller's
         // check, as the Stage10PlanTamper scenario does.
-        if (!VerifyStage10Receipt(planReceipt, authority, expectedPlanPath))
+        if (!VerifySmartPlanReceipt(planReceipt, authority, expectedPlanPath))
             return new NvidiaSmartPreparationExecution(Failure(
                 NvidiaSmartPreImportPreparationStatus.PlanPreparationFailed,
                 authority,
