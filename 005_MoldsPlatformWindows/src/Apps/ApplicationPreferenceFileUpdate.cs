@@ -107,8 +107,7 @@ internal static class ApplicationPreferenceFileUpdate
 			// For HRESULTs in the 0x8007 (Win32) facility the low 16 bits are the Win32 error; for
 			// example 0x80070005 yields 5. Other exceptions record no native error.
 			int? n = e is System.ComponentModel.Win32Exception w ? w.NativeErrorCode : (e.HResult >>> 16 == 0x8007 ? e.HResult & 0xFFFF : null);
-			IReadOnlyList<ApplicationPreferenceFileFailure> f = Array.AsReadOnly([.. result.Failures, new ApplicationPreferenceFileFailure(stage, e.GetType().Name, e.HResult, n)]);
-			return result with { Failures = f };
+			return result with { Failures = Array.AsReadOnly([.. result.Failures, new ApplicationPreferenceFileFailure(stage, e.GetType().Name, e.HResult, n)]) };
 		}
 		void Track(WindowsTrustFileInformationRead information) => result = result with { InformationReads = Array.AsReadOnly([.. result.InformationReads, information]) };
 		bool Same((ApplicationPreferenceFileOriginal Original, byte[] Content) row) => row.Original == expected && Equal(row.Content, saved);

@@ -403,8 +403,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         {
             throw new InvalidDataException("The Edge updater-management contract is invalid.");
         }
-        var quarantineElement = root.GetProperty("Quarantine");
-        foreach (var quarantine in quarantineElement.EnumerateArray())
+        foreach (var quarantine in root.GetProperty("Quarantine").EnumerateArray())
         {
             ApplicationQuarantineFileOriginal.ValidateOptional(
                 quarantine, artifact.SchemaVersion, artifact.CapturedAtUtc);

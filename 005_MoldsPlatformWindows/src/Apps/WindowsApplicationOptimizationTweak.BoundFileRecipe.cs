@@ -149,7 +149,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
                 context.TransactionId, token);
             var payload = JsonSerializer.Serialize(backup);
             var artifact = new BackupArtifact { TweakId = Metadata.Id,
-                SchemaVersion = 3,
+                SchemaVersion = BackupSchemaVersion,
                 CapturedAtUtc = DateTimeOffset.UtcNow, PayloadJson = payload };
             // The backup is round-tripped through its serialized artifact, and the validations run
             // on what was read back. Detection therefore judges the same form that Apply and

@@ -344,7 +344,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak
             var artifact = new BackupArtifact
             {
                 TweakId = Metadata.Id,
-                SchemaVersion = 3,
+                SchemaVersion = BackupSchemaVersion,
                 CapturedAtUtc = context.StartedAtUtc,
                 PayloadJson = JsonSerializer.Serialize(captured)
             };

@@ -148,15 +148,15 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             // Detection captures the current state for the selected level (Balanced by default)
             // and wraps it in a schema-3 candidate artifact. Any tree whose original no longer
             // reads back matching blocks the tweak.
-            var question = JsonSerializer.Serialize(_captureBackupState(
+            var payloadJson = JsonSerializer.Serialize(_captureBackupState(
                 ApplicationOptimizationContext.GetSelectedLevel(
                     context.Properties, ApplicationOptimizationLevel.Balanced), context.TransactionId));
             var candidate = new BackupArtifact
             {
                 TweakId = Metadata.Id,
-                SchemaVersion = 3,
+                SchemaVersion = BackupSchemaVersion,
                 CapturedAtUtc = DateTimeOffset.UtcNow,
-                PayloadJson = question
+                PayloadJson = payloadJson
             };
             var backup = ReadScopedRollbackBackup(candidate);
             ValidateTreeOriginals(backup, token);

@@ -132,7 +132,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             var artifact = new BackupArtifact
             {
                 TweakId = Metadata.Id,
-                SchemaVersion = 3,
+                SchemaVersion = BackupSchemaVersion,
                 CapturedAtUtc = DateTimeOffset.UtcNow,
                 PayloadJson = JsonSerializer.Serialize(state),
                 Metadata = new Dictionary<string, string>(StringComparer.Ordinal)
@@ -372,12 +372,12 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
                 ValidateServiceOriginal(service, cancellationToken);
                 // A service that is already disabled (start value 4) and stopped needs no change,
                 // so it is skipped and not recorded as attempted.
-                if (service.StartValueExisted && service.StartValue == 4 && !service.WasRunning)
+                if (service.StartValueExisted && service.StartValue == DisabledServiceStartValue && !service.WasRunning)
                     continue;
                 cancellationToken.ThrowIfCancellationRequested();
                 lock (_pendingBackups)
                     preparation.ServiceMutationAttempts.Add(service.ServiceName);
-                _serviceOperations.WriteStart(service.ServiceName, 4);
+                _serviceOperations.WriteStart(service.ServiceName, DisabledServiceStartValue);
                 // Setting the start type does not stop a running service. The wait afterwards is
                 // required in both cases, and a service still running fails the apply.
                 if (_serviceOperations.ReadRunning(service.ServiceName))
@@ -507,7 +507,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
                 // A service passes only if its start value reads exactly 4 and it is not running.
                 // This holds even for services skipped during apply because they were already in
                 // that state.
-                if (_serviceOperations.ReadStart(service.ServiceName) != 4
+                if (_serviceOperations.ReadStart(service.ServiceName) != DisabledServiceStartValue
                     || _serviceOperations.ReadRunning(service.ServiceName))
                     failures.Add("Service:" + service.ServiceName);
             }

@@ -107,7 +107,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         // A captured start value of 4 with the service stopped is the state the restore would
         // produce anyway, so the current state is left as found rather than rewritten.
         if (service.StartValueExisted
-            && service.StartValue == 4
+            && service.StartValue == DisabledServiceStartValue
             && !service.WasRunning)
         {
             return ApplicationServiceRestoreOutcome.ExternalStatePreserved;
@@ -121,8 +121,8 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         // A start value that appeared after capture and is anything but 4 came from elsewhere and
         // is kept. With compareBeforeRestore, the restore goes ahead only when the service is
         // still at 4 and stopped, the state the apply step leaves behind.
-        if ((!service.StartValueExisted && currentStart is not null and not 4)
-            || (compareBeforeRestore && (currentStart != 4 || currentRunning)))
+        if ((!service.StartValueExisted && currentStart is not null and not DisabledServiceStartValue)
+            || (compareBeforeRestore && (currentStart != DisabledServiceStartValue || currentRunning)))
         {
             return ApplicationServiceRestoreOutcome.ExternalStatePreserved;
         }

@@ -229,8 +229,7 @@ internal sealed partial class WindowsApplicationQuarantineObjectLease :
         RequirePath(_api.FinalPath(_file, token), _path);
         var info = _api.Information(_file, DirectoryRole, token);
         RequireIdentity(info);
-        var final = _api.FinalPath(_file, token);
-        RequirePath(final, _path);
+        RequirePath(_api.FinalPath(_file, token), _path);
         RequireActor(_api, _actor, token);
         return info;
     }

@@ -56,8 +56,7 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
 
 		try
 		{
-			var current = Capture(targets);
-			return ValueTask.FromResult(IsDesired(current)
+			return ValueTask.FromResult(IsDesired(Capture(targets))
 				? OperationResult.Ok("Every detected device target was verified.")
 				: OperationResult.Fail("At least one detected device target did not match the requested state."));
 		}
@@ -90,13 +89,13 @@ internal sealed partial class MoldsDynamicMachineRegistryTweak : ITweak, IMutati
 		cancellationToken.ThrowIfCancellationRequested();
 		// NVIDIA restores need schema 2 because it carries applied ownership state. Older backups
 		// are refused with a result, while a wrong schema on the generic path throws.
-		if (UsesNvidiaAdapterTargets && backup.SchemaVersion != 2)
+		if (UsesNvidiaAdapterTargets && backup.SchemaVersion != NvidiaBackupSchemaVersion)
 		{
 			return ValueTask.FromResult(OperationResult.Fail(
 				$"NVIDIA display-adapter restore blocked because backup schema {backup.SchemaVersion} does not contain persisted applied ownership state."));
 		}
 
-		if (!UsesNvidiaAdapterTargets && backup.SchemaVersion != 1)
+		if (!UsesNvidiaAdapterTargets && backup.SchemaVersion != GenericBackupSchemaVersion)
 			throw new InvalidDataException("The dynamic Registry backup schema is unsupported.");
 		var previous = JsonSerializer.Deserialize<MoldsDynamicRegistryState>(backup.PayloadJson)
 			?? throw new InvalidDataException("The dynamic Registry backup could not be read.");

@@ -13,7 +13,7 @@ namespace Molds.Platform.Windows.Recipes
             ArgumentNullException.ThrowIfNull(metadata);
             if (!Enum.IsDefined(kind)) throw new ArgumentOutOfRangeException(nameof(kind));
             TweakMetadata source = metadata with { Classification = TweakClassification.Experimental, Decision = ProductDecision.Advanced, Reversibility = Reversibility.Simple }; var values = new List<string>(); values.AddRange(System.Linq.Enumerable.Where(metadata.Evidence, static value => !string.Equals(value, "MOLDS exact-state restore", System.StringComparison.Ordinal))); values.Add("Evidence-gated CPU/OS/microcode mitigation semantics; shared pair ownership and recovery are unqualified."); values.Add("https://support.microsoft.com/en-us/help/4073119");
-            TweakMetadata copy = source with { Evidence = values.AsReadOnly() }; Metadata = copy;
+            Metadata = source with { Evidence = values.AsReadOnly() };
         }
         public TweakMetadata Metadata { get; }
         public System.Threading.Tasks.ValueTask<TweakDetection> DetectAsync(TweakExecutionContext context, System.Threading.CancellationToken cancellationToken)

@@ -290,10 +290,10 @@ internal sealed class MoldsMMAgentTweak : ITweak, IResourceMutationEvidenceParti
                 return OperationResult.Ok("The acquired selected original is independently present;no restore write was made.");
             }
             var selection = BoundResourceMutationEvidence.Hash(artifact.PayloadJson);
-            var context2 = BoundContext(saved.Identity);
-            if (await evidence.CanRestoreAsync(BoundId, context2, selection, BoundState(_property, false)))
-                await evidence.BeginRestoreAsync(BoundId, context2, selection, BoundState(_property, false));
-            else if (!_boundWriteDispatched || !await evidence.AcknowledgeLiveRestoreAsync(BoundId, context2, selection, BoundState(_property, false)))
+            var boundContext = BoundContext(saved.Identity);
+            if (await evidence.CanRestoreAsync(BoundId, boundContext, selection, BoundState(_property, false)))
+                await evidence.BeginRestoreAsync(BoundId, boundContext, selection, BoundState(_property, false));
+            else if (!_boundWriteDispatched || !await evidence.AcknowledgeLiveRestoreAsync(BoundId, boundContext, selection, BoundState(_property, false)))
                 return OperationResult.Fail("No current completed owner or retained live MMAgent attempt authorizes restoration.");
             var beforeWrite = await ReadBoundAsync(context, CancellationToken.None);
             await RequireAcquiredBoundIdentityAsync(saved, beforeWrite, evidence);
@@ -310,7 +310,7 @@ internal sealed class MoldsMMAgentTweak : ITweak, IResourceMutationEvidenceParti
             MatchBound(saved, final, true);
             // The observation is recorded even if the command reported a failure, because the
             // state read back matched. The failure is still returned to the caller.
-            await evidence.ObserveOriginalAsync(BoundId, context2, selection, BoundState(_property, true));
+            await evidence.ObserveOriginalAsync(BoundId, boundContext, selection, BoundState(_property, true));
             _boundResolved = true;
             return failure is null ? OperationResult.Ok("The exact selected MMAgent original was restored and independently verified.")
                 : OperationResult.Fail("MMAgent restore reported " + failure + ";the independent original observation does not erase that failure.");

@@ -107,18 +107,18 @@ internal static partial class MoldsParityTweakCatalog
         // A single bundle definition can match both this block and the adjudicated block below. If
         // it does, the adjudicated Evidence overwrites the catalog Evidence, because that block
         // runs second.
-        var studentBundle = Molds.Core.Domain.ServiceStartupBundleDefinitions.Find(id);
-        if (studentBundle is { FromMoldsCatalog: true })
+        var catalogBundle = Molds.Core.Domain.ServiceStartupBundleDefinitions.Find(id);
+        if (catalogBundle is { FromMoldsCatalog: true })
         {
             metadata = metadata with
             {
                 Classification = TweakClassification.SafeAndDocumented,
                 Decision = ProductDecision.Advanced,
                 Reversibility = Reversibility.Simple,
-                Evidence = [$"MOLDS v3 catalog (Services): {string.Join(", ", studentBundle.ServiceNames)} to Disabled startup; the catalog prefers Manual where it suffices and requires checking dependents first.", "Changes only the declared startup values; running services, data and app settings are separate. Benefit is conditional on the feature being unused and is not measured.", ScmBundleEvidence, "Durable exact typed Start originals and compare-before-restore are preserved; restoring startup does not recreate missed notifications, reports or feature state."]
+                Evidence = [$"MOLDS v3 catalog (Services): {string.Join(", ", catalogBundle.ServiceNames)} to Disabled startup; the catalog prefers Manual where it suffices and requires checking dependents first.", "Changes only the declared startup values; running services, data and app settings are separate. Benefit is conditional on the feature being unused and is not measured.", ScmBundleEvidence, "Durable exact typed Start originals and compare-before-restore are preserved; restoring startup does not recreate missed notifications, reports or feature state."]
             };
         }
-        // This is the same lookup as studentBundle. Only the flag being tested differs.
+        // This is the same lookup as catalogBundle. Only the flag being tested differs.
         var adjudicatedBundle = Molds.Core.Domain.ServiceStartupBundleDefinitions.Find(id);
         if (adjudicatedBundle is { FromIndividualAdjudication: true })
         {

@@ -336,8 +336,7 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                     throw new InvalidDataException("The acquired value does not match the declared selection.");
                 var snapshot = value.GetProperty("Snapshot");
                 RequireFields(snapshot, "Existed", "Kind", "Value");
-                var existedKind = snapshot.GetProperty("Existed").ValueKind;
-                if (existedKind is not (JsonValueKind.True or JsonValueKind.False))
+                if (snapshot.GetProperty("Existed").ValueKind is not (JsonValueKind.True or JsonValueKind.False))
                     throw new InvalidDataException("The acquired value presence is unknown.");
                 if (snapshot.GetProperty("Existed").GetBoolean())
                 {

@@ -196,7 +196,7 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
         // values only while the live state is still the one this tool applied. The backup is read
         // before the try block, so a wrong tweak id or schema throws InvalidDataException out of
         // this method and is never reported as a restore failure.
-        var original2 = ReadLegacyBackup(backup);
+        var legacyOriginal = ReadLegacyBackup(backup);
         // Declared outside the try so the outer catch can report both the write error and a later
         // failure of the verification read.
         Exception? restoreFailure = null;
@@ -206,7 +206,7 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
             // Idempotent case: if the live values already equal the saved originals, no write is
             // made and the result is success. This check must stay ahead of IsDesired, or an
             // already-restored state would be reported as externally changed.
-            if (Matches(before, original2))
+            if (Matches(before, legacyOriginal))
             {
                 return ValueTask.FromResult(OperationResult.Ok("The exact saved Registry state is already present; no restore write was required."));
             }
@@ -222,11 +222,11 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
             // message can say whether the originals ended up in place anyway. Only failures
             // accepted by IsExpectedRegistryFailure are kept; any other exception leaves the
             // method.
-            try { _legacyRollbackRestore(original2); } catch (Exception error) when (IsExpectedRegistryFailure(error)) { restoreFailure = error; }
+            try { _legacyRollbackRestore(legacyOriginal); } catch (Exception error) when (IsExpectedRegistryFailure(error)) { restoreFailure = error; }
             // The result is decided by this fresh read, never by the restore call returning
             // without error.
             var after = _legacyRollbackCapture();
-            var matches = Matches(after, original2);
+            var matches = Matches(after, legacyOriginal);
             if (restoreFailure is not null)
             {
                 // A write error stays a failure even when the read-back matches, because the error
@@ -305,8 +305,7 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
     /// </summary>
     internal MoldsRegistryBundleState ReadLegacyRecoveryState()
     {
-        var serialized = JsonSerializer.Serialize(_legacyRollbackCapture());
-        return ReadLegacyPayload(serialized);
+        return ReadLegacyPayload(JsonSerializer.Serialize(_legacyRollbackCapture()));
     }
 
     internal OperationResult ObserveUnqualifiedNdisRecovery(MoldsRegistryBundleState original) =>
@@ -347,8 +346,7 @@ internal sealed partial class MoldsRegistryBundleTweak : ITweak, IMutationTarget
                             value.ValueName.ToUpperInvariant(), value.Snapshot))]))]);
         // The result is an uppercase hex SHA-256 of the UTF-8 JSON, so it is always 64 characters
         // long.
-        var bytes = JsonSerializer.Serialize(canonical);
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(bytes)));
+        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(canonical))));
     }
 
     /// <summary>

@@ -21,8 +21,7 @@ internal class UserServiceTemplateRegistryBackend : IMoldsServiceRegistryBackend
     public string ReadContext() => ReadContext(out _);
     private string ReadContext(out UserServiceTemplateMetadata facts)
     {
-        var reason = _qualificationReason();
-        if (reason is not null) throw new InvalidDataException(_selection.PendingReason);
+        if (_qualificationReason() is not null) throw new InvalidDataException(_selection.PendingReason);
         var context = _inner.ReadContext(); facts = _captureMetadata() ?? throw new InvalidDataException("Template metadata was not acquired.");
         if (string.IsNullOrWhiteSpace(context) || context != facts.RegistryContext) throw new InvalidDataException("Template Registry context changed or was not acquired.");
         // A key with no Type, no UserServiceFlags and no SCM service is reported as absent rather
