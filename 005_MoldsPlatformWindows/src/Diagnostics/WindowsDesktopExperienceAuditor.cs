@@ -7,7 +7,7 @@ using System.Runtime.Versioning;
 namespace Molds.Platform.Windows.Diagnostics;
 
 /// <summary>
-/// Windows 10 desktop-experience audit (#126, #171). Read-only:
+/// Windows 10 desktop-experience audit. Read-only:
 /// reuses the *existing* catalog tweaks' `DetectAsync` — it does NOT duplicate
 /// detection logic — for the desktop-relevant subset (input/terminal, a11y,
 /// UI colors/personalization, background apps), and folds in the startup

@@ -12,7 +12,7 @@ namespace Molds.Platform.Windows.Processes;
 /// identity tuples are stable, and the page read is otherwise coherent. Failed,
 /// cancelled, or race-invalidated evidence therefore does not carry or expose
 /// memory rows. Even a stable observation cannot become an atomic validity
-/// interval and confers no mutation authorization in this slice.
+/// interval and confers no mutation authorization.
 /// </remarks>
 internal sealed record SelectedModulePageRead(
     SelectedModulePageStatus Status,

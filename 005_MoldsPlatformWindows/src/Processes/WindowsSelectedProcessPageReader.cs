@@ -190,7 +190,7 @@ internal static class WindowsSelectedProcessPageReader
             attempted = true;
             // The query is passed in as a delegate, so QueryNative or a substitute can be
             // supplied. The error code is kept only when the result is zero.
-            nativeResult = query((nint)processHandle, entries, checked((uint)bytes), out var error);
+            nativeResult = query(processHandle, entries, checked((uint)bytes), out var error);
             if (nativeResult == 0)
             {
                 nativeError = error;

@@ -6,7 +6,7 @@ using Molds.Platform.Windows.Tweaks;
 
 namespace Molds.Platform.Windows.QualityOfLife;
 
-/// <summary>Factories for the bounded Windows 10/11 human-interface preference slice.</summary>
+/// <summary>Factories for the bounded Windows 10/11 human-interface preferences.</summary>
 internal static class WindowsQualityOfLifePreferenceTweaks
 {
     /// <summary>

@@ -37,7 +37,7 @@ internal static class ExactRegistryRecipeFactory
         additions.AddRange(upgraded);
         additions.AddRange(ExactRegistryRecipeDefinitions.All
             .Where(recipe => !present.Contains(recipe.Id))
-            .Select(recipe => (ITweak)Create(recipe)));
+            .Select(recipe => Create(recipe)));
         additions.AddRange(NetworkAdapterKeywordSetDefinitions.All
             .Where(set => !present.Contains(set.Id))
             .Select(set => (ITweak)new NetworkAdapterKeywordSetTweak(set)));
