@@ -22,6 +22,8 @@ public sealed class BiosPlanCoordinator
     private Task<BiosWorkspaceSnapshot>? _refresh;
     private readonly SemaphoreSlim _mutation = new(1, 1);
     private readonly object _refreshLock = new();
+    // The plan whose write StageAsync is making in this process; its intent is live, not torn.
+    private volatile string? _writingPlanId;
 
     public BiosPlanCoordinator(BiosCatalogDocument catalog, IBiosMachineContextSource contextSource,
         IEnumerable<IBiosSettingsProvider> providers, IEnumerable<BiosAttributeMapping>? mappings,
@@ -111,9 +113,10 @@ public sealed class BiosPlanCoordinator
     /// </summary>
     private async Task<BiosChangePlan> ResumeAsync(BiosChangePlan plan, CancellationToken cancellationToken)
     {
-        // Only Authorized plans with a saved intent are treated as interrupted; a plan in any
-        // other state is returned unchanged and nothing is saved.
-        if (plan.WriteIntentUtc is not null && plan.State == BiosPlanState.Authorized)
+        // Only Authorized plans with a saved intent are treated as interrupted, except the one
+        // StageAsync is writing right now; any other plan is returned unchanged and nothing is saved.
+        if (plan.WriteIntentUtc is not null && plan.State == BiosPlanState.Authorized
+            && plan.PlanId != _writingPlanId)
         {
             var interrupted = BiosPlanStateMachine.Transition(plan, BiosPlanState.UnknownOutcome,
                 BiosPlanActor.System,
@@ -459,6 +462,9 @@ public sealed class BiosPlanCoordinator
             // leaves an Authorized plan with WriteIntentUtc set, which ResumeAsync turns into
             // UnknownOutcome on the next refresh instead of repeating the write.
             var intentPlan = plan with { WriteIntentUtc = _clock() };
+            // Marked before the intent is saved and cleared once the call ends, so a refresh forced
+            // meanwhile by another caller leaves this live intent alone.
+            _writingPlanId = plan.PlanId;
             await SaveAsync(intentPlan, cancellationToken).ConfigureAwait(false);
             // The local copy takes the revision the store now holds after SaveAsync; the later
             // AdvanceAsync must start from intentPlan, not plan, or it would carry a stale
@@ -556,6 +562,7 @@ public sealed class BiosPlanCoordinator
         }
         finally
         {
+            _writingPlanId = null;
             _mutation.Release();
         }
     }
@@ -656,8 +663,8 @@ public sealed class BiosPlanCoordinator
         var verifiable = items.Where(i => i.Outcome is BiosItemOutcome.VerifiedEqual or BiosItemOutcome.Restored
             or BiosItemOutcome.RestoreFailed or BiosItemOutcome.VerifiedDifferent).ToArray();
         BiosPlanState? final = null;
-        // A restore concludes only when every item was read; otherwise the plan stays in
-        // PostBootVerification.
+        // A restore concludes only when every item was read; otherwise the plan goes back to
+        // RecoveryRequired, from which the recovery guide can be started again.
         if (restoring)
         {
             // OS-alone restoration is never stated as firmware completion
@@ -689,9 +696,11 @@ public sealed class BiosPlanCoordinator
         else
         {
             // Without a final state the item results are still saved, so the observations survive
-            // a restart.
-            await SaveAsync(updated, cancellationToken).ConfigureAwait(false);
-            updated = updated with { Revision = updated.Revision + 1 };
+            // a restart; the plan leaves PostBootVerification, which no call accepts, for a state
+            // from which it can be verified again (or, during restore, guided again).
+            updated = await AdvanceAsync(updated,
+                restoring ? BiosPlanState.RecoveryRequired : BiosPlanState.UnknownOutcome, BiosPlanActor.System,
+                "Not every setting could be read back from firmware.", cancellationToken).ConfigureAwait(false);
         }
         // For example, three items with one unreadable give "1 setting(s) cannot be read from
         // Windows".

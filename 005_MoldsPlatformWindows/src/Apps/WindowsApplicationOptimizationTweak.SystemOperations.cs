@@ -262,21 +262,31 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         token.ThrowIfCancellationRequested();
         DateTimeOffset started=clock();
         // Each call takes its own start and end timestamps so the ordering check can compare
-        // reads. A native failure never escapes: error 1060 becomes "ConfirmedAbsent", other Win32
-        // errors keep their error code, and any other exception becomes a plain "Failed" point.
+        // reads. A native or runtime failure never escapes: error 1060 becomes "ConfirmedAbsent",
+        // other Win32 errors keep their error code, and any other exception becomes a plain
+        // "Failed" point. The runtime route reads only the state, so it allows start alone.
         ApplicationServiceReadPoint First(
-            bool assertCancellation,bool populateQueryFault)
+            bool assertCancellation,bool populateQueryFault,bool runtimeRoute=false)
         {
             if(assertCancellation)token.ThrowIfCancellationRequested();
             DateTimeOffset readStarted=clock(),readEnded;
             ApplicationServiceReadPoint point;
             try
             {
-                var observation=native(serviceName);readEnded=clock();
-                point=new(readStarted,readEnded,observation.RawState,
-                    observation.EffectiveState,null,observation.RawState,
-                    observation.CanStart,observation.CanContinue,
-                    observation.CanPause,observation.CanStop,null);
+                if(runtimeRoute)
+                {
+                    var state=runtime(serviceName);readEnded=clock();
+                    point=new(readStarted,readEnded,state,state is 1 or 4 or 7?"Stable":"Pending",
+                        null,state,canStart:state==1);
+                }
+                else
+                {
+                    var observation=native(serviceName);readEnded=clock();
+                    point=new(readStarted,readEnded,observation.RawState,
+                        observation.EffectiveState,null,observation.RawState,
+                        observation.CanStart,observation.CanContinue,
+                        observation.CanPause,observation.CanStop,null);
+                }
             }
             catch(Win32Exception exception)when(exception.NativeErrorCode==1060)
             {
@@ -316,7 +326,7 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         // skip that check so a cancellation cannot fall between them. A cancellation is still
         // rethrown after each read, so a cancelled audit never returns partial points.
         ApplicationServiceReadPoint before=First(true,false);
-        ApplicationServiceReadPoint query=First(false,false);
+        ApplicationServiceReadPoint query=First(false,false,true);
         ApplicationServiceReadPoint queryFault=First(false,true);
         ApplicationServiceReadPoint after=First(true,false);
         token.ThrowIfCancellationRequested();

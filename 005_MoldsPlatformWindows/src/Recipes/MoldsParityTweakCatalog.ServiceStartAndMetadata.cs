@@ -142,8 +142,8 @@ internal static partial class MoldsParityTweakCatalog
                 Evidence = [$"Sets the {nvidiaServiceName} kernel-driver service to Disabled startup (Start 4) through the SCM ChangeServiceConfig writer with readback; a driver that is already loaded stays loaded until the next restart.", "Only the exact declared NVIDIA driver service of type SERVICE_KERNEL_DRIVER with Start 2..4 is selected; an absent service or a Registry residue the SCM does not register is reported as not installed and never written.", "The NVIDIA feature that uses this driver (virtual audio over HDMI/DisplayPort streaming, virtual controllers, module tracking) stops working while it is disabled. The benefit is one fewer driver loaded and is not measured.", "Durable exact typed Start original and compare-before-restore through the existing service contract; Nvvad_WaveExtensible set outside MOLDS resets to its INF default Manual (3)."]
             };
         }
-        // The Radeon block sets AutoReversible with an unqualified classification, and it replaces
-        // every field set earlier.
+        // The Radeon block is Advanced, never automatic Apply, as its evidence says, and it
+        // replaces every field set earlier.
         if (radeonServiceName is not null)
         {
             metadata = metadata with

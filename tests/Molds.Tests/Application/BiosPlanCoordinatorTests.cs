@@ -104,12 +104,66 @@ public sealed class BiosPlanCoordinatorTests
         Assert.Null(rig.Store.Get(draft.PlanId));
     }
 
+    [Fact]
+    public async Task Verification_that_cannot_read_a_setting_leaves_the_plan_verifiable_again()
+    {
+        var rig = new Rig();
+        var staged = await rig.Coordinator.StageAsync(await rig.AuthorizedPlanAsync(), CancellationToken.None);
+        rig.Provider.SimulateReboot();
+        rig.Context.SimulateReboot();
+        rig.Provider.ReadFailure = BiosProviderFailureKind.Unknown;
+
+        var unread = await rig.Coordinator.VerifyAfterBootAsync(staged.Plan, CancellationToken.None);
+        rig.Provider.ReadFailure = BiosProviderFailureKind.None;
+        var verified = await rig.Coordinator.VerifyAfterBootAsync(unread.Plan, CancellationToken.None);
+
+        Assert.Equal(BiosPlanState.UnknownOutcome, unread.Plan.State);
+        Assert.Equal(BiosPlanState.ConfigurationVerified, verified.Plan.State);
+        Assert.Equal(BiosPlanState.ConfigurationVerified, rig.Store.Get(staged.Plan.PlanId)!.State);
+    }
+
+    [Fact]
+    public async Task A_refresh_forced_while_a_write_is_in_flight_leaves_the_live_intent_alone()
+    {
+        var rig = new Rig(gateStage: true);
+        var authorized = await rig.AuthorizedPlanAsync();
+
+        var staging = rig.Coordinator.StageAsync(authorized, CancellationToken.None);
+        await rig.Gate!.Entered.Task;
+        var refreshed = await rig.Coordinator.RefreshAsync(force: true, CancellationToken.None);
+        rig.Gate.Release.SetResult();
+        var staged = await staging;
+
+        Assert.Equal(BiosPlanState.Authorized, Assert.Single(refreshed.Plans).State);
+        Assert.True(staged.Succeeded, staged.Message);
+        Assert.Equal(BiosPlanState.PendingReboot, rig.Store.Get(authorized.PlanId)!.State);
+    }
+
+    /// <summary>A writer whose staging waits until the test releases it.</summary>
+    private sealed class GatedWriter(SimulatedBiosProvider inner) : IBiosSettingsWriter
+    {
+        public TaskCompletionSource Entered { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public string ProviderId => inner.ProviderId;
+        public Task<BiosProviderDiscovery> DiscoverAsync(CancellationToken cancellationToken) => inner.DiscoverAsync(cancellationToken);
+        public Task<BiosProviderReadResult> EnumerateAsync(CancellationToken cancellationToken) => inner.EnumerateAsync(cancellationToken);
+        public Task<BiosStageResult> CommitAsync(CancellationToken cancellationToken) => inner.CommitAsync(cancellationToken);
+
+        public async Task<BiosStageResult> StageAsync(IReadOnlyList<BiosStageRequest> requests, CancellationToken cancellationToken)
+        {
+            Entered.SetResult();
+            await Release.Task;
+            return await inner.StageAsync(requests, cancellationToken);
+        }
+    }
+
     private sealed class Rig
     {
         public SimulatedBiosContextSource Context { get; } = new();
         public SimulatedBiosProvider Provider { get; } = new();
         public InMemoryBiosPlanStore Store { get; } = new();
         public BiosPlanCoordinator Coordinator { get; }
+        public GatedWriter? Gate { get; }
 
         public static readonly BiosSettingEntry Entry = new()
         {
@@ -143,7 +197,8 @@ public sealed class BiosPlanCoordinatorTests
             ApplicationRoutes = [BiosApplicationRoute.OemDocumented, BiosApplicationRoute.GuideUefi],
         };
 
-        public Rig(SimulatedStageBehavior behavior = SimulatedStageBehavior.Accept, string? divergeTo = null)
+        public Rig(SimulatedStageBehavior behavior = SimulatedStageBehavior.Accept, string? divergeTo = null,
+            bool gateStage = false)
         {
             Provider.Add(Attribute, "ENABLED", ["ENABLED", "DISABLED", "AUTO"], behavior, divergeTo);
             var catalog = new BiosCatalogDocument
@@ -154,7 +209,9 @@ public sealed class BiosPlanCoordinatorTests
                 Entries = [Entry],
             };
             var mapping = SimulatedBiosMappings.For(EntryId, Attribute, ("Enabled", "ENABLED"), ("Disabled", "DISABLED"), ("Auto", "AUTO"));
-            Coordinator = new BiosPlanCoordinator(catalog, Context, [Provider], [mapping], Store, BiosExecutionMode.Simulation);
+            Gate = gateStage ? new GatedWriter(Provider) : null;
+            Coordinator = new BiosPlanCoordinator(catalog, Context, [Gate is null ? Provider : Gate], [mapping], Store,
+                BiosExecutionMode.Simulation);
         }
 
         public async Task<BiosChangePlan> DraftAsync()

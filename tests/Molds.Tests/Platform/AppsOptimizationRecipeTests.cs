@@ -141,4 +141,19 @@ public sealed class AppsOptimizationRecipeTests
         Assert.Equal(Enum.Parse<ApplicationServiceRestoreOutcome>(expected), outcome);
         Assert.Equal(expectedWrites, writes);
     }
+
+    [Fact]
+    public void The_service_read_audit_sees_native_absence_refused_by_the_runtime_route()
+    {
+        var tick = DateTimeOffset.UnixEpoch;
+
+        var audit = WindowsApplicationOptimizationTweak.ObserveServiceRuntimeReadOnly(
+            "Svc",
+            _ => throw new System.ComponentModel.Win32Exception(1060),
+            _ => throw new InvalidOperationException("The service is not installed."),
+            _ => (1060, string.Empty),
+            () => tick = tick.AddTicks(1));
+
+        Assert.Equal(("Failed", "NativeAbsenceObservedAndRejectedByRuntime"), (audit.Runtime.Status, audit.Status));
+    }
 }
