@@ -264,7 +264,8 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
         // Each call takes its own start and end timestamps so the ordering check can compare
         // reads. A native or runtime failure never escapes: error 1060 becomes "ConfirmedAbsent",
         // other Win32 errors keep their error code, and any other exception becomes a plain
-        // "Failed" point. The runtime route reads only the state, so it allows start alone.
+        // "Failed" point. The runtime route reads only the state, so it accepts no controls and
+        // its state is judged by the same rules as a native one.
         ApplicationServiceReadPoint First(
             bool assertCancellation,bool populateQueryFault,bool runtimeRoute=false)
         {
@@ -273,20 +274,16 @@ internal sealed partial class WindowsApplicationOptimizationTweak : ITweak, IRes
             ApplicationServiceReadPoint point;
             try
             {
-                if(runtimeRoute)
-                {
-                    var state=runtime(serviceName);readEnded=clock();
-                    point=new(readStarted,readEnded,state,state is 1 or 4 or 7?"Stable":"Pending",
-                        null,state,canStart:state==1);
-                }
-                else
-                {
-                    var observation=native(serviceName);readEnded=clock();
-                    point=new(readStarted,readEnded,observation.RawState,
-                        observation.EffectiveState,null,observation.RawState,
-                        observation.CanStart,observation.CanContinue,
-                        observation.CanPause,observation.CanStop,null);
-                }
+                var observation=runtimeRoute
+                    ? new Molds.Platform.Windows.Interop.ServiceStatusObservation(serviceName,readStarted,readStarted,
+                        Molds.Platform.Windows.Interop.ServiceStatusReadStage.Complete,
+                        new(0,checked((uint)runtime(serviceName)),0,0,0,0,0,0,0),null)
+                    : native(serviceName);
+                readEnded=clock();
+                point=new(readStarted,readEnded,observation.RawState,
+                    observation.EffectiveState,null,observation.RawState,
+                    observation.CanStart,observation.CanContinue,
+                    observation.CanPause,observation.CanStop,null);
             }
             catch(Win32Exception exception)when(exception.NativeErrorCode==1060)
             {
