@@ -105,9 +105,11 @@ public sealed class BoundResourceMutationEvidence
  /// the assessment reports the original as unchanged.
  /// </summary>
  public async System.Threading.Tasks.ValueTask<bool> CanRestoreAsync(string id,string context,string selection,string state)
- {if(_retired.Contains(id))return false;var rows=await KnownAsync(id).ConfigureAwait(false);var write=rows.SingleOrDefault(r=>r.State==Molds.Core.Domain.ResourceMutationState.WriteVerified);if(write==null)return false;var path=await _scope.AssessRestoreAsync(ResourceMutationEvidencePolicy.Reference(write),write.Binding,context,selection,state,System.Threading.CancellationToken.None).ConfigureAwait(false);return path.Kind==Molds.Core.Domain.ResourceRestoreEvidenceKind.VerifiedWriteEvidence;}
+ {return await RestorableWriteAsync(id,context,selection,state).ConfigureAwait(false)!=null;}
+ async System.Threading.Tasks.ValueTask<Molds.Core.Domain.ResourceMutationBinding?> RestorableWriteAsync(string id,string context,string selection,string state)
+ {if(_retired.Contains(id))return null;var rows=await KnownAsync(id).ConfigureAwait(false);var write=rows.SingleOrDefault(r=>r.State==Molds.Core.Domain.ResourceMutationState.WriteVerified);if(write==null)return null;var path=await _scope.AssessRestoreAsync(ResourceMutationEvidencePolicy.Reference(write),write.Binding,context,selection,state,System.Threading.CancellationToken.None).ConfigureAwait(false);return path.Kind==Molds.Core.Domain.ResourceRestoreEvidenceKind.VerifiedWriteEvidence?write.Binding:null;}
  public async System.Threading.Tasks.ValueTask BeginRestoreAsync(string id,string context,string selection,string state)
- {if(!await CanRestoreAsync(id,context,selection,state).ConfigureAwait(false))throw new InvalidDataException("No current completed resource owner is available.");var binding=(await KnownAsync(id).ConfigureAwait(false)).Single(r=>r.State==Molds.Core.Domain.ResourceMutationState.WriteVerified).Binding;var r=await _scope.RecordRestoreIntentAsync(binding,_scope.UtcNow,System.Threading.CancellationToken.None).ConfigureAwait(false);_restoring[id]=binding;_acknowledgedHead=r.Reference;}
+ {var binding=await RestorableWriteAsync(id,context,selection,state).ConfigureAwait(false)??throw new InvalidDataException("No current completed resource owner is available.");var r=await _scope.RecordRestoreIntentAsync(binding,_scope.UtcNow,System.Threading.CancellationToken.None).ConfigureAwait(false);_restoring[id]=binding;_acknowledgedHead=r.Reference;}
  /// <summary>
  /// The loaded head is adopted without checking it against the earlier acknowledged head. The
  /// confirmation that follows only guards against a change in between. Object resources are never
